@@ -1,0 +1,17 @@
+namespace Conflux.UI
+{
+    // Why a node could not be spent: the reasons GLOBAL_INPUT_UX.md section 9.13 names.
+    public enum PlanRefusal
+    {
+        /// <summary>
+        /// None means the spend was allowed; Unknown covers a refusal with no named reason.
+        /// </summary>
+        None,
+        Unknown,
+        Learned,
+        NotConnected,
+        NoPoints,
+        Excluded,
+        ClassOnly
+    }
+}

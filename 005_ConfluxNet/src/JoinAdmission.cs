@@ -1,0 +1,21 @@
+using Conflux.Sim;
+
+namespace Conflux.Net
+{
+    /// <summary>
+    /// Admitted is the first member and so has value 0, the default.
+    /// </summary>
+    public enum JoinAdmission
+    {
+        Admitted,
+        NotYet,
+        PartyFull,
+        TooLarge,
+        EarlierArrivalCatchingUp,
+        Gone,
+        NotAHub,
+        HasAPlayer,
+        VersionMismatch,
+        RunEnding
+    }
+}

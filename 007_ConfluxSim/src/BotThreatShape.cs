@@ -1,0 +1,11 @@
+namespace Conflux.Sim;
+
+enum BotThreatShape {
+    Capsule,
+    Sector,
+    Ring,
+    Winter,
+    Flame,
+    Projectile,
+    ShieldWave,
+}

@@ -1,0 +1,9 @@
+namespace Conflux.Sim;
+
+public enum Callout {
+    Ping,
+    Rally,
+    Attack,
+    Careful,
+    Retreat,
+}

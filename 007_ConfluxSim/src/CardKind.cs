@@ -1,0 +1,11 @@
+namespace Conflux.Sim;
+
+public enum CardKind {
+    None,
+    NewAbility,
+    NewFacet,
+    TierUp,
+    Gold,
+    Heal,
+    Might,
+}

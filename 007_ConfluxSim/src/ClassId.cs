@@ -1,0 +1,7 @@
+namespace Conflux.Sim;
+
+public enum ClassId {
+    Pyromancer,
+    Cryomancer,
+    Stormcaller,
+}

@@ -1,0 +1,9 @@
+namespace Conflux.Sim;
+
+public enum CoverKind {
+    Capsule,
+    Annulus,
+    FlameSweep,
+    Lane,
+    ArenaMinusShadows,
+}

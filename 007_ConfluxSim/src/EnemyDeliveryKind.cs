@@ -1,0 +1,7 @@
+namespace Conflux.Sim;
+
+public enum EnemyDeliveryKind {
+    Heal,
+    Bombardment,
+    ShieldWave,
+}

@@ -1,0 +1,8 @@
+namespace Conflux.Sim;
+
+public enum EquipSlot {
+    Focus,
+    Charm,
+    Boots,
+    Amulet,
+}

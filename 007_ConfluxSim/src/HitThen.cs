@@ -1,0 +1,7 @@
+namespace Conflux.Sim;
+
+public enum HitThen {
+    None,
+    Shove,
+    Pull,
+}

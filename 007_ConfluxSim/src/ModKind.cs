@@ -1,0 +1,7 @@
+namespace Conflux.Sim;
+
+public enum ModKind {
+    Increased,
+    More,
+    Flat,
+}

@@ -1,0 +1,10 @@
+namespace Conflux.Sim;
+
+public enum PartnerKind {
+    Effect,
+    Hazard,
+    Frost,
+    Orb,
+    EnemyAttack,
+    Burst,
+}

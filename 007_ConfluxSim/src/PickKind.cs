@@ -1,0 +1,9 @@
+namespace Conflux.Sim;
+
+public enum PickKind {
+    None,
+    Card,
+    Point,
+    Ultimate,
+    UltimateFacet,
+}

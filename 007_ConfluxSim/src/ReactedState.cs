@@ -1,0 +1,9 @@
+namespace Conflux.Sim;
+
+public enum ReactedState {
+    None,
+    Plasma,
+    Steam,
+    Blizzard,
+    Conflux,
+}

@@ -1,0 +1,7 @@
+namespace Conflux.Sim;
+
+public enum RestChoice {
+    Heal,
+    Point,
+    Fortify,
+}

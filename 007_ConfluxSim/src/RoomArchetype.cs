@@ -1,0 +1,10 @@
+namespace Conflux.Sim;
+
+public enum RoomArchetype {
+    Arena,
+    LongHall,
+    LShape,
+    Cross,
+    Plain,
+    Round,
+}

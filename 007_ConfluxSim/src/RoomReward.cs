@@ -1,0 +1,11 @@
+namespace Conflux.Sim;
+
+public enum RoomReward {
+    None,
+    Gold,
+    Xp,
+    Shop,
+    Rest,
+    Boss,
+    Finale,
+}

@@ -1,0 +1,6 @@
+namespace Conflux.Sim;
+
+public enum RoomSize {
+    Normal,
+    Large,
+}

@@ -1,0 +1,8 @@
+namespace Conflux.Sim;
+
+public enum RoomTheme {
+    Sanctum,
+    Library,
+    Forge,
+    Catacomb,
+}

@@ -1,0 +1,9 @@
+namespace Conflux.Sim;
+
+public enum RoomType {
+    Combat,
+    Shop,
+    Elite,
+    Rest,
+    Gauntlet,
+}

@@ -1,0 +1,6 @@
+namespace Conflux.Sim;
+
+public enum ShopItem {
+    Potion,
+    Heart,
+}

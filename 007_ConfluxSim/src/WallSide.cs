@@ -1,0 +1,8 @@
+namespace Conflux.Sim;
+
+public enum WallSide {
+    North,
+    South,
+    East,
+    West,
+}

@@ -1,0 +1,8 @@
+namespace Conflux.Sim;
+
+public enum WardenPhase {
+    Rising,
+    Attuned,
+    Fractured,
+    Confluence,
+}

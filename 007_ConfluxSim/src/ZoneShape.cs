@@ -1,0 +1,6 @@
+namespace Conflux.Sim;
+
+public enum ZoneShape {
+    Circle,
+    Line,
+}
