@@ -120,7 +120,7 @@ internal static class BossAi
                 else Enter(world, s, StateId.Idle);
                 break;
             case AiStage.RiftClosing:
-                Enter(world, s, new StateId(AiStage.OpenFight));
+                Enter(world, s, new StateId(AiStage.Intro));
                 break;
             case AiStage.Intro:
                 Enter(world, s, StateId.Idle);

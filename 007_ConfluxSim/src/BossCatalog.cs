@@ -195,7 +195,7 @@ namespace Conflux.Sim
         /// </summary>
         public static EnemyKind ForTheme(RoomTheme theme)
         {
-            if (theme == RoomTheme.Arena)
+            if (theme == RoomTheme.Sanctum)
             {
                 return EnemyKind.Warden;
             }

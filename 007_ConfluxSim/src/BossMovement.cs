@@ -30,7 +30,7 @@ internal static class BossMovement
     {
         if (s.OnAi)
             return BossAi.CanWalk(s, tick);
-        if (s.Phase == BossPhase.Intro || s.InRift)
+        if (s.Phase == BossPhase.Rising || s.InRift)
             return false;
         if (tick < s.EmergeEndTick)
             return false;
@@ -61,7 +61,7 @@ internal static class BossMovement
             LandAtSeat(world, s, body);
         }
 
-        if (s.Phase == BossPhase.Intro)
+        if (s.Phase == BossPhase.Rising)
             return;
         var def = BossCatalog.Get(s.Kind);
         if (!CanMove(s, tick, def))
@@ -316,11 +316,11 @@ internal static class BossMovement
         // Within a tiny distance of the goal there is no intent, so the body neither moves nor
         // turns.
         var intent = distance > SimScalar.FromRaw(429496L)
-            ? world.Navigation.Toward(body.Position, goal, body.Radius, hostile: false)
+            ? world.Navigation.Toward(body.Position, goal, body.Radius, laneBlocked: false)
             : Vec2.Zero;
         // If a cell's worth of travel along the route is not clear, route around hostiles.
         if (!world.Navigation.ClearStep(body.Position, intent * Tuning.FlowCellSize, body.Radius))
-            intent = world.Navigation.Toward(body.Position, goal, body.Radius, hostile: true);
+            intent = world.Navigation.Toward(body.Position, goal, body.Radius, laneBlocked: true);
         var turn = SimScalar.Zero;
         if (distance > SimScalar.FromRaw(429496L))
         {
@@ -450,7 +450,7 @@ internal static class BossMovement
         if (s.OnAi)
         {
             body.SetSunk(true);
-            BossAi.Enter(world, s, new StateId(AiStage.Unstick), -1);
+            BossAi.Enter(world, s, new StateId(AiStage.SeatStep), -1);
             s.StuckSinceTick = 0;
             s.BlockedSinceTick = 0;
             s.StuckStage = 0;

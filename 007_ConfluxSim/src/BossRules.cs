@@ -105,7 +105,7 @@ public static class BossRules
         var s = StateOf(world, enemy);
         if (s == null)
             return SimScalar.Zero;
-        if (s.Phase == BossPhase.Intro)
+        if (s.Phase == BossPhase.Rising)
             return SimScalar.Zero;
         // The floor is a share of max health set by the encounter: phase one cannot drop below the
         // phase-two threshold, phase two below the phase-three one.
@@ -134,12 +134,12 @@ public static class BossRules
             return floor;
         if (enemy.Kind == EnemyKind.Warden)
             return world.Warden is { } warden
-                && enemy.Id == warden.EnemyId && warden.Phase != BossPhase.Intro
+                && enemy.Id == warden.EnemyId && warden.Phase != WardenPhase.Rising
                 ? WardenRules.DamageFloor(warden.Encounter, WardenRules.PhaseIndex(warden.Phase), group)
                 : SimScalar.Zero;
         var s = StateOf(world, enemy);
         // Intro bosses, and bosses with no ultimate, have no status floor.
-        if (s is not { Phase: not BossPhase.Intro } || UltimateOf(enemy.Kind) == AiAttack.None)
+        if (s is not { Phase: not BossPhase.Rising } || UltimateOf(enemy.Kind) == AiAttack.None)
             return SimScalar.Zero;
         return WardenRules.DamageFloor(s.Encounter, PhaseIndex(s.Phase), group);
     }
@@ -156,7 +156,7 @@ public static class BossRules
 
     /// <summary>The 0-based index of a fight phase; the intro has none.</summary>
     public static int PhaseIndex(BossPhase phase) =>
-        phase == BossPhase.Intro
+        phase == BossPhase.Rising
             ? throw new ArgumentOutOfRangeException(nameof(phase), phase, "the intro has no phase index")
             : (int)phase - 1;
 
@@ -244,7 +244,7 @@ public static class BossRules
     public static List<BossAttack> Pool(BossDef def, int tier, BossPhase phase, bool signatureUsed)
     {
         var list = new List<BossAttack>(6);
-        if (phase == BossPhase.Intro)
+        if (phase == BossPhase.Rising)
             return list;
         for (var i = 0; i < def.Attacks.Length; i++)
         {

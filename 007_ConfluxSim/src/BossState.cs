@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace Conflux.Sim;
@@ -229,10 +230,10 @@ public sealed class BossState
     public bool BackConeOnly { get { return Venting; } }
 
     /// <summary>True while the rear-cone plant is being cast.</summary>
-    public bool Standing { get { return Ai.State == new StateId(AiAttack.BackConePlant, AiStage.Cast); } }
+    public bool Standing { get { return Ai.State == new StateId(AiAttack.RimeStand, AiStage.Stand); } }
 
     /// <summary>True while the Lich's tome attack is being cast.</summary>
-    public bool InTomeWindow { get { return Ai.State == new StateId(AiAttack.Tomes, AiStage.Cast); } }
+    public bool InTomeWindow { get { return Ai.State == new StateId(AiAttack.PageHold, AiStage.Stand); } }
 
     /// <summary>True while the Stomp attack is stomping.</summary>
     public bool Stomping { get { return Ai.State.Attack == AiAttack.Stomp && Ai.State.Stage == AiStage.Stomping; } }

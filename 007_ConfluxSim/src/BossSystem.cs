@@ -357,22 +357,22 @@ namespace Conflux.Sim
         static bool StepVent(SimWorld world, BossState state, EnemyState body, bool paused)
         {
             int now = world.Tick;
-            var vent = new StateId(AiAttack.Exhaust, AiStage.Vent);
+            var vent = new StateId(AiAttack.Overheat, AiStage.Stand);
 
             if (state.Ai.State == vent)
             {
                 if (now < state.Ai.StateEndTick) return true;
                 EmitVentEnded(world, body);
-                BossAi.Enter(world, state, new StateId(AiAttack.Exhaust, AiStage.WindUp), -1);
+                BossAi.Enter(world, state, new StateId(AiAttack.Overheat, AiStage.WindUp), -1);
                 world.Emit(new SimEvent(SimEventType.TelegraphStarted, body.Id, body.Position, 0,
                     ForgeAttacks.ExhaustTell(state.Floor)));
                 return true;
             }
 
-            if (state.Ai.State == new StateId(AiAttack.Exhaust, AiStage.WindUp))
+            if (state.Ai.State == new StateId(AiAttack.Overheat, AiStage.WindUp))
             {
                 if (now < state.Ai.StateEndTick) return true;
-                BossAi.Enter(world, state, new StateId(AiAttack.Exhaust, AiStage.Pulse), -1);
+                BossAi.Enter(world, state, new StateId(AiAttack.Overheat, AiStage.Bursting), -1);
                 state.RingHit.Clear();
                 world.Emit(new SimEvent(SimEventType.BossExhaustBurst, body.Id, body.Position, 0,
                     ForgeAttacks.ExhaustPulseSpeed(state)));
@@ -380,13 +380,13 @@ namespace Conflux.Sim
                 return true;
             }
 
-            if (state.Ai.State == new StateId(AiAttack.Exhaust, AiStage.Pulse))
+            if (state.Ai.State == new StateId(AiAttack.Overheat, AiStage.Bursting))
             {
                 // The first pulse step runs on the tick the stage is entered. This keeps it from
                 // running twice on that same tick.
                 if (now > state.Ai.StateStartTick) ForgeAttacks.ExhaustPulseStep(world, state, body);
                 if (now < state.Ai.StateEndTick) return true;
-                BossAi.Enter(world, state, new StateId(AiAttack.Exhaust, AiStage.Recover), -1);
+                BossAi.Enter(world, state, new StateId(AiAttack.Overheat, AiStage.Recovery), -1);
                 state.NextAttackTick = System.Math.Max(state.NextAttackTick,
                     state.Ai.StateEndTick + Gap(world, state, body));
                 // Returns false so Recover hands control back to the normal attack flow on the
@@ -466,7 +466,7 @@ namespace Conflux.Sim
             // spends the appearance standing behind it.
             FaceSouth(state, emergeEnd);
 
-            world.Emit(new SimEvent(SimEventType.BossAppeared, spawned.Id, spawned.Position,
+            world.Emit(new SimEvent(SimEventType.BossEmerged, spawned.Id, spawned.Position,
                 (int)state.Phase, default(SimScalar), Element.Storm, ReactedState.None,
                 AbilityId.None, StatusKind.None, Element.Storm));
         }
@@ -647,11 +647,11 @@ namespace Conflux.Sim
             // A PageStorm that was entered as a channel is on its second pass. Its start already
             // ran when it was summoned.
             bool summoned = state.Kind == EnemyKind.LibraryBoss && attack == BossAttack.PageStorm
-                && state.Ai.State == new StateId(AiAttack.PageStorm, AiStage.Channel);
+                && state.Ai.State == new StateId(AiAttack.PageStorm, AiStage.Gathering);
 
             if (state.Kind == EnemyKind.LibraryBoss && attack == BossAttack.PageStorm && !summoned)
             {
-                BossAi.Enter(world, state, new StateId(AiAttack.PageStorm, AiStage.Channel), -1);
+                BossAi.Enter(world, state, new StateId(AiAttack.PageStorm, AiStage.Gathering), -1);
                 Start(world, state, body, attack);
                 world.Emit(new SimEvent(SimEventType.HoundBookSummoned, body.Id, body.Position, 0,
                     HoundRules.PageStormSummonSeconds, Element.Storm));
@@ -660,7 +660,7 @@ namespace Conflux.Sim
 
             if (state.Kind == EnemyKind.LibraryBoss && attack == BossAttack.DoubleBack)
             {
-                BossAi.Enter(world, state, new StateId(AiAttack.DoubleBack, AiStage.Channel), -1);
+                BossAi.Enter(world, state, new StateId(AiAttack.DoubleBack, AiStage.Gathering), -1);
                 Start(world, state, body, attack);
                 world.Emit(new SimEvent(SimEventType.BossPursuitZap, body.Id, body.Position, 0,
                     default(SimScalar), Element.Storm));
@@ -962,7 +962,7 @@ namespace Conflux.Sim
             // Casting and status hits do not sink a boss, and danger already
             // fired would leave a death hidden inside a clip.
             foreach (var shot in world.Hostiles)
-                if (shot.BossShot != BossAttack.None) shot.Dead = true;
+                if (shot.BossShot != BossShot.None) shot.Dead = true;
             state.DazeEndTick = 0;
 
             state.SignatureUsed = false;
@@ -1136,7 +1136,7 @@ namespace Conflux.Sim
             LichFrost.Clear(state.Lich);
 
             foreach (var shot in world.Hostiles)
-                if (shot.BossShot != BossAttack.None) shot.Dead = true;
+                if (shot.BossShot != BossShot.None) shot.Dead = true;
 
             // Compacts the list in place and keeps the order. The boss body, dead enemies and
             // dummies are kept. Each living enemy removed sends EnemyDied.

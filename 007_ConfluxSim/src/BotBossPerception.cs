@@ -217,7 +217,7 @@ internal static class BotBossPerception
 
             // The key packs the mark index under StateEndTick * 16, so each squall circle is
             // distinct as long as there are fewer than 16 marks.
-            if (s.Ai.State == new StateId(AiAttack.HoundSquall, AiStage.WindUp))
+            if (s.Ai.State == new StateId(AiAttack.PageHold, AiStage.WindUp))
                 for (var i = 0; i < s.Marks.Count; i++)
                     Circle(into, Key(body.Id, s.Ai.StateEndTick * 16 + i), s.Marks[i], Tuning.HoundSquallRadius, live, live + 1);
             // StormCircuit emits the leg being dashed now (when bursting) plus the next leg as an

@@ -255,6 +255,28 @@ internal static class BotBuildPolicy {
         return fallbackIn != null ? PlayerAction.Learn(fallbackIn.Id) : null;
     }
 
+    /// <summary>
+    /// The equip action that fills the bar from the spellbook, or null when nothing is to change:
+    /// spells already slotted keep their places, and the first spellbook spell not on the bar goes
+    /// to the first slot that is empty or holds a spell outside the book and may take it now.
+    /// </summary>
+    internal static PlayerAction? Equip(SimWorld world, PlayerState player, RunPlayer record) {
+        Span<AbilityId> desired = stackalloc AbilityId[3];
+        int count = 0;
+        for (int slot = 1; slot < 4; slot++) {
+            if (record.Spellbook.Contains(player.Slots[slot])) Add(desired, ref count, player.Slots[slot]);
+        }
+        foreach (AbilityId ability in record.Spellbook) Add(desired, ref count, ability);
+        for (int i = 0; i < count; i++) {
+            if (Array.IndexOf(player.Slots, desired[i], 1) > 0) continue;
+            for (int slot = 1; slot < 4; slot++) {
+                if (player.Slots[slot] != AbilityId.None && record.Spellbook.Contains(player.Slots[slot])) continue;
+                if (EquipRules.Blocked(world, player, slot, desired[i]) == null) return PlayerAction.Equip(slot, desired[i]);
+            }
+        }
+        return null;
+    }
+
     /// <summary>Appends an ability unless the buffer is full or already holds it.</summary>
     private static void Add(Span<AbilityId> desired, ref int count, AbilityId ability) {
         // A full buffer drops the ability silently, and a duplicate is ignored.

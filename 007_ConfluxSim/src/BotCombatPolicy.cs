@@ -173,6 +173,66 @@ internal static partial class BotCombatPolicy
         return DomeSeatFor(world, player, out seat, 0);
     }
     /// <summary>
+    /// The warden dome this body takes: a dome a human already stands in is theirs, and this body
+    /// with the live bots of the partyBots mask shares the free domes out by Assign. The seat is
+    /// the dome's centre, and true means a dome is owed, whether or not the body stands in it.
+    /// </summary>
+    private static bool DomeSeatFor(
+        SimWorld world, PlayerState player, out Vec2 seat, int partyBots)
+    {
+        seat = default;
+        WardenState warden = world.Warden;
+        if (warden == null || warden.HoldDomes.Count == 0)
+        {
+            return false;
+        }
+        int free = (1 << SimMath.Min(warden.HoldDomes.Count, 30)) - 1;
+        Span<int> ids = stackalloc int[4];
+        int count = 0;
+        int own = -1;
+        foreach (PlayerState other in world.Players)
+        {
+            if (!other.Alive)
+            {
+                continue;
+            }
+            if (other.Id == player.Id || IsBot(partyBots, other.Id))
+            {
+                if (count < ids.Length)
+                {
+                    own = other.Id == player.Id ? count : own;
+                    ids[count++] = other.Id;
+                }
+                continue;
+            }
+            for (int rift = 0; rift < warden.HoldDomes.Count; rift++)
+            {
+                if (InRift(warden, rift, other))
+                {
+                    free &= ~(1 << rift);
+                }
+            }
+        }
+        if (own < 0)
+        {
+            return false;
+        }
+        Span<int> pick = stackalloc int[count];
+        Span<int> bestPick = stackalloc int[count];
+        bestPick.Fill(-1);
+        int bestAssigned = -1;
+        SimScalar bestWorst = SimScalar.MaxValue;
+        SimScalar bestTotal = SimScalar.MaxValue;
+        Assign(world, warden, ids.Slice(0, count), free, 0, 0, SimScalar.Zero, SimScalar.Zero,
+            pick, bestPick, ref bestAssigned, ref bestWorst, ref bestTotal);
+        if (bestPick[own] < 0)
+        {
+            return false;
+        }
+        seat = warden.HoldDomes[bestPick[own]];
+        return true;
+    }
+    /// <summary>
     /// Exhaustive assignment of bodies to free domes: the most bodies
     /// assigned first, then the shortest worst walk, then the shortest
     /// total walk.
@@ -372,6 +432,171 @@ internal static partial class BotCombatPolicy
             pressed &= ~bit;
         }
         return pressed;
+    }
+    /// <summary>
+    /// The buttons a fighting body holds this tick, the aim they fire at and the recasts they
+    /// name. Live effects are recast when ShouldRecast asks, with a fresh press. Then a low,
+    /// crowded body steps out with Frost Nova; otherwise at most one ready skill or the ultimate
+    /// that Fires (or combines at once) is chosen through the opening pacing and may be held back
+    /// for a reaction setup, and the basic fires whenever it is useful at the chosen aim. While the
+    /// basic cleans up the room's last enemy no skill is spent.
+    /// </summary>
+    internal static Buttons ButtonsFor(
+        SimWorld world,
+        PlayerState player,
+        EnemyState target,
+        BotAimMemory memory,
+        ref Vec2 aim,
+        out RecastIntents recasts)
+    {
+        recasts = new RecastIntents();
+        Buttons held = Buttons.None;
+        StatSheet sheet = Builds.SheetFor(world, player.Id);
+        memory.OpeningFor(player.Id).OfferedTarget = target?.Id ?? 0;
+        bool visible = target != null
+            && BotParty.Sight(world, player.Position, target.Position);
+        for (int slot = 0; slot < 4; slot++)
+        {
+            Buttons bit = PlayerState.ButtonFor(slot);
+            int id = player.Slots[slot] is AbilityId.None
+                ? 0
+                : RecastRules.TargetId(world, player, slot);
+            // A recast needs a press edge, so a button held last tick waits a tick.
+            if (id == 0 || (player.PreviousHeld & bit) != 0
+                || !ShouldRecast(world, player, slot, id, aim, visible, target))
+            {
+                continue;
+            }
+            held |= bit;
+            recasts = recasts.With(slot, id);
+        }
+        if (target == null || !Hittable(world, target, player.Id))
+        {
+            return held;
+        }
+        if (held == Buttons.None
+            && FrostStepEscape(world, player, out int escapeSlot, out Vec2 away))
+        {
+            aim = away;
+            return PlayerState.ButtonFor(escapeSlot);
+        }
+        Vec2 velocity = memory.VelocityOf(target.Id);
+        int remaining = RemainingEnemies(world);
+        // A recast already spends this tick's aim, and cleanup or a channel holds the skills back.
+        bool skills = held == Buttons.None
+            && player.ChannelEffectId == 0
+            && !BasicCleanup(world, player, target, memory);
+        Buttons candidates = Buttons.None;
+        Span<Vec2> points = stackalloc Vec2[4];
+        for (int slot = 1; slot < 4; slot++)
+        {
+            bool ready = player.Slots[slot] is not AbilityId.None
+                && SlotReady(world, player, slot)
+                && RecastRules.TargetId(world, player, slot) == 0;
+            int since = memory.Track(player.Id, slot, ready, world.Tick);
+            if (!ready || !skills)
+            {
+                continue;
+            }
+            AbilityDef def = AbilityCatalog.Get(player.Slots[slot]);
+            SkillKind kind = Classify(def, sheet);
+            if (!visible && NeedsSight(def, kind, sheet))
+            {
+                continue;
+            }
+            // A slot left ready for PatienceSeconds fires on any hit.
+            bool patient = since != BotAimMemory.NotReady
+                && world.Tick - since >= Tuning.Ticks(PatienceSeconds);
+            int hits;
+            bool special;
+            if (kind == SkillKind.Single)
+            {
+                points[slot] = def.Body == Body.Projectile
+                    ? LeadProjectile(player.Position, target.Position, velocity, def.Speed)
+                    : target.Position;
+                hits = Useful(world, player, sheet, def, slot, points[slot], false, target)
+                    ? 1
+                    : 0;
+                special = target.IsBoss || EnemyCatalog.IsElite(target.Kind);
+            }
+            else
+            {
+                BestAreaPoint(
+                    world, player, sheet, def, slot, target, memory,
+                    out points[slot], out hits, out special);
+            }
+            if ((Fires(world, player, kind, hits, special, remaining, patient)
+                    || (hits > 0
+                        && ImmediateCombination(world, player, sheet, def, slot, points[slot])))
+                && !RisksBarrel(world, player, sheet, def, slot, points[slot]))
+            {
+                candidates |= PlayerState.ButtonFor(slot);
+            }
+        }
+        RunPlayer record = world.Run?.For(player.Id);
+        if (skills && record != null && UltimateRules.Held(record)
+            && UltimateRules.Ready(player) && !UltimateRules.Active(world, player))
+        {
+            AbilityDef ultimate = AbilityCatalog.Get(record.Ultimate);
+            StatContext context = new(
+                Kits.ElementOf(world, player, ultimate), ultimate.Id, -1,
+                ReactedState.None, StatusKind.None);
+            SimScalar reach = ultimate.Id == AbilityId.Tempest
+                ? UltimateRules.TempestRange(world, player)
+                : sheet.Value(StatId.Area, ultimate.Radius, in context);
+            int hits = CountIn(
+                world, player.Id, Capsule.Circle(player.Position, reach), out _);
+            // A crowd of UltimateCrowd, or any hit on a boss or elite, while swarmed, or on all
+            // that is left.
+            bool swarmed = CountIn(
+                world, player.Id,
+                Capsule.Circle(player.Position, Tuning.PlayerRadius + CloseThreatGap),
+                out _) >= SwarmedBy;
+            if (hits >= UltimateCrowd
+                || (hits > 0 && (hits >= remaining || swarmed
+                    || UltimateHitsSpecial(world, player, sheet))))
+            {
+                candidates |= Buttons.Ultimate;
+            }
+        }
+        if (skills)
+        {
+            bool paced = memory.OpeningPaced(world, player, target, out bool mayCast);
+            // Ties between slots eligible since the same tick go to the ultimate, then slot order.
+            ReadOnlySpan<int> priority = stackalloc int[] { 0, 1, 2, 3, 0 };
+            Buttons next = memory.ChooseOpening(world, player, candidates, priority);
+            if (paced && !mayCast)
+            {
+                next = Buttons.None;
+            }
+            next = ReactionOpening(
+                world, player, target, memory, sheet, next, candidates, points);
+            for (int slot = 1; slot < 4; slot++)
+            {
+                if (next == PlayerState.ButtonFor(slot))
+                {
+                    aim = points[slot];
+                }
+            }
+            held |= next;
+        }
+        if (player.Slots[0] is AbilityId.None || !visible)
+        {
+            return held;
+        }
+        AbilityDef basic = AbilityCatalog.Get(player.Slots[0]);
+        // With no skill aimed, the basic leads the target.
+        Vec2 shot = (held & (Buttons.Secondary | Buttons.SlotQ | Buttons.SlotE)) != 0
+            ? aim
+            : basic.Body == Body.Projectile
+                ? LeadProjectile(player.Position, target.Position, velocity, basic.Speed)
+                : target.Position;
+        if (Useful(world, player, sheet, basic, 0, shot, false, target))
+        {
+            aim = shot;
+            held |= Buttons.Primary;
+        }
+        return held;
     }
     private enum SkillKind
     {
@@ -1134,13 +1359,84 @@ internal static partial class BotCombatPolicy
             return LeadProjectile(from, position, velocity, def.Speed);
         }
         if (def.Body == Body.Burst
-            && def.Origin == BurstOrigin.Enemy
+            && def.Origin == BurstOrigin.AimPoint
             && def.Delay > 0)
         {
             // A delayed enemy-centred burst leads by the target's travel during the delay.
             return position + velocity * def.Delay;
         }
         return position;
+    }
+    /// <summary>
+    /// The aim for an area slot: the target's led spot, unless the led spot of one of up to
+    /// ClusterEnemies other enemies, or the midpoint between it and the target, still covers the
+    /// target and hits more, or as many with a boss or elite among them. A caster-centred burst
+    /// goes off around the caster, so only the target's spot is tried for it.
+    /// </summary>
+    private static void BestAreaPoint(
+        SimWorld world,
+        PlayerState player,
+        StatSheet sheet,
+        AbilityDef def,
+        int slot,
+        EnemyState target,
+        BotAimMemory memory,
+        out Vec2 point,
+        out int hits,
+        out bool special)
+    {
+        Vec2 led = LeadArea(
+            sheet, def, player.Position, target.Position, memory.VelocityOf(target.Id));
+        point = led;
+        hits = CountHits(world, player, sheet, def, slot, led, out special);
+        if (Classify(def, sheet) == SkillKind.Caster)
+        {
+            return;
+        }
+        Span<AreaCandidate> cluster = stackalloc AreaCandidate[ClusterEnemies];
+        int count = 0;
+        foreach (EnemyState enemy in world.Enemies)
+        {
+            if (count == ClusterEnemies)
+            {
+                break;
+            }
+            if (enemy.Id == target.Id || !Hittable(world, enemy, player.Id))
+            {
+                continue;
+            }
+            cluster[count++].Point = LeadArea(
+                sheet, def, player.Position, enemy.Position, memory.VelocityOf(enemy.Id));
+        }
+        for (int i = 0; i < count; i++)
+        {
+            ref AreaCandidate candidate = ref cluster[i];
+            // A spot whose shape misses the target falls back to the midpoint toward the target.
+            if (!AreaTouches(world, player, sheet, def, slot, candidate.Point, target))
+            {
+                candidate.Point = (candidate.Point + led) / 2;
+                if (!AreaTouches(world, player, sheet, def, slot, candidate.Point, target))
+                {
+                    continue;
+                }
+            }
+            candidate.Hits = CountHits(
+                world, player, sheet, def, slot, candidate.Point, out candidate.Special);
+            candidate.Cached = true;
+        }
+        // Only a strict gain moves the aim off the target, so ties keep the earlier pick.
+        for (int i = 0; i < count; i++)
+        {
+            AreaCandidate candidate = cluster[i];
+            if (candidate.Cached
+                && (candidate.Hits > hits
+                    || (candidate.Hits == hits && candidate.Special && !special)))
+            {
+                point = candidate.Point;
+                hits = candidate.Hits;
+                special = candidate.Special;
+            }
+        }
     }
     private static bool TryAreaShape(
         SimWorld world,
@@ -1517,7 +1813,7 @@ internal static partial class BotCombatPolicy
         Vec2 to = from + direction * reach;
         if (Collision.SweepHitsWall(
                 world.Room, from, to, radius, out Vec2 wall,
-                skipPast: false,
+                leaveWallsItStartsIn: false,
                 solids: RoomSolids.Live(world)))
         {
             to = wall;

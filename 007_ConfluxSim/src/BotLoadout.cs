@@ -31,7 +31,7 @@ namespace Conflux.Sim
             loadout = default(BotLoadout);
             // Validates against the catalog's count, which assumes that ClassId values run from 0
             // and match positions in ClassCatalog.All.
-            if (cls < 0 || (int)cls >= ClassCatalog.All.Count || theme < BotTheme.None || theme > BotTheme.Storm)
+            if (cls < 0 || (int)cls >= ClassCatalog.All.Count || theme < BotTheme.None || theme > BotTheme.Support)
             {
                 return false;
             }
@@ -66,7 +66,7 @@ namespace Conflux.Sim
                 ClassCatalog.Get(selectedClass.Value);
             }
 
-            if (selectedTheme < BotTheme.None || selectedTheme > BotTheme.Storm)
+            if (selectedTheme < BotTheme.None || selectedTheme > BotTheme.Support)
             {
                 throw new ArgumentException("Unknown bot theme.", "selectedTheme");
             }
@@ -120,7 +120,7 @@ namespace Conflux.Sim
                        (int)Loadout.Class < ClassCatalog.All.Count &&
                        (RequestedClass < 0 || RequestedClass == (int)Loadout.Class) &&
                        RequestedTheme >= BotTheme.None &&
-                       RequestedTheme <= BotTheme.Storm &&
+                       RequestedTheme <= BotTheme.Support &&
                        Loadout.Theme == RequestedTheme;
             }
         }
@@ -289,7 +289,7 @@ namespace Conflux.Sim
         public bool Select(int seat, int cls, BotTheme theme, int excludedSeats = 0)
         {
             if (seat < FirstBotSeat || seat > LastSeat || cls < -1 ||
-                (int)cls >= ClassCatalog.All.Count || theme < BotTheme.None || theme > BotTheme.Storm)
+                (int)cls >= ClassCatalog.All.Count || theme < BotTheme.None || theme > BotTheme.Support)
             {
                 return false;
             }

@@ -1,9 +1,3 @@
-using Conflux.Data;
-using Conflux.RNG;
-using Conflux.Sim.Enemies;
-using Conflux.Sim.Map;
-using Conflux.Sim.Steering;
-using Conflux.Sim.Threats;
 using System;
 using System.Collections.Generic;
 
@@ -37,10 +31,10 @@ public sealed partial class BotParty
     /// </summary>
     private static readonly Vec2[] CarefulRing =
     {
-        new(SimScalar.One, SimScalar.Zero), new(SimScalar.One, SimScalar.One).Normalized(),
-        new(SimScalar.Zero, SimScalar.One), new(-SimScalar.One, SimScalar.One).Normalized(),
-        new(-SimScalar.One, SimScalar.Zero), new(-SimScalar.One, -SimScalar.One).Normalized(),
-        new(SimScalar.Zero, -SimScalar.One), new(SimScalar.One, -SimScalar.One).Normalized(),
+        new(SimScalar.One, SimScalar.Zero), new Vec2(SimScalar.One, SimScalar.One).Normalized(),
+        new(SimScalar.Zero, SimScalar.One), new Vec2(-SimScalar.One, SimScalar.One).Normalized(),
+        new(-SimScalar.One, SimScalar.Zero), new Vec2(-SimScalar.One, -SimScalar.One).Normalized(),
+        new(SimScalar.Zero, -SimScalar.One), new Vec2(SimScalar.One, -SimScalar.One).Normalized(),
     };
     /// <summary>
     /// Personal space radius in world units. Careful orders widen it by one, to 4.
@@ -70,10 +64,10 @@ public sealed partial class BotParty
     /// </summary>
     private static readonly Vec2[] SpacingDirections =
     {
-        new(SimScalar.One, SimScalar.Zero), new(SimScalar.One, SimScalar.One).Normalized(),
-        new(SimScalar.Zero, SimScalar.One), new(-SimScalar.One, SimScalar.One).Normalized(),
-        new(-SimScalar.One, SimScalar.Zero), new(-SimScalar.One, -SimScalar.One).Normalized(),
-        new(SimScalar.Zero, -SimScalar.One), new(SimScalar.One, -SimScalar.One).Normalized(),
+        new(SimScalar.One, SimScalar.Zero), new Vec2(SimScalar.One, SimScalar.One).Normalized(),
+        new(SimScalar.Zero, SimScalar.One), new Vec2(-SimScalar.One, SimScalar.One).Normalized(),
+        new(-SimScalar.One, SimScalar.Zero), new Vec2(-SimScalar.One, -SimScalar.One).Normalized(),
+        new(SimScalar.Zero, -SimScalar.One), new Vec2(SimScalar.One, -SimScalar.One).Normalized(),
     };
     /// <summary>
     /// Every per-actor array has 5 slots so it can be indexed by actor id 1..4 directly. Slot 0 is
@@ -102,6 +96,7 @@ public sealed partial class BotParty
     private readonly BotDecision[] _decisions = new BotDecision[5];
     private readonly List<BotThreat> _wadeThreats = new();
     private readonly List<BotThreat> _shelterThreats = new();
+    private readonly List<BotThreat> _maneuverThreats = new();
     private readonly int[] _flankTargets = new int[5];
     private readonly int[] _flankSides = new int[5];
     private readonly BotAimMemory _aim = new();
@@ -2336,11 +2331,27 @@ public sealed partial class BotParty
     }
 
     /// <summary>
+    /// ManeuverSafeUnculled over only the threats whose bounds may reach the straight walk to the
+    /// goal. Every sample of the walk lies in that box, so the others cannot change the answer.
+    /// </summary>
+    private bool ManeuverSafe(SimWorld world, PlayerState player, EnemyState target,
+        SimScalar range, Vec2 goal)
+    {
+        Vec2 min = new(SimMath.Min(player.Position.X, goal.X), SimMath.Min(player.Position.Y, goal.Y));
+        Vec2 max = new(SimMath.Max(player.Position.X, goal.X), SimMath.Max(player.Position.Y, goal.Y));
+        _maneuverThreats.Clear();
+        foreach (var threat in _perception.Threats)
+            if (threat.MayIntersectTrajectory(min, max, Tuning.PlayerRadius))
+                _maneuverThreats.Add(threat);
+        return ManeuverSafeUnculled(world, player, target, range, goal, _maneuverThreats);
+    }
+
+    /// <summary>
     /// Checks band, path, sight, bodies, ally clearance of 1.1, and every tick of the walk at
     /// strafe pace against threats. The check extends 6 ticks past arrival.
     /// </summary>
     private bool ManeuverSafeUnculled(SimWorld world, PlayerState player, EnemyState target,
-        SimScalar range, Vec2 goal)
+        SimScalar range, Vec2 goal, IReadOnlyList<BotThreat> threats)
     {
         SimScalar distance = Vec2.Distance(goal, target.Position);
         if (distance < range - SimScalar.One
@@ -2368,14 +2379,14 @@ public sealed partial class BotParty
             Builds.SheetFor(world, player.Id), MomentumRules.SpeedFactor(world))
             * StrafePace * Tuning.TickSeconds;
         if (life <= SimScalar.Zero) return false;
-        if (_perception.Threats.Count == 0) return true;
+        if (threats.Count == 0) return true;
         Vec2 route = goal - player.Position;
         SimScalar spanned = route.Length;
         // Capped at 90 ticks, the strafe deadline.
         int stride = SimMath.Min(90, (int)(spanned / life) + 1);
         Element bodyElement = WardenRules.ClassElementOf(world, player.Id);
         bool novaPresent = false;
-        foreach (var threat in _perception.Threats)
+        foreach (var threat in threats)
             if (threat.Nova.Present) { novaPresent = true; break; }
         for (int tick = 0; tick <= stride + 6; ++tick)
         {
@@ -2386,8 +2397,8 @@ public sealed partial class BotParty
             Vec2 at = player.Position + (spanned > covered && spanned > SimScalar.FromRaw(4294L)
                 ? route * (covered / spanned) : route);
             BotNovaCover cover = default;
-            if (novaPresent) BotProtection.Cover(_perception.Threats, sample, out cover);
-            foreach (var threat in _perception.Threats)
+            if (novaPresent) BotProtection.Cover(threats, sample, out cover);
+            foreach (var threat in threats)
                 if (sample >= threat.LiveTick && sample < threat.EndTick
                     && BotProtection.PenetrationPrepared(threat, at, Tuning.PlayerRadius, sample,
                         bodyElement, cover) > SimScalar.Zero) return false;
@@ -2790,7 +2801,7 @@ public sealed partial class BotParty
         AbilityId ability = player.Slots[0];
         if (ability == AbilityId.None) return Vec2.Zero;
         AbilityDef def = AbilityCatalog.Get(ability);
-        if (def.Body != BodyClass.None) return Vec2.Zero;
+        if (def.Body != Body.Projectile) return Vec2.Zero;
 
         Vec2 range = order.Spot - player.Position;
         if (range.LengthSquared < (SimScalar)9)
@@ -2802,7 +2813,7 @@ public sealed partial class BotParty
         SimScalar baseRange = def.Radius;
         var statContext = new StatContext(Kits.ElementOf(world, player, def), def.Id,
             0, ReactedState.None, StatusKind.None);
-        SimScalar shotRange = sheet.Value(StatId.ProjectileRange, baseRange, statContext);
+        SimScalar shotRange = sheet.Value(StatId.Area, baseRange, statContext);
         Vec2 shootDir = range.Normalized();
         Vec2 origin = CastingSystem.ProjectileSpawn(world, player, shootDir, shotRange);
         Vec2 end = origin + shootDir * (def.Reach > SimScalar.Zero

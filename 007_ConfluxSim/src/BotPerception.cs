@@ -529,7 +529,7 @@ namespace Conflux.Sim
                 SimScalar radius = hazard.Kind == HazardKind.FrostCreep
                     ? HazardSystem.CreepRadius(hazard, world.Tick)
                     : hazard.Radius;
-                if (hazard.Kind == HazardKind.Vision)
+                if (hazard.Kind == HazardKind.Lava)
                     radius *= SimScalar.FromRaw(6_074_001_000L);
                 Add(world, new BotThreat(hazard.Id,
                     new Capsule(hazard.Position, end, radius), hazard.LiveTick,
@@ -562,7 +562,7 @@ namespace Conflux.Sim
                 // shot or a reflected shot. Shard announcements supply their own owner.
                 long owner = BotBossPerception.ShardAnnouncement(world, hostile);
                 if (owner == 0 && !hostile.Shard &&
-                    hostile.BossShot == BossShotKind.None &&
+                    hostile.BossShot == BossShot.None &&
                     hostile.ReflectedElement == Element.None) owner = hostile.OwnerId;
                 Add(world, BotThreat.Projectile(hostile.Id, hostile.Position, end,
                     hostile.Radius, hostile.Speed, world.Tick,

@@ -389,7 +389,7 @@ internal sealed class BotForecastGeometry
         {
             // The obstacle buffer grows to hold at least the full enemy count and is never shrunk.
             if (_obstacles.Length < Count) System.Array.Resize(ref _obstacles, Count);
-            _obstacleCount = PlayerSystem.FillEnemyBodies(world, _obstacles, ignoreMoving: true);
+            _obstacleCount = PlayerSystem.FillEnemyBodies(world, _obstacles, obstaclesOnly: true);
         }
         count = _obstacleCount;
         return _obstacles;
@@ -400,7 +400,7 @@ internal sealed class BotForecastGeometry
         // size, so repeated growth stays rare.
         if (Bodies.Length < world.Enemies.Count) System.Array.Resize(ref Bodies,
             SimMath.Max(world.Enemies.Count, SimMath.Max(8, Bodies.Length * 2)));
-        Count = PlayerSystem.FillEnemyBodies(world, Bodies, ignoreMoving: false);
+        Count = PlayerSystem.FillEnemyBodies(world, Bodies, obstaclesOnly: false);
         // Resetting the count forces the filtered obstacles to be rebuilt from the new enemy
         // state.
         _obstacleCount = -1;

@@ -43,7 +43,7 @@ namespace Conflux.Sim
             var run = world.Run;
             // Outside normal play, or while the boss holds players, no bot gets a target this
             // tick.
-            if (run == null || run.Over || run.Phase != RunPhase.Playing || run.Practice != null
+            if (run == null || run.Over || run.Phase != RoomPhase.Fighting || run.Practice != null
                 || BossRules.HoldsPlayers(world, world.Tick)) return;
             // A holder keeps its hold. Reassignment would break the progress continuation.
             foreach (var player in world.Players)
@@ -359,7 +359,7 @@ namespace Conflux.Sim
                 var found = false;
                 for (int side = 0; side < 6; side++)
                 {
-                    var attempt = threat.ShelterPoint(player.Position, radius, side);
+                    var attempt = threat.ShelterPoint(player.Position, radius, side, true);
                     if (!navigation.ClearStep(attempt, Vec2.Zero, Tuning.PlayerRadius)
                         || navigation.Toward(player.Position, attempt,
                             Tuning.PlayerRadius).LengthSquared == SimScalar.Zero)
@@ -374,6 +374,71 @@ namespace Conflux.Sim
                 if (found) return true;
             }
             return false;
+        }
+
+        /// <summary>
+        /// The pillar-shadow point this bot takes when the party's bots share the pillars out: this
+        /// bot and every live bot of the partyBots mask (bit id-1) are searched together, each option
+        /// a pillar's shadow slot clear of the pillar itself, and a walk longer than the bot covers
+        /// before the light goes live counts as late.
+        /// </summary>
+        static bool WinterShelterFor(SimWorld world, PlayerState player, EnemyNavigation navigation,
+            BotThreat threat, SimScalar radius, int partyBots, out Vec2 winter)
+        {
+            winter = player.Position;
+            const int Pillars = 6, Slots = 2, Options = Pillars * Slots;
+            Span<int> ids = stackalloc int[4];
+            int count = 0, own = -1;
+            foreach (var body in world.Players)
+            {
+                if (!body.Alive || count == ids.Length || body.Id != player.Id
+                    && (body.Id < 1 || body.Id > 4 || (partyBots & (1 << (body.Id - 1))) == 0)) continue;
+                if (body.Id == player.Id) own = count;
+                ids[count++] = body.Id;
+            }
+            if (own < 0) return false;
+            Span<Vec2> points = stackalloc Vec2[count * Options];
+            Span<SimScalar> distance = stackalloc SimScalar[count * Options];
+            Span<bool> usable = stackalloc bool[count * Options];
+            for (int at = 0; at < count; at++)
+            {
+                var body = world.FindPlayer(ids[at]);
+                for (int option = 0; option < Options; option++)
+                {
+                    var index = at * Options + option;
+                    points[index] = threat.ShelterPoint(body.Position, radius, option / Slots, true, option % Slots);
+                    distance[index] = Vec2.Distance(body.Position, points[index]);
+                    usable[index] = navigation.ClearStep(points[index], Vec2.Zero, Tuning.PlayerRadius)
+                        && (distance[index] <= SimScalar.Half || navigation.Toward(body.Position, points[index],
+                            Tuning.PlayerRadius).LengthSquared > SimScalar.Zero);
+                }
+            }
+            var speed = PlayerSystem.WalkSpeed(world, player, Builds.SheetFor(world, player.Id),
+                MomentumRules.SpeedFactor(world));
+            Span<int> pick = stackalloc int[count];
+            Span<int> bestPick = stackalloc int[count];
+            bestPick.Fill(-1);
+            var search = new PillarSearch
+            {
+                Count = count,
+                Options = Options,
+                Slots = Slots,
+                BestLate = int.MaxValue,
+                BestShared = int.MaxValue,
+                Body = Tuning.PlayerRadius * 2,
+                Reach = speed * Tuning.TickSeconds * (SimScalar)SimMath.Max(0, threat.LiveTick - world.Tick),
+                BestWorst = SimScalar.MaxValue,
+                BestTotal = SimScalar.MaxValue,
+                Points = points,
+                Distance = distance,
+                Usable = usable,
+                Pick = pick,
+                BestPick = bestPick,
+            };
+            search.Run(0, 0, 0, SimScalar.Zero, SimScalar.Zero);
+            if (bestPick[own] < 0) return false;
+            winter = points[own * Options + bestPick[own]];
+            return true;
         }
 
         /// <summary>True while any shelter-providing threat is still active.</summary>
@@ -425,6 +490,110 @@ namespace Conflux.Sim
             Vec2 previousDodge = default)
             => PlanPreparedWithEscape(world, player, navigation, threats, geometry, ref move, out dash,
                 out _, previousDodge, false, false);
+
+        /// <summary>
+        /// The escape plan behind PlanPrepared. A requested move that stays clear over the horizon
+        /// needs no escape. Otherwise the bot walks the clearest of the previous dodge, the eight
+        /// headings and standing still; when no walk comes clear of damage, a dash whose landing
+        /// fares better is taken instead. escapeStep is the walk kept after such a dash across a
+        /// dormant crack, armed only for an ordinary command. On the final tick of a dash
+        /// (forgingFinal) the plan covers the step after landing and takes no new dash.
+        /// </summary>
+        internal static bool PlanPreparedWithEscape(SimWorld world, PlayerState player, EnemyNavigation navigation,
+            IReadOnlyList<BotThreat> threats, BotForecastGeometry geometry, ref Vec2 move, out bool dash,
+            out Vec2 escapeStep, Vec2 previousDodge, bool ordinary, bool forgingFinal)
+        {
+            dash = false;
+            escapeStep = Vec2.Zero;
+            if (threats.Count == 0 || world.Tick < player.RootedUntilTick
+                || world.Tick < player.DashEndTick && !forgingFinal) return false;
+            var sheet = Builds.SheetFor(world, player.Id);
+            var speed = PlayerSystem.WalkSpeed(world, player, sheet, MomentumRules.SpeedFactor(world));
+            Span<BotNovaCover> covers = stackalloc BotNovaCover[HorizonTicks + 1];
+            PrepareCovers(threats, world.Tick, covers);
+            // Per-tick speeds are only prepared when a slow, a rally or momentum runs out within the
+            // horizon.
+            Span<SimScalar> speeds = stackalloc SimScalar[HorizonTicks + 1];
+            scoped ReadOnlySpan<SimScalar> walking = ReadOnlySpan<SimScalar>.Empty;
+            if (BotProtection.WalkingSpeedChangesWithin(world, player, world.Tick, HorizonTicks))
+            {
+                BotProtection.PrepareWalkingSpeeds(world, player, sheet, world.Tick, speeds);
+                walking = speeds;
+            }
+            var best = move.ClampLength(SimScalar.One);
+            var bestRisk = RiskPrepared(world, player, player.Position, best, speed, world.Tick, threats,
+                geometry, covers, walking, out var bestResidual, false, false, 0UL, forgingFinal);
+            if (bestRisk == SimScalar.Zero && bestResidual == SimScalar.Zero) return false;
+            // A travelling ring still a few ticks off is waited out rather than dodged early.
+            if (WaitsForRing(player, threats, world.Tick)) return false;
+            // Candidate -1 is the previous dodge, so an unfinished dodge wins ties; index 8 of
+            // Directions is standing still.
+            for (int i = -1; i < Directions.Length; i++)
+            {
+                var candidate = i < 0 ? previousDodge.Normalized() : Directions[i];
+                if (i < 0 && candidate.LengthSquared == SimScalar.Zero
+                    || candidate.LengthSquared > SimScalar.Zero
+                    && !Clear(world, player, navigation, candidate * speed * Tuning.TickSeconds, false))
+                    continue;
+                var risk = RiskPrepared(world, player, player.Position, candidate, speed, world.Tick, threats,
+                    geometry, covers, walking, out var residual, false, false, 0UL, forgingFinal);
+                if (risk > bestRisk || risk == bestRisk && residual >= bestResidual) continue;
+                best = candidate;
+                bestRisk = risk;
+                bestResidual = residual;
+            }
+            move = best;
+            if (bestRisk == SimScalar.Zero && bestResidual == SimScalar.Zero) return true;
+            // Only damage is worth a dash; an advisory area is walked out of.
+            var harm = RiskPrepared(world, player, player.Position, best, speed, world.Tick, threats, geometry,
+                covers, walking, out var lasting, false, true, 0UL, forgingFinal);
+            if (forgingFinal || harm == SimScalar.Zero && lasting == SimScalar.Zero || player.DashCharges <= 0
+                || (player.PreviousHeld & Buttons.Dash) != 0
+                || player.ChannelEffectId != 0 && !sheet.Has(RuleId.RunningCurrent))
+                return true;
+            var dashTicks = Tuning.Ticks(Tuning.DashDuration);
+            var reach = Tuning.DashSpeed * Tuning.TickSeconds * (SimScalar)dashTicks;
+            var landingTick = world.Tick + dashTicks;
+            // One-shots that a spare charge can still answer after landing are left to that dash.
+            var ignored = IgnoredLater(world, player, sheet, threats, landingTick);
+            Span<BotNovaCover> landingCovers = stackalloc BotNovaCover[HorizonTicks + 1];
+            PrepareCovers(threats, landingTick, landingCovers);
+            var crack = false;
+            for (int i = 0; i < threats.Count && !crack; i++)
+                crack = threats[i].Hazard.GetValueOrDefault() == HazardKind.DormantCrack;
+            var dashed = false;
+            var lane = Vec2.Zero;
+            var step = Vec2.Zero;
+            // Candidate -1 dashes inward through a ring that is still coming; the rest are the eight
+            // headings.
+            for (int i = -1; i < Directions.Length - 1; i++)
+            {
+                var heading = Directions[SimMath.Max(i, 0)];
+                if (i < 0 && !InwardRingDirection(player, threats, world.Tick, out heading)) continue;
+                var delta = heading * reach;
+                if (!Clear(world, player, navigation, delta, true)) continue;
+                // After landing the bot stands, or keeps walking the same way to leave a growing
+                // crack behind.
+                for (int walk = 0; walk < (crack ? 2 : 1); walk++)
+                {
+                    var after = walk == 0 ? Vec2.Zero : heading;
+                    var risk = RiskPrepared(world, player, player.Position + delta, after, speed, landingTick,
+                        threats, geometry, landingCovers, ReadOnlySpan<SimScalar>.Empty, out var residual,
+                        false, false, ignored, false);
+                    if (risk > bestRisk || risk == bestRisk && residual >= bestResidual) continue;
+                    dashed = true;
+                    lane = heading;
+                    step = after;
+                    bestRisk = risk;
+                    bestResidual = residual;
+                }
+            }
+            if (!dashed) return true;
+            move = lane;
+            dash = true;
+            escapeStep = ordinary ? step : Vec2.Zero;
+            return true;
+        }
 
         /// <summary>
         /// Picks a dash direction toward the goal when the dash is available, clear,
@@ -649,6 +818,70 @@ namespace Conflux.Sim
             bool imminentOnly = false, bool damagingOnly = false)
             => RiskPrepared(world, player, origin, move, speed, tick, threats, geometry, covers,
                 walkingSpeeds, out _, imminentOnly, damagingOnly, 0UL, false);
+
+        /// <summary>
+        /// Forecasts the walk of move from origin over the horizon and sums every counted threat's
+        /// penetration along it. residual is the deepest hold a threat that outlasts the horizon
+        /// still has on the final point. Threat i is skipped when bit i of ignored is set;
+        /// imminentOnly keeps only threats live on the first forecast tick, damagingOnly drops
+        /// advisory areas, and honourImmunity skips the ticks before the player's invulnerability
+        /// ends (a dash already under way).
+        /// </summary>
+        static SimScalar RiskPrepared(SimWorld world, PlayerState player, Vec2 origin, Vec2 move,
+            SimScalar speed, int tick, IReadOnlyList<BotThreat> threats, BotForecastGeometry geometry,
+            ReadOnlySpan<BotNovaCover> covers, ReadOnlySpan<SimScalar> walkingSpeeds, out SimScalar residual,
+            bool imminentOnly, bool damagingOnly, ulong ignored, bool honourImmunity)
+        {
+            residual = SimScalar.Zero;
+            Span<Vec2> points = stackalloc Vec2[HorizonTicks + 1];
+            Span<Vec2> chaser = stackalloc Vec2[HorizonTicks + 1];
+            // A tracking threat is measured against the tornado where the replay has pulled it.
+            var chasing = new BotTornadoPull(world, player).Present;
+            BotProtection.ForecastCore(world, player, threats, origin, move, speed, tick, points, geometry,
+                walkingSpeeds, chasing ? chaser : Span<Vec2>.Empty);
+            // The box around the whole path lets plain capsules lying elsewhere be skipped.
+            var min = points[0];
+            var max = points[0];
+            for (int ahead = 1; ahead <= HorizonTicks; ahead++)
+            {
+                min = new Vec2(SimMath.Min(min.X, points[ahead].X), SimMath.Min(min.Y, points[ahead].Y));
+                max = new Vec2(SimMath.Max(max.X, points[ahead].X), SimMath.Max(max.Y, points[ahead].Y));
+            }
+            var own = WardenRules.ClassElementOf(world, player.Id);
+            var last = tick + HorizonTicks;
+            var final = points[HorizonTicks];
+            var risk = SimScalar.Zero;
+            for (int i = 0; i < threats.Count; i++)
+            {
+                var threat = threats[i];
+                if (i < 64 && ((ignored >> i) & 1UL) != 0 || damagingOnly && threat.Advisory
+                    || imminentOnly && threat.LiveTick > tick + 1 || threat.EndTick <= tick + 1
+                    || !threat.MayIntersectTrajectory(min, max, Tuning.PlayerRadius))
+                    continue;
+                for (int ahead = 1; ahead <= HorizonTicks; ahead++)
+                {
+                    var at = tick + ahead;
+                    if (at < threat.LiveTick || at >= threat.EndTick
+                        || honourImmunity && at < player.InvulnerableEndTick) continue;
+                    // Some shapes report a negative depth when apart, so each sample is floored at zero.
+                    risk += SimMath.Max(SimScalar.Zero, threat.Tracks && chasing
+                        ? threat.ChasePenetration(points[ahead], Tuning.PlayerRadius, chaser[ahead])
+                        : BotProtection.PenetrationPrepared(threat, points[ahead], Tuning.PlayerRadius, at, own,
+                            covers.IsEmpty ? default : covers[ahead]));
+                }
+                if (threat.EndTick <= last + 1) continue;
+                // The final point is measured once past the horizon; a ring or a moving shape that
+                // misses it then but reaches it later still counts by one raw unit.
+                var after = SimMath.Max(last + 1, threat.LiveTick);
+                var cover = covers.IsEmpty ? default : covers[HorizonTicks];
+                var hold = BotProtection.PenetrationPrepared(threat, final, Tuning.PlayerRadius, after, own, cover);
+                if (hold <= SimScalar.Zero && !threat.Nova.Present && !(cover.Present && cover.Contains(final, own))
+                    && threat.ThreatensDuring(final, Tuning.PlayerRadius, after, threat.EndTick - 1))
+                    hold = SimScalar.FromRaw(1);
+                residual = SimMath.Max(residual, hold);
+            }
+            return risk;
+        }
 
         /// <summary>True when a point stays threatened until some threat ends.</summary>
         internal static bool Doomed(IReadOnlyList<BotThreat> threats, Vec2 point, int fromTick)

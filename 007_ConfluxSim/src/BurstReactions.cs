@@ -13,7 +13,7 @@ namespace Conflux.Sim
             Element? exclude = null, Capsule? alsoTouching = null)
         {
             Partner live = Partners.First(world, PartnerSide.Player, burst.Element, in shape, exclude,
-                keepLane: true, sourceLane: burst.Id, alsoTouching);
+                oneShots: true, selfId: burst.Id, alsoTouching);
             // Live player fire takes priority over recorded bursts. A neutral burst gets no
             // recorded partner, only what the live check finds.
             if (!live.IsNone || burst.Element == Element.None) return live;

@@ -376,7 +376,7 @@ namespace Conflux.Sim
         internal static SimScalar CooldownOf(SimWorld world, PlayerState player, AbilityDef ability, int slot)
         {
             var sheet = Builds.SheetFor(world, player.Id);
-            return sheet.Time(StatId.Cooldown, ability.Cooldown, new StatContext(Kits.ElementOf(world, player, ability), ability.Id, slot, ReactedState.None, StatusKind.None));
+            return sheet.Time(StatId.CooldownRecovery, ability.Cooldown, new StatContext(Kits.ElementOf(world, player, ability), ability.Id, slot, ReactedState.None, StatusKind.None));
         }
 
         // Whether a cast zone holds its slot: a field under Flash Freeze, an orb under Detonation, or a
@@ -508,7 +508,7 @@ namespace Conflux.Sim
             Vec2 target = ProjectileSpawn(world, player.Position, aim.Normalized(), step, Tuning.PlayerRadius);
             Vec2 from = player.Position;
             player.Position = Collision.PushOutOfWalls(world.Room, target, Tuning.PlayerRadius, solids);
-            world.Emit(new SimEvent(SimEventType.FrostStep, player.Id, player.Position, 20, default, Element.Frost, default, AbilityId.FrostNova, default, Element.None, false, DamageGroup.Direct, 0, default, false, from, AiAttack.None));
+            world.Emit(new SimEvent(SimEventType.FacetMoment, player.Id, player.Position, 20, default, Element.Frost, default, AbilityId.FrostNova, default, Element.None, false, DamageGroup.Direct, 0, default, false, from, AiAttack.None));
         }
 
         internal static void RecoverFrostwindCooldowns(SimWorld world)

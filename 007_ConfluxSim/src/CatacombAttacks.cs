@@ -238,12 +238,12 @@ namespace Conflux.Sim
         {
             // During the volley wind-up only tracking runs; the other attack steps do not run on
             // that tick.
-            if (state.Ai.State == new StateId(AiAttack.IceSpearVolley, AiStage.Windup)) { TrackTarget(world, state, body); return; }
+            if (state.Ai.State == new StateId(AiAttack.IceSpearVolley, AiStage.WindUp)) { TrackTarget(world, state, body); return; }
             if (state.Ai.State.Attack == AiAttack.AbsoluteWinter) StepWinter(world, state, body);
             else if (state.Ai.State == new StateId(AiAttack.RimeSpiral, AiStage.Active)) LichSpinMoves.StepSpiral(world, state, body);
             else if (state.Ai.State == new StateId(AiAttack.RimeTrace, AiStage.Active)) LichTrace.Step(world, state, body);
             // The raised walls burst once their hold runs out.
-            else if (state.Ai.State == new StateId(AiAttack.RimeWall, AiStage.Hold)
+            else if (state.Ai.State == new StateId(AiAttack.RimeWall, AiStage.Fuse)
                      && AiCore.TimedOut(state.Ai, world.Tick)) RimeWalls.Burst(world, state, body);
         }
 
@@ -369,7 +369,7 @@ namespace Conflux.Sim
                 {
                     // Stagger is reset when the stand turns into the wind-up.
                     state.Stagger = SimScalar.Zero;
-                    BossAi.Enter(world, state, new StateId(AiAttack.RimeStand, AiStage.Windup), -1);
+                    BossAi.Enter(world, state, new StateId(AiAttack.RimeStand, AiStage.WindUp), -1);
                     var tell = new SimEvent(SimEventType.TelegraphStarted, body.Id, body.Position, 0, BossLadder.Scaled(Tuning.LichStandTell, state.Floor),
                         Element.None, ReactedState.None, AbilityId.None, StatusKind.None, Element.None, false, DamageGroup.Direct, 0, default, false, default, AiAttack.None);
                     world.Emit(in tell, null, null);
@@ -433,7 +433,7 @@ namespace Conflux.Sim
             // Frost is cleared only after every blast has been declared and dealt, because the hit
             // tests read the patches.
             LichFrost.Clear(state.Lich);
-            BossAi.Enter(world, state, new StateId(AiAttack.RimeStand, AiStage.Offer), -1);
+            BossAi.Enter(world, state, new StateId(AiAttack.RimeStand, AiStage.Stand), -1);
             // Stagger is zeroed after entering the stand.
             state.Stagger = SimScalar.Zero;
             var offered = new SimEvent(SimEventType.LichMoment, body.Id, body.Position, 8, default,

@@ -44,7 +44,7 @@ internal static class CleanupSystem
             if (effect.Dead)
             {
                 world.Emit(new SimEvent(SimEventType.EffectEnded, effect.Id, effect.Position,
-                    value: (int)effect.EndReason, element: effect.Element, reacted: effect.Reacted,
+                    other: (int)effect.EndReason, element: effect.Element, reaction: effect.Reacted,
                     ability: effect.Source));
                 world.Ended.Add(effect);
             }
@@ -110,7 +110,7 @@ internal static class CleanupSystem
                     // The killer reward is read before RunRewards.EnemyDied runs, so the event
                     // carries the value as it stood at the moment of death.
                     int content = run ? RunRewards.Killer(world.Run!, enemy) : 0;
-                    world.Emit(new SimEvent(SimEventType.EnemyDied, enemy.Id, enemy.Position, value: content));
+                    world.Emit(new SimEvent(SimEventType.EnemyDied, enemy.Id, enemy.Position, other: content));
 
                     if (run)
                     {
@@ -172,7 +172,7 @@ internal static class CleanupSystem
                     BurstTick = world.Tick + Tuning.Ticks(Tuning.SplitDelay),
                 });
                 world.Emit(new SimEvent(SimEventType.SplitPending, parent.Id, parent.Position,
-                    value: children, scalar: Tuning.SplitDelay));
+                    other: children, amount: Tuning.SplitDelay));
             }
         }
 
@@ -206,7 +206,7 @@ internal static class CleanupSystem
             }
 
             world.Emit(new SimEvent(SimEventType.SplitBurst, split.ParentId, split.Position,
-                value: split.Children));
+                other: split.Children));
             Split(world, split);
         }
 
@@ -322,12 +322,12 @@ internal static class CleanupSystem
         // from the dead enemy's.
         StatSheet sheet = Builds.SheetFor(world, enemy.VolatileOwnerId);
         SimScalar baseRadius = Tuning.VolatileExplosionRadius;
-        SimScalar radius = baseRadius * sheet.Value(StatId.RadiusMult, SimScalar.One,
+        SimScalar radius = baseRadius * sheet.Value(StatId.Area, SimScalar.One,
             new StatContext(enemy.VolatileElement));
 
         world.Emit(new SimEvent(SimEventType.EnemyExploded, enemy.Id, enemy.Position,
-            scalar: enemy.VolatileDamage, reacted: ReactedState.Plasma, ability: AbilityId.None,
-            stat: radius));
+            amount: enemy.VolatileDamage, reaction: ReactedState.Plasma, ability: AbilityId.None,
+            reactionAmount: radius));
 
         // Chain carrying needs the owner's ChainReaction rule; without it a blast only deals
         // damage.
@@ -349,12 +349,12 @@ internal static class CleanupSystem
                     StatusSystem.StatusSeconds(world, enemy.VolatileOwnerId, StatusKind.Volatile,
                         Tuning.StatusDuration),
                     enemy.VolatileOwnerId,
-                    refreshOnly: other.IsVolatile(world.Tick), referenceElement: enemy.VolatileElement);
+                    wasVolatile: other.IsVolatile(world.Tick), element: enemy.VolatileElement);
             }
             // The damage is DamageGroup.Status with no element, reacting as Plasma.
             HitSystem.DealDamage(world, other, enemy.VolatileDamage, Element.None,
                 ReactedState.Plasma, enemy.VolatileOwnerId,
-                group: DamageGroup.Status);
+                0, DamageGroup.Status);
 
             if (!other.Alive)
             {

@@ -82,7 +82,7 @@ internal static class ContactSystem
             var direct = CanContact(effect);
             if (!direct && !CompletesConflux(effect)) continue;
             if (BurstReactions.MeetProjectile(world, effect)) continue;
-            MeetFirst(world, effect, PartnerSide.Either, effect.Shape,
+            MeetFirst(world, effect, PartnerSide.Player, effect.Shape,
                 direct ? null : ReactionRules.Missing(effect.Reacted));
         }
     }
@@ -92,7 +92,7 @@ internal static class ContactSystem
         in Capsule shape, Element? missing)
     {
         // Orbs are never partners for fire.
-        if (side == PartnerSide.Either && a.Element != Element.Fire)
+        if (side == PartnerSide.Player && a.Element != Element.Fire)
             for (var i = 0; i < world.Orbits.Count; i++)
             {
                 var orbit = world.Orbits[i];
@@ -202,7 +202,7 @@ internal static class ContactSystem
                 a.LabelledPartners.Insert(~insert, b.Id);
                 world.Emit(new SimEvent(SimEventType.ReactionLabelled, a.Id,
                     contact, b.Id, element: a.Element,
-                    reacted: ReactionRules.For(a.Element, b.Element), then: b.Element));
+                    reaction: ReactionRules.For(a.Element, b.Element), otherElement: b.Element));
                 LabelConflux(world, i, j, contact);
             }
             LabelHazards(world, i);
@@ -277,13 +277,13 @@ internal static class ContactSystem
         // When the strike completes a trio, the conflux label replaces the plain pair label.
         if (burning && LabelOrbTrio(world, orbit, self, p, at))
         {
-            StrikeLabel.Add(world, ReactedState.Exploded, self,
+            StrikeLabel.Add(world, ReactedState.Conflux, self,
                 Partners.ShapeOf(p, world.Tick));
             return;
         }
         world.Emit(new SimEvent(SimEventType.ReactionLabelled, orbit.Id,
             at, p.Id, element: Element.Fire,
-            reacted: ReactionRules.For(Element.Fire, p.Element), then: p.Element));
+            reaction: ReactionRules.For(Element.Fire, p.Element), otherElement: p.Element));
         if (burning) StrikeLabel.Add(world, ReactionRules.For(Element.Fire, p.Element), self,
             Partners.ShapeOf(p, world.Tick));
         else LabelOrbTrio(world, orbit, self, p, at);
@@ -308,7 +308,7 @@ internal static class ContactSystem
             if (!Partners.Touches(world, p, shape, out var fromPartner)) continue;
             world.Emit(new SimEvent(SimEventType.ReactionLabelled, orbit.Id,
                 (contact + fromOrbit + fromPartner) * (SimScalar.FromRaw(1L << 32) / SimScalar.FromRaw(3L << 32)),
-                p.Id, element: Element.Fire, reacted: ReactedState.Conflux, then: p.Element));
+                p.Id, element: Element.Fire, reaction: ReactedState.Conflux, otherElement: p.Element));
             return true;
         }
         return false;
@@ -356,7 +356,7 @@ internal static class ContactSystem
             if (result != NoTrio)
             {
                 if (result == TrioLabelled)
-                    StrikeLabel.Add(world, ReactedState.Exploded, Partner.Of(a),
+                    StrikeLabel.Add(world, ReactedState.Conflux, Partner.Of(a),
                         Partners.ShapeOf(p, world.Tick));
                 return;
             }
@@ -364,8 +364,8 @@ internal static class ContactSystem
         world.Emit(new SimEvent(SimEventType.ReactionLabelled, a.Id,
             at, p.Id,
             element: a.Element,
-            reacted: ReactionRules.For(a.Element, p.Element),
-            then: p.Element));
+            reaction: ReactionRules.For(a.Element, p.Element),
+            otherElement: p.Element));
         if (burning)
             StrikeLabel.Add(world, ReactionRules.For(a.Element, p.Element), Partner.Of(a),
                 Partners.ShapeOf(p, world.Tick));
@@ -489,8 +489,8 @@ internal static class ContactSystem
     {
         world.Emit(new SimEvent(SimEventType.ReactionLabelled, a.Id,
             at,
-            p.Id, element: a.Element, reacted: ReactedState.Conflux,
-            then: p.Element));
+            p.Id, element: a.Element, reaction: ReactedState.Conflux,
+            otherElement: p.Element));
     }
 
     // An effect and a partner already overlap; the missing member of the
@@ -512,8 +512,8 @@ internal static class ContactSystem
                 !b.Shape.Overlaps(c.Shape, out var fromB)) continue;
             world.Emit(new SimEvent(SimEventType.ReactionLabelled, a.Id,
                 (contact + fromA + fromB) * (SimScalar.FromRaw(1L << 32) / SimScalar.FromRaw(3L << 32)),
-                b.Id, element: a.Element, reacted: ReactedState.Conflux,
-                then: b.Element));
+                b.Id, element: a.Element, reaction: ReactedState.Conflux,
+                otherElement: b.Element));
             return;
         }
         for (var k = 0; k < world.Hazards.Count; k++)
@@ -542,8 +542,8 @@ internal static class ContactSystem
                     !b.Shape.Overlaps(stored, out var fromB)) continue;
                 world.Emit(new SimEvent(SimEventType.ReactionLabelled, a.Id,
                     (contact + fromA + fromB) * (SimScalar.FromRaw(1L << 32) / SimScalar.FromRaw(3L << 32)),
-                    b.Id, element: a.Element, reacted: ReactedState.Conflux,
-                    then: b.Element));
+                    b.Id, element: a.Element, reaction: ReactedState.Conflux,
+                    otherElement: b.Element));
                 return;
             }
         }
@@ -557,8 +557,8 @@ internal static class ContactSystem
             !Partners.Touches(world, third, b.Shape, out var fromB)) return false;
         world.Emit(new SimEvent(SimEventType.ReactionLabelled, a.Id,
             (contact + fromA + fromB) * (SimScalar.FromRaw(1L << 32) / SimScalar.FromRaw(3L << 32)),
-            b.Id, element: a.Element, reacted: ReactedState.Conflux,
-            then: b.Element));
+            b.Id, element: a.Element, reaction: ReactedState.Conflux,
+            otherElement: b.Element));
         return true;
     }
 

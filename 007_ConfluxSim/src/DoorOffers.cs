@@ -47,7 +47,7 @@ public static class DoorOffers
         if (clearedRoom == 5)
         {
             bool bossRoom = RoomGen.BossFor(runSeed, floor).HasValue;
-            RoomReward reward = bossRoom ? RoomReward.Cannon : RoomReward.Cobolt;
+            RoomReward reward = bossRoom ? RoomReward.Boss : RoomReward.Finale;
             // On floor 1 the closing cell carries no modifiers. On boss floors, encounters below 2
             // exclude the larger modifier set.
             RoomSpec common = floor < 2

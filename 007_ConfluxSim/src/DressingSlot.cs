@@ -1,8 +1,5 @@
 namespace Conflux.Sim;
 
-/// <summary>The kinds of dressing a room can show.</summary>
-public enum DressingKind { Candle, Chain, RubbleRib, RubbleChoke, Alcove, Braziers, BossGlyph }
-
 /// <summary>One piece of set dressing: where it stands, how long it is along the wall,
 /// which wall it belongs to and which stamp (if any) it grew out of.</summary>
 public readonly struct DressingSlot

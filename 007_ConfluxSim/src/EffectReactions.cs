@@ -15,7 +15,7 @@ internal static class EffectReactions
     internal static void Resolve(SimWorld world, EffectState a, EffectState b, Vec2 contact)
     {
         var state = ReactionRules.For(a.Element, b.Element);
-        world.Emit(new SimEvent(SimEventType.EffectsReacted, a.Id, contact, b.Id, ReactedState: state, Element: a.Element, PartnerElement: b.Element));
+        world.Emit(new SimEvent(SimEventType.Reaction, a.Id, contact, b.Id, reaction: state, element: a.Element, otherElement: b.Element));
         // Both values are read before either effect is changed, so each side reacts against its
         // partner's unreacted value.
         var baseA = a.HitValueAt(world.Tick);
@@ -28,7 +28,7 @@ internal static class EffectReactions
     {
         var state = ReactionRules.For(effect.Element, hazard.Element);
         // Hostile effects report an enemy delta of -2 with the reaction event.
-        world.Emit(new SimEvent(SimEventType.EffectsReacted, effect.Id, contact, hazard.Id, ReactedState: state, Element: effect.Element, PartnerElement: hazard.Element, EnemyDelta: effect is HostileState ? -2 : 0));
+        world.Emit(new SimEvent(SimEventType.Reaction, effect.Id, contact, hazard.Id, reaction: state, element: effect.Element, otherElement: hazard.Element, owner: effect is HostileState ? -2 : 0));
         effect.ReactionB = Partners.HitValue(world, hazard);
         effect.Reacted = state;
     }
@@ -38,7 +38,7 @@ internal static class EffectReactions
 
     internal static void ResolveConflux(SimWorld world, IReactor reacted, in Partner met, Vec2 contact)
     {
-        world.Emit(new SimEvent(SimEventType.EffectsReacted, reacted.Id, contact, met.Id, ReactedState: ReactedState.Conflux, Element: reacted.Element, PartnerElement: met.Element, EnemyDelta: reacted is HostileState ? -2 : 0));
+        world.Emit(new SimEvent(SimEventType.Reaction, reacted.Id, contact, met.Id, reaction: ReactedState.Conflux, element: reacted.Element, otherElement: met.Element, owner: reacted is HostileState ? -2 : 0));
         reacted.ReactionC = Partners.HitValue(world, met);
         reacted.Reacted = ReactedState.Conflux;
     }
@@ -46,7 +46,7 @@ internal static class EffectReactions
     static void Transform(EffectState effect, ReactedState state, SimScalar b)
     {
         // Only instant effects change; others still emit the event but keep their values.
-        if (effect.Body != EffectBody.Instant) return;
+        if (effect.Body != Body.Burst) return;
         effect.ReactionB = b; effect.Reacted = state; effect.HasReacted = true;
     }
 }

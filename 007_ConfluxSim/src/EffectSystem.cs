@@ -577,6 +577,55 @@ internal static partial class EffectSystem
     }
 
     /// <summary>
+    /// The pack search: among the targetable enemies inside the cone of <paramref name="rate"/>
+    /// degrees either side of the heading, the one with the most targetable enemies within the
+    /// orb's radius of it, then the one best aligned with the heading, then the lowest id. The aim
+    /// is the unit vector toward the centre of that pack; zero when there is none.
+    /// </summary>
+    private static Vec2 SeekPack(SimWorld world, EffectState orb, Vec2 heading, SimScalar rate)
+    {
+        SimScalar cosine = SimMath.Cos(rate * SimMath.Pi / 180);
+        Vec2 aim = Vec2.Zero;
+        int bestCount = 0;
+        SimScalar bestAlignment = cosine;
+        int bestId = 0;
+        foreach (EnemyState enemy in world.Enemies)
+        {
+            Vec2 to = enemy.Position - orb.Position;
+            if (!enemy.Targetable || to == Vec2.Zero)
+            {
+                continue;
+            }
+            SimScalar alignment = Vec2.Dot(heading, to.Normalized());
+            if (alignment < cosine)
+            {
+                continue;
+            }
+            List<EnemyState> pack = HitSystem.Within(world, enemy.Position, orb.Radius);
+            int count = pack.Count;
+            Vec2 sum = Vec2.Zero;
+            foreach (EnemyState member in pack)
+            {
+                sum += member.Position;
+            }
+            // The list is pooled query scratch and goes back before the next search.
+            world.Query.Enemies.Return(pack);
+            // Most members first, then best aligned, then lowest id.
+            if (count < bestCount || (count == bestCount && (alignment < bestAlignment
+                || (alignment == bestAlignment && enemy.Id > bestId))))
+            {
+                continue;
+            }
+            Vec2 towardPack = sum / (SimScalar)count - orb.Position;
+            aim = towardPack == Vec2.Zero ? to.Normalized() : towardPack.Normalized();
+            bestCount = count;
+            bestAlignment = alignment;
+            bestId = enemy.Id;
+        }
+        return aim;
+    }
+
+    /// <summary>
     /// This tick's step for a projectile: its speed's worth, kept within what is left of
     /// its travel budget.
     /// </summary>
@@ -633,8 +682,8 @@ internal static partial class EffectSystem
         effect.PreviousPosition = effect.Position;
         Vec2 goal = effect.Position + effect.Direction * step;
         effect.EndsThisTick = Collision.SweepHitsWall(world.Room, effect.Position, goal,
-            effect.Radius, out Vec2 end, solidBelow: true,
-            carried: RoomSolids.Live(world));
+            effect.Radius, out Vec2 end, leaveWallsItStartsIn: true,
+            solids: RoomSolids.Live(world));
         effect.Position = end;
     }
 
@@ -743,7 +792,7 @@ internal static partial class EffectSystem
     {
         bool hitsWall = Collision.FirstWallEntry(world.Room, orb.Position, move, out SimScalar wallAt,
             out bool owned, out bool uncovered,
-            radius: Tuning.OrbCollisionRadius, solidBelow: true);
+            radius: Tuning.OrbCollisionRadius, outerOnly: true);
         if (Collision.FirstBoundEntry(world.Room, orb.Position, move, Tuning.OrbCollisionRadius,
             out SimScalar boundAt, out Vec2 normal))
         {

@@ -66,13 +66,13 @@ namespace Conflux.Sim
         }
 
         public static EnemyAttackDecl Circle(int sourceKey, Element element, Vec2 centre,
-            SimScalar radius, SimScalar value, bool burst, SimScalar rate = default)
+            SimScalar radius, SimScalar value, bool burst = true, SimScalar rate = default)
             => new EnemyAttackDecl { SourceKey = sourceKey, Element = element,
                 Shape = Capsule.Circle(centre, radius), Value = value, Rate = rate,
                 Burst = burst, Cover = CoverKind.Capsule };
 
         public static EnemyAttackDecl Segment(int sourceKey, Element element, Vec2 from,
-            Vec2 to, SimScalar radius, SimScalar value, bool burst, SimScalar rate = default)
+            Vec2 to, SimScalar radius, SimScalar value, bool burst = true, SimScalar rate = default)
             => new EnemyAttackDecl { SourceKey = sourceKey, Element = element,
                 Shape = new Capsule(from, to, radius), Value = value, Rate = rate,
                 Burst = burst, Cover = CoverKind.Capsule };

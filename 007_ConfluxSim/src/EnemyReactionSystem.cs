@@ -128,7 +128,7 @@ namespace Conflux.Sim
                             // For a burst, a Conflux replaces the pair event and label entirely.
                             if (attack.Burst && LabelConflux(world, attack, second, reaction, at, ref rosterLabelled, true)) continue;
                         }
-                        world.Emit(new SimEvent(SimEventType.ConfluxAvailable, attack.SourceKey, at, h.Id, default,
+                        world.Emit(new SimEvent(SimEventType.Reaction, attack.SourceKey, at, h.Id, default,
                             attack.Element, reaction, AbilityId.None, StatusKind.None, hazardElement, true,
                             DamageGroup.Direct, -2, default, false, default, AiAttack.None), null, null);
                         // Only bursts and non-ticking hazards get a drawn label. A ticking field
@@ -156,7 +156,7 @@ namespace Conflux.Sim
                         rosterLabelled |= 1 << (int)reaction;
                         if (!attack.Burst || !LabelConflux(world, attack, ground, reaction, at, ref rosterLabelled, true))
                         {
-                            world.Emit(new SimEvent(SimEventType.ConfluxAvailable, attack.SourceKey, at, ground.Id, default,
+                            world.Emit(new SimEvent(SimEventType.Reaction, attack.SourceKey, at, ground.Id, default,
                                 attack.Element, reaction, AbilityId.None, StatusKind.None, ground.Element, true,
                                 DamageGroup.Direct, -2, default, false, default, AiAttack.None), null, null);
                             if (attack.Burst) world.AddBurstLabel(new BurstLabel
@@ -177,7 +177,7 @@ namespace Conflux.Sim
                         // The Frost event and labels are skipped when a burst Conflux took their
                         // place.
                         if (attack.Burst && LabelConflux(world, attack, Partner.Frost, reaction, at, ref rosterLabelled, true)) continue;
-                        world.Emit(new SimEvent(SimEventType.ConfluxAvailable, attack.SourceKey, at, 0, default,
+                        world.Emit(new SimEvent(SimEventType.Reaction, attack.SourceKey, at, 0, default,
                             attack.Element, reaction, AbilityId.None, StatusKind.None, Element.Frost, true,
                             DamageGroup.Direct, -2, default, false, default, AiAttack.None), null, null);
                         if (attack.Burst) FrostBurst(world, attack, reaction);
@@ -277,7 +277,7 @@ namespace Conflux.Sim
             // separately later.
             if (replacesPair) labelled |= strikePairOnly ? 1 << (int)pair
                 : (1 << (int)pair | 1 << (int)ReactionRules.For(attack.Element, assignment.Value));
-            world.Emit(new SimEvent(SimEventType.ConfluxAvailable, attack.SourceKey, position, first.Id, default,
+            world.Emit(new SimEvent(SimEventType.Reaction, attack.SourceKey, position, first.Id, default,
                 attack.Element, ReactedState.Conflux, AbilityId.None, StatusKind.None, first.Element, true,
                 DamageGroup.Direct, -2, default, false, default, AiAttack.None), null, null);
             // a burst, or a pair with a non-ticking hazard, labels the Frost patches the triple meets

@@ -566,7 +566,7 @@ namespace Conflux.Sim
             {
                 // Two lanes of the basic chaser curve in from the side as they close on a player.
                 var lane = enemy.Id % 6;
-                if (enemy.Kind == EnemyKind.Chaser && (lane == 1 || lane == 4) && !target.IsEffigy)
+                if (enemy.Kind == EnemyKind.Runner && (lane == 1 || lane == 4) && !target.IsEffigy)
                 {
                     var distance = toTarget.Length;
                     var contact = enemy.Radius + target.Radius + enemy.TriggerGap;
@@ -595,7 +595,7 @@ namespace Conflux.Sim
         {
             var lane = enemy.Id % 6;
             var sidesteps = !target.IsEffigy && enemy.TauntTargetId == 0
-                && (FiringPosition(enemy) || enemy.Kind == EnemyKind.Chaser && (lane == 1 || lane == 4));
+                && (FiringPosition(enemy) || enemy.Kind == EnemyKind.Runner && (lane == 1 || lane == 4));
             if (!sidesteps) return Vec2.Zero;
             var interval = RoomModifiers.AttackIntervalTicks(world, enemy);
             var remaining = enemy.NextAttackTick - world.Tick;
@@ -710,7 +710,7 @@ namespace Conflux.Sim
             if (enemy.Attack == AttackKind.Charge) { StartRush(world, enemy); return; }
             if (enemy.Attack == AttackKind.Lunge) { StartDash(world, enemy); return; }
 
-            EnemyAi.Enter(world, enemy, new StateId(AiAttacks.Of(enemy.Attack), AiStage.Strike), -1);
+            EnemyAi.Enter(world, enemy, new StateId(AiAttacks.Of(enemy.Attack), AiStage.Active), -1);
             // The cooldown starts at the strike; movement attacks set theirs when they end.
             enemy.NextAttackTick = world.Tick + RoomModifiers.AttackIntervalTicks(world, enemy);
             Emit(world, SimEventType.EnemyAttacked, enemy.Id, enemy.AttackOrigin, enemy.AttackTargetId, default);
@@ -1057,7 +1057,7 @@ namespace Conflux.Sim
             // The stun and the cooldown both start at the crash.
             enemy.StunEndTick = tick + Tuning.Ticks(Tuning.ChargeStun);
             enemy.NextAttackTick = tick + RoomModifiers.AttackIntervalTicks(world, enemy);
-            Emit(world, SimEventType.ChargeCrashed, enemy.Id, enemy.Position, 0, Tuning.ChargeStun);
+            Emit(world, SimEventType.EnemyCollided, enemy.Id, enemy.Position, 0, Tuning.ChargeStun);
             EnemyAi.Enter(world, enemy, StateId.Idle, -1);
         }
 
@@ -1078,7 +1078,7 @@ namespace Conflux.Sim
             // No attack can come off cooldown before the stun ends.
             enemy.NextAttackTick = SimMath.Max(enemy.NextAttackTick, enemy.StunEndTick);
             Emit(world, SimEventType.EnemyStunned, enemy.Id, enemy.Position, 0, seconds,
-                heatShock ? AbilityId.HeatShock : AbilityId.None, SimMath.Max(0, ownerId));
+                heatShock ? AbilityId.Inferno : AbilityId.None, SimMath.Max(0, ownerId));
         }
 
         internal static void StopRush(SimWorld world, EnemyState enemy)

@@ -35,6 +35,7 @@ public enum Body
     Aura,               // persistent, follows
     Burst,              // lands once at a point, no travel
     Summon,
+    None,               // no body of its own
 }
 
 public enum AttackKind

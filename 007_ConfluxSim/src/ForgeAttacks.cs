@@ -132,7 +132,7 @@ internal static class ForgeAttacks
                 continue;
             state.RingHit.Add(player.Id);
             Hit(world, body, player, damage, Element.None,
-                AttackShape.Area, AiAttack.FurnaceExhaust);
+                AttackShape.Area, AiAttack.Overheat);
         }
 
         for (int i = 0; i < world.Effigies.Count; i++)
@@ -456,7 +456,7 @@ internal static class ForgeAttacks
             body.Id,
             false,
             whole,
-            push > (SimScalar)0 ? HitThen.Push : HitThen.None,
+            push > (SimScalar)0 ? HitThen.Shove : HitThen.None,
             from,
             push,
             PartnerSide.Enemy,
@@ -544,7 +544,7 @@ internal static class ForgeAttacks
             world,
             state,
             new StateId(attack, AiStage.Active),
-            remaining: 0);
+            durationTicks: 0);
         BossSystem.EndEffect(world, state, body, state.Ai.State);
         return state.Ai.StateEndTick;
     }
@@ -555,7 +555,7 @@ internal static class ForgeAttacks
             world,
             state,
             new StateId(AiAttack.Stomp, AiStage.Stomping),
-            remaining: -1);
+            durationTicks: -1);
         DropStompArea(world, state, body);
         return BossAi.AttackEnd(state);
     }
@@ -611,7 +611,7 @@ internal static class ForgeAttacks
             // above.
             world.Hazards.Remove(hazard);
             world.Emit(new SimEvent(
-                SimEventType.HazardExpired,
+                SimEventType.HazardEnded,
                 hazard.Id,
                 hazard.Position,
                 (int)hazard.Kind,
@@ -999,7 +999,7 @@ internal static class ForgeAttacks
             // sent to clients.
             int per = state.Ai.StateEndTick - tick;
             world.Emit(new SimEvent(
-                    SimEventType.EnemyTelegraphStarted,
+                    SimEventType.TelegraphStarted,
                     body.Id,
                     body.Position,
                     picked,
@@ -1017,7 +1017,7 @@ internal static class ForgeAttacks
             world,
             state,
             new StateId(AiAttack.AnvilToss, AiStage.Flight),
-            remaining: -1);
+            durationTicks: -1);
         return BossAi.AttackEnd(state);
     }
 

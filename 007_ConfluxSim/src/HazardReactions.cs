@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Conflux.Sim.Effects;
 
 namespace Conflux.Sim
 {

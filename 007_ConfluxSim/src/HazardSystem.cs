@@ -33,7 +33,7 @@ namespace Conflux.Sim
 
             // Lightning that lands and the lava eruption beat both read the
             // live modifier tiers.
-            if (run.Phase == RunPhase.Active
+            if (run.Phase == RoomPhase.Fighting
                 && world.NextStrikeTick != 0 && tick >= world.NextStrikeTick)
             {
                 int storm = run.Current.TierOf(RoomModifier.Stormfront);
@@ -41,7 +41,7 @@ namespace Conflux.Sim
                 world.NextStrikeTick = tick
                     + Tuning.Ticks(Tuning.Tier(Tuning.StormInterval, storm));
             }
-            if (run.Phase == RunPhase.Active
+            if (run.Phase == RoomPhase.Fighting
                 && world.NextLavaTick != 0 && tick >= world.NextLavaTick)
             {
                 int lava = run.Current.TierOf(RoomModifier.LavaFloor);
@@ -62,7 +62,7 @@ namespace Conflux.Sim
                 {
                     if (tick >= h.EndTick)
                     {
-                        world.Emit(new SimEvent(SimEventType.HazardExpired, h.Id,
+                        world.Emit(new SimEvent(SimEventType.HazardEnded, h.Id,
                             h.Position, (int)h.Kind));
                     }
                     else world.Hazards[i++] = h;
@@ -78,7 +78,7 @@ namespace Conflux.Sim
                     || EliteHazards.IsFrost(h.Kind))
                 {
                     if (tick >= h.EndTick)
-                        world.Emit(new SimEvent(SimEventType.HazardExpired,
+                        world.Emit(new SimEvent(SimEventType.HazardEnded,
                             h.Id, h.Position, (int)h.Kind));
                     else world.Hazards[i++] = h;
                     continue;
@@ -87,7 +87,7 @@ namespace Conflux.Sim
                 {
                     if (tick >= h.EndTick)
                     {
-                        world.Emit(new SimEvent(SimEventType.HazardExpired,
+                        world.Emit(new SimEvent(SimEventType.HazardEnded,
                             h.Id, h.Position, (int)h.Kind));
                         continue;
                     }

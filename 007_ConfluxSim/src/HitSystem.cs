@@ -238,7 +238,7 @@ public static class HitSystem
         if (conflux && partner.Kind == PartnerKind.Frost
             && (third.Kind != PartnerKind.Frost || TouchesThird(world, burst, in partner, out third)))
         {
-            StrikeLabel.Add(world, ReactedState.Freeze, in third, in shape, false, default);
+            StrikeLabel.Add(world, ReactedState.Conflux, in third, in shape, false, default);
         }
     }
 
@@ -449,7 +449,7 @@ public static class HitSystem
         if (eye > SimScalar.Zero)
         {
             world.Emit(new SimEvent(SimEventType.FacetMoment, burst.OwnerId, burst.Position,
-                (int)ActiveFacet.EyeOfTheStorm, burst.Radius, burst.Element, ability: burst.Source));
+                (int)FacetId.EyeOfTheStorm, burst.Radius, burst.Element, ability: burst.Source));
         }
 
         Capsule burstShape = burst.Shape;
@@ -724,11 +724,11 @@ public static class HitSystem
             SimEventType.FacetMoment,
             clap.OwnerId,
             clap.Position,
-            (int)ActiveFacet.Feedback,
+            (int)FacetId.Feedback,
             clap.Radius,
             clap.Element,
             ability: AbilityId.Thunderclap,
-            damageConducted: (SimScalar)(before - after) * Tuning.TickSeconds));
+            reactionAmount: (SimScalar)(before - after) * Tuning.TickSeconds));
     }
 
     /// <summary>
@@ -1113,7 +1113,7 @@ public static class HitSystem
             bolt.FiringLine = true;
 
             world.Emit(new SimEvent(SimEventType.FacetMoment, wall.OwnerId, to,
-                (int)ActiveFacet.FiringLine, default, bolt.Element, ReactedState.None,
+                (int)FacetId.FiringLine, default, bolt.Element, ReactedState.None,
                 AbilityId.Bolt, StatusKind.None, Element.Fire));
             return;
         }
@@ -1145,8 +1145,8 @@ public static class HitSystem
 
             bolt.ImbuedFreezeSeconds = effect;
             bolt.FrostImbuerId = field.OwnerId;
-            world.Emit(new SimEvent(SimEventType.FacetMoment, bolt.Id, point, (int)ActiveFacet.ImbueFrost,
-                element: Element.Frost, ability: AbilityId.Bolt, sourceOwnerId: field.OwnerId));
+            world.Emit(new SimEvent(SimEventType.FacetMoment, bolt.Id, point, (int)FacetId.ImbueFrost,
+                element: Element.Frost, ability: AbilityId.Bolt, owner: field.OwnerId));
         }
     }
 
@@ -1394,7 +1394,7 @@ public static class HitSystem
             SimScalar.One, new StatContext(bolt.Element, bolt.Source, bolt.CastSlot));
         SimScalar blast = damage * Tuning.BoltExplosiveFraction;
         world.Emit(new SimEvent(SimEventType.FacetMoment, bolt.OwnerId, at,
-            (int)ActiveFacet.Explosive, relicRadius, bolt.Element, ability: AbilityId.Bolt));
+            (int)FacetId.Explosive, relicRadius, bolt.Element, ability: AbilityId.Bolt));
         foreach (DamageTargets.Target target in DamageTargets.Within(world, at, relicRadius))
         {
             if (target.Id == sparedId)
@@ -1838,8 +1838,8 @@ public static class HitSystem
             damage *= SimScalar.One + sharpEdge;
             reaction *= SimScalar.One + sharpEdge;
             world.Emit(new SimEvent(SimEventType.FacetMoment, enemy.Id, enemy.Position,
-                (int)ActiveFacet.SharpEdge, element: effect.Element, ability: effect.Source,
-                sourceOwnerId: effect.OwnerId));
+                (int)FacetId.SharpEdge, element: effect.Element, ability: effect.Source,
+                owner: effect.OwnerId));
         }
 
         DamageGroup group = reacted == ReactedState.None ? DamageGroup.Direct : DamageGroup.Reaction;
@@ -1875,27 +1875,27 @@ public static class HitSystem
         SimScalar increased = SimScalar.Zero;
         if (enemy.IsBurning(now))
         {
-            increased += sheet.Increased(StatId.ElementalDamage, StatContext.ForStatus(StatusKind.Burn));
+            increased += sheet.Increased(StatId.HitDamageVsStatus, StatContext.ForStatus(StatusKind.Burn));
         }
         if (enemy.IsChilled(now))
         {
-            increased += sheet.Increased(StatId.ElementalDamage, StatContext.ForStatus(StatusKind.Chill));
+            increased += sheet.Increased(StatId.HitDamageVsStatus, StatContext.ForStatus(StatusKind.Chill));
         }
         if (enemy.IsShocked(now))
         {
-            increased += sheet.Increased(StatId.ElementalDamage, StatContext.ForStatus(StatusKind.Shocked));
+            increased += sheet.Increased(StatId.HitDamageVsStatus, StatContext.ForStatus(StatusKind.Shocked));
         }
         if (enemy.IsBlind(now))
         {
-            increased += sheet.Increased(StatId.ElementalDamage, StatContext.ForStatus(StatusKind.Blind));
+            increased += sheet.Increased(StatId.HitDamageVsStatus, StatContext.ForStatus(StatusKind.Blind));
         }
         if (enemy.IsVolatile(now))
         {
-            increased += sheet.Increased(StatId.ElementalDamage, StatContext.ForStatus(StatusKind.Volatile));
+            increased += sheet.Increased(StatId.HitDamageVsStatus, StatContext.ForStatus(StatusKind.Volatile));
         }
         if (enemy.IsBrittle(now))
         {
-            increased += sheet.Increased(StatId.ElementalDamage, StatContext.ForStatus(StatusKind.Brittle));
+            increased += sheet.Increased(StatId.HitDamageVsStatus, StatContext.ForStatus(StatusKind.Brittle));
         }
 
         SimScalar hitIncreased = SimScalar.One + effect.DamageIncreased;
@@ -1913,27 +1913,27 @@ public static class HitSystem
         // per live status.
         if (enemy.IsBurning(now))
         {
-            damage *= sheet.More(StatId.ElementalDamage, StatContext.ForStatus(StatusKind.Burn));
+            damage *= sheet.More(StatId.HitDamageVsStatus, StatContext.ForStatus(StatusKind.Burn));
         }
         if (enemy.IsChilled(now))
         {
-            damage *= sheet.More(StatId.ElementalDamage, StatContext.ForStatus(StatusKind.Chill));
+            damage *= sheet.More(StatId.HitDamageVsStatus, StatContext.ForStatus(StatusKind.Chill));
         }
         if (enemy.IsShocked(now))
         {
-            damage *= sheet.More(StatId.ElementalDamage, StatContext.ForStatus(StatusKind.Shocked));
+            damage *= sheet.More(StatId.HitDamageVsStatus, StatContext.ForStatus(StatusKind.Shocked));
         }
         if (enemy.IsBlind(now))
         {
-            damage *= sheet.More(StatId.ElementalDamage, StatContext.ForStatus(StatusKind.Blind));
+            damage *= sheet.More(StatId.HitDamageVsStatus, StatContext.ForStatus(StatusKind.Blind));
         }
         if (enemy.IsVolatile(now))
         {
-            damage *= sheet.More(StatId.ElementalDamage, StatContext.ForStatus(StatusKind.Volatile));
+            damage *= sheet.More(StatId.HitDamageVsStatus, StatContext.ForStatus(StatusKind.Volatile));
         }
         if (enemy.IsBrittle(now))
         {
-            damage *= sheet.More(StatId.ElementalDamage, StatContext.ForStatus(StatusKind.Brittle));
+            damage *= sheet.More(StatId.HitDamageVsStatus, StatContext.ForStatus(StatusKind.Brittle));
         }
 
         return damage;
@@ -1996,7 +1996,7 @@ public static class HitSystem
         if (BossRules.Invulnerable(world, enemy) || BossRules.Nullified(world, enemy, ownerId))
         {
             world.Emit(new SimEvent(SimEventType.EnemyHit, enemy.Id, enemy.Position, sourceEffectId,
-                SimScalar.Zero, element, reaction, source, group: group, sourceOwnerId: ownerId));
+                SimScalar.Zero, element, reaction, source, group: group, owner: ownerId));
             return;
         }
 
@@ -2130,7 +2130,7 @@ public static class HitSystem
 
         world.Emit(new SimEvent(SimEventType.EnemyHit, enemy.Id, enemy.Position,
             sourceEffectId, amount, element, reaction, source, group: group,
-            sourceOwnerId: ownerId, damageConducted: reactionConducted, critical: critical));
+            owner: ownerId, reactionAmount: reactionConducted, crit: critical));
         if (enemy.Kind == EnemyKind.Dummy)
         {
             PracticeSystem.Record(world, enemy, amount);
@@ -2217,7 +2217,7 @@ public static class HitSystem
             }
 
             world.Emit(new SimEvent(SimEventType.FacetMoment, wall.OwnerId, enemy.Position,
-                (int)ActiveFacet.UndyingFlame, per, Element.Fire, ability: AbilityId.FlameWall));
+                (int)FacetId.UndyingFlame, per, Element.Fire, ability: AbilityId.FlameWall));
         }
     }
 

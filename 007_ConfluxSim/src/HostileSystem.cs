@@ -66,7 +66,7 @@ internal static class HostileSystem
                 // always see the flight before the end.
                 ShardFlew(world, shot, pathStart);
                 shot.Dead = true;
-                world.Emit(new SimEvent(SimEventType.BossAttackCountered, shot.Id, domeEntry,
+                world.Emit(new SimEvent(SimEventType.ShotBlocked, shot.Id, domeEntry,
                     domeField.Id, SimScalar.Zero, Element.None, ReactedState.None,
                     AbilityId.None, StatusKind.None, Element.None, false,
                     DamageGroup.Direct, 0, SimScalar.Zero, false, Vec2.Zero, AiAttack.None));
@@ -105,7 +105,7 @@ internal static class HostileSystem
                 if (reactive)
                     HazardReactions.HitResolved(world, supported, shot.Damage, shot.OwnerId,
                         DamageGroup.Direct,
-                        shot.ReflectedElement != Element.None ? shot.ReflectedElement : Element.Bone,
+                        shot.ReflectedElement != Element.None ? shot.ReflectedElement : Element.Frost,
                         shot.Reacted, shot.ReactionB, shot.ReactionC, false, SimScalar.Zero, CauseOf(shot));
                 else
                     PlayerSystem.Damage(world, supported, shot.Damage, shot.OwnerId,

@@ -12,7 +12,7 @@ internal static class HoundTomes
         // Stagger restarts at zero. Each tome receives an equal share of the boss's max health,
         // and Tomes records the starting count for the later fill ratio.
         state.Stagger = SimScalar.Zero;
-        BossAi.Enter(world, state, new StateId(AiAttack.PageHold, AiStage.TomeBooks));
+        BossAi.Enter(world, state, new StateId(AiAttack.PageHold, AiStage.Stand));
         var books = state.Hound.Books;
         SimScalar share = Tuning.HoundTomeShare * body.MaxHealth;
         state.Hound.Tomes = books.Count;
@@ -246,7 +246,7 @@ internal static class HoundTomes
 
     private static void Telegraph(SimWorld world, BossState state, EnemyState body)
     {
-        BossAi.Enter(world, state, new StateId(AiAttack.PageHold, AiStage.WindBurn));
+        BossAi.Enter(world, state, new StateId(AiAttack.PageHold, AiStage.WindUp));
         world.Emit(new SimEvent(SimEventType.TelegraphStarted, body.Id, body.Position, 0,
             BossLadder.Scaled(Tuning.HoundSquallTell, state.Floor)));
         MarkWave(world, state, body);

@@ -119,7 +119,7 @@ namespace Conflux.Sim
             {
                 // Counting stops once it reaches Points, so the result is min(Points, open nodes)
                 // without a full walk in the common case.
-                if (node.Kind != SkillKind.None && !member.Learned.Contains(node.Id) && ++count >= member.Points)
+                if (node.Kind != NodeKind.Start && !member.Learned.Contains(node.Id) && ++count >= member.Points)
                 {
                     return member.Points;
                 }
@@ -382,7 +382,7 @@ namespace Conflux.Sim
         /// first open slot) and zero removes it with its sockets and slotting; with a facet,
         /// sets that facet's tier in its socket or a free one, zero taking it off.
         /// </summary>
-        internal static void Set(SimWorld world, RunPlayer member, PlayerState player, AbilityId ability, FacetId facet, int tier)
+        internal static void Set(SimWorld world, RunPlayer member, PlayerState player, AbilityId ability, FacetId facet, int tier = 0)
         {
             if (facet == FacetId.None && tier > 0)
             {
@@ -423,7 +423,7 @@ namespace Conflux.Sim
                 {
                     // The channel ends before the slot is cleared so that it does not outlive its
                     // ability.
-                    CastingSystem.EndChannel(world, player, releaseHold: false);
+                    CastingSystem.EndChannel(world, player, fireLance: false);
                 }
                 for (int socket = 1; socket < 4; socket++)
                 {

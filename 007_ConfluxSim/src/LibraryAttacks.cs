@@ -132,7 +132,7 @@ namespace Conflux.Sim
                 : a == BossAttack.PageStorm ? 1
                 : 0;
             // Enter must run first, because StateEndTick is read below and returned.
-            BossAi.Enter(w, s, new(AiAttacks.Of(a), AiStage.Resolve), ticks);
+            BossAi.Enter(w, s, new(AiAttacks.Of(a), AiStage.Active), ticks);
             if (a == BossAttack.DoubleBack)
             {
                 // DoubleBack clears hits before the sweep so the reposition does not carry over
@@ -326,7 +326,7 @@ namespace Conflux.Sim
                 Tuning.HoundBookDamage * RunState.BossFloorMultiplier(s.Floor)));
             w.Emit(new SimEvent(SimEventType.BossWindowTick, b.Id, at, index, 18, Element.Storm));
         }
-        static void StrikeEvent(SimWorld w, EnemyState b, BossAttack a) => w.Emit(new SimEvent(SimEventType.BossLibraryStrike, b.Id, b.Position, (int)a, 0,
+        static void StrikeEvent(SimWorld w, EnemyState b, BossAttack a) => w.Emit(new SimEvent(SimEventType.BossStrike, b.Id, b.Position, (int)a, 0,
             a == BossAttack.HoundBite || a == BossAttack.ChargedSwipe ? Element.None : Element.Storm));
         static void End(SimWorld w, BossState s, EnemyState b)
         {
@@ -363,7 +363,7 @@ namespace Conflux.Sim
         {
             if (s.Ai.State.Stage == AiStage.Gathering && AiCore.TimedOut(in s.Ai, w.Tick))
             {
-                BossAi.Enter(w, s, new(AiAttack.DoubleBack, AiStage.Grounded));
+                BossAi.Enter(w, s, new(AiAttack.DoubleBack, AiStage.Dash));
                 w.Emit(new SimEvent(SimEventType.BossStormStep, b.Id, b.Position, 1, 0, Element.Storm));
             }
             if (s.Ai.State.Stage != AiStage.Dash) return;

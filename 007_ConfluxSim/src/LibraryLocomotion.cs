@@ -37,7 +37,7 @@ namespace Conflux.Sim
                         world.Emit(new SimEvent(SimEventType.EnemyMoveStarted, body.Id, body.Position,
                                                 stage == AiStage.Dash ? (byte)1 : (byte)2, SimScalar.Zero,
                                                 Element.Frost, ReactedState.None, AbilityId.None, StatusKind.None,
-                                                Element.Shock, false, DamageGroup.Direct, 0, SimScalar.Zero, false,
+                                                Element.Storm, false, DamageGroup.Direct, 0, SimScalar.Zero, false,
                                                 default, AiAttack.None));
                     // Re-read so the dash movement below runs on the very tick the dash stage
                     // begins.
@@ -87,7 +87,7 @@ namespace Conflux.Sim
             BossAi.Enter(world, s, new StateId(AiStage.Gathering), -1);
             world.Emit(new SimEvent(SimEventType.EnemyMoveStarted, body.Id, body.Position, 0, SimScalar.Zero,
                                     Element.Frost, ReactedState.None, AbilityId.None, StatusKind.None,
-                                    Element.Shock, false, DamageGroup.Direct, 0, SimScalar.Zero, false,
+                                    Element.Storm, false, DamageGroup.Direct, 0, SimScalar.Zero, false,
                                     default, AiAttack.None));
             return true;
         }

@@ -166,12 +166,12 @@ internal static class LichMachine
             },
             new()
             {
-                Id = new(AiAttack.None, AiStage.Glide), Duration = StateDuration.Open,
+                Id = new(AiAttack.None, AiStage.Chase), Duration = StateDuration.Open,
                 Can = Can.All, Targeted = true, Interrupts = droppable,
             },
             new()
             {
-                Id = new(AiAttack.None, AiStage.Sinking),
+                Id = new(AiAttack.None, AiStage.SeatStep),
                 Duration = StateDuration.Of(Tuning.BossSinkSeconds),
                 Can = Can.None, Targeted = false,
                 Interrupts =
@@ -193,13 +193,13 @@ internal static class LichMachine
             },
             new()
             {
-                Id = new(AiAttack.None, AiStage.RiftOpening),
+                Id = new(AiAttack.None, AiStage.Teleport),
                 Duration = StateDuration.Caller, Can = Can.None, Targeted = false,
                 Interrupts = ultimations,
             },
             new()
             {
-                Id = new(AiAttack.None, AiStage.ArenaOpen),
+                Id = new(AiAttack.None, AiStage.RiftOpening),
                 Duration = StateDuration.Of(Tuning.WardenIntroSeconds),
                 Can = Can.None, Targeted = false, HoldsPlayers = true,
                 OnTimeout = new(AiAttack.None, AiStage.Emerging),
@@ -365,7 +365,7 @@ internal static class WardenMachine
             },
             new()
             {
-                Id = new(AiStage.Change),
+                Id = new(AiStage.ElementTelegraph),
                 Duration = StateDuration.Of(Tuning.WardenChangeSeconds), Can = Can.None,
                 Targeted = false,
                 OnTimeout = StateId.Idle,
@@ -388,7 +388,7 @@ internal static class WardenMachine
             },
             new()
             {
-                Id = new(AiAttack.None, AiStage.RiftOpening),
+                Id = new(AiAttack.None, AiStage.Teleport),
                 Duration = StateDuration.Caller, Can = Can.None, Targeted = false,
                 Interrupts =
                 [
@@ -411,7 +411,7 @@ internal static class WardenMachine
             // The opening sequence holds the players and is never targeted.
             new()
             {
-                Id = new(AiStage.ArenaOpen),
+                Id = new(AiStage.RiftOpening),
                 Duration = StateDuration.Of(Tuning.WardenIntroSeconds),
                 Can = Can.None, Targeted = false, HoldsPlayers = true,
                 OnTimeout = new(AiStage.Emerging),

@@ -76,7 +76,7 @@ namespace Conflux.Sim
             if (Vec2.Distance(lich.ChainAt, target.Position) > Tuning.PlayerRadius + Tuning.LichChainRadius) return;
 
             CatacombAttacks.Hit(world, body, target, Tuning.LichChainDamage * RunState.BossFloorMultiplier(s.Floor),
-                                AttackShape.Burst, AiAttack.LichChainRelease);
+                                AttackShape.Burst, AiAttack.RimeStand);
             world.Emit(new SimEvent(SimEventType.LichMoment, body.Id, target.Position, (byte)13));
             // A hit starts the pause that leads to the next hop; the same target cannot be struck
             // twice without a hop between.
@@ -256,7 +256,7 @@ namespace Conflux.Sim
                     attack.Radius = attack.PriorRadius;
             }
             // Non-shape covers test the patch's capsule footprint against the cover's own rule.
-            if (attack.Cover != CoverKind.Shape)
+            if (attack.Cover != CoverKind.Capsule)
             {
                 var segment = Footprint(patch);
                 return attack.Covers(in segment, out contact);

@@ -13,7 +13,7 @@ namespace Conflux.Sim
             s.Lich.TeleportTo = LichGlide.EmptiestSpot(world, s, body.Position);
             // The stage length comes from the floor, so deeper floors can change how long the boss
             // stays sunk.
-            BossAi.Enter(world, s, new StateId(AiStage.LichTeleporting), Tuning.Ticks(WardenRules.TeleportSeconds(s.Floor)));
+            BossAi.Enter(world, s, new StateId(AiStage.Teleport), Tuning.Ticks(WardenRules.TeleportSeconds(s.Floor)));
             body.SetSunk(true);
             // The last argument tells the two blink events apart: 1 when the boss leaves, 2 when
             // it arrives.

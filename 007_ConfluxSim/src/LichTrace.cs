@@ -191,7 +191,7 @@ namespace Conflux.Sim
                 longest = SimMath.Max(longest, PathLength(s.Lich.Paths[i]));
             }
             // One extra tick so the longest wave can reach its end before the stage times out.
-            BossAi.Enter(world, s, new StateId(AiAttack.LichMoment, AiStage.Active), Tuning.Ticks(longest / Tuning.LichTraceSpeed) + 1);
+            BossAi.Enter(world, s, new StateId(AiAttack.RimeTrace, AiStage.Active), Tuning.Ticks(longest / Tuning.LichTraceSpeed) + 1);
             world.Emit(new SimEvent(SimEventType.LichMoment, body.Id, body.Position, 3));
         }
 

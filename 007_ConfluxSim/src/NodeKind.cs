@@ -2,10 +2,10 @@ namespace Conflux.Sim;
 
 public enum NodeKind {
     Start,
-    Small,
+    Normal,
     Notable,
     Ability,
     Keystone,
     Fork,
-    Medium,
+    Greater,
 }

@@ -274,7 +274,7 @@ namespace Conflux.Sim
             if (launched)
             {
                 world.Emit(new SimEvent(
-                    SimEventType.CinderOrbitBurst, owner.Id, owner.Position, 44,
+                    SimEventType.FacetMoment, owner.Id, owner.Position, 44,
                     default(SimScalar), Element.None, ReactedState.None, AbilityId.CinderOrbit,
                     StatusKind.None, Element.Fire));
             }

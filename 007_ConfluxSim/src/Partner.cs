@@ -41,10 +41,10 @@ namespace Conflux.Sim
             => new Partner(PartnerKind.EnemyAttack, null, null, attack: attack);
 
         /// <summary>
-        /// The check also needs Effect to be null, so a default struct is None even though
-        /// PartnerKind.None is its own value.
+        /// A default struct has Kind Effect with no effect, which is what None is, so the check
+        /// also needs Effect to be null.
         /// </summary>
-        public bool IsNone => Kind == PartnerKind.None && Effect == null;
+        public bool IsNone => Kind == PartnerKind.Effect && Effect == null;
 
         /// <summary>
         /// An effect partner with no effect gives id 0 instead of throwing.

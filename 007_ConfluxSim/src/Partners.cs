@@ -175,7 +175,7 @@ namespace Conflux.Sim
                     HazardState h = p.Hazard;
                     // The lava pool is reckoned by distance to its floor, not by its record's
                     // circle.
-                    if (h.Kind == HazardKind.LavaPool)
+                    if (h.Kind == HazardKind.Lava)
                     {
                         // The pool's floor against one segment, which
                         // covers a dash arriving by the same reckoning
@@ -195,7 +195,7 @@ namespace Conflux.Sim
                         return true;
                     RunState run = world.Run;
                     // Room frost counts only during a stage, with a laid-out grid.
-                    if (run?.Frost == null || run.Phase != RunPhase.Stage ||
+                    if (run?.Frost == null || run.Phase != RoomPhase.Fighting ||
                         run.Layout?.Grid == null)
                     {
                         contact = default;
@@ -247,7 +247,7 @@ namespace Conflux.Sim
         // area takes its partners: effects, enemy attacks, orbital orbs,
         // hazards, the boss's ground, frost.
         internal static Partner FirstArea(SimWorld world, EffectState effect,
-            in Capsule shape, bool oneShots)
+            in Capsule shape, bool oneShots = false)
         {
             return First(world, PartnerSide.Player, effect.Element, in shape,
                 null, oneShots, effect.Id);
@@ -255,7 +255,7 @@ namespace Conflux.Sim
 
         // The same, skipping partners of one more element.
         internal static Partner FirstArea(SimWorld world, EffectState effect,
-            in Capsule shape, Element exclude, bool oneShots)
+            in Capsule shape, Element exclude, bool oneShots = false)
         {
             return First(world, PartnerSide.Player, effect.Element, in shape,
                 exclude, oneShots, effect.Id);

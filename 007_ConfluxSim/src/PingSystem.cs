@@ -38,7 +38,7 @@ namespace Conflux.Sim
                         target = AttackTarget(world, ref spot);
                     else if (callout == Callout.Retreat)
                         spot = player.Position;
-                    world.Emit(new SimEvent(SimEventType.PlayerCallout,
+                    world.Emit(new SimEvent(SimEventType.Pinged,
                         player.Id, spot, (int)callout, SimScalar.Zero,
                         Element.None, ReactedState.None, AbilityId.None, StatusKind.None,
                         Element.None, false, DamageGroup.Direct, target,

@@ -54,7 +54,7 @@ namespace Conflux.Sim
         /// </summary>
         public static PlayerAction PickCard(int level, int index, bool rerolled = false)
         {
-            return PickCard(level < 2 || (level & 1) != 0 || index < 0 || index >= Tuning.CardChoices
+            return PickCard(level < 2 || (level & 1) != 0 || index < 0 || index >= CardOffers.HandSize
                 ? -1 : (level | (rerolled ? 1 : 0)) << 2 | index);
         }
 

@@ -116,7 +116,7 @@ internal static class RelicRules
             rallied++;
         }
         // Emitted even when nobody was in reach.
-        world.Emit(new SimEvent(SimEventType.FieldRallied, player.Id, player.Position, rallied));
+        world.Emit(new SimEvent(SimEventType.RallyGiven, player.Id, player.Position, rallied));
     }
 
     /// <summary>A member's dash ended: each pair of treads they wear lays its line and burst.</summary>

@@ -53,7 +53,7 @@ internal static class ReviveSystem
     {
         RunState run = world.Run;
         // Only in live combat; practice rooms and finished runs have no pickups.
-        if (run == null || run.Over || run.Practice != null || run.Phase != RunPhase.Combat)
+        if (run == null || run.Over || run.Practice != null || run.Phase != RoomPhase.Fighting)
         {
             return;
         }
@@ -116,7 +116,7 @@ internal static class ReviveSystem
             {
                 if (member.ReviverId != 0)
                 {
-                    world.Emit(new SimEvent(SimEventType.ReviveLost, subject.Id,
+                    world.Emit(new SimEvent(SimEventType.ReviveReset, subject.Id,
                                             subject.Position, member.ReviverId,
                                             (SimScalar)member.ReviveTicks / (SimScalar)needed));
                 }
@@ -125,7 +125,7 @@ internal static class ReviveSystem
                 member.ReviveTicks = 0;
                 if (currentReviver != 0)
                 {
-                    world.Emit(new SimEvent(SimEventType.ReviveBegan, subject.Id,
+                    world.Emit(new SimEvent(SimEventType.ReviveStarted, subject.Id,
                                             subject.Position, currentReviver));
                 }
             }

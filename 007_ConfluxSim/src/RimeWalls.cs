@@ -116,7 +116,7 @@ public static class RimeWalls
             }
         }
         world.Emit(new SimEvent(SimEventType.LichMoment, body.Id, body.Position, WallRaisedMoment));
-        BossAi.Enter(world, s, new StateId(AiAttack.LichContested, AiStage.RimeWalls));
+        BossAi.Enter(world, s, new StateId(AiAttack.RimeWall, AiStage.Fuse));
     }
 
     /// <summary>

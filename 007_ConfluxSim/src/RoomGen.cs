@@ -281,7 +281,7 @@ namespace Conflux.Sim
             // A spawn placed from the south replaces the entry with a flush copy, which gets no
             // seal and is skipped when walls are cut around mouths.
             if (spawnFromSouth is { } entryStep)
-                entry = new DoorSlot(entry.Position, entry.Facing, entry.Side, false, flush: true);
+                entry = new DoorSlot(entry.Position, entry.Facing, entry.Side, flush: true);
             if (circle)
             {
                 DoorSlot[] roundBays =
@@ -333,7 +333,7 @@ namespace Conflux.Sim
             Box serviceBox = default;
             Vec2 serviceSpot = default;
             if (wantsService && !RoomStamps.PlaceService(grid,
-                reward == RoomReward.Shop ? RoomReward.Boothless : RoomReward.Doorless, playerSpawnAt, out serviceBox, out serviceSpot))
+                reward == RoomReward.Shop ? RoomReward.Shop : RoomReward.Rest, playerSpawnAt, out serviceBox, out serviceSpot))
                 return null;
 
             // The enemy seed is drawn before the stamps, so stamping never shifts it.
@@ -944,7 +944,7 @@ namespace Conflux.Sim
             // A cell already reserved or filled is not open, so a second reservation of the same
             // cell fails.
             if (!g.IsOpen(c, r)) return false;
-            g[c, r] = CellKind.Reserved;
+            g[c, r] = RoomGrid.Reserved;
             return true;
         }
 

@@ -100,14 +100,14 @@ namespace Conflux.Sim
         {
             // Each status gets a change event only if it was set, so a player with no statuses
             // produces no events.
-            if (p.ChillEndTick != 0) { p.ChillEndTick = 0; world.Emit(new SimEvent(SimEventType.PlayerStatusChanged, p.Id, p.Position, (int)StatusKind.Chilled)); }
+            if (p.ChillEndTick != 0) { p.ChillEndTick = 0; world.Emit(new SimEvent(SimEventType.PlayerStatusChanged, p.Id, p.Position, (int)StatusKind.Chill)); }
             if (p.ShockedEndTick != 0) { p.ShockedEndTick = 0; world.Emit(new SimEvent(SimEventType.PlayerStatusChanged, p.Id, p.Position, (int)StatusKind.Shocked)); }
-            if (p.BlindEndTick != 0) { p.BlindEndTick = 0; world.Emit(new SimEvent(SimEventType.PlayerStatusChanged, p.Id, p.Position, (int)StatusKind.Blinded)); }
+            if (p.BlindEndTick != 0) { p.BlindEndTick = 0; world.Emit(new SimEvent(SimEventType.PlayerStatusChanged, p.Id, p.Position, (int)StatusKind.Blind)); }
             if (p.BrittleEndTick != 0) { p.BrittleEndTick = 0; world.Emit(new SimEvent(SimEventType.PlayerStatusChanged, p.Id, p.Position, (int)StatusKind.Brittle)); }
             if (p.VolatileEndTick != 0) { p.VolatileEndTick = 0; p.VolatileDamage = SimScalar.Zero; world.Emit(new SimEvent(SimEventType.PlayerStatusChanged, p.Id, p.Position, (int)StatusKind.Volatile)); }
             // The burn fields below are reset unconditionally, but the Burning event goes out only
             // when IsBurning was true.
-            if (p.IsBurning) { world.Emit(new SimEvent(SimEventType.PlayerStatusChanged, p.Id, p.Position, (int)StatusKind.Burning)); }
+            if (p.IsBurning) { world.Emit(new SimEvent(SimEventType.PlayerStatusChanged, p.Id, p.Position, (int)StatusKind.Burn)); }
             p.BurnStored = SimScalar.Zero; p.BurnTicksLeft = 0; p.BurnNextTick = 0;
         }
 
@@ -575,7 +575,7 @@ namespace Conflux.Sim
             RoomGrid grid = run?.Layout?.Grid;
             // Frost applies only during combat. A missing run, layout, grid or frost array all
             // give false.
-            if (run?.Frost == null || run.Phase != FloorPhase.Combat || grid == null) return false;
+            if (run?.Frost == null || run.Phase != RoomPhase.Fighting || grid == null) return false;
             return FrostTouches(grid, run.Frost,
                 Capsule.Circle(position, radius), out _);
         }

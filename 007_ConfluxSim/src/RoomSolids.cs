@@ -212,7 +212,7 @@ internal static class RoomSolids
     {
         // The sweep also counts wall displacement, so an edge running alongside a wall is treated
         // as blocked.
-        if (Collision.SweepHitsWall(room, from, to, radius, out _, includeDisplacement: true)) return false;
+        if (Collision.SweepHitsWall(room, from, to, radius, out _)) return false;
         for (int index = 0; index < shelves.Count; index++)
             if (Geometry.CircleOverlapsObb(from, radius + SimScalar.FromRaw(4_294_967L), shelves[index], out Vec2 away)
                 && Vec2.Dot(away, to - from) >= SimScalar.Zero) continue;

@@ -50,7 +50,7 @@ internal static class RunActions
                 member.UltimateFacet = action.Value & 0b11;
                 member.PracticeUltimateFacetTier = action.Value >> 2;
                 world.Emit(new SimEvent(SimEventType.UltimateFacetChosen, player.Id, player.Position,
-                    member.UltimateFacet, Icd: member.Ultimate));
+                    member.UltimateFacet, ability: member.Ultimate));
                 break;
             case ActionKind.ChooseUltimate:
                 ChooseUltimate(world, member, player, action.Ability);
@@ -319,7 +319,7 @@ internal static class RunActions
         // Having an ultimate makes it ready at once; choosing none resets the charge to the full
         // amount needed.
         player.UltimateCooldown = ultimate != AbilityId.None ? SimScalar.Zero : Tuning.UltimateChargeNeeded;
-        world.Emit(new SimEvent(SimEventType.UltimateChosen, player.Id, player.Position, 0, Icd: ultimate));
+        world.Emit(new SimEvent(SimEventType.UltimateChosen, player.Id, player.Position, 0, ability: ultimate));
     }
 
     private static void Learn(SimWorld world, RunState run, RunPlayer member, PlayerState player, int id)
@@ -331,7 +331,7 @@ internal static class RunActions
         if (run.Practice is not null) member.Points = 1;
         member.Learned.Add(id);
         Builds.Refresh(world, member);
-        world.Emit(new SimEvent(SimEventType.NodeLearned, player.Id, player.Position, id, Icd: node.Ability));
+        world.Emit(new SimEvent(SimEventType.NodeLearned, player.Id, player.Position, id, ability: node.Ability));
     }
 
     private static void PickCard(SimWorld world, RunState run, RunPlayer member, PlayerState player, int index)
@@ -343,7 +343,7 @@ internal static class RunActions
         member.HandLevel = 0;   // the next pick opens at base
         Kits.DealHand(world, run, member);
         world.Emit(new SimEvent(SimEventType.CardPicked, player.Id, player.Position,
-            ((int)card.Kind << 8) | (int)card.Facet, (SimScalar)card.Tier, Icd: card.Ability));
+            ((int)card.Kind << 8) | (int)card.Facet, (SimScalar)card.Tier, ability: card.Ability));
     }
 
     /// <summary>
@@ -370,7 +370,7 @@ internal static class RunActions
     {
         player.Slots[slot] = ability;
         player.CooldownReadyTick[slot] = 0;   // a filled slot starts fresh
-        world.Emit(new SimEvent(SimEventType.SlotEquipped, player.Id, player.Position, slot, Icd: ability));
+        world.Emit(new SimEvent(SimEventType.AbilityEquipped, player.Id, player.Position, slot, ability: ability));
     }
 
     private static void Rest(SimWorld world, RunPlayer member, PlayerState player, RestChoice choice)
@@ -393,7 +393,7 @@ internal static class RunActions
         member.RelicOffers[offer] = RelicId.None;
         int paid = 400;
         member.Gold -= paid;
-        RelicRules.Set(world, member, relic, 1, buyable: true);
+        RelicRules.Set(world, member, relic, 1);
         world.Emit(new SimEvent(SimEventType.RelicBought, player.Id, player.Position, paid, (SimScalar)(int)relic));
     }
 
@@ -402,7 +402,7 @@ internal static class RunActions
         RelicId relic = member.Equipped[(int)slot];
         int refund = ItemShop.SellBack(member.Tiers[(int)slot]);
         member.Gold += refund;
-        RelicRules.Set(world, member, relic, 0, buyable: false);
+        RelicRules.Set(world, member, relic, 0);
         world.Emit(new SimEvent(SimEventType.ItemSold, player.Id, player.Position, refund, (SimScalar)(int)relic));
     }
 
@@ -416,7 +416,7 @@ internal static class RunActions
         member.Gold -= paid;
         // The relic stays buyable only while the new tier is below 3, the maximum that Check
         // enforces.
-        RelicRules.Set(world, member, relic, tier + 1, buyable: tier + 1 < 3);
+        RelicRules.Set(world, member, relic, tier + 1);
         world.Emit(new SimEvent(SimEventType.ItemUpgraded, player.Id, player.Position, paid, (SimScalar)(int)relic));
     }
 

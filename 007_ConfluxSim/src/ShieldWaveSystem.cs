@@ -46,7 +46,7 @@ public static class ShieldWaveSystem
         if (origin == end)
             return;
         world.EnemyDeliveries.Add(delivery);
-        world.Emit(new SimEvent(SimEventType.EnemyAttackReleased, delivery.Id, delivery.Origin, element: delivery.Element));
+        world.Emit(new SimEvent(SimEventType.EnemyDeliveryReleased, delivery.Id, delivery.Origin, element: delivery.Element));
     }
     /// <summary>
     /// Linear travel from Origin to Point, clamped so ticks before release stay at Origin and ticks

@@ -274,4 +274,13 @@ public enum SimEventType {
                        // the casts rule verifies a Homing retarget move: the carrier's OWN retarget spark is the line (the presentation's homing-carrier cue)
     UltimateChosen,
     PassiveProc,       // byte subject (0 Overload ZZT, 1 Static Ground FX, 2 Ley Lines sync, 3 Brittle Weaken, 4 Bulwark FX, 5 Unstable Orb death burst), byte flag (1 body growing), byte facetId (aux: Overload's facet tag, Brittle's driving attack), int enemyId (aux)
+    BossEmerged,
+    BossStrike,
+    BossStormStep,
+    BossTargetEntry,
+    BossWindUp,
+    EnemyCollided,
+    EnemyMoveStarted,
+    HazardStarted,
+    ReactionLabelled,
 }

@@ -10,6 +10,7 @@ namespace Conflux.Sim
         /// One unit is 2^32 raw, so the range is about -2^31 to 2^31 with a resolution of 2^-32.
         /// </summary>
         public const long Scale = 1L << 32;
+        public const int FractionBits = 32;
         public readonly long Raw;
 
         private SimScalar(long raw)
@@ -21,6 +22,10 @@ namespace Conflux.Sim
         public static readonly SimScalar One = new SimScalar(Scale);
         public static readonly SimScalar MinValue = new SimScalar(long.MinValue);
         public static readonly SimScalar MaxValue = new SimScalar(long.MaxValue);
+        public static readonly SimScalar Half = new SimScalar(Scale / 2);
+        public static readonly SimScalar Two = new SimScalar(2 * Scale);
+        /// <summary>The nearest raw below 0.001.</summary>
+        public static readonly SimScalar Thousandth = new SimScalar(Scale / 1000);
 
         public static SimScalar FromRaw(long raw)
         {
@@ -49,6 +54,19 @@ namespace Conflux.Sim
             }
             long absolute = shift >= 0 ? mantissa << shift : mantissa >> -shift;
             return new SimScalar((bits & 0x80000000u) == 0 ? absolute : -absolute);
+        }
+
+        public static SimScalar FromInt(int value)
+        {
+            return value;
+        }
+
+        /// <summary>
+        /// For the presentation only: the result is a float and never feeds back into the Sim.
+        /// </summary>
+        public float ToSingle()
+        {
+            return (float)this;
         }
 
         public static implicit operator SimScalar(int value)
@@ -210,7 +228,7 @@ namespace Conflux.Sim
         }
     }
 
-    public static class SimScalarMath
+    public static class SimMath
     {
         public static readonly SimScalar Pi = SimScalar.FromRaw(13493038080L);
         public static readonly SimScalar TwoPi = SimScalar.FromRaw(26986076160L);
@@ -224,6 +242,16 @@ namespace Conflux.Sim
         public static SimScalar Max(SimScalar a, SimScalar b) { return a > b ? a : b; }
         public static SimScalar Abs(SimScalar value) { return value.Raw < 0 ? -value : value; }
         public static int Sign(SimScalar value) { return value.Raw.CompareTo(0L); }
+        public static int Min(int a, int b) { return a < b ? a : b; }
+        public static int Max(int a, int b) { return a > b ? a : b; }
+        public static int Abs(int value) { return value < 0 ? -value : value; }
+        public static long Max(long a, long b) { return a > b ? a : b; }
+
+        public static int Clamp(int value, int min, int max)
+        {
+            if (min > max) throw new ArgumentException("Minimum exceeds maximum");
+            return Min(Max(value, min), max);
+        }
 
         public static SimScalar Clamp(SimScalar value, SimScalar min, SimScalar max)
         {

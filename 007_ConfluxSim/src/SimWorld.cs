@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+
 namespace Conflux.Sim;
 
 public sealed class SimWorld
@@ -374,7 +377,7 @@ public sealed class SimWorld
         Enemies.Add(enemy);
         // Spawn is emitted after the enemy is in the list, so an observer that looks up the id
         // finds it.
-        Emit(new SimEvent(SimEventType.EnemySpawned, enemy.Id, position, 0, default, Element.Shock, ReactedState.None, AbilityId.None, StatusKind.None, Element.Shock));
+        Emit(new SimEvent(SimEventType.EnemySpawned, enemy.Id, position, 0, default, Element.Storm, ReactedState.None, AbilityId.None, StatusKind.None, Element.Storm));
         return enemy;
     }
 
@@ -391,7 +394,7 @@ public sealed class SimWorld
             Range = Tuning.ShotRange,
         };
         Hostiles.Add(shot);
-        Emit(new SimEvent(SimEventType.HostileSpawned, shot.Id, from, subj: ownerId));
+        Emit(new SimEvent(SimEventType.HostileSpawned, shot.Id, from, owner: ownerId));
         return shot;
     }
 
@@ -411,7 +414,7 @@ public sealed class SimWorld
         // The id is always overwritten here, so any id set by the caller is discarded.
         effect.Id = NextId();
         Effects.Add(effect);
-        Emit(new SimEvent(SimEventType.EffectCreated, effect.Id, effect.Position, subj: effect.OwnerId, elem: effect.Element, reacted: effect.Reacted, ability: effect.Source));
+        Emit(new SimEvent(SimEventType.EffectSpawned, effect.Id, effect.Position, owner: effect.OwnerId, element: effect.Element, reaction: effect.Reacted, ability: effect.Source));
         return effect;
     }
 

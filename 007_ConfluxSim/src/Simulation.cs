@@ -396,7 +396,7 @@ namespace Conflux.Sim
             if (!RelicCatalog.TryGet(item, out var relic)) throw new ArgumentOutOfRangeException(nameof(item));
             var seat = run.For(playerId) ?? throw new ArgumentOutOfRangeException(nameof(playerId));
 
-            RelicRules.Set(World, seat, item, tier, rigStaging: true);
+            RelicRules.Set(World, seat, item, tier, fillWard: true);
         }
 
         /// <summary>
@@ -422,7 +422,7 @@ namespace Conflux.Sim
             var staged = kit.Ultimate != AbilityId.None ? kit.Ultimate : ClassCatalog.Get(seat.Class).Ultimate;
             // Restaging is skipped only when the kit names no ultimate and the seat already holds
             // the class ultimate with no facet.
-            if (kit.Ultimate != AbilityId.None || seat.Ultimate != staged || seat.UltimateFacet != FacetId.None)
+            if (kit.Ultimate != AbilityId.None || seat.Ultimate != staged || seat.UltimateFacet != 0)
                 UltimateRules.Stage(World, seat, staged, kit.UltimateFacet, kit.Ultimate != AbilityId.None ? 2 : seat.UltimateRewards);
         }
 

@@ -10,10 +10,10 @@ namespace Conflux.Sim
     {
         public SkillNode(int id, NodeKind kind, string name, int[] neighbours,
                          AbilityId ability = AbilityId.None, Modifier[] modifiers = null,
-                         RuleId rule = RuleId.None, ClassId startClass = ClassId.Pyromancer,
-                         Vec2 layout = default, int[] exclusiveWith = null,
+                         RuleId ruleKind = RuleId.None, ClassId startClass = ClassId.Pyromancer,
+                         Vec2 position = default, int[] exclusiveWith = null,
                          ClassId? classOnly = null, AbilityId of = AbilityId.None,
-                         bool basicAttack = false, string text = null,
+                         bool basicAttack = false, string description = null,
                          string price = null, TreeArea area = TreeArea.Hub)
         {
             Id = id;
@@ -22,15 +22,15 @@ namespace Conflux.Sim
             Neighbours = neighbours ?? Array.Empty<int>();
             Ability = ability;
             Modifiers = modifiers ?? Array.Empty<Modifier>();
-            Rule = rule;
+            Rule = ruleKind;
             StartClass = startClass;
-            Layout = layout;
+            Layout = position;
             ExclusiveWith = exclusiveWith ?? Array.Empty<int>();
             ClassOnly = classOnly;
             Of = of;
             BasicAttack = basicAttack;
             // What the node gives, as a plain line.
-            Text = text ?? string.Empty;
+            Text = description ?? string.Empty;
             // The node's price word.
             Price = price ?? string.Empty;
             Area = area;
@@ -169,7 +169,7 @@ namespace Conflux.Sim
         /// </summary>
         public SkillNode KeystoneOf(TreeArea area)
         {
-            if (area == TreeArea.None) return null;
+            if (area == TreeArea.Hub) return null;
             foreach (var node in _nodes)
                 if (node.Kind == NodeKind.Keystone && node.Area == area) return node;
             return null;

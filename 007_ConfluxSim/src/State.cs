@@ -233,6 +233,39 @@ public sealed class EffectState : IReactor
         return true;
     }
 
+    /// <summary>
+    /// Whether the effect's own footprint touches <paramref name="shape"/>: a scattered beam by its
+    /// outline, an icebreak by this tick's bowed front, anything else by <see cref="Shape"/>.
+    /// </summary>
+    internal bool OverlapsShape(in Capsule shape, out Vec2 contact)
+    {
+        if (Body == Body.Beam && BeamSpread > SimScalar.Zero && Length > SimScalar.Zero)
+        {
+            Span<Vec2> outline = stackalloc Vec2[ScatteringOutlinePoints];
+            ScatteringOutline(outline);
+            return OverlapsScatteringOutline(in shape, outline, out contact);
+        }
+        if (UltimateRules.IsIcebreak(this))
+        {
+            // The front is one tick's share of Length thick. Its points are drawn in by that
+            // half-thickness, so the capsules joining them end at Radius to either side.
+            const int pieces = 4;
+            SimScalar half = Length / 24;
+            Vec2 previous = IcebreakPoint(-SimScalar.One, half);
+            for (var i = 1; i <= pieces; i++)
+            {
+                Vec2 next = IcebreakPoint(-SimScalar.One + (SimScalar)(2 * i) / pieces, half);
+                var piece = new Capsule(previous, next, half);
+                if (Geometry.Overlaps(in piece, in shape, out contact)) return true;
+                previous = next;
+            }
+            contact = Vec2.Zero;
+            return false;
+        }
+        Capsule own = Shape;
+        return Geometry.Overlaps(in own, in shape, out contact);
+    }
+
     public Capsule Shape => Body switch
     {
         Body.Projectile => new Capsule(PreviousPosition, Position, Radius),

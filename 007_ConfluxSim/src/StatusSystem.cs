@@ -55,7 +55,7 @@ namespace Conflux.Sim
                 case ReactedState.Plasma:
                 {
                     SimScalar gain = Tuning.VolatileStoreFraction * hitDamage *
-                                     Builds.SheetFor(world, ownerId).Value(StatId.StatusPower, SimScalar.One, StatContext.ForStatus(StatusKind.Volatile));
+                                     Builds.SheetFor(world, ownerId).Value(StatId.StatusEffect, SimScalar.One, StatContext.ForStatus(StatusKind.Volatile));
                     Volatile(world, enemy, gain,
                         StatusSeconds(world, ownerId, StatusKind.Volatile, Tuning.StatusDuration),
                         ownerId, enemy.IsVolatile(world.Tick), element);
@@ -64,7 +64,7 @@ namespace Conflux.Sim
                 case ReactedState.Conflux:
                 {
                     SimScalar gain = Tuning.VolatileStoreFraction * hitDamage *
-                                     Builds.SheetFor(world, ownerId).Value(StatId.StatusPower, SimScalar.One, StatContext.ForStatus(StatusKind.Volatile));
+                                     Builds.SheetFor(world, ownerId).Value(StatId.StatusEffect, SimScalar.One, StatContext.ForStatus(StatusKind.Volatile));
                     Volatile(world, enemy, gain,
                         StatusSeconds(world, ownerId, StatusKind.Volatile, Tuning.StatusDuration),
                         ownerId, enemy.IsVolatile(world.Tick), element);
@@ -91,7 +91,7 @@ namespace Conflux.Sim
             SimScalar seconds = StatusSeconds(world, ownerId, StatusKind.Burn, Tuning.StatusDuration);
             // Total burn for the full duration is banked at once, then paid out in equal parts
             // across the burn ticks.
-            SimScalar gain = hitDamage * Tuning.BurnPerSecond * sheet.Value(StatId.StatusPower, SimScalar.One, StatContext.ForStatus(StatusKind.Burn)) * seconds;
+            SimScalar gain = hitDamage * Tuning.BurnPerSecond * sheet.Value(StatId.StatusEffect, SimScalar.One, StatContext.ForStatus(StatusKind.Burn)) * seconds;
             AddToPool(world, enemy, slot, gain, source);
         }
         static void AddToPool(SimWorld world, EnemyState enemy, int slot, SimScalar amount, AbilityId source)
@@ -124,7 +124,7 @@ namespace Conflux.Sim
             StatSheet sheet = Builds.SheetFor(world, ownerId);
             bool absoluteZero = sheet.Has(RuleId.AbsoluteZero);
             bool wasChilled = enemy.IsChilled(world.Tick);
-            SimScalar slow = Tuning.ChillSlow * sheet.Value(StatId.StatusPower, SimScalar.One, StatContext.ForStatus(StatusKind.Chill));
+            SimScalar slow = Tuning.ChillSlow * sheet.Value(StatId.StatusEffect, SimScalar.One, StatContext.ForStatus(StatusKind.Chill));
             SimScalar seconds = StatusSeconds(world, ownerId, StatusKind.Chill, Tuning.StatusDuration);
             if (!wasChilled)
             {
@@ -149,7 +149,7 @@ namespace Conflux.Sim
             if (enemy.Ward > 0) return;
             if (BossRules.Ignores(world, enemy, StatusKind.Shocked)) return;
             StatSheet sheet = Builds.SheetFor(world, ownerId);
-            SimScalar shockBase = Tuning.ShockFraction * sheet.Value(StatId.StatusPower, SimScalar.One, StatContext.ForStatus(StatusKind.Shocked));
+            SimScalar shockBase = Tuning.ShockFraction * sheet.Value(StatId.StatusEffect, SimScalar.One, StatContext.ForStatus(StatusKind.Shocked));
             bool conduction = sheet.Has(RuleId.Conduction);
             SimScalar range = sheet.Has(RuleId.Overload) ? Tuning.OverloadShockRange : Tuning.ShockRange;
             bool wasShocked = enemy.IsShocked(world.Tick);
@@ -176,7 +176,7 @@ namespace Conflux.Sim
 
         internal static SimScalar StatusSeconds(SimWorld world, int ownerId,
             StatusKind status, SimScalar baseSeconds) =>
-            Builds.SheetFor(world, ownerId).Value(StatId.StatusDuration, baseSeconds, StatContext.ForStatus(status));
+            Builds.SheetFor(world, ownerId).Value(StatId.StatusSeconds, baseSeconds, StatContext.ForStatus(status));
 
         internal static void Volatile(SimWorld world, EnemyState enemy,
             SimScalar damage, SimScalar seconds, int ownerId, bool wasVolatile, Element element)
@@ -234,7 +234,7 @@ namespace Conflux.Sim
             StatSheet sheet = Builds.SheetFor(world, ownerId);
             // Higher status power shrinks vision range, down to BlindVisionFloor.
             SimScalar vision = SimMath.Max(Tuning.BlindVisionFloor,
-                Tuning.BlindVisionRange / sheet.Value(StatId.StatusPower, SimScalar.One, StatContext.ForStatus(StatusKind.Blind)));
+                Tuning.BlindVisionRange / sheet.Value(StatId.StatusEffect, SimScalar.One, StatContext.ForStatus(StatusKind.Blind)));
             MergeBlind(world.Tick, enemy, vision, ownerId, element);
             SimScalar seconds = StatusSeconds(world, ownerId, StatusKind.Blind, Tuning.StatusDuration);
             enemy.BlindEndTick = SimMath.Max(enemy.BlindEndTick, world.Tick + Tuning.Ticks(seconds));
@@ -256,7 +256,7 @@ namespace Conflux.Sim
             if (enemy.Ward > 0) return;
             if (BossRules.Ignores(world, enemy, StatusKind.Brittle)) return;
             StatSheet sheet = Builds.SheetFor(world, ownerId);
-            SimScalar effect = Tuning.BrittleEffect * sheet.Value(StatId.StatusPower, SimScalar.One, StatContext.ForStatus(StatusKind.Brittle));
+            SimScalar effect = Tuning.BrittleEffect * sheet.Value(StatId.StatusEffect, SimScalar.One, StatContext.ForStatus(StatusKind.Brittle));
             // Bosses get only a share of the brittle effect.
             if (enemy.IsBoss) effect *= Tuning.BossBrittleShare;
             if (!enemy.IsBrittle(world.Tick) || effect > enemy.BrittleEffect)
@@ -289,7 +289,7 @@ namespace Conflux.Sim
                     enemy.BurnTicksLeft[slot] = --quanta;
                     if (quanta == 0) enemy.BurnStored[slot] = 0;
                     HitSystem.DealDamage(world, enemy, tick, Element.Fire,
-                        ReactedState.None, slot + 1, damageGroup: DamageGroup.Status, ability: enemy.BurnSources[slot]);
+                        ReactedState.None, slot + 1, 0, DamageGroup.Status, source: enemy.BurnSources[slot]);
                     if (Builds.SheetFor(world, slot + 1).Has(RuleId.Wildfire)) Wildfire(world, enemy, tick, slot);
                     // Once the enemy dies, later slots stop paying so their pools can pass on by
                     // LingeringFlames.
@@ -302,13 +302,13 @@ namespace Conflux.Sim
         }
         private static void Wildfire(SimWorld world, EnemyState burning, SimScalar damage, int slot)
         {
-            List<EnemyState> neighbours = HitSystem.Within(world, burning.Position, Tuning.WildfireSplashRadius * Builds.SheetFor(world, slot + 1).Value(StatId.ModifierRadius, SimScalar.One, new(Element.Fire)));
+            List<EnemyState> neighbours = HitSystem.Within(world, burning.Position, Tuning.WildfireSplashRadius * Builds.SheetFor(world, slot + 1).Value(StatId.Area, SimScalar.One, new(Element.Fire)));
             for (int index = 0; index < neighbours.Count; index++)
             {
                 EnemyState other = neighbours[index];
                 if (ReferenceEquals(other, burning) || !other.Alive) continue;
                 HitSystem.DealDamage(world, other, damage * Tuning.WildfireShare,
-                    Element.Fire, ReactedState.None, slot + 1, damageGroup: DamageGroup.Status, ability: burning.BurnSources[slot]);
+                    Element.Fire, ReactedState.None, slot + 1, 0, DamageGroup.Status, source: burning.BurnSources[slot]);
             }
             // The neighbour list is pooled and must be returned after use.
             world.Query.Enemies.Return(neighbours);
@@ -326,7 +326,7 @@ namespace Conflux.Sim
                     if (stored <= 0 || !Builds.SheetFor(world, slot + 1).Has(RuleId.LingeringFlames)) continue;
                     body.BurnStored[slot] = SimScalar.Zero;
                     body.BurnTicksLeft[slot] = 0;
-                    EnemyState? target = Nearest(world, body, Tuning.LingeringFlamesRange * Builds.SheetFor(world, slot + 1).Value(StatId.ModifierRadius, SimScalar.One, new(Element.Fire)));
+                    EnemyState? target = Nearest(world, body, Tuning.LingeringFlamesRange * Builds.SheetFor(world, slot + 1).Value(StatId.Area, SimScalar.One, new(Element.Fire)));
                     // The rest of the pool moves whole to the nearest unwarded enemy, with no
                     // obstacle check.
                     if (target is not null) AddToPool(world, target, slot, stored, body.BurnSources[slot]);
@@ -348,7 +348,7 @@ namespace Conflux.Sim
         }
         private static void Spread(SimWorld world, EnemyState dead, int ownerId, Element element, StatusKind status)
         {
-            List<EnemyState> neighbours = HitSystem.Within(world, dead.Position, Tuning.VolatileExplosionRadius * Builds.SheetFor(world, ownerId).Value(StatId.ModifierRadius, SimScalar.One, new(element)));
+            List<EnemyState> neighbours = HitSystem.Within(world, dead.Position, Tuning.VolatileExplosionRadius * Builds.SheetFor(world, ownerId).Value(StatId.Area, SimScalar.One, new(element)));
             for (int index = 0; index < neighbours.Count; index++)
             {
                 EnemyState other = neighbours[index];
@@ -365,7 +365,7 @@ namespace Conflux.Sim
 
         internal static void Emit(SimWorld world, EnemyState enemy,
             StatusKind kind, int ownerId) =>
-            world.Emit(new SimEvent(SimEventType.TellStatus, enemy.Id, enemy.Position,
-                status: kind, count: ownerId));
+            world.Emit(new SimEvent(SimEventType.StatusApplied, enemy.Id, enemy.Position,
+                status: kind, owner: ownerId));
     }
 }

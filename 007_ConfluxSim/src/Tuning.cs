@@ -153,6 +153,7 @@ public static class Tuning
   public const int LichWebRetries = 8;
   public const int HoundSquallStrikes = 10;
   public const int GravePillarCells = 3;
+  public const int GravePillarCount = 6;
   public const int CalloutOrderTicks = 120;
   /// <summary>
   /// The leave threshold sits above the enter threshold, so a value hovering near one line does not
@@ -166,9 +167,9 @@ public static class Tuning
   /// <summary>
   /// Matches the three entries in each ...ByTier list in the upgrade-card section.
   /// </summary>
-  public const int FacetTiers = 3;
+  public const int FacetMaxTier = 3;
   public const int FacetsPerAbility = 2;
-  public const int DraftedActives = 3;
+  public const int MaxAbilities = 3;
   /// <summary>
   /// Converts seconds to whole ticks, rounding halves away from zero. For example, 0.5 s becomes 15
   /// ticks and 1/60 s (0.5 tick) becomes 1 tick. The cast to int wraps for spans beyond int range.

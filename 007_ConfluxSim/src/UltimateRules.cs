@@ -178,7 +178,7 @@ namespace Conflux.Sim
             // The -1 and None values leave the slot, reaction and status tags empty, so only
             // element- and ability-tagged modifiers apply.
             var context = new StatContext(tempest.Element, AbilityId.Tempest, -1, ReactedState.None, StatusKind.None);
-            return sheet.Value(StatId.Range, Tuning.TempestRange, in context);
+            return sheet.Value(StatId.Area, Tuning.TempestRange, in context);
         }
 
         /// <summary>Whether Whiteout's field is holding this enemy right now. One rule,

@@ -93,7 +93,7 @@ internal static class UltimateSystem
             }
             else
             {
-                EffectState cast = CastingSystem.Build(world, player, AbilityCatalog.Get(id));
+                EffectState cast = CastingSystem.Build(world, player, AbilityCatalog.Get(id), -1);
                 // The effect holds the Ultimate charge while it lives; IsGlacialDraw relies on
                 // this flag.
                 cast.HoldsUltimateCooldown = true;
@@ -233,14 +233,14 @@ internal static class UltimateSystem
             player.TempestStreak = SimMath.Min(4, player.TempestStreak + 1);
             damage *= SimScalar.One + (player.TempestStreak - 1)
                 * UltimateRules.LightningRodBonus(UltimateRules.FacetTier(world.Run, slot));
-            world.Emit(new SimEvent(SimEventType.LightningRodHit, player.Id, pick.Position,
-                player.TempestStreak, default, Element.Air, ReactedState.None,
-                AbilityId.None, StatusKind.None, Element.Air, false, targetId: player.Id));
+            world.Emit(new SimEvent(SimEventType.LightningRodStrike, player.Id, pick.Position,
+                player.TempestStreak, default, Element.Storm, ReactedState.None,
+                AbilityId.None, StatusKind.None, Element.Storm, false, owner: player.Id));
         }
         else if (facet == 2)
             world.Emit(new SimEvent(SimEventType.StormlineStrike, player.Id, player.Position,
                 0, default, Element.None, ReactedState.None, AbilityId.None, StatusKind.None,
-                Element.None, false, targetId: player.Id, aimed: pick.Position));
+                Element.None, false, owner: player.Id, segmentEnd: pick.Position));
         // FireTick equals EndTick, so the burst fires and ends within this Tick.
         world.AddEffect(new EffectState
         {
@@ -376,7 +376,7 @@ internal static class UltimateSystem
             world.Query.Enemies.Return(inReach);
             world.Emit(new SimEvent(SimEventType.HeatShockPulse, aura.OwnerId, at,
                 0, radius, Element.None, ReactedState.None, AbilityId.None,
-                StatusKind.None, Element.None, false, targetId: aura.OwnerId));
+                StatusKind.None, Element.None, false, owner: aura.OwnerId));
             return;
         }
 
@@ -403,9 +403,9 @@ internal static class UltimateSystem
             EndTick = world.Tick + 12,
         };
         world.AddEffect(impact);
-        world.Emit(new SimEvent(SimEventType.MeteorOmen, aura.OwnerId, at,
+        world.Emit(new SimEvent(SimEventType.FirestormMeteor, aura.OwnerId, at,
             0, default, Element.None, ReactedState.None, AbilityId.None,
-            StatusKind.None, Element.None, false, targetId: aura.OwnerId));
+            StatusKind.None, Element.None, false, owner: aura.OwnerId));
     }
 
     /// <summary>Whether this Effect is the live Glacial Draw aura: a held
@@ -445,10 +445,10 @@ internal static class UltimateSystem
             DamageIncreased = slot.Sheet.Increased(StatId.Damage, in scalar),
             HitsOnce = true,
         });
-        world.Emit(new SimEvent(SimEventType.IcebreakLaunch, player.Id, player.Position,
+        world.Emit(new SimEvent(SimEventType.IcebreakWave, player.Id, player.Position,
             default, default, Element.None, ReactedState.None, AbilityId.None,
             StatusKind.None, Element.None, false,
-            targetId: player.Id, aimed: player.Position + direction * 10));
+            owner: player.Id, segmentEnd: player.Position + direction * 10));
     }
 
     internal static void AdvanceIcebreak(SimWorld world, EffectState wave)

@@ -107,25 +107,21 @@ internal static class WardenAttacks
             // Drawn last, after the dome's own points (WARDEN_AI.md §6, the order contract).
             s.NovaWindAngle = world.Random.NextFloat() * SimScalar.FromRaw(360L << 32);
         }
-        var telegraphEvent = new SimEvent
-        {
-            Type = SimEventType.TelegraphStarted,
-            SourceEnemyId = body.Id,
-            Position = body.Position,
-            TargetId = s.TargetId,
-            Value = (SimScalar)windup * Tuning.TickSeconds,
-        };
+        var telegraphEvent = new SimEvent(
+            SimEventType.TelegraphStarted,
+            body.Id,
+            body.Position,
+            s.TargetId,
+            (SimScalar)windup * Tuning.TickSeconds);
         world.Emit(in telegraphEvent);
         if (attack == WardenAttack.ConfluxNova)
         {
-            var windEvent = new SimEvent
-            {
-                Type = SimEventType.WardenWind,
-                SourceEnemyId = body.Id,
-                Position = body.Position,
-                TargetId = 1,
-                Value = s.NovaWindAngle,
-            };
+            var windEvent = new SimEvent(
+                SimEventType.WardenWind,
+                body.Id,
+                body.Position,
+                1,
+                s.NovaWindAngle);
             world.Emit(in windEvent);
         }
     }
@@ -149,14 +145,12 @@ internal static class WardenAttacks
     /// frame and the client's <c>charging</c> flag would stay lit (§4.19).</summary>
     internal static void EmitNovaWindEnded(SimWorld world, WardenState s, EnemyState? body)
     {
-        var windEvent = new SimEvent
-        {
-            Type = SimEventType.WardenWind,
-            SourceEnemyId = s.EnemyId,
-            Position = body?.Position ?? s.Rift,
-            TargetId = 0,
-            Value = SimScalar.FromRaw(0L),
-        };
+        var windEvent = new SimEvent(
+            SimEventType.WardenWind,
+            s.EnemyId,
+            body?.Position ?? s.Rift,
+            0,
+            SimScalar.FromRaw(0L));
         world.Emit(in windEvent);
     }
 
@@ -398,7 +392,7 @@ internal static class WardenAttacks
         if (index < 0) return;
         // The floor-scaled total is split across the NovaCount damage ticks.
         var damage = UltimateWindow.Share(Tuning.ForgeNovaUltimateTotalDamage * RunState.BossFloorMultiplier(s.Floor), NovaCount);
-        var windowEvent = new SimEvent { Type = SimEventType.BossWindowTick, SourceEnemyId = body.Id, Position = body.Position, TargetId = index, Value = damage };
+        var windowEvent = new SimEvent(SimEventType.BossWindowTick, body.Id, body.Position, index, damage);
         world.Emit(in windowEvent);
         foreach (var p in world.Players)
             // Whoever stands outside the dome's circle takes the tick.

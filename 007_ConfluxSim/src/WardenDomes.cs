@@ -27,11 +27,9 @@ internal static class WardenDomes
             // Count would round once Count no longer divides 360.
             state.HoldDomes.Add(OnCircle(state, start + 360 * i / (SimScalar)Count));
         }
-        world.Emit(new SimEvent
-        {
-            Type = SimEventType.WardenHoldMoment, Enemy = state.EnemyId,
-            At = state.Rift, Value = state.HoldDomes.Count,
-        });
+        world.Emit(new SimEvent(
+            SimEventType.WardenHoldMoment, state.EnemyId,
+            state.Rift, amount: state.HoldDomes.Count));
     }
 
     private static Vec2 OnCircle(WardenState state, SimScalar degrees)
@@ -77,22 +75,18 @@ internal static class WardenDomes
         {
             if ((change & (1 << dome)) != 0)
             {
-                world.Emit(new SimEvent
-                {
-                    Type = SimEventType.WardenHoldMoment, Enemy = state.EnemyId,
-                    At = state.HoldDomes[dome], Count = (held & (1 << dome)) != 0 ? 1 : 2,
-                    Value = dome,
-                });
+                world.Emit(new SimEvent(
+                    SimEventType.WardenHoldMoment, state.EnemyId,
+                    state.HoldDomes[dome], (held & (1 << dome)) != 0 ? 1 : 2,
+                    dome));
             }
         }
         bool nowOpen = Open(state);
         if (nowOpen != open)
         {
-            world.Emit(new SimEvent
-            {
-                Type = SimEventType.WardenHoldMoment, Enemy = state.EnemyId, At = state.Rift,
-                Count = nowOpen ? 3 : 4,
-            });
+            world.Emit(new SimEvent(
+                SimEventType.WardenHoldMoment, state.EnemyId, state.Rift,
+                nowOpen ? 3 : 4));
         }
     }
 
@@ -123,11 +117,9 @@ internal static class WardenDomes
         state.CollapseOrigins.AddRange(state.HoldDomes);
         for (int ring = 0; ring < state.CollapseOrigins.Count; ring++)
         {
-            world.Emit(new SimEvent
-            {
-                Type = SimEventType.WardenHoldMoment, Enemy = body.Id,
-                At = state.CollapseOrigins[ring], Count = 6, Value = ring,
-            });
+            world.Emit(new SimEvent(
+                SimEventType.WardenHoldMoment, body.Id,
+                state.CollapseOrigins[ring], 6, ring));
         }
     }
 
@@ -137,10 +129,8 @@ internal static class WardenDomes
         state.CollapseHit.Clear();
         state.CollapseOrigins.Clear();
         state.DomesHeld = 0;
-        world.Emit(new SimEvent
-        {
-            Type = SimEventType.WardenHoldMoment, Enemy = state.EnemyId, At = state.Rift, Count = 7,
-        });
+        world.Emit(new SimEvent(
+            SimEventType.WardenHoldMoment, state.EnemyId, state.Rift, 7));
     }
 
     /// <summary>

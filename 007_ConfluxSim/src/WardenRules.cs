@@ -38,16 +38,16 @@ public static class WardenRules
     /// <summary>How many wheels this meeting holds — the intensity table's width.</summary>
     public static int PhaseCount(int encounter) => Tuning.PhaseIntensityByMeeting[0].Length;
 
-    /// <summary>The wheel a phase names — Solo 0, Attuned 1, Fractured 2 — which is its intensity's column.</summary>
+    /// <summary>The wheel a phase names — Attuned 0, Fractured 1, Confluence 2 — which is its intensity's column.</summary>
     public static int PhaseIndex(WardenPhase phase)
     {
-        // Intro is left out because subtracting one from it would give -1 and read outside the
+        // Rising is left out because subtracting one from it would give -1 and read outside the
         // intensity table.
-        if (phase == WardenPhase.Intro)
+        if (phase == WardenPhase.Rising)
         {
             throw new ArgumentOutOfRangeException(nameof(phase), phase, "the intro has no phase index");
         }
-        // Relies on Solo, Attuned and Fractured following Intro one after another in the enum.
+        // Relies on Attuned, Fractured and Confluence following Rising one after another in the enum.
         return (int)phase - 1;
     }
 
@@ -202,7 +202,7 @@ public static class WardenRules
         {
             return SimScalar.Zero;
         }
-        if (state.Phase == WardenPhase.Intro)
+        if (state.Phase == WardenPhase.Rising)
         {
             return SimScalar.Zero;
         }
@@ -284,7 +284,7 @@ public static class WardenRules
     {
         var result = new List<Element>();
         // During the intro only the current element attacks.
-        if (s.Phase == WardenPhase.Intro)
+        if (s.Phase == WardenPhase.Rising)
         {
             result.Add(s.Current);
             return result;

@@ -71,16 +71,16 @@ namespace Conflux.Sim
         public WardenAttack Attack => AiAttacks.ToWarden(Ai.State.Attack);   // the live attack reads off the state's own attack word
         public bool WindingUp => Ai.State.Stage == AiStage.WindUp;
         /// <summary>
-        /// Only the HoldHeat attack in its Buildup stage counts as a hold.
+        /// Only the RiftHold attack in its Stand stage counts as a hold.
         /// </summary>
-        public bool InHold => Ai.State == new StateId(AiAttack.HoldHeat, AiStage.Buildup);
+        public bool InHold => Ai.State == new StateId(AiAttack.RiftHold, AiStage.Stand);
         /// <summary>
         /// Sunk always counts as in the rift. Closing counts only outside the opening phases, and
-        /// Opening counts only outside CrossingOut.
+        /// Opening counts only outside Rising.
         /// </summary>
         public bool InRift => Ai.State.Stage == AiStage.Sunk
             || (Ai.State.Stage == AiStage.RiftClosing && !InOpening())
-            || (Ai.State.Stage == AiStage.RiftOpening && Phase != WardenPhase.CrossingOut);
+            || (Ai.State.Stage == AiStage.RiftOpening && Phase != WardenPhase.Rising);
         // The element it moves to next.
         public Element Next => (Element)(((int)Current + 1) % 3);
         // The sink-rise swap: rising while the opening stage lasts.
@@ -99,19 +99,19 @@ namespace Conflux.Sim
             return !machine.Row(Ai.State).Targeted; // the machine's row decides
         }
         /// <summary>
-        /// InRift and Untouchable both branch on this, so CrossingOut and Downed form the opening
+        /// InRift and Untouchable both branch on this, so Rising and Attuned form the opening
         /// window.
         /// </summary>
-        public bool InOpening() => Phase == WardenPhase.CrossingOut || Phase == WardenPhase.Downed;
+        public bool InOpening() => Phase == WardenPhase.Rising || Phase == WardenPhase.Attuned;
 
         // Staggered while the stagger stage lasts.
         public bool Staggered(int tick) => Ai.State.Stage == AiStage.Staggered && tick < Ai.StateEndTick;
         /// <summary>
-        /// Holding requires a phase no later than Downed, the machine's row to say so, and, during
+        /// Holding requires a phase no later than Attuned, the machine's row to say so, and, during
         /// Intro, an end tick not yet reached or none set.
         /// </summary>
         public bool HoldsPlayers(int tick)
-            => Phase <= WardenPhase.Downed
+            => Phase <= WardenPhase.Attuned
             && AiMachines.For(EnemyKind.Warden) is { } machine
             && machine.Has(Ai.State) && machine.Row(Ai.State).HoldsPlayers
             && (Ai.State.Stage != AiStage.Intro || Ai.StateEndTick == 0 || tick < Ai.StateEndTick);

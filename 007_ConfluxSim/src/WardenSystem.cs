@@ -120,7 +120,7 @@ namespace Conflux.Sim
                 // Domes placed before the step mean the hold begins. Without any, the boss simply
                 // lands idle.
                 WardenAi.Enter(world, state, state.HoldDomes.Count > 0
-                    ? new StateId(AiAttack.RiftHold, AiStage.Holding) : StateId.Idle);
+                    ? new StateId(AiAttack.RiftHold, AiStage.Stand) : StateId.Idle);
                 body.Position = state.Rift;
                 FaceSouth(state, now + Tuning.Ticks(Tuning.WardenRecoverySeconds));
                 PushOut(world, body);
@@ -417,7 +417,7 @@ namespace Conflux.Sim
             state.HoldDone = false;
             state.NextAttackTick = now + Gap(world, state, body);
             world.Emit(new SimEvent(SimEventType.WardenAttuned, body.Id, body.Position,
-                value: (SimScalar)WardenRules.AttacksPerElement(state.Encounter), element: state.Current, otherElement: state.Next));
+                amount: (SimScalar)WardenRules.AttacksPerElement(state.Encounter), element: state.Current, otherElement: state.Next));
         }
 
         internal static void Fill(SimWorld world, EnemyState body, SimScalar amount, DamageGroup group)
@@ -441,7 +441,7 @@ namespace Conflux.Sim
             state.TeleportDue = false;
             WardenAi.Interrupt(world, state, body, AiTrigger.Stagger);
             BossChain.Cancel(ref state.Chain);  // the chain does not survive a stagger
-            world.Emit(new SimEvent(SimEventType.WardenStaggered, body.Id, body.Position, value: Tuning.StaggerSeconds));
+            world.Emit(new SimEvent(SimEventType.WardenStaggered, body.Id, body.Position, amount: Tuning.StaggerSeconds));
         }
 
         /// <summary>The trail is filled in behind a shard as it flies.</summary>
@@ -495,7 +495,7 @@ namespace Conflux.Sim
             ClearStatuses(body);
             body.SetSunk(true);
             RoomHazards.EndWarden(world);
-            world.Emit(new SimEvent(SimEventType.WardenStepped, body.Id, body.Position, value: Tuning.BossSinkSeconds));
+            world.Emit(new SimEvent(SimEventType.WardenStepped, body.Id, body.Position, amount: Tuning.BossSinkSeconds));
             world.Emit(new SimEvent(SimEventType.WardenPhaseChanged, body.Id, body.Position, (int)state.Phase, Tuning.BossSinkSeconds));
         }
 
@@ -555,7 +555,7 @@ namespace Conflux.Sim
 
         static void Reappear(SimWorld world, WardenState state, EnemyState body)
         {
-            WardenAi.Enter(world, state, new StateId(AiStage.Reappearing));
+            WardenAi.Enter(world, state, new StateId(AiStage.Emerging));
             state.SinkEndTick = 0;
             state.RiseTick = 0;
             body.SetSunk(false);
@@ -567,7 +567,7 @@ namespace Conflux.Sim
             state.HoldDone = false;
             state.NextAttackTick = SimMath.Max(state.NextAttackTick, state.Ai.StateEndTick + Gap(world, state, body));
             FaceSouth(state, state.Ai.StateEndTick);
-            world.Emit(new SimEvent(SimEventType.WardenAttuned, body.Id, body.Position, value: (SimScalar)WardenRules.AttacksPerElement(state.Encounter),
+            world.Emit(new SimEvent(SimEventType.WardenAttuned, body.Id, body.Position, amount: (SimScalar)WardenRules.AttacksPerElement(state.Encounter),
                 element: state.Current, otherElement: state.Next));
         }
 
@@ -581,7 +581,7 @@ namespace Conflux.Sim
             PushOut(world, body);
             state.EnemyId = body.Id;
             state.Phase = WardenPhase.Attuned;
-            WardenAi.Enter(world, state, new StateId(AiStage.Reappearing));
+            WardenAi.Enter(world, state, new StateId(AiStage.Emerging));
             state.AttacksStarted = 0;
             // A strike is not drawn out of an opening that is still running, so
             // the first one waits on it.
@@ -592,7 +592,7 @@ namespace Conflux.Sim
             FaceSouth(state, opening);
             // His first move is to step out of the rift and down onto the players.
             state.TeleportDue = true;
-            world.Emit(new SimEvent(SimEventType.WardenAttuned, body.Id, body.Position, value: (SimScalar)WardenRules.AttacksPerElement(state.Encounter),
+            world.Emit(new SimEvent(SimEventType.WardenAttuned, body.Id, body.Position, amount: (SimScalar)WardenRules.AttacksPerElement(state.Encounter),
                 element: state.Current, otherElement: state.Next));
         }
 
@@ -614,7 +614,7 @@ namespace Conflux.Sim
         internal static void StepTo(SimWorld world, WardenState state, EnemyState body)
         {
             WardenAi.Enter(world, state, new StateId(AiStage.RiftStep));
-            world.Emit(new SimEvent(SimEventType.WardenStepped, body.Id, body.Position, value: Tuning.BossRiftStepSeconds));
+            world.Emit(new SimEvent(SimEventType.WardenStepped, body.Id, body.Position, amount: Tuning.BossRiftStepSeconds));
         }
 
         static void Die(SimWorld world, WardenState state, EnemyState body)

@@ -18,7 +18,7 @@ internal static class WardenTeleport
         // event below can carry it.
         s.TeleportTo = PickLanding(world, s, body);
         var seconds = WardenRules.TeleportSeconds(s.Floor);
-        WardenAi.Enter(world, s, new StateId(AiStage.Stepping), Tuning.Ticks(seconds));
+        WardenAi.Enter(world, s, new StateId(AiStage.Teleport), Tuning.Ticks(seconds));
         // Sinking follows Enter so the body is hidden for the whole Stepping window the enter just
         // timed.
         body.SetSunk(true);
