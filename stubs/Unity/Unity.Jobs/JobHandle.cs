@@ -1,0 +1,10 @@
+// Stands in for the Unity engine: job handles; jobs here run at once, so a handle is always complete.
+namespace Unity.Jobs
+{
+    public struct JobHandle
+    {
+        public bool IsCompleted => true;
+        public void Complete() { }
+        public static JobHandle CombineDependencies(JobHandle job0, JobHandle job1) => default;
+    }
+}

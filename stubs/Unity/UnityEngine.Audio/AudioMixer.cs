@@ -1,0 +1,42 @@
+// Stands in for the Unity engine: audio mixers as stores of groups and exposed values; nothing is heard.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine.Audio
+{
+    public class AudioMixerGroup : Object
+    {
+        internal string Path;
+        public AudioMixer audioMixer { get; internal set; }
+    }
+
+    public class AudioMixer : Object
+    {
+        readonly List<AudioMixerGroup> _groups = new();
+        readonly Dictionary<string, float> _values = new();
+
+        /// A mixer with groups at the given paths ("Master", "Master/Sfx", ...).
+        public AudioMixer(params string[] groupPaths)
+        {
+            foreach (var path in groupPaths)
+                _groups.Add(new AudioMixerGroup { Path = path, name = path.Split('/').Last(), audioMixer = this });
+        }
+
+        public AudioMixerGroup outputAudioMixerGroup { get; set; }
+
+        /// Groups whose path contains subPath, as the engine matches them.
+        public AudioMixerGroup[] FindMatchingGroups(string subPath) =>
+            _groups.Where(g => string.IsNullOrEmpty(subPath) || g.Path.Contains(subPath, StringComparison.Ordinal)).ToArray();
+
+        public bool SetFloat(string name, float value)
+        {
+            _values[name] = value;
+            return true;
+        }
+
+        public bool GetFloat(string name, out float value) => _values.TryGetValue(name, out value);
+
+        public bool ClearFloat(string name) => _values.Remove(name);
+    }
+}

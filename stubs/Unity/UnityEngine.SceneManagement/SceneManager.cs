@@ -1,0 +1,208 @@
+// Stands in for the Unity engine: scenes that the start program registers by name, loaded as the engine does.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine.SceneManagement
+{
+    public enum LoadSceneMode { Single, Additive }
+
+    public struct Scene : IEquatable<Scene>
+    {
+        readonly int _handle;
+
+        internal Scene(int handle) { _handle = handle; }
+
+        public int handle => _handle;
+        public string name => SceneManager.Data(_handle)?.Name;
+        public int buildIndex => SceneManager.Data(_handle)?.BuildIndex ?? -1;
+        public bool isLoaded => SceneManager.Data(_handle)?.Loaded ?? false;
+        public string path => SceneManager.Data(_handle) is { BuildIndex: >= 0 } d ? "Assets/Scenes/" + d.Name + ".unity" : "";
+        public int rootCount => GetRootGameObjects().Length;
+
+        public bool IsValid() => SceneManager.Data(_handle) != null;
+
+        public GameObject[] GetRootGameObjects()
+        {
+            var list = new List<GameObject>();
+            GetRootGameObjects(list);
+            return list.ToArray();
+        }
+
+        public void GetRootGameObjects(List<GameObject> rootGameObjects)
+        {
+            rootGameObjects.Clear();
+            foreach (var go in Registry.GameObjects())
+                if (go.transform.parent == null && go._sceneHandle == _handle) rootGameObjects.Add(go);
+        }
+
+        public static bool operator ==(Scene a, Scene b) => a._handle == b._handle;
+        public static bool operator !=(Scene a, Scene b) => a._handle != b._handle;
+        public bool Equals(Scene other) => _handle == other._handle;
+        public override bool Equals(object obj) => obj is Scene s && Equals(s);
+        public override int GetHashCode() => _handle;
+    }
+
+    public static class SceneManager
+    {
+        internal sealed class SceneData
+        {
+            public string Name;
+            public int BuildIndex;
+            public int Handle;
+            public bool Loaded;
+        }
+
+        static readonly List<(string Name, Action Build)> _registered = new();
+        static readonly Dictionary<int, SceneData> _scenes = new();
+        static readonly List<(int BuildIndex, LoadSceneMode Mode, AsyncOperation Operation)> _pending = new();
+        static SceneData _active;
+        static SceneData _building;
+        static SceneData _dontDestroy;
+        static int _nextHandle;
+
+        public static event Action<Scene, LoadSceneMode> sceneLoaded;
+        public static event Action<Scene> sceneUnloaded;
+        public static event Action<Scene, Scene> activeSceneChanged;
+
+        /// The scene new game objects go to: the one being built, else the active one.
+        internal static int ActiveHandle => (_building ?? _active)?.Handle ?? 0;
+
+        internal static SceneData Data(int handle) => _scenes.TryGetValue(handle, out var d) ? d : null;
+
+        public static int sceneCount => _scenes.Values.Count(s => s.Loaded && s != _dontDestroy);
+        public static int sceneCountInBuildSettings => _registered.Count;
+
+        public static Scene GetActiveScene() => new(_active?.Handle ?? 0);
+
+        public static bool SetActiveScene(Scene scene)
+        {
+            var data = Data(scene.handle);
+            if (data == null || !data.Loaded || data == _dontDestroy) return false;
+            var old = GetActiveScene();
+            _active = data;
+            activeSceneChanged?.Invoke(old, scene);
+            return true;
+        }
+
+        public static Scene GetSceneByName(string name) =>
+            new(_scenes.Values.FirstOrDefault(s => s.Loaded && s.Name == name)?.Handle ?? 0);
+
+        public static Scene GetSceneByBuildIndex(int buildIndex) =>
+            new(_scenes.Values.FirstOrDefault(s => s.Loaded && s.BuildIndex == buildIndex)?.Handle ?? 0);
+
+        public static Scene GetSceneAt(int index) =>
+            new(_scenes.Values.Where(s => s.Loaded && s != _dontDestroy).ElementAt(index).Handle);
+
+        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
+        public static void LoadScene(int sceneBuildIndex) => LoadScene(sceneBuildIndex, LoadSceneMode.Single);
+        public static void LoadScene(string sceneName, LoadSceneMode mode) => Queue(IndexOf(sceneName), mode);
+        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) => Queue(Check(sceneBuildIndex), mode);
+
+        public static AsyncOperation LoadSceneAsync(string sceneName) => Queue(IndexOf(sceneName), LoadSceneMode.Single);
+        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => Queue(Check(sceneBuildIndex), LoadSceneMode.Single);
+        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => Queue(IndexOf(sceneName), mode);
+
+        static int IndexOf(string sceneName)
+        {
+            var index = _registered.FindIndex(r => r.Name == sceneName);
+            if (index < 0)
+                Debug.LogError($"Scene '{sceneName}' couldn't be loaded because it has not been added to the build settings or the AssetBundle has not been loaded.");
+            return index;
+        }
+
+        static int Check(int buildIndex)
+        {
+            if (buildIndex >= 0 && buildIndex < _registered.Count) return buildIndex;
+            Debug.LogError($"Scene with build index {buildIndex} couldn't be loaded because it has not been added to the build settings.");
+            return -1;
+        }
+
+        /// A load completes at the end of the frame it was asked in, as in the engine.
+        static AsyncOperation Queue(int buildIndex, LoadSceneMode mode)
+        {
+            if (buildIndex < 0) return null;
+            var operation = new AsyncOperation();
+            _pending.Add((buildIndex, mode, operation));
+            return operation;
+        }
+
+        internal static void Register(string name, Action build) => _registered.Add((name, build));
+
+        /// Makes the first registered scene active before it is built, so objects made in
+        /// BeforeSceneLoad methods belong to it, as in the engine.
+        internal static void PrepareFirst()
+        {
+            if (_registered.Count == 0) throw new InvalidOperationException("No scene is registered with EngineHost.RegisterScene.");
+            _active = NewScene(0);
+        }
+
+        internal static void LoadFirst() => Build(_active, LoadSceneMode.Single, default);
+
+        internal static void ProcessPending()
+        {
+            while (_pending.Count > 0)
+            {
+                var (buildIndex, mode, operation) = _pending[0];
+                _pending.RemoveAt(0);
+                Load(buildIndex, mode);
+                operation.Finish();
+            }
+        }
+
+        static SceneData NewScene(int buildIndex)
+        {
+            var data = new SceneData { Name = _registered[buildIndex].Name, BuildIndex = buildIndex, Handle = ++_nextHandle };
+            _scenes[data.Handle] = data;
+            return data;
+        }
+
+        static void Load(int buildIndex, LoadSceneMode mode)
+        {
+            var previous = GetActiveScene();
+            if (mode == LoadSceneMode.Single)
+            {
+                foreach (var scene in _scenes.Values.Where(s => s.Loaded && s != _dontDestroy).ToArray())
+                {
+                    foreach (var root in new Scene(scene.Handle).GetRootGameObjects()) PlayerLoop.DestroyNow(root);
+                    scene.Loaded = false;
+                    _scenes.Remove(scene.Handle);
+                    sceneUnloaded?.Invoke(new Scene(scene.Handle));
+                }
+            }
+            var data = NewScene(buildIndex);
+            if (mode == LoadSceneMode.Single) _active = data;
+            Build(data, mode, previous);
+        }
+
+        static void Build(SceneData data, LoadSceneMode mode, Scene previous)
+        {
+            _building = data;
+            PlayerLoop.BeginDefer();
+            try { _registered[data.BuildIndex].Build?.Invoke(); }
+            catch (Exception e) { Debug.LogException(e); }
+            finally
+            {
+                _building = null;
+                data.Loaded = true;
+                PlayerLoop.EndDefer();
+            }
+            if (mode == LoadSceneMode.Single)
+            {
+                Time.LevelLoaded();
+                activeSceneChanged?.Invoke(previous, new Scene(data.Handle));
+            }
+            sceneLoaded?.Invoke(new Scene(data.Handle), mode);
+        }
+
+        internal static void MoveToDontDestroyOnLoad(GameObject root)
+        {
+            if (_dontDestroy == null)
+            {
+                _dontDestroy = new SceneData { Name = "DontDestroyOnLoad", BuildIndex = -1, Handle = ++_nextHandle, Loaded = true };
+                _scenes[_dontDestroy.Handle] = _dontDestroy;
+            }
+            root._sceneHandle = _dontDestroy.Handle;
+        }
+    }
+}

@@ -1,0 +1,138 @@
+// Stands in for the Unity engine: cameras with real projection arithmetic, lights and render textures; nothing is drawn.
+using System;
+
+namespace UnityEngine
+{
+    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum LightType { Spot, Directional, Point, Rectangle, Disc }
+    public enum LightShadows { None, Hard, Soft }
+    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, RFloat = 14 }
+    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+
+    public class Camera : Behaviour
+    {
+        float? _aspect;
+
+        public float fieldOfView { get; set; } = 60f;
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
+        public Rect rect { get; set; } = new(0f, 0f, 1f, 1f);
+        public Color backgroundColor { get; set; } = new(0.19f, 0.3f, 0.47f, 0f);
+        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+        public int cullingMask { get; set; } = -1;
+        public float depth { get; set; }
+        public RenderTexture targetTexture { get; set; }
+        public bool allowMSAA { get; set; } = true;
+
+        /// The first enabled camera tagged MainCamera.
+        public static Camera main
+        {
+            get
+            {
+                foreach (var o in Registry.Live(typeof(Camera), false))
+                    if (o is Camera c && c.enabled && c.gameObject.tag == "MainCamera") return c;
+                return null;
+            }
+        }
+
+        public Rect pixelRect
+        {
+            get
+            {
+                float w = targetTexture != null ? targetTexture.width : Screen.width;
+                float h = targetTexture != null ? targetTexture.height : Screen.height;
+                return new Rect(rect.x * w, rect.y * h, rect.width * w, rect.height * h);
+            }
+            set
+            {
+                float w = targetTexture != null ? targetTexture.width : Screen.width;
+                float h = targetTexture != null ? targetTexture.height : Screen.height;
+                rect = new Rect(value.x / w, value.y / h, value.width / w, value.height / h);
+            }
+        }
+
+        public float aspect
+        {
+            get
+            {
+                if (_aspect.HasValue) return _aspect.Value;
+                var r = pixelRect;
+                return r.height > 0f ? r.width / r.height : 1f;
+            }
+            set => _aspect = value;
+        }
+
+        float TanHalf => MathF.Tan(fieldOfView * Mathf.Deg2Rad * 0.5f);
+
+        public Vector3 WorldToViewportPoint(Vector3 position)
+        {
+            var local = Quaternion.Inverse(transform.rotation) * (position - transform.position);
+            var z = local.z == 0f ? 1e-6f : local.z;
+            return new Vector3(local.x / (z * TanHalf * aspect) * 0.5f + 0.5f, local.y / (z * TanHalf) * 0.5f + 0.5f, local.z);
+        }
+
+        public Vector3 WorldToScreenPoint(Vector3 position)
+        {
+            var v = WorldToViewportPoint(position);
+            var r = pixelRect;
+            return new Vector3(r.x + v.x * r.width, r.y + v.y * r.height, v.z);
+        }
+
+        public Vector3 ViewportToWorldPoint(Vector3 position)
+        {
+            var x = position.x * 2f - 1f;
+            var y = position.y * 2f - 1f;
+            var local = new Vector3(x * TanHalf * aspect * position.z, y * TanHalf * position.z, position.z);
+            return transform.position + transform.rotation * local;
+        }
+
+        public Vector3 ScreenToViewportPoint(Vector3 position)
+        {
+            var r = pixelRect;
+            return new Vector3((position.x - r.x) / r.width, (position.y - r.y) / r.height, position.z);
+        }
+
+        /// A ray from the near plane through the viewport point.
+        public Ray ViewportPointToRay(Vector3 position)
+        {
+            var near = ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane));
+            return new Ray(near, near - transform.position);
+        }
+
+        public Ray ScreenPointToRay(Vector3 position) => ViewportPointToRay(ScreenToViewportPoint(position));
+    }
+
+    public class Light : Behaviour
+    {
+        public LightType type { get; set; } = LightType.Point;
+        public Color color { get; set; } = Color.white;
+        public float intensity { get; set; } = 1f;
+        public float range { get; set; } = 10f;
+        public LightShadows shadows { get; set; }
+        public float shadowStrength { get; set; } = 1f;
+        public float shadowBias { get; set; } = 0.05f;
+        public float shadowNormalBias { get; set; } = 0.4f;
+    }
+
+    public class RenderTexture : Texture
+    {
+        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
+
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth, format, RenderTextureReadWrite.Default) { }
+
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
+        {
+            _width = width;
+            _height = height;
+            this.depth = depth;
+            this.format = format;
+        }
+
+        public int depth { get; set; }
+        public RenderTextureFormat format { get; set; }
+
+        public bool Create() => true;
+        public void Release() { }
+
+    }
+}

@@ -1,0 +1,75 @@
+// Stands in for the Unity engine: player preferences kept in a file in the data folder.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Text.Json;
+
+namespace UnityEngine
+{
+    public static class PlayerPrefs
+    {
+        static Dictionary<string, string> _values;
+        static bool _dirty;
+
+        static string FilePath => Path.Combine(Application.persistentDataPath, "PlayerPrefs.json");
+
+        static Dictionary<string, string> Values
+        {
+            get
+            {
+                if (_values != null) return _values;
+                _values = new Dictionary<string, string>();
+                try
+                {
+                    if (File.Exists(FilePath))
+                        _values = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(FilePath)) ?? new();
+                }
+                catch (Exception e) { Debug.LogWarning("PlayerPrefs could not be read: " + e.Message); }
+                return _values;
+            }
+        }
+
+        static void Set(string key, string value)
+        {
+            Values[key] = value;
+            _dirty = true;
+        }
+
+        public static void SetString(string key, string value) => Set(key, "s:" + value);
+        public static void SetInt(string key, int value) => Set(key, "i:" + value.ToString(CultureInfo.InvariantCulture));
+        public static void SetFloat(string key, float value) => Set(key, "f:" + value.ToString("R", CultureInfo.InvariantCulture));
+
+        public static string GetString(string key) => GetString(key, "");
+        public static string GetString(string key, string defaultValue) =>
+            Values.TryGetValue(key, out var v) && v.StartsWith("s:") ? v.Substring(2) : defaultValue;
+
+        public static int GetInt(string key) => GetInt(key, 0);
+        public static int GetInt(string key, int defaultValue) =>
+            Values.TryGetValue(key, out var v) && v.StartsWith("i:") ? int.Parse(v.Substring(2), CultureInfo.InvariantCulture) : defaultValue;
+
+        public static float GetFloat(string key) => GetFloat(key, 0f);
+        public static float GetFloat(string key, float defaultValue) =>
+            Values.TryGetValue(key, out var v) && v.StartsWith("f:") ? float.Parse(v.Substring(2), CultureInfo.InvariantCulture) : defaultValue;
+
+        public static bool HasKey(string key) => Values.ContainsKey(key);
+
+        public static void DeleteKey(string key)
+        {
+            if (Values.Remove(key)) _dirty = true;
+        }
+
+        public static void DeleteAll()
+        {
+            Values.Clear();
+            _dirty = true;
+        }
+
+        public static void Save()
+        {
+            if (!_dirty || _values == null) return;
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(_values, new JsonSerializerOptions { WriteIndented = true }));
+            _dirty = false;
+        }
+    }
+}

@@ -1,0 +1,58 @@
+// Stands in for the Unity engine: an axis-aligned 2D rectangle.
+using System;
+
+namespace UnityEngine
+{
+    [Serializable]
+    public struct Rect : IEquatable<Rect>
+    {
+        float _x, _y, _width, _height;
+
+        public Rect(float x, float y, float width, float height) { _x = x; _y = y; _width = width; _height = height; }
+        public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
+
+        public static Rect zero => new(0f, 0f, 0f, 0f);
+
+        public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new(xmin, ymin, xmax - xmin, ymax - ymin);
+
+        public float x { get => _x; set => _x = value; }
+        public float y { get => _y; set => _y = value; }
+        public float width { get => _width; set => _width = value; }
+        public float height { get => _height; set => _height = value; }
+
+        public Vector2 position { get => new(_x, _y); set { _x = value.x; _y = value.y; } }
+        public Vector2 size { get => new(_width, _height); set { _width = value.x; _height = value.y; } }
+        public Vector2 center
+        {
+            get => new(_x + _width / 2f, _y + _height / 2f);
+            set { _x = value.x - _width / 2f; _y = value.y - _height / 2f; }
+        }
+        public Vector2 min { get => new(xMin, yMin); set { xMin = value.x; yMin = value.y; } }
+        public Vector2 max { get => new(xMax, yMax); set { xMax = value.x; yMax = value.y; } }
+
+        public float xMin { get => MathF.Min(_x, _x + _width); set { var old = xMax; _x = value; _width = old - _x; } }
+        public float yMin { get => MathF.Min(_y, _y + _height); set { var old = yMax; _y = value; _height = old - _y; } }
+        public float xMax { get => MathF.Max(_x, _x + _width); set => _width = value - _x; }
+        public float yMax { get => MathF.Max(_y, _y + _height); set => _height = value - _y; }
+
+        public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
+        public bool Contains(Vector3 point) => Contains((Vector2)point);
+
+        public bool Overlaps(Rect other) => other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
+
+        public static bool operator ==(Rect a, Rect b) => a._x == b._x && a._y == b._y && a._width == b._width && a._height == b._height;
+        public static bool operator !=(Rect a, Rect b) => !(a == b);
+
+        public bool Equals(Rect other) => this == other;
+        public override bool Equals(object obj) => obj is Rect r && Equals(r);
+        public override int GetHashCode() => HashCode.Combine(_x, _y, _width, _height);
+        public override string ToString() => $"(x:{_x:F2}, y:{_y:F2}, width:{_width:F2}, height:{_height:F2})";
+    }
+
+    [Serializable]
+    public struct RectInt
+    {
+        public int x, y, width, height;
+        public RectInt(int x, int y, int width, int height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+    }
+}

@@ -1,0 +1,228 @@
+// Stands in for the Unity engine: renderers and mesh holders that keep what is set; nothing is drawn.
+using System;
+using System.Collections.Generic;
+using UnityEngine.Rendering;
+
+namespace UnityEngine
+{
+    public enum MotionVectorGenerationMode { Camera, Object, ForceNoMotion }
+    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
+
+    public class Renderer : Component
+    {
+        Material[] _materials = Array.Empty<Material>();
+        bool[] _instanced = Array.Empty<bool>();
+        PropertyStore _block;
+        Dictionary<int, PropertyStore> _materialBlocks = new();
+
+        public bool enabled { get; set; } = true;
+        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
+        public bool receiveShadows { get; set; } = true;
+        public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
+        public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
+        public MotionVectorGenerationMode motionVectorGenerationMode { get; set; } = MotionVectorGenerationMode.Object;
+        public int sortingOrder { get; set; }
+
+        public Material sharedMaterial
+        {
+            get => _materials.Length > 0 ? _materials[0] : null;
+            set
+            {
+                if (_materials.Length == 0) sharedMaterials = new[] { value };
+                else { _materials[0] = value; _instanced[0] = false; }
+            }
+        }
+
+        public Material[] sharedMaterials
+        {
+            get => (Material[])_materials.Clone();
+            set
+            {
+                _materials = (Material[])(value ?? Array.Empty<Material>()).Clone();
+                _instanced = new bool[_materials.Length];
+            }
+        }
+
+        /// This renderer's own copy of its first material, made on first use as the engine does.
+        public Material material
+        {
+            get
+            {
+                if (_materials.Length == 0) return null;
+                if (!_instanced[0] && _materials[0] != null)
+                {
+                    _materials[0] = new Material(_materials[0]) { name = _materials[0].name + " (Instance)" };
+                    _instanced[0] = true;
+                }
+                return _materials[0];
+            }
+            set => sharedMaterial = value;
+        }
+
+        public void GetSharedMaterials(List<Material> m)
+        {
+            m.Clear();
+            m.AddRange(_materials);
+        }
+
+        public void SetSharedMaterials(List<Material> materials) => sharedMaterials = materials.ToArray();
+
+        public void GetPropertyBlock(MaterialPropertyBlock properties) =>
+            properties._properties = _block != null ? _block.Copy() : new PropertyStore();
+
+        public void SetPropertyBlock(MaterialPropertyBlock properties) =>
+            _block = properties == null || properties.isEmpty ? null : properties._properties.Copy();
+
+        public void GetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) =>
+            properties._properties = _materialBlocks.TryGetValue(materialIndex, out var block) ? block.Copy() : new PropertyStore();
+
+        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
+        {
+            // Replaced, not changed in place, so a clone never shares its blocks with the original.
+            var blocks = new Dictionary<int, PropertyStore>(_materialBlocks);
+            if (properties == null || properties.isEmpty) blocks.Remove(materialIndex);
+            else blocks[materialIndex] = properties._properties.Copy();
+            _materialBlocks = blocks;
+        }
+
+        internal virtual Bounds LocalBounds => default;
+
+        public Bounds localBounds => LocalBounds;
+
+        internal virtual bool WorldSpace => false;
+
+        /// The local bounds carried to world space by the transform.
+        public Bounds bounds
+        {
+            get
+            {
+                var local = LocalBounds;
+                if (WorldSpace) return local;
+                var m = transform.localToWorldMatrix;
+                var b = new Bounds(m.MultiplyPoint3x4(local.center), Vector3.zero);
+                for (var i = 0; i < 8; i++)
+                    b.Encapsulate(m.MultiplyPoint3x4(local.center + Vector3.Scale(local.extents,
+                        new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
+                return b;
+            }
+        }
+    }
+
+    public class MeshFilter : Component
+    {
+        public Mesh sharedMesh { get; set; }
+
+        public Mesh mesh
+        {
+            get
+            {
+                if (sharedMesh == null) sharedMesh = new Mesh();
+                return sharedMesh;
+            }
+            set => sharedMesh = value;
+        }
+    }
+
+    public class MeshRenderer : Renderer
+    {
+        internal override Bounds LocalBounds => TryGetComponent(out MeshFilter filter) && filter.sharedMesh != null ? filter.sharedMesh.bounds : default;
+    }
+
+    public class SkinnedMeshRenderer : Renderer
+    {
+        public Mesh sharedMesh { get; set; }
+        public Transform[] bones { get; set; } = Array.Empty<Transform>();
+        public SkinQuality quality { get; set; }
+
+        internal override Bounds LocalBounds => sharedMesh != null ? sharedMesh.bounds : default;
+
+        public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
+
+        public void BakeMesh(Mesh mesh, bool useScale)
+        {
+            mesh.Clear();
+            if (sharedMesh == null) return;
+            var vertices = sharedMesh.vertices;
+            if (useScale)
+            {
+                var s = transform.lossyScale;
+                for (var i = 0; i < vertices.Length; i++) vertices[i] = Vector3.Scale(vertices[i], s);
+            }
+            mesh.vertices = vertices;
+            mesh.normals = sharedMesh.normals;
+            mesh.colors = sharedMesh.colors;
+            mesh.uv = sharedMesh.uv;
+            mesh.subMeshCount = sharedMesh.subMeshCount;
+            for (var i = 0; i < sharedMesh.subMeshCount; i++) mesh.SetTriangles(sharedMesh.GetTriangles(i), i);
+        }
+    }
+
+    public class Collider : Component
+    {
+        public bool enabled { get; set; } = true;
+
+        internal virtual Bounds LocalShape => new(Vector3.zero, Vector3.one);
+
+        public Bounds bounds
+        {
+            get
+            {
+                var local = LocalShape;
+                var m = transform.localToWorldMatrix;
+                var b = new Bounds(m.MultiplyPoint3x4(local.center), Vector3.zero);
+                for (var i = 0; i < 8; i++)
+                    b.Encapsulate(m.MultiplyPoint3x4(local.center + Vector3.Scale(local.extents,
+                        new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
+                return b;
+            }
+        }
+
+        /// Casts the ray against the collider's shape box in its local space.
+        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
+        {
+            hitInfo = default;
+            if (!enabled || !gameObject.activeInHierarchy) return false;
+            var toLocal = transform.worldToLocalMatrix;
+            var origin = toLocal.MultiplyPoint3x4(ray.origin);
+            var direction = toLocal.MultiplyVector(ray.direction);
+            if (!LocalShape.IntersectRay(new Ray(origin, direction), out var localDistance)) return false;
+            var toWorld = transform.localToWorldMatrix;
+            var point = toWorld.MultiplyPoint3x4(origin + direction.normalized * localDistance);
+            var distance = Vector3.Distance(ray.origin, point);
+            if (distance > maxDistance) return false;
+            hitInfo = new RaycastHit { point = point, distance = distance, collider = this, normal = -ray.direction };
+            return true;
+        }
+
+        public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
+    }
+
+    public class BoxCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public Vector3 size { get; set; } = Vector3.one;
+        internal override Bounds LocalShape => new(center, size);
+    }
+
+    public class SphereCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        internal override Bounds LocalShape => new(center, Vector3.one * radius * 2f);
+    }
+
+    public class CapsuleCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        public float height { get; set; } = 2f;
+        internal override Bounds LocalShape => new(center, new Vector3(radius * 2f, height, radius * 2f));
+    }
+
+    public class MeshCollider : Collider
+    {
+        public Mesh sharedMesh { get; set; }
+        public bool convex { get; set; }
+        internal override Bounds LocalShape => sharedMesh != null ? sharedMesh.bounds : default;
+    }
+}

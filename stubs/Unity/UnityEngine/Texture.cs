@@ -1,0 +1,150 @@
+// Stands in for the Unity engine: textures that keep their pixels; nothing is drawn.
+using System;
+using System.Runtime.InteropServices;
+
+namespace UnityEngine
+{
+    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGBAHalf = 17, RGBAFloat = 20 }
+
+    public class Texture : Object
+    {
+        protected int _width;
+        protected int _height;
+
+        public virtual int width { get => _width; set => _width = value; }
+        public virtual int height { get => _height; set => _height = value; }
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public TextureWrapMode wrapModeU { get; set; } = TextureWrapMode.Repeat;
+        public TextureWrapMode wrapModeV { get; set; } = TextureWrapMode.Repeat;
+
+        public TextureWrapMode wrapMode
+        {
+            get => wrapModeU;
+            set { wrapModeU = value; wrapModeV = value; }
+        }
+    }
+
+    public class Texture2D : Texture
+    {
+        static Texture2D _white, _black;
+
+        Color[] _pixels;
+
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
+
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
+        {
+            _width = width;
+            _height = height;
+            format = textureFormat;
+            _pixels = new Color[Math.Max(0, width * height)];
+        }
+
+        public TextureFormat format { get; }
+
+        public static Texture2D whiteTexture => _white ??= Solid("UnityWhite", Color.white);
+        public static Texture2D blackTexture => _black ??= Solid("UnityBlack", Color.black);
+
+        static Texture2D Solid(string name, Color color)
+        {
+            var t = new Texture2D(4, 4) { name = name };
+            for (var i = 0; i < t._pixels.Length; i++) t._pixels[i] = color;
+            return t;
+        }
+
+        public void SetPixel(int x, int y, Color color)
+        {
+            if (x < 0 || y < 0 || x >= _width || y >= _height) return;
+            _pixels[y * _width + x] = color;
+        }
+
+        public Color GetPixel(int x, int y)
+        {
+            x = Math.Clamp(x, 0, Math.Max(0, _width - 1));
+            y = Math.Clamp(y, 0, Math.Max(0, _height - 1));
+            return _pixels.Length == 0 ? default : _pixels[y * _width + x];
+        }
+
+        public Color[] GetPixels() => (Color[])_pixels.Clone();
+
+        public void SetPixels(Color[] colors) => Array.Copy(colors, _pixels, Math.Min(colors.Length, _pixels.Length));
+
+        public void SetPixels32(Color32[] colors)
+        {
+            for (var i = 0; i < Math.Min(colors.Length, _pixels.Length); i++) _pixels[i] = colors[i];
+        }
+
+        /// Raw texel data in the texture's format: RGBA32 bytes, RGBAHalf halves or RGBAFloat floats.
+        public void SetPixelData<T>(T[] data, int mipLevel, int sourceDataStartIndex = 0) where T : struct
+        {
+            var bytes = MemoryMarshal.AsBytes(data.AsSpan(sourceDataStartIndex));
+            for (var i = 0; i < _pixels.Length; i++)
+            {
+                switch (format)
+                {
+                    case TextureFormat.RGBAHalf:
+                        if ((i + 1) * 8 > bytes.Length) return;
+                        var h = MemoryMarshal.Cast<byte, Half>(bytes.Slice(i * 8, 8));
+                        _pixels[i] = new Color((float)h[0], (float)h[1], (float)h[2], (float)h[3]);
+                        break;
+                    case TextureFormat.RGBAFloat:
+                        if ((i + 1) * 16 > bytes.Length) return;
+                        var f = MemoryMarshal.Cast<byte, float>(bytes.Slice(i * 16, 16));
+                        _pixels[i] = new Color(f[0], f[1], f[2], f[3]);
+                        break;
+                    case TextureFormat.ARGB32:
+                        if ((i + 1) * 4 > bytes.Length) return;
+                        _pixels[i] = new Color32(bytes[i * 4 + 1], bytes[i * 4 + 2], bytes[i * 4 + 3], bytes[i * 4]);
+                        break;
+                    default:
+                        if ((i + 1) * 4 > bytes.Length) return;
+                        _pixels[i] = new Color32(bytes[i * 4], bytes[i * 4 + 1], bytes[i * 4 + 2], bytes[i * 4 + 3]);
+                        break;
+                }
+            }
+        }
+
+        public void Apply() { }
+        public void Apply(bool updateMipmaps) { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
+
+        internal override Object CloneStandalone()
+        {
+            var copy = (Texture2D)base.CloneStandalone();
+            copy._pixels = (Color[])_pixels.Clone();
+            return copy;
+        }
+    }
+
+    public sealed class Sprite : Object
+    {
+        public Texture2D texture { get; private set; }
+        public Rect rect { get; private set; }
+        public Vector2 pivot { get; private set; }
+        public float pixelsPerUnit { get; private set; }
+
+        /// pivot is given in 0..1 of the rect and kept in pixels, as the engine does.
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
+            new()
+            {
+                texture = texture,
+                rect = rect,
+                pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
+                pixelsPerUnit = pixelsPerUnit,
+                name = texture != null ? texture.name : "",
+            };
+    }
+
+    public class Font : Object
+    {
+        public Font() { }
+        public Font(string name) { this.name = name; }
+
+        public Material material { get; set; } = new(Shader.Find("GUI/Text Shader")) { name = "Font Material" };
+        public int fontSize { get; set; } = 16;
+        public bool dynamic => true;
+    }
+}
