@@ -1,0 +1,46 @@
+// Stands in for Unity Authentication: anonymous sign-in, one player id and access token per profile.
+using System;
+using System.Threading.Tasks;
+using Unity.Services.Core;
+
+namespace Unity.Services.Authentication
+{
+    public interface IAuthenticationService
+    {
+        /// <summary>Raised when a sign-in completes.</summary>
+        event Action SignedIn;
+
+        bool IsSignedIn { get; }
+
+        /// <summary>The signed-in player's id, or null while signed out.</summary>
+        string PlayerId { get; }
+
+        /// <summary>The bearer token the run service accepts, or null while signed out.</summary>
+        string AccessToken { get; }
+
+        /// <summary>The profile signed in under: "default" unless switched.</summary>
+        string Profile { get; }
+
+        /// <summary>Sign in under the current profile; the profile keeps its player id across runs.</summary>
+        Task SignInAnonymouslyAsync();
+
+        /// <summary>Sign in as another profile from now on; only while signed out.</summary>
+        void SwitchProfile(string profile);
+    }
+
+    public static class AuthenticationService
+    {
+        public static IAuthenticationService Instance => LocalAuthentication.Shared;
+    }
+
+    public static class AuthenticationExtensions
+    {
+        /// <summary>Initialise the services signed in under <paramref name="profile"/>.</summary>
+        public static InitializationOptions SetProfile(this InitializationOptions options, string profile)
+        {
+            LocalAuthentication.CheckProfile(profile);
+            options.Profile = profile;
+            return options;
+        }
+    }
+}

@@ -1,0 +1,41 @@
+// Stands in for Unity Multiplayer Services: one process's membership of a session (see LocalSessions).
+using System;
+using System.Threading.Tasks;
+
+namespace Unity.Services.Multiplayer
+{
+    internal sealed class LocalSession : IHostSession
+    {
+        private readonly string _member;
+        private readonly INetworkHandler _handler;
+        private bool _left;
+
+        internal LocalSession(string id, string code, string member, bool isHost, INetworkHandler handler)
+        {
+            Id = id;
+            Code = code;
+            IsHost = isHost;
+            _member = member;
+            _handler = handler;
+        }
+
+        public string Id { get; }
+        public string Code { get; }
+        public bool IsHost { get; }
+
+        public async Task LeaveAsync()
+        {
+            if (_left) return;
+            _left = true;
+            if (IsHost) LocalSessions.Close(Code);
+            else LocalSessions.RemoveMember(Code, _member);
+            if (_handler != null) await _handler.StopAsync();
+        }
+
+        public IHostSession AsHost() =>
+            IsHost ? this : throw new InvalidOperationException("only the host of session " + Code + " can act as its host");
+
+        public Task DeleteAsync() =>
+            IsHost ? LeaveAsync() : throw new InvalidOperationException("only the host of session " + Code + " can delete it");
+    }
+}
