@@ -184,7 +184,7 @@ namespace Conflux.Net
                  kind != (int)ActionKind.SetKit)) return false;
             switch ((ActionKind)kind)
             {
-                case ActionKind.Learn: if (value < 0) return false; action = PlayerAction.Learn(value); break;
+                case ActionKind.LearnNode: if (value < 0) return false; action = PlayerAction.Learn(value); break;
                 case ActionKind.Unlearn: if (value < 0) return false; action = PlayerAction.Unlearn(value); break;
                 case ActionKind.Equip: if (value < 1 || value > 3) return false; action = PlayerAction.Equip(value, (AbilityId)ability); break;
                 case ActionKind.Buy: if (value < 0 || value > 1) return false; action = PlayerAction.Buy((ShopItem)value); break;

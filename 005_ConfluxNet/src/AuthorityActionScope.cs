@@ -54,7 +54,8 @@ namespace Conflux.Net
         /// Fixed 256-slot buffer reused across batches; Count marks how many slots are live, and
         /// anything past it is stale.
         /// </summary>
-        public readonly PlayerAction[] Actions = new PlayerAction[256];
+        public const int Capacity = 256;
+        public readonly PlayerAction[] Actions = new PlayerAction[Capacity];
         public int Count;
         int IReadOnlyCollection<PlayerAction>.Count => Count;
         public PlayerAction this[int index]
@@ -76,7 +77,8 @@ namespace Conflux.Net
         /// Results are expected to line up with the matching action batch, index for index, within
         /// its 256 slots.
         /// </summary>
-        public readonly AuthorityActionResult[] Results = new AuthorityActionResult[256];
+        public const int Capacity = 256;
+        public readonly AuthorityActionResult[] Results = new AuthorityActionResult[Capacity];
         public int Count;
     }
 }

@@ -246,13 +246,13 @@ public sealed class AuthorityActions
         return c;
     }
     /// <summary>
-    /// Interact is always allowed. Outside a run, only a hub spawn is allowed, and only when a hub
-    /// exists.
+    /// A ping is always allowed. Outside a run, only the hub's claim and ready actions are allowed,
+    /// and only when a hub exists.
     /// </summary>
-    private static bool Supported(Conflux.Sim.SimWorld world, Conflux.Sim.ActionKind kind) => kind == Conflux.Sim.ActionKind.Interact || (world.Run is null
-        ? world.Hub is not null && kind == Conflux.Sim.ActionKind.HubSpawnMinion
-        : kind is Conflux.Sim.ActionKind.BuyUpgrade or Conflux.Sim.ActionKind.RevivePlayer or Conflux.Sim.ActionKind.Consume or Conflux.Sim.ActionKind.EmoteBurst
-            or Conflux.Sim.ActionKind.BuildStart or Conflux.Sim.ActionKind.BuildCancel or Conflux.Sim.ActionKind.RepairStart or Conflux.Sim.ActionKind.RepairWork or Conflux.Sim.ActionKind.RepairCancel
-            or Conflux.Sim.ActionKind.RouteDispatch or Conflux.Sim.ActionKind.RouteStop or Conflux.Sim.ActionKind.CalldownFire or Conflux.Sim.ActionKind.BossSpawn or Conflux.Sim.ActionKind.RelicOfferStart or Conflux.Sim.ActionKind.RelicOfferClaim or Conflux.Sim.ActionKind.AffixDraftStart or Conflux.Sim.ActionKind.AffixDraftLock
-            or Conflux.Sim.ActionKind.SludgeFirePower or Conflux.Sim.ActionKind.SludgeFieldWall or Conflux.Sim.ActionKind.SludgeClaim or Conflux.Sim.ActionKind.PropSpawn or Conflux.Sim.ActionKind.PropDespawn);
+    private static bool Supported(Conflux.Sim.SimWorld world, Conflux.Sim.ActionKind kind) => kind == Conflux.Sim.ActionKind.Ping || (world.Run is null
+        ? world.Hub is not null && kind is Conflux.Sim.ActionKind.ClaimClass or Conflux.Sim.ActionKind.Ready or Conflux.Sim.ActionKind.Unready
+        : kind is Conflux.Sim.ActionKind.Buy or Conflux.Sim.ActionKind.LearnNode or Conflux.Sim.ActionKind.Unlearn or Conflux.Sim.ActionKind.Equip
+            or Conflux.Sim.ActionKind.Rest or Conflux.Sim.ActionKind.BuyRelic or Conflux.Sim.ActionKind.UpgradeItem or Conflux.Sim.ActionKind.SellItem or Conflux.Sim.ActionKind.RerollOffers
+            or Conflux.Sim.ActionKind.SetItem or Conflux.Sim.ActionKind.VisitShop or Conflux.Sim.ActionKind.Abandon or Conflux.Sim.ActionKind.SwapClass or Conflux.Sim.ActionKind.ToggleCooldowns or Conflux.Sim.ActionKind.SpawnEnemies or Conflux.Sim.ActionKind.ClearEnemies
+            or Conflux.Sim.ActionKind.SpawnWarden or Conflux.Sim.ActionKind.SetPracticeFloor or Conflux.Sim.ActionKind.ChooseUltimateFacet or Conflux.Sim.ActionKind.PickCard or Conflux.Sim.ActionKind.RerollCard or Conflux.Sim.ActionKind.SetKit or Conflux.Sim.ActionKind.ChooseUltimate);
 }

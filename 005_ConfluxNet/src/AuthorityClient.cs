@@ -20,7 +20,7 @@ public sealed class AuthorityClient
     private readonly AuthorityReplication _baselines = new AuthorityReplication();
     private readonly AuthorityInput[] _pending = new AuthorityInput[MaxPending];
     private readonly AuthorityEvent[] _events = new AuthorityEvent[512];
-    private readonly AuthorityWarnings _warnings = new AuthorityWarnings(managed: false);
+    private readonly AuthorityWarnings _warnings = new AuthorityWarnings(sender: false);
     // Collision geometry used by local prediction.
     private readonly Collision.Body[] _clearanceBodies = new Collision.Body[512];
     private readonly int[] _clearanceOrder = new int[512];
@@ -325,7 +325,7 @@ public sealed class AuthorityClient
         }
         _pending[_pendingCount++] = input;
         if (Current.Find(_playerId, out AuthorityEntity p) && p.ImmediateDash && Timing.Fresh(now) &&
-            input.Pressed == Buttons.Recast && input.PressSequence == Current.PressAck + 1 &&
+            input.Pressed == Buttons.Dash && input.PressSequence == Current.PressAck + 1 &&
             input.PressSequence > _forecastSeen)
         {
             _forecastSeen = input.PressSequence;
@@ -364,7 +364,7 @@ public sealed class AuthorityClient
         return new AuthorityInput(input.Sequence, input.Tick,
             new PlayerCommand(c.PlayerId, _dashForecast.Command.Move,
                 _dashForecast.Command.AimPoint, c.Held, c.Actions, c.Recasts),
-            _dashForecast.PressSequence, Buttons.Recast,
+            _dashForecast.PressSequence, Buttons.Dash,
             _dashForecast.PressExpires, default);
     }
 
@@ -403,7 +403,7 @@ public sealed class AuthorityClient
         if (_predicted.Health <= 0) { _predicted.PushX = _predicted.PushY = 0; return; }
         bool rootedTick = input.Tick < _predicted.Root;
         bool pressed = input.PressSequence > _predictedPress &&
-            input.Tick <= input.PressExpires && (input.Pressed & Buttons.Recast) != 0;
+            input.Tick <= input.PressExpires && (input.Pressed & Buttons.Dash) != 0;
         _predictedPress = Math.Max(_predictedPress, input.PressSequence);
         // A dash needs a free tick, a fresh unexpired press, a charge and a finished previous
         // dash.

@@ -289,7 +289,7 @@ public static class AuthorityCodec
                 }
             // Every record must leave a nonzero id, a known category and a nonnegative radius,
             // whatever the deltas.
-            if (e.Id == 0 || e.Category < AuthorityKind.Player || e.Category > AuthorityKind.BossHorde || e.Radius < 0) return false;
+            if (e.Id == 0 || e.Category < AuthorityKind.Player || e.Category > AuthorityKind.DoorOpening || e.Radius < 0) return false;
             if (at < 0)
             {
                 if (f.Count == 512) return false;

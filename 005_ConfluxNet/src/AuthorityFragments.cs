@@ -148,7 +148,7 @@ public sealed class AuthorityGameActionDelivery {
             // The first action of a frame may be a ping only when nothing is pending or queued;
             // any other action requires that no choice batch is pending and that every queued
             // result is a ping result.
-            if (action.Kind == Conflux.Sim.ActionKind.StartPing ? _count != 0 || _resultCount != 0 : ChoiceBatches() != 0 || _resultCount != _pingResults) return false;
+            if (action.Kind == Conflux.Sim.ActionKind.Ping ? _count != 0 || _resultCount != 0 : ChoiceBatches() != 0 || _resultCount != _pingResults) return false;
             _stagedFrame = frame; _stagedPhase = _scope.PhaseEpoch; _stagedContext = _context;
         }
         // All actions staged for one frame must share its frame, phase and context, with at most
@@ -165,7 +165,7 @@ public sealed class AuthorityGameActionDelivery {
         }
         var active = _pending[_stagedEntry]; var destination = active.Batch;
         destination.Actions[destination.Count++] = action; _stagedCount++;
-        if (action.Kind != Conflux.Sim.ActionKind.StartPing) active.HasChoice = true;
+        if (action.Kind != Conflux.Sim.ActionKind.Ping) active.HasChoice = true;
         return true;
     }
     int ChoiceBatches() {
@@ -230,7 +230,7 @@ public sealed class AuthorityGameActionDelivery {
             entry.Accepted = entry.Staged = false; entry.Completed = 0; Array.Clear(entry.Seen, 0, entry.Seen.Length);
             batch.Scope = _scope; batch.ContextRevision = _context; batch.Count = Math.Min(ActionsPerPacket, actions.Count - offset);
             entry.HasChoice = false;
-            for (int i = 0; i < batch.Count; i++) if (actions[offset + i].Kind != Conflux.Sim.ActionKind.StartPing) entry.HasChoice = true;
+            for (int i = 0; i < batch.Count; i++) if (actions[offset + i].Kind != Conflux.Sim.ActionKind.Ping) entry.HasChoice = true;
             batch.Id = new AuthorityActionBatchId(_scope.Session, _scope.SeatId, _scope.OccupantGeneration, _scope.PhaseEpoch, ++_nextSequence);
             for (int offset2 = 0; offset2 < batch.Count; offset2++) batch.Actions[offset2] = actions[offset + offset2];
             offset += batch.Count;
@@ -272,7 +272,7 @@ public sealed class AuthorityGameActionDelivery {
             // packets harmless.
             if (result.Serial <= ResultCursor) continue;
             var owner = Find(result.Batch); int slot = (_resultHead + _resultCount++) % _results.Length; _results[slot] = result;
-            bool ping = owner != null && owner.Batch.Actions[result.ActionIndex].Kind == Conflux.Sim.ActionKind.StartPing;
+            bool ping = owner != null && owner.Batch.Actions[result.ActionIndex].Kind == Conflux.Sim.ActionKind.Ping;
             _resultIsPing[slot] = ping; if (ping) _pingResults++;
             if (owner != null) {
                 owner.Accepted = true;

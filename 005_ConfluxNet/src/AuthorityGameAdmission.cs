@@ -183,7 +183,7 @@ namespace Conflux.Net
                 try
                 {
                     if (!BotLoadout.TryKnown((ClassId)Get(bytes, offset + 12),
-                        (BotTheme)Get(bytes, offset + 16), ref expected)) return false;
+                        (BotTheme)Get(bytes, offset + 16), out expected)) return false;
                     var choice = new BotChoice(generation, Get(bytes, offset + 4),
                         (BotTheme)Get(bytes, offset + 8), expected);
                     if (!choice.Valid) return false;
@@ -251,7 +251,7 @@ namespace Conflux.Net
                     value.StateSequence != 0) return false;
             }
             else if (value.Kind < AuthorityGamePhase.Hub ||
-                value.Kind > AuthorityGamePhase.DungeonResult ||
+                value.Kind > AuthorityGamePhase.Practice ||
                 value.Context < 1 || value.Metadata < 1 || value.Room < 1) return false;
             int actorBits = 0;
             for (int i = 0; i < 4; i++)
@@ -375,7 +375,7 @@ namespace Conflux.Net
             if (compatible)
             {
                 var admission = _session.ClaimGuest(_claim, authenticatedWire, out binding);
-                if (admission == AuthoritySeatAdmission.Granted ||
+                if (admission == AuthoritySeatAdmission.Claimed ||
                     admission == AuthoritySeatAdmission.Existing ||
                     admission == AuthoritySeatAdmission.Resumed)
                 {
@@ -387,7 +387,7 @@ namespace Conflux.Net
                 }
                 // Any admission result not mapped here is reported as VersionMismatch.
                 status = admission == AuthoritySeatAdmission.Full
-                    ? AuthorityGameWelcomeStatus.CapacityFull
+                    ? AuthorityGameWelcomeStatus.NoFreeSeat
                     : (admission == AuthoritySeatAdmission.GenerationExhausted
                         ? AuthorityGameWelcomeStatus.GenerationExhausted
                         : (admission == AuthoritySeatAdmission.JoinUnavailable

@@ -157,8 +157,8 @@ public sealed class AuthorityGameHostSession : IDisposable
             // The flow is rebuilt so the newly added player is part of it.
             World.Flow.Rebuild(World.Players, World.Tick);
         } else if (World.Run != null && !World.Run.Over) {
-            // With no remembered class, the player arrives as Blink.
-            RunEdits.Arrive(_simulation, view.ActorId, _seatClasses[seatId] >= 0 ? (ClassId)_seatClasses[seatId] : ClassId.Blink);
+            // With no remembered class, the player arrives as Pyromancer.
+            RunEdits.Arrive(_simulation, view.ActorId, _seatClasses[seatId] >= 0 ? (ClassId)_seatClasses[seatId] : ClassId.Pyromancer);
         } else {
             return false;
         }
@@ -251,10 +251,10 @@ public sealed class AuthorityGameHostSession : IDisposable
         welcome.Recovery = recovery;
         welcome.ActionHighWater = highWater;
         welcome.ResultReplayFloor = Actions.ResultReplayFloor(seat.SeatId);
-        welcome.Kind = World == null ? AuthorityGamePhase.Connecting
+        welcome.Kind = World == null ? AuthorityGamePhase.Pending
             : World.Hub != null ? AuthorityGamePhase.Hub
             : World.Run?.Practice != null ? AuthorityGamePhase.Practice
-            : AuthorityGamePhase.Expedition;
+            : AuthorityGamePhase.Dungeon;
         welcome.CompatibleBuild = true;
         // Roster entries are filled by seat order: entry 0 is seat 1. Unoccupied seats get
         // default.
@@ -326,10 +326,10 @@ public sealed class AuthorityGameHostSession : IDisposable
         if (World != null && (World.Hub == null || _issuedActorHighWater >= 4)
             && !Seats.CanResumeGuest(claim)) { return AuthoritySeatAdmission.JoinUnavailable; }
         var admission = Seats.TryClaimGuest(claim, wire, out binding);
-        if (admission != AuthoritySeatAdmission.New && admission != AuthoritySeatAdmission.Existing
+        if (admission != AuthoritySeatAdmission.Claimed && admission != AuthoritySeatAdmission.Existing
             && admission != AuthoritySeatAdmission.Resumed) { return admission; }
         Actions.BindSeat(binding.Seat.SeatId, binding.Seat.OccupantGeneration);
-        if (admission == AuthoritySeatAdmission.New) { _seatClasses[binding.Seat.SeatId] = -1; }
+        if (admission == AuthoritySeatAdmission.Claimed) { _seatClasses[binding.Seat.SeatId] = -1; }
         // The publisher must accept the peer key for the seat the table just bound. A mismatch
         // leaves the session inconsistent, so it throws.
         if (!Publisher.BindPeer(Key(binding.Seat))) { throw new InvalidOperationException("Seat/stream generation mismatch"); }
@@ -549,9 +549,9 @@ public sealed class AuthorityGameHostSession : IDisposable
         var ended = World.EndedEffects;
         for (int index = 0; index < ended.Count; index++) {
             var value = new ConfirmedEffectEnd(ended[index], World.Tick);
-            // A shatter of an effect that started at or before the room began is not recorded,
+            // A room-change ending of an effect that started at or before the room began is not recorded,
             // since it belongs to the previous room.
-            if (!value.ValidAt(World.Tick) || value.State.EndReason == EndReason.Shattered && value.State.StartTick <= _roomStartTick) { continue; }
+            if (!value.ValidAt(World.Tick) || value.State.EndReason == EndReason.OwnerGone && value.State.StartTick <= _roomStartTick) { continue; }
             bool meteor = ConfirmedEffectEnd.IsMeteor(value.State);
             // Meteor ends are capped at 32 and other effect ends at 64. When a kind is full, its
             // oldest kept entry is evicted, and the count stays the same because one is removed

@@ -47,7 +47,7 @@ public static class AuthorityGameInputCodec
         Put(bytes, 36, input.PressSequence); Put(bytes, 40, (int)input.Pressed);
         Put(bytes, 44, input.PressExpires);
         // The command sits at offset 48 and must end by byte 109, so it is presumed to be
-        // CommandCodec.Bytes long.
+        // CommandCodec.HeaderBytes long.
         CommandCodec.Write(input.Command, bytes, CommandOffset);
         if (cast.Sequence != 0)
         {
@@ -72,13 +72,13 @@ public static class AuthorityGameInputCodec
             Get(bytes, 4) != Revision || Get(bytes, 8) != scope.Session ||
             Get(bytes, 12) != scope.SeatId || Get(bytes, 16) != scope.OccupantGeneration ||
             Get(bytes, 20) != scope.PhaseEpoch || Get(bytes, 24) != scope.ConnectionGeneration ||
-            bytes[Bytes - 1] != 0 || !CommandCodec.TryRead(bytes, CommandOffset, CommandCodec.Bytes, out var command, out var used) ||
-            used != CommandCodec.Bytes) return false;
+            bytes[Bytes - 1] != 0 || !CommandCodec.TryRead(bytes, CommandOffset, CommandCodec.HeaderBytes, out var command, out var used) ||
+            used != CommandCodec.HeaderBytes) return false;
         var cast = default(AuthorityCastPress);
         if (length == BytesWithCast)
         {
-            if (!CommandCodec.TryRead(bytes, Bytes + 12, CommandCodec.Bytes, out var castCommand, out used) ||
-                used != CommandCodec.Bytes) return false;
+            if (!CommandCodec.TryRead(bytes, Bytes + 12, CommandCodec.HeaderBytes, out var castCommand, out used) ||
+                used != CommandCodec.HeaderBytes) return false;
             cast = new AuthorityCastPress(Get(bytes, Bytes), Get(bytes, Bytes + 4), Get(bytes, Bytes + 8), castCommand);
             if (!cast.ValidFor(command.PlayerId)) return false;
         }

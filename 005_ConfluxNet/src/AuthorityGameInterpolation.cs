@@ -81,17 +81,17 @@ public sealed class AuthorityGameInterpolation : IGamePresentationPoses
             pose.Facing = e.Facing;
             if (e.Alive && !finished && MovingStage(e.Ai.State.Stage)) pose.Flags |= Eligible;
             if (e.Shielded) { pose.Flags |= Shield; pose.ShieldOffset = e.ShieldOffset; }
-            if (e.WindingUp && e.Attack == AttackKind.Bullet) { pose.Flags |= Attack; pose.AttackPoint = e.AttackPoint; }
+            if (e.WindingUp && e.Attack == AttackKind.Spit) { pose.Flags |= Attack; pose.AttackPoint = e.AttackPoint; }
             if (!_staging.Add(pose, out failure)) return false;
         }
         foreach (var effect in world.Effects)
         {
             var pose = MakePose(effect.Id, Effect, effect.Position, world.Tick, fresh);
-            var heading = effect.Body == Body.Cone || effect.HomingHeading != Vec2.Zero
+            var heading = effect.Body == Body.Beam || effect.HomingHeading != Vec2.Zero
                 ? effect.Direction : effect.LineHalf;
             if (heading != Vec2.Zero) { pose.Flags |= Facing; pose.Facing = heading.Normalized(); }
-            if (!effect.Dead && !finished && ((effect.Body == Body.Circle && effect.Speed > SimScalar.Zero) ||
-                ((effect.Body == Body.WardZone || effect.Body == Body.RelicGravity) && effect.Velocity != Vec2.Zero)))
+            if (!effect.Dead && !finished && ((effect.Body == Body.Projectile && effect.Speed > SimScalar.Zero) ||
+                ((effect.Body == Body.Zone || effect.Body == Body.Burst) && effect.Velocity != Vec2.Zero)))
                 pose.Flags |= Player;
             if (!_staging.Add(pose, out failure)) return false;
         }
@@ -149,9 +149,9 @@ public sealed class AuthorityGameInterpolation : IGamePresentationPoses
             for (var i = 0; i < effectEnds.Count; i++)
             {
                 var end = effectEnds[i];
-                // Only circles or moving effects keep an end point to glide toward after they
+                // Only projectiles or moving effects keep an end point to glide toward after they
                 // vanish.
-                if (end.State.Body == Body.Circle || end.State.Velocity != Vec2.Zero)
+                if (end.State.Body == Body.Projectile || end.State.Velocity != Vec2.Zero)
                     _effectEndpoints[end.State.Id] = (end.Tick, end.State.Position);
             }
         // Local prediction is dropped when the local player is no longer a live, eligible player.
@@ -191,8 +191,8 @@ public sealed class AuthorityGameInterpolation : IGamePresentationPoses
         return pose;
     }
     static bool MovingStage(AiStage stage)
-        => stage is AiStage.Advance or AiStage.ChaseRetreat or AiStage.SectorChase or
-            AiStage.HoundChaseFlip or AiStage.PinballBounce or AiStage.Idle;
+        => stage is AiStage.Chase or AiStage.Retreat or AiStage.Wander or
+            AiStage.Rush or AiStage.Dash or AiStage.Idle;
     public void SetRenderTick(double tick)
     {
         if (double.IsNaN(tick) || double.IsInfinity(tick)) throw new ArgumentOutOfRangeException(nameof(tick));

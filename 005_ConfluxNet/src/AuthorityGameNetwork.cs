@@ -204,7 +204,7 @@ namespace Conflux.Net
             for (var attempts = 0; attempts < 4 && Actions.TryGetPending(out var batch); attempts++)
             {
                 var result = HostSession.EnqueueActions(new AuthoritySeatWire(1, _transport.LocalId), batch.Id, batch.ContextRevision, batch);
-                if (result != AuthorityActionAdmission.Accepted && result != AuthorityActionAdmission.Duplicate && result != AuthorityActionAdmission.ReplayExpired) break;
+                if (result != AuthorityActionAdmission.Queued && result != AuthorityActionAdmission.Duplicate && result != AuthorityActionAdmission.ReplayExpired) break;
                 // The scope is rebound after each enqueue so the next TryGetPending sees the
                 // updated high-water mark.
                 BindLocalActions();
@@ -302,7 +302,7 @@ namespace Conflux.Net
                 var result = HostSession.EnqueueActions(link.Wire, _incomingActions.Id, _incomingActions.ContextRevision, _incomingActions);
                 // Any accepted, duplicate or expired replay prompts a fresh welcome, so the guest
                 // learns the new high-water mark.
-                if (result == AuthorityActionAdmission.Accepted || result == AuthorityActionAdmission.Duplicate || result == AuthorityActionAdmission.ReplayExpired) link.ReplyPending = true;
+                if (result == AuthorityActionAdmission.Queued || result == AuthorityActionAdmission.Duplicate || result == AuthorityActionAdmission.ReplayExpired) link.ReplyPending = true;
                 return true;
             }
             if (link.ResultSentPhase > 0 && AuthorityGameActionDelivery.TryReadResultAck(ActionPhase(scope, link.ResultSentPhase), bytes, length, out var sequence))

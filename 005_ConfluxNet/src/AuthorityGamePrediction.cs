@@ -165,7 +165,7 @@ namespace Conflux.Net
             _recovery = recovery;
             _sequence = receipt.StateSequence;
             _sheet = Builds.SheetFor(world, confirmedPlayer.Id);
-            bool phased = _sheet.Has(RuleId.Phased);
+            bool phased = _sheet.Has(RuleId.SwiftWraps);
             _bodyCount = 0;
             // Only enemies that block walking for this player, phased or not, become collision
             // bodies for replay.
@@ -358,7 +358,7 @@ namespace Conflux.Net
                 _player.DashDirection = direction.LengthSquared > SimScalar.FromRaw(429496L) ? direction.Normalized() : _player.Facing;
                 _player.DashEndTick = tick + Tuning.Ticks(Tuning.DashDuration);
                 // Dashing cancels a channel unless a rule keeps it.
-                if (!_sheet.Has(RuleId.KeepChannelWhileMoving)) _player.ChannelEffectId = 0;
+                if (!_sheet.Has(RuleId.RunningCurrent)) _player.ChannelEffectId = 0;
             }
 
             var speed = Tuning.PlayerSpeed * _sheet.Value(StatId.MoveSpeed, (SimScalar)1) * MomentumRules.SpeedFactor(_world);
@@ -405,7 +405,7 @@ namespace Conflux.Net
             bool wallCrossesDashPath = false;
             SimScalar hit = default;
             for (int i = 0; i < _wallCount; i++)
-                if (Geometry.SegmentHitsObb(start, push, Tuning.PlayerRadius, ref _walls[i], ref hit))
+                if (Geometry.SegmentHitsObb(start, push, Tuning.PlayerRadius, in _walls[i], out hit))
                 {
                     wallCrossesDashPath = true;
                     break;

@@ -593,7 +593,7 @@ public sealed class AuthorityGameReadModel
     {
         // A healer's attack target must be an enemy. Any other attack targets a player or an
         // effigy.
-        if (!EntityReference(frame, value.AttackTargetId, value.Attack == AttackKind.Heal ? EnemyRefs : PlayerTargets) ||
+        if (!EntityReference(frame, value.AttackTargetId, value.Attack == AttackKind.Mend ? EnemyRefs : PlayerTargets) ||
             !EntityReference(frame, value.TauntTargetId, EffigyRefs) ||
             !EntityReference(frame, value.LastHitBy, PlayerRefs) ||
             !EntityReference(frame, value.ShockOwnerId, PlayerRefs) ||

@@ -47,7 +47,7 @@ namespace Conflux.Net
     public enum AuthorityGameWelcomeStatus : int
     {
         Accepted = 1,
-        Full = 2,
+        NoFreeSeat = 2,
         VersionMismatch = 3,
         IdentityConflict = 4,
         GenerationExhausted = 5,

@@ -553,20 +553,20 @@ namespace Conflux.Net
             // Search upward from the fixed seed for the first one whose first floor is a warden
             // floor, so the boss arena is the same every run.
             if (boss) while (!RoomGen.IsWardenFloor(seed, 1)) seed++;
-            sim.StartRun(seed, new[] { ClassId.Vanguard, ClassId.Spellblade });
+            sim.StartRun(seed, new[] { ClassId.Pyromancer, ClassId.Cryomancer });
             sim.StageRoom(boss ? 1 : 4, boss ? 6 : 5,
-                boss ? new RoomSpec(RoomReward.WardenTrophy)
-                     : new RoomSpec(RoomReward.CommonLoot, new RoomMod(RoomModifier.Clinging, 3),
-                         new RoomMod(RoomModifier.Wicked, 2), new RoomMod(RoomModifier.Hoarding, 2)), false);
-            if (boss && sim.World.Warden != null) sim.World.Warden.Current = Element.Ember;
+                boss ? new RoomSpec(RoomReward.Boss)
+                     : new RoomSpec(RoomReward.Gold, new RoomMod(RoomModifier.Brood, 3),
+                         new RoomMod(RoomModifier.Enrage, 2), new RoomMod(RoomModifier.Horde, 2)), false);
+            if (boss && sim.World.Warden != null) sim.World.Warden.Current = Element.Fire;
             foreach (RunPlayer r in sim.World.Run.Players)
                 UltimateRules.Stage(sim.World, r, ClassCatalog.Get(r.Class).Ultimate, 1, 2);
             foreach (PlayerState p in sim.World.Players)
             {
                 // Very high health keeps the fixture players alive through non-interactive tests.
                 p.Health = p.MaxHealth = (SimScalar)10000;
-                p.Slots[1] = AbilityId.Skewer;
-                p.Slots[2] = AbilityId.PyreBolt;
+                p.Slots[1] = AbilityId.IceLance;
+                p.Slots[2] = AbilityId.Fireball;
             }
             return sim;
         }

@@ -12,7 +12,7 @@ namespace Conflux.Net
     {
         public const int InputHorizon = 24;
         const int JournalSize = 512;
-        const Buttons OneShots = Buttons.Dash | Buttons.Ability;
+        const Buttons OneShots = Buttons.Dash | Buttons.Ultimate;
         readonly Simulation _sim;
         /// <summary>
         /// One slot per seat per tick, indexed by tick modulo InputHorizon + 1, so every tick
@@ -225,7 +225,7 @@ namespace Conflux.Net
                     X = Q(p.Position.X), Y = Q(p.Position.Y), DX = Q(p.Facing.X), DY = Q(p.Facing.Y),
                     Radius = Q(Tuning.PlayerRadius), Health = Q(p.Health), MaxHealth = Q(p.MaxHealth),
                     TX = Q(p.AimPoint.X), TY = Q(p.AimPoint.Y), End = p.DashEndTick, Aux = p.DashCharges,
-                    Start = (int)p.PreviousHeld, Speed = Q(Tuning.PlayerSpeed * Builds.SheetFor(w, p.Id).Value(StatId.MoveSpeed)),
+                    Start = (int)p.PreviousHeld, Speed = Q(Tuning.PlayerSpeed * Builds.SheetFor(w, p.Id).Value(StatId.MoveSpeed, (SimScalar)1)),
                     Gold = rp != null ? rp.Gold : 0, Xp = rp != null ? rp.Xp : 0, Level = rp != null ? rp.Level : 1,
                     Root = Math.Max(p.RootedUntilTick, p.ChannelEffectId == 0 ? 0 : Tick + 1),
                     DashX = Q(p.DashDirection.X), DashY = Q(p.DashDirection.Y),

@@ -117,7 +117,7 @@ namespace Conflux.Net
             if (retiredPlayer != null) Add(index, retiredPlayer);
             if (retiredEffigy != null) Add(index, retiredEffigy);
             CaptureActor(index, value.Subject,
-                value.Type == SimEventType.HostileBorn);
+                value.Type == SimEventType.HostileSpawned);
             CaptureActor(index, value.Other, false);
             CaptureActor(index, value.Owner, false);
             if (world.Boss != null)
@@ -132,7 +132,7 @@ namespace Conflux.Net
             }
             // This is the committed replay snapshot: after movement and max
             // range, but before the backend removes a spent hostile.
-            if (value.Type == SimEventType.HostileBorn)
+            if (value.Type == SimEventType.HostileSpawned)
             {
                 HostileState hostile = FindHostile(value.Subject);
                 if (hostile != null)
@@ -296,11 +296,11 @@ namespace Conflux.Net
                         throw new InvalidOperationException(
                             "Presentation ended-effect budget exceeded");
                     int generation = CurrentRoomGeneration;
-                    // An effect ended by a BackedDown event takes the room generation of that
+                    // An effect ended by a EffectEnded event takes the room generation of that
                     // event, not the current one, so a room swap later in the step does not move
                     // it. The search runs newest first and stays within this step's events.
                     for (int i = Batch.EventCount - 1; i >= _eventFloor; i--)
-                        if (Batch.EventStorage[i].Value.Type == SimEventType.BackedDown &&
+                        if (Batch.EventStorage[i].Value.Type == SimEventType.EffectEnded &&
                             Batch.EventStorage[i].Value.Subject == ended.Id)
                         {
                             generation = Batch.EventStorage[i].RoomGeneration;

@@ -245,7 +245,7 @@ public readonly struct AuthorityInput {
 	}
 }
 public readonly struct AuthorityCastPress {
-	public const Buttons SpellButtons = Buttons.PrimaryAttack | Buttons.Ward | Buttons.Readback | Buttons.Interact;
+	public const Buttons SpellButtons = Buttons.Primary | Buttons.Secondary | Buttons.SlotQ | Buttons.SlotE;
 	public const int RetryTicks = 6;
 	public readonly int Sequence;
 	public readonly int Expires;

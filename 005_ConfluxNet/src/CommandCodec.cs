@@ -137,7 +137,7 @@ public static class CommandCodec
     {
         switch (kind)
         {
-            case ActionKind.Learn:
+            case ActionKind.LearnNode:
                 return PlayerAction.Learn(value);
             case ActionKind.Equip:
                 return PlayerAction.Equip(value, ability);
@@ -147,7 +147,7 @@ public static class CommandCodec
                 return PlayerAction.Rest((RestChoice)value);
             case ActionKind.BuyRelic:
                 return PlayerAction.BuyRelic(value);
-            case ActionKind.Offering:
+            case ActionKind.ClaimClass:
                 return PlayerAction.ClaimClass((ClassId)value);
             case ActionKind.Ready:
                 return PlayerAction.Ready();
@@ -157,35 +157,35 @@ public static class CommandCodec
                 return PlayerAction.Abandon();
             case ActionKind.Unlearn:
                 return PlayerAction.Unlearn(value);
-            case ActionKind.SwapClaim:
+            case ActionKind.SwapClass:
                 return PlayerAction.SwapClass((ClassId)value);
             case ActionKind.ToggleCooldowns:
                 return PlayerAction.ToggleCooldowns();
-            case ActionKind.SpawnWave:
+            case ActionKind.SpawnEnemies:
                 return PlayerAction.SpawnEnemies(value);
-            case ActionKind.ClearWave:
+            case ActionKind.ClearEnemies:
                 return PlayerAction.ClearEnemies();
             case ActionKind.UpgradeItem:
                 return PlayerAction.UpgradeItem((EquipSlot)value);
             case ActionKind.RerollOffers:
                 return PlayerAction.RerollOffers();
-            case ActionKind.SetCookie:
+            case ActionKind.SetItem:
                 // The value packs the relic in its upper bits and a two-bit slot below. For
                 // example, 13 is relic 3, slot 1.
                 return PlayerAction.SetItem((RelicId)(value >> 2), value & 3);
             case ActionKind.SellItem:
                 return PlayerAction.SellItem((EquipSlot)value);
-            case ActionKind.Interlude:
+            case ActionKind.VisitShop:
                 return PlayerAction.VisitShop();
-            case ActionKind.SpawnHorde:
+            case ActionKind.SpawnWarden:
                 return PlayerAction.SpawnWarden(value);
-            case ActionKind.SetTraining:
+            case ActionKind.SetPracticeFloor:
                 return PlayerAction.SetPracticeFloor(value);
             case ActionKind.ChooseUltimateFacet:
                 return PlayerAction.ChooseUltimateFacet(value);
-            case ActionKind.CursorPing:
+            case ActionKind.Ping:
                 return PlayerAction.Ping(value);
-            case ActionKind.ClaimCard:
+            case ActionKind.PickCard:
                 return PlayerAction.PickCard(value);
             case ActionKind.RerollCard:
                 return PlayerAction.RerollCard(value);

@@ -21,12 +21,12 @@ public readonly struct ConfirmedEffectEnd
     public ConfirmedEffectEnd(EffectState state, int tick) { State = state; Tick = tick; }
     public static bool IsMeteor(EffectState? effect)
     {
-        return effect is not null && effect.Source == AbilityId.MeteorSlam && effect.Body == Body.Meteor;
+        return effect is not null && effect.Source == AbilityId.Meteor && effect.Body == Body.Burst;
     }
     public static bool Owns(EffectState? effect)
     {
-        return effect is not null && (effect.Body == Body.Meteor || effect.Body == Body.Channel ||
-            effect.Body == Body.Hazard || effect.Body == Body.EffectProxy || effect.Body == Body.TeleportProxy);
+        return effect is not null && (effect.Body == Body.Burst || effect.Body == Body.Beam ||
+            effect.Body == Body.Zone || effect.Body == Body.Aura || effect.Body == Body.Summon);
     }
     internal static int RetainedTicks(EffectState effect)
     {

@@ -8,14 +8,14 @@ namespace Conflux.Net
     public enum JoinAdmission
     {
         Admitted,
-        NotYet,
-        PartyFull,
-        TooLarge,
-        EarlierArrivalCatchingUp,
-        Gone,
+        Pending,
+        AllSeatsClaimed,
+        Oversized,
+        NoSeat,
+        Closed,
         NotAHub,
-        HasAPlayer,
+        Duplicate,
         VersionMismatch,
-        RunEnding
+        InRun
     }
 }

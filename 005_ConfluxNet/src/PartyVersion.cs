@@ -38,7 +38,7 @@ namespace Conflux.Net
             // Two leading bytes: the message type and the version length.
             int n = 2 + v.Length;
             byte[] g = new byte[n];
-            g[0] = (byte)Conflux.Sim.ControlMessage.Listening;
+            g[0] = RunWire.TagListening;
             g[1] = (byte)v.Length;
             Array.Copy(v, 0, g, 2, v.Length);
             return g;
@@ -55,7 +55,7 @@ namespace Conflux.Net
             // The frame is sized for the identity tail up front, so WriteIdentity writes into the
             // spare bytes after the version.
             byte[] g = new byte[n + JoinEnvelope.IdentityBytes(identity.AuthId)];
-            g[0] = (byte)Conflux.Sim.ControlMessage.Listening;
+            g[0] = RunWire.TagListening;
             g[1] = (byte)v.Length;
             Array.Copy(v, 0, g, 2, v.Length);
             int at = n;

@@ -153,7 +153,7 @@ namespace Conflux.Net
                                 // The clear the sim itself has just decided, by event rather than
                                 // by looking afterwards.
                                 foreach (SimEvent e in done)
-                                    if (e.Type == SimEventType.FloorAdvanced) Cleared(verdict, world.Run);
+                                    if (e.Type == SimEventType.RoomCleared) Cleared(verdict, world.Run);
 
                                 observer?.Stepped(world, done);
                                 break;

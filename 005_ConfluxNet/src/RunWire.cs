@@ -228,25 +228,25 @@ public sealed class RunWire : IDisposable
                 nameof(transportId));
         }
 
-        if (_gone.Contains(transportId)) return JoinAdmission.Gone;
+        if (_gone.Contains(transportId)) return JoinAdmission.Closed;
         if (_listeningVersion[index] != SimulationFormat.AdmissionVersion(Version)) return JoinAdmission.VersionMismatch;
 
         // A transport id already carrying a session id is this very peer, admitted the last time it was asked.
-        if (_session.SessionIdOf(transportId) != 0) return JoinAdmission.HasAPlayer;
+        if (_session.SessionIdOf(transportId) != 0) return JoinAdmission.Duplicate;
 
-        if (_net.ArrivalCatchingUp) return JoinAdmission.EarlierArrivalCatchingUp;
+        if (_net.ArrivalCatchingUp) return JoinAdmission.NoSeat;
 
         // A newcomer must have listened for a hearing lead of ticks before admission, counted from
         // its latest announcement, since each announcement resets the tick it was heard on.
-        if (_net.Tick < _listeningOnTick[index] + _net.HearingLeadTicks) return JoinAdmission.NotYet;
+        if (_net.Tick < _listeningOnTick[index] + _net.HearingLeadTicks) return JoinAdmission.Pending;
 
         var envelope = JoinEnvelope.Write(_session, _net, world, seatOrigin, transportId, effectiveTick);
         // The envelope is checked against 1 MiB before the arrival is announced, so a refusal here
         // leaves nothing half-offered.
-        if (envelope.Length > 1024 * 1024) return JoinAdmission.TooLarge;
+        if (envelope.Length > 1024 * 1024) return JoinAdmission.Oversized;
 
         // The lobby cap refuses here, and cleanly: nothing has been offered, so the transport can ask again.
-        if (!_net.AnnounceArrival(transportId, effectiveTick)) return JoinAdmission.PartyFull;
+        if (!_net.AnnounceArrival(transportId, effectiveTick)) return JoinAdmission.AllSeatsClaimed;
 
         SendEnvelope(transportId, envelope);
         return JoinAdmission.Admitted;
@@ -286,14 +286,14 @@ public sealed class RunWire : IDisposable
         }
 
         var run = world.Run!;
-        if (_gone.Contains(transportId)) return JoinAdmission.Gone;
+        if (_gone.Contains(transportId)) return JoinAdmission.Closed;
         if (_listeningVersion[index] != SimulationFormat.AdmissionVersion(Version)) return JoinAdmission.VersionMismatch;
-        if (run.Over) return JoinAdmission.RunEnding;
+        if (run.Over) return JoinAdmission.InRun;
 
         // Already admitted but not yet announced: the envelope is sent and the joiner is catching up.
-        if (_session.SessionIdOf(transportId) != 0 || IndexOfPending(transportId) >= 0) return JoinAdmission.HasAPlayer;
+        if (_session.SessionIdOf(transportId) != 0 || IndexOfPending(transportId) >= 0) return JoinAdmission.Duplicate;
 
-        if (_net.Tick < _listeningOnTick[index] + _net.HearingLeadTicks) return JoinAdmission.NotYet;
+        if (_net.Tick < _listeningOnTick[index] + _net.HearingLeadTicks) return JoinAdmission.Pending;
 
         var identity = _listeningIdentity[index];
         int returningSlot = SeatOf(identity.AuthId);
@@ -305,21 +305,21 @@ public sealed class RunWire : IDisposable
             var returningPlayer = run.For(returningSlot);
             // A returning player whose character is not away is still playing on some machine; the
             // ask waits rather than seating a second copy.
-            if (returningPlayer is null || !returningPlayer.Away) return JoinAdmission.NotYet;
+            if (returningPlayer is null || !returningPlayer.Away) return JoinAdmission.Pending;
             // A seat already arriving or waiting on another join answers the way a second ask does.
-            if (_net.IsArriving(returningSlot) || PendingForSeat(returningSlot)) return JoinAdmission.NotYet;
+            if (_net.IsArriving(returningSlot) || PendingForSeat(returningSlot)) return JoinAdmission.Pending;
         }
         else if (run.Players.Count + PendingNew() + _net.ArrivalsUnderWay(ArrivalKind.New) >= 4)
         {
             // Seats already offered to waiting or arriving newcomers count as held.
-            return JoinAdmission.PartyFull;
+            return JoinAdmission.AllSeatsClaimed;
         }
         // Sizing before writing avoids building an envelope that cannot be sent; outside a room
         // the world may only grow, so the refusal is final, while in a room a later ask may fit.
         if (JoinEnvelope.BytesFor(_session, _net, world) > 1024 * 1024)
         {
-            if (run.Phase != Sim.RoomPhase.Room) return JoinAdmission.TooLarge;
-            return JoinAdmission.NotYet;
+            if (run.Phase != Sim.RoomPhase.Fighting) return JoinAdmission.Oversized;
+            return JoinAdmission.Pending;
         }
 
         var envelope = JoinEnvelope.Write(
@@ -330,7 +330,7 @@ public sealed class RunWire : IDisposable
             transportId,
             -1,
             returningSlot);
-        if (envelope.Length > 1024 * 1024) return JoinAdmission.TooLarge;
+        if (envelope.Length > 1024 * 1024) return JoinAdmission.Oversized;
 
         // A joiner who is admitted is sent the envelope but not attributed to a player; they are pending until they
         // say they have caught up.
@@ -369,13 +369,13 @@ public sealed class RunWire : IDisposable
     public int ArriveAfterStep(Sim.SimWorld world, IReadOnlyList<Sim.SimEvent> stepped)
     {
         if (_pending.Count == 0) return 0;
-        // In practice every step may take an arrival; otherwise only steps raising Entered,
-        // Finished or LocalReady do.
+        // In practice every step may take an arrival; otherwise only steps raising RoomStarted,
+        // RoomCleared or DoorsOpened do.
         bool wanted = world.Run?.Practice != null;
         for (int j = 0; j < stepped.Count && !wanted; j++)
         {
-            wanted = stepped[j].Type is Sim.SimEventType.Entered or Sim.SimEventType.Finished
-                                      or Sim.SimEventType.LocalReady;
+            wanted = stepped[j].Type is Sim.SimEventType.RoomStarted or Sim.SimEventType.RoomCleared
+                                      or Sim.SimEventType.DoorsOpened;
         }
         if (!wanted) return 0;
         return AnnounceArrivals(world);
@@ -401,7 +401,7 @@ public sealed class RunWire : IDisposable
         {
             // Nobody is seated by a run that has ended, and a joiner left waiting would be waiting for a seat that
             // will never be found.
-            foreach (var arrival in _pending) TurnAway(arrival.TransportId, JoinAdmission.RunEnding);
+            foreach (var arrival in _pending) TurnAway(arrival.TransportId, JoinAdmission.InRun);
             _pending.Clear();
             return 0;
         }
@@ -435,7 +435,7 @@ public sealed class RunWire : IDisposable
                     // stranger is: refused on the wire, walked off the wire as an observer, and forgotten.
                     Refused?.Invoke($"joiner on transport {pending.TransportId} cannot rejoin as player " +
                                     $"{pending.HeldSeat}: {rejected}");
-                    TurnAway(pending.TransportId, JoinAdmission.HasAPlayer);
+                    TurnAway(pending.TransportId, JoinAdmission.Duplicate);
                     // The index is not advanced after a removal, because the next joiner has
                     // shifted into this slot.
                     _pending.RemoveAt(i);
@@ -454,7 +454,7 @@ public sealed class RunWire : IDisposable
                     Refused?.Invoke($"joiner on transport {pending.TransportId} cannot be seated: the lowest free " +
                                     $"seat is {seat} but the session's next id is {_session.NextPlayerId}; the run " +
                                     $"and the session disagree on who holds which id");
-                    TurnAway(pending.TransportId, JoinAdmission.PartyFull);
+                    TurnAway(pending.TransportId, JoinAdmission.AllSeatsClaimed);
                     _pending.RemoveAt(i);
                     continue;
                 }

@@ -76,9 +76,9 @@ namespace Conflux.Net {
                     Mix(ref h, delivery.Point);
                     Mix(ref h, (int)delivery.Element);
                     Mix(ref h, delivery.Amount);
-                    // HitMask is always hashed for Pie deliveries, even at zero. For other kinds
+                    // HitMask is always hashed for ShieldWave deliveries, even at zero. For other kinds
                     // it is hashed only when nonzero, so those keep their earlier byte stream.
-                    if (delivery.Kind == EnemyDeliveryKind.Pie || delivery.HitMask != 0) {
+                    if (delivery.Kind == EnemyDeliveryKind.ShieldWave || delivery.HitMask != 0) {
                         Mix(ref h, delivery.HitMask);
                     }
                 }
@@ -344,7 +344,7 @@ namespace Conflux.Net {
                 for (int i = 0; i < 3; i++) Mix(ref h, e.HealTargets[i]);
             }
             // Elemental affinity, gated.
-            if (e.ElementalAffinity != Element.Neutral) {
+            if (e.ElementalAffinity != Element.None) {
                 Mix(ref h, 'E' << 24 | 'L' << 16 | 'I' << 8 | 'T');
                 Mix(ref h, (int)e.ElementalAffinity);
             }
@@ -434,7 +434,7 @@ namespace Conflux.Net {
             Mix(ref h, s.ReactionC);
             // ReflectedElement, gated on content alone so every no-reflector game keeps its
             // fingerprint; the window end joins the same gate.
-            if (s.ReflectedElement != Element.Neutral || s.EndTick != 0) {
+            if (s.ReflectedElement != Element.None || s.EndTick != 0) {
                 Mix(ref h, 'R' << 24 | 'E' << 16 | 'F' << 8 | 'L');
                 Mix(ref h, (int)s.ReflectedElement);
                 Mix(ref h, s.EndTick);
@@ -740,8 +740,8 @@ namespace Conflux.Net {
             Mix(ref h, z.Damage);
             Mix(ref h, z.SegmentEnd);
             Mix(ref h, z.AppearTick);
-            // DropEnemy is hashed only for BoulderFall hazards. Other kinds skip it entirely.
-            if (z.Kind == HazardKind.BoulderFall) Mix(ref h, (int)z.DropEnemy);
+            // DropEnemy is hashed only for OrbitalDrop hazards. Other kinds skip it entirely.
+            if (z.Kind == HazardKind.OrbitalDrop) Mix(ref h, (int)z.DropEnemy);
             // OwnerEnemyId + ChargePending share one gate: an instance that never hands the
             // strike back must hash differently in that window. Gated on content so every game
             // without them keeps its fingerprint.
@@ -826,7 +826,7 @@ namespace Conflux.Net {
             // Exactly five enemy slots are read through the spec's indexer, whatever the room
             // holds.
             for (int i = 0; i < 5; i++) {
-                EnemySlot slot = spec[i];
+                RoomMod slot = spec[i];
                 Mix(ref h, (int)slot.Kind);
                 Mix(ref h, slot.Tier);
             }

@@ -592,15 +592,15 @@ namespace Conflux.Net
             RequireGameEnum(record.Element);
             // Every delivery must arrive strictly after it is released, and the release tick
             // cannot be negative. The amount cannot be negative, and HitMask must be within 0 to
-            // 31. Only Release may carry a hit mask. Release needs an element and a target id of
-            // at least 0. Hit needs a positive target. Volley must have no target and no element.
+            // 31. Only ShieldWave may carry a hit mask. ShieldWave needs an element and a target id of
+            // at least 0. Heal needs a positive target. Bombardment must have no target and no element.
             if (record.ReleaseTick < 0 || record.ArrivalTick <= record.ReleaseTick
                 || record.Amount < (SimScalar)0 || record.HitMask < 0 || record.HitMask > 31
-                || (record.Kind != EnemyDeliveryKind.Release && record.HitMask != 0)
-                || (record.Kind == EnemyDeliveryKind.Release
+                || (record.Kind != EnemyDeliveryKind.ShieldWave && record.HitMask != 0)
+                || (record.Kind == EnemyDeliveryKind.ShieldWave
                     && (record.Element == Element.None || record.TargetId < 0))
-                || (record.Kind == EnemyDeliveryKind.Hit && record.TargetId <= 0)
-                || (record.Kind == EnemyDeliveryKind.Volley
+                || (record.Kind == EnemyDeliveryKind.Heal && record.TargetId <= 0)
+                || (record.Kind == EnemyDeliveryKind.Bombardment
                     && (record.TargetId != 0 || record.Element != Element.None)))
             {
                 throw new System.ArgumentException("Invalid game enemy delivery");

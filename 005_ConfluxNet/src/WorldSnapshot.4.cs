@@ -80,14 +80,14 @@ public static partial class WorldSnapshot {
           || !Enum.IsDefined(typeof(EnemyDeliveryKind), delivery.Kind)
           || !GameEnum<Element>.Values.Contains(delivery.Element)
           || delivery.HitMask < 0 || delivery.HitMask > 31
-          || (delivery.Kind != EnemyDeliveryKind.Projectile
+          || (delivery.Kind != EnemyDeliveryKind.ShieldWave
               ? delivery.HitMask != 0
               : delivery.Element == Element.None
                 || delivery.TargetId < 0 || delivery.TargetId >= nextId)
           || delivery.Amount < SimScalar.Zero
-          || (delivery.Kind == EnemyDeliveryKind.Shield
+          || (delivery.Kind == EnemyDeliveryKind.Heal
               ? delivery.TargetId <= 0 || delivery.TargetId >= nextId
-              : delivery.Kind == EnemyDeliveryKind.Area
+              : delivery.Kind == EnemyDeliveryKind.Bombardment
                 && (delivery.TargetId != 0 || delivery.Element != Element.None))) {
         throw new ArgumentOutOfRangeException(nameof(buffer), "invalid enemy delivery");
       }
@@ -349,7 +349,7 @@ public static partial class WorldSnapshot {
     }
     AbilityDef def = default;
     for (int i = 0; i < 4; i++) {
-      if (player.Slots[i] != AbilityId.None && !AbilityCatalog.TryGet(player.Slots[i], ref def)) {
+      if (player.Slots[i] != AbilityId.None && !AbilityCatalog.TryGet(player.Slots[i], out def)) {
         throw new ArgumentOutOfRangeException(nameof(player), (int)player.Slots[i],
           $"slot {i} names no ability in the catalog");
       }
@@ -391,7 +391,7 @@ public static partial class WorldSnapshot {
   private static void RequireKnownAbility(AbilityId ability, string what, bool noneIsHonest) {
     if (ability == AbilityId.None && noneIsHonest) return;
     AbilityDef def = default;
-    if (AbilityCatalog.TryGet(ability, ref def)) return;
+    if (AbilityCatalog.TryGet(ability, out def)) return;
     throw new ArgumentOutOfRangeException(nameof(ability), (int)ability,
       what + " names no ability in the catalog");
   }

@@ -346,11 +346,11 @@ namespace Conflux.Net
             if (e.EmpoweredEndTick < 0 || e.GuardedEndTick < 0 || e.HastenedEndTick < 0
                 || (e.AttackMultiplier != SimScalar.One && e.AttackMultiplier != SimScalar.FromRaw(6442450944L)))
                 throw new ArgumentOutOfRangeException(nameof(at), "invalid enemy boon state");
-            // Heal targets must not be negative. Only a KinWarden may hold non-zero entries, and
+            // Heal targets must not be negative. Only a Mender may hold non-zero entries, and
             // other kinds must carry three zeros.
             for (var i = 0; i < 3; i++)
             {
-                if (e.HealTargets[i] < 0 || (e.HealTargets[i] != 0 && e.Kind != EnemyKind.KinWarden))
+                if (e.HealTargets[i] < 0 || (e.HealTargets[i] != 0 && e.Kind != EnemyKind.Mender))
                     throw new ArgumentOutOfRangeException(nameof(at), "invalid heal target");
             }
             // The AI state comes last, matching WriteAi at the end of WriteEnemy.

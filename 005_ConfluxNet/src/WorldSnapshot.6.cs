@@ -127,11 +127,11 @@ namespace Conflux.Net
         {
             // Fixed part plus each list at its entry size plus its 4-byte count prefix; for
             // example 3 marks and 2 ring hits add 3*16 + 4 + 2*4. The Lich block is added for
-            // every kind, but the Hound block only for HoundOfInfinity, which matches the branch
+            // every kind, but the Hound block only for LibraryBoss, which matches the branch
             // at the end of WriteBoss and ReadBossInto.
             return 289 + (b.Marks.Count * 16) + 4 + (b.RingHit.Count * 4)
                 + 4 + (b.ChargeHit.Count * 4) + 4 + (b.SecondRingHit.Count * 4) + LichBytesFor(b.Lich)
-                + (b.Kind == EnemyKind.HoundOfInfinity ? HoundBytesFor(b.Hound) : 0);
+                + (b.Kind == EnemyKind.LibraryBoss ? HoundBytesFor(b.Hound) : 0);
         }
 
         /// <summary>
@@ -217,7 +217,7 @@ namespace Conflux.Net
             WriteChain(buffer, ref offset, b.Chain);
             WriteAi(buffer, ref offset, b.Ai);
             WriteLich(buffer, ref offset, b.Lich);
-            if (b.Kind == EnemyKind.HoundOfInfinity)
+            if (b.Kind == EnemyKind.LibraryBoss)
             {
                 WriteHound(buffer, ref offset, b.Hound);
             }
@@ -322,7 +322,7 @@ namespace Conflux.Net
             ReadLich(ref at, b.Lich);
             // Only the Hound boss carries a Hound block. Other kinds clear it so that Hound state
             // from an earlier boss is not left behind.
-            if (b.Kind == EnemyKind.HoundOfInfinity)
+            if (b.Kind == EnemyKind.LibraryBoss)
             {
                 ReadHound(ref at, b.Hound);
             }

@@ -570,7 +570,7 @@ public static partial class WorldSnapshot
             // empty hand.
             if (m.HandLevel == 0 && card.Kind != CardKind.None) throw new ArgumentException("A card without a hand");
             if (!GameEnum<FacetId>.Values.Contains(card.Facet)) throw new ArgumentException("A card of an unknown facet");
-            bool facetCard = card.Kind == CardKind.UseFacetNow || card.Kind == CardKind.SwapForFacet;
+            bool facetCard = card.Kind == CardKind.NewFacet || card.Kind == CardKind.TierUp;
             if (card.Kind == CardKind.NewAbility)
             {
                 if (!Draftable(card.Ability) || card.Facet != FacetId.None || card.Tier != 0)
@@ -583,11 +583,11 @@ public static partial class WorldSnapshot
                     throw new ArgumentException("A facet card that is not a facet of its ability at tier 1-3");
             }
             else if (card.Ability != AbilityId.None || card.Facet != FacetId.None || card.Tier < 0
-                     || card.Kind != CardKind.UpgradeHealth && card.Tier != 0)
+                     || card.Kind != CardKind.Gold && card.Tier != 0)
                 throw new ArgumentException("A fallback card with an ability, a facet, or a tier other than a Gold amount");
         }
-        if (m.Ultimate != AbilityId.None && m.Ultimate != AbilityId.Telekinesis && m.Ultimate != AbilityId.Phoenix
-            && m.Ultimate != AbilityId.OrbitMark)
+        if (m.Ultimate != AbilityId.None && m.Ultimate != AbilityId.Inferno && m.Ultimate != AbilityId.Whiteout
+            && m.Ultimate != AbilityId.Tempest)
             throw new ArgumentException("Invalid ultimate");
     }
 

@@ -380,7 +380,7 @@ namespace Conflux.Sim
                 if (toward.LengthSquared > SimScalar.FromRaw(42949L)) s.Aim = s.Facing = toward.Normalized();
                 s.Marks.Clear(); s.Marks.Add(b.Position);
                 s.Marks.Add(HoundRules.ArenaEdge(s.Seat, b.Position, s.Aim, 0));
-                BossAi.Enter(w, s, new(AiAttack.DoubleBack, AiStage.Active));
+                BossAi.Enter(w, s, new(AiAttack.DoubleBack, AiStage.WindUp));
                 s.WindUpStartTick = w.Tick; w.Emit(new SimEvent(SimEventType.BossStormStep, b.Id, b.Position, 2, 0, Element.Storm));
                 w.Emit(new SimEvent(SimEventType.BossTargetEntry, b.Id, b.Position, s.TargetId, (s.Ai.StateEndTick - w.Tick) * Tuning.TickSeconds, Element.None));
                 return;
@@ -578,8 +578,8 @@ namespace Conflux.Sim
             if (s.Ai.State.Stage != AiStage.Bursting) return;
             if (AiCore.TimedOut(in s.Ai, w.Tick))
             {
-                // The circuit runs once: UltimateDone is set and the stage goes to Dead.
-                s.UltimateDone = true; BossAi.Enter(w, s, new(AiAttack.StormCircuit, AiStage.Dead));
+                // The circuit runs once: UltimateDone is set and the stage goes to Recovery.
+                s.UltimateDone = true; BossAi.Enter(w, s, new(AiAttack.StormCircuit, AiStage.Recovery));
                 ScheduleGap(s);
                 return;
             }

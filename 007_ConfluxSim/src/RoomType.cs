@@ -6,4 +6,5 @@ public enum RoomType {
     Elite,
     Rest,
     Gauntlet,
+    Boss,
 }

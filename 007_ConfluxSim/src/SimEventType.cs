@@ -283,4 +283,11 @@ public enum SimEventType {
     EnemyMoveStarted,
     HazardStarted,
     ReactionLabelled,
+    RunLost,
+    PlayerMoved,
+    HitSlowed,
+    OverkillAmplified,
+    DamageTrickled,
+    LifeSteal,
+    OrbitArmed,
 }

@@ -203,9 +203,9 @@ namespace Conflux.FixedValidation
             var seats = scenario.StartsWith("dense") ? 4 : 1;
             for (var i = 0; i < seats; i++)
             {
-                var player = sim.World.AddPlayer(new Vec2(-SimScalar.FromRaw(3L * 4294967296L) + (SimScalar)i * SimScalar.FromRaw(2L * 4294967296L), -SimScalar.FromRaw(6L * 4294967296L)), AbilityId.WeakAttack, AbilityId.Push);
-                player.Slots[2] = AbilityId.Shot;
-                player.Slots[3] = AbilityId.Blink;
+                var player = sim.World.AddPlayer(new Vec2(-SimScalar.FromRaw(3L * 4294967296L) + (SimScalar)i * SimScalar.FromRaw(2L * 4294967296L), -SimScalar.FromRaw(6L * 4294967296L)), AbilityId.Bolt, AbilityId.FrostNova);
+                player.Slots[2] = AbilityId.Fireball;
+                player.Slots[3] = AbilityId.ArcLightning;
                 // No listed scenario is named "dense-normal", so every run gives players 100000
                 // health.
                 if (scenario != "dense-normal")
@@ -224,8 +224,8 @@ namespace Conflux.FixedValidation
             else if (scenario == "forge" || scenario == "catacomb" || scenario == "library")
             {
                 var kind = scenario == "forge"
-                    ? EnemyKind.BossForge
-                    : scenario == "catacomb" ? EnemyKind.BossCatacomb : EnemyKind.BossLibrary;
+                    ? EnemyKind.ForgeBoss
+                    : scenario == "catacomb" ? EnemyKind.CatacombBoss : EnemyKind.LibraryBoss;
                 var actor = sim.World.SpawnEnemy(kind, new Vec2(SimScalar.FromRaw(0L), SimScalar.FromRaw(6L * 4294967296L)), EnemyModifier.None);
                 var boss = new BossState
                 {
@@ -245,7 +245,7 @@ namespace Conflux.FixedValidation
                 {
                     // The i % 3 == 2 branch also yields Bruiser, so two thirds of the enemies are
                     // Bruisers.
-                    var kind = i % 3 == 0 ? EnemyKind.Bruiser : i % 3 == 1 ? EnemyKind.Marksman : EnemyKind.Bruiser;
+                    var kind = i % 3 == 0 ? EnemyKind.Bruiser : i % 3 == 1 ? EnemyKind.Spitter : EnemyKind.Bruiser;
                     sim.World.SpawnEnemy(kind, new Vec2(
                         -SimScalar.FromRaw(12L * 4294967296L) + (SimScalar)(i % 13) * SimScalar.FromRaw(2L * 4294967296L),
                         SimScalar.FromRaw(3L * 4294967296L) + (SimScalar)(i / 13) * SimScalar.FromRaw(2147483648L)), EnemyModifier.None);
@@ -264,14 +264,14 @@ namespace Conflux.FixedValidation
                     // Cells inside |x| < 3 and |z| < 2 are pushed 3 units up in z so the middle
                     // stays clear.
                     if (SimMath.Abs(x) < SimScalar.FromRaw(3L * 4294967296L) && SimMath.Abs(z) < SimScalar.FromRaw(2L * 4294967296L)) z += SimScalar.FromRaw(3L * 4294967296L);
-                    var kind = j % 3 == 1 ? EnemyKind.Marksman : EnemyKind.Bruiser;
+                    var kind = j % 3 == 1 ? EnemyKind.Spitter : EnemyKind.Bruiser;
                     if (scenario == "dense-mixed")
                     {
-                        kind = j % 9 switch
+                        kind = (j % 9) switch
                         {
-                            0 => EnemyKind.Bruiser, 1 => EnemyKind.SwarmProc, 2 => EnemyKind.Grunt,
-                            3 => EnemyKind.Marksman, 4 => EnemyKind.Booster, 5 => EnemyKind.Pincer,
-                            6 => EnemyKind.Initiate, 7 => EnemyKind.Diver, _ => EnemyKind.Echo,
+                            0 => EnemyKind.Bruiser, 1 => EnemyKind.SmallRunner, 2 => EnemyKind.Runner,
+                            3 => EnemyKind.Spitter, 4 => EnemyKind.Mender, 5 => EnemyKind.Charger,
+                            6 => EnemyKind.Shielder, 7 => EnemyKind.Leaper, _ => EnemyKind.Bombardier,
                         };
                     }
                     sim.World.SpawnEnemy(
@@ -301,11 +301,11 @@ namespace Conflux.FixedValidation
                 var rawZ = (tick / 45 * 113 + seed * 7 + i * 67) % 4096 - 2048;
                 var aim = new Vec2((SimScalar)rawX / SimScalar.FromRaw(1099511627776L), (SimScalar)rawZ / SimScalar.FromRaw(1099511627776L));
                 var buttons =
-                    Buttons.Attack1 |
-                    (tick % 40 < 20 ? Buttons.Attack2 : 0) |
-                    (tick % 210 == 5 ? Buttons.Utility : 0) |
+                    Buttons.Primary |
+                    (tick % 40 < 20 ? Buttons.Secondary : 0) |
+                    (tick % 210 == 5 ? Buttons.SlotQ : 0) |
                     (tick % 300 == 15 ? Buttons.Ultimate : 0) |
-                    (tick % 180 == 0 ? Buttons.Interact : 0);
+                    (tick % 180 == 0 ? Buttons.SlotE : 0);
                 result[i] = new PlayerCommand(
                     sim.World.Players[i].Id,
                     move,
