@@ -40,6 +40,7 @@ namespace UnityEngine
     {
         double _startedAt = double.NaN;
         bool _paused;
+        double _pausedAt;
 
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
@@ -48,6 +49,7 @@ namespace UnityEngine
         public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
+        public float panStereo { get; set; }
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
 
         public bool isPlaying
@@ -82,7 +84,20 @@ namespace UnityEngine
         }
 
         public void Stop() => _startedAt = double.NaN;
-        public void Pause() => _paused = true;
+        public void Pause()
+        {
+            if (_paused) return;
+            _pausedAt = AudioSettings.dspTime;
+            _paused = true;
+        }
+
+        // Resumes where Pause stopped the clip.
+        public void UnPause()
+        {
+            if (!_paused) return;
+            _startedAt += AudioSettings.dspTime - _pausedAt;
+            _paused = false;
+        }
     }
 
     public class AudioListener : Behaviour
