@@ -54,23 +54,23 @@ namespace Conflux.Game
 
 		static readonly AchievementDef[] Defs =
 		{
-			new AchievementDef("flame-adept", "Flame Adept", ClassId.Mage, 4,
+			new AchievementDef("flame-adept", "Flame Adept", ClassId.Pyromancer, 4,
 				"flame-adept-cape"),
-			new AchievementDef("flame-master", "Flame Master", ClassId.Mage, 8,
+			new AchievementDef("flame-master", "Flame Master", ClassId.Pyromancer, 8,
 				"flame-master-hat"),
-			new AchievementDef("flame-archmage", "Flame Archmage", ClassId.Mage, 12,
+			new AchievementDef("flame-archmage", "Flame Archmage", ClassId.Pyromancer, 12,
 				"flame-archmage-staff"),
-			new AchievementDef("frost-adept", "Frost Adept", ClassId.Frostweaver, 4,
+			new AchievementDef("frost-adept", "Frost Adept", ClassId.Cryomancer, 4,
 				"frost-adept-cape"),
-			new AchievementDef("frost-master", "Frost Master", ClassId.Frostweaver, 8,
+			new AchievementDef("frost-master", "Frost Master", ClassId.Cryomancer, 8,
 				"frost-master-hat"),
-			new AchievementDef("frost-archmage", "Frost Archmage", ClassId.Frostweaver, 12,
+			new AchievementDef("frost-archmage", "Frost Archmage", ClassId.Cryomancer, 12,
 				"frost-archmage-staff"),
-			new AchievementDef("storm-adept", "Storm Adept", ClassId.Stormkin, 4,
+			new AchievementDef("storm-adept", "Storm Adept", ClassId.Stormcaller, 4,
 				"storm-adept-cape"),
-			new AchievementDef("storm-master", "Storm Master", ClassId.Stormkin, 8,
+			new AchievementDef("storm-master", "Storm Master", ClassId.Stormcaller, 8,
 				"storm-master-hat"),
-			new AchievementDef("storm-archmage", "Storm Archmage", ClassId.Stormkin, 12,
+			new AchievementDef("storm-archmage", "Storm Archmage", ClassId.Stormcaller, 12,
 				"storm-archmage-staff"),
 		};
 	}

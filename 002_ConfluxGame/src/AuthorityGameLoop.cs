@@ -76,7 +76,7 @@ namespace Conflux.Game
                 _poses = new AuthorityGameInterpolation();
                 _playback = new AuthorityGamePlaybackClock();
                 // The warning clock is built with a delay of two ticks at 30 ticks per second.
-                _warnings = new AuthorityGamePlaybackClock(2d / 30d);
+                _warnings = new AuthorityGamePlaybackClock(true);
                 Loop.PresentationPoses = _poses;
                 LocalPrediction = new AuthorityGamePrediction();
             }
@@ -154,7 +154,7 @@ namespace Conflux.Game
             // Only a guest with a ready channel and fresh timing can plan input.
             if (Loop.OwnsSimulation || !_network.Ready || !_network.Timing.Fresh(now)) return false;
             // Seeds the playback clock from the current world tick the first time it is used.
-            if (_playback.LatestTick < 0) _playback.Observe(Loop.World.Tick, now, epochReset: true);
+            if (_playback.LatestTick < 0) _playback.Observe(Loop.World.Tick, now, reset: true);
             // A frame gap of more than half a second pauses the playback clocks.
             if (_lastNow >= 0 && now - _lastNow > 0.5)
             {
@@ -307,7 +307,7 @@ namespace Conflux.Game
                 PlayerState state = hub
                     ? Loop.World.AddHubPlayer(_nextActor,
                         HubSpawn + new Vec2(seat - 1, 0))
-                    : RunEdits.Arrive(Loop.Sim, _nextActor, secondClass >= 0 ? (ClassId)secondClass : ClassId.Crusher);
+                    : RunEdits.Arrive(Loop.Sim, _nextActor, secondClass >= 0 ? (ClassId)secondClass : ClassId.Pyromancer);
 
                 // In the hub the seat's chosen class also sets the basic slot.
                 if (hub && secondClass >= 0)
@@ -353,7 +353,7 @@ namespace Conflux.Game
                 if (_network.HostSuspended)
                 {
                     // While suspended the host steps nothing and presents from a fresh baseline.
-                    Loop.BeginPresentationFrame(resetBaseline: true);
+                    Loop.BeginPresentationFrame(suppressPresentation: true);
                     return 0;
                 }
 
@@ -396,7 +396,7 @@ namespace Conflux.Game
                 throw new InvalidOperationException(
                     "Rebind the scene views to this connection's passive world before advancing presentation.");
 
-            Loop.BeginPresentationFrame(resetBaseline: !_network.Ready);
+            Loop.BeginPresentationFrame(suppressPresentation: !_network.Ready);
             if (!_network.Ready)
             {
                 // No live channel means no playback clock either.
@@ -414,7 +414,7 @@ namespace Conflux.Game
                 // A phase reset always counts as newer, even if the tick went backwards.
                 var newerState = phaseReset || Loop.World.Tick > _poses.LatestTick;
                 if (!_poses.TryCapture(Loop.World, client.Epoch, client.Sequence, out var captureFailure,
-                        resetBeforeSample: phaseReset, effectEnds: client.EffectEnds))
+                        resetHistory: phaseReset, effectEnds: client.EffectEnds))
                 {
                     LastPresentationFailure = captureFailure;
                     // A failed capture leaves the captured sequence unchanged, so the same state
@@ -480,7 +480,7 @@ namespace Conflux.Game
                     for (var i = 0; i < batch.EventCount; i++)
                     {
                         var indexed = batch.Event(i);
-                        if (indexed.Value.Type == SimEventType.Died
+                        if (indexed.Value.Type == SimEventType.EnemyDied
                             && (indexed.Tick > batchResetTick || (indexed.Tick == batchResetTick && indexed.Ordinal > batchResetId)))
                         {
                             hasNewDeath = true;
@@ -540,8 +540,8 @@ namespace Conflux.Game
             // A neutral frame drops all pending and held buttons and still records the frame.
             if (neutral) { Clear(); _frame = frame; return; }
             var mask = blockCombat
-                ? Buttons.Interact
-                : Buttons.Interact | Buttons.Dash;
+                ? Buttons.Ultimate
+                : Buttons.Ultimate | Buttons.Dash;
             // Pending edges outside the current mask are dropped, so blocked combat cannot release
             // a stored dash.
             _pending &= mask;
@@ -553,8 +553,8 @@ namespace Conflux.Game
         public Buttons Take(Buttons held, bool blockCombat = false)
         {
             var mask = blockCombat
-                ? Buttons.Interact
-                : Buttons.Interact | Buttons.Dash;
+                ? Buttons.Ultimate
+                : Buttons.Ultimate | Buttons.Dash;
             // An edge is a stored press or a button held now but not last time.
             var edge = (_pending | (held & ~_held)) & mask;
             _held = held;
@@ -584,7 +584,7 @@ namespace Conflux.Game
                        || _pending.Peek().Expires < tick || _pending.Peek().Room != room))
                 _pending.Dequeue();
             var held = command.Held;
-            presses = (presses | (held & ~_previous)) & (Buttons.CastA | Buttons.CastB | Buttons.Util | Buttons.Special);
+            presses = (presses | (held & ~_previous)) & (Buttons.Primary | Buttons.Secondary | Buttons.SlotQ | Buttons.SlotE);
             _previous = held;
             if (presses != Buttons.None && _pending.Count < Capacity && _sequence < int.MaxValue)
                 _pending.Enqueue(new AuthorityCastPress(++_sequence, tick + 6, room,

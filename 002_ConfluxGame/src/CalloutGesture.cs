@@ -27,7 +27,7 @@ namespace Conflux.Game
 		public bool Active { get; private set; }
 		public bool WheelOpen { get; private set; }
 		public Vector2 Origin { get; private set; }
-		public Callout Highlighted { get; private set; }
+		public Sim.Callout Highlighted { get; private set; }
 
 		public void Begin(Vector2 screen, double now)
 		{
@@ -35,7 +35,7 @@ namespace Conflux.Game
 			WheelOpen = false;
 			Origin = screen;
 			startTime = now;
-			Highlighted = Callout.None;
+			Highlighted = Sim.Callout.Ping;
 		}
 
 		public void Move(Vector2 screen, double now)
@@ -53,13 +53,13 @@ namespace Conflux.Game
 			if (Active && !WheelOpen && now - startTime >= t.TapSeconds) WheelOpen = true;
 		}
 
-		public Callout? End(Vector2 screen, double now)
+		public Sim.Callout? End(Vector2 screen, double now)
 		{
 			if (!Active) return null;
 			Move(screen, now);
-			// Releasing before the wheel opened yields None, a tap; null means there was no
+			// Releasing before the wheel opened yields Ping, a tap; null means there was no
 			// gesture.
-			Callout chosen = WheelOpen ? Pick(screen - Origin, t.WedgePixels) : Callout.None;
+			Sim.Callout chosen = WheelOpen ? Pick(screen - Origin, t.WedgePixels) : Sim.Callout.Ping;
 			Reset();
 			return chosen;
 		}
@@ -73,16 +73,16 @@ namespace Conflux.Game
 		{
 			Active = false;
 			WheelOpen = false;
-			Highlighted = Callout.None;
+			Highlighted = Sim.Callout.Ping;
 		}
 
-		public static Callout Pick(Vector2 offset, float wedgePixels)
+		public static Sim.Callout Pick(Vector2 offset, float wedgePixels)
 		{
 			// Inside the dead zone no wedge is picked; ties between axes go vertical.
-			if (offset.sqrMagnitude <= wedgePixels * wedgePixels) return Callout.None;
+			if (offset.sqrMagnitude <= wedgePixels * wedgePixels) return Sim.Callout.Ping;
 			float ax = Mathf.Abs(offset.x);
-			if (Mathf.Abs(offset.y) >= ax) return offset.y > 0f ? Callout.Omw : Callout.NeedHealSelf;
-			return offset.x > 0f ? Callout.NeedHealTeam : Callout.NeedShield;
+			if (Mathf.Abs(offset.y) >= ax) return offset.y > 0f ? Sim.Callout.Rally : Sim.Callout.Retreat;
+			return offset.x > 0f ? Sim.Callout.Attack : Sim.Callout.Careful;
 		}
 	}
 }

@@ -41,7 +41,7 @@ namespace Conflux.Game
 		public bool Active => _gesture.Active;
 		public bool WheelOpen => _gesture.WheelOpen;
 		public Vector2 WheelOrigin => _gesture.Origin;
-		public Callout Highlighted => _gesture.Highlighted;
+		public Sim.Callout Highlighted => _gesture.Highlighted;
 		public bool Cooling => !_throttle.Ready(Now);
 		/// <summary>Escape closed the wheel this tick; pause menu reads it after callouts.</summary>
 		public bool EscapeConsumed { get; private set; }
@@ -152,7 +152,7 @@ namespace Conflux.Game
 
 		private bool Blocked => BlockedHook != null
 			? BlockedHook()
-			: _runner != null && (_runner.Overlays.BlocksInput || _runner.Overlays.Any || _runner.Screens.Current != ScreenId.HUD);
+			: _runner != null && (_runner.Overlays.BlocksInput || _runner.Overlays.Any || _runner.Screens.Current != RunScreen.None);
 
 		private void Press(Vector2 at, double now)
 		{
@@ -169,10 +169,10 @@ namespace Conflux.Game
 		private void Release(Vector2 at, double now)
 		{
 			if (!_gesture.Active) return;
-			Callout? chosen = _gesture.End(at, now);
+			Sim.Callout? chosen = _gesture.End(at, now);
 			if (chosen == null) return;
 			// Single attempt only; the runner owns queue capacity and FIFO ordering.
-			var action = PlayerAction.Ping((Callout)chosen, _point);
+			var action = PlayerAction.Ping((Sim.Callout)chosen, _point);
 			bool sent = QueueHook != null ? QueueHook(action) : _runner != null && _runner.QueuePing(action);
 			// The cooldown is used only when the ping is queued, so a refused ping can be retried
 			// at once.

@@ -18,7 +18,7 @@ namespace Conflux.Game
 
 		public static bool HasService(RoomType type)
 		{
-			return type == RoomType.Shop || type == RoomType.Fountain;
+			return type == RoomType.Shop || type == RoomType.Rest;
 		}
 
 		/// <summary>Seconds past clear at which this beat plays (infinity: never).</summary>

@@ -91,15 +91,15 @@ namespace Conflux.Game
 
         private static readonly CosmeticDef[] Shipped =
         {
-            new CosmeticDef("flame-adept-cape", "Flame Adept Cape", CosmeticSlot.Cape, ClassId.Flame),
-            new CosmeticDef("flame-master-hat", "Flame Master Hat", CosmeticSlot.Hat, ClassId.Flame),
-            new CosmeticDef("flame-archmage-staff", "Flame Archmage Staff", CosmeticSlot.Staff, ClassId.Flame),
-            new CosmeticDef("frost-adept-cape", "Frost Adept Cape", CosmeticSlot.Cape, ClassId.Frost),
-            new CosmeticDef("frost-master-hat", "Frost Master Hat", CosmeticSlot.Hat, ClassId.Frost),
-            new CosmeticDef("frost-archmage-staff", "Frost Archmage Staff", CosmeticSlot.Staff, ClassId.Frost),
-            new CosmeticDef("storm-adept-cape", "Storm Adept Cape", CosmeticSlot.Cape, ClassId.Storm),
-            new CosmeticDef("storm-master-hat", "Storm Master Hat", CosmeticSlot.Hat, ClassId.Storm),
-            new CosmeticDef("storm-archmage-staff", "Storm Archmage Staff", CosmeticSlot.Staff, ClassId.Storm),
+            new CosmeticDef("flame-adept-cape", "Flame Adept Cape", CosmeticSlot.Cape, ClassId.Pyromancer),
+            new CosmeticDef("flame-master-hat", "Flame Master Hat", CosmeticSlot.Hat, ClassId.Pyromancer),
+            new CosmeticDef("flame-archmage-staff", "Flame Archmage Staff", CosmeticSlot.Staff, ClassId.Pyromancer),
+            new CosmeticDef("frost-adept-cape", "Frost Adept Cape", CosmeticSlot.Cape, ClassId.Cryomancer),
+            new CosmeticDef("frost-master-hat", "Frost Master Hat", CosmeticSlot.Hat, ClassId.Cryomancer),
+            new CosmeticDef("frost-archmage-staff", "Frost Archmage Staff", CosmeticSlot.Staff, ClassId.Cryomancer),
+            new CosmeticDef("storm-adept-cape", "Storm Adept Cape", CosmeticSlot.Cape, ClassId.Stormcaller),
+            new CosmeticDef("storm-master-hat", "Storm Master Hat", CosmeticSlot.Hat, ClassId.Stormcaller),
+            new CosmeticDef("storm-archmage-staff", "Storm Archmage Staff", CosmeticSlot.Staff, ClassId.Stormcaller),
         };
 
         /// <summary>

@@ -91,7 +91,7 @@ namespace Conflux.Game {
 			// exceeds the party cap sent to Discord.
 			state.PartySize = Math.Clamp(world.Players.Count, 1, MaxParty);
 			RunState run = runner.Run;
-			if (runner.Mode != SimMode.Run || run == null) {
+			if (runner.Mode != SceneMode.Run || run == null) {
 				return state;
 			}
 			if (run.Practice != null) {

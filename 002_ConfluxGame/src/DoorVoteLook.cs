@@ -15,7 +15,7 @@ namespace Conflux.Game {
 		/// are not locked, and the door is one on offer in an arena.
 		public static bool Shown(RunState run, int door) {
 			// Arena is checked too because InDoor indexes its doors.
-			return run != null && !run.Over && run.Phase == RoomPhase.Clear
+			return run != null && !run.Over && run.Phase == RoomPhase.Cleared
 				&& !run.DoorsLocked && door >= 0 && door < run.Offer.Count && run.Arena != null;
 		}
 
@@ -93,7 +93,7 @@ namespace Conflux.Game {
 			int missing = 0;
 			for (int i = 0; i < world.Players.Count; i++) {
 				PlayerState other = world.Players[i];
-				if (run.IsBot(other.Id) || !StandVote.Counts(other, VoterRule.Alive)) {
+				if (run.IsBot(other.Id) || !StandVote.Counts(other, VoterRule.Living)) {
 					continue;
 				}
 				int zone = StandVote.ZoneOf(other.Position, zones);
@@ -148,9 +148,9 @@ namespace Conflux.Game {
 		/// The one boss → title table.
 		public static string BossTitleOf(EnemyKind kind) {
 			switch (kind) {
-				case EnemyKind.BossForge: return ForgeBossTitle;
-				case EnemyKind.BossCatacomb: return CatacombBossTitle;
-				case EnemyKind.BossLibrary: return LibraryBossTitle;
+				case EnemyKind.ForgeBoss: return ForgeBossTitle;
+				case EnemyKind.CatacombBoss: return CatacombBossTitle;
+				case EnemyKind.LibraryBoss: return LibraryBossTitle;
 				default: return BossTitle;
 			}
 		}
@@ -158,13 +158,13 @@ namespace Conflux.Game {
 		/// A room modifier's name as the round speaks it.
 		public static string ModifierName(RoomModifier kind) {
 			switch (kind) {
-				case RoomModifier.Volatile: return "Volatile dead";
+				case RoomModifier.VolatileDead: return "Volatile dead";
 				case RoomModifier.Brood: return "Brood";
-				case RoomModifier.Shroud: return "Shrouded";
+				case RoomModifier.Shrouded: return "Shrouded";
 				case RoomModifier.Swift: return "Swift";
 				case RoomModifier.Enrage: return "Enrage";
-				case RoomModifier.Lava: return "Lava floor";
-				case RoomModifier.Orbital: return "Orbital";
+				case RoomModifier.LavaFloor: return "Lava floor";
+				case RoomModifier.OrbitalDrop: return "Orbital";
 				case RoomModifier.Demolition: return "Demolition";
 				case RoomModifier.Stormfront: return "Stormfront";
 				case RoomModifier.Permafrost: return "Permafrost";

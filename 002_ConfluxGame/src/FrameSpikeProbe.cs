@@ -75,19 +75,19 @@ namespace Conflux.Game
         {
             switch (type)
             {
-                case SimEventType.Hit: return Hit;
-                case SimEventType.Spawned: return Spawn;
-                case SimEventType.Died: return Death;
-                case SimEventType.Effect:
+                case SimEventType.EnemyHit: return Hit;
+                case SimEventType.EnemySpawned: return Spawn;
+                case SimEventType.EnemyDied: return Death;
+                case SimEventType.EffectSpawned:
                 case SimEventType.RoomCleared: return Fx;
-                case SimEventType.ChainHit:
-                case SimEventType.ChainEnd:
-                case SimEventType.ChainDetonation: return Chains;
-                case SimEventType.ActorPlaced:
-                case SimEventType.ActorConsumed:
-                case SimEventType.ChainCreated: return Reactions;
-                case SimEventType.AttackStarted:
-                case SimEventType.AttackEnded: return Attack;
+                case SimEventType.ArcStruck:
+                case SimEventType.ShockSpread:
+                case SimEventType.EnemyExploded: return Chains;
+                case SimEventType.EffigySummoned:
+                case SimEventType.EffigyEnded:
+                case SimEventType.Reaction: return Reactions;
+                case SimEventType.TelegraphStarted:
+                case SimEventType.EnemyAttacked: return Attack;
                 default: return Other;
             }
         }
@@ -353,9 +353,9 @@ namespace Conflux.Game
             // Counts go into _previous, which row was copied into, since Row is a struct.
             foreach (var fx in _runner.Loop.FrameEvents)
             {
-                if (fx.Type == SimEventType.BlinkStarted) _previous.dashes++;
+                if (fx.Type == SimEventType.PlayerDashed) _previous.dashes++;
                 else if (fx.Type == SimEventType.SpawnWarning) _previous.spawnWarnings++;
-                else if (fx.Type == SimEventType.Spawned) _previous.enemySpawns++;
+                else if (fx.Type == SimEventType.EnemySpawned) _previous.enemySpawns++;
             }
         }
         double _nextRunnerSearch;

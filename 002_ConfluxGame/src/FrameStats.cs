@@ -6,6 +6,7 @@ using System.IO;
 using System.Runtime.CompilerServices;
 
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 using Unity.Profiling;
 using Unity.Profiling.LowLevel.Unsafe;
 

@@ -180,17 +180,17 @@ public sealed class GameLoop
         for (int i = firstEnded; i < _presentationBatch.EndedCount; i++)
             if (_presentationBatch.Ended(i).Tick > afterTick
                 && _presentationResolver.TryEnded(_presentationBatch, i,
-                    phase, room, ref effect)) _ended[effect.Id] = effect;
+                    phase, room, out effect)) _ended[effect.Id] = effect;
         BurstLabel burst = default;
         for (int i = firstBurst; i < _presentationBatch.BurstCount; i++)
             if (_presentationBatch.Burst(i).Value.Tick > afterTick
                 && _presentationResolver.TryBurst(_presentationBatch,
-                    i, phase, room, ref burst)) _burstLabels.Add(burst);
+                    i, phase, room, out burst)) _burstLabels.Add(burst);
         StrikeLabel strike = default;
         for (int i = firstStrike; i < _presentationBatch.StrikeCount; i++)
             if (_presentationBatch.Strike(i).Value.Tick > afterTick
                 && _presentationResolver.TryStrike(_presentationBatch,
-                    i, phase, room, ref strike)) _strikeLabels.Add(strike);
+                    i, phase, room, out strike)) _strikeLabels.Add(strike);
         return true;
     }
     /// <summary>Select the retained event world. Negative events use the current retained presentation baseline.</summary>
@@ -288,7 +288,7 @@ public sealed class GameLoop
         }
         // Example: due 4 leaves one step of budget, so catch-up is at most 1 even with 5 owed
         // ticks.
-        int due = Math.Min(_clock.Advance(deltaTime, Tuning.TickSeconds), MaxStepsPerFrame);
+        int due = Math.Min(_clock.Advance(deltaTime, (float)Tuning.TickSeconds), MaxStepsPerFrame);
         int catchUp = Math.Min(OwedTicks, Math.Min(MaxCatchUpTicksPerFrame, MaxStepsPerFrame - due));
         // Backlog may be harvested within the same post-clamp budget. It does not bypass
         // the visible frame limit, and whatever either source leaves stays in the bucket.
@@ -319,7 +319,7 @@ public sealed class GameLoop
         else if (ran > 0) Stalled = false;
         // A stalled frame pins alpha at 1 so rendering shows the last stepped state instead of
         // blending towards a tick that never ran.
-        Alpha = ran < wanted ? 1f : Math.Clamp(_clock.Remainder / Tuning.TickSeconds, 0f, 1f);
+        Alpha = ran < wanted ? 1f : Math.Clamp(_clock.Remainder / (float)Tuning.TickSeconds, 0f, 1f);
         return ran;
     }
 
@@ -376,7 +376,7 @@ public sealed class GameLoop
         if (_eventWorld != null) return current;
         Vec2 authorityPosition = default;
         if (PresentationPoses != null
-            && PresentationPoses.TryPosition(id, ref authorityPosition))
+            && PresentationPoses.TryPosition(id, out authorityPosition))
             return authorityPosition;
         // An id with no previous sample, such as one spawned this step, is drawn at its current
         // position.
@@ -391,7 +391,7 @@ public sealed class GameLoop
         if (_eventWorld != null) return current;
         Vec2 authorityFacing = default;
         if (PresentationPoses != null
-            && PresentationPoses.TryFacing(id, ref authorityFacing))
+            && PresentationPoses.TryFacing(id, out authorityFacing))
             return authorityFacing;
         if (!_previousFacing.TryGetValue(id, out Vec2 from)) return current;
         Vec2 a = from + (current - from) * SimScalar.FromSingle(Alpha);
@@ -404,7 +404,7 @@ public sealed class GameLoop
     {
         Vec2 authorityPosition = default;
         if (PresentationPoses is Conflux.Net.AuthorityGameInterpolation poses
-            && poses.TryVolleyPosition(orb, index, ref authorityPosition))
+            && poses.TryVolleyPosition(orb, index, out authorityPosition))
             return authorityPosition;
         // Orbs carry their own previous position, so they blend without the per-id snapshot.
         return orb.PreviousPosition + (orb.Position - orb.PreviousPosition) * SimScalar.FromSingle(Alpha);
@@ -415,7 +415,7 @@ public sealed class GameLoop
         if (_eventWorld != null) return current;
         Vec2 authorityPoint = default;
         if (PresentationPoses != null
-            && PresentationPoses.TryAttackPoint(id, ref authorityPoint))
+            && PresentationPoses.TryAttackPoint(id, out authorityPoint))
             return authorityPoint;
         if (!_previousAttackPoint.TryGetValue(id, out Vec2 from)) return current;
         return from + (current - from) * SimScalar.FromSingle(Alpha);
@@ -428,7 +428,7 @@ public sealed class GameLoop
         if (_eventWorld != null) return current;
         SimScalar authorityOffset = default;
         if (PresentationPoses != null
-            && PresentationPoses.TryShieldOffset(id, ref authorityOffset))
+            && PresentationPoses.TryShieldOffset(id, out authorityOffset))
             return authorityOffset;
         if (!_previousShieldOffset.TryGetValue(id, out SimScalar from)) return current;
         return from + (current - from) * SimScalar.FromSingle(Alpha);
@@ -460,7 +460,7 @@ public sealed class GameLoop
             if (enemy.Shielded) _previousShieldOffset[enemy.Id] = enemy.ShieldOffset;
         _previousAttackPoint.Clear();
         foreach (EnemyState enemy in world.Enemies)
-            if (enemy.WindingUp && enemy.Attack == AttackKind.Strike)
+            if (enemy.WindingUp && enemy.Attack == AttackKind.Charge)
                 _previousAttackPoint[enemy.Id] = enemy.AttackPoint;
         foreach (EffectState effect in world.Effects) _previous[effect.Id] = effect.Position;
         foreach (HostileState hostile in world.Hostiles) _previous[hostile.Id] = hostile.Position;

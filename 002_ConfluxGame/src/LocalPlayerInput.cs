@@ -184,7 +184,7 @@ namespace Conflux.Game
             // moves 50 pixels.
             screen.y -= logicalDelta.y * Screen.height / Mathf.Max(1f, panelSize.y);
             Vector3 hit = default;
-            if (!Characters.GroundAim.TryProject(camera.ScreenPointToRay(screen), _groundY, ref hit)) return Vec2.Zero;
+            if (!Characters.GroundAim.TryProject(camera.ScreenPointToRay(screen), _groundY, out hit)) return Vec2.Zero;
             return SimSpace.ToAim(hit) - TouchCasterPosition;
         }
 
@@ -370,7 +370,7 @@ namespace Conflux.Game
             if (_point == null || camera == null) return false;
             Ray ray = camera.ScreenPointToRay(_point.ReadValue<Vector2>());
             Vector3 hit = default;
-            bool ok = Characters.GroundAim.TryProject(ray, _groundY, ref hit);
+            bool ok = Characters.GroundAim.TryProject(ray, _groundY, out hit);
             if (!ok) return false;
             aim = SimSpace.ToAim(hit);
             return true;
@@ -387,7 +387,7 @@ namespace Conflux.Game
             if (camera == null) return false;
             Ray ray = camera.ScreenPointToRay(screen);
             Vector3 hit = default;
-            bool hitPlane = Characters.GroundAim.TryProject(ray, _groundY, ref hit);
+            bool hitPlane = Characters.GroundAim.TryProject(ray, _groundY, out hit);
             if (!hitPlane) return false;
             aim = SimSpace.ToAim(hit);
             return true;
@@ -471,7 +471,7 @@ namespace Conflux.Game
             presses = Mask(pressed, blockCombat);
             // Intents are taken against the masked bits, so only intents for buttons that actually
             // fire leave the latch.
-            return new PlayerCommand(playerId, SimSpace.Move(m), aim, taken, intents: _commandIntents.Take(taken));
+            return new PlayerCommand(playerId, SimSpace.Move(m), aim, taken, recasts: _commandIntents.Take(taken));
         }
 
         /// <summary>The live copy — what a map query resolves against.</summary>

@@ -631,7 +631,7 @@ namespace Conflux.Game
             gesture.FollowMoveForDash = gesture.Action == Buttons.Dash && !dragged;
             if (!gesture.PreserveAim) SetAim(aim, gesture.Relative);
             // Bound to this exact finger: a release at this point must shoot what is here.
-            if (gesture.Action == Buttons.Basic && dragged && !cancelZone) StartFire(gesture);
+            if (gesture.Action == Buttons.Primary && dragged && !cancelZone) StartFire(gesture);
         }
 
         /// <summary>
@@ -646,9 +646,9 @@ namespace Conflux.Game
             // A Basic tap that is held past HoldSeconds counts as firing at release. Because it is
             // already firing, the following check queues nothing, since the held fire already set
             // the press.
-            if (gesture.Action == Buttons.Basic && nowSeconds - gesture.Started >= HoldSeconds)
+            if (gesture.Action == Buttons.Primary && nowSeconds - gesture.Started >= HoldSeconds)
                 StartFire(gesture);
-            if (gesture.Action != Buttons.Basic || !gesture.Firing)
+            if (gesture.Action != Buttons.Primary || !gesture.Firing)
             {
                 // Once eight releases are queued, further ones are counted in RejectedReleases,
                 // and no press bit is set for them.
@@ -670,12 +670,12 @@ namespace Conflux.Game
 
         public void Cancel(int pointerId)
         {
-            if (_gestures.TryGetValue(pointerId, out var gesture) && gesture.Action == Buttons.Basic)
+            if (_gestures.TryGetValue(pointerId, out var gesture) && gesture.Action == Buttons.Primary)
             {
                 _basicLatched = false;
                 // Cancelling a Basic finger withdraws any press it set this frame that has not yet
                 // been taken.
-                _pressed &= ~Buttons.Basic;
+                _pressed &= ~Buttons.Primary;
             }
             _gestures.Remove(pointerId);
         }
@@ -725,9 +725,55 @@ namespace Conflux.Game
         public void Advance(double nowSeconds)
         {
             foreach (var gesture in _gestures.Values)
-                if (gesture.Action == Buttons.Basic && !gesture.CancelZone &&
+                if (gesture.Action == Buttons.Primary && !gesture.CancelZone &&
                     nowSeconds - gesture.Started >= HoldSeconds)
                     StartFire(gesture);
+        }
+
+        /// <summary>
+        /// One tick's command: the held move, the Basic fire while it is latched, and at most one
+        /// queued release. A release whose action was held in the previous command waits a tick,
+        /// so the sim sees a fresh press; a release no longer allowed is dropped.
+        /// </summary>
+        public PlayerCommand Read(int playerId, Vec2 casterPosition, Vec2 currentAim)
+        {
+            CasterPosition = casterPosition;
+            var held = Buttons.None;
+            RecastIntents recasts = default;
+            Vec2 aim = !_hasAim ? currentAim : _relativeAim ? casterPosition + _aimOffset : _aim;
+            if (_basicLatched)
+            {
+                held |= Buttons.Primary;
+                aim = _basicRelative ? casterPosition + _basicAim : _basicAim;
+                recasts = recasts.With(SlotOf(Buttons.Primary), _basicRecastId);
+                // The latch outlives its finger by one read, so a fire that began and ended
+                // between two reads still reaches a command.
+                bool firing = false;
+                foreach (var gesture in _gestures.Values)
+                    firing |= gesture.Action == Buttons.Primary && gesture.Firing;
+                if (!firing) _basicLatched = false;
+            }
+            while (_releases.Count > 0 && (_previous & _releases[0].Action) == 0)
+            {
+                var release = _releases[0];
+                _releases.RemoveAt(0);
+                if (release.Allowed != null && !release.Allowed()) continue;
+                held |= release.Action;
+                aim = release.FollowMoveForDash ? casterPosition + _movementFacing
+                    : release.Relative ? casterPosition + release.Aim : release.Aim;
+                int slot = SlotOf(release.Action);
+                if (slot >= 0) recasts = recasts.With(slot, release.RecastId);
+                break;
+            }
+            _previous = held;
+            return new PlayerCommand(playerId, _move, aim, held, null, recasts);
+        }
+
+        private static int SlotOf(Buttons action)
+        {
+            for (int slot = 0; slot < 4; slot++)
+                if (PlayerState.ButtonFor(slot) == action) return slot;
+            return -1;
         }
 
         private void StartFire(Gesture gesture)
@@ -736,7 +782,7 @@ namespace Conflux.Game
             {
                 gesture.Firing = true;
                 _basicLatched = true;
-                _pressed |= Buttons.Basic;
+                _pressed |= Buttons.Primary;
             }
             // Keep the finger's most recent aim, not only the one from the frame firing began.
             _basicAim = gesture.Relative ? gesture.Offset : gesture.Aim;

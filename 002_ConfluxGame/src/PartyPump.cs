@@ -121,8 +121,8 @@ namespace Conflux.Game
                 // actor is 0 or less.
                 var name = _presenceNames[change.Seat] ?? PlayerNames.Fallback(change.Actor > 0 ? change.Actor : change.Seat);
                 var action = change.Kind == AuthorityGameNetwork.PresenceKind.Joined ? "joined the party"
-                    : change.Kind == AuthorityGameNetwork.PresenceKind.Returned ? "reconnected"
-                    : change.Kind == AuthorityGameNetwork.PresenceKind.Stale ? "lost connection" : "left the party";
+                    : change.Kind == AuthorityGameNetwork.PresenceKind.Reconnected ? "reconnected"
+                    : change.Kind == AuthorityGameNetwork.PresenceKind.Disconnected ? "lost connection" : "left the party";
                 // Oldest message is dropped once 8 are queued, so an unread backlog stays bounded.
                 if (Announcements.Count >= 8) Announcements.Dequeue();
                 Announcements.Enqueue($"{name} {action}.");
@@ -330,7 +330,7 @@ namespace Conflux.Game
         /// <summary>Верхняя граница прощального LeaveAsync в ReconnectAsync.</summary>
         public static TimeSpan LeaveDeadline = RelayTransport.LeaveTimeout;
 
-        public static void GoHome(string message)
+        public static void GoHome(string message = null)
         {
             if (_live != null) { _live.Fail(message); return; }
             RunLaunch.SetHomeMessage(message);
@@ -347,7 +347,7 @@ namespace Conflux.Game
         }
 
         /// <summary>GoHome через паузу: текст должен дочитаться.</summary>
-        public static void GoHomeSoon(float seconds, string message)
+        public static void GoHomeSoon(float seconds, string message = null)
         {
             if (_live == null) { GoHome(message); return; }
             // At least 0.01 s ahead, so a zero or negative delay still leaves _homeAt above 0 and
@@ -555,8 +555,8 @@ namespace Conflux.Game
                     // A guest waits here, keeping _loadNext, until admitted and Ready, so it can
                     // pick the scene matching the host's phase.
                     if (authority.Client == null || !authority.Ready) return;
-                    if (authority.Admission.Welcome.Kind == AuthorityGamePhase.Room ||
-                        authority.Admission.Welcome.Kind == AuthorityGamePhase.Round)
+                    if (authority.Admission.Welcome.Kind == AuthorityGamePhase.Dungeon ||
+                        authority.Admission.Welcome.Kind == AuthorityGamePhase.Practice)
                         nextScene = "DungeonRoom";
                 }
                 _loadNext = null;
@@ -638,7 +638,7 @@ namespace Conflux.Game
             {
                 var authority = RunLaunch.AuthorityNetwork;
                 var retainedJoinCode = RunLaunch.JoinCode;
-                if (authority?.Admission?.Welcome.Status == AuthorityGameWelcomeStatus.Ok &&
+                if (authority?.Admission?.Welcome.Status == AuthorityGameWelcomeStatus.Accepted &&
                     !string.IsNullOrEmpty(retainedJoinCode))
                 {
                     PlayerPrefs.SetString(RecoveryCodePreference, retainedJoinCode);

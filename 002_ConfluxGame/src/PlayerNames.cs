@@ -206,11 +206,11 @@ namespace Conflux.Game
                 return null;
             // Only the adaptive theme looks at the actor's run draft; fixed themes use their own
             // title.
-            RunPlayer draft = loadout.Theme == BotTheme.Adaptive
+            RunPlayer draft = loadout.Theme == BotTheme.None
                 ? _runner.Loop?.World?.Run?.For(playerId)
                 : null;
             return BotDraftPolicy.Title(draft != null
-                ? BotDraftPolicy.Dominant(draft, BotTheme.Adaptive)
+                ? BotDraftPolicy.Dominant(draft, BotTheme.None)
                 : loadout.Theme);
         }
 

@@ -25,7 +25,7 @@ namespace Conflux.Game
             if (player == null || hub == null) return VoteMarkerState.Hidden;
             // NoZone never matches, so asking for no zone always gives Waiting.
             bool here = zone != NoZone && StandVote.ZoneOf(player.Position, hub.Zones) == zone;
-            if (here && !StandVote.CanVote(player, VoterRule.ExistingClassCommitment))
+            if (here && !StandVote.CanVote(player, VoterRule.HubClassed))
                 return VoteMarkerState.NoClass;
             return here ? VoteMarkerState.Voting : VoteMarkerState.Waiting;
         }
@@ -73,7 +73,7 @@ namespace Conflux.Game
 
             PlayerState me = world.FindPlayer(localPlayerId);
             if (me == null || StandVote.ZoneOf(me.Position, hub.Zones) != zone) return string.Empty;
-            if (!StandVote.CanVote(me, VoterRule.ExistingClassCommitment)) return NoClassText;
+            if (!StandVote.CanVote(me, VoterRule.HubClassed)) return NoClassText;
 
             int waiting = 0;
             for (int i = 0; i < world.Players.Count; i++)

@@ -38,7 +38,7 @@ public static class PracticeInteract
     /// Order matters: entry i pairs with Geometry.Bounds(i), so the first three geometry slots are
     /// these classes' pedestals in this order.
     /// </summary>
-    public static readonly ClassId[] PedestalClasses = { ClassId.Warrior, ClassId.Rogue, ClassId.Mage };
+    public static readonly ClassId[] PedestalClasses = { ClassId.Pyromancer, ClassId.Cryomancer, ClassId.Stormcaller };
 
     /// <summary>
     /// The nearest practice prop within <see cref="Tuning.InteractRange"/> of
@@ -62,7 +62,7 @@ public static class PracticeInteract
             var d = prop.DistanceTo(player.Position);
             // A prop at exactly InteractRange still counts; only a greater distance is out of
             // reach.
-            if (d > Tuning.InteractRange || d >= bestDistance) return;
+            if (d > (float)Tuning.InteractRange || d >= bestDistance) return;
             best = prompt;
             bestDistance = d;
         }

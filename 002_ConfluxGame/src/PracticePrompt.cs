@@ -8,7 +8,7 @@ namespace Conflux.Game
         public readonly PracticeProp Prop;
         public readonly ClassId Class;
 
-        public PracticePrompt(PracticeProp prop, ClassId cls)
+        public PracticePrompt(PracticeProp prop, ClassId cls = default)
         {
             Prop = prop;
             Class = cls;

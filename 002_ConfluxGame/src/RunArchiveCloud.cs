@@ -31,13 +31,13 @@ namespace Conflux.Game
         public static bool IsBusy => _activeRequests > 0;
         public static event Action StatusChanged;
 
-        static string Endpoint { get { return Conflux.Net.RunServiceWire.Endpoint(Environment.GetCommandLineArgs()); } }
+        static string Endpoint { get { return RunServiceWire.Endpoint(Environment.GetCommandLineArgs()); } }
 
         /// <summary>
         /// Whether this build may publish. A future downloadable release binary is a non-debug build
         /// outside the Unity editor; debug and editor runs are local-only.
         /// </summary>
-        public static bool AllowsBuild => !Application.isEditor && (!Debug.isDebugBuild || Conflux.Net.RunServiceWire.Overridden(Environment.GetCommandLineArgs()));
+        public static bool AllowsBuild => !Application.isEditor && (!Debug.isDebugBuild || RunServiceWire.Overridden(Environment.GetCommandLineArgs()));
 
         /// <summary>
         /// A local save and a network upload are separate promises. Only a complete grid run from the
@@ -53,7 +53,7 @@ namespace Conflux.Game
         {
             if (!CanPublish(report)) throw new RunArchiveRejectedException("This run is kept locally. Global ranking requires a complete run from a release build.");
             if (report.Schema != 1) throw new RunArchiveRejectedException("This report format is not supported.");
-            if (!Conflux.Net.RunServiceWire.ValidRunId(report.RunId)) throw new RunArchiveRejectedException("This report has no run recording identity.");
+            if (!RunServiceWire.ValidRunId(report.RunId)) throw new RunArchiveRejectedException("This report has no run recording identity.");
             string path = RunArchiveStore.RecordingPath(report.RunId);
             if (!await RunRecordingFiles.WaitForRecording(path)) throw new RunArchiveRejectedException("This run's recording could not be completed.");
             if (!System.IO.File.Exists(path)) throw new RunArchiveRejectedException("This run's recording is no longer on this device.");
@@ -62,7 +62,7 @@ namespace Conflux.Game
             string json = RunReportWire.Serialize(report);
             if (System.Text.Encoding.UTF8.GetByteCount(json) > MaximumReportBytes) throw new RunArchiveRejectedException("This report is too large to upload. It remains saved locally.");
             string boundary = "cfx" + Guid.NewGuid().ToString("N");
-            byte[] body = Conflux.Net.RunServiceWire.Multipart(boundary, recording, json, title);
+            byte[] body = RunServiceWire.Multipart(boundary, recording, json, title);
             // Any outcome other than a parsed status is thrown, so a failed upload never reaches
             // the caller as a value and the local report is not touched here.
             return ParseJson<RunServiceStatus>(await Call("POST", "/runs/" + report.RunId, body, "multipart/form-data; boundary=" + boundary));
@@ -72,8 +72,8 @@ namespace Conflux.Game
         /// service has not yet received the upload.</summary>
         public static async Task<RunServiceStatus> Claim(string runId, int actorId, string title = "")
         {
-            if (!Conflux.Net.RunServiceWire.ValidRunId(runId)) throw new RunArchiveRejectedException("This report has no run recording identity.");
-            byte[] body = System.Text.Encoding.UTF8.GetBytes(Conflux.Net.RunServiceWire.ClaimJson(actorId, title));
+            if (!RunServiceWire.ValidRunId(runId)) throw new RunArchiveRejectedException("This report has no run recording identity.");
+            byte[] body = System.Text.Encoding.UTF8.GetBytes(RunServiceWire.ClaimJson(actorId, title));
             // The retry table sets how many extra tries are made; once attempt reaches its length
             // the filter fails and the not-yet-uploaded exception reaches the caller.
             for (int attempt = 0; ; attempt++)
@@ -81,10 +81,10 @@ namespace Conflux.Game
                 // The claim flag lets Classify tell a claim that arrived before its upload apart
                 // from other failures, so this loop can wait instead of giving up.
                 try { return ParseJson<RunServiceStatus>(await Call("POST", "/runs/" + runId + "/claims", body, "application/json", true)); }
-                catch (RunNotYetUploadedException) when (attempt < Conflux.Net.RunServiceWire.ClaimRetrySeconds.Length)
+                catch (RunNotYetUploadedException) when (attempt < RunServiceWire.ClaimRetrySeconds.Length)
                 {
                     // The table holds seconds; Task.Delay takes milliseconds.
-                    await Task.Delay(Conflux.Net.RunServiceWire.ClaimRetrySeconds[attempt] * 1000);
+                    await Task.Delay(RunServiceWire.ClaimRetrySeconds[attempt] * 1000);
                 }
             }
         }
@@ -185,11 +185,11 @@ namespace Conflux.Game
                     // Reached only on the third attempt, because earlier transient results
                     // continue the loop.
                     if (transient) throw new InvalidOperationException("The global archive is unavailable (" + code + "). Local reports are available; try again later.");
-                    switch (Conflux.Net.RunServiceWire.Classify(code, text, claim))
+                    switch (RunServiceWire.Classify(code, text, claim))
                     {
-                        case Conflux.Net.RunServiceFailure.NotYetUploaded: throw new RunNotYetUploadedException(ErrorMessage(text, code));
-                        case Conflux.Net.RunServiceFailure.Temporary: throw new InvalidOperationException(ErrorMessage(text, code));
-                        case Conflux.Net.RunServiceFailure.Permanent: throw new RunArchiveRejectedException(ErrorMessage(text, code));
+                        case RunServiceFailure.NotYetUploaded: throw new RunNotYetUploadedException(ErrorMessage(text, code));
+                        case RunServiceFailure.Temporary: throw new InvalidOperationException(ErrorMessage(text, code));
+                        case RunServiceFailure.Permanent: throw new RunArchiveRejectedException(ErrorMessage(text, code));
                         // Any non-failure classification counts as success and returns the raw
                         // body for the caller to parse.
                         default: { Available = true; SetStatus("Global archive is available."); return text; }

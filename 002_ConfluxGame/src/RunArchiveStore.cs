@@ -135,7 +135,7 @@ namespace Conflux.Game
         /// <summary>The world service's recorded outcome for one run: the authoritative status token,
         /// its reason (only meaningful for rejections), and the placement on a "ranked" verdict.
         /// An unknown run reads as "local".</summary>
-        public static (string Status, string Reason, int Rank) ServiceStatus(string runId)
+        public static (string status, string reason, int rank) ServiceStatus(string runId)
         {
             lock (Gate)
             {

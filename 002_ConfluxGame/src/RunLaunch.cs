@@ -180,6 +180,7 @@ namespace Conflux.Game
 
         public static bool WaitingForHub { get; set; }
 
+        static Party _party;
         /// <summary>The party of the active transport, or one a guest adopted.</summary>
         public static Party Party => _party;
 

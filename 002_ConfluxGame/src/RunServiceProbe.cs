@@ -46,7 +46,7 @@ namespace Conflux.Game
                 await Task.Delay(3000);
                 if (runner.UsesAuthority || RunLaunch.Party != null)
                     throw new InvalidOperationException("The hub is not solo.");
-                var kit = ClassId.Fighter;
+                var kit = ClassId.Pyromancer;
                 var argv = Environment.GetCommandLineArgs();
                 int cls = Array.IndexOf(argv, "-conflux-smoke-class");
                 // An unknown or non-numeric class falls back to Fighter.

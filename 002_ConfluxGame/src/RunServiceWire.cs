@@ -5,8 +5,6 @@ using Conflux.Sim;
 
 namespace Conflux.Game
 {
-    public enum RunServiceFailure { None, Temporary, NotYetUploaded, Permanent }
-
     /// <summary>Pure -conflux-run-service override and HTTP status classification.</summary>
     public static class RunServiceWire
     {

@@ -9,10 +9,10 @@ namespace Conflux.Game
     {
         public static readonly AbilityId[] Loadout =
         {
-            AbilityId.FireBolt,
-            AbilityId.Kick,
-            AbilityId.Ward,
-            AbilityId.Nova
+            AbilityId.Fireball,
+            AbilityId.Thunderclap,
+            AbilityId.IceEffigy,
+            AbilityId.FrostNova
         };
 
         private readonly Vec2 _playerSpawn;
@@ -30,7 +30,7 @@ namespace Conflux.Game
             // The main player gets the fixed Loadout with the Fighter class, and 16 stress casters
             // are added after it.
             var player = world.AddPlayer(_playerSpawn, Loadout[0], Loadout[1]);
-            player.HubClass = (int)ClassId.Fighter;
+            player.HubClass = (int)ClassId.Pyromancer;
             player.Slots[2] = Loadout[2];
             player.Slots[3] = Loadout[3];
             for (int i = 0; i < 16; i++)

@@ -28,7 +28,7 @@ namespace Conflux.Game
                 if (member == null) continue;
                 of++;
                 // The room type picks the flag: resting at a campfire, a visit for any other room.
-                if (run.Type == RoomType.Campfire ? member.Rested : member.ShopVisited) done++;
+                if (run.Type == RoomType.Rest ? member.Rested : member.ShopVisited) done++;
                 else pending.Add(player.Id);
             }
             return (done, of, pending);
@@ -42,9 +42,9 @@ namespace Conflux.Game
         {
             var run = world?.Run;
             // The boss heal hides the tally even while the doors are locked in the service phase.
-            if (run == null || run.Phase != RoomPhase.Service || !run.DoorsLocked || run.BossHealTick != 0) return null;
+            if (run == null || run.Phase != RoomPhase.Cleared || !run.DoorsLocked || run.BossHealTick != 0) return null;
             var (done, of, missing) = Progress(world);
-            bool rest = run.Type == RoomType.Campfire;
+            bool rest = run.Type == RoomType.Rest;
             var line = $"{(rest ? "Rest" : "Shop")}: {done}/{of} {(rest ? "rested" : "visited")}";
             // With more than one player present, a single player still holding up the
             // room is named after the tally.
@@ -59,7 +59,7 @@ namespace Conflux.Game
         /// within reach and the run is still going.
         /// </summary>
         public static bool ShouldSubmitVisit(RunState run, RunPlayer member, bool shopWindowOpen, bool inReach)
-            => run != null && member != null && run.Type == RoomType.Shop && run.Phase == RoomPhase.Service
+            => run != null && member != null && run.Type == RoomType.Shop && run.Phase == RoomPhase.Cleared
                && !run.Over && shopWindowOpen && inReach && !member.ShopVisited;
 
     }

@@ -485,7 +485,7 @@ namespace Conflux.Game
             if (network.HostSession == null)
             {
                 if (!blocked && !viewActive)
-                    GuestCastPresses = observedPresses & ~Buttons.Recast1;
+                    GuestCastPresses = observedPresses & ~Buttons.Dash;
                 if (network.Ready)
                 {
                     int budget = 0;
@@ -705,7 +705,7 @@ namespace Conflux.Game
                 if (_authorityNetwork != RunLaunch.AuthorityNetwork) return false;
                 if (AuthorityHost) return _authorityNetwork.HostSession.Bots.TryGetLoadout(actor, out loadout);
                 var welcome = _authorityNetwork.Admission.Welcome;
-                if (welcome.Kind != AuthorityGamePhase.Run ||
+                if (welcome.Kind != AuthorityGamePhase.Dungeon ||
                     _authorityNetwork.Client?.Epoch != welcome.Phase || Loop.World != _authorityNetwork.World)
                     return false;
                 for (int seat = 0; seat < 4; ++seat)
@@ -854,7 +854,7 @@ namespace Conflux.Game
 
         public RunState Run => Loop?.World.Run;
 
-        public bool Spectating => _join != null && _join.JoinsARun && _join.State == JoinState.Seated;
+        public bool Spectating => _join != null && _join.JoinsARun && _join.State == JoinState.Restored;
 
         public bool Fallen
         {
@@ -891,7 +891,7 @@ namespace Conflux.Game
         private void HandleSpectatePress()
         {
             if (_input != null && Observing && !Overlays.Any && FloorIntroHeld == false
-                && Screens.Current == RunScreen.None && (_input.PressedThisFrame & Buttons.Melee) != 0)
+                && Screens.Current == RunScreen.None && (_input.PressedThisFrame & Buttons.Primary) != 0)
                 WatchNext();
         }
 
@@ -1001,9 +1001,9 @@ namespace Conflux.Game
                 throw new System.InvalidOperationException(
                     $"SetJoin was handed a {(join.JoinsARun ? "run's" : "hub's")} join in {_mode} mode; a hub takes a " +
                     "hub's join and a run takes a join into a run in progress");
-            if (join.State != JoinState.Seated)
+            if (join.State != JoinState.Restored)
                 throw new System.ArgumentException(
-                    $"this join is {join.State}, not {JoinState.Seated}: there is no world, session or loop to step yet",
+                    $"this join is {join.State}, not {JoinState.Restored}: there is no world, session or loop to step yet",
                     nameof(join));
             _join = join;
         }
@@ -1156,7 +1156,7 @@ namespace Conflux.Game
                     StressMode.BotsRequested(System.Environment.GetCommandLineArgs()));
             if (Stress && !_worst)
                 _stressLayout = RoomGen.Build(StressSeed, 1, 1,
-                    new RoomSpec(RoomReward.Upgrade), RoomArchetype.Treasure);
+                    new RoomSpec(RoomReward.Gold), RoomArchetype.Arena);
             // Hub mode builds no room: the hall is the world.
             var shape = hubMode ? _hub.ToShape()
                 : Stress && !_worst ? _stressLayout.Shape : RoomShape.Empty;
@@ -1415,7 +1415,7 @@ namespace Conflux.Game
             if (_mode == SceneMode.Run && !Stress)
             {
                 foreach (var stepped in Loop.BookkeepingEvents)
-                    if (stepped.Type == SimEventType.RoomEntered)
+                    if (stepped.Type == SimEventType.RoomStarted)
                         Screens.Apply(ScreenInput.RoomChanged, Service.None);
             }
         }
@@ -1499,7 +1499,7 @@ namespace Conflux.Game
             // or bench.
             if (playerId != _session.LocalPlayerId) return;
             PlayerId = playerId;
-            if (arrival.Kind == ArrivalKind.Fresh && Screens.Current != RunScreen.Tree
+            if (arrival.Kind == ArrivalKind.New && Screens.Current != RunScreen.Tree
                 && Screens.Current != RunScreen.Bench)
                 Screens.Apply(Loop.World.Run?.Practice != null ? ScreenInput.Bench : ScreenInput.Tree,
                     Service.None);
@@ -1632,7 +1632,7 @@ namespace Conflux.Game
                     if (Prompt == Service.Rest)
                     {
                         var caster = run.For(PlayerId);
-                        if (caster != null && !caster.Rested) Queue(PlayerAction.Rest(RestChoice.Slimmer));
+                        if (caster != null && !caster.Rested) Queue(PlayerAction.Rest(RestChoice.Heal));
                     }
                     else Screens.Apply(ScreenInput.Interact, Prompt);
                 }
@@ -1826,8 +1826,8 @@ namespace Conflux.Game
             {
                 // A seated join into a run is handed to the run scene instead of being adopted in
                 // the hub.
-                if (_join.State == JoinState.Seated && _join.JoinsARun) { GoWatchTheRun(); return; }
-                if (_join.State == JoinState.Seated) TakeTheJoin();
+                if (_join.State == JoinState.Restored && _join.JoinsARun) { GoWatchTheRun(); return; }
+                if (_join.State == JoinState.Restored) TakeTheJoin();
                 else if (_join.State == JoinState.Failed) JoinFailed(_join.Failure, _join.ReconnectWouldHelp);
                 return;
             }
@@ -1986,12 +1986,12 @@ namespace Conflux.Game
                 // pending-choice rule does not apply.
                 if (_authorityNetwork != RunLaunch.AuthorityNetwork
                     || PresentationSuppressed
-                    || (FloorIntroHeld && action.Kind != ActionKind.ChatInput)) return false;
+                    || (FloorIntroHeld && action.Kind != ActionKind.Ping)) return false;
                 return _authorityNetwork.TryStageAction(action, Time.frameCount);
             }
             if (PresentationSuppressed) return false;
             // Chat is presentation, not play, so the floor intro does not hold it.
-            if (FloorIntroHeld && action.Kind != ActionKind.ChatInput) return false;
+            if (FloorIntroHeld && action.Kind != ActionKind.Ping) return false;
             // Refuses a second choice while one is queued or still in flight, so one room never
             // receives two.
             if (_choiceClosed || _pendingTick != NoChoicePending) return false;
@@ -2001,7 +2001,7 @@ namespace Conflux.Game
 
         public bool QueuePing(PlayerAction action)
         {
-            if (action.Kind != ActionKind.DeliverChatPing) return false;
+            if (action.Kind != ActionKind.Ping) return false;
             if (PresentationSuppressed || FloorIntroHeld || Loop?.World.Run?.Over == true) return false;
             if (_authorityLoop != null)
             {

@@ -42,9 +42,9 @@ namespace Conflux.Game
                 switch (code)
                 {
                     case "W": return EnemyKind.Warden;
-                    case "F": return EnemyKind.Forge;
-                    case "L": return EnemyKind.Lich;
-                    case "H": return EnemyKind.Hive;
+                    case "F": return EnemyKind.ForgeBoss;
+                    case "L": return EnemyKind.CatacombBoss;
+                    case "H": return EnemyKind.LibraryBoss;
                     default: throw new ArgumentException("-conflux-stress-boss needs W, F, L or H.");
                 }
             }
@@ -166,7 +166,7 @@ namespace Conflux.Game
             Vec2 aim = player.Position
                 + new Vec2(SimScalar.FromSingle((float)System.Math.Cos(angle)),
                            SimScalar.FromSingle((float)System.Math.Sin(angle))) * SimScalar.FromSingle(AimRadius);
-            return new PlayerCommand(player.Id, Vec2.Zero, aim, Buttons.Attack | Buttons.Skill1 | Buttons.Skill2 | Buttons.Skill3, null, default);
+            return new PlayerCommand(player.Id, Vec2.Zero, aim, Buttons.Primary | Buttons.Secondary | Buttons.SlotQ | Buttons.SlotE, null, default);
         }
 
         public static void Commands(SimWorld world, List<PlayerCommand> into)
@@ -205,10 +205,10 @@ namespace Conflux.Game
         {
             var roster = new List<(EnemyKind, EnemyModifier)>
             {
-                (EnemyKind.Brute, EnemyModifier.Elite),
-                (EnemyKind.Caster, EnemyModifier.Elite),
-                (EnemyKind.Brute, EnemyModifier.Swift),
-                (EnemyKind.Caster, EnemyModifier.Armored),
+                (EnemyKind.Bruiser, EnemyModifier.Enraged),
+                (EnemyKind.Spitter, EnemyModifier.Enraged),
+                (EnemyKind.Bruiser, EnemyModifier.Swift),
+                (EnemyKind.Spitter, EnemyModifier.Warded),
             };
 
             void Add(EnemyKind kind, int count)
@@ -218,12 +218,12 @@ namespace Conflux.Game
 
             // 4 modified enemies plus 10+7+4+4+6+5 plain ones gives 40, which must stay equal to
             // EnemyCount.
-            Add(EnemyKind.Chaser, 10);
-            Add(EnemyKind.Runner, 7);
-            Add(EnemyKind.Caster, 4);
-            Add(EnemyKind.Brute, 4);
-            Add(EnemyKind.Swarmer, 6);
-            Add(EnemyKind.Bomber, 5);
+            Add(EnemyKind.Runner, 10);
+            Add(EnemyKind.Charger, 7);
+            Add(EnemyKind.Spitter, 4);
+            Add(EnemyKind.Bruiser, 4);
+            Add(EnemyKind.SmallRunner, 6);
+            Add(EnemyKind.Bombardier, 5);
             return roster.ToArray();
         }
 
@@ -243,12 +243,12 @@ namespace Conflux.Game
         /// </summary>
         public static readonly ClassId[] KitClassIds =
         {
-            ClassId.Priestess, ClassId.Sorceress, ClassId.Stormcaller, ClassId.Priestess
+            ClassId.Pyromancer, ClassId.Cryomancer, ClassId.Stormcaller, ClassId.Pyromancer
         };
 
         public static readonly BotTheme[] KitThemes =
         {
-            BotTheme.Storm, BotTheme.Aurora, BotTheme.Ranger, BotTheme.Storm
+            BotTheme.AreaClear, BotTheme.Support, BotTheme.SingleTarget, BotTheme.AreaClear
         };
 
         /// <summary>

@@ -17,8 +17,8 @@ namespace Conflux.Game
         {
             // A self platform counts as self-centred whatever its origin; only an area burst
             // depends on where it originates.
-            if (ability.Body == Body.SelfPlatform) return true;
-            return ability.Body == Body.AreaBurst && ability.Origin == BurstOrigin.OnSelf;
+            if (ability.Body == Body.Aura) return true;
+            return ability.Body == Body.Burst && ability.Origin == BurstOrigin.Caster;
         }
 
         /// <summary>
@@ -31,7 +31,7 @@ namespace Conflux.Game
             if (ability.Body == Body.Beam) return true;
             // A platform with zero speed stays put, so it is aimed at a point like any placed
             // ability rather than along a line.
-            return ability.Body == Body.Platform && ability.Speed > 0;
+            return ability.Body == Body.Zone && ability.Speed > 0;
         }
 
         /// <summary>
@@ -44,7 +44,7 @@ namespace Conflux.Game
             // An explicit reach wins over every derived figure, even for a beam with a length.
             if (ability.Reach > 0) return ability.Reach;
             if (ability.Body == Body.Beam && ability.Length > 0) return ability.Length;
-            if ((ability.Body == Body.Projectile || ability.Body == Body.Platform) && ability.Speed > 0 && ability.Duration > 0)
+            if ((ability.Body == Body.Projectile || ability.Body == Body.Zone) && ability.Speed > 0 && ability.Duration > 0)
                 return ability.Speed * ability.Duration;
             // The floor of one keeps a zero or negative maximum range from collapsing the
             // crosshair onto the caster.

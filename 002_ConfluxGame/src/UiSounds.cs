@@ -13,12 +13,12 @@ namespace Conflux.Game
         /// <summary>A cue was pressed on a menu.</summary>
         public static event System.Action<UiCue> Played;
 
-        /// <summary>Ask for a cue. `Silent` is never raised at all.</summary>
+        /// <summary>Ask for a cue. `None` is never raised at all.</summary>
         public static void Play(UiCue cue)
         {
             // The null-conditional call makes the request a no-op while nothing is subscribed, for
             // example before the playback system exists.
-            if (cue != UiCue.Silent) Played?.Invoke(cue);
+            if (cue != UiCue.None) Played?.Invoke(cue);
         }
     }
 }

@@ -65,8 +65,8 @@ namespace Conflux.Game
             // it the boss floor, does not change with the seed; the seed only goes to the
             // simulation.
             var run = Kit ? Sim.StartRun(1337, StressPilot.KitClasses())
-                          : Sim.StartRun(1337, new[] { ClassId.Griffin, ClassId.Renegade, ClassId.Archmage,
-                                                        ClassId.Griffin });
+                          : Sim.StartRun(1337, new[] { ClassId.Pyromancer, ClassId.Cryomancer, ClassId.Stormcaller,
+                                                        ClassId.Pyromancer });
             if (Kit)
                 StressPilot.GrantKits(Sim);
             else
@@ -151,7 +151,7 @@ namespace Conflux.Game
             if (DashScenario > 0) return;
             // A run only allocates fresh rooms, which come up empty: stage
             // the stress room again.
-            if (world.Run != null && world.Run.Phase == RoomPhase.Clearing)
+            if (world.Run != null && world.Run.Phase == RoomPhase.Cleared)
                 Stage();
             if (Kit) StressPilot.KitBeforeStep(world);
             PeakEnemies = System.Math.Max(PeakEnemies, world.Enemies.Count);
@@ -168,8 +168,8 @@ namespace Conflux.Game
             // Staging needs a run already started, since the boss floor is read from the run's
             // seed.
             if (Boss is EnemyKind boss) Sim.StageRoom(BossFloor(Sim.World.Run.RunSeed, boss),
-                6, new RoomSpec(RoomReward.Plain), grantEquip: false);
-            else Sim.StageRoom(Floor, 5, RoomModifiers.WorstRoom, grantEquip: false);
+                6, new RoomSpec(RoomReward.None), cleared: false);
+            else Sim.StageRoom(Floor, 5, RoomModifiers.WorstRoom, cleared: false);
         }
 
         /// <summary>
@@ -180,10 +180,10 @@ namespace Conflux.Game
         public static int BossFloor(int runSeed, EnemyKind boss)
         {
             // Any boss not named here is looked for under the Castle theme.
-            RoomTheme theme = boss == EnemyKind.WardenTransfigured ? RoomTheme.WardensRest
-                            : boss == EnemyKind.HollowLord ? RoomTheme.Hollows
-                            : boss == EnemyKind.Regrade ? RoomTheme.Mesa
-                            : RoomTheme.Castle;
+            RoomTheme theme = boss == EnemyKind.Warden ? RoomTheme.Sanctum
+                            : boss == EnemyKind.CatacombBoss ? RoomTheme.Catacomb
+                            : boss == EnemyKind.ForgeBoss ? RoomTheme.Forge
+                            : RoomTheme.Library;
             // Floors 1 to 4 of the theme plan map to floors 13 to 16, so a match on plan floor 2
             // stages floor 14.
             for (int f = 1; f <= 4; f++)

@@ -48,6 +48,7 @@ public enum AttackKind
     Charge,
     Bombard,
     Mend,
+    None,
 }
 
 /// <summary>a ground attack's shape</summary>

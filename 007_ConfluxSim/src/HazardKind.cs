@@ -26,4 +26,6 @@ public enum HazardKind {
     /// <summary>The elevated platform footprint: real punishment for the whole
     /// lifetime in the footprint, safe outside it (scatter spec).</summary>
     OrbitalDrop,
+    MortarMark,
+    Barrel,
 }

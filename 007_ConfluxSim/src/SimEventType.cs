@@ -290,4 +290,10 @@ public enum SimEventType {
     DamageTrickled,
     LifeSteal,
     OrbitArmed,
+    OffBeat,
+    TelegraphBegan,
+    CallingReached,
+    HeartEscaped,
+    PartyRallyBuffed,
+    HazardsRemoved,
 }

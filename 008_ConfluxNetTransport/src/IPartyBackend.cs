@@ -74,16 +74,16 @@ namespace Conflux.Net.Transport
     public enum PartyStage
     {
         /// <summary>Signing in to the backend.</summary>
-        SignIn,
+        FirebaseSignIn,
 
         /// <summary>Asking the service for a new session.</summary>
-        CreateSession,
+        Host,
 
         /// <summary>Asking the service to join an existing session.</summary>
-        JoinSession,
+        Join,
 
         /// <summary>Waiting for the connection to open.</summary>
-        Connect,
+        RelayConnect,
 
         /// <summary>Confirming the version.</summary>
         Version,

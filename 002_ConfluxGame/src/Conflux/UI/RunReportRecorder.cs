@@ -84,18 +84,18 @@ namespace Conflux.UI
 			// After RunEnded, the rest of that batch and every later batch are ignored until
 			// Reset.
 			if (Closed) return;
-			// Holds the enemy named by the most recent EnemySpreadSource and is consumed by the
-			// very next Damage event, whether or not that hit matched.
+			// Holds the enemy named by the most recent ShockSpread and is consumed by the
+			// very next EnemyHit event, whether or not that hit matched.
 			int spreadTarget = 0;
 			for (int i = 0; i < events.Count; i++)
 			{
 				var e = events[i];
 				switch (e.Type)
 				{
-					case SimEventType.EnemySpreadSource:
+					case SimEventType.ShockSpread:
 						spreadTarget = e.Subject;
 						break;
-					case SimEventType.Damage:
+					case SimEventType.EnemyHit:
 						// Spread status damage carries Spread only on the immediate aftermath
 						// below; never absorb it into unrelated direct damage.
 						bool spread = spreadTarget != 0 && spreadTarget == e.Subject
@@ -138,22 +138,22 @@ namespace Conflux.UI
 			// Skill damage with an ability is split: Amount minus ReactionAmount goes to direct,
 			// ReactionAmount to the reaction. Amount 100 with ReactionAmount 30 records 70 direct
 			// and 30 reacted.
-			if (e.Group == DamageGroup.Skill && e.Ability != AbilityId.None)
+			if (e.Group == DamageGroup.Direct && e.Ability != AbilityId.None)
 			{
-				line.Add(DamageSection.Skills, e.Ability, Element.Matter,
+				line.Add(DamageSection.Skills, e.Ability, Element.None,
 					ReactedState.None, spread: false, (float)(e.Amount - e.ReactionAmount));
 				if (e.ReactionAmount > SimScalar.FromRaw(0))
-					line.Add(DamageSection.Skills, e.Ability, Element.Matter,
+					line.Add(DamageSection.Skills, e.Ability, Element.None,
 						e.Reaction, spread: false, (float)e.ReactionAmount);
 			}
-			else if (e.Group == DamageGroup.Skill)
+			else if (e.Group == DamageGroup.Direct)
 			{
-				line.Add(DamageSection.Other, AbilityId.None, Element.Matter,
+				line.Add(DamageSection.Other, AbilityId.None, Element.None,
 					e.Reaction, spread: false, (float)e.Amount);
 			}
 			else if (e.Group == DamageGroup.Status && spread)
 			{
-				line.Add(DamageSection.Statuses, AbilityId.None, Element.Poison, ReactedState.None,
+				line.Add(DamageSection.Statuses, AbilityId.None, Element.Storm, ReactedState.None,
 					spread: true, (float)e.Amount);
 			}
 			else if (e.Group == DamageGroup.Status && e.Element == Element.Fire)
@@ -163,7 +163,7 @@ namespace Conflux.UI
 			}
 			else if (e.Ability == AbilityId.None)
 			{
-				line.Add(DamageSection.Other, AbilityId.None, Element.Matter,
+				line.Add(DamageSection.Other, AbilityId.None, Element.None,
 					ReactedState.None, spread: false, (float)e.Amount,
 					isStatus: e.Group == DamageGroup.Status);
 			}
@@ -174,7 +174,7 @@ namespace Conflux.UI
 			}
 			else
 			{
-				line.Add(DamageSection.Skills, e.Ability, Element.Matter, ReactedState.None,
+				line.Add(DamageSection.Skills, e.Ability, Element.None, ReactedState.None,
 					spread: false, (float)e.Amount);
 			}
 		}
@@ -268,17 +268,19 @@ namespace Conflux.UI
 		RunReport _frozen;
 		string _endedUtc = string.Empty;
 
-		public RunReportRecorder(SimWorld world, string version, string runId,
+		public RunReportRecorder(GameLoop loop, string version, string runId,
 			Func<int, string> playerName = null, Func<int, EffectState> findEffect = null)
 		{
-			_world = world ?? throw new ArgumentNullException(nameof(world));
+			_loop = loop ?? throw new ArgumentNullException(nameof(loop));
+			var world = _world = loop.World;
 			if (!CanRecord(world.Run)) throw new ArgumentException(
-				"A report needs a real dungeon run, outside practice.", nameof(world));
+				"A report needs a real dungeon run, outside practice.", nameof(loop));
 			if (string.IsNullOrWhiteSpace(runId)) throw new ArgumentException(
 				"A shared run identifier is required.", nameof(runId));
-			_version = version; _id = runId; _name = playerName; _findEffect = findEffect;
+			_version = version; _id = runId; _name = playerName; _findEffect = findEffect ?? loop.FindEffect;
 			_coverage = world.Tick; _floor = world.Run.Floor; _room = world.Run.Room;
 			CaptureBuilds();
+			loop.AfterStep += Read;
 		}
 
 		public bool Closed => _frozen != null;
@@ -322,31 +324,31 @@ namespace Conflux.UI
 					_statusOwners[(e.Subject, StatusKind.Stun)] = Math.Max(0, e.Owner);
 				switch (e.Type)
 				{
-					case SimEventType.AbilityLearned:
-					case SimEventType.GearEquipped:
+					case SimEventType.NodeLearned:
+					case SimEventType.ItemSet:
 					case SimEventType.HitSlowed:
-					case SimEventType.FacetChosen:
+					case SimEventType.CardPicked:
 					case SimEventType.UltimateChosen:
 					case SimEventType.UltimateFacetChosen:
-					case SimEventType.ClassPicked:
-					case SimEventType.SlotActionSet:
+					case SimEventType.ClassClaimed:
+					case SimEventType.AbilityEquipped:
 					case SimEventType.OverkillAmplified:
-					case SimEventType.DamageTaken:
+					case SimEventType.PlayerHit:
 					case SimEventType.DamageTrickled:
-					case SimEventType.DamagePrevented:
+					case SimEventType.PlayerWardHit:
 					case SimEventType.LifeSteal:
 					case SimEventType.OrbitArmed:
-					case SimEventType.TierUpgraded:
+					case SimEventType.ItemUpgraded:
 					build = true; break;
 				}
-				if (e.Type == SimEventType.PlayerDamaged) Player(e.Subject).DamageTaken += Math.Max(0f, (float)e.Amount);
+				if (e.Type == SimEventType.PlayerHit) Player(e.Subject).DamageTaken += Math.Max(0f, (float)e.Amount);
 				// The revive is credited to the player in Other, and only when that id is
 				// positive.
-				if (e.Type == SimEventType.PlayerDowned && e.Other > 0) Player(e.Other).Revives++;
-				if (e.Type == SimEventType.RoomCleared || e.Type == SimEventType.DungeonCleared)
+				if (e.Type == SimEventType.PlayerRevived && e.Other > 0) Player(e.Other).Revives++;
+				if (e.Type == SimEventType.RoomCleared || e.Type == SimEventType.DoorsOpened)
 				{
 					// Only the first clear event in a room counts as a new clear, so RoomCleared
-					// plus DungeonCleared saves one checkpoint.
+					// plus DoorsOpened saves one checkpoint.
 					if (!_roomCleared) cleared = true;
 					_roomCleared = true;
 					_clearedFloor = _floor;
@@ -427,7 +429,7 @@ namespace Conflux.UI
 					if (e.BurnTicksLeft[i] > 0) unique = unique == 0 ? i + 1 : -1;
 				AddObservedStatus(e, StatusKind.Burn, unique != 0, Math.Max(0, unique));
 				AddObservedStatus(e, StatusKind.Chill, e.IsChilled(now));
-				AddObservedStatus(e, StatusKind.Shock, e.IsShocked(now),
+				AddObservedStatus(e, StatusKind.Shocked, e.IsShocked(now),
 					e.ShockOwnerId);
 				AddObservedStatus(e, StatusKind.Volatile, e.IsVolatile(now),
 					e.VolatileOwnerId);
@@ -435,7 +437,7 @@ namespace Conflux.UI
 				AddObservedStatus(e, StatusKind.Freeze, e.IsFrozen(now));
 				AddObservedStatus(e, StatusKind.Brittle, e.IsBrittle(now),
 					e.BrittleOwnerId);
-				AddObservedStatus(e, StatusKind.Mark, e.IsMarked(now));
+				AddObservedStatus(e, StatusKind.Marked, e.IsMarked(now));
 				AddObservedStatus(e, StatusKind.Stun, e.Stunned(now));
 			}
 		}
@@ -496,9 +498,9 @@ namespace Conflux.UI
 		{
 			if (amount <= 0f) return; // zero-damage scaffolding never becomes a source.
 			var element = part.Element;
-			// Skill parts are stored as Matter; the element shown comes from the ability catalog
+			// Skill parts are stored as None; the element shown comes from the ability catalog
 			// when the ability is known.
-			if (element == Element.Matter && part.Ability != AbilityId.None
+			if (element == Element.None && part.Ability != AbilityId.None
 				&& AbilityCatalog.TryGet(part.Ability, out var def)) element = def.Element;
 			sources.Add(new RunReportSource { Section = section,
 				Ability = (int)part.Ability, Element = (int)element, Reaction = reaction,
