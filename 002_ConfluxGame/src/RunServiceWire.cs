@@ -5,6 +5,11 @@ using Conflux.Sim;
 
 namespace Conflux.Game
 {
+    // A repeat of RunServiceFailure with two values swapped (GameTypes.cs holds the copy that builds).
+#if false
+    public enum RunServiceFailure { None, Temporary, NotYetUploaded, Permanent }
+#endif
+
     /// <summary>Pure -conflux-run-service override and HTTP status classification.</summary>
     public static class RunServiceWire
     {

@@ -1,5 +1,11 @@
 namespace Conflux.Sim;
 
+// A repeat of DressingKind (DressingKind.cs holds the copy that the callers use): kept out of the build.
+#if false
+/// <summary>The kinds of dressing a room can show.</summary>
+public enum DressingKind { Candle, Chain, RubbleRib, RubbleChoke, Alcove, Braziers, BossGlyph }
+#endif
+
 /// <summary>One piece of set dressing: where it stands, how long it is along the wall,
 /// which wall it belongs to and which stamp (if any) it grew out of.</summary>
 public readonly struct DressingSlot
