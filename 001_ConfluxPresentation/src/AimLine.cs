@@ -33,7 +33,7 @@ namespace Conflux.Presentation
             if (player == null || !player.Alive || player.ChannelEffectId == 0) return 0f;
             // A stale effect id, a dead effect or a non-telegraph body also gives zero.
             if (channel == null || channel.Dead || channel.Id != player.ChannelEffectId
-                || channel.Body != Body.Telegraph) return 0f;
+                || channel.Body != Body.Beam) return 0f;
             return (float)channel.Length;
         }
 
@@ -102,9 +102,10 @@ namespace Conflux.Presentation
             PlayerState player = _loop?.World.FindPlayer(_playerId);
             // No player or no valid channel gives a zero range, which hides both renderers.
             float range = player != null ? AimLine.ChannelRange(player, _loop.FindEffect(player.ChannelEffectId)) : 0f;
+            Vec2 from = default, to = default;
             bool shown = range > 0f && AimLine.Ends(
                 _loop.Interpolated(_playerId, player.Position), AimLine.AimToDraw(_local, player), range,
-                out Vec2 from, out Vec2 to);
+                out from, out to);
             _footprint.enabled = shown;
             if (_marker != null) _marker.enabled = shown;
             if (!shown) return;

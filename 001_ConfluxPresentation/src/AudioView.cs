@@ -201,6 +201,20 @@ namespace Conflux.Presentation
             }
         }
 
+        /// <summary>A foot settling fades what its lift is still ringing.</summary>
+        void OnLegSettled(bool right)
+        {
+            _pool.FadeOut(right ? _legRight : _legLeft, ForgeFootfalls.LegFadeSeconds);
+            if (right)
+            {
+                _legRight = Voice.None;
+            }
+            else
+            {
+                _legLeft = Voice.None;
+            }
+        }
+
         void OnDestroy()
         {
             // Loops stop even for a copy that was not the instance; only the instance clears
@@ -473,7 +487,7 @@ namespace Conflux.Presentation
                         // in the final batch stays silent.
                         for (int i = 0; i < loop.FrameEvents.Count; i++)
                         {
-                            if (loop.FrameEvents[i].Type is SimEventType.RunWon or SimEventType.RunEnded)
+                            if (loop.FrameEvents[i].Type is SimEventType.RunEnded or SimEventType.RunEnded)
                             {
                                 // Each event is bound before its cues are built so EventWorld
                                 // reflects that event, and the finally always releases the binding
@@ -539,7 +553,7 @@ namespace Conflux.Presentation
         }
 
         static RoomTheme ThemeOf(SimWorld world) =>
-            world.Run?.Layout == null ? RoomTheme.Cathedral : world.Run.Layout.Theme;
+            world.Run?.Layout == null ? RoomTheme.Sanctum : world.Run.Layout.Theme;
 
         void PlayEvents(GameLoop loop, SimWorld world, float now)
         {
@@ -557,7 +571,7 @@ namespace Conflux.Presentation
                     var e = events[i];
 
                     // Effects starting, ending and coming back drive the loops.
-                    if (e.Type == SimEventType.EffectStarted)
+                    if (e.Type == SimEventType.EffectSpawned)
                     {
                         var added = evWorld.FindEffect(e.Subject);
                         if (added != null)
@@ -569,9 +583,9 @@ namespace Conflux.Presentation
                     {
                         _loops.Ended(e.Subject);
                     }
-                    else if (e.Type == SimEventType.BreathRevived)
+                    else if (e.Type == SimEventType.PlayerRevived)
                     {
-                        // A loop that ended may come back.
+                        // A player standing again stops the rune knelt over them.
                         _loops.Revived(e.Subject);
                     }
 
@@ -585,7 +599,7 @@ namespace Conflux.Presentation
                     {
                         switch (e.Type)
                         {
-                            case SimEventType.RoomShown: director.RoomStarted(ThemeOf(evWorld)); break;
+                            case SimEventType.RoomStarted: director.RoomStarted(ThemeOf(evWorld)); break;
                             case SimEventType.RoomCleared: director.RoomCleared(); break;
                             case SimEventType.RunEnded: director.RunEnded(); break;
                         }
@@ -654,7 +668,7 @@ namespace Conflux.Presentation
             var beats = _runner.ClearBeats;
             // The roll is only begun after the replenish beat; while quiet it is consumed without
             // sounding, so it never plays late.
-            if (_payHeld && beats.Shown(ClearBeat.Replenished))
+            if (_payHeld && beats.Shown(ClearBeat.Pay))
             {
                 // The payout roll begins once the replenish beat is shown, not before.
                 _payHeld = false;
@@ -669,14 +683,14 @@ namespace Conflux.Presentation
                 return;
             }
 
-            if (beats.Started(ClearBeat.DoorsOpen))
+            if (beats.Started(ClearBeat.Doors))
             {
                 Play("run.doors_open", null, 0);
             }
 
-            if (beats.Started(ClearBeat.WardrobeOpen) && world.Run is { } run)
+            if (beats.Started(ClearBeat.Service) && world.Run is { } run)
             {
-                Play(run.Type == RoomType.Merchant
+                Play(run.Type == RoomType.Shop
                     ? "run.merchant_open"
                     : "run.campfire_lit", null, 0);
             }
@@ -749,7 +763,7 @@ namespace Conflux.Presentation
             var run = world.Run;
             if (run == null) return;
             bool pressured = false;
-            if (run.Phase == RoomPhase.Combat)
+            if (run.Phase == RoomPhase.Fighting)
             {
                 // Floes sums the price of every living enemy, compared with the current wave's
                 // budget; a wave index out of range gives a budget of zero.
@@ -803,7 +817,7 @@ namespace Conflux.Presentation
             // dropped.
             if (!PresentationCueTiming.TrySchedule(
                     call.Delay, call.AlignEnd, call.Hold, call.Age, length, call.Pitch,
-                    ref schedule))
+                    out schedule))
             {
                 return;
             }
@@ -872,9 +886,9 @@ namespace Conflux.Presentation
         {
             // Damage, a death, a boss's defeat or a mitigation of more than zero all count as
             // interrupting the subject's sounds.
-            bool hit = e.Type is SimEventType.DamageDealt or SimEventType.EnemyDied
-                or SimEventType.BossDefeated
-                || ((e.Type == SimEventType.OwnerMitigated || e.Type == SimEventType.StatusMitigated)
+            bool hit = e.Type is SimEventType.PlayerHit or SimEventType.EnemyDied
+                or SimEventType.BossPhaseChanged
+                || ((e.Type == SimEventType.WardenStaggered || e.Type == SimEventType.BossStaggered)
                     && e.Amount > (SimScalar)0);
             if (!hit) return;
 
@@ -910,7 +924,7 @@ namespace Conflux.Presentation
         void TickDrone(SimWorld world, bool quiet)
         {
             string want = world.Warden != null ? "warden.drone"
-                : world.Boss != null && world.Boss.Kind == EnemyKind.ForgePatriarch ? "forge.drone"
+                : world.Boss != null && world.Boss.Kind == EnemyKind.ForgeBoss ? "forge.drone"
                 : null;
 
             // A drone voice the pool no longer owns counts as not live, so it is started again.

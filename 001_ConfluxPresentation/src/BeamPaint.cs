@@ -47,9 +47,9 @@ public static class BeamPaint
         int count = Times.Count;
         // One cached key-array pair per count 0..8, because SetKeys needs arrays whose length
         // equals the key count.
-        var key = (KeyArrays[count]
+        var key = (Colours: KeyArrays[count]
             .Colours ?? (KeyArrays[count].Colours = new GradientColorKey[count]),
-            KeyArrays[count].Alphas ??= new GradientAlphaKey[count]);
+            Alphas: KeyArrays[count].Alphas ??= new GradientAlphaKey[count]);
         for (int i = 0; i < count; i++)
         {
             key.Colours[i] = new GradientColorKey(Tones[i], Times[i]);

@@ -239,8 +239,8 @@ namespace Conflux.Presentation
                 // Partner.Frost is what gets stored.
                 if (fire != Element.Frost)
                 {
-                    var frost = Partners.HeldFrost(world);
-                    if (Partners.Touches(world, ref frost, in probe, out _))
+                    var frost = Partner.Frost;
+                    if (Partners.Touches(world, in frost, in probe, out _))
                         _candidates.Add(Partner.Frost);
                 }
             }
@@ -259,11 +259,11 @@ namespace Conflux.Presentation
                 beam.Position + beam.Direction * SimScalar.FromSingle(distance),
                 beam.Radius);
 
-            var other = Partners.FirstArea(world, beam, in probe, includeArea: false);
+            var other = Partners.FirstArea(world, beam, in probe, oneShots: false);
             if (other.IsNone)
                 return new BeamSample(ReactionRules.For(beam.Element, Element.None), beam.Element);
 
-            var third = Partners.FirstArea(world, beam, in probe, exclude: other.Element, includeArea: false);
+            var third = Partners.FirstArea(world, beam, in probe, exclude: other.Element, oneShots: false);
             return Sample(beam, in other, in third);
         }
 
@@ -274,7 +274,7 @@ namespace Conflux.Presentation
             if (third.IsNone)
                 return new BeamSample(ReactionRules.For(beam.Element, other.Element), other.Element);
 
-            return new BeamSample(ReactedState.Braided, other.Element, third.Element);
+            return new BeamSample(ReactedState.Conflux, other.Element, third.Element);
         }
 
         /// The stretches along a beam [length] long and what each of them is. The beam is split
@@ -360,7 +360,7 @@ namespace Conflux.Presentation
             for (var i = 0; i < spans.Count; i++)
             {
                 var span = spans[i];
-                if (span.State != ReactedState.Braided)
+                if (span.State != ReactedState.Conflux)
                     continue;
 
                 var first  = span.First;
@@ -385,7 +385,7 @@ namespace Conflux.Presentation
         }
 
         private static bool IsPair(in BeamSpan span) =>
-            span.State != ReactedState.None && span.State != ReactedState.Braided;
+            span.State != ReactedState.None && span.State != ReactedState.Conflux;
 
         private static Element Other(in BeamSpan span, Element one) =>
             span.First == one ? span.Second : span.First;
@@ -440,7 +440,7 @@ namespace Conflux.Presentation
         /// braid covers at least [BraidShare] of it.
         public static bool Braided(IReadOnlyList<BeamSpan> spans, float length) =>
             length > 0
-            && Longest(spans, ReactedState.Braided, out var pocket)
+            && Longest(spans, ReactedState.Conflux, out var pocket)
             && pocket.Length >= BraidShare * length;
 
         /// Points in (0, length) a bake must sample at: the ends of each stretch that lie away

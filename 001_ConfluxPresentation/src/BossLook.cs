@@ -18,26 +18,26 @@ public static class BossLook
 
     public static float Scale(EnemyKind kind) => kind switch
     {
-        EnemyKind.Forge => ForgeLook.Scale,
-        EnemyKind.Lich => LichLook.Scale,
+        EnemyKind.ForgeBoss => ForgeLook.Scale,
+        EnemyKind.CatacombBoss => LichLook.Scale,
         _ => 1f
     };
 
     /// <summary>A readable anchor above the scaled body; it does not redefine sim size.</summary>
     public static float HeadHeight(EnemyKind kind) => kind switch
     {
-        EnemyKind.Void => 4.2f,
-        EnemyKind.Lich => 5.3f,
-        EnemyKind.Forge => 5.4f,
+        EnemyKind.LibraryBoss => 4.2f,
+        EnemyKind.CatacombBoss => 5.3f,
+        EnemyKind.ForgeBoss => 5.4f,
         _ => 1.6f
     };
 
     /// <summary>Element hue per boss kind, the rift tone for any other.</summary>
     public static Color Hue(EnemyKind kind) => kind switch
     {
-        EnemyKind.Forge => ElementPalette.For(Element.Fire),
-        EnemyKind.Lich => ElementPalette.For(Element.Frost),
-        EnemyKind.Void => ElementPalette.For(Element.Lightning),
+        EnemyKind.ForgeBoss => ElementPalette.For(Element.Fire),
+        EnemyKind.CatacombBoss => ElementPalette.For(Element.Frost),
+        EnemyKind.LibraryBoss => ElementPalette.For(Element.Storm),
         _ => WardenLook.RiftTone
     };
 
@@ -71,7 +71,7 @@ public static class BossLook
     public static bool HasShell(EnemyKind kind) => kind == EnemyKind.Warden || EnemyLook.IsBoss(kind);
 
     /// <summary>The Warden, the forge and the lich have their own bodies; any other enemy keeps the plain fallback.</summary>
-    public static bool HasOwnLook(EnemyKind kind) => kind is EnemyKind.Warden or EnemyKind.Forge or EnemyKind.Lich;
+    public static bool HasOwnLook(EnemyKind kind) => kind is EnemyKind.Warden or EnemyKind.ForgeBoss or EnemyKind.CatacombBoss;
 
     /// <summary>Shell height: fixed for the Warden, the head height for any other kind.</summary>
     public static float ShellHeight(EnemyKind kind) => kind != EnemyKind.Warden ? HeadHeight(kind) : 6f;
@@ -89,9 +89,9 @@ public static class BossLook
         if (enemy == null || !enemy.Alive || !BossRules.Invulnerable(world, enemy)) return false;
         WardenState warden = world.Warden;
         if (warden != null && warden.EnemyId == enemyId)
-            return warden.Ai.State.Stage != AiStage.Skyfall && !warden.HoldsPlayers(tick);
+            return warden.Ai.State.Stage != AiStage.Sunk && !warden.HoldsPlayers(tick);
         BossState boss = world.Boss;
         return boss != null && boss.EnemyId == enemyId
-            && (!boss.OnAi || boss.Ai.State.Stage != AiStage.Skyfall) && !boss.HoldsPlayers(tick);
+            && (!boss.OnAi || boss.Ai.State.Stage != AiStage.Sunk) && !boss.HoldsPlayers(tick);
     }
 }

@@ -36,7 +36,7 @@ public sealed class BossOpeningView
     }
     /// <summary>The stages of an opening intro.</summary>
     public static bool IsOpeningStage(AiStage stage) =>
-        stage is AiStage.Opening or AiStage.OpeningLook or AiStage.OpeningRecover or AiStage.OpeningClamp;
+        stage is AiStage.RiftOpening or AiStage.Emerging or AiStage.RiftClosing or AiStage.Intro;
 
     public void Step(SimWorld world, float renderTick, Renderer footprint)
     {
@@ -48,7 +48,7 @@ public sealed class BossOpeningView
         // During recovery the clock runs ahead by 1.2·age², speeding up the animation. At age 1 it
         // is 1.2 s ahead.
         float clock = renderTick * (float)Tuning.TickSeconds
-            + (stage == AiStage.OpeningRecover ? 1.2f * age * age : 0f);
+            + (stage == AiStage.RiftClosing ? 1.2f * age * age : 0f);
         bool warden = kind == EnemyKind.Warden;
         if (footprint != null && tell > 0.002f)
         {

@@ -154,7 +154,7 @@ namespace Conflux.Presentation
             seat._swellSeconds = Mathf.Max(0.1f, seconds);
             // Only the Kindler sinks already in its own colour; other kinds start from the warning
             // red and turn toward their colour only when an intro sets the target back to 1.
-            seat._hot = seat._hotTarget = kind == EnemyKind.Kindler ? 1f : 0f;
+            seat._hot = seat._hotTarget = kind == EnemyKind.ForgeBoss ? 1f : 0f;
             // A sunk portal has no end time of its own, so this is a fallback shut in case nothing
             // closes it later.
             seat._closeAt = Time.time + HoldGiveUpSeconds;

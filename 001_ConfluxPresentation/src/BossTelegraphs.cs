@@ -298,7 +298,7 @@ namespace Conflux.Presentation
         }
 
         /// <summary>One shape of it between <see cref="BeginPaint"/> and <see cref="EndPaint"/>.</summary>
-        public void Paint(in Shape shape, Color colour, float flash, float fade, bool hostile = true)
+        public void Paint(in Shape shape, Color colour, float sweep, float strength, bool noCrossfade = true)
         {
             if (_prototype == null)
             {
@@ -315,10 +315,10 @@ namespace Conflux.Presentation
             // Painted shapes sit 0.08 m above the ground; shadows sit lower, at 0.04 m, so painted
             // shapes draw over them.
             Place(quad, in shape, 0.08f);
-            colour.a *= fade;
+            colour.a *= strength;
             // The hostile rim is derived from the already faded alpha, so the rim fades with the
             // fill.
-            PaintQuad(quad, in shape, colour, 1f, flash, hostile ? DangerLook.HostileRimAt(colour.a, 0f) : colour);
+            PaintQuad(quad, in shape, colour, 1f, sweep, noCrossfade ? DangerLook.HostileRimAt(colour.a, 0f) : colour);
         }
 
         public void EndPaint()

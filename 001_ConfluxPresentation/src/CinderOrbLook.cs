@@ -66,7 +66,7 @@ namespace Conflux.Presentation
                 // The opacity passed is the authored alpha divided by the dim, so multiplied by
                 // the dim again in Scaled it gives back the authored alpha; for example authored
                 // 0.6 with dim 0.5 gives opacity 1.2 and final alpha 0.6.
-                main.startColor = look.State == ReactedState.Neutral
+                main.startColor = look.State == ReactedState.None
                     ? _authored[i]
                     : Colour(look, _alpha, MaxAlpha(_authored[i]) / Mathf.Max(0.01f, _alpha));
             }

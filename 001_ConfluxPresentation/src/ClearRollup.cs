@@ -198,11 +198,11 @@ namespace Conflux.Presentation
                 var e = events[i];
                 // Gains from other players are ignored; if several stage-finished events occur,
                 // the last one names the door.
-                if (e.Type == SimEventType.RunStageFinished) { found = true; door = (RoomReward)e.Other; }
+                if (e.Type == SimEventType.RewardGranted) { found = true; door = (RoomReward)e.Other; }
                 else if (e.Subject == me && e.Type == SimEventType.GoldGained)
-                    gained += Mathf.RoundToInt(e.Amount);
-                else if (e.Subject == me && e.Type == SimEventType.ExpGained)
-                    gainedXp += Mathf.RoundToInt(e.Amount);
+                    gained += Mathf.RoundToInt(e.Amount.ToSingle());
+                else if (e.Subject == me && e.Type == SimEventType.XpGained)
+                    gainedXp += Mathf.RoundToInt(e.Amount.ToSingle());
             }
 
             start = default;

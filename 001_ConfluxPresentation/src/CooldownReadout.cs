@@ -57,8 +57,8 @@ namespace Conflux.Presentation {
 
     /// <summary>Readout copy for a passive rule's share; null for any other rule.</summary>
     public static string PassiveText(Conflux.Sim.RuleId rule, float share) {
-      if (rule == Conflux.Sim.RuleId.VariableDashCharges) return "+" + share.ToString("0.##", CultureInfo.InvariantCulture) + " dash charge";
-      if (rule == Conflux.Sim.RuleId.Composure) return "Cooldowns −" + share.ToString("0%", CultureInfo.InvariantCulture);
+      if (rule == Conflux.Sim.RuleId.CloseCall) return "+" + share.ToString("0.##", CultureInfo.InvariantCulture) + " dash charge";
+      if (rule == Conflux.Sim.RuleId.Quickening) return "Cooldowns −" + share.ToString("0%", CultureInfo.InvariantCulture);
       return null;
     }
 

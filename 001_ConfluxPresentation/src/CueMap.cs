@@ -31,8 +31,8 @@ namespace Conflux.Presentation
 
         public CueCall(
             string key, Vec2 position, bool positional, int owner,
-            float pitch = 1f, float delay = 0f, bool alignEnd = false, float hold = 0f,
-            int source = 0, float age = 0f, float gainDb = 0f)
+            float pitch = 1f, float delay = 0f, bool alignEnd = false, float holdSeconds = 0f,
+            int source = 0, float atAge = 0f, float gainDb = 0f)
         {
             Key = key;
             Position = position;
@@ -41,9 +41,9 @@ namespace Conflux.Presentation
             Pitch = pitch;
             Delay = delay;
             AlignEnd = alignEnd;
-            Hold = hold;
+            Hold = holdSeconds;
             Source = source;
-            Age = age;
+            Age = atAge;
             GainDb = gainDb;
         }
 
@@ -187,7 +187,7 @@ namespace Conflux.Presentation
 
             switch (e.Type)
             {
-                case SimEventType.Cast:
+                case SimEventType.AbilityCast:
                 {
                     string castCue = EffectLook.CastCue(world, in e);
                     if (castCue != null)
@@ -275,7 +275,7 @@ namespace Conflux.Presentation
                     EffectLook.EntombCue(world, in e, body, into);
                     break;
 
-                case SimEventType.VolatileDetonated:
+                case SimEventType.EnemyExploded:
                     Add(into, "impact.volatile", e.Position, 0);
                     break;
 
@@ -283,15 +283,15 @@ namespace Conflux.Presentation
                     Died(in e, world, into);
                     break;
 
-                case SimEventType.EnemySplit:
+                case SimEventType.SplitPending:
                     Add(into, "enemy.split_swell", e.Position, 0);
                     break;
 
-                case SimEventType.EnemySplitSpawned:
+                case SimEventType.SplitBurst:
                     Add(into, "enemy.split_burst", e.Position, 0);
                     break;
 
-                case SimEventType.Damage:
+                case SimEventType.EnemyHit:
                     // Owner zero is not credited, so an unowned hit keeps the earlier player's
                     // credit for the kill.
                     if (e.Owner != 0)
@@ -306,7 +306,7 @@ namespace Conflux.Presentation
                     _lastDamage[e.Subject] = (e.Element, e.Reaction);
                     // Child hits name their parent: one impact voice per effect, and
                     // none for an area that already cued this frame.
-                    if (e.Group != DamageGroup.Child && !_areasHit.Contains(e.Other))
+                    if (e.Group != DamageGroup.Status && !_areasHit.Contains(e.Other))
                     {
                         EffectState area = findEffect?.Invoke(e.Other);
                         if (EffectLook.OrbHit(in e, area))
@@ -334,7 +334,7 @@ namespace Conflux.Presentation
 
                     break;
 
-                case SimEventType.EnemyState:
+                case SimEventType.EnemyAttacked:
                     // Only a zero or negative amount plays the attack cue. A null enemy falls back
                     // to the generic attack key.
                     if (!(e.Amount > SimScalar.FromRaw(0)))
@@ -344,25 +344,25 @@ namespace Conflux.Presentation
 
                     break;
 
-                case SimEventType.EnemyWindUpStarted:
+                case SimEventType.TelegraphStarted:
                     Add(into, WindUpCue(world?.FindEnemy(e.Subject)), e.Position, 0);
                     break;
 
-                case SimEventType.EnemyTransitioned:
-                    // Only transitions with Other zero cue. The Ward is looked up twice, which
+                case SimEventType.EnemyMoveStarted:
+                    // Only transitions with Other zero cue. The Charger is looked up twice, which
                     // relies on the enemy still being present in the same snapshot.
                     if (e.Other != 0 || world == null)
                     {
                         break;
                     }
 
-                    if (world.FindEnemy(e.Subject)?.Kind == EnemyKind.Ward)
+                    if (world.FindEnemy(e.Subject)?.Kind == EnemyKind.Charger)
                     {
                         Add(into, "enemy.charger.rush", world.FindEnemy(e.Subject).Position, 0);
                     }
                     break;
 
-                case SimEventType.EnemyAirborne:
+                case SimEventType.EnemyLeapt:
                     Add(into, "enemy.leaper.jump", e.Position, 0);
                     break;
 
@@ -376,24 +376,24 @@ namespace Conflux.Presentation
                     break;
 
                 // Shots a block answered play no impact; the block owns the cue.
-                case SimEventType.ShotImpact when !_roomChanged
+                case SimEventType.HostileEnded when !_roomChanged
                     && !_blockedShots.Contains(e.Subject):
                     Add(into, "enemy.shot_impact", e.Position, 0);
                     break;
 
-                case SimEventType.ShieldBlocked:
+                case SimEventType.AttackBlocked:
                     Add(into, "enemy.shield_block", e.Position, findEffect?.Invoke(e.Other)?.OwnerId ?? 0);
                     break;
 
-                case SimEventType.EnemyStateBroken:
+                case SimEventType.WardBroken:
                     Add(into, "enemy.ward_break", e.Position, 0);
                     break;
 
-                case SimEventType.EnemySpawnWarning:
+                case SimEventType.SpawnWarning:
                     Add(into, "enemy.spawn_warning", e.Position, 0);
                     break;
 
-                case SimEventType.StrikeArced:
+                case SimEventType.ArcStruck:
                     Add(into, "strike.arc", e.Position, 0);
                     break;
 
@@ -403,7 +403,7 @@ namespace Conflux.Presentation
 
                 // These pattern ids play nothing; 0 is lava, 1, 18 and 21 are thunder, and any
                 // other id plays the volatile impact.
-                case SimEventType.ChoPatternStarted when e.Other != 8 && e.Other != 19
+                case SimEventType.HazardStarted when e.Other != 8 && e.Other != 19
                     && e.Other != 20 && e.Other != 16 && e.Other != 17:
                     Add(
                         into,
@@ -417,7 +417,7 @@ namespace Conflux.Presentation
                     Add(into, "player.dash", e.Position, e.Subject);
                     break;
 
-                case SimEventType.PlayerUltimateCast:
+                case SimEventType.UltimateCast:
                     Add(into, "player.ultimate", e.Position, e.Subject);
                     break;
 
@@ -449,7 +449,7 @@ namespace Conflux.Presentation
 
                 // A pick with Other of -1 does not match here, falls to no case, and plays
                 // nothing.
-                case SimEventType.ClassPicked when e.Other != -1:
+                case SimEventType.ClassSwapped when e.Other != -1:
                     AddCentred(into, "hub.class_claim");
                     break;
 
@@ -474,15 +474,15 @@ namespace Conflux.Presentation
                     Mine(into, e.Subject, localPlayerId, "run.relic_bought");
                     break;
 
-                case SimEventType.ItemTransmuted:
+                case SimEventType.ItemUpgraded:
                     Mine(into, e.Subject, localPlayerId, "item.upgrade");
                     break;
 
-                case SimEventType.ItemDiscarded:
+                case SimEventType.ItemSold:
                     Mine(into, e.Subject, localPlayerId, "item.sell");
                     break;
 
-                case SimEventType.ItemRerolled:
+                case SimEventType.OffersRerolled:
                     Mine(into, e.Subject, localPlayerId, "item.reroll");
                     break;
 
@@ -492,27 +492,27 @@ namespace Conflux.Presentation
                     Add(into, "player.blocked", e.Position, e.Subject);
                     break;
 
-                case SimEventType.PlayerPhaseBroken:
+                case SimEventType.PlayerWardBroken:
                     Add(into, "player.ward_break", e.Position, e.Subject);
                     break;
 
-                case SimEventType.TankRallied:
+                case SimEventType.RallyGiven:
                     Add(into, "player.rally", e.Position, e.Subject);
                     break;
 
-                case SimEventType.PickupTaken:
-                    Mine(into, e.Subject, localPlayerId, "ui.refused");
+                case SimEventType.OrbPicked:
+                    Mine(into, e.Other, localPlayerId, "ui.refused");
                     break;
 
                 case SimEventType.EnemyCollided:
                     if (e.Amount > SimScalar.FromRaw(0) && world != null
-                        && world.FindEnemy(e.Subject)?.Kind == EnemyKind.Ward)
+                        && world.FindEnemy(e.Subject)?.Kind == EnemyKind.Charger)
                     {
                         Add(into, "enemy.charger.crash", e.Position, 0);
                     }
                     break;
 
-                case SimEventType.CinderThrown:
+                case SimEventType.OrbThrown:
                     Add(into, "cinder.throw", e.Position, e.Other);
                     break;
 
@@ -523,14 +523,14 @@ namespace Conflux.Presentation
                     }
                     break;
 
-                case SimEventType.EnemyPayloadLanded:
+                case SimEventType.EnemyDeliveryArrived:
                     if (!_roomChanged && e.Amount > SimScalar.Zero)
                     {
                         Add(into, e.Other == 0 ? "enemy.bombardier.impact" : "enemy.mender.heal", e.Position, 0);
                     }
                     break;
 
-                case SimEventType.CalloutRaised:
+                case SimEventType.Pinged:
                     Add(into, Cues.Callout((Callout)e.Other), e.Position, e.Subject);
                     break;
 
@@ -538,7 +538,7 @@ namespace Conflux.Presentation
                     Add(into, "hazard.barrel_blast", e.Position, 0);
                     break;
 
-                case SimEventType.HeatShock:
+                case SimEventType.HeatShockPulse:
                     // The fifth argument is pitch: heat shock plays at 0.78 and hazard thunder at
                     // 0.88.
                     into.Add(new CueCall("impact.heat_shock", e.Position, true, e.Subject, 0.78f));
@@ -556,19 +556,19 @@ namespace Conflux.Presentation
                     }
                     break;
 
-                case SimEventType.AbilityUpgraded:
+                case SimEventType.CardPicked:
                     Add(into, "run.ability_equipped", e.Position, e.Subject);
                     break;
 
-                case SimEventType.FacetChosen:
+                case SimEventType.UltimateFacetChosen:
                     EffectLook.FacetCue(in e, localPlayerId, into);
                     break;
 
-                case SimEventType.AbilityMerged:
+                case SimEventType.UltimateChosen:
                     Add(into, "run.ability_equipped", e.Position, e.Subject);
                     break;
 
-                case SimEventType.StatRaised:
+                case SimEventType.PassiveProc:
                     // Only the local player's rises of stats 90 or 92 cue: a quiet, centred
                     // upgrade 0.12 s late at -6 dB.
                     if (e.Subject == localPlayerId && e.Amount > SimScalar.Zero
@@ -594,14 +594,14 @@ namespace Conflux.Presentation
         {
             switch (enemy?.Kind)
             {
-                case EnemyKind.Drifter:
-                case EnemyKind.Chaser:
+                case EnemyKind.SmallRunner:
+                case EnemyKind.Runner:
                     return "enemy.attack.lunge";
-                case EnemyKind.Tank:
+                case EnemyKind.Bruiser:
                     return "enemy.attack.slam";
-                case EnemyKind.Artillery:
+                case EnemyKind.Spitter:
                     return "enemy.attack.spit";
-                case EnemyKind.Brute:
+                case EnemyKind.Shielder:
                     return "enemy.attack.swing";
                 case EnemyKind.Bombardier:
                     return "enemy.bombardier.launch";
@@ -619,14 +619,12 @@ namespace Conflux.Presentation
         // The wind-up's own keys, set per kind where the kind has one; otherwise no cue.
         private static string WindUpCue(EnemyState enemy)
         {
-            // The Ward shares the Charger's paw cue. A null key makes Add skip it.
+            // A null key makes Add skip it.
             switch (enemy?.Kind)
             {
                 case EnemyKind.Leaper:
                     return "enemy.leaper.crouch";
                 case EnemyKind.Charger:
-                    return "enemy.charger.paw";
-                case EnemyKind.Ward:
                     return "enemy.charger.paw";
                 default:
                     return null;
@@ -680,11 +678,11 @@ namespace Conflux.Presentation
         {
             switch (kind)
             {
-                case EnemyKind.Artillery:
+                case EnemyKind.Spitter:
                 case EnemyKind.Leaper:
                     return "enemy.death.ranged";
-                case EnemyKind.Tank:
-                case EnemyKind.Brute:
+                case EnemyKind.Bruiser:
+                case EnemyKind.Shielder:
                 case EnemyKind.Charger:
                     return "enemy.death.elite";
                 default:

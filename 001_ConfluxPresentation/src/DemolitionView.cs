@@ -119,7 +119,7 @@ namespace Conflux.Presentation
                         // The warning window is one sim second of ticks ending at the blast, the
                         // same span FuseProgress measures.
                         var fuse = Tuning.Ticks(SimScalar.One);
-                        spot.Fuse.Show(effects, loop, 0, HazardKind.Danger,
+                        spot.Fuse.Show(effects, loop, 0, HazardKind.DeathBlast,
                             source.Position, 3f,
                             source.FuseTick - fuse, source.FuseTick,
                             FloorHeights.At(spot.Root.transform.position));

@@ -46,7 +46,7 @@ namespace Conflux.Presentation
         /// The High side gets the low form, and any other side gets the tall one.
         /// </summary>
         public static float HeightFor(WallSide side) =>
-            side == WallSide.High ? LowHeight + LowTip
+            side == WallSide.South ? LowHeight + LowTip
                 : TallHeight + TallTip;
 
         /// <summary>

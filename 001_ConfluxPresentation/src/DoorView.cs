@@ -66,7 +66,7 @@ namespace Conflux.Presentation
 		{
 			if (LeadsToNextFloor(run, door)) return NextFloorTint;
 			var reward = run.Offer[door].Reward;
-			return reward == RoomReward.Gift || reward == RoomReward.SoulPath
+			return reward == RoomReward.Boss || reward == RoomReward.Finale
 				? BossTint
 				: XpTint;
 		}
@@ -107,7 +107,7 @@ namespace Conflux.Presentation
 			var events = _runner.Loop?.FrameEvents;
 			if (events == null) return false;
 			for (int i = 0; i < events.Count; i++)
-				if (events[i].Type == SimEventType.RoomStart) return true;
+				if (events[i].Type == SimEventType.RoomStarted) return true;
 			return false;
 		}
 
@@ -140,7 +140,7 @@ namespace Conflux.Presentation
 			var pulse = HubLook.MarkerPulseNow;
 
 			var gate = _runner.ClearBeats;
-			var shown = gate.Shown(ClearBeat.GateFall);
+			var shown = gate.Shown(ClearBeat.Doors);
 
 			if (!generated)
 				_room.ShowGates(1f, false);
@@ -150,7 +150,7 @@ namespace Conflux.Presentation
 			{
 				var open = _gates.Step(
 					run.Layout, world.DoorsSealed, world.Tick == run.StartTick, RoomStartedThisFrame(),
-					shown, gate.Started(ClearBeat.GateFall), _runner.ObserverCatchingUp,
+					shown, gate.Started(ClearBeat.Doors), _runner.ObserverCatchingUp,
 					Time.deltaTime);
 
 				_room.ShowGates(open, _gates.Shutting);

@@ -229,7 +229,7 @@ namespace Conflux.Presentation
             OneShotEffect authored = null;
             // Reacted and absorbed endings skip the element-specific impact and use the generic
             // one.
-            if (effect != null && effect.Reacted == ReactedState.None && effect.EndReason != EndReason.Absorbed)
+            if (effect != null && effect.Reacted == ReactedState.None && effect.EndReason != EndReason.Blocked)
                 authored = ElementImpactFor(effect.Element, view) ?? ElementImpactFor(effect.Element, Plain(view));
             tint = authored == null;
             return authored ?? _impact;

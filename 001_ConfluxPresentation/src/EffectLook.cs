@@ -112,15 +112,15 @@ namespace Conflux.Presentation
                     return PreviewLayout.PlacedBurst;
                 case AbilityId.CinderOrbit:
                     return PreviewLayout.Orbit;
-                case AbilityId.Shatter:
+                case AbilityId.FrostNova:
                     return PreviewLayout.CasterBurst;
-                case AbilityId.FrostField:
+                case AbilityId.GlacialField:
                     return PreviewLayout.Field;
-                case AbilityId.Effigy:
+                case AbilityId.IceEffigy:
                     return PreviewLayout.Effigy;
                 case AbilityId.ArcBeam:
                     return PreviewLayout.Beam;
-                case AbilityId.Lightning:
+                case AbilityId.LightningOrb:
                     return PreviewLayout.Orb;
                 default:
                     return PreviewLayout.Aimed;
@@ -132,11 +132,11 @@ namespace Conflux.Presentation
         {
             switch (ultimate)
             {
-                case AbilityId.FirestormMeteor:
+                case AbilityId.Inferno:
                     // Option 2 adds the interrupt. Every other option, including unknown ones,
                     // shows the plain aura.
                     return option == 2 ? PreviewLayout.AuraInterrupt : PreviewLayout.Aura;
-                case AbilityId.GlacialDraw:
+                case AbilityId.Whiteout:
                     // Option 1 dashes and option 2 draws. Any other option is the plain aura.
                     if (option == 1)
                     {
@@ -147,7 +147,7 @@ namespace Conflux.Presentation
                         return PreviewLayout.AuraDraw;
                     }
                     return PreviewLayout.Aura;
-                case AbilityId.LightningRod:
+                case AbilityId.Tempest:
                     return option == 2 ? PreviewLayout.StrikeLine : PreviewLayout.Strike;
                 default:
                     return PreviewLayout.Aura;
@@ -167,7 +167,7 @@ namespace Conflux.Presentation
             }
             // Only a moving storm zone from the orb ability reuses as an orb. A still one falls
             // through to a snap.
-            if (effect.Source == AbilityId.Lightning && effect.Element == Element.Storm && effect.Body == Body.Zone && effect.Speed > Sim.SimScalar.Zero)
+            if (effect.Source == AbilityId.LightningOrb && effect.Element == Element.Storm && effect.Body == Body.Zone && effect.Speed > Sim.SimScalar.Zero)
             {
                 return ReuseFamily.Orb;
             }
@@ -181,7 +181,7 @@ namespace Conflux.Presentation
         /// A frost field's zone, which the confirmed effect takes over.
         public static bool ReusableField(EffectState effect)
         {
-            return effect != null && effect.Source == AbilityId.FrostField && effect.Element == Element.Frost && effect.Body == Body.Zone;
+            return effect != null && effect.Source == AbilityId.GlacialField && effect.Element == Element.Frost && effect.Body == Body.Zone;
         }
 
         /// <summary>
@@ -191,7 +191,7 @@ namespace Conflux.Presentation
         public static bool JoinsTrail(EffectState effect)
         {
             // Cast group 0 means no group, so such zones never join a trail.
-            return effect != null && effect.Source == AbilityId.Lightning && effect.Body == Body.Zone && !effect.IsOrb && effect.CastGroup != 0 && !effect.Forked;
+            return effect != null && effect.Source == AbilityId.LightningOrb && effect.Body == Body.Zone && !effect.IsOrb && effect.CastGroup != 0 && !effect.Forked;
         }
 
         /// <summary>
@@ -234,12 +234,12 @@ namespace Conflux.Presentation
         /// </summary>
         public static bool IsDischarge(SimWorld world, EffectState effect)
         {
-            if (world == null || effect == null || effect.Source != AbilityId.Lightning || effect.Body != Body.Burst)
+            if (world == null || effect == null || effect.Source != AbilityId.LightningOrb || effect.Body != Body.Burst)
             {
                 return false;
             }
-            bool frost = CastingSystem.Facet(world, effect.OwnerId, FacetId.OrbDischarge) > Sim.SimScalar.Zero;
-            bool ember = CastingSystem.Facet(world, effect.OwnerId, FacetId.OrbDetonation) > Sim.SimScalar.Zero;
+            bool frost = CastingSystem.Facet(world, effect.OwnerId, FacetId.Discharge) > Sim.SimScalar.Zero;
+            bool ember = CastingSystem.Facet(world, effect.OwnerId, FacetId.Detonation) > Sim.SimScalar.Zero;
             // With only one facet held, that facet decides alone. Only when both are held does the
             // radius comparison below break the tie.
             if (!frost || !ember)
@@ -259,7 +259,7 @@ namespace Conflux.Presentation
         // A live orb of the same cast slot gives the scale; otherwise the caster's Area stat does.
         private static float OrbAreaScale(SimWorld world, EffectState burst)
         {
-            AbilityDef lightning = AbilityCatalog.Get(AbilityId.Lightning);
+            AbilityDef lightning = AbilityCatalog.Get(AbilityId.LightningOrb);
             // The first live orb matching both owner and cast slot wins.
             foreach (EffectState orb in world.Effects)
             {
@@ -272,7 +272,7 @@ namespace Conflux.Presentation
                 }
             }
             StatSheet sheet = Builds.SheetFor(world, burst.OwnerId);
-            StatContext context = new StatContext(burst.Element, AbilityId.Lightning, burst.CastSlot, default, StatusKind.None);
+            StatContext context = new StatContext(burst.Element, AbilityId.LightningOrb, burst.CastSlot, default, StatusKind.None);
             // With no live orb of the slot left, the caster's current Area stat stands in, applied
             // to a base of 1 so it reads as a pure multiplier.
             return (float)sheet.Value(StatId.Area, (Sim.SimScalar)1, ref context);
@@ -282,7 +282,7 @@ namespace Conflux.Presentation
         {
             // With a null world this reads false. Callers that pass no world never get the
             // detonation branch.
-            return world != null && effect != null && effect.Source == AbilityId.Lightning && effect.Body == Body.Burst && CastingSystem.Facet(world, effect.OwnerId, FacetId.OrbDetonation) > Sim.SimScalar.Zero && !IsDischarge(world, effect);
+            return world != null && effect != null && effect.Source == AbilityId.LightningOrb && effect.Body == Body.Burst && CastingSystem.Facet(world, effect.OwnerId, FacetId.Detonation) > Sim.SimScalar.Zero && !IsDischarge(world, effect);
         }
 
         /// <summary>
@@ -369,7 +369,7 @@ namespace Conflux.Presentation
             {
                 return false;
             }
-            if (CastingSystem.Facet(world, orb.OwnerId, FacetId.OrbDischarge) <= Sim.SimScalar.Zero)
+            if (CastingSystem.Facet(world, orb.OwnerId, FacetId.Discharge) <= Sim.SimScalar.Zero)
             {
                 return false;
             }
@@ -395,19 +395,19 @@ namespace Conflux.Presentation
                 return false;
             }
             // Beams ended any other way, for example by interruption, never become a lance.
-            if (beam.EndReason != EndReason.Released && beam.EndReason != EndReason.Elapsed)
+            if (beam.EndReason != EndReason.Released && beam.EndReason != EndReason.Expired)
             {
                 return false;
             }
             PlayerState caster = world.FindPlayer(beam.OwnerId);
             // A dead or missing caster never hands off, even with the facet held.
-            return caster != null && caster.Alive && CastingSystem.Facet(world, beam.OwnerId, FacetId.BeamDischarge) > Sim.SimScalar.Zero;
+            return caster != null && caster.Alive && CastingSystem.Facet(world, beam.OwnerId, FacetId.Thunderlance) > Sim.SimScalar.Zero;
         }
 
         /// The firestorm meteor's falling burst.
         internal static bool IsFirestormMeteor(EffectState effect)
         {
-            return effect.Source == AbilityId.FirestormMeteor && effect.Body == Body.Burst;
+            return effect.Source == AbilityId.Inferno && effect.Body == Body.Burst;
         }
 
         internal static bool IsFireDance(EffectState effect)
@@ -429,20 +429,20 @@ namespace Conflux.Presentation
         {
             // Glacial draw counts only with ultimate facet 2 and only while it holds the ultimate
             // cooldown. A missing run or run player reads false.
-            return effect.Source == AbilityId.GlacialDraw && effect.HoldsUltimateCooldown && world.Run?.For(effect.OwnerId)?.UltimateFacet == 2;
+            return effect.Source == AbilityId.Whiteout && effect.HoldsUltimateCooldown && world.Run?.For(effect.OwnerId)?.UltimateFacet == 2;
         }
 
         internal static bool IsLightningRod(EffectState effect, SimWorld world)
         {
             // The lightning rod counts only with ultimate facet 1. Unlike the glacial draw, it
             // does not need to hold the cooldown.
-            return effect.Source == AbilityId.LightningRod && world.Run?.For(effect.OwnerId)?.UltimateFacet == 1;
+            return effect.Source == AbilityId.Tempest && world.Run?.For(effect.OwnerId)?.UltimateFacet == 1;
         }
 
         /// True for an event the firestorm meteor caused.
         internal static bool IsHeatShockStun(in SimEvent e)
         {
-            return e.Ability == AbilityId.FirestormMeteor;
+            return e.Ability == AbilityId.Inferno;
         }
 
         /// <summary>
@@ -516,12 +516,12 @@ namespace Conflux.Presentation
             bool dashTracer = ability.Id == AbilityId.FlameWall && preview.Velocity != Sim.Vec2.Zero;
             if (ability.Id == AbilityId.CinderOrbit)
             {
-                body = slingshotting ? Body.Projectile : Body.Orbit;
+                body = slingshotting ? Body.Projectile : Body.Summon;
             }
             // The lightning rod previews as a range around the caster.
-            if (ability.Id == AbilityId.LightningRod)
+            if (ability.Id == AbilityId.Tempest)
             {
-                body = Body.Orbit;
+                body = Body.Summon;
             }
             return new AbilityDef
             {
@@ -573,16 +573,16 @@ namespace Conflux.Presentation
                     preview.SplashRadius = Tuning.SlingshotRadius;
                 }
             }
-            else if (ability.Id == AbilityId.Effigy)
+            else if (ability.Id == AbilityId.IceEffigy)
             {
                 // The effigy stands at the aim, within its range, and taunts across its scaled area.
                 preview.Position = caster.Position + (aim - caster.Position).ClampLength(ability.MaxRange);
                 StatContext context = new StatContext(ability.Element, ability.Id, slot, default, StatusKind.None);
                 preview.Radius = Tuning.EffigyTauntRadius * Builds.SheetFor(world, caster.Id).Value(StatId.Area, (Sim.SimScalar)1, ref context);
             }
-            else if (ability.Id == AbilityId.LightningRod)
+            else if (ability.Id == AbilityId.Tempest)
             {
-                preview.Body = Body.Orbit;
+                preview.Body = Body.Summon;
                 preview.Position = caster.Position;
                 preview.Radius = UltimateRules.TempestRange(Builds.SheetFor(world, caster.Id), ability);
             }
@@ -613,7 +613,7 @@ namespace Conflux.Presentation
             {
                 // Offsets run from -half at n = 0 to +half at n = steps, evenly spaced.
                 Sim.Vec2 offset = -half + half * ((Sim.SimScalar)2 * (Sim.SimScalar)n / (Sim.SimScalar)steps);
-                Sim.Collision.SweepHitsWall(world.Room, effect.Position + offset, end + offset, effect.Radius, ref hit, true, null);
+                Sim.Collision.SweepHitsWall(world.Room, effect.Position + offset, end + offset, effect.Radius, out hit, true, null);
                 // Subtracting the offset maps each sample's hit back onto the centre line. The
                 // nearest such stop across all samples becomes the wall's end.
                 Sim.Vec2 stop = hit - offset;
@@ -645,7 +645,7 @@ namespace Conflux.Presentation
             }
             Sim.Vec2 end = spawn + effect.Direction * reach;
             Sim.Vec2 hit = default;
-            Sim.Collision.SweepHitsWall(world.Room, spawn, end, effect.Radius, ref hit, true, RoomSolids.Live(world));
+            Sim.Collision.SweepHitsWall(world.Room, spawn, end, effect.Radius, out hit, true, RoomSolids.Live(world));
             return hit;
         }
 
@@ -657,7 +657,7 @@ namespace Conflux.Presentation
         {
             // Neutral effects, overlap regions, the three ultimates and zones whose body carries
             // their own area never take the generic shape.
-            return effect != null && effect.Element != Element.Neutral && !effect.IsOverlapRegion && effect.Source != AbilityId.FirestormMeteor && effect.Source != AbilityId.GlacialDraw && effect.Source != AbilityId.LightningRod && ((effect.Body == Body.Zone || effect.Body == Body.Orbit) && !BodyCarriesArea(effect));
+            return effect != null && effect.Element != Element.None && !effect.IsOverlapRegion && effect.Source != AbilityId.Inferno && effect.Source != AbilityId.Whiteout && effect.Source != AbilityId.Tempest && ((effect.Body == Body.Zone || effect.Body == Body.Summon) && !BodyCarriesArea(effect));
         }
 
         /// <summary>
@@ -669,12 +669,12 @@ namespace Conflux.Presentation
             {
                 case AbilityId.Fireball:
                 case AbilityId.IceLance:
-                case AbilityId.Arc:
+                case AbilityId.ArcLightning:
                     return Presentation.CastWeight.Light;
                 case AbilityId.Meteor:
-                case AbilityId.FirestormMeteor:
-                case AbilityId.GlacialDraw:
-                case AbilityId.LightningRod:
+                case AbilityId.Inferno:
+                case AbilityId.Whiteout:
+                case AbilityId.Tempest:
                 case AbilityId.Thunderclap:
                     return Presentation.CastWeight.Heavy;
                 default:
@@ -697,18 +697,18 @@ namespace Conflux.Presentation
         /// Lightning chains across what it hits, and says so.
         public static bool ChainsOnHit(AbilityId source)
         {
-            return source == AbilityId.Arc;
+            return source == AbilityId.ArcLightning;
         }
 
         /// The tempest strikes again and again.
         public static bool StrikesOverTime(AbilityId source)
         {
-            return source == AbilityId.LightningRod;
+            return source == AbilityId.Tempest;
         }
 
         public static bool GathersStorm(AbilityId ability)
         {
-            return ability == AbilityId.LightningRod;
+            return ability == AbilityId.Tempest;
         }
 
         /// A blast filling a burning wall's shape, rather than carrying a wider zone.
@@ -744,7 +744,7 @@ namespace Conflux.Presentation
             }
             // Only bursts that actually triggered get the per-ability tiers. Other bursts go on to
             // the empowered check.
-            if (effect.Body == Body.Burst && effect.EndReason == EndReason.Triggered)
+            if (effect.Body == Body.Burst && effect.EndReason == EndReason.Fired)
             {
                 if (FallingRock(effect.Source) || ChargedLance(effect) || FillsBlast(effect))
                 {
@@ -752,19 +752,19 @@ namespace Conflux.Presentation
                 }
                 switch (effect.Source)
                 {
-                    case AbilityId.Shatter:
+                    case AbilityId.FrostNova:
                     case AbilityId.Thunderclap:
                         return FeedbackRules.ShakeTier.Medium;
-                    case AbilityId.LightningRod:
-                    case AbilityId.WingedSparks:
-                    case AbilityId.Shockwave:
-                    case AbilityId.FlashFreeze:
-                    case AbilityId.Entomb:
+                    case AbilityId.Tempest:
+                    case AbilityId.FrostShell:
+                    case AbilityId.StormBlast:
+                    case AbilityId.FrostBlast:
+                    case AbilityId.EmberBlast:
                         return FeedbackRules.ShakeTier.Small;
                 }
             }
             // A caster's loss never shakes, even for an empowered impact.
-            if (empowered && FeedbackRules.LeavesImpact(effect) && effect.EndReason != EndReason.LostCaster)
+            if (empowered && FeedbackRules.LeavesImpact(effect) && effect.EndReason != EndReason.OwnerGone)
             {
                 return FeedbackRules.ShakeTier.Small;
             }
@@ -774,7 +774,7 @@ namespace Conflux.Presentation
         /// True for the ultimates, which shake the camera only on a hit.
         public static bool ShakesOnlyOnAHit(AbilityId source)
         {
-            return source == AbilityId.FirestormMeteor || source == AbilityId.GlacialDraw || source == AbilityId.LightningRod;
+            return source == AbilityId.Inferno || source == AbilityId.Whiteout || source == AbilityId.Tempest;
         }
 
         /// <summary>
@@ -782,7 +782,7 @@ namespace Conflux.Presentation
         /// </summary>
         public static FeedbackRules.ShakeTier TickTier(AbilityId source)
         {
-            return source == AbilityId.FirestormMeteor || source == AbilityId.GlacialDraw ? FeedbackRules.ShakeTier.Small : FeedbackRules.ShakeTier.None;
+            return source == AbilityId.Inferno || source == AbilityId.Whiteout ? FeedbackRules.ShakeTier.Small : FeedbackRules.ShakeTier.None;
         }
 
         /// <summary>
@@ -899,15 +899,15 @@ namespace Conflux.Presentation
 
         public static ElementView BoltRule(StatSheet sheet, EffectState effect)
         {
-            if (sheet == null || effect == null || effect.Source != AbilityId.Arc)
+            if (sheet == null || effect == null || effect.Source != AbilityId.ArcLightning)
             {
                 return ElementView.None;
             }
-            if (sheet.Has(RuleId.DenseShot))
+            if (sheet.Has(RuleId.FocusedBolt))
             {
                 return ElementView.Focused;
             }
-            if (sheet.Has(RuleId.ForkingShot))
+            if (sheet.Has(RuleId.Fork))
             {
                 return ElementView.Forked;
             }
@@ -961,7 +961,7 @@ namespace Conflux.Presentation
         /// past halfway to the Pyroblast area.
         public static bool Empowered(StatSheet sheet, EffectState effect)
         {
-            if (sheet == null || effect == null || effect.Source != AbilityId.Fireball || !sheet.Has(RuleId.PyroblastAura))
+            if (sheet == null || effect == null || effect.Source != AbilityId.Fireball || !sheet.Has(RuleId.Pyroblast))
             {
                 return false;
             }
@@ -983,13 +983,13 @@ namespace Conflux.Presentation
         {
             // True when the next fireball is a multiple of four. With FireballsCast at 3 or 7, the
             // cast about to happen is the 4th or 8th.
-            return member != null && member.Sheet.Has(RuleId.PyroblastAura) && (member.FireballsCast + 1) % 4 == 0;
+            return member != null && member.Sheet.Has(RuleId.Pyroblast) && (member.FireballsCast + 1) % 4 == 0;
         }
 
         /// A frost field that ramps.
         public static bool DeepensCold(EffectState effect)
         {
-            return effect != null && effect.Ramps && effect.Source == AbilityId.FrostField && effect.Body == Body.Zone;
+            return effect != null && effect.Ramps && effect.Source == AbilityId.GlacialField && effect.Body == Body.Zone;
         }
 
         public static bool EscalatesBurn(EffectState effect)
@@ -1066,7 +1066,7 @@ namespace Conflux.Presentation
         public static bool RollsBoulder(SimWorld world, EffectState meteor, out Sim.Vec2 direction)
         {
             direction = Sim.Vec2.Zero;
-            if (meteor == null || meteor.Source != AbilityId.Meteor || meteor.Body != Body.Burst || meteor.Forked || !HoldsFacet(world, meteor.OwnerId, FacetId.MeteorBoulder))
+            if (meteor == null || meteor.Source != AbilityId.Meteor || meteor.Body != Body.Burst || meteor.Forked || !HoldsFacet(world, meteor.OwnerId, FacetId.RollingBoulder))
             {
                 return false;
             }
@@ -1087,7 +1087,7 @@ namespace Conflux.Presentation
         /// </summary>
         internal static bool ShowsPolarity(SimWorld world, EffectState meteor)
         {
-            return meteor.Source == AbilityId.Meteor && meteor.Body == Body.Burst && !meteor.Forked && HoldsFacet(world, meteor.OwnerId, FacetId.MeteorPolarity);
+            return meteor.Source == AbilityId.Meteor && meteor.Body == Body.Burst && !meteor.Forked && HoldsFacet(world, meteor.OwnerId, FacetId.Polarity);
         }
 
         /// <summary>
@@ -1095,23 +1095,23 @@ namespace Conflux.Presentation
         /// </summary>
         public static bool FlashFreezes(SimWorld world, EffectState field)
         {
-            return field != null && field.Source == AbilityId.FrostField && field.Body == Body.Zone && field.EndReason == EndReason.Elapsed && HoldsFacet(world, field.OwnerId, FacetId.FieldFlash);
+            return field != null && field.Source == AbilityId.GlacialField && field.Body == Body.Zone && field.EndReason == EndReason.Expired && HoldsFacet(world, field.OwnerId, FacetId.FlashFreeze);
         }
 
         public static bool Entombs(SimWorld world, EffigyState effigy, EndReason reason)
         {
-            return effigy != null && reason != EndReason.CastCanceled && effigy.ShatterRadius > Sim.SimScalar.Zero && HoldsFacet(world, effigy.OwnerId, FacetId.EffigyEntombment);
+            return effigy != null && reason != EndReason.Released && effigy.ShatterRadius > Sim.SimScalar.Zero && HoldsFacet(world, effigy.OwnerId, FacetId.Entomb);
         }
 
         public static bool Backdrafts(SimWorld world, EffectState wall)
         {
-            return world != null && wall != null && wall.Source == AbilityId.FlameWall && wall.Body == Body.Zone && wall.EndReason == EndReason.Elapsed && Builds.SheetFor(world, wall.OwnerId).Has(RuleId.WallBackdraft);
+            return world != null && wall != null && wall.Source == AbilityId.FlameWall && wall.Body == Body.Zone && wall.EndReason == EndReason.Expired && Builds.SheetFor(world, wall.OwnerId).Has(RuleId.Backdraft);
         }
 
         /// True where a frost field's caster holds the bastion rule.
         public static bool Bastion(SimWorld world, EffectState field)
         {
-            return world != null && field != null && field.Source == AbilityId.FrostField && field.Body == Body.Zone && Builds.SheetFor(world, field.OwnerId).Has(RuleId.PersistentBastion);
+            return world != null && field != null && field.Source == AbilityId.GlacialField && field.Body == Body.Zone && Builds.SheetFor(world, field.OwnerId).Has(RuleId.GlacialBastion);
         }
 
         /// <summary>
@@ -1132,7 +1132,7 @@ namespace Conflux.Presentation
         /// </summary>
         public static float SplashRing(EffectState effect)
         {
-            if (effect == null || effect.Source != AbilityId.LightningRod || effect.Body != Body.Burst)
+            if (effect == null || effect.Source != AbilityId.Tempest || effect.Body != Body.Burst)
             {
                 return 0;
             }
@@ -1153,27 +1153,27 @@ namespace Conflux.Presentation
                     return "cast.fireball";
                 case AbilityId.IceLance:
                     return "cast.ice_lance";
-                case AbilityId.Arc:
+                case AbilityId.ArcLightning:
                     return "cast.arc_lightning";
                 case AbilityId.FlameWall:
                     return "cast.flame_wall";
                 case AbilityId.Meteor:
                     return "cast.meteor_fall";
-                case AbilityId.Shatter:
+                case AbilityId.FrostNova:
                     return "cast.frost_nova";
-                case AbilityId.FrostField:
+                case AbilityId.GlacialField:
                     return "cast.glacial_field";
                 case AbilityId.ArcBeam:
                     // With no world the plain beam cue plays. Only a sheet holding the thunder
                     // lance rule swaps in the charge cue.
-                    return world == null || !Builds.SheetFor(world, cast.Subject).Has(RuleId.ThunderLance) ? "cast.arc_beam" : "cast.thunderlance_charge";
-                case AbilityId.Lightning:
+                    return world == null || !Builds.SheetFor(world, cast.Subject).Has(RuleId.Thunderlance) ? "cast.arc_beam" : "cast.thunderlance_charge";
+                case AbilityId.LightningOrb:
                     return "cast.lightning_orb";
                 case AbilityId.CinderOrbit:
                     return "cast.cinderorbit";
                 case AbilityId.Thunderclap:
                     return "cast.thunderclap";
-                case AbilityId.Effigy:
+                case AbilityId.IceEffigy:
                     return "cast.ice_effigy";
                 default:
                     return null;
@@ -1198,7 +1198,7 @@ namespace Conflux.Presentation
         /// The effigy rises over its ground rather than appearing.
         public static bool GrowsFromSpawn(EffectState effect)
         {
-            return effect != null && effect.Source == AbilityId.Effigy && effect.Body == Body.Projectile;
+            return effect != null && effect.Source == AbilityId.IceEffigy && effect.Body == Body.Projectile;
         }
 
         /// <summary>
@@ -1262,13 +1262,13 @@ namespace Conflux.Presentation
         /// True for a burst that follows its caster and ends by triggering.
         public static bool EchoesNova(EffectState effect)
         {
-            return effect != null && effect.Body == Body.Burst && effect.EndReason == EndReason.Triggered && PulseRules.FollowsCaster(effect);
+            return effect != null && effect.Body == Body.Burst && effect.EndReason == EndReason.Fired && PulseRules.FollowsCaster(effect);
         }
 
         /// <summary>True where a boulder comes apart in a dissipation rather than an impact.</summary>
         public static bool BreaksApart(EffectState effect)
         {
-            return effect != null && effect.IsBoulder && (effect.EndReason == EndReason.Elapsed || effect.EndReason == EndReason.Obstructed);
+            return effect != null && effect.IsBoulder && (effect.EndReason == EndReason.Expired || effect.EndReason == EndReason.Wall);
         }
 
         /// <summary>
@@ -1282,7 +1282,7 @@ namespace Conflux.Presentation
             if (EndCue(effect, world) == "impact.meteor" && RollsBoulder(world, effect, out _))
             {
                 // The kinetics facet gives -11 dB instead of -7 dB.
-                return HoldsFacet(world, effect.OwnerId, FacetId.MeteorKinetics) ? RollingCraterLandingGainDb : RollingLandingGainDb;
+                return HoldsFacet(world, effect.OwnerId, FacetId.ImpactCrater) ? RollingCraterLandingGainDb : RollingLandingGainDb;
             }
             return 0;
         }
@@ -1319,7 +1319,7 @@ namespace Conflux.Presentation
         public static float CastGainDb(in SimEvent cast)
         {
             // Only the orb cast is lowered, to -5 dB. Every other cast keeps 0 dB.
-            return cast.Ability == AbilityId.Lightning ? OrbCastGainDb : 0;
+            return cast.Ability == AbilityId.LightningOrb ? OrbCastGainDb : 0;
         }
 
         public static float LoopGainDb(EffectState effect)
@@ -1340,7 +1340,7 @@ namespace Conflux.Presentation
         /// </summary>
         public static string DischargeBuildCue(SimWorld world, EffectState orb)
         {
-            if (world == null || orb == null || orb.Dead || !orb.IsOrb || !(CastingSystem.Facet(world, orb.OwnerId, FacetId.OrbDischarge) > Sim.SimScalar.Zero))
+            if (world == null || orb == null || orb.Dead || !orb.IsOrb || !(CastingSystem.Facet(world, orb.OwnerId, FacetId.Discharge) > Sim.SimScalar.Zero))
             {
                 return null;
             }
@@ -1384,7 +1384,7 @@ namespace Conflux.Presentation
             }
             // Only triggered orb bursts add layers, and each one is either a discharge or a
             // detonation, never both.
-            if (effect.Source == AbilityId.Lightning && effect.Body == Body.Burst && effect.EndReason == EndReason.Triggered)
+            if (effect.Source == AbilityId.LightningOrb && effect.Body == Body.Burst && effect.EndReason == EndReason.Fired)
             {
                 if (IsDischarge(world, effect))
                 {
@@ -1438,7 +1438,7 @@ namespace Conflux.Presentation
         /// </summary>
         public static void FacetCue(in SimEvent e, int localPlayerId, List<CueCall> into)
         {
-            if (into == null || e.Type != SimEventType.FacetProc)
+            if (into == null || e.Type != SimEventType.FacetMoment)
             {
                 return;
             }
@@ -1451,10 +1451,10 @@ namespace Conflux.Presentation
                     // position 0.06 s later at -9 dB.
                     into.Add(new CueCall("impact.frost", e.Position, true, e.Subject, delay: FrostStepArrivalDelay, gainDb: FrostStepArrivalGainDb));
                     break;
-                case FacetId.PyroblastSpeeds:
+                case FacetId.Explosive:
                     into.Add(new CueCall("facet.explosive", e.Position, true, e.Subject, pitch: ExplosivePitch));
                     break;
-                case FacetId.IceLanceCharge:
+                case FacetId.Feedback:
                     into.Add(new CueCall("strike.arc", e.Position, true, e.Subject));
                     // A refund folded into the proc: a chime of its own, for the caster whose it was.
                     if (e.ReactionAmount > Sim.SimScalar.Zero && e.Subject == localPlayerId)
@@ -1462,21 +1462,21 @@ namespace Conflux.Presentation
                         into.Add(new CueCall("item.upgrade", Sim.Vec2.Zero, false, 0, delay: RefundChimeDelay, gainDb: RefundChimeGainDb));
                     }
                     break;
-                case FacetId.ArcFiringLine:
+                case FacetId.FiringLine:
                     into.Add(new CueCall("facet.firing_line", e.Position, true, e.Subject, pitch: FiringLinePitch));
                     break;
-                case FacetId.FireDanceStep:
+                case FacetId.FireDance:
                     into.Add(new CueCall("facet.fire_dance", e.Position, true, e.Subject));
                     break;
-                case FacetId.IceLanceAdvances:
+                case FacetId.Surge:
                     // The refund folded into the advance proc: the same chime for its caster.
                     if (e.Amount > Sim.SimScalar.Zero && e.Subject == localPlayerId)
                     {
                         into.Add(new CueCall("item.upgrade", Sim.Vec2.Zero, false, 0, delay: RefundChimeDelay, gainDb: RefundChimeGainDb));
                     }
                     break;
-                case FacetId.FlameWallPolarity:
-                case FacetId.MeteorPolarity:
+                case FacetId.UndyingFlame:
+                case FacetId.Polarity:
                     // These procs carry no sound of their own.
                     break;
             }
@@ -1486,7 +1486,7 @@ namespace Conflux.Presentation
         public static string EndCue(EffectState effect, SimWorld world = null)
         {
             // An ending through loss of the caster is silent, like a stormline's.
-            if (effect == null || IsStormline(effect) || effect.EndReason == EndReason.LostCaster)
+            if (effect == null || IsStormline(effect) || effect.EndReason == EndReason.OwnerGone)
             {
                 return null;
             }
@@ -1498,7 +1498,7 @@ namespace Conflux.Presentation
             }
             // Triggered bursts take the first matching spell cue. One that matches none is silent,
             // not an elemental impact.
-            if (effect.Body == Body.Burst && effect.EndReason == EndReason.Triggered)
+            if (effect.Body == Body.Burst && effect.EndReason == EndReason.Fired)
             {
                 if (IsFirestormMeteor(effect))
                 {
@@ -1520,7 +1520,7 @@ namespace Conflux.Presentation
                 {
                     return "strike.thunderclap";
                 }
-                if (effect.Source == AbilityId.LightningRod)
+                if (effect.Source == AbilityId.Tempest)
                 {
                     return "strike.tempest";
                 }
@@ -1555,7 +1555,7 @@ namespace Conflux.Presentation
         /// <summary>True where an effect ending is where a burst reads from the sky.</summary>
         public static bool StrikesFromSky(EffectState effect)
         {
-            return effect != null && effect.Body == Body.Burst && effect.EndReason == EndReason.Triggered;
+            return effect != null && effect.Body == Body.Burst && effect.EndReason == EndReason.Fired;
         }
 
         /// <summary>
@@ -1563,7 +1563,7 @@ namespace Conflux.Presentation
         /// </summary>
         public static bool Detonates(EffectState effect)
         {
-            return effect != null && effect.Body == Body.Projectile && effect.Source == AbilityId.CinderOrbit && (effect.EndReason == EndReason.ContactLimit || effect.EndReason == EndReason.Obstructed || effect.EndReason == EndReason.Elapsed);
+            return effect != null && effect.Body == Body.Projectile && effect.Source == AbilityId.CinderOrbit && (effect.EndReason == EndReason.Spent || effect.EndReason == EndReason.Wall || effect.EndReason == EndReason.Expired);
         }
 
         /// <summary>
@@ -1574,7 +1574,7 @@ namespace Conflux.Presentation
         {
             // Ignition damage never counts. A null other counts as a hit on something that is
             // neither a projectile nor a fire dance.
-            return hit.Type == SimEventType.HitLanded && hit.Ability == AbilityId.CinderOrbit && hit.Group != DamageGroup.Ignition && (other == null || (other.Body != Body.Projectile && !IsFireDance(other)));
+            return hit.Type == SimEventType.EnemyHit && hit.Ability == AbilityId.CinderOrbit && hit.Group != DamageGroup.Status && (other == null || (other.Body != Body.Projectile && !IsFireDance(other)));
         }
 
         /// <summary>
@@ -1588,7 +1588,7 @@ namespace Conflux.Presentation
             {
                 return false;
             }
-            if (effect.Source == AbilityId.Shatter && effect.Body == Body.Burst)
+            if (effect.Source == AbilityId.FrostNova && effect.Body == Body.Burst)
             {
                 kind = GroundMarkKind.FrostCrack;
                 // The crack spans 2.2 times the burst radius. A radius of 1.5 gives 3.3.
@@ -1606,7 +1606,7 @@ namespace Conflux.Presentation
         {
             // Only a firestorm meteor holding the ultimate cooldown pulses. Everything else
             // returns null.
-            return effect == null || effect.Source != AbilityId.FirestormMeteor || !effect.HoldsUltimateCooldown ? null : "pulse.inferno";
+            return effect == null || effect.Source != AbilityId.Inferno || !effect.HoldsUltimateCooldown ? null : "pulse.inferno";
         }
 
         /// <summary>The short target-hit thud an area strikes on the enemies it holds, by element.</summary>
@@ -1630,7 +1630,7 @@ namespace Conflux.Presentation
             {
                 case Body.Beam:
                 case Body.Zone:
-                case Body.Orbit:
+                case Body.Summon:
                     switch (effect.Element)
                     {
                         case Element.Fire:
@@ -1648,7 +1648,7 @@ namespace Conflux.Presentation
 
         public static bool IsBlast(AbilityId source)
         {
-            return source == AbilityId.Shockwave || source == AbilityId.FlashFreeze || source == AbilityId.Entomb;
+            return source == AbilityId.StormBlast || source == AbilityId.FrostBlast || source == AbilityId.EmberBlast;
         }
 
         public static string ImpactFor(Element element)
@@ -1680,9 +1680,9 @@ namespace Conflux.Presentation
             {
                 case AbilityId.FlameWall:
                     return effect.Body == Body.Zone ? "loop.flame_wall" : null;
-                case AbilityId.FrostField:
+                case AbilityId.GlacialField:
                     return effect.Body == Body.Zone ? "loop.glacial_field" : null;
-                case AbilityId.Lightning:
+                case AbilityId.LightningOrb:
                     return effect.Body == Body.Zone && effect.IsOrb ? "loop.lightning_orb" : null;
                 case AbilityId.Meteor:
                     // A boulder zone from the meteor rolls instead. It never plays the crater
@@ -1692,11 +1692,11 @@ namespace Conflux.Presentation
                     return effect.Body == Body.Zone ? "loop.static_ground" : null;
                 case AbilityId.ArcBeam:
                     return effect.Body == Body.Beam ? "loop.arc_beam" : null;
-                case AbilityId.FirestormMeteor:
+                case AbilityId.Inferno:
                     // Ultimates loop only while they hold the cooldown. Their other effects stay
                     // silent here.
                     return effect.HoldsUltimateCooldown ? "loop.inferno" : null;
-                case AbilityId.GlacialDraw:
+                case AbilityId.Whiteout:
                     return effect.HoldsUltimateCooldown ? "loop.whiteout" : null;
             }
             return null;

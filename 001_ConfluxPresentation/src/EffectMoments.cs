@@ -96,8 +96,8 @@ namespace Conflux.Presentation
                 burst.Tint(FeedbackRules.ImpactColour(state));
             burst.Fade(alpha);
             // Firing Line adds a flare at the hit on top of the element's own impact.
-            var flare = state.FiringLine && state.Element != Element.Projectile
-                ? library.ImpactOf(Element.Projectile, EffectLook.ElementView.Projectile)
+            var flare = state.FiringLine && state.Element != Element.Fire
+                ? library.ImpactOf(Element.Fire, EffectLook.ElementView.Projectile)
                 : null;
             if (flare != null)
             {
@@ -145,8 +145,8 @@ namespace Conflux.Presentation
             // by a blast. Channel zones leave one only when they end by frost wake. Every other
             // body leaves none. GroundMark then decides the frame and footprint.
             if (!(state.Body == Body.Projectile
-                    ? FeedbackRules.LeavesImpact(state) && state.EndReason != EndReason.BlockedByBlast
-                    : state.Body == Body.ChannelZone && state.EndReason == EndReason.FrostWake) ||
+                    ? FeedbackRules.LeavesImpact(state) && state.EndReason != EndReason.Separated
+                    : state.Body == Body.Burst && state.EndReason == EndReason.Fired) ||
                 !EffectLook.GroundMark(state, out var frame, out var footprint))
                 return;
             // A mark lives two seconds from the end. If more time than that has already passed,
@@ -168,7 +168,7 @@ namespace Conflux.Presentation
             // sheets are looked up by player number from 1.
             for (var l = 0; l < 4; l++)
             {
-                if (dead.LastBurnStored(l) <= 0f || !Builds.SheetFor(world, l + 1).Has(Conflux.Sim.RuleId.FiringLineFlare))
+                if (dead.LastBurnStored(l) <= 0f || !Builds.SheetFor(world, l + 1).Has(Conflux.Sim.RuleId.FiringLine))
                     continue;
                 return true;
             }
@@ -220,7 +220,7 @@ namespace Conflux.Presentation
         /// </summary>
         public static bool IsHazardPair(SimWorld world, in SimEvent e)
         {
-            if (e.Type != SimEventType.AreaSpawned)
+            if (e.Type != SimEventType.Reaction)
                 return false;
             // This is a linear scan over the world's hazards, run on every area-spawn event passed
             // in.
@@ -318,7 +318,7 @@ namespace Conflux.Presentation
                         _volleyFirstFlash = flash;
                     }
                     return;
-                case FacetId.BurningGround:
+                case FacetId.FiringLine:
                     if (library.FireFlare == null)
                         return;
                     var trail = Object.Instantiate(library.FireFlare,
@@ -328,11 +328,11 @@ namespace Conflux.Presentation
                     trail.transform.localScale = Vector3.one * 0.6f;
                     trail.Fade(alpha);
                     return;
-                case FacetId.Imbue:
+                case FacetId.ImbueFrost:
                     return;
-                case FacetId.Applet:
+                case FacetId.Homing:
                     return;
-                case FacetId.RingofFire:
+                case FacetId.UndyingFlame:
                     CooldownReadout.PlayDuration(SimSpace.ToWorld(e.Position, 0f), (float)e.Amount, alpha);
                     return;
                 case FacetId.SharpEdge:
@@ -347,7 +347,7 @@ namespace Conflux.Presentation
                         alpha,
                         stormFlash != null ? stormFlash.FlashLifetime : 0.36f);
                     return;
-                case FacetId.ElementBurst:
+                case FacetId.FireDance:
                     var elementImpact = library.ImpactOf(e.Element, EffectLook.ElementView.Projectile);
                     if (elementImpact == null)
                         return;
@@ -356,7 +356,7 @@ namespace Conflux.Presentation
                     elementBurst.transform.localScale = Vector3.one * 1.55f;
                     elementBurst.Fade(alpha);
                     return;
-                case FacetId.FrostImbue:
+                case FacetId.FrostStep:
                     var frostWake = library.ImpactOf(Element.Frost, EffectLook.ElementView.Projectile);
                     if (frostWake == null)
                         return;
@@ -369,7 +369,7 @@ namespace Conflux.Presentation
                         station.Fade(alpha);
                     }
                     return;
-                case FacetId.LauncherBaz:
+                case FacetId.Feedback:
                     CooldownReadout.Play(SimSpace.ToWorld(e.Position, 0f), (float)e.ReactionAmount, alpha);
                     // Each shown enemy still inside the field arcs back to the caster.
                     if (caster == null || enemies == null || world == null)

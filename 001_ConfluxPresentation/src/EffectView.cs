@@ -1400,7 +1400,7 @@ namespace Conflux.Presentation
             RestartInPlace();
             // Seeds the previous movement state so a line that starts still does not flare on its
             // first frame.
-            _wasMoving = _state.Body == Body.Line
+            _wasMoving = _state.Body == Body.Zone
                 && _state.Velocity.LengthSquared > SimScalar.Zero;
             PrepareGround();
             if (EffectLook.IsFirestormMeteor(_state) && _footprint != null) _footprint.enabled = false;
@@ -1494,7 +1494,7 @@ namespace Conflux.Presentation
             }
             // Only a detonated blast fill keeps the footprint for a flash. A ramping footprint
             // fades its hot edge instead, and any other footprint is hidden at once.
-            _blastFlashing = _footprint != null && _state.EndReason == EndReason.Detonated && EffectLook.FillsBlast(_state);
+            _blastFlashing = _footprint != null && _state.EndReason == EndReason.Fired && EffectLook.FillsBlast(_state);
             if (_blastFlashing)
             {
                 _skyFlashSeconds = !EffectLook.SharesSkyFlash(_state)
@@ -1510,7 +1510,7 @@ namespace Conflux.Presentation
             if (_beam != null) _beam.enabled = false;
             foreach (var part in _hideOnEnd)
                 if (part != null) part.enabled = false;
-            if (_explosion != null && _state.EndReason == EndReason.Detonated)
+            if (_explosion != null && _state.EndReason == EndReason.Fired)
             {
                 if (EffectLook.SharesSkyFlash(_state)) GetComponent<SkyBolt>()?.PrepareGroundFlash();
                 var splash = GetComponent<StrikeSplash>();
@@ -1623,7 +1623,7 @@ namespace Conflux.Presentation
                 _light.enabled = true;
             }
             DarkenGroundLight();
-            if (_state.Body == Body.Line)
+            if (_state.Body == Body.Zone)
             {
                 bool moving = _state.Velocity.LengthSquared > SimScalar.Zero;
                 // A flare fires on the frame a moving line stops.
@@ -2542,12 +2542,12 @@ namespace Conflux.Presentation
         private void Place()
         {
             if (_lance && _loop != null) { PlaceLance(); return; }
-            bool moving = _state.Body == Body.Line && _state.Velocity.LengthSquared > SimScalar.Zero;
+            bool moving = _state.Body == Body.Zone && _state.Velocity.LengthSquared > SimScalar.Zero;
             bool follows = _state.Body == Body.Burst && PulseRules.FollowsCaster(_state);
             // After the end, and for still lines or bursts, the sim position is used as-is. Only
             // moving things are interpolated.
             bool fixedPosition = _ended
-                || ((_state.Body == Body.Line || _state.Body == Body.Burst) && !moving && !follows);
+                || ((_state.Body == Body.Zone || _state.Body == Body.Burst) && !moving && !follows);
             Vec2 at = fixedPosition ? _state.Position : _loop.Interpolated(_state.Id, _state.Position);
             switch (_state.Body)
             {

@@ -52,8 +52,8 @@ namespace Conflux.Presentation
             if (ended.Amount >= SimScalar.FromRaw(1L << 32)) return Ending.Shatter;
             return ended.Other switch
             {
-                (byte)EndReason.Timeout or (byte)EndReason.Replaced
-                    or (byte)EndReason.OutOfReach =>
+                (byte)EndReason.Expired or (byte)EndReason.OwnerGone
+                    or (byte)EndReason.Released =>
                     Ending.Melt,
                 _ => Ending.Vanish,
             };
@@ -121,7 +121,7 @@ namespace Conflux.Presentation
         /// </summary>
         public static bool Turns(SimWorld? world, EffigyState effigy) =>
             world != null && effigy != null
-            && CastingSystem.Facet(world, effigy.OwnerId, FacetId.EffigyAimed)
+            && CastingSystem.Facet(world, effigy.OwnerId, FacetId.Sentinel)
                 > SimScalar.Zero;
 
         /// <summary>

@@ -25,8 +25,8 @@ namespace Conflux.Presentation
         /// </summary>
         public static Tone ToneOf(Element element) => element switch
         {
-            Element.Fire => UiPalette.Fire, Element.Ice => UiPalette.Frost,
-            Element.Lightning => UiPalette.Storm, _ => UiPalette.Neutral,
+            Element.Fire => UiPalette.Fire, Element.Frost => UiPalette.Frost,
+            Element.Storm => UiPalette.Storm, _ => UiPalette.Neutral,
         };
 
         /// <summary>

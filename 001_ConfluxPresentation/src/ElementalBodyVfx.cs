@@ -107,7 +107,7 @@ namespace Conflux.Presentation
                 var bonePoint = bone.TransformPoint(offset);
                 // For Flame the back anchor aims backward; every other anchor leans slightly
                 // forward.
-                var awayHint = index == 6 && element == Element.Flame
+                var awayHint = index == 6 && element == Element.Fire
                     ? -bodyRoot.forward : bodyRoot.forward * .35f;
                 var outward = index == 6
                     ? Vector3.zero
@@ -146,8 +146,8 @@ namespace Conflux.Presentation
                 // The statuses array is indexed by element: 0 for Flame, 1 for Rime, 2 for
                 // everything else. A missing or null entry means no emitter.
                 var effect = element switch {
-                    Element.Flame => 0,
-                    Element.Rime => 1,
+                    Element.Fire => 0,
+                    Element.Frost => 1,
                     _ => 2 };
                 if (effect < statuses.Length && statuses[effect] != null)
                     _anchors[index].Emitter =
@@ -195,12 +195,12 @@ namespace Conflux.Presentation
             _crystal = CrystalMesh();
             var glow = ElementPalette.For(_element);
             var body = AccentMaterial(
-                _element == Element.Flame
+                _element == Element.Fire
                     ? new Color(.19f, .045f, .025f)
                     : glow * .65f, glow,
                 .3f);
             var charge = AccentMaterial(glow, glow,
-                _element == Element.Flame ? 1.3f : .8f);
+                _element == Element.Fire ? 1.3f : .8f);
             // Accent size is 14% of the body height, clamped to 0.22–0.4.
             var side = Mathf.Clamp(height * .14f, .22f, .4f);
             for (var anchor = 0; anchor < 2; anchor++)
@@ -221,7 +221,7 @@ namespace Conflux.Presentation
                     BoneRotation = Quaternion.Inverse(
                         _anchors[anchor].Bone.rotation) * root.rotation });
                 var inward = anchor == 0 ? -1f : 1f;
-                if (_element == Element.Rime)
+                if (_element == Element.Frost)
                     for (var shard = 0; shard < 3; shard++)
                         Piece(root, "Rime crystal",
                             new Vector3(inward * shard * side * .3f, .02f,
@@ -231,7 +231,7 @@ namespace Conflux.Presentation
                             Quaternion.Euler((shard - 1) * 23f, shard * 43f,
                                 -inward * (20f + shard * 16f)),
                             shard == 0 ? charge : body);
-                else if (_element == Element.Flame)
+                else if (_element == Element.Fire)
                 {
                     Piece(root, "Charred shoulder", Vector3.zero,
                         new Vector3(side * 1.5f, side * .75f, side * 1.3f),
@@ -360,8 +360,8 @@ namespace Conflux.Presentation
         {
             var root = Instantiate(template, transform);
             root.name = "Affinity " +
-                (_element == Element.Flame ? "flame"
-                    : _element == Element.Rime ? "rime" : "spark") + " " + at;
+                (_element == Element.Fire ? "flame"
+                    : _element == Element.Frost ? "rime" : "spark") + " " + at;
             root.transform.localPosition = Vector3.zero;
             root.transform.localScale = Vector3.one;
             root.transform.localRotation = Quaternion.identity;
@@ -381,32 +381,32 @@ namespace Conflux.Presentation
                 main.simulationSpace = ParticleSystemSimulationSpace.Local;
                 main.scalingMode = ParticleSystemScalingMode.Hierarchy;
                 main.maxParticles = core ? 5 : 12;
-                main.startLifetime = _element == Element.Flame
+                main.startLifetime = _element == Element.Fire
                     ? (core ? .5f : .34f)
-                    : _element == Element.Rime ? .65f : .15f;
-                main.startSize = _element == Element.Flame
+                    : _element == Element.Frost ? .65f : .15f;
+                main.startSize = _element == Element.Fire
                     ? (core ? .045f : .34f * strength)
-                    : _element == Element.Rime
+                    : _element == Element.Frost
                         ? (core ? .15f : .14f)
                         : (core ? .05f : .12f);
-                if (_element == Element.Rime) main.gravityModifier = .12f;
-                if (_element == Element.Flame)
+                if (_element == Element.Frost) main.gravityModifier = .12f;
+                if (_element == Element.Fire)
                 {
                     var velocity = system.velocityOverLifetime;
                     velocity.y = new ParticleSystem.MinMaxCurve(
                         core ? .5f : .22f, core ? .9f : .42f);
                 }
                 var shape = system.shape;
-                shape.radius = _element == Element.Flame ? .09f : .07f;
+                shape.radius = _element == Element.Fire ? .09f : .07f;
                 shape.scale = Vector3.one;
                 shape.position = Vector3.zero;
                 shape.rotation = Vector3.zero;
                 var emission = system.emission;
                 emission.enabled = true;
                 emission.rateOverTime = new ParticleSystem.MinMaxCurve(
-                    _element == Element.Flame
+                    _element == Element.Fire
                         ? (core ? .7f : 8f * strength)
-                        : _element == Element.Rime
+                        : _element == Element.Frost
                             ? (core ? 1.2f : 2f * strength)
                             : (core ? .65f : 0f));
                 emission.SetBursts(Array.Empty<ParticleSystem.Burst>());

@@ -229,7 +229,7 @@ namespace Conflux.Presentation {
 		/// capsule floor, with a crack window for lava and trail UVs for every other element.</summary>
 		public static Mesh Shape(Element element, float radius, float length, uint seed = 0) {
 			var mesh = HazardView.CapsuleFloor("Elemental floor capsule", radius, length, (float)RoomGrid.CellSize);
-			if (element == Element.Lava) HazardView.CrackWindow(mesh, radius + length * 0.5f, seed);
+			if (element == Element.Fire) HazardView.CrackWindow(mesh, radius + length * 0.5f, seed);
 			else HazardView.FitFrostTrailUv(mesh, radius, length);
 			return mesh;
 		}
@@ -292,7 +292,7 @@ namespace Conflux.Presentation {
 
 		private static Material[] Materials(Element element, EffectLibrary library) {
 			switch (element) {
-				case Element.Lava: return new[] {
+				case Element.Fire: return new[] {
 					HazardView.MoltenMaterial(library.LavaCrust),
 					// The soot-and-hot-stone skirt is its own layer, queued just under the glow.
 					DangerLook.Queued(library.LavaCrust, 2987),
@@ -345,7 +345,7 @@ namespace Conflux.Presentation {
 			// For example, opacity 0.5 with ownerAlpha 0.8 fades every layer and the outline to
 			// 0.4 of its recipe.
 			var faded = Mathf.Clamp01(opacity) * Mathf.Clamp01(ownerAlpha);
-			var chill = _element == Element.Ice ? Mathf.Clamp01(Chill) : 0f;
+			var chill = _element == Element.Frost ? Mathf.Clamp01(Chill) : 0f;
 			for (var layer = 0; layer < _layers.Length; layer++) {
 				var renderer = _layers[layer];
 				renderer.enabled = faded > 0.001f && _mesh != null && _mesh.vertexCount > 0;
@@ -354,7 +354,7 @@ namespace Conflux.Presentation {
 				var colour = _colours[layer];
 				// The lava skirt layer's alpha is 1.15, above one. Multiplied by 0.45 and the
 				// fade, it gives 0.5175 at full opacity.
-				if (_element == Element.Lava) colour = layer == 1 ? new Color(0.17f, 0.105f, 0.07f, 1.15f) : Color.white;
+				if (_element == Element.Fire) colour = layer == 1 ? new Color(0.17f, 0.105f, 0.07f, 1.15f) : Color.white;
 				else if (_element == Element.Storm) colour = new Color(0.64f, 0.45f, 1f, 1f);
 				colour.r *= Brightness;
 				colour.g *= Brightness;
@@ -363,7 +363,7 @@ namespace Conflux.Presentation {
 				if (chill > 0f) colour = Chilled(colour, chill);
 				_block.SetColor(Colour, colour);
 				_block.SetFloat(Age, age);
-				if (_element == Element.Lava) {
+				if (_element == Element.Fire) {
 					if (layer == 0) _block.SetColor(Char, HazardLook.Lava);
 					// The drift speed is scaled by the measured UV density, so the flow moves at
 					// the same metres per second on any slab size.
@@ -376,7 +376,7 @@ namespace Conflux.Presentation {
 				renderer.SetPropertyBlock(_block);
 			}
 			var line = _hostile ? DangerLook.HostileRimAt(faded, 0f) :
-				(_element == Element.Lava ? HazardLook.Lava : _element == Element.Ice ? HazardLook.FrostRim
+				(_element == Element.Fire ? HazardLook.Lava : _element == Element.Frost ? HazardLook.FrostRim
 				: HazardLook.StrikeMark);
 			if (!_hostile) {
 				line.a = faded;
@@ -427,8 +427,8 @@ namespace Conflux.Presentation {
 		private float LayerOpacity(int layer) {
 			// Layers 0 and 1 draw at 0.45 for lava and 0.75 for ice. Later layers draw at full
 			// recipe opacity.
-			if (_element == Element.Lava) return layer >= 2 ? 1f : 0.45f;
-			if (_element == Element.Ice) return layer >= 2 ? 1f : 0.75f;
+			if (_element == Element.Fire) return layer >= 2 ? 1f : 0.45f;
+			if (_element == Element.Frost) return layer >= 2 ? 1f : 0.75f;
 			return 0.85f;
 		}
 

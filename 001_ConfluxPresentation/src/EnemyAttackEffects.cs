@@ -43,16 +43,16 @@ namespace Conflux.Presentation
         {
             switch (kind)
             {
-                case EnemyKind.Lunger:
-                case EnemyKind.Darter:
+                case EnemyKind.Runner:
+                case EnemyKind.SmallRunner:
                     return AttackFx.Streak;
                 case EnemyKind.Leaper:
                     return AttackFx.LandRing;
-                case EnemyKind.Slammer:
+                case EnemyKind.Bruiser:
                     return AttackFx.SlamRing;
-                case EnemyKind.Guard:
+                case EnemyKind.Shielder:
                     return AttackFx.HeavySlash;
-                case EnemyKind.Rusher:
+                case EnemyKind.Charger:
                     return AttackFx.Rush;
                 case EnemyKind.Spitter:
                     return AttackFx.Spit;

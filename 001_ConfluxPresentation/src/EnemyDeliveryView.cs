@@ -207,8 +207,8 @@ namespace Conflux.Presentation
             foreach(EnemyState enemy in world.Enemies)
             {
                 // Dark-affinity shield pulsers get no wave warning.
-                if(enemy.Alive&&enemy.WindingUp&&enemy.Kind==EnemyKind.ShieldPulser
-                    &&enemy.ElementalAffinity!=Element.Dark)
+                if(enemy.Alive&&enemy.WindingUp&&enemy.Kind==EnemyKind.Shielder
+                    &&enemy.ElementalAffinity!=Element.None)
                 {
                     _warningSeen.Add(enemy.Id);
                     if(!_waveWarnings.TryGetValue(enemy.Id,out ShieldWaveWarningView warning))
@@ -220,7 +220,7 @@ namespace Conflux.Presentation
                     }
                     warning.Show(loop,enemy,_telegraph);
                 }
-                if(!enemy.Alive||!enemy.WindingUp||enemy.Attack!=AttackKind.BehindArmorMortar && enemy.Attack!=AttackKind.LinkedSunBombard) continue;
+                if(!enemy.Alive||!enemy.WindingUp||enemy.Attack!=AttackKind.Bombard && enemy.Attack!=AttackKind.Mend) continue;
                 // The wind-up arc is keyed by the negated enemy id. It shares _views and _seen
                 // with flights, which are keyed by delivery id, so the two stay apart as long as
                 // delivery ids are positive.
@@ -229,7 +229,7 @@ namespace Conflux.Presentation
                 Delivery view=Get(id,false);
                 if(view.Orb!=null)view.Orb.SetActive(false);
                 view.Warning.gameObject.SetActive(true);
-                bool sun=enemy.Attack==AttackKind.LinkedSunBombard;
+                bool sun=enemy.Attack==AttackKind.Mend;
                 if(!sun&&_enemies!=null&&_enemies.TryGetValue(enemy.Id,out EnemyView caster)&&caster!=null)
                     caster.AimMortar(SimSpace.ToWorld(enemy.AttackPoint));
                 // The sun bombard arcs from the interpolated body position. The mortar arcs from
@@ -386,7 +386,7 @@ namespace Conflux.Presentation
                 wave.Show(d,loop.MotionTick);
                 return;
             }
-            bool heal=d.Kind==EnemyDeliveryKind.HealingOrb;
+            bool heal=d.Kind==EnemyDeliveryKind.Heal;
             Delivery view=Get(d.Id,heal);
             EnemyState target=heal?world.FindEnemy(d.TargetId):null;
             Vector3 destination=SimSpace.ToWorld(target!=null&&target.Alive?loop.Interpolated(target.Id,target.Position):d.Point)
@@ -470,13 +470,13 @@ namespace Conflux.Presentation
         {
             // Other==0 is a shell landing. Only Dark shell landings continue; other elements
             // return here without a burst or pulse.
-            if(e.Other==0&&e.Element!=Element.Dark)return;
+            if(e.Other==0&&e.Element!=Element.None)return;
             if(e.Other==0)
             {
                 HealingOrbView burst=TakeExplosion();
                 _bursts.Add((burst,Time.time+1.2f));burst.Burst(SimSpace.ToWorld(e.Position));
             }
-            else if(e.Amount>0&&e.Element!=Element.Dark&&_enemies!=null
+            else if(e.Amount>0&&e.Element!=Element.None&&_enemies!=null
                 &&_enemies.TryGetValue(e.Other,out EnemyView recipient)&&recipient!=null)
             {
                 // Unity's overloaded null check also catches a buff whose object was destroyed,

@@ -210,10 +210,10 @@ namespace Conflux.Presentation
         /// <summary>Each plain body's silhouette extents at its preview pose, measured on the model's own root frame.</summary>
         private static readonly System.Collections.Generic.Dictionary<EnemyKind, (Vector3 Min, Vector3 Max)> BodyBounds = new()
         {
-            { EnemyKind.FrenzyRunner, (new Vector3(-0.796f, 0.016f, -0.409f), new Vector3(0.834f, 1.627f, 0.531f)) },
+            { EnemyKind.Runner, (new Vector3(-0.796f, 0.016f, -0.409f), new Vector3(0.834f, 1.627f, 0.531f)) },
             { EnemyKind.SmallRunner, (new Vector3(-0.796f, 0.016f, -0.409f), new Vector3(0.834f, 1.627f, 0.531f)) },
-            { EnemyKind.Skirmisher, (new Vector3(-0.99f, 0.000f, -0.352f), new Vector3(0.99f, 1.631f, 0.683f)) },
-            { EnemyKind.RangedSkirmisher, (new Vector3(-0.826f, 0.000f, -0.437f), new Vector3(0.856f, 1.614f, 1.091f)) },
+            { EnemyKind.Spitter, (new Vector3(-0.99f, 0.000f, -0.352f), new Vector3(0.99f, 1.631f, 0.683f)) },
+            { EnemyKind.Leaper, (new Vector3(-0.826f, 0.000f, -0.437f), new Vector3(0.856f, 1.614f, 1.091f)) },
             { EnemyKind.Bruiser, (new Vector3(-0.941f, 0.000f, -0.351f), new Vector3(0.941f, 1.628f, 0.560f)) },
             { EnemyKind.Shielder, (new Vector3(-0.864f, 0.000f, -0.319f), new Vector3(0.864f, 2.067f, 0.440f)) },
             { EnemyKind.Charger, (new Vector3(-0.821f, 0.000f, -0.420f), new Vector3(0.821f, 1.631f, 0.599f)) },
@@ -353,7 +353,7 @@ namespace Conflux.Presentation
         public const float WindUpAnimatorSpeed = 0.3f;
 
         /// <summary>Every control effect's pose priority, first match wins: stun, then freeze, then snare.</summary>
-        public static readonly ControlEffect[] BodyPosePriority = { ControlEffect.Stun, ControlEffect.Freeze, ControlEffect.Snare };
+        public static readonly ControlEffect[] BodyPosePriority = { ControlEffect.Stun, ControlEffect.Freeze, ControlEffect.Carried };
 
         /// <summary>One full strike clip, in seconds: the span a body's <see cref="BodyClip.Strike"/> read covers.</summary>
         public const float AttackClipSeconds = 0.8666667004394531f;
@@ -476,7 +476,7 @@ namespace Conflux.Presentation
         }
 
         /// <summary>Whether a body is a boss, per the sim's boss rules.</summary>
-        public static bool IsBoss(EnemyKind kind)
+        public static bool IsBoss(this EnemyKind kind)
         {
             return BossRules.Is(kind);
         }
@@ -486,13 +486,13 @@ namespace Conflux.Presentation
         {
             // The spawnling is checked first, so its 0.035 width wins over any elite or boss rule
             // that might also cover it.
-            if (kind == EnemyKind.Spawnling)
+            if (kind == EnemyKind.SmallRunner)
             {
                 return 0.035f;
             }
             // Boss is matched directly as well as through the boss rules, so it always takes the
             // widest mark.
-            if (kind == EnemyKind.Boss || IsBoss(kind))
+            if (kind == EnemyKind.Warden || IsBoss(kind))
             {
                 return WardenOutlineWidth;
             }
@@ -513,7 +513,7 @@ namespace Conflux.Presentation
                 case EnemyOutlineColour.Cyan:
                     colour = OutlineCyan;
                     return true;
-                case EnemyOutlineColour.None:
+                case EnemyOutlineColour.Off:
                     // The out value is still assigned on the off path, as C# requires, but callers
                     // ignore it when false comes back.
                     colour = default;
@@ -623,15 +623,13 @@ namespace Conflux.Presentation
                     return BruiserScale;
                 case EnemyKind.Shielder:
                     return ShielderScale;
-                case EnemyKind.RangedSkirmisher:
-                    // This case maps RangedSkirmisher onto LeaperScale, so changing LeaperScale
-                    // also resizes the ranged skirmisher.
+                case EnemyKind.Leaper:
                     return LeaperScale;
                 case EnemyKind.Charger:
                     return ChargerScale;
                 case EnemyKind.Anvil:
                     return 1.3f;
-                case EnemyKind.Boss:
+                case EnemyKind.Warden:
                     return 3.75f;
                 default:
                     // Every kind not listed falls through to BossLook, so a new plain kind needs
@@ -676,17 +674,17 @@ namespace Conflux.Presentation
         {
             // Only the descender has a fixed facing of -1 on the second axis; null tells the
             // caller to use the tracked step.
-            return kind == EnemyKind.Descender ? new Vec2(SimScalar.FromSingle(0f), SimScalar.FromSingle(-1f)) : null;
+            return kind == EnemyKind.Anvil ? new Vec2(SimScalar.FromSingle(0f), SimScalar.FromSingle(-1f)) : null;
         }
 
         /// <summary>The height above a body's feet its head reads at, so a display above the head holds clear of it.</summary>
         public static float HeadHeight(EnemyKind kind)
         {
-            if (kind == EnemyKind.Tomecaster)
+            if (kind == EnemyKind.Tome)
             {
                 return TomeTop;
             }
-            if (kind == EnemyKind.Boss)
+            if (kind == EnemyKind.Warden)
             {
                 return 2.6f;
             }
@@ -748,25 +746,25 @@ namespace Conflux.Presentation
         {
             // The descender is checked before the state switch, so none of its attack stages ever
             // change its clip.
-            if (kind == EnemyKind.Descender)
+            if (kind == EnemyKind.Anvil)
             {
                 return BodyClip.Locomotion;
             }
             switch (state.Stage)
             {
-                case AiStage.WindingUp:
+                case AiStage.WindUp:
                     // Only the anvil attack crouches during its wind-up; every other attack plays
                     // the strike wind-up clip.
-                    return state.Attack == AiAttack.Anvil
+                    return state.Attack == AiAttack.Leap
                         ? BodyClip.Crouch
                         : BodyClip.StrikeWindUp;
-                case AiStage.Executing:
+                case AiStage.Active:
                     return BodyClip.Strike;
-                case AiStage.InFlight:
+                case AiStage.Airborne:
                     return BodyClip.Flight;
-                case AiStage.Charging:
+                case AiStage.Rush:
                     return BodyClip.Rush;
-                case AiStage.Dying:
+                case AiStage.Dead:
                     return BodyClip.Dead;
                 default:
                     return BodyClip.Locomotion;
@@ -828,7 +826,7 @@ namespace Conflux.Presentation
         public static bool Controlled(Can denied)
         {
             // Both gates must be denied; only one of Move or Act does not count as control.
-            return (denied & (Can.Move | Can.Act)) == (Can.Move | Can.Act);
+            return (denied & (Can.Move | Can.Attack)) == (Can.Move | Can.Attack);
         }
 
         /// <summary>
@@ -864,8 +862,8 @@ namespace Conflux.Presentation
             // These kinds play the swing across the whole wind-up, never the catalogue's impact
             // ratio.
             if (kind == EnemyKind.Bruiser
-                || kind == EnemyKind.Skirmisher
-                || kind == EnemyKind.Assault
+                || kind == EnemyKind.Spitter
+                || kind == EnemyKind.Bombardier
                 || kind == EnemyKind.Anvil
                 || kind == EnemyKind.Shielder
                 || kind == EnemyKind.Charger)

@@ -59,7 +59,7 @@ namespace Conflux.Presentation
             {
                 // Bosses, mines and summoners get no bucket, so Prepare ignores them and Take
                 // always instantiates them fresh.
-                if (entry.Prefab == null || entry.Kind.IsBoss() || entry.Kind == EnemyKind.Mine || entry.Kind == EnemyKind.Summoner) continue;
+                if (entry.Prefab == null || entry.Kind.IsBoss() || entry.Kind == EnemyKind.Anvil || entry.Kind == EnemyKind.Tome) continue;
                 if (!_byPrefab.TryGetValue(entry.Prefab, out var bucket))
                 {
                     bucket = new Bucket { Prefab = entry.Prefab };
@@ -89,7 +89,7 @@ namespace Conflux.Presentation
             // without bound.
             bucket.Target = Mathf.Min(32, bucket.Target + 1);
             if (bucket.Target > bucket.Ready.Count)
-                bucket.DueAt = Math.Min(bucket.DueAt, now + Tuning.SpawnWarningSeconds - 0.2);
+                bucket.DueAt = Math.Min(bucket.DueAt, now + (double)Tuning.SpawnWarningSeconds - 0.2);
         }
 
         public void Clear()
@@ -163,7 +163,7 @@ namespace Conflux.Presentation
 
         private void Construct(Bucket bucket)
         {
-            using var timing = FrameSpikeProbe.Measure(FrameSpikeProbe.Timing.EnemyBodyWarm);
+            using var timing = FrameSpikeProbe.Measure(FrameSpikeProbe.Timing.EnemyPreparation);
             var instance = UnityEngine.Object.Instantiate(bucket.Prefab, _root, false);
             instance.gameObject.SetActive(false);
             bucket.Ready.Push(instance);
@@ -188,7 +188,7 @@ namespace Conflux.Presentation
             // A change of world, director, wave or cleared state restarts the pacing and the
             // cleared-room deadline.
             if (_paceWorld != world || _paceDirector != d || _paceWave != lead || _paceCleared != cleared)
-            { _paceWorld = world; _paceDirector = d; _paceWave = lead; _paceCleared = cleared; _nextEarlyAt = now; _clearedReadyAt = now + Tuning.VoteCountdownSeconds - .5; }
+            { _paceWorld = world; _paceDirector = d; _paceWave = lead; _paceCleared = cleared; _nextEarlyAt = now; _clearedReadyAt = now + (double)Tuning.VoteCountdownSeconds - .5; }
             int plannedTotal = 0;
             foreach (var bucket in _buckets) plannedTotal += Mathf.Max(0, bucket.Planned - bucket.Ready.Count);
             if (plannedTotal == 0) return;
@@ -239,7 +239,7 @@ namespace Conflux.Presentation
                 foreach (var option in clearedRun.Offer)
                 {
                     // Distiller offers are skipped, so they add nothing to the planned roster.
-                    if (option.Reward == RoomReward.Distiller) continue;
+                    if (option.Reward == RoomReward.Rest) continue;
                     new WaveDirector(room, Array.Empty<Vec2>(), WaveDirector.RosterRandom(clearedRun.RunSeed, floor, room), floor,
                         option, false, 0).PreparationCounts(_counts, 0);
                     // Each offer may lead to a different roster, so each bucket keeps the largest
@@ -257,11 +257,11 @@ namespace Conflux.Presentation
             double elapsed = (world.Tick - d.WaveStartTick) / 30.0;
             // Before the first wave, the window is the room's spawn delay plus warning, less
             // elapsed time and 0.2 s margin.
-            if (d.Wave < 0) { _waveWindow = Tuning.RoomSpawnDelaySeconds + Tuning.SpawnWarningSeconds - elapsed - .2; return; }
-            _waveWindow = Tuning.WaveTimeout - elapsed; d.PreparationValue(world, out int value, out int need);
+            if (d.Wave < 0) { _waveWindow = (double)(Tuning.RoomSpawnDelaySeconds + Tuning.SpawnWarningSeconds) - elapsed - .2; return; }
+            _waveWindow = (double)Tuning.WaveTimeout - elapsed; d.PreparationValue(world, out int value, out int need);
             // Linear estimate of when progress reaches the next-wave threshold, capped by the
             // timeout, less one second of margin.
-            double rate = value - need; if (rate > 0) _waveWindow = Math.Min(_waveWindow, elapsed * Math.Max(0, need - Tuning.NextWaveFraction * value) / rate); _waveWindow -= 1;
+            double rate = value - need; if (rate > 0) _waveWindow = Math.Min(_waveWindow, elapsed * Math.Max(0, need - (double)Tuning.NextWaveFraction * value) / rate); _waveWindow -= 1;
         }
 
         private void ApplyCounts(bool maximum)
@@ -304,7 +304,7 @@ namespace Conflux.Presentation
             }
             if (instance == null)
             {
-                using var timing = FrameSpikeProbe.Measure(FrameSpikeProbe.Timing.EnemySpawn);
+                using var timing = FrameSpikeProbe.Measure(FrameSpikeProbe.Timing.EnemyColdSpawn);
                 // With no ready body, or no bucket for this prefab, a fresh instance is built at
                 // the spawn point.
                 return UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity);

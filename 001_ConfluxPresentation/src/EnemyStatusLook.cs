@@ -111,12 +111,12 @@ namespace Conflux.Presentation
         {
             switch (kind)
             {
-                case StatusKind.Burning: return StatusVisual.Burning;
-                case StatusKind.Chilled: return StatusVisual.Chilled;
+                case StatusKind.Burn: return StatusVisual.Burning;
+                case StatusKind.Chill: return StatusVisual.Chilled;
                 case StatusKind.Shocked: return StatusVisual.Shocked;
                 case StatusKind.Volatile: return StatusVisual.Volatile;
                 case StatusKind.Blind: return StatusVisual.Blind;
-                case StatusKind.Frozen: return StatusVisual.Frozen;
+                case StatusKind.Freeze: return StatusVisual.Frozen;
                 case StatusKind.Brittle: return StatusVisual.Brittle;
                 default: return StatusVisual.None;
             }

@@ -143,7 +143,7 @@ namespace Conflux.Presentation
         private float _shownBurn = -1f;
         private readonly float[] _burnStored = new float[4];
         private bool _dead;
-        private Element _lastElement = Element.Neutral;
+        private Element _lastElement = Element.None;
         private ReactedState _lastReaction;
         private int _lastOwner;
         private float _deathAlpha = 1f;
@@ -268,7 +268,7 @@ namespace Conflux.Presentation
         /// Plays the mortar's recoil for one delivery, adding the recoil component on first use.
         public void RecoilMortar(int deliveryId)
         {
-            if (_dead || Kind != EnemyKind.Mortar || _castOrigin == null)
+            if (_dead || Kind != EnemyKind.Bombardier || _castOrigin == null)
             {
                 return;
             }
@@ -299,7 +299,7 @@ namespace Conflux.Presentation
         /// simulation.
         public void AimMortar(Vector3 target)
         {
-            if (Kind != EnemyKind.Mortar || _castOrigin == null)
+            if (Kind != EnemyKind.Bombardier || _castOrigin == null)
             {
                 return;
             }
@@ -361,7 +361,7 @@ namespace Conflux.Presentation
 
             Kind = enemy.Kind;
 
-            if (Kind == EnemyKind.PracticeDummy)
+            if (Kind == EnemyKind.Dummy)
             {
                 _dummyMotion = GetComponent<PracticeDummyMotion>()
                     ?? gameObject.AddComponent<PracticeDummyMotion>();
@@ -402,7 +402,7 @@ namespace Conflux.Presentation
             Paint(_rootRing, EnemyLook.IceColour, EnemyLook.RootRingSize * size);
             Colour(_ward, EnemyLook.WardColour);
             // An elemental enemy's shield takes its element's colour.
-            Colour(_shield, _affinity != Element.Neutral ? ElementPalette.For(_affinity) : EnemyLook.ShieldColour);
+            Colour(_shield, _affinity != Element.None ? ElementPalette.For(_affinity) : EnemyLook.ShieldColour);
             if (_shield != null)
             {
                 _shield.GetPropertyBlock(_block);
@@ -526,7 +526,7 @@ namespace Conflux.Presentation
 
             _affinityAccent = null;
             // Only elite kinds with a non-neutral affinity get the accent.
-            if (_affinity == Element.Neutral || !EnemyLook.IsElite(Kind))
+            if (_affinity == Element.None || !EnemyLook.IsElite(Kind))
             {
                 return;
             }
@@ -534,7 +534,7 @@ namespace Conflux.Presentation
             _affinityAccent = new GameObject("Elemental Affinity");
             _affinityAccent.transform.SetParent(transform, false);
             _affinityAccent.AddComponent<ElementalBodyVfx>()
-                .Create(transform, _body, _statusEmitters, _affinity, Kind == EnemyKind.GuardDuelist);
+                .Create(transform, _body, _statusEmitters, _affinity, Kind == EnemyKind.Shielder);
         }
 
         private void ApplyLook(EnemyLook.BodyLook look)
@@ -547,9 +547,9 @@ namespace Conflux.Presentation
                 }
 
                 part.GetPropertyBlock(_block);
-                bool elemental = _affinity != Element.Neutral;
+                bool elemental = _affinity != Element.None;
                 // The turret's cast socket keeps its material's own base colour.
-                if (Kind == EnemyKind.Ballista
+                if (Kind == EnemyKind.Bombardier
                     && part.transform == _castOrigin && part.sharedMaterial != null)
                 {
                     // The ballista's cast-socket part has its base colour pinned from its own
@@ -728,7 +728,7 @@ namespace Conflux.Presentation
         public void Hit(in SimEvent hit)
         {
             Color feedback = FeedbackRules.HitFlashColour(in hit);
-            Hit(feedback, 0.08f, Kind == EnemyKind.PracticeDummy ? PracticeDummyMotion.Incoming(_loop, in hit) : Vector3.zero);
+            Hit(feedback, 0.08f, Kind == EnemyKind.Dummy ? PracticeDummyMotion.Incoming(_loop, in hit) : Vector3.zero);
         }
 
         /// <summary>Flashes the body and plays the hit reaction, throttled by the hit animation gap.</summary>
@@ -914,7 +914,7 @@ namespace Conflux.Presentation
             _animator.Drive(0f);
             _animator.SetPlaybackSpeed(1f);
 
-            if (Kind == EnemyKind.Library && TryGetComponent(out LibraryView libraryView))
+            if (Kind == EnemyKind.LibraryBoss && TryGetComponent(out LibraryView libraryView))
             {
                 libraryView.Die();
                 if (Application.isPlaying)
@@ -1282,7 +1282,7 @@ namespace Conflux.Presentation
             AiState intent = enemy.Ai;
             EnemyLook.BodyClip clip = EnemyLook.Clip(Kind, intent.State);
             System.Nullable<ControlEffect> bodyPose = EnemyLook.BodyPose(enemy, reportTick);
-            bool frozen = bodyPose == ControlEffect.Frozen;
+            bool frozen = bodyPose == ControlEffect.Freeze;
             EnemyLook.ControlOverlay overlay = EnemyLook.Overlays(enemy, reportTick);
 
             float rate = EnemyLook.Playback(clip, bodyPose);
@@ -1418,7 +1418,7 @@ namespace Conflux.Presentation
             }
             _drawnVelocity = ViewMotion.SmoothVelocity(_drawnVelocity, worldVelocity, 0.1f, dt);
             float speed = _drawnVelocity.magnitude;
-            bool controlled = EnemyLook.Controlled(ControlEffects.Denied(enemy, reportTick));
+            bool controlled = EnemyLook.Controlled(ControlEffects.Denied(enemy, reportTick, false));
 
             UpdateFacing(enemy, controlled, dt);
 
@@ -1437,7 +1437,7 @@ namespace Conflux.Presentation
         private void UpdateFacing(EnemyState enemy, bool controlled, float deltaTime)
         {
             AiState intent = enemy.Ai;
-            bool sweeping = Kind == EnemyKind.Wisp && intent.State.Attack == AiAttack.DomainSweep && intent.State.Stage == AiStage.Active;
+            bool sweeping = Kind == EnemyKind.Shielder && intent.State.Attack == AiAttack.Swing && intent.State.Stage == AiStage.Active;
             // A shielded, controlled, dazed or externally faced body, or a Wisp in its active
             // domain sweep, keeps its current rotation here.
             if (!enemy.Shielded && !controlled && !Dazed && !ExternalFacing && !sweeping)
@@ -1445,7 +1445,7 @@ namespace Conflux.Presentation
                 AiStage stage = intent.State.Stage;
                 // These stages commit the body to its attack direction, and it faces that way
                 // rather than its steering heading.
-                bool committed = stage == AiStage.WindUp || stage == AiStage.Charging || stage == AiStage.Carrying || stage == AiStage.Braking;
+                bool committed = stage == AiStage.WindUp || stage == AiStage.Rush || stage == AiStage.Dash || stage == AiStage.Airborne;
 
                 // A kind with a fixed facing always uses it. Otherwise the committed attack
                 // direction wins when it is non-zero, and the steering heading is smoothed over
@@ -1478,8 +1478,8 @@ namespace Conflux.Presentation
             Vector3 squash = Vector3.one;
             float lean = 0f;
 
-            bool custody = bodyPose == ControlEffect.Stunned;
-            if (Kind == EnemyKind.Lunger)
+            bool custody = bodyPose == ControlEffect.Stun;
+            if (Kind == EnemyKind.Charger)
             {
                 bool rushing = clip == EnemyLook.BodyClip.Rush;
                 if (_wasRushing && !rushing && !custody)
@@ -1508,7 +1508,7 @@ namespace Conflux.Presentation
                     }
                 }
             }
-            else if (Kind == EnemyKind.Wisp)
+            else if (Kind == EnemyKind.Leaper)
             {
                 if (clip == EnemyLook.BodyClip.Flight)
                 {

@@ -71,21 +71,21 @@ namespace Conflux.Presentation
         public const float ForgeIntroFocus = 0.95f;
 
         /// <summary>
-        /// Dodges and blind misses come through as BlockAbsorbed and are told apart only by a
+        /// Dodges and blind misses come through as HitCancelled and are told apart only by a
         /// negative Owner code: -1 marks a dodge, -3 a blind miss.
         /// </summary>
-        public static bool IsDashDodge(in SimEvent e) => e.Type == SimEventType.BlockAbsorbed && e.Owner == -1;
-        public static bool IsBlindMiss(in SimEvent e) => e.Type == SimEventType.BlockAbsorbed && e.Owner == -3;
+        public static bool IsDashDodge(in SimEvent e) => e.Type == SimEventType.HitCancelled && e.Owner == -1;
+        public static bool IsBlindMiss(in SimEvent e) => e.Type == SimEventType.HitCancelled && e.Owner == -3;
 
         public static bool IsStatusDamage(in SimEvent hit) =>
-            (hit.Type == SimEventType.DamageHp || hit.Type == SimEventType.PlayerDamaged)
-            && hit.Group == DamageGroup.OverTime;
+            (hit.Type == SimEventType.EnemyHit || hit.Type == SimEventType.PlayerHit)
+            && hit.Group == DamageGroup.Status;
         public static bool BossPartFlares(in SimEvent e) => !IsStatusDamage(in e);
 
         public static Color StatusFlickerColour(in SimEvent hit) => ElementPalette.For(hit.Element, hit.Reaction);
 
         public static bool PlayerHitJolts(in SimEvent hit) =>
-            hit.Type == SimEventType.PlayerDamaged && !IsStatusDamage(in hit) && hit.Owner != -4;
+            hit.Type == SimEventType.PlayerHit && !IsStatusDamage(in hit) && hit.Owner != -4;
 
         public static Color HitFlashColour(in SimEvent hit)
         {
@@ -109,16 +109,16 @@ namespace Conflux.Presentation
         /// expired, crashed into a wall or hit a shield earns one. A shield hit takes the
         /// shield colour; every other takes the bolt's hue.</summary>
         public static bool LeavesImpact(EffectState effect) =>
-            effect != null && effect.Body == Body.Bolt
+            effect != null && effect.Body == Body.Projectile
             && (effect.EndReason == EndReason.Expired
-                || effect.EndReason == EndReason.CrashedIntoWall
-                || effect.EndReason == EndReason.HitShield);
+                || effect.EndReason == EndReason.Wall
+                || effect.EndReason == EndReason.Blocked);
 
         public static Color ImpactColour(EffectState effect)
         {
             // A missing effect still gets a colour, Neutral, so callers need no null check.
             if (effect == null) return ElementPalette.Neutral;
-            if (effect.EndReason == EndReason.HitShield) return EnemyLook.ShieldColour;
+            if (effect.EndReason == EndReason.Blocked) return EnemyLook.ShieldColour;
             return ElementPalette.For(effect.Element, effect.Reacted);
         }
 
@@ -128,7 +128,7 @@ namespace Conflux.Presentation
         {
             // Physical counts as having no element, so it falls through to the reaction colour and
             // then to white.
-            if (hit.Element != Element.Physical) return ElementPalette.For(hit.Element);
+            if (hit.Element != Element.None) return ElementPalette.For(hit.Element);
             if (hit.Reaction != ReactedState.None) return ElementPalette.For(hit.Reaction);
             return Color.white;
         }
@@ -136,7 +136,7 @@ namespace Conflux.Presentation
         /// <summary>The reaction's own burst, played once where it lands: only for a reaction
         /// that did not come from an area.</summary>
         public static bool PlaysReactionBurst(in SimEvent e) =>
-            e.Type == SimEventType.ReactionTriggered && !e.FromArea;
+            e.Type == SimEventType.Reaction && !e.FromArea;
 
         /// <summary>Whether an event is within <see cref="SmallShakeRange"/> of the player and so
         /// close enough to shake: a distant one has no business shaking you.</summary>
@@ -209,9 +209,9 @@ namespace Conflux.Presentation
         /// <summary>A concussive hit from a bolt that is still flying: the bolt passed through
         /// its target rather than ending on it.</summary>
         public static bool PassThroughImpact(in SimEvent hit, EffectState source) =>
-            hit.Type == SimEventType.DamageHp
-            && hit.Group == DamageGroup.Concussive
-            && source != null && source.Body == Body.Bolt
+            hit.Type == SimEventType.EnemyHit
+            && hit.Group == DamageGroup.Direct
+            && source != null && source.Body == Body.Projectile
             && source.EndReason == EndReason.None;
 
         /// <summary>How many marks of a kind may live at once: bramble patches 16, every
@@ -236,11 +236,11 @@ namespace Conflux.Presentation
                     // according to Type before it is compared.
                     if ((BeatRole)e.Other != BeatRole.Punish) return ShakeTier.None;
                     return ShakeTier.Medium;
-                case SimEventType.HoundZoneArmed:
+                case SimEventType.HoundZoneMoment:
                     switch ((HoundZoneMoment)e.Other)
                     {
-                        case HoundZoneMoment.Pulling: return ShakeTier.Medium;
-                        case HoundZoneMoment.Arming: return ShakeTier.Small;
+                        case HoundZoneMoment.SquallStruck: return ShakeTier.Medium;
+                        case HoundZoneMoment.WaveMarked: return ShakeTier.Small;
                         default: return ShakeTier.None;
                     }
                 case SimEventType.TelegraphBegan:
@@ -297,7 +297,7 @@ namespace Conflux.Presentation
         /// during its intro stage, neutral otherwise.</summary>
         public static (float Zoom, float Focus) BossIntroCamera(AiStage stage, float since)
         {
-            return stage == AiStage.FortressBossIntro
+            return stage == AiStage.Intro
                 ? CameraCue.Sample(BossIntroKeys, since)
                 : (1f, 0f);
         }

@@ -34,7 +34,7 @@ namespace Conflux.Presentation
             RoomTheme.Sanctum => "Radiant Sanctum",
             RoomTheme.Library => "Stormbound Library",
             RoomTheme.Forge => "Molten Forge",
-            RoomTheme.Catacombs => "Frosted Catacombs",
+            RoomTheme.Catacomb => "Frosted Catacombs",
             _ => string.Empty
         };
 
@@ -43,7 +43,7 @@ namespace Conflux.Presentation
             RoomTheme.Sanctum => new Color(1f, .96f, .83f),
             RoomTheme.Forge => new Color(1f, .83f, .6f),
             RoomTheme.Library => new Color(.88f, .84f, 1f),
-            RoomTheme.Catacombs => new Color(.88f, .97f, 1f),
+            RoomTheme.Catacomb => new Color(.88f, .97f, 1f),
             _ => Color.white
         };
 
@@ -52,7 +52,7 @@ namespace Conflux.Presentation
             RoomTheme.Sanctum => new Color(1f, .78f, .36f),
             RoomTheme.Forge => new Color(1f, .43f, .12f),
             RoomTheme.Library => new Color(.69f, .51f, 1f),
-            RoomTheme.Catacombs => new Color(.43f, .81f, 1f),
+            RoomTheme.Catacomb => new Color(.43f, .81f, 1f),
             _ => Color.white
         };
 

@@ -21,12 +21,12 @@ namespace Conflux.Presentation
       _anvils.Clear();
     }
 
-    // The EnemyKind.Forge gate keeps every other boss off these cues.
+    // The EnemyKind.ForgeBoss gate keeps every other boss off these cues.
     private void Note(SimWorld world)
     {
       var boss = world?.Boss;
 
-      if (boss != null && boss.Kind == EnemyKind.Forge)
+      if (boss != null && boss.Kind == EnemyKind.ForgeBoss)
         _forges.Add(boss.EnemyId);
     }
 
@@ -45,7 +45,7 @@ namespace Conflux.Presentation
 
       // The death cue rides the kill tick at the drained pos, not the body's - that row is gone.
       for (var i = 0; i < events.Count; i++)
-        if (events[i].Type == SimEventType.Death && events[i].Other < 0 &&
+        if (events[i].Type == SimEventType.BossPhaseChanged && events[i].Other < 0 &&
             _forges.Contains(events[i].Subject))
           _deadForges.Add(events[i].Subject);
     }
@@ -59,7 +59,7 @@ namespace Conflux.Presentation
       Note(world);
 
       var boss = world?.Boss;
-      var forge = boss != null && boss.Kind == EnemyKind.Forge;
+      var forge = boss != null && boss.Kind == EnemyKind.ForgeBoss;
 
       switch (e.Type)
       {
@@ -68,7 +68,7 @@ namespace Conflux.Presentation
           // missed them. Only anvils claim the event.
           var spawned = world?.FindEnemy(e.Subject);
 
-          if (spawned != null && spawned.Kind == EnemyKind.Forge)
+          if (spawned != null && spawned.Kind == EnemyKind.ForgeBoss)
             _forges.Add(e.Subject);
 
           if (spawned != null && spawned.Kind == EnemyKind.Anvil)
@@ -80,7 +80,7 @@ namespace Conflux.Presentation
 
           return false;
 
-        case SimEventType.BossWindUp:
+        case SimEventType.TelegraphStarted:
           if (!forge || boss.EnemyId != e.Subject)
             return false;
 
@@ -103,7 +103,7 @@ namespace Conflux.Presentation
 
           return false;
 
-        case SimEventType.EnemyStaggered:
+        case SimEventType.BossStaggered:
           if (!_forges.Contains(e.Subject))
             return false;
 
@@ -133,13 +133,13 @@ namespace Conflux.Presentation
               "forge.emerge",
               e.Position,
               0.8f,
-              boss.OpeningIntro && boss.Phase == BossPhase.Sealed
+              boss.OpeningIntro && boss.Phase == BossPhase.Rising
                 ? (float)Tuning.BossGateSeconds
                 : 0f);
 
           return true;
 
-        case SimEventType.WardenRiftClosed:
+        case SimEventType.BossRiftClosing:
           if (!forge || boss.EnemyId != e.Subject)
             return false;
 
@@ -151,7 +151,7 @@ namespace Conflux.Presentation
 
           return true;
 
-        case SimEventType.Death:
+        case SimEventType.BossPhaseChanged:
           if (e.Other < 0 && _deadForges.Contains(e.Subject))
           {
             Add(into, "forge.death", e.Position, 0.8f);
@@ -172,7 +172,7 @@ namespace Conflux.Presentation
 
         // The anvil is a rusted projectile - weight and ring now, not ballistic's Evaporate -
         // and a dead forge's projectiles go quiet.
-        case SimEventType.ProjectileResolved:
+        case SimEventType.EnemyDied:
           // Remove rather than Contains, so each anvil rings once even if it resolves again.
           if (_anvils.Remove(e.Subject))
           {
@@ -185,7 +185,7 @@ namespace Conflux.Presentation
           // A dead forge's projectiles are claimed without any cue, which silences them.
           return _deadForges.Contains(e.Subject);
 
-        case SimEventType.BossActed:
+        case SimEventType.BossExhaustBurst:
           if (!_forges.Contains(e.Subject))
             return false;
 
@@ -199,7 +199,7 @@ namespace Conflux.Presentation
         case SimEventType.HazardStarted:
           switch ((HazardKind)e.Other)
           {
-            case HazardKind.ForgeAhead:
+            case HazardKind.HammerCircle:
               var f = boss != null ? world.FindEnemy(boss.EnemyId) : null;
               // Two thresholds from HammerCircleAhead: a hit inside the first is left to its
               // ForgeSlam cue, and one beyond the second gets the softer pitches.
@@ -217,27 +217,27 @@ namespace Conflux.Presentation
 
               return true;
 
-            case HazardKind.ForgeCircle:
+            case HazardKind.AnvilCrush:
               Add(into, "forge.strike.stomp", e.Position, 0.95f);
               Add(into, "forge.step", e.Position, 0.8f);
 
               return true;
 
-            case HazardKind.ForgeSlam:
+            case HazardKind.StompArea:
               Add(into, "forge.strike.slam_boom", e.Position, 1.25f);
               Add(into, "forge.strike.stomp", e.Position, 1.1f);
 
               return true;
 
             // The line's fall owns its close.
-            case HazardKind.ForgeSweep:
+            case HazardKind.MoltenCrack:
               return true;
           }
 
           return false;
 
         // One per frame, its strength the swing's answer.
-        case SimEventType.ForgeFlareFilled:
+        case SimEventType.BossWindowTick:
           // _flared is reset in BeginFrame, so at most one flare cue sounds per frame whatever the
           // event count.
           if (!_forges.Contains(e.Subject) || _flared)
@@ -257,7 +257,7 @@ namespace Conflux.Presentation
 
           return true;
 
-        case SimEventType.ForgeExhaled:
+        case SimEventType.BossVented:
           if (!_forges.Contains(e.Subject))
             return false;
 
@@ -281,7 +281,7 @@ namespace Conflux.Presentation
       switch (state.Attack)
       {
         // A swung head: its whistle through the tell, the swing and its boom the beat behind.
-        case BossAttack.ForgeSlam:
+        case BossAttack.HammerSlam:
           Swell(into, "forge.windup.slam", pos, 0.8f, tell, id);
           Strike(into, "forge.strike.slam", pos, 1f, tell, id);
           Strike(into, "forge.strike.slam_boom", pos, 0.8f, tell, id);
@@ -289,7 +289,7 @@ namespace Conflux.Presentation
           break;
 
         // The flattening: its build only, no answer.
-        case BossAttack.ForgeStomp:
+        case BossAttack.Stomp:
           Swell(into, "forge.windup.stomp", pos, 0.8f, tell, id);
 
           break;
@@ -311,13 +311,13 @@ namespace Conflux.Presentation
 
         // The slag pools' gather: the hinge's high hose build, its shot's dull thunk the beat
         // behind.
-        case BossAttack.ForgeBarrage:
+        case BossAttack.SlagPour:
           Swell(into, "forge.windup.slag", pos, 0.9f, tell, id);
           Strike(into, "forge.strike.slag", pos, 0.8f, tell, id);
 
           break;
 
-        case BossAttack.AnvilFall:
+        case BossAttack.AnvilToss:
           // The flight time is whole sim ticks for this floor times tick length, so it matches the
           // sim's landing rather than the raw seconds.
           var flight = (float)((SimScalar)BossLadder.Ticks(Tuning.AnvilFlightSeconds,
@@ -339,7 +339,7 @@ namespace Conflux.Presentation
           break;
 
         // The bellows-led build, its strike and boom the beat behind.
-        case BossAttack.ForgeFlare:
+        case BossAttack.BellowsBlast:
           Swell(into, "forge.windup.bellows", pos, 1f, tell, id);
           Strike(into, "forge.strike.bellows", pos, 0.8f, tell, id);
           Strike(into, "forge.strike.slam_boom", pos, 0.9f, tell, id);
@@ -348,7 +348,7 @@ namespace Conflux.Presentation
 
         // The called hammer's gather: the ambient coal build, its strike and boom at the
         // tell's end.
-        case BossAttack.ForgeAhead:
+        case BossAttack.GreatForging:
           Swell(into, "forge.windup.forging", pos, 0.6f, tell, id);
           Strike(into, "forge.strike.forging", pos, 1f, tell, id);
           Strike(into, "forge.strike.slam_boom", pos, 0.7f, tell, id);

@@ -125,8 +125,8 @@ namespace Conflux.Presentation
         {
             // The exhaust pulse is excluded because its wind-up has a tell of its own
             // (ExhaustPulseTell) rather than a hammer pose.
-            return state.Stage == AiStage.Winding && state.Attack != AiAttack.None
-                && state.Attack != AiAttack.ExhaustPulse;
+            return state.Stage == AiStage.WindUp && state.Attack != AiAttack.None
+                && state.Attack != AiAttack.Overheat;
         }
 
         /// <summary>
@@ -137,14 +137,14 @@ namespace Conflux.Presentation
         {
             switch (attack)
             {
-                case AiAttack.Slam:
+                case AiAttack.HammerSlam:
                 case AiAttack.Stomp:
-                case AiAttack.Sweep:
-                case AiAttack.Anvil:
-                case AiAttack.Vent:
-                case AiAttack.ExhaustPulse:
+                case AiAttack.ForgeSweep:
+                case AiAttack.AnvilToss:
+                case AiAttack.FurnaceVent:
+                case AiAttack.Overheat:
                     return FeedbackRules.ShakeTier.Medium;
-                case AiAttack.Forging:
+                case AiAttack.GreatForging:
                     return FeedbackRules.ShakeTier.Heavy;
                 default:
                     return FeedbackRules.ShakeTier.None;
@@ -154,15 +154,15 @@ namespace Conflux.Presentation
         /// <summary>The exhaust pulse's tell: its wind-up.</summary>
         public static bool ExhaustPulseTell(StateId state)
         {
-            return state.Attack == AiAttack.ExhaustPulse
-                && state.Stage == AiStage.Winding;
+            return state.Attack == AiAttack.Overheat
+                && state.Stage == AiStage.WindUp;
         }
 
         /// <summary>The release: the shockwave leaving the wall.</summary>
         public static bool ExhaustPulsing(StateId state)
         {
-            return state.Attack == AiAttack.ExhaustPulse
-                && state.Stage == AiStage.Pulsing;
+            return state.Attack == AiAttack.Overheat
+                && state.Stage == AiStage.Bursting;
         }
 
         /// <summary>
@@ -284,15 +284,15 @@ namespace Conflux.Presentation
         {
             switch (state.Attack)
             {
-                case AiAttack.Slam:
-                    return state.Stage == AiStage.Released;
+                case AiAttack.HammerSlam:
+                    return state.Stage == AiStage.Active;
                 case AiAttack.Stomp:
-                    return state.Stage == AiStage.Released;
-                case AiAttack.Forging:
-                    return state.Stage == AiStage.Striking
-                        || state.Stage == AiStage.Releasing
-                        || state.Stage == AiStage.Pulsing
-                        || state.Stage == AiStage.Released;
+                    return state.Stage == AiStage.Recovery;
+                case AiAttack.GreatForging:
+                    return state.Stage == AiStage.Growing
+                        || state.Stage == AiStage.Fuse
+                        || state.Stage == AiStage.Bursting
+                        || state.Stage == AiStage.Recovery;
                 default:
                     return false;
             }
@@ -307,20 +307,20 @@ namespace Conflux.Presentation
             StateId state = i.State;
             // -1 marks "no strike yet". Pose code passes it to Hold, where any value up to 0.4
             // shows the end pose.
-            if (state.Attack == AiAttack.None || state.Attack == AiAttack.ExhaustPulse
-                || state.Stage == AiStage.Winding)
+            if (state.Attack == AiAttack.None || state.Attack == AiAttack.Overheat
+                || state.Stage == AiStage.WindUp)
             {
                 return -1f;
             }
             switch (state.Stage)
             {
-                case AiStage.Committed:
-                case AiStage.Striking:
+                case AiStage.Active:
+                case AiStage.Growing:
                 case AiStage.Stomping:
-                case AiStage.Recovering:
+                case AiStage.Flight:
                     return i.Since;
-                case AiStage.Released:
-                    if (state.Attack == AiAttack.Anvil)
+                case AiStage.Recovery:
+                    if (state.Attack == AiAttack.AnvilToss)
                     {
                         // The anvil's Released stage starts after its flight, so the flight's
                         // ticks on this floor are added back. The clock then counts from the
@@ -338,7 +338,7 @@ namespace Conflux.Presentation
                     }
                     // The forging slam's release holds the hammer down by its own pose in Pose, so
                     // it reports no strike here.
-                    return state.Attack == AiAttack.Forging ? -1f : i.Since;
+                    return state.Attack == AiAttack.GreatForging ? -1f : i.Since;
                 default:
                     return -1f;
             }
@@ -351,7 +351,7 @@ namespace Conflux.Presentation
         public static BossAttack PoseAttack(in Inputs i)
         {
             StateId state = i.State;
-            if (state.Attack == AiAttack.None || state.Attack == AiAttack.ExhaustPulse)
+            if (state.Attack == AiAttack.None || state.Attack == AiAttack.Overheat)
             {
                 return BossAttack.None;
             }
@@ -395,16 +395,16 @@ namespace Conflux.Presentation
             // The intro spans three stages in the order shown, emerging, chant. Each later stage
             // adds the ticks of the ones before it, so the clock runs on without resetting.
             float since = StateClock.Since(in ai, renderTick);
-            int showTicks = BossSequence.OpeningTicks(AiStage.BossShown);
-            int emergeTicks = BossSequence.OpeningTicks(AiStage.BossEmerging);
+            int showTicks = BossSequence.OpeningTicks(AiStage.Emerging);
+            int emergeTicks = BossSequence.OpeningTicks(AiStage.RiftClosing);
             switch (ai.State.Stage)
             {
-                case AiStage.BossShown:
+                case AiStage.Emerging:
                     break;
-                case AiStage.Chant:
+                case AiStage.Intro:
                     since += (float)((SimScalar)(showTicks + emergeTicks) * Tuning.TickSeconds);
                     break;
-                case AiStage.BossEmerging:
+                case AiStage.RiftClosing:
                     since += (float)((SimScalar)showTicks * Tuning.TickSeconds);
                     break;
                 default:
@@ -480,46 +480,46 @@ namespace Conflux.Presentation
             }
             // The landed slam flickers its glow at 11 rad/s around 1.8 for as long as the hammer
             // stays down.
-            if (HammerDown(state) && state.Attack == AiAttack.Slam)
+            if (HammerDown(state) && state.Attack == AiAttack.HammerSlam)
             {
                 HammerPose slam = SlamPose();
                 slam.Glow = 1.8f + 0.25f * Mathf.Sin(i.Time * 11f);
                 slam.Chest = 1f;
                 return slam;
             }
-            if (HammerDown(state) && state.Attack == AiAttack.Forging)
+            if (HammerDown(state) && state.Attack == AiAttack.GreatForging)
             {
                 HammerPose chanting = ForgingSlam();
-                chanting.Glow = state.Stage == AiStage.Released ? 1.3f : 2f;
+                chanting.Glow = state.Stage == AiStage.Recovery ? 1.3f : 2f;
                 // The chest swells hardest while pulsing (2.1 plus or minus 0.3) and eases to 1.2
                 // on release.
-                chanting.Chest = state.Stage == AiStage.Releasing ? 2f
-                    : state.Stage == AiStage.Pulsing ? 2.1f + 0.3f * Mathf.Sin(i.Time * 19f)
-                    : state.Stage == AiStage.Released ? 1.2f : 1.6f;
+                chanting.Chest = state.Stage == AiStage.Fuse ? 2f
+                    : state.Stage == AiStage.Bursting ? 2.1f + 0.3f * Mathf.Sin(i.Time * 19f)
+                    : state.Stage == AiStage.Recovery ? 1.2f : 1.6f;
                 return chanting;
             }
             // While the forge settles, the pose is plain rest, with no hold or blend.
-            if (state.Attack == AiAttack.Forging && state.Stage == AiStage.ForgeSettling)
+            if (state.Attack == AiAttack.GreatForging && state.Stage == AiStage.Chase)
             {
                 return pose;
             }
             switch (PoseAttack(in i))
             {
-                case BossAttack.Slam:
+                case BossAttack.HammerSlam:
                     return Winding(state)
                         ? SlamWind(in i, pose)
                         : Hold(pose, SlamPose(), SinceStrike(in i));
-                case BossAttack.Sweep:
+                case BossAttack.ForgeSweep:
                     return SweepPose(in i, pose);
                 case BossAttack.Stomp:
                     return StompPose(in i, pose);
-                case BossAttack.Slag:
+                case BossAttack.SlagPour:
                     return SlagPose(in i, pose);
-                case BossAttack.Anvil:
+                case BossAttack.AnvilToss:
                     return AnvilPose(in i, pose);
-                case BossAttack.Vent:
+                case BossAttack.FurnaceVent:
                     return VentPose(in i, pose);
-                case BossAttack.Forging:
+                case BossAttack.GreatForging:
                     return ForgingPose(in i, pose);
                 default:
                     return pose;

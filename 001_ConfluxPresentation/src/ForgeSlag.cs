@@ -19,14 +19,14 @@ namespace Conflux.Presentation
       into.Clear();
 
       // Only a forge boss has pools voiced. Anything else leaves the list empty.
-      if (world?.Boss == null || world.Boss.Kind != EnemyKind.Forge)
+      if (world?.Boss == null || world.Boss.Kind != EnemyKind.ForgeBoss)
         return;
 
       _slagRank.Clear();
 
       // A pool counts only from its LiveTick up to, but not including, its EndTick.
       foreach (var h in world.Hazards)
-        if (h.Kind == HazardKind.ForgeSlagPool && world.Tick >= h.LiveTick &&
+        if (h.Kind == HazardKind.Embers && world.Tick >= h.LiveTick &&
             world.Tick < h.EndTick)
           _slagRank.Add(((float)Vec2.Distance(h.Position, listener) - (held?.ContainsKey(h.Id) == true
                ? 2f

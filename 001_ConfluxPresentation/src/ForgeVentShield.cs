@@ -10,7 +10,7 @@ namespace Conflux.Presentation
         /// The open gap behind the dome equals the stagger arc, centred on the back, so the shell
         /// spans 360 minus that arc. For example, a 90 degree stagger arc gives ±135 degrees.
         /// </summary>
-        public static float HalfArc => 180f - Tuning.ForgeStaggerArcDegrees * 0.5f;
+        public static float HalfArc => 180f - (float)Tuning.ForgeStaggerArcDegrees * 0.5f;
 
         private readonly Transform _parent;
         private Transform _shell;

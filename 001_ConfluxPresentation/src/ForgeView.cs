@@ -291,7 +291,7 @@ public sealed class ForgeView : MonoBehaviour, IBossPresence
 
         switch (kind)
         {
-            case HazardKind.ForgeSlam:
+            case HazardKind.StompArea:
             {
                 var rad = seen.Radius > 0 ? seen.Radius
                                          : (float)Tuning.Tier(Tuning.StompRadiusTier, world.Boss != null
@@ -301,31 +301,31 @@ public sealed class ForgeView : MonoBehaviour, IBossPresence
                 _onShake?.Invoke(at, ForgeLook.ShakeOf(AiAttack.Stomp));
                 break;
             }
-            case HazardKind.ForgeAnvil:
+            case HazardKind.AnvilCrush:
             {
                 var scale = seen.Radius > 0 ? seen.Radius / (float)Tuning.AnvilRadius : 1f;
                 Play(_crushFx, at, facing, scale, 0f);
                 _onImpact?.Invoke(at, FeedbackRules.ShakeTier.None, 1f);
-                _onShake?.Invoke(at, ForgeLook.ShakeOf(AiAttack.Anvil));
+                _onShake?.Invoke(at, ForgeLook.ShakeOf(AiAttack.AnvilToss));
                 break;
             }
-            case HazardKind.ForgeCrack:
+            case HazardKind.DormantCrack:
                 // A crack's ends are only known if it was remembered. An unremembered crack adds
                 // nothing to the blast list.
-                if (seen.Kind == HazardKind.ForgeCrack) _blown.Add((seen.From, seen.To));
+                if (seen.Kind == HazardKind.DormantCrack) _blown.Add((seen.From, seen.To));
                 break;
-            case HazardKind.ForgeHammerCircle:
+            case HazardKind.HammerCircle:
             {
                 var r = seen.Radius > 0 ? seen.Radius : (float)Tuning.HammerCircleRadii[0];
                 Play(_stompFx, at, facing, r / StompFxRadius, 0f);
                 _onImpact?.Invoke(at, FeedbackRules.ShakeTier.None, 1f);
-                _onShake?.Invoke(at, ForgeLook.ShakeOf(AiAttack.HammerCircle2));
+                _onShake?.Invoke(at, ForgeLook.ShakeOf(AiAttack.HammerSlam));
                 break;
             }
         }
 
         // a landed anvil is kept, marked landed; everything else is forgotten
-        if (kind == HazardKind.ForgeAnvil && seen.Kind == HazardKind.ForgeAnvil)
+        if (kind == HazardKind.AnvilCrush && seen.Kind == HazardKind.AnvilCrush)
         {
             seen.Landed = true;
             _seen[hazardId] = seen;
@@ -443,7 +443,7 @@ public sealed class ForgeView : MonoBehaviour, IBossPresence
         // Turn toward the walk facing; an anvil release snaps to it at once.
         var before = transform.eulerAngles.y;
         var walk = WalkFacing(state, enemy, id);
-        var releaseCount = id.Attack == AiAttack.Anvil
+        var releaseCount = id.Attack == AiAttack.AnvilToss
             ? state.Marks.Count
             : 0;
         var released = releaseCount > _anvilReleaseCount;
@@ -455,13 +455,13 @@ public sealed class ForgeView : MonoBehaviour, IBossPresence
         transform.rotation = released
             ? target
             : ViewMotion.Turn(transform.rotation, target,
-                id.Stage == AiStage.ForgeTurn ? 30f : 14f, dt);
+                id.Stage == AiStage.Turn ? 30f : 14f, dt);
         var turned = Mathf.Abs(Mathf.DeltaAngle(before, transform.eulerAngles.y));
 
         var staggered = id.Stage == AiStage.Staggered;
         var inRift = state.InRift;
-        var holding = id.Attack == AiAttack.FireAcross
-            && id.Stage == AiStage.FireAcrossHold;
+        var holding = id.Attack == AiAttack.GreatForging
+            && id.Stage == AiStage.Fuse;
         var throbbing = Overheating(id);
 
         if (!_settled)
@@ -625,7 +625,7 @@ public sealed class ForgeView : MonoBehaviour, IBossPresence
         // attack stages. Pose-driven attacks also keep the footfalls quiet.
         var held = inRift || emerging || staggered || Planted(id);
         var quiet = held || ForgeLook.PoseAttack(in inputs) != default;
-        var slew = id.Stage == AiStage.ForgeTurn
+        var slew = id.Stage == AiStage.Turn
             ? turned * Mathf.Deg2Rad * 0.75f
             : 0f;
         Stride(floor, dt, held, quiet, slew);
@@ -655,7 +655,7 @@ public sealed class ForgeView : MonoBehaviour, IBossPresence
                 ExhaustTell(state, centre, phase, in ai, fine, _live, ref progress, ref left);
             }
 
-            if (!winding || id.Attack == AiAttack.Anvil)
+            if (!winding || id.Attack == AiAttack.AnvilToss)
                 Landing(world, state, id, fine, _live, ref progress, ref left);
 
             HammerChain(world, id, fine, _live, ref progress);
@@ -666,7 +666,7 @@ public sealed class ForgeView : MonoBehaviour, IBossPresence
 
         // A cancel is only shown once the wind-up has stopped.
         _tele.Telegraph(_live, EnemyLook.TelegraphColour, progress, left,
-            cancel: _cancelSeen && !winding, attackKey: (int)id.Attack);
+            _cancelSeen && !winding, (int)id.Attack);
         _tele.BeginPaint();
         PaintLive(state, id, enemy, centre, winding, drawn, fine);
         if (!inRift)
@@ -675,7 +675,7 @@ public sealed class ForgeView : MonoBehaviour, IBossPresence
         StuckCue(id);
         _tele.EndPaint();
 
-        var fire = id.Attack == AiAttack.FireAcross && id.Stage == AiStage.FireAcrossCross
+        var fire = id.Attack == AiAttack.GreatForging && id.Stage == AiStage.Bursting
             ? phase : 0f;
 
         _net.Draw(world, fine, fire, (Time.time - _flashAt) / 0.45f, holding, dt);
@@ -691,26 +691,26 @@ public sealed class ForgeView : MonoBehaviour, IBossPresence
     }
 
     private static bool Stuck(StateId id)
-        => id.Attack == AiAttack.HammerCircle2 && id.Stage == AiStage.Stuck;
+        => id.Attack == AiAttack.HammerSlam && id.Stage == AiStage.Active;
 
     private static bool Struck(StateId now, BossAttack wound)
         => wound != BossAttack.None && (now.Attack == AiAttacks.Of(wound) || FollowUp(now));
 
     private static bool FollowUp(StateId now)
-        => now.Attack != AiAttack.None && now.Attack != AiAttack.Exhaust
-           && now.Attack != AiAttack.FireAcross
-           && (now.Stage == AiStage.ForgeTurn || now.Stage == AiStage.Recovery);
+        => now.Attack != AiAttack.None && now.Attack != AiAttack.Overheat
+           && now.Attack != AiAttack.GreatForging
+           && (now.Stage == AiStage.Turn || now.Stage == AiStage.Recovery);
 
     private static bool Planted(StateId id)
-        => id.Attack == AiAttack.HammerCircle2 && id.Stage == AiStage.Stuck
-           || id.Attack == AiAttack.FireAcross && id.Stage != AiStage.Telegraph
+        => id.Attack == AiAttack.HammerSlam && id.Stage == AiStage.Active
+           || id.Attack == AiAttack.GreatForging && id.Stage != AiStage.Chase
            || Overheating(id);
 
     // The walk's own facing. During the fire-across telegraph the body faces the spot
     // ahead of its seat, unless it already stands on it.
     private static Vec2 WalkFacing(BossState state, Conflux.Sim.EnemyState body, StateId id)
     {
-        if (id.Attack != AiAttack.FireAcross || id.Stage != AiStage.Telegraph)
+        if (id.Attack != AiAttack.GreatForging || id.Stage != AiStage.Chase)
             return state.Facing;
         var toSeat = new Vec2(state.Seat.X, state.Seat.Y + Tuning.HammerSlamAhead) - body.Position;
         // Very short distances keep the current facing, so the body does not spin on the spot.
@@ -733,14 +733,14 @@ public sealed class ForgeView : MonoBehaviour, IBossPresence
     }
 
     private static bool Overheating(StateId id)
-        => id.Attack == AiAttack.Exhaust && id.Stage == AiStage.Overheating;
+        => id.Attack == AiAttack.Overheat && id.Stage == AiStage.Stand;
 
     /// <summary>How far sunk the body opens: dying, in the rift, or mid-emergence.</summary>
     private static float SettledSink(StateId id, float since, bool inRift, bool opening)
     {
         // Dying opens by the time spent sinking, and emergence opens partway risen, unless this is
         // the opening intro.
-        if (id.Stage == AiStage.Die) return Mathf.Clamp01(since / SinkSeconds);
+        if (id.Stage == AiStage.Dead) return Mathf.Clamp01(since / SinkSeconds);
         if (inRift) return 1f;
         if (id.Stage == AiStage.Emerging && !opening)
             return 1f - Mathf.Clamp01(since / (float)Tuning.BossEmergeSeconds);
@@ -755,9 +755,9 @@ public sealed class ForgeView : MonoBehaviour, IBossPresence
     {
         foreach (var hazard in world.Hazards)
         {
-            if (hazard.Kind == HazardKind.ForgeSlam || hazard.Kind == HazardKind.ForgeAnvil
-                || hazard.Kind == HazardKind.ForgeCrack
-                || hazard.Kind == HazardKind.ForgeHammerCircle)
+            if (hazard.Kind == HazardKind.StompArea || hazard.Kind == HazardKind.AnvilCrush
+                || hazard.Kind == HazardKind.DormantCrack
+                || hazard.Kind == HazardKind.HammerCircle)
             {
                 // Only the first sighting is recorded. Later frames never overwrite Launch or
                 // Landed.
@@ -769,10 +769,10 @@ public sealed class ForgeView : MonoBehaviour, IBossPresence
                         From = hazard.Position, To = hazard.SegmentEnd,
                         Radius = (float)hazard.Radius,
                         LiveTick = hazard.LiveTick,
-                        ForgetTick = (hazard.Kind == HazardKind.ForgeCrack
+                        ForgetTick = (hazard.Kind == HazardKind.DormantCrack
                             ? System.Math.Max(hazard.LiveTick, hazard.EndTick) : hazard.LiveTick) + 30,
                     };
-                    if (hazard.Kind == HazardKind.ForgeAnvil)
+                    if (hazard.Kind == HazardKind.AnvilCrush)
                     {
                         // The launch point is taken when the anvil hazard is first seen. That is
                         // the held copy's position from the last frame if it is still showing,
@@ -804,7 +804,7 @@ public sealed class ForgeView : MonoBehaviour, IBossPresence
         var window = Tuning.Ticks(Tuning.StompInterval);
         foreach (var hazard in world.Hazards)
         {
-            if (hazard.Kind != HazardKind.ForgeSlam) continue;
+            if (hazard.Kind != HazardKind.StompArea) continue;
             var opened = hazard.LiveTick - window;
             beat = Mathf.Max(beat, Mathf.Clamp01((fine - opened) / Mathf.Max(1, window)));
         }
@@ -833,8 +833,8 @@ public sealed class ForgeView : MonoBehaviour, IBossPresence
 
     private static bool ClipAttack(BossAttack attack) => attack switch
     {
-        BossAttack.Slam or BossAttack.Hammer or BossAttack.PowerSlam => true,
-        BossAttack.Vent => true,
+        BossAttack.HammerSlam or BossAttack.ForgeSweep or BossAttack.GreatForging => true,
+        BossAttack.FurnaceVent => true,
         _ => false,
     };
 
@@ -848,30 +848,30 @@ public sealed class ForgeView : MonoBehaviour, IBossPresence
         var facing = _windFacing;
         switch (_windAttack)
         {
-            case BossAttack.Slam:
-            case BossAttack.PowerSlam:
+            case BossAttack.HammerSlam:
+            case BossAttack.GreatForging:
             {
-                var power = _windAttack == BossAttack.PowerSlam;
+                var power = _windAttack == BossAttack.GreatForging;
                 var strike = !power
                     ? ForgeLook.HammerImpact(at, facing)
                     : state.Marks.Count > 0 ? state.Marks[0] : ForgeLook.Impact(at, facing);
                 _onImpact?.Invoke(strike, FeedbackRules.ShakeTier.None, 1f);
                 _onShake?.Invoke(strike, ForgeLook.ShakeOf(
-                    power ? AiAttack.FireAcross : AiAttack.HammerCircle2));
+                    power ? AiAttack.GreatForging : AiAttack.HammerSlam));
                 Play(_slamFx, strike, facing, power ? 1.2f : 1f, 0f);
                 break;
             }
-            case BossAttack.Hammer:
-                _onShake?.Invoke(at, ForgeLook.ShakeOf(AiAttack.Sweep));
+            case BossAttack.ForgeSweep:
+                _onShake?.Invoke(at, ForgeLook.ShakeOf(AiAttack.ForgeSweep));
                 var sweep = Play(_sweepFx, at, facing, 1f, 0f);
                 if (sweep != null)
                     FitSweep(sweep,
                         (float)Tuning.Tier(Tuning.ForgeSweepReachTier, tier),
                         (float)Tuning.Tier(Tuning.ForgeSweepDegreesTier, tier));
                 break;
-            case BossAttack.Vent:
+            case BossAttack.FurnaceVent:
                 _onImpact?.Invoke(at, FeedbackRules.ShakeTier.None, 1f);
-                _onShake?.Invoke(at, ForgeLook.ShakeOf(AiAttack.ShootingTurningVent));
+                _onShake?.Invoke(at, ForgeLook.ShakeOf(AiAttack.FurnaceVent));
                 Play(_ventFx, at, facing, (float)(Tuning.Tier(Tuning.VentRadiusTier, tier) / SimScalar.FromRaw(30064771072L)), 0f);
                 break;
         }
@@ -1232,7 +1232,7 @@ public sealed class ForgeView : MonoBehaviour, IBossPresence
     {
         if (_anvil == null) return;
 
-        if (winding && id.Attack == AiAttack.Anvil && _rig != null)
+        if (winding && id.Attack == AiAttack.AnvilToss && _rig != null)
         {
             if (_held == null) _held = Copy("HeldAnvil");
             _held.gameObject.SetActive(true);
@@ -1255,7 +1255,7 @@ public sealed class ForgeView : MonoBehaviour, IBossPresence
         foreach (var kv in _seen)
         {
             var seen = kv.Value;
-            if (id.Attack != AiAttack.Anvil || seen.Kind != HazardKind.ForgeAnvil) continue;
+            if (id.Attack != AiAttack.AnvilToss || seen.Kind != HazardKind.AnvilCrush) continue;
             // Only anvils still in flight are drawn: once the live tick is reached, or the hazard
             // is gone, the copy is not used.
             if (fine >= seen.LiveTick || !Exists(world, kv.Key)) continue;
@@ -1371,13 +1371,13 @@ public sealed class ForgeView : MonoBehaviour, IBossPresence
             case BossAttack.Stomp:
                 Circle(into, centre, (float)Tuning.Tier(Tuning.StompRadiusTier, tier));
                 break;
-            case BossAttack.Hammer:
+            case BossAttack.ForgeSweep:
                 var reach = (float)Tuning.Tier(Tuning.ForgeSweepReachTier, tier);
                 var half = (float)(SimScalar.FromRaw(2147483648L) * Tuning.Tier(Tuning.ForgeSweepDegreesTier, tier));
                 into.Add(BossTelegraphs.Sector(centre, facing, reach, half));
                 _rims.Add(new Rim { Kind = 1, Centre = centre, Direction = facing, Radius = reach, HalfDegrees = half });
                 break;
-            case BossAttack.Vent:
+            case BossAttack.FurnaceVent:
                 Circle(into, centre, (float)Tuning.Tier(Tuning.VentRadiusTier, tier));
                 break;
             case BossAttack.SlagPour:
@@ -1400,7 +1400,7 @@ public sealed class ForgeView : MonoBehaviour, IBossPresence
     private void Landing(SimWorld world, BossState state, StateId id, float fine,
         List<BossTelegraphs.Shape> into, ref float progress, ref float secondsLeft)
     {
-        if (id.Attack == AiAttack.Anvil)
+        if (id.Attack == AiAttack.AnvilToss)
         {
             AnvilLandings(world, state, fine, into, ref progress, ref secondsLeft);
             return;
@@ -1411,7 +1411,7 @@ public sealed class ForgeView : MonoBehaviour, IBossPresence
         var drawLeft = 1f;
         foreach (var hazard in world.Hazards)
         {
-            if (hazard.Kind != HazardKind.ForgeSlam || id.Attack != AiAttack.Stomp) continue;
+            if (hazard.Kind != HazardKind.StompArea || id.Attack != AiAttack.Stomp) continue;
             var tell = window;
             if (fine >= hazard.LiveTick) continue;
             Circle(into, hazard.Position, (float)hazard.Radius);
@@ -1440,7 +1440,7 @@ public sealed class ForgeView : MonoBehaviour, IBossPresence
         foreach (var kv in _seen)
         {
             var seen = kv.Value;
-            if (seen.Kind != HazardKind.ForgeAnvil) continue;
+            if (seen.Kind != HazardKind.AnvilCrush) continue;
             var thrown = fine >= seen.LiveTick;
             if (!thrown && !Exists(world, kv.Key)) continue;
             // A thrown anvil shows nothing until OnHazardStruck marks it landed, then its
@@ -1473,10 +1473,10 @@ public sealed class ForgeView : MonoBehaviour, IBossPresence
     private void HammerChain(SimWorld world, StateId id, float fine,
                              List<BossTelegraphs.Shape> into, ref float progress)
     {
-        if (id.Attack != AiAttack.HammerCircle2) return;
+        if (id.Attack != AiAttack.HammerSlam) return;
         foreach (var hazard in world.Hazards)
         {
-            if (hazard.Kind != HazardKind.ForgeHammerCircle) continue;
+            if (hazard.Kind != HazardKind.HammerCircle) continue;
             if (!ForgeLook.ChainCircle(hazard.LiveTick - ChainTell(), hazard.LiveTick, fine, 0.15f,
                                          out var grow, out var whole, out var seconds, out var fade))
                 continue;
@@ -1504,11 +1504,11 @@ public sealed class ForgeView : MonoBehaviour, IBossPresence
         var state = _loop.EventWorld.Boss;
         if (state == null) return 1;
         var ai = state.Ai.State;
-        if (ai.Attack == AiAttack.HammerCircle2 && ai.Stage == AiStage.Recovery)
+        if (ai.Attack == AiAttack.HammerSlam && ai.Stage == AiStage.Recovery)
             return System.Math.Max(1, state.Ai.StateEndTick - state.WindUpStartTick);
-        if (ai.Attack == AiAttack.HammerCircle2 && ai.Stage == AiStage.ForgeCircleTelegraph)
+        if (ai.Attack == AiAttack.HammerSlam && ai.Stage == AiStage.WindUp)
             return System.Math.Max(1, state.Ai.StateStartTick - state.WindUpStartTick);
-        return Tuning.Ticks(ForgeAttacks.WindUpSeconds(BossAttack.Slam, state.Floor));
+        return Tuning.Ticks(ForgeAttacks.WindUpSeconds(BossAttack.HammerSlam, state.Floor));
     }
 
     /// <summary>
@@ -1580,7 +1580,7 @@ public sealed class ForgeView : MonoBehaviour, IBossPresence
         _burstAt = Time.time;
         Play(_burstFx, body.Position, state != null ? state.Facing : new Vec2(SimScalar.FromSingle(0f), SimScalar.FromSingle(-1f)), 0.7f);
         _onImpact?.Invoke(body.Position, FeedbackRules.ShakeTier.None, 1f);
-        _onShake?.Invoke(body.Position, ForgeLook.ShakeOf(AiAttack.Exhaust));
+        _onShake?.Invoke(body.Position, ForgeLook.ShakeOf(AiAttack.Overheat));
     }
 
     /// <summary>
@@ -1589,7 +1589,7 @@ public sealed class ForgeView : MonoBehaviour, IBossPresence
     public void OnWindowTick(Vec2 at)
     {
         if (_dead || _loop == null) return;
-        _onShake?.Invoke(at, ForgeLook.ShakeOf(AiAttack.FireAcross));
+        _onShake?.Invoke(at, ForgeLook.ShakeOf(AiAttack.GreatForging));
     }
 
     /// <summary>
@@ -1604,7 +1604,7 @@ public sealed class ForgeView : MonoBehaviour, IBossPresence
         var body = world.FindEnemy(EnemyId);
         if (state == null || body == null || state.EnemyId != EnemyId) return false;
         var ai = state.Ai.State;
-        if (!ForgeLook.Winding(ai) || ai.Attack != AiAttack.ShootingTurningVent) return false;
+        if (!ForgeLook.Winding(ai) || ai.Attack != AiAttack.FurnaceVent) return false;
         at = body.Position;
         return true;
     }
@@ -1785,7 +1785,7 @@ public sealed class ForgeView : MonoBehaviour, IBossPresence
     private void PaintLive(BossState s, StateId id, Conflux.Sim.EnemyState body, Vec2 centre,
         bool winding, float wind, float fine)
     {
-        if (winding && id.Attack == AiAttack.ShootingTurningVent)
+        if (winding && id.Attack == AiAttack.FurnaceVent)
         {
             // Rings travelling in from the pull range to the body's rim, faster as
             // the wind-up nears its end.
@@ -1870,7 +1870,7 @@ public sealed class ForgeView : MonoBehaviour, IBossPresence
     /// </summary>
     private void Inhale(BossState state, StateId id, bool winding, float wind, float dt)
     {
-        if (_inhale == null || !winding || id.Attack != AiAttack.ShootingTurningVent) return;
+        if (_inhale == null || !winding || id.Attack != AiAttack.FurnaceVent) return;
         var yaw = Quaternion.Euler(0f, transform.eulerAngles.y, 0f);
         var mouth = new Vector3(transform.position.x, 0f, transform.position.z)
             + yaw * new Vector3(0f, 3.8f, 1.3f);
@@ -2171,7 +2171,7 @@ public sealed class ForgeView : MonoBehaviour, IBossPresence
         for (var i = 0; i < hazards.Count; i++)
         {
             var hazard = hazards[i];
-            if (hazard.Kind != HazardKind.ForgeCrack) continue;
+            if (hazard.Kind != HazardKind.DormantCrack) continue;
             var length = (hazard.SegmentEnd - hazard.Position).Length;
             var puffs = Mathf.FloorToInt((float)length * 1.4f * dt + Random.value);
             for (var k = 0; k < puffs; ++k)

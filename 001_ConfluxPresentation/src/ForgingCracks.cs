@@ -108,7 +108,7 @@ namespace Conflux.Presentation
             for (int i = 0; i < hazards.Count; i++)
             {
                 var hazard = hazards[i];
-                if (hazard.Kind != HazardKind.ForgeCrack) continue;
+                if (hazard.Kind != HazardKind.DormantCrack) continue;
                 // The earliest live tick over all cracks sets how fast the warning pulses.
                 if (hazard.LiveTick < born) born = hazard.LiveTick;
 

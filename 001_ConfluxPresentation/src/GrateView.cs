@@ -167,7 +167,7 @@ namespace Conflux.Presentation
                 var hazard = hazards[i];
                 // Only the lava grate at this grate's exact position drives it; if none matches,
                 // the result stays at no warning and not live.
-                if (hazard.Kind != HazardKind.LavaGrate || hazard.Position != At)
+                if (hazard.Kind != HazardKind.Lava || hazard.Position != At)
                 {
                     continue;
                 }
@@ -178,11 +178,11 @@ namespace Conflux.Presentation
                     return;
                 }
                 int rhythm = world.Run != null
-                    ? world.Run.Current.TierOf(RoomModifier.GratePatrol)
+                    ? world.Run.Current.TierOf(RoomModifier.LavaFloor)
                     : 0;
                 warning = HazardLook.Warning(
                     warningTick,
-                    HazardLook.WarnedTick(HazardKind.LavaGrate, hazard.LiveTick, rhythm, 1),
+                    HazardLook.WarnedTick(HazardKind.Lava, hazard.LiveTick, rhythm, 1),
                     hazard.LiveTick);
                 return;
             }

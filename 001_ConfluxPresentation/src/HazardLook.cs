@@ -76,15 +76,15 @@ public static class HazardLook {
                                 int lavaTier = 0, int volatileTier = 1)
     => kind switch {
       // The shock pair warns 0.8 s ahead. MaxValue is the unbounded marker, passed through.
-      HazardKind.ArcShock or HazardKind.ArcShock3
+      HazardKind.Static or HazardKind.StormPatch
         => liveTick == int.MaxValue ? liveTick
                                      : liveTick - Ticks(SimScalar.FromSingle(0.8f)),
-      HazardKind.ColumnStrike =>
+      HazardKind.Strike =>
         liveTick - Ticks(StrikeMarkSeconds),
-      HazardKind.SpawnRing =>
+      HazardKind.OrbitalDrop =>
         liveTick - Ticks(SpawnWarningSeconds),
       // The volatile fuse by tier, clamped to the five-rung ladder.
-      HazardKind.VolatileStrike =>
+      HazardKind.DeathBlast =>
         liveTick - Ticks(Tier(VolatileDeadFuse, Mathf.Clamp(volatileTier, 1, 5))),
       // No lead for a 0-tier report.
       HazardKind.Lava =>
@@ -94,15 +94,15 @@ public static class HazardLook {
 
   /// <summary>The boss kinds whose marks are drawn with the boss's clock.</summary>
   public static bool DrawnByBoss(HazardKind kind) =>
-    kind is HazardKind.BossSlamMark or HazardKind.BossSlamBlast or HazardKind.BossBurstMark
-         or HazardKind.BossBurstBlast or HazardKind.BossSpawnCall;
+    kind is HazardKind.StompArea or HazardKind.AnvilCrush or HazardKind.HammerCircle
+         or HazardKind.DormantCrack or HazardKind.MoltenCrack;
 
   /// <summary>The patch kinds that claim a cell while they live: the disc is painted in the
   /// hazard's own ramp while its endTick window hasn't closed.</summary>
   public static bool IsPatch(HazardKind kind) =>
-    kind is HazardKind.LavaGeyser or HazardKind.IceBolt or HazardKind.BotContactPatch or HazardKind.BossHazard
-         or HazardKind.BossPatch or HazardKind.BossContactBolt or HazardKind.EliteBolt or HazardKind.EliteContactBolt
-         or HazardKind.BossSweepBurst or HazardKind.BossMissilePatch;
+    kind is HazardKind.Embers or HazardKind.Rime or HazardKind.IceTrail or HazardKind.EliteFirePatch
+         or HazardKind.Static or HazardKind.FrostCreep or HazardKind.EliteFireTrail or HazardKind.ChargeTrail
+         or HazardKind.EliteStormCircle or HazardKind.StormPatch;
 
   /// <summary>
   /// Ice bolts, the boss contact bolt and the bot contact patch take the frost rim, and the two
@@ -110,8 +110,8 @@ public static class HazardLook {
   /// through to the lava ember.
   /// </summary>
   public static Color Patch(HazardKind kind) => kind switch {
-    HazardKind.IceBolt or HazardKind.BossContactBolt or HazardKind.BotContactPatch => FrostRim,
-    HazardKind.BossPatch or HazardKind.BossMissilePatch => StrikeMark,
+    HazardKind.Rime or HazardKind.FrostCreep or HazardKind.IceTrail => FrostRim,
+    HazardKind.Static or HazardKind.StormPatch => StrikeMark,
     _ => LavaEmber,
   };
 

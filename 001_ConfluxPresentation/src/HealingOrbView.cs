@@ -53,8 +53,8 @@ namespace Conflux.Presentation
                 float scatter = element switch
                 {
                     Element.Fire => 0.14f,        /* flames curling off it */
-                    Element.Thunder => 0.09f,     /* arcing away */
-                    Element.Water => 0.065f,      /* rolling under it */
+                    Element.Storm => 0.09f,     /* arcing away */
+                    Element.Frost => 0.065f,      /* rolling under it */
                     _ => 0.025f
                 } * (1f - along);
                 // Scatter already scales with 1 - along, so it is zero at the head; the check also
@@ -66,7 +66,7 @@ namespace Conflux.Presentation
                 _points[i] = new ParticleSystem.Particle
                 {
                     position = at,
-                    startSize = (i == 0 ? 0.38f : (element == Element.Thunder && i % 4 == 0 ? 0.16f : 0.12f)) * along,
+                    startSize = (i == 0 ? 0.38f : (element == Element.Storm && i % 4 == 0 ? 0.16f : 0.12f)) * along,
                     startColor = new Color(core.r, core.g, core.b, i == 0 ? 0.9f : 0.38f * along * along),
                     startLifetime = 1f,
                     remainingLifetime = 1f

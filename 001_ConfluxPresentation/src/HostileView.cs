@@ -64,9 +64,9 @@ namespace Conflux.Presentation
         internal static bool UsesIce(HostileState state)
         {
             return state.Shard
-                || state.BossShot == BossShot.IceLance
-                || state.BossShot == BossShot.IceBarrage
-                || state.BossShot == BossShot.IceTrap;
+                || state.BossShot == BossShot.Spear
+                || state.BossShot == BossShot.RingShard
+                || state.BossShot == BossShot.SpiralLine;
         }
 
         public void Show(
@@ -93,7 +93,7 @@ namespace Conflux.Presentation
             if (_reusable && _light != null)
                 _light.enabled = true;
             // An unreflected projectile wears the telegraph colour; a reflected one its element's.
-            Color line = state.ReflectedElement == Element.Neutral
+            Color line = state.ReflectedElement == Element.None
                 ? EnemyLook.TelegraphColour
                 : ElementPalette.For(state.ReflectedElement);
             foreach (ParticleSystem particles in GetComponentsInChildren<ParticleSystem>())
@@ -191,7 +191,7 @@ namespace Conflux.Presentation
         {
             EffectView authored = _effects != null
                 ? _effects.ElementalView(
-                    Element.Ice,
+                    Element.Frost,
                     EffectLook.ElementView.Heavy)
                 : null;
             // Without an authored ice view the projectile keeps its keyed particles and gets no
@@ -219,7 +219,7 @@ namespace Conflux.Presentation
             // The shard is scaled from the player round's radius; a lance is elongated
             // along its axis.
             float length = ShardScale * Mathf.Max(1f, (float)(_state.Radius / Tuning.ShotRadius));
-            _ice.transform.localScale = _state.BossShot == BossShot.IceLance
+            _ice.transform.localScale = _state.BossShot == BossShot.Spear
                 ? new Vector3(length, length, length * 1.5f)
                 : Vector3.one * length;
             // Inactive children are included so every non-Lance part is switched off, even one not
@@ -289,7 +289,7 @@ namespace Conflux.Presentation
                 if (_crystal != null) _crystal.enabled = false;
                 // _ice is only set when _effects was present, so _effects is non-null here.
                 OneShotEffect authored = _effects.ImpactOf(
-                    Element.Ice,
+                    Element.Frost,
                     EffectLook.ElementView.Heavy);
                 if (authored != null)
                 {
@@ -302,7 +302,7 @@ namespace Conflux.Presentation
                     // The shatter carries the reaction colour only if a reaction landed on the
                     // shard.
                     if (_state != null && _state.Reacted != ReactedState.None)
-                        burst.Tint(ElementPalette.For(Element.Ice, _state.Reacted));
+                        burst.Tint(ElementPalette.For(Element.Frost, _state.Reacted));
                 }
             }
             foreach (ParticleSystem particles in GetComponentsInChildren<ParticleSystem>())
@@ -349,8 +349,8 @@ namespace Conflux.Presentation
             _shownReaction = _state.Reacted;
             if (_shownReaction == ReactedState.None) return;
             // An unreflected projectile reads as ice when recoloured for a reaction.
-            Element element = _state.ReflectedElement == Element.Neutral
-                ? Element.Ice : _state.ReflectedElement;
+            Element element = _state.ReflectedElement == Element.None
+                ? Element.Frost : _state.ReflectedElement;
             Color line = ElementPalette.For(element, _shownReaction);
             if (_light != null) _light.color = line;
             // An ice look shows the element's own reacted signature (design.md §19.5).

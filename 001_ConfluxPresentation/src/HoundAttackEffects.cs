@@ -88,37 +88,37 @@ namespace Conflux.Presentation
         public void Show(BossState s, EnemyState body, float tick, float progress, List<BossTelegraphs.Shape> shapes, BossTelegraphs ground, Vector3? renderedPosition = null, Vector3? mouthPosition = null, RoomShape room = null, GameLoop loop = null)
         {
             var stage = s.Ai.State.Stage; var tier = WardenRules.BossTier(s.Encounter);
-            bool tancing = stage == AiStage.Tance; bool pressure = s.Attack == BossAttack.Tomes && stage == AiStage.Emplir;
-            bool tancingBook = s.Attack == BossAttack.Tomes && tancing; bool charges = s.Attack == BossAttack.LibraryMarks && tancing;
-            bool frenzy = s.Attack == BossAttack.FrenziedSnatch && (stage == AiStage.Emplir || stage == AiStage.Entendre);
-            bool framingStep = stage == AiStage.MiseEnPlace;
-            bool steppingStep = framingStep || s.Attack == BossAttack.FrenziedSnatch;
-            int telegraphStart = s.Attack == BossAttack.FrenziedSnatch ? s.Ai.StateStartTick - (stage == AiStage.Entendre ? HoundRules.FrenzyTellTicks(s.Floor) : 0) : s.WindUpStartTick;
+            bool tancing = stage == AiStage.WindUp; bool pressure = s.Attack == BossAttack.PageStorm && stage == AiStage.Gathering;
+            bool tancingBook = s.Attack == BossAttack.PageStorm && tancing; bool charges = s.Attack == BossAttack.ThunderHowl && tancing;
+            bool frenzy = s.Attack == BossAttack.StormCircuit && (stage == AiStage.Gathering || stage == AiStage.Bursting);
+            bool framingStep = stage == AiStage.Sunk;
+            bool steppingStep = framingStep || s.Attack == BossAttack.StormCircuit;
+            int telegraphStart = s.Attack == BossAttack.StormCircuit ? s.Ai.StateStartTick - (stage == AiStage.Bursting ? HoundRules.FrenzyTellTicks(s.Floor) : 0) : s.WindUpStartTick;
             // The key identifies one telegraph instance. It changes when the wind-up start or the
             // attack changes, and for a frenzy also on each new dash leg, which resets the
             // charge-burst timer below.
             WarningKey = telegraphStart * 37 + (int)s.Attack;
-            if (frenzy) WarningKey = WarningKey * 17 + (stage == AiStage.Entendre ? HoundRules.FrenzyLeg(SimScalar.FromSingle(tick - s.Ai.StateStartTick), s.Floor) : 0);
+            if (frenzy) WarningKey = WarningKey * 17 + (stage == AiStage.Bursting ? HoundRules.FrenzyLeg(SimScalar.FromSingle(tick - s.Ai.StateStartTick), s.Floor) : 0);
             // The burst timer restarts only when the key changes, so the charge bursts in one
             // telegraph keep to the 0.17 s rhythm and do not fire again on every frame.
             if ((tancing || frenzy) && WarningKey != _key) { _key = WarningKey; _nextCharge = tick * (float)Tuning.TickSeconds; }
             // Stores the attack geometry during the tell and the strike so that OnEvent can draw
             // impacts later, after BossState may already have moved on to its next attack.
-            if ((tancing || stage == AiStage.Gueule || frenzy) && s.Attack != BossAttack.Idle)
+            if ((tancing || stage == AiStage.Active || frenzy) && s.Attack != BossAttack.None)
             { _attack = s.Attack; _origin = s.Hound.Origin; _aim = s.Aim; _reach = (float)(body.Radius + HoundRules.Reach(s.Attack)); _locked.Clear(); _locked.AddRange(s.Marks); }
             if (tancing)
                 switch (s.Attack)
                 {
-                    case BossAttack.Lances:
+                    case BossAttack.BoltLines:
                         for (int i = 0; i + 1 < s.Marks.Count; i += 2) shapes.Add(BossTelegraphs.Lane(s.Marks[i], s.Marks[i + 1], (float)HoundRules.LineHalfWidth));
                         break;
-                    case BossAttack.Lunge:
+                    case BossAttack.HoundBite:
                         shapes.Add(BossTelegraphs.Lane(s.Hound.Origin, s.Hound.MoveTo, (float)HoundRules.LungeHalfWidth));
                         break;
-                    case BossAttack.Rush:
+                    case BossAttack.ThunderCharge:
                         shapes.Add(BossTelegraphs.LaneClip(s.Hound.Origin, HoundRules.FrenzyWallPoint(s.Seat, s.Hound.Origin, s.Hound.MoveTo), (float)HoundRules.RushHalfWidth, s.Seat, (float)Tuning.BossArenaRadius));
                         break;
-                    case BossAttack.StormStep:
+                    case BossAttack.DoubleBack:
                         if (s.Marks.Count < 2) break;
                         var from = s.Marks[0];
                         shapes.Add(Clock(BossTelegraphs.SectorClip(from, s.Aim, (float)HoundRules.StormStepHalfArc, (float)HoundRules.StormStepHalfWidth, s.Seat, (float)Tuning.BossArenaRadius), tick, s.WindUpStartTick, s.Ai.StateEndTick));
@@ -131,14 +131,14 @@ namespace Conflux.Presentation
                         shapes.Add(StepCue(BossTelegraphs.Lane(head, head - along * SimScalar.FromSingle(.65f) + side * SimScalar.FromSingle(.38f), .11f), tick, s.WindUpStartTick, s.Ai.StateEndTick));
                         shapes.Add(StepCue(BossTelegraphs.Lane(head, head - along * SimScalar.FromSingle(.65f) - side * SimScalar.FromSingle(.38f), .11f), tick, s.WindUpStartTick, s.Ai.StateEndTick));
                         break;
-                    case BossAttack.BiteSweep:
+                    case BossAttack.ChargedSwipe:
                         shapes.Add(BossTelegraphs.Sector(s.Hound.Origin, s.Aim, (float)(body.Radius + HoundRules.Reach(s.Attack)), 60));
                         break;
-                    case BossAttack.TailLash:
+                    case BossAttack.ChainLash:
                         shapes.Add(TailShape(s.Hound.Origin, s.Aim, (float)(body.Radius + HoundRules.Reach(s.Attack))));
                         break;
                 }
-            if (s.Attack == BossAttack.Stele && (tancing || stage == AiStage.Gueule) && s.Marks.Count > 0)
+            if (s.Attack == BossAttack.Cutoff && (tancing || stage == AiStage.Active) && s.Marks.Count > 0)
             {
                 // While the tell runs, the circle's countdown runs .3 s past the tell's end,
                 // matching when the cutoff lands; in Gueule it ends one tick before the state
@@ -146,8 +146,8 @@ namespace Conflux.Presentation
                 float hit = tancing ? s.Ai.StateEndTick + Tuning.Ticks(SimScalar.FromSingle(.3f)) - 1 : s.Ai.StateEndTick - 1;
                 shapes.Add(Clock(BossTelegraphs.Circle(s.Marks[0], (float)HoundRules.CutoffRadius), tick, s.WindUpStartTick, hit));
             }
-            bool field = s.Ai.State == new StateId(AiAttack.LibraryField, AiStage.Tance);
-            bool field32 = s.Ai.State == new StateId(AiAttack.LibraryField, AiStage.Emplir);
+            bool field = s.Ai.State == new StateId(AiAttack.PageHold, AiStage.WindUp);
+            bool field32 = s.Ai.State == new StateId(AiAttack.PageHold, AiStage.Gathering);
             float now = tick * (float)Tuning.TickSeconds;
             bool fresh = now >= _nextCharge;
             if (fresh) _nextCharge = now + 0.17f;
@@ -160,7 +160,7 @@ namespace Conflux.Presentation
             EnsureBooks(s.Hound.Books.Count + _burned.Count);
             for (int i = 0; i < _books.Count; i++)
             {
-                bool on = stage != AiStage.MiseEnPlace && i < s.Hound.Books.Count;
+                bool on = stage != AiStage.Sunk && i < s.Hound.Books.Count;
                 _books[i].Root.gameObject.SetActive(on);
                 if (!on) continue;
                 _books[i].Root.position = SimSpace.ToWorld(s.Hound.Books[i], HoundTomeView.BookLift(now, i));
@@ -218,7 +218,7 @@ namespace Conflux.Presentation
             if (frenzy)
             {
                 var leg = tick - s.Ai.StateStartTick;
-                int current = stage == AiStage.Emplir ? 0 : HoundRules.FrenzyLeg(SimScalar.FromSingle(leg), s.Floor) + 1;
+                int current = stage == AiStage.Gathering ? 0 : HoundRules.FrenzyLeg(SimScalar.FromSingle(leg), s.Floor) + 1;
                 // A leg needs both its start mark and its end mark; once the final mark is
                 // reached, no lane is drawn.
                 if (current + 1 < s.Marks.Count)
@@ -226,16 +226,16 @@ namespace Conflux.Presentation
                     // The start and end names are swapped on purpose. Clock is given (end, start)
                     // so that progress runs from the previous dash start to this leg's dash start,
                     // and during Emplir from the state start to its end.
-                    float start = stage == AiStage.Emplir ? s.Ai.StateEndTick : s.Ai.StateStartTick + HoundRules.FrenzyDashStart(current, s.Floor);
-                    float end = stage == AiStage.Emplir ? s.Ai.StateStartTick : s.Ai.StateStartTick + HoundRules.FrenzyDashStart(current - 1, s.Floor);
+                    float start = stage == AiStage.Gathering ? s.Ai.StateEndTick : s.Ai.StateStartTick + HoundRules.FrenzyDashStart(current, s.Floor);
+                    float end = stage == AiStage.Gathering ? s.Ai.StateStartTick : s.Ai.StateStartTick + HoundRules.FrenzyDashStart(current - 1, s.Floor);
                     Vec2 end3 = current == 0 ? s.Marks[current] : HoundRules.FrenzyWallPoint(s.Seat, s.Marks[current + 1], s.Marks[current]);
                     Vec2 start3 = HoundRules.FrenzyWallPoint(s.Seat, s.Marks[current], s.Marks[current + 1]);
                     shapes.Add(Clock(BossTelegraphs.LaneClip(end3, start3, (float)HoundRules.RushHalfWidth, s.Seat, (float)Tuning.BossArenaRadius), tick, end, start));
                 }
             }
             ground.BeginPaint();
-            bool visibleStep = s.Attack == BossAttack.StormStep && s.Marks.Count >= 2;
-            bool stepReady = visibleStep && stage == AiStage.Gueule;
+            bool visibleStep = s.Attack == BossAttack.DoubleBack && s.Marks.Count >= 2;
+            bool stepReady = visibleStep && stage == AiStage.Active;
             float sweep = (float)HoundRules.StormStepSweepProgress(SimScalar.FromSingle(tick - s.Ai.StateStartTick), s.Ai.StateEndTick - s.Ai.StateStartTick);
             var liveStepEnd = visibleStep ? StepEnd(s, sweep, room) : Vec2.Zero;
             if (stepReady)
@@ -258,7 +258,7 @@ namespace Conflux.Presentation
             DrawWakeGround(s, tick, renderedPosition, steppingStep);
             ground.EndPaint();
             _storm.Wake(s, tick, renderedPosition);
-            if (tancing && fresh && s.Attack != BossAttack.StormStep && s.Attack != BossAttack.Lunge && s.Attack != BossAttack.BiteSweep
+            if (tancing && fresh && s.Attack != BossAttack.DoubleBack && s.Attack != BossAttack.HoundBite && s.Attack != BossAttack.ChargedSwipe
                 && !tancingBook && !charges)
                 _storm.Charge(SimSpace.ToWorld(body.Position, 2.3f), progress);
             _storm.Prune();
@@ -281,42 +281,42 @@ namespace Conflux.Presentation
             if (loop == null || loop.OwnsSimulation) return orb.PreviousPosition + (orb.Position - orb.PreviousPosition) * SimScalar.FromSingle(Mathf.Repeat(tick, 1));
             return loop.InterpolatedHoundOrb(orb, index);
         }
-        public void Motion(Vector3 from, Vector3 to, AiStage stage, BossAttack attack, bool? damagingMotion = null) => _storm.Motion(from, to, stage == AiStage.Frappe || (stage == AiStage.Entendre && (damagingMotion ?? true)) || (stage == AiStage.Gueule && attack == BossAttack.Rush), attack == BossAttack.Idle || attack == BossAttack.StormStep);
+        public void Motion(Vector3 from, Vector3 to, AiStage stage, BossAttack attack, bool? damagingMotion = null) => _storm.Motion(from, to, stage == AiStage.Dash || (stage == AiStage.Bursting && (damagingMotion ?? true)) || (stage == AiStage.Active && attack == BossAttack.ThunderCharge), attack == BossAttack.None || attack == BossAttack.DoubleBack);
         public void OnEvent(in SimEvent e, BossState s)
         {
             if (e.Type == SimEventType.BossPhaseChanged) { foreach (var orb in _chargeOrbs) orb?.Hide(); _storm.Clear(); }
-            if (e.Type == SimEventType.AttackStarted)
+            if (e.Type == SimEventType.BossStrike)
                 switch ((BossAttack)e.Other)
                 {
-                    case BossAttack.Stele: _storm.Landing(e.Position, (float)HoundRules.CutoffRadius); break;
-                    case BossAttack.Lances:
+                    case BossAttack.Cutoff: _storm.Landing(e.Position, (float)HoundRules.CutoffRadius); break;
+                    case BossAttack.BoltLines:
                         for (int i = 0; i + 1 < _locked.Count; i += 2) _storm.Lance(_locked[i], _locked[i+1], (float)HoundRules.LineHalfWidth, true); break;
-                    case BossAttack.BiteSweep: _storm.Physical(_origin, _aim, _reach, false); break;
-                    case BossAttack.TailLash: _storm.Tail(_origin, _aim, _reach); break;
+                    case BossAttack.ChargedSwipe: _storm.Physical(_origin, _aim, _reach, false); break;
+                    case BossAttack.ChainLash: _storm.Tail(_origin, _aim, _reach); break;
                     default: break;
                 }
-            if (e.Type == SimEventType.AttackLanded && e.Other == 0 && _attack == BossAttack.Lunge)
+            if (e.Type == SimEventType.BossCharged && e.Other == 0 && _attack == BossAttack.HoundBite)
                 _storm.Physical(_origin, _aim, (float)e.Amount, true);
-            if (e.Type == SimEventType.HoundZoneEvent)
+            if (e.Type == SimEventType.HoundZoneMoment)
             {
                 var moment = (HoundZoneMoment)(byte)e.Other;
-                if (moment == HoundZoneMoment.SquallLanded) _storm.Landing(e.Position, (float)Tuning.HoundSquallRadius);
-                else if (moment == HoundZoneMoment.BookArmed || moment == HoundZoneMoment.BookExploded) _storm.Charge(SimSpace.ToWorld(e.Position, 2), 1);
-                if (moment == HoundZoneMoment.BookExploded) { _burned.Add(e.Position); _burnedAt.Add(Time.time); }
+                if (moment == HoundZoneMoment.SquallStruck) _storm.Landing(e.Position, (float)Tuning.HoundSquallRadius);
+                else if (moment == HoundZoneMoment.TomeHit || moment == HoundZoneMoment.TomeBurned) _storm.Charge(SimSpace.ToWorld(e.Position, 2), 1);
+                if (moment == HoundZoneMoment.TomeBurned) { _burned.Add(e.Position); _burnedAt.Add(Time.time); }
             }
-            if (e.Type == SimEventType.HoundPhaseMessage)
+            if (e.Type == SimEventType.BossWindUp)
             {
                 var phase = (BossAttack)(int)e.Amount;
-                if (phase == BossAttack.Tomes) _storm.Landing(e.Position, (float)HoundRules.BookRadius);
-                else if (phase == BossAttack.FrenziedSnatch) _storm.Charge(SimSpace.ToWorld(e.Position, 1.5f), 1);
+                if (phase == BossAttack.PageStorm) _storm.Landing(e.Position, (float)HoundRules.BookRadius);
+                else if (phase == BossAttack.StormCircuit) _storm.Charge(SimSpace.ToWorld(e.Position, 1.5f), 1);
             }
-            if (e.Type == SimEventType.HoundMarkClaimed)
+            if (e.Type == SimEventType.BossStormWallImpact)
             {
                 // The stored aim is used unless it is near zero; then the live aim is used. For a
                 // frenzy, the direction of the claimed leg takes priority.
                 var direction = _aim.LengthSquared > SimScalar.FromRaw(42949L) ? _aim : s != null ? s.Aim : Vec2.Zero;
-                if (_attack == BossAttack.FrenziedSnatch && e.Other >= 0 && e.Other + 1 < _locked.Count) direction = (_locked[e.Other + 1] - _locked[e.Other]).Normalized();
-                else if (s != null && s.Attack == BossAttack.FrenziedSnatch && e.Other >= 0 && e.Other + 1 < s.Marks.Count) direction = (s.Marks[e.Other + 1] - s.Marks[e.Other]).Normalized();
+                if (_attack == BossAttack.StormCircuit && e.Other >= 0 && e.Other + 1 < _locked.Count) direction = (_locked[e.Other + 1] - _locked[e.Other]).Normalized();
+                else if (s != null && s.Attack == BossAttack.StormCircuit && e.Other >= 0 && e.Other + 1 < s.Marks.Count) direction = (s.Marks[e.Other + 1] - s.Marks[e.Other]).Normalized();
                 _storm.WallImpact(e.Position, direction);
             }
         }
@@ -381,7 +381,7 @@ namespace Conflux.Presentation
                 if (wake.Mesh == null || wake.From != from || wake.To != to)
                 {
                     var mesh = WakeGroundMesh(from, to, (float)HoundRules.TrailHalfWidth, state.Seat, (float)Tuning.BossArenaRadius);
-                    if (wake.Surface == null) wake.Surface = new ElementalGroundSurface(_root, Element.Arc, _groundEffects, mesh) { Hostile = true, Union = GroundUnion };
+                    if (wake.Surface == null) wake.Surface = new ElementalGroundSurface(_root, Element.Storm, _groundEffects, mesh) { Hostile = true, Union = GroundUnion };
                     else wake.Surface.SetMesh(mesh);
                     if (wake.Mesh != null) ReleaseWakeMesh(wake.Mesh);
                     wake.Mesh = mesh; wake.From = from; wake.To = to;

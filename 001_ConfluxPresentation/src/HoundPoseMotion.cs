@@ -47,27 +47,27 @@ namespace Conflux.Presentation
             var hold = HoundPose.Rest;
             switch (attack)
             {
-                case BossAttack.Longa:
+                case BossAttack.HoundBite:
                     hold.Body = new Vector3(0, -.32f, -.14f); hold.Angles.x = 9; hold.Head.x = -12; hold.Jaw = 26; break;
-                case BossAttack.Charge: return ChargeLoad();
-                case BossAttack.Storm:
+                case BossAttack.ThunderCharge: return ChargeLoad();
+                case BossAttack.DoubleBack:
                     hold.Body.y = -.18f; hold.Angles = new Vector3(-4, 10, 0);
                     hold.Head = new Vector3(-18, 20, 0); hold.Jaw = 18; hold.Energy = 1; break;
-                case BossAttack.Dash:
+                case BossAttack.Cutoff:
                     hold.Body = new Vector3(0, -.38f, -.12f); hold.Angles.x = 8; hold.Head.x = -10;
                     hold.Tail.x = 15; hold.Energy = .5f; break;
-                case BossAttack.Spin:
+                case BossAttack.ChargedSwipe:
                     hold.Body = new Vector3(0, -.3f, -.08f); hold.Angles.x = -8; hold.Head.x = 9;
                     hold.Tail.x = 12; hold.Energy = .5f; break;
-                case BossAttack.Retreat:
+                case BossAttack.BoltLines:
                     hold.Body.y = -.24f; hold.Angles = new Vector3(3, -18, -4); hold.Head.y = 12;
                     hold.LeftPaw = new Vector3(-.55f, .82f, -.3f); break;
-                case BossAttack.Leap:
+                case BossAttack.ChainLash:
                     hold.Body.y = -.2f; hold.Angles = new Vector3(2, 60, -2); hold.Head.y = -35;
                     hold.Tail = new Vector3(25, -18, 0); hold.Energy = .7f; hold.FootTurn = 1; break;
-                case BossAttack.Howl:
+                case BossAttack.ThunderHowl:
                     hold.Body.y = -.18f; hold.Angles.x = -6; hold.Head.x = -16; hold.Jaw = 18; hold.Energy = 1; break;
-                case BossAttack.Howled:
+                case BossAttack.PageStorm:
                     hold.Body.y = -.12f; hold.Angles.x = -4; hold.Head.x = -18;
                     hold.LeftPaw = new Vector3(0, .28f, .2f); hold.Energy = .6f; break;
             }
@@ -105,12 +105,12 @@ namespace Conflux.Presentation
             var pose = HoundPose.Rest;
 
             if (stage == AiStage.Intro) pose = Intro(progress);
-            else if (stage == AiStage.Telegraph) pose = Wind(attack, progress, duration);
-            else if (stage == AiStage.Active) pose = attack == BossAttack.Charge
+            else if (stage == AiStage.WindUp) pose = Wind(attack, progress, duration);
+            else if (stage == AiStage.Active) pose = attack == BossAttack.ThunderCharge
                 ? ChargeDrive((1 - progress) * duration) : Active(attack, progress);
             else if (stage == AiStage.Recovery)
             {
-                if (attack == BossAttack.Charge || attack == BossAttack.Pounce)
+                if (attack == BossAttack.ThunderCharge || attack == BossAttack.StormCircuit)
                 {
                     var crouch = ChargeDrive(0); float local = progress * duration;
                     var lift = crouch; lift.Body.y -= .06f; lift.Head.x -= 3;
@@ -120,16 +120,16 @@ namespace Conflux.Presentation
                 }
                 else pose = Recovery(attack, progress * duration);
             }
-            else if (stage == AiStage.Ready)
+            else if (stage == AiStage.Gathering)
             {
-                if (attack == BossAttack.Howled) pose = HoundPose.Blend(HoundPose.Rest, Summon(), Ease(progress / .7f));
+                if (attack == BossAttack.PageStorm) pose = HoundPose.Blend(HoundPose.Rest, Summon(), Ease(progress / .7f));
                 else { var load = ChargeLoad(); pose = HoundPose.Blend(HoundPose.Rest, load, Ease(progress)); }
             }
-            else if (stage == AiStage.Jump || stage == AiStage.MidAir || stage == AiStage.Landing)
+            else if (stage == AiStage.Dash || stage == AiStage.Bursting || stage == AiStage.Reform)
             {
                 var crouch = HoundPose.Rest; crouch.Body.y = -.18f; crouch.Angles.x = 4; crouch.Head.x = -7;
                 crouch.Tuck = .8f; crouch.Energy = .9f;
-                if (stage == AiStage.Jump && attack == BossAttack.Storm)
+                if (stage == AiStage.Dash && attack == BossAttack.DoubleBack)
                 {
                     crouch.Body.y = Mathf.Lerp(-.22f, -.18f, Ease(progress))
                         + Mathf.Sin(progress * Mathf.PI) * 2.5f;
@@ -139,8 +139,8 @@ namespace Conflux.Presentation
                     crouch.Tail.x = 25 * crouch.Airborne;
                     pose = crouch;
                 }
-                else if (stage == AiStage.Landing) pose = HoundPose.Blend(crouch, HoundPose.Rest, Ease(progress));
-                else if (stage == AiStage.MidAir)
+                else if (stage == AiStage.Reform) pose = HoundPose.Blend(crouch, HoundPose.Rest, Ease(progress));
+                else if (stage == AiStage.Bursting)
                 {
                     crouch.Drive = 1; crouch.Tuck = 0;
                     var low = crouch; low.Body.y = -.25f; low.Angles.x = -2; low.Drive = 0;
@@ -153,22 +153,22 @@ namespace Conflux.Presentation
                 }
                 else pose = crouch;
             }
-            else if (stage == AiStage.Victory || stage == AiStage.Defeat)
+            else if (stage == AiStage.Dazed || stage == AiStage.Staggered)
             {
                 pose.Body.y = -.52f; pose.Angles = new Vector3(3, 0, 6); pose.Head.x = 24; pose.Jaw = 13;
             }
 
             // Lets the recovery of a previous hit bleed into the current pose for 0.42 s. The
             // check attack != struck skips this while the same attack is still running.
-            if ((stage == AiStage.Hit || stage == AiStage.Telegraph || stage == AiStage.Idle
+            if ((stage == AiStage.Turn || stage == AiStage.WindUp || stage == AiStage.Idle
                     || stage == AiStage.Chase) && struck != BossAttack.None
                 && attack != struck && strikeSeconds >= 0)
             {
                 float reaction = strikeSeconds;
                 // Spin and Storm subtract their own lead time so the reaction starts after the
                 // move finishes, not when it lands.
-                if (struck == BossAttack.Spin) reaction -= .3f;
-                if (struck == BossAttack.Storm) reaction -= (float)HoundRules.StormStepSweepSeconds;
+                if (struck == BossAttack.ChargedSwipe) reaction -= .3f;
+                if (struck == BossAttack.DoubleBack) reaction -= (float)HoundRules.StormStepSweepSeconds;
                 if (reaction >= 0 && reaction < .42f)
                     pose = HoundPose.Blend(Recovery(struck, reaction), pose, Ease(reaction / .42f));
             }
@@ -177,18 +177,18 @@ namespace Conflux.Presentation
 
         static HoundPose Wind(BossAttack attack, float p, float duration)
         {
-            if (attack == BossAttack.Howl)
+            if (attack == BossAttack.ThunderHowl)
                 return HoundPose.Blend(HoundPose.Blend(HoundPose.Rest, Load(attack), Ease(p / .55f)),
                     Howl(), Ease((p - .72f) / .28f));
-            if (attack == BossAttack.Howled)
+            if (attack == BossAttack.PageStorm)
                 return HoundPose.Blend(Summon(), Load(attack), Ease(p));
-            if (attack == BossAttack.Storm)
+            if (attack == BossAttack.DoubleBack)
             {
                 var start = HoundPose.Rest; start.Body.y = -.18f; start.Angles.x = 9;
                 start.Head.x = -7; start.Energy = .9f;
                 return HoundPose.Blend(start, Load(attack), Ease(p / .55f));
             }
-            if (attack == BossAttack.Spin)
+            if (attack == BossAttack.ChargedSwipe)
             {
                 // Rises from 0 to 1 during the last 0.15 s of the wind-up, whatever its length.
                 // For a 0.5 s stage it starts at 0.35 s.
@@ -196,7 +196,7 @@ namespace Conflux.Presentation
                 return HoundPose.Blend(HoundPose.Blend(HoundPose.Rest, Load(attack), Ease(p / .6f)),
                     LaunchFlip(), Ease(climb));
             }
-            if (attack == BossAttack.Leap)
+            if (attack == BossAttack.ChainLash)
             {
                 var low = HoundPose.Blend(HoundPose.Rest, Load(attack), Ease(p / .55f));
                 float charge = Ease((p - .55f) / .45f);
@@ -206,7 +206,7 @@ namespace Conflux.Presentation
                 turned.Angles.y = Mathf.Lerp(low.Angles.y, 300, charge);
                 return turned;
             }
-            if (attack == BossAttack.Retreat)
+            if (attack == BossAttack.BoltLines)
             {
                 var turned = HoundPose.Blend(HoundPose.Rest, Load(attack), Ease(p / .55f));
                 float run = Ease((p - .7f) / .3f); var away = Contact(attack);
@@ -221,12 +221,12 @@ namespace Conflux.Presentation
         static HoundPose Contact(BossAttack attack)
         {
             var p = Load(attack);
-            if (attack == BossAttack.Retreat)
+            if (attack == BossAttack.BoltLines)
             {
                 p.Body.y = -.2f; p.Angles = new Vector3(5, 20, 3); p.Head.y = -8;
                 p.LeftPaw = new Vector3(-.75f, .48f, .55f);
             }
-            else if (attack == BossAttack.Leap)
+            else if (attack == BossAttack.ChainLash)
             {
                 p.Angles = new Vector3(4, 300, 2);
                 p.Head.y = 35; p.Tail = new Vector3(5, 22, 0);
@@ -236,31 +236,31 @@ namespace Conflux.Presentation
 
         static HoundPose LaunchFlip()
         {
-            var p = Load(BossAttack.Spin); p.Body.y = .55f; p.Angles.x = -28;
+            var p = Load(BossAttack.ChargedSwipe); p.Body.y = .55f; p.Angles.x = -28;
             p.Tuck = .88f; p.Airborne = 1; p.Tail.x = 65; return p;
         }
 
         static HoundPose Active(BossAttack attack, float p)
         {
-            if (attack == BossAttack.Howl) return Howl();
+            if (attack == BossAttack.ThunderHowl) return Howl();
 
             var pose = Load(attack);
-            if (attack == BossAttack.Longa || attack == BossAttack.Charge)
+            if (attack == BossAttack.HoundBite || attack == BossAttack.ThunderCharge)
             {
                 // Longa and Charge share the shape of this lunge. Longa reaches it over 80 percent
                 // of the stage, while Charge snaps to it by 18 percent.
-                var dash = pose; dash.Body = new Vector3(0, attack == BossAttack.Longa ? -.18f : -.28f, .08f);
-                dash.Angles.x = 5; dash.Head.x = attack == BossAttack.Longa ? 6 : -7;
-                dash.Jaw = attack == BossAttack.Longa ? 6 : 13; if (attack == BossAttack.Charge) dash.Drive = 1;
-                var wind = HoundPose.Blend(pose, dash, Ease(p / (attack == BossAttack.Longa ? .8f : .18f)));
-                if (attack == BossAttack.Longa)
+                var dash = pose; dash.Body = new Vector3(0, attack == BossAttack.HoundBite ? -.18f : -.28f, .08f);
+                dash.Angles.x = 5; dash.Head.x = attack == BossAttack.HoundBite ? 6 : -7;
+                dash.Jaw = attack == BossAttack.HoundBite ? 6 : 13; if (attack == BossAttack.ThunderCharge) dash.Drive = 1;
+                var wind = HoundPose.Blend(pose, dash, Ease(p / (attack == BossAttack.HoundBite ? .8f : .18f)));
+                if (attack == BossAttack.HoundBite)
                 {
                     float arc = Mathf.Sin(p * Mathf.PI); wind.Body.y += arc * .4f;
                     wind.Tuck = arc * .6f; wind.Airborne = arc * .45f;
                 }
                 return wind;
             }
-            else if (attack == BossAttack.Dash)
+            else if (attack == BossAttack.Cutoff)
             {
                 pose.Body = Vector3.Lerp(pose.Body, new Vector3(0, -.3f, 0), Ease(p));
                 pose.Body.y += Mathf.Sin(p * Mathf.PI) * 2.05f;
@@ -270,7 +270,7 @@ namespace Conflux.Presentation
                 pose.Airborne = Mathf.Sin(p * Mathf.PI);
                 pose.Tail.x = 15 + pose.Tuck * 35;
             }
-            else if (attack == BossAttack.Spin)
+            else if (attack == BossAttack.ChargedSwipe)
             {
                 pose = LaunchFlip();
                 pose.Body.y = Mathf.Lerp(.55f, .3f, Ease(p)) + Mathf.Sin(p * Mathf.PI) * 2.05f;
@@ -280,9 +280,9 @@ namespace Conflux.Presentation
                 pose.Tuck = .88f + Mathf.Sin(p * Mathf.PI) * .12f;
                 pose.Head.x = 7; pose.Tail.x = 65;
             }
-            else if (attack == BossAttack.Howled)
+            else if (attack == BossAttack.PageStorm)
             { pose.Angles.x += Mathf.Sin(p * Mathf.PI * 2) * 1.5f; pose.Head.x -= Mathf.Sin(p * Mathf.PI * 2) * 3; }
-            else if (attack == BossAttack.Storm)
+            else if (attack == BossAttack.DoubleBack)
             {
                 // The head sweeps from +StormStepHalfArc to -StormStepHalfArc over the stage, and
                 // the body turns a third as far.
@@ -296,7 +296,7 @@ namespace Conflux.Presentation
         static HoundPose Recovery(BossAttack attack, float seconds)
         {
             seconds = Mathf.Max(0, seconds);
-            if (attack == BossAttack.Spin)
+            if (attack == BossAttack.ChargedSwipe)
             {
                 var air = Active(attack, 1); var level = HoundPose.Rest;
                 // Holds -360 rather than 0, because a blend from -332 toward 0 would unwind the
@@ -306,9 +306,9 @@ namespace Conflux.Presentation
                 var run = HoundPose.Rest; run.Angles.x = -360;
                 return HoundPose.Blend(level, run, Ease((seconds - .140f) / .280f));
             }
-            var hold = (attack == BossAttack.Retreat || attack == BossAttack.Leap) ? Contact(attack)
-                : attack == BossAttack.Howl ? Howl() : Active(attack, 1);
-            if (attack == BossAttack.Leap)
+            var hold = (attack == BossAttack.BoltLines || attack == BossAttack.ChainLash) ? Contact(attack)
+                : attack == BossAttack.ThunderHowl ? Howl() : Active(attack, 1);
+            if (attack == BossAttack.ChainLash)
             {
                 var turned = hold; turned.Angles.y = 325; turned.Tail = new Vector3(-4, 32, 0);
                 if (seconds < .1f) return HoundPose.Blend(hold, turned, Ease(seconds / .1f));
@@ -317,20 +317,20 @@ namespace Conflux.Presentation
                 run.Angles.y = Mathf.Lerp(325, 360, Ease((seconds - .1f) / .32f));
                 return run;
             }
-            if (attack == BossAttack.Retreat)
+            if (attack == BossAttack.BoltLines)
             {
                 var turned = hold; turned.Angles.y += 7; turned.LeftPaw = new Vector3(-.45f, .12f, .3f);
                 if (seconds < .1f) return HoundPose.Blend(hold, turned, Ease(seconds / .1f));
                 return HoundPose.Blend(turned, HoundPose.Rest, Ease((seconds - .1f) / .32f));
             }
-            if (attack == BossAttack.Dash || attack == BossAttack.Longa)
+            if (attack == BossAttack.Cutoff || attack == BossAttack.HoundBite)
             {
-                var settle = hold; settle.Body.y -= attack == BossAttack.Dash ? .14f : .1f; settle.Angles.x += 3; settle.Head.x -= 4;
+                var settle = hold; settle.Body.y -= attack == BossAttack.Cutoff ? .14f : .1f; settle.Angles.x += 3; settle.Head.x -= 4;
                 if (seconds < .07f) return HoundPose.Blend(hold, settle, Ease(seconds / .07f));
                 return HoundPose.Blend(settle, HoundPose.Rest, Ease((seconds - .07f) / .33f));
             }
             var blend = HoundPose.Blend(hold, HoundPose.Rest, Ease(seconds / .4f));
-            if (attack == BossAttack.Howl)
+            if (attack == BossAttack.ThunderHowl)
             {
                 // One shudder pulse of up to 7 degrees during the first 0.18 s.
                 float shudder = Mathf.Sin(Mathf.Clamp01(seconds / .18f) * Mathf.PI);
@@ -348,7 +348,7 @@ namespace Conflux.Presentation
 
         static HoundPose Howl()
         {
-            var p = Load(BossAttack.Howl); p.Body.y = -.1f; p.Angles.x = -10; p.Head.x = -30; p.Jaw = 42; return p;
+            var p = Load(BossAttack.ThunderHowl); p.Body.y = -.1f; p.Angles.x = -10; p.Head.x = -30; p.Jaw = 42; return p;
         }
 
         static HoundPose Intro(float progress)

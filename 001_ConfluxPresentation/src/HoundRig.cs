@@ -400,7 +400,7 @@ namespace Conflux.Presentation
         /// <summary>Layers the looping walk, the chase bound and the tail over the attack keys the pose evaluator describes.</summary>
         public void Pose(float distance, float time, AiStage stage, BossAttack attack,
             float progress, float speed = 0f, float strikeProgress = -1f,
-            BossAttack struck = BossAttack.Dash, float stageDuration = 1f, float strikeSeconds = -1f,
+            BossAttack struck = BossAttack.Cutoff, float stageDuration = 1f, float strikeSeconds = -1f,
             float burstPhase = -1f)
         {
             FindBones();
@@ -412,7 +412,7 @@ namespace Conflux.Presentation
             HoundPose key = HoundPoseMotion.Evaluate(stage, attack, progress, stageDuration,
                 strikeSeconds, struck, burstPhase);
 
-            float walkStrength = stage == AiStage.Idle || stage == AiStage.Walk
+            float walkStrength = stage == AiStage.Idle || stage == AiStage.Chase
                 ? Mathf.Clamp01(speed / 3f) : 0f;
             float locomotionFamily = walkStrength
                 * Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(2.5f, 6f, speed));
@@ -420,7 +420,7 @@ namespace Conflux.Presentation
             float boundStrength = locomotionFamily;
             float boundPhase = Mathf.Repeat(distance / 4.8f, 1f);
             ResolveChaseBound(distance, time,
-                stage == AiStage.Idle || stage == AiStage.Walk, ref boundStrength, ref boundPhase);
+                stage == AiStage.Idle || stage == AiStage.Chase, ref boundStrength, ref boundPhase);
             float boundLift = Mathf.Sin(Mathf.Clamp01((boundPhase - 0.68f) / (1f - 0.68f))
                                          * Mathf.PI) * 0.36f;
             float boundPitch = Mathf.Cos(boundPhase * Mathf.PI * 2f) * 8f;
@@ -465,7 +465,7 @@ namespace Conflux.Presentation
                     + Mathf.Lerp(Mathf.Sin(cycle - 1.4f),
                                  Mathf.Sin(boundWave - 1.4f), regularTail) * tipScale,
                     0f);
-            float gooverClimb = stage == AiStage.Attack6
+            float gooverClimb = stage == AiStage.Gathering
                 ? Mathf.Sin(Mathf.Clamp01(progress) * Mathf.PI) * 0.06f : 0f;
             _core.localScale = _coreRest * (1f + gooverClimb + key.Energy * 0.055f);
 
@@ -496,7 +496,7 @@ namespace Conflux.Presentation
                 float planted = 1f - Mathf.Max(key.Tuck, key.Airborne);
                 // While idle and standing still the IK is skipped, so the feet keep their keyed
                 // pose.
-                if (walkStrength > 0f || boundStrength > 0f || (stage != AiStage.Idle && stage != AiStage.Walk))
+                if (walkStrength > 0f || boundStrength > 0f || (stage != AiStage.Idle && stage != AiStage.Chase))
                     PlantFoot(i, transform.TransformPoint(footTarget), planted, footFacing);
             }
 

@@ -62,7 +62,7 @@ namespace Conflux.Presentation
         public void Charge(Vector3 at, float strength)
         {
             if (_casts != null)
-                _casts.Play(at, Lightning.Glow, strength > 0.7f ? CastWeight.Committed : CastWeight.Light,
+                _casts.Play(at, Lightning.Glow, strength > 0.7f ? CastWeight.Heavy : CastWeight.Light,
                     0.4f + 0.4f * strength);
         }
 
@@ -70,7 +70,7 @@ namespace Conflux.Presentation
         /// child active, parented to the hound and returned hidden.</summary>
         public GameObject ChargeOrb()
         {
-            EffectView view = _fx != null ? _fx.ElementalView(Element.Thunder, EffectLook.ElementView.Lance) : null;
+            EffectView view = _fx != null ? _fx.ElementalView(Element.Storm, EffectLook.ElementView.Lance) : null;
             if (view == null) return null;
             GameObject orb = WardenStrikes.Inert(view, Vector3.zero, Quaternion.identity);
             orb.name = "Mane charge - shared Thunderlance gather";
@@ -220,7 +220,7 @@ namespace Conflux.Presentation
             Vector3 foot = SimSpace.ToWorld(at, 0.04f);
             SkyBolt(foot);
             GameObject image = _fx != null
-                ? WardenStrikes.Inert(_fx.ElementalView(Element.Thunder, EffectLook.ElementView.Thunderclap), foot, Quaternion.identity) : null;
+                ? WardenStrikes.Inert(_fx.ElementalView(Element.Storm, EffectLook.ElementView.Thunderclap), foot, Quaternion.identity) : null;
             if (image != null)
             {
                 image.name = "Hound shared Distant Thunder impact";
@@ -308,8 +308,8 @@ namespace Conflux.Presentation
         void Impact(Vector3 at, float scale)
         {
             if (_fx == null) return;
-            OneShotEffect source = _fx.ImpactOf(Element.Thunder, EffectLook.ElementView.Thunderclap)
-                ?? _fx.ImpactOf(Element.Thunder, EffectLook.ElementView.Burst);
+            OneShotEffect source = _fx.ImpactOf(Element.Storm, EffectLook.ElementView.Thunderclap)
+                ?? _fx.ImpactOf(Element.Storm, EffectLook.ElementView.Burst);
             // Tint is applied only to the generic fallback, because the Thunder impacts already
             // carry their own colour.
             bool generic = source == null;
@@ -414,7 +414,7 @@ namespace Conflux.Presentation
         void Crack(Transform host, Vec2 from, Vec2 to, float width, float seconds)
         {
             if (_fx == null) return;
-            EffectView crack = _fx.ElementalView(Element.Thunder, EffectLook.ElementView.Lance);
+            EffectView crack = _fx.ElementalView(Element.Storm, EffectLook.ElementView.Lance);
             if (crack == null) return;
             // The view sits at the crack midpoint, turned onto the crack heading.
             GameObject fx = WardenStrikes.Inert(crack,
@@ -490,7 +490,7 @@ namespace Conflux.Presentation
             // The wake shows only between TrailLiveTick and TrailEndTick. A TrailLiveTick of 0
             // means there is no trail, and the Weaving stage and MotionPersistent attack suppress
             // it.
-            bool on = s.Ai.State.Stage != AiStage.Weaving && s.Attack != BossAttack.MotionPersistent
+            bool on = s.Ai.State.Stage != AiStage.Sunk && s.Attack != BossAttack.StormCircuit
                 && s.Hound.TrailLiveTick > 0 && tick >= s.Hound.TrailLiveTick && tick < s.Hound.TrailEndTick;
             if (!on || _fx == null || _fx.ArcMaterial == null)
             {
@@ -622,8 +622,8 @@ namespace Conflux.Presentation
             // A sim end lying within 0.002 of the arena radius means the trail stopped on the
             // edge. That end is kept as it is and never replaced by the rendered body.
             if (!(Mathf.Abs((float)(Vec2.Distance(end, s.Seat) - BossArenaRadius)) < 0.002f)
-                && renderedPosition.HasValue && s.Attack == BossAttack.PounceRelease
-                && s.Ai.State.Stage == AiStage.Resolving && index == s.Hound.TrailStarts.Count - 1)
+                && renderedPosition.HasValue && s.Attack == BossAttack.ThunderCharge
+                && s.Ai.State.Stage == AiStage.Active && index == s.Hound.TrailStarts.Count - 1)
             {
                 Vec2 rendered = SimSpace.ToSim(renderedPosition.Value);
                 // The rendered body is used only if it lies ahead of the start (dot ≥ 0) and

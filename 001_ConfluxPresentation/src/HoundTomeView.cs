@@ -195,7 +195,7 @@ namespace Conflux.Presentation
 
         public static bool TomesCharged(BossState s)
         {
-            return s != null && (s.InTomeWindow || s.Ai.State == new StateId(AiAttack.HoundTomes, AiStage.Charge));
+            return s != null && (s.InTomeWindow || s.Ai.State == new StateId(AiAttack.PageHold, AiStage.WindUp));
         }
 
         /// <summary>
@@ -445,10 +445,10 @@ namespace Conflux.Presentation
                 case HoundZoneMoment.TomeHit:
                     Hit(e.Position);
                     return;
-                case HoundZoneMoment.TomeBroken:
+                case HoundZoneMoment.TomeDestroyed:
                     Split(e.Position);
                     return;
-                case HoundZoneMoment.SkyBolt:
+                case HoundZoneMoment.SquallStruck:
                     SkyBolt(e.Position);
                     return;
             }

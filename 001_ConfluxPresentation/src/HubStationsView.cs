@@ -218,7 +218,7 @@ namespace Conflux.Presentation
                 // seat is voting or has no class there.
                 int shown = 0;
                 for (int i = 1; i < _rows.Length; i++)
-                    if (_rows[i].States[seat] == VoteMarkerState.Vote
+                    if (_rows[i].States[seat] == VoteMarkerState.Voting
                         || _rows[i].States[seat] == VoteMarkerState.NoClass)
                     {
                         // With several later rows lit, the last one in the loop wins.
@@ -237,7 +237,7 @@ namespace Conflux.Presentation
         {
             var party = new PlateRow
             {
-                Zone = 0, Station = HubPromptKind.ChooseClass, Markers = _markers, Rims = _markerRims,
+                Zone = 0, Station = HubPromptKind.Pedestal, Markers = _markers, Rims = _markerRims,
             };
             // Without practice markers only the party row exists, so the seat loop above never
             // looks past row 0.
@@ -245,7 +245,7 @@ namespace Conflux.Presentation
 
             var practice = new PlateRow
             {
-                Zone = 1, Station = HubPromptKind.ChoosePracticeClass,
+                Zone = 1, Station = HubPromptKind.Practice,
                 Markers = _practiceMarkers, Rims = _practiceMarkerRims,
             };
             return new[] { party, practice };
@@ -264,28 +264,28 @@ namespace Conflux.Presentation
                 VoteMarkerState state;
                 if (_stagedMarkers != null)
                 {
-                    state = i < _stagedMarkers.Length ? _stagedMarkers[i] : VoteMarkerState.None;
+                    state = i < _stagedMarkers.Length ? _stagedMarkers[i] : VoteMarkerState.Hidden;
                     // Staged states for non-party rows collapse to Waiting, so a staged Vote or
                     // NoClass never lights a practice seat.
-                    if (row.Zone != 0 && state != VoteMarkerState.None) state = VoteMarkerState.Waiting;
+                    if (row.Zone != 0 && state != VoteMarkerState.Hidden) state = VoteMarkerState.Waiting;
                 }
                 else
                 {
                     state = hasHub && i < world.Players.Count
                         ? PortalVoteLook.Marker(world.Players[i], world.Hub, row.Zone)
-                        : VoteMarkerState.None;
+                        : VoteMarkerState.Hidden;
                 }
 
                 row.States[i] = state;
                 // Counted before the null check, so a missing renderer still takes up a slot when
                 // the shown markers are centred.
-                if (state != VoteMarkerState.None) shown++;
+                if (state != VoteMarkerState.Hidden) shown++;
 
-                bool voting = state == VoteMarkerState.Vote;
+                bool voting = state == VoteMarkerState.Voting;
                 var marker = row.Markers[i];
                 if (marker == null) continue;
 
-                marker.enabled = state != VoteMarkerState.None
+                marker.enabled = state != VoteMarkerState.Hidden
                                  && (_courtyard == null || row.Zone != 0);
                 marker.GetPropertyBlock(_block);
                 var colour = voting ? HubLook.MarkerVoting * pulse
@@ -478,7 +478,7 @@ namespace Conflux.Presentation
             // overlay open, and is in the match screen.
             bool showing = world?.Hub != null && me != null && me.HubClass != -1
                 && Conflux.Sim.StandVote.ZoneOf(me.Position, world.Hub.Zones) == -1
-                && !_runner.Overlays.Any && _runner.Screens.Current == RunScreen.Match;
+                && !_runner.Overlays.Any && _runner.Screens.Current == RunScreen.None;
 
             if (!showing)
             {

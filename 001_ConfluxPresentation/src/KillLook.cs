@@ -34,9 +34,9 @@ namespace Conflux.Presentation
             }
             switch (element)
             {
-                case Element.Water: return KillFlavour.Ash;
-                case Element.Lightning: return KillFlavour.Shatter;
-                case Element.Gravity: return KillFlavour.Sparks;
+                case Element.Fire: return KillFlavour.Ash;
+                case Element.Frost: return KillFlavour.Shatter;
+                case Element.Storm: return KillFlavour.Sparks;
             }
             return KillFlavour.Neutral;
         }
@@ -48,9 +48,9 @@ namespace Conflux.Presentation
             // Flavour.
             switch (element)
             {
-                case Element.Water: return "death.ash";
-                case Element.Lightning: return "death.shatter";
-                case Element.Gravity: return "death.sparks";
+                case Element.Fire: return "death.ash";
+                case Element.Frost: return "death.shatter";
+                case Element.Storm: return "death.sparks";
                 default: return null;
             }
         }
@@ -60,13 +60,13 @@ namespace Conflux.Presentation
         {
             switch (kind)
             {
-                case EnemyKind.Normal: return 10;
-                case EnemyKind.Shielded: return 6;
-                case EnemyKind.Elite:
+                case EnemyKind.Runner: return 10;
+                case EnemyKind.Shielder: return 6;
+                case EnemyKind.Bruiser:
                 case EnemyKind.Charger: return 12;
-                case EnemyKind.Elite2:
-                case EnemyKind.Swarm:
-                case EnemyKind.FloatingCaster:
+                case EnemyKind.Bombardier:
+                case EnemyKind.SmallRunner:
+                case EnemyKind.Mender:
                     return 20;
             }
             // Kinds not listed fall back to the Normal count.

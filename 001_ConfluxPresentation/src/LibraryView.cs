@@ -110,15 +110,15 @@ namespace Conflux.Presentation
             var state = b.Ai.State.Stage;
             // During the storm step's action stage the sweep follows the sim's own progress curve,
             // not a linear ramp, so the pose matches the hit area.
-            if (b.Attack == BossAttack.StormStep && state == AiStage.Action)
+            if (b.Attack == BossAttack.DoubleBack && state == AiStage.Active)
                 progress = (float)HoundRules.StormStepSweepProgress(SimScalar.FromSingle(time - b.Ai.StateStartTick), b.Ai.StateEndTick - b.Ai.StateStartTick);
-            if (!b.InRift && state != AiStage.Sink && state != AiStage.Summon
-                && state != AiStage.Rise && state != AiStage.Transition)
-                BossSeat.CloseFor(EnemyKind.Librarian);
+            if (!b.InRift && state != AiStage.SeatStep && state != AiStage.RiftOpening
+                && state != AiStage.Emerging && state != AiStage.RiftClosing)
+                BossSeat.CloseFor(EnemyKind.LibraryBoss);
             // Frenzy legs: the live dash's fraction drives the pose.
             float dashProgress = -1f;
             bool dashing = false;
-            if (state == AiStage.Sequence && b.Attack == BossAttack.Frenzy)
+            if (state == AiStage.Bursting && b.Attack == BossAttack.StormCircuit)
             {
                 float t = time - b.Ai.StateStartTick;
                 int leg = HoundRules.FrenzyLeg(SimScalar.FromSingle(t), b.Floor);
@@ -132,19 +132,19 @@ namespace Conflux.Presentation
                 dashing = part >= 0 && part < parts;
                 dashProgress = part / Mathf.Max(1, parts);
             }
-            _enemy.Dazed = state == AiStage.Stunned || state == AiStage.Staggered;
+            _enemy.Dazed = state == AiStage.Dazed || state == AiStage.Staggered;
             // Sinking fades presence from 1 to 0 over the sink time, rising fades it back in with
             // stage progress, and inside the rift it stays 0.
-            Presence = state == AiStage.Sink ? 1 - Mathf.Clamp01((time - b.Ai.StateStartTick) / Tuning.Ticks(Tuning.BossSinkSeconds))
-                : state == AiStage.Rise ? progress : b.InRift ? 0 : 1;
+            Presence = state == AiStage.SeatStep ? 1 - Mathf.Clamp01((time - b.Ai.StateStartTick) / Tuning.Ticks(Tuning.BossSinkSeconds))
+                : state == AiStage.Emerging ? progress : b.InRift ? 0 : 1;
             // Presence sinks the model straight down; at 0.5 it sits half a head height below its
             // rest position.
-            _model.localPosition = Vector3.down * ((1 - Presence) * BossLook.HeadHeight(EnemyKind.Librarian));
+            _model.localPosition = Vector3.down * ((1 - Presence) * BossLook.HeadHeight(EnemyKind.LibraryBoss));
             float speed = Vector3.Distance(_last, transform.position);
             _distance += speed;
             bool moving = dashing
-                || (state == AiStage.Action && b.Attack == BossAttack.CircleJump)
-                || (state == AiStage.Dash && b.Attack == BossAttack.StormStep);
+                || (state == AiStage.Active && b.Attack == BossAttack.ThunderCharge)
+                || (state == AiStage.Dash && b.Attack == BossAttack.DoubleBack);
             Vector3 moved = transform.position - _last;
             moved.y = 0;
             if (!moving) _movementFacing = Vector3.zero;
@@ -155,8 +155,8 @@ namespace Conflux.Presentation
             Vector3 forward = moving && _movementFacing.sqrMagnitude > 0.001f
                 ? _movementFacing : SimSpace.ToWorld(b.Facing, 0);
             // Storm step: the body follows the aim while it winds up, acts and recovers.
-            if (b.Attack == BossAttack.StormStep
-                && (state == AiStage.Telegraph || state == AiStage.Action
+            if (b.Attack == BossAttack.DoubleBack
+                && (state == AiStage.WindUp || state == AiStage.Active
                     || state == AiStage.Recovery))
                 forward = SimSpace.ToWorld(b.Aim, 0);
             if (forward.sqrMagnitude > 1e-3f)
@@ -180,15 +180,15 @@ namespace Conflux.Presentation
                 lunge, dashProgress);
             _lastAttack = b.Attack;
             _attacks.Motion(_last, transform.position, state, b.Attack,
-                b.Attack == BossAttack.Frenzy ? dashing : default(bool?));
+                b.Attack == BossAttack.StormCircuit ? dashing : default(bool?));
             // Shapes are rebuilt from scratch every frame, so stale warnings never linger.
             _shapes.Clear();
             _attacks.Show(b, enemy, time, progress, _shapes, _telegraphs,
                 transform.position, _rig.Mouth, play.Room, _loop);
             _tomes?.Step(b, enemy.Position, time, Time.deltaTime);
             _telegraphs.Telegraph(_shapes, EnemyLook.TelegraphColour,
-                state == AiStage.Sequence ? 1 : progress, (b.Ai.StateEndTick - time) * (float)Tuning.TickSeconds,
-                state == AiStage.Stunned || state == AiStage.Sink
+                state == AiStage.Bursting ? 1 : progress, (b.Ai.StateEndTick - time) * (float)Tuning.TickSeconds,
+                state == AiStage.Dazed || state == AiStage.SeatStep
                 || state == AiStage.Staggered, _attacks.WarningKey);
             for (int i = 0; i < 4; i++)
             {
@@ -212,7 +212,7 @@ namespace Conflux.Presentation
                     // Contact is a swept test of this frame's movement against the rack footprint,
                     // widened by the body radius plus a fixed margin.
                     if (Geometry.SegmentHitsObb(SimSpace.ToSim(_last), SimSpace.ToSim(transform.position),
-                        enemy.Radius + SimScalar.FromRaw(64424508L), ref rackBlock, ref hitAt)
+                        enemy.Radius + SimScalar.FromRaw(64424508L), in rackBlock, out hitAt)
                         || time >= _rackContactDeadline[i])
                     {
                         _rackAwaitContact[i] = false;
@@ -233,18 +233,18 @@ namespace Conflux.Presentation
         }
         public void OnEvent(in SimEvent e)
         {
-            if (e.Type == SimEventType.RackDown && e.Other is >= 0 and < 4)
+            if (e.Type == SimEventType.BossStackToppled && e.Other is >= 0 and < 4)
             {
                 // Frenzy dashes never wait for contact; other attacks hold the rack up until the
                 // body touches it or 0.15 seconds pass.
                 _rackAwaitContact[e.Other] = _loop?.EventWorld.Boss is { } boss
-                    && boss.Attack != BossAttack.Frenzy;
+                    && boss.Attack != BossAttack.StormCircuit;
                 _rackContactDeadline[e.Other] = (_loop?.EventWorld.Tick ?? 0)
                     + Tuning.Ticks(SimScalar.FromSingle(0.15f));
                 _rackModels[e.Other]?.ContactDirection(transform.forward);
             }
             if (e.Type == SimEventType.BossStrike) Strike((BossAttack)e.Other);
-            if (e.Type == SimEventType.BossHit)
+            if (e.Type == SimEventType.BossCharged)
             {
                 // A hit with zero payload records which moving attack is in play, falling back to
                 // the last attack; a later nonzero hit plays the lunge for dashes and jumps.
@@ -252,16 +252,16 @@ namespace Conflux.Presentation
                     _movingAttack = Moving(_loop?.EventWorld.Boss?.Attack
                         ?? default) ? _loop.EventWorld.Boss.Attack
                         : Moving(_lastAttack) ? _lastAttack : default;
-                else if (_movingAttack == BossAttack.PincerDash
-                    || _movingAttack == BossAttack.CircleJump)
+                else if (_movingAttack == BossAttack.HoundBite
+                    || _movingAttack == BossAttack.ThunderCharge)
                     Strike(_movingAttack);
             }
-            if (e.Type == SimEventType.TomeNoted) _tomes?.Moment(in e);
+            if (e.Type == SimEventType.HoundZoneMoment) _tomes?.Moment(in e);
             if (_loop != null) _attacks?.OnEvent(in e, _loop.EventWorld.Boss);
             // Shake uses the moving attack as set above, so the order of these two steps matters.
             var shake = StrikeShake(e, _movingAttack);
             if (shake != FeedbackRules.ShakeTier.None) _onShake?.Invoke(e.Position, shake);
-            if (e.Type == SimEventType.BossCast)
+            if (e.Type == SimEventType.TelegraphStarted)
             {
                 // A new cast cancels any running lunge and forgets the moving attack.
                 _strikeTick = -1000000;
@@ -275,22 +275,22 @@ namespace Conflux.Presentation
             {
                 SimEventType.BossStrike => (BossAttack)e.Other switch
                 {
-                    BossAttack.StormStep or BossAttack.HeartRite => FeedbackRules.ShakeTier.Medium,
-                    BossAttack.Binding or BossAttack.RingBurst
-                        or BossAttack.Cascade or BossAttack.WideShot => FeedbackRules.ShakeTier.Small,
+                    BossAttack.DoubleBack or BossAttack.Cutoff => FeedbackRules.ShakeTier.Medium,
+                    BossAttack.ChainLash or BossAttack.ThunderHowl
+                        or BossAttack.ChargedSwipe or BossAttack.BoltLines => FeedbackRules.ShakeTier.Small,
                     _ => FeedbackRules.ShakeTier.None
                 },
-                SimEventType.BossHit => e.Other != 0
-                    && moving == BossAttack.PincerDash
+                SimEventType.BossCharged => e.Other != 0
+                    && moving == BossAttack.HoundBite
                     ? FeedbackRules.ShakeTier.Medium : FeedbackRules.ShakeTier.None,
-                SimEventType.ShieldHit => (int)e.Amount == 18
+                SimEventType.BossWindowTick => (int)e.Amount == 18
                     ? FeedbackRules.ShakeTier.Small : FeedbackRules.ShakeTier.None,
-                SimEventType.ReadResolved => FeedbackRules.ShakeTier.Heavy,
+                SimEventType.BossDazed => FeedbackRules.ShakeTier.Heavy,
                 _ => FeedbackRules.ShakeTier.None
             };
-        static bool Moving(BossAttack attack) => attack == BossAttack.PincerDash
-            || attack == BossAttack.CircleJump
-            || attack == BossAttack.WideShot || attack == BossAttack.HeartRite;
+        static bool Moving(BossAttack attack) => attack == BossAttack.HoundBite
+            || attack == BossAttack.ThunderCharge
+            || attack == BossAttack.BoltLines || attack == BossAttack.Cutoff;
         void Strike(BossAttack attack)
         {
             _struck = attack;

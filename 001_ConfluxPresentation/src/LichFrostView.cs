@@ -181,7 +181,7 @@ namespace Conflux.Presentation
             var boss = world.Boss;
             // Anything but a Rime Lich boss leaves frost null, which the signature treats as no
             // frost.
-            var lich = boss?.Kind == EnemyKind.RimeLich ? boss.Lich : null;
+            var lich = boss?.Kind == EnemyKind.CatacombBoss ? boss.Lich : null;
             var frost = lich?.Frost;
 
             // The grid is cut once, keyed to his seat.
@@ -231,7 +231,7 @@ namespace Conflux.Presentation
 
             // The standing frost glows up while the Shatter charges, and fades once the frost has gone.
             var ai = boss?.Ai ?? default;
-            var committed = lich != null && ai.State.Attack == AiAttack.Announce && ai.State.Stage == AiStage.Committed && _hasFrost;
+            var committed = lich != null && ai.State.Attack == AiAttack.Shatter && ai.State.Stage == AiStage.WindUp && _hasFrost;
             
             // The glow goes up with the square of the charge phase, up to 1 + ChargeGlow at the
             // end.
@@ -455,7 +455,7 @@ namespace Conflux.Presentation
         {
             stretch = default;
 
-            if (was.Shape != FrostShape.Capsule || now.Shape != FrostShape.Capsule)
+            if (was.Shape != FrostShape.Strip || now.Shape != FrostShape.Strip)
             {
                 return false;
             }
@@ -484,7 +484,7 @@ namespace Conflux.Presentation
 
             stretch = new FrostPatch
             {
-                Shape = FrostShape.Capsule,
+                Shape = FrostShape.Strip,
                 A = was.B,
                 B = now.B,
                 HalfWidth = now.HalfWidth,
@@ -1014,7 +1014,7 @@ namespace Conflux.Presentation
 
             if (_effects != null)
             {
-                _groundSurface = ElementalGroundSurface.Adopt(_root, Element.Cold, _effects, FrostMesh(), _layers.ToArray());
+                _groundSurface = ElementalGroundSurface.Adopt(_root, Element.Frost, _effects, FrostMesh(), _layers.ToArray());
                 if (_groundSurface != null)
                 {
                     _groundSurface.Hostile = true;
@@ -1593,12 +1593,12 @@ namespace Conflux.Presentation
             _frostRim.GetPropertyBlock(_block);
 
             // The frost rim's own colour, brightened and faded the same way.
-            var colour = _frostRim.sharedMaterial.GetColor(ColorId);
-            colour.r *= glow;
-            colour.g *= glow;
-            colour.b *= glow;
-            colour.a *= strength;
-            _block.SetColor(ColorId, colour);
+            var rimColour = _frostRim.sharedMaterial.GetColor(ColorId);
+            rimColour.r *= glow;
+            rimColour.g *= glow;
+            rimColour.b *= glow;
+            rimColour.a *= strength;
+            _block.SetColor(ColorId, rimColour);
             _frostRim.SetPropertyBlock(_block);
         }
 

@@ -373,15 +373,15 @@ namespace Conflux.Presentation
         }
 
         // The full pose: the stage's own pose, with the conducting pose
-        // blended over it while idle or in a CallTheCold strike.
+        // blended over it while idle or in a FrostTornado active stage.
         public static Pose For(in Inputs i)
         {
             Pose core = Core(in i);
             StateId id = i.State;
-            // The conducting overlay applies only while awake and either idle or in CallTheCold's
-            // strike. Every other attack keeps its stage pose untouched.
-            bool conducts = id.Stage != AiStage.Sleep && (id.Attack == AiAttack.None ||
-                (id.Attack == AiAttack.CallTheCold && id.Stage == AiStage.Strike));
+            // The conducting overlay applies only while awake and either idle or in FrostTornado's
+            // active stage. Every other attack keeps its stage pose untouched.
+            bool conducts = id.Stage != AiStage.Staggered && (id.Attack == AiAttack.None ||
+                (id.Attack == AiAttack.FrostTornado && id.Stage == AiStage.Active));
             // A near-zero weight returns the stage pose as is, and skips building and blending the
             // conducting pose.
             if (!conducts || i.Conduct <= 0.001f)
@@ -407,8 +407,8 @@ namespace Conflux.Presentation
         {
             Pose rest = Rest(i.Time);
             StateId id = i.State;
-            // Sleep is checked first, so the attack id has no effect while asleep.
-            if (id.Stage == AiStage.Sleep)
+            // Staggered is checked first, so the attack id has no effect while asleep.
+            if (id.Stage == AiStage.Staggered)
             {
                 float also = SlumpShare(i.Since, i.Seconds);
                 Pose slump = SlumpPose(i.Time);
@@ -420,7 +420,7 @@ namespace Conflux.Presentation
                 Pose glide = GlidePose(i.Time);
                 return Blend(in rest, in glide, Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(i.Glide)));
             }
-            if (id.Attack == AiAttack.Volley)
+            if (id.Attack == AiAttack.RimeStand)
             {
                 if (id.Stage == AiStage.Intro)
                 {
@@ -428,7 +428,7 @@ namespace Conflux.Presentation
                     return Blend(in rest, in kneel,
                         Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(i.Since / KneelSeconds)));
                 }
-                if (id.Stage == AiStage.Open)
+                if (id.Stage == AiStage.WindUp)
                 {
                     Pose kneel = Kneel(i.Time);
                     Pose raised = Raised(i.Time);
@@ -441,17 +441,17 @@ namespace Conflux.Presentation
             float share = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(i.Phase / HoldSeconds));
             switch (id.Stage)
             {
-                case AiStage.Open:
+                case AiStage.WindUp:
                 {
                     Pose wind = WindPose(id.Attack, i.Phase, i.Time);
                     Pose windBlend = Blend(in rest, in wind, share);
                     switch (id.Attack)
                     {
-                        case AiAttack.FrostSquall:
-                        case AiAttack.CaveCollapse:
-                        case AiAttack.CallTheCold:
-                        case AiAttack.FocalTrap:
-                        case AiAttack.CavernGathering:
+                        case AiAttack.IceSpearVolley:
+                        case AiAttack.Shatter:
+                        case AiAttack.FrostTornado:
+                        case AiAttack.RimeTrace:
+                        case AiAttack.RimeSpiral:
                         {
                             Pose release = Release(id.Attack, i.Time);
                             return Blend(in windBlend, in release,
@@ -462,32 +462,32 @@ namespace Conflux.Presentation
                     }
                 }
                 // The strike holds the release pose, then eases back to rest. See Hold.
-                case AiStage.Strike:
-                    return Hold(Release(id.Attack, i.Time), rest, i.Since);
                 case AiStage.Active:
+                    return Hold(Release(id.Attack, i.Time), rest, i.Since);
+                case AiStage.Recovery:
                     return rest;
             }
-            // Only stages other than Open, Strike and Active reach here, so these cases handle
+            // Only stages other than WindUp, Active and Recovery reach here, so these cases handle
             // each attack's extra stages.
             switch (id.Attack)
             {
-                case AiAttack.ImportedColdPillars:
-                    if (id.Stage == AiStage.Drop)
+                case AiAttack.AbsoluteWinter:
+                    if (id.Stage == AiStage.Vanish)
                     {
                         Pose crossed = Crossed();
                         return Blend(in rest, in crossed, Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(i.Phase)));
                     }
-                    if (id.Stage == AiStage.Rest)
+                    if (id.Stage == AiStage.Appear)
                     {
                         Pose crossed = Crossed();
                         Pose raised = Raised(i.Time);
                         return Blend(in crossed, in raised, Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(i.Phase)));
                     }
-                    // Cleanup plays the gather by phase. Any other stage not named above shows the
+                    // Gathering plays the gather by phase. Any other stage not named above shows the
                     // gather complete.
-                    return WinterGather(id.Stage == AiStage.Cleanup ? i.Phase : 1f, i.Time);
-                case AiAttack.Chokepoint:
-                    if (id.Stage == AiStage.Obelisk)
+                    return WinterGather(id.Stage == AiStage.Gathering ? i.Phase : 1f, i.Time);
+                case AiAttack.RimeWall:
+                    if (id.Stage == AiStage.Fuse)
                     {
                         Pose wind = WindPose(id.Attack, 1f, i.Time);
                         Pose clenched = Clenched(Mathf.Clamp01(i.Phase), i.Time);
@@ -557,7 +557,7 @@ namespace Conflux.Presentation
             float weight = Mathf.Clamp01(phase);
             switch (attack)
             {
-                case AiAttack.FrostSquall:
+                case AiAttack.IceSpearVolley:
                     // One arm reaches across, the other sweeps up behind.
                     return new Pose
                     {
@@ -567,7 +567,7 @@ namespace Conflux.Presentation
                         LeftFore = new Vector3(0.2f, 0.1f, 1f),
                         Lean = 2f, Frost = 2.2f, HeadTilt = -10f
                     };
-                case AiAttack.CoupledSanctuary:
+                case AiAttack.PillarWeb:
                 {
                     // Both arms out wide and open.
                     return new Pose
@@ -580,7 +580,7 @@ namespace Conflux.Presentation
                         Frost = 1.8f + 0.6f * weight, HeadTilt = -14f
                     };
                 }
-                case AiAttack.CallTheCold:
+                case AiAttack.FrostTornado:
                 {
                     // Both arms thrown forward, the palms circling together.
                     float pulse = time * 7f;
@@ -595,7 +595,7 @@ namespace Conflux.Presentation
                         Lean = 16f, Frost = 1.8f + 0.4f * weight, HeadTilt = 4f
                     };
                 }
-                case AiAttack.FocalTrap:
+                case AiAttack.RimeTrace:
                     // Arms low before the body, leaning in.
                     return new Pose
                     {
@@ -606,7 +606,7 @@ namespace Conflux.Presentation
                         Lean = 20f, Sink = 0.15f, Frost = 1.7f + 0.3f * Mathf.Sin(time * 5f),
                         HeadTilt = 26f
                     };
-                case AiAttack.CavernGathering:
+                case AiAttack.RimeSpiral:
                     // Both arms raised and scooping.
                     float scoop = 0.06f * weight * Mathf.Sin(time * 31f);
                     return new Pose
@@ -618,7 +618,7 @@ namespace Conflux.Presentation
                         Lean = -8f, Sink = -0.25f * weight, Frost = 1.6f + 1f * weight,
                         HeadTilt = -20f
                     };
-                case AiAttack.Chokepoint:
+                case AiAttack.RimeWall:
                     return new Pose
                     {
                         RightUpper = new Vector3(0.35f, -0.3f, 0.9f),
@@ -627,7 +627,7 @@ namespace Conflux.Presentation
                         LeftFore = new Vector3(-0.1f, -0.55f, 0.85f),
                         Lean = 18f, Frost = 2f, HeadTilt = 6f
                     };
-                case AiAttack.CaveCollapse:
+                case AiAttack.Shatter:
                     return new Pose
                     {
                         RightUpper = new Vector3(0.95f, 0.5f, 0.25f),
@@ -644,14 +644,14 @@ namespace Conflux.Presentation
         {
             switch (attack)
             {
-                case AiAttack.CoupledSanctuary:
+                case AiAttack.PillarWeb:
                     // The wind-up held, its glow flickering.
                     Pose held = WindPose(attack, 1f, time);
                     held.Frost = 2.3f + 0.3f * Mathf.Sin(time * 14f);
                     return held;
-                case AiAttack.CallTheCold:
+                case AiAttack.FrostTornado:
                     return Conducting(time);
-                case AiAttack.FocalTrap:
+                case AiAttack.RimeTrace:
                     // The right arm thrust forward, the left drawn back.
                     return new Pose
                     {
@@ -669,7 +669,7 @@ namespace Conflux.Presentation
         {
             switch (attack)
             {
-                case AiAttack.FrostSquall:
+                case AiAttack.IceSpearVolley:
                     return new Pose
                     {
                         RightUpper = new Vector3(0.2f, 0.1f, 1f),
@@ -678,12 +678,12 @@ namespace Conflux.Presentation
                         LeftFore = new Vector3(-0.3f, -0.4f, 0.4f),
                         Lean = 14f, Frost = 1.6f, HeadTilt = -4f
                     };
-                case AiAttack.CoupledSanctuary:
-                case AiAttack.CallTheCold:
-                case AiAttack.FocalTrap:
+                case AiAttack.PillarWeb:
+                case AiAttack.FrostTornado:
+                case AiAttack.RimeTrace:
                     // The release is the attack's active pose.
                     return Active(attack, time);
-                case AiAttack.CavernGathering:
+                case AiAttack.RimeSpiral:
                     // Arms pushed forward and down, crossing before the body.
                     return new Pose
                     {
@@ -693,11 +693,11 @@ namespace Conflux.Presentation
                         LeftFore = new Vector3(0.6f, -0.3f, 0.75f),
                         Lean = 20f, Frost = 2.2f, HeadTilt = 10f
                     };
-                case AiAttack.Chokepoint:
+                case AiAttack.RimeWall:
                     return Flung(6f);
-                case AiAttack.CaveCollapse:
+                case AiAttack.Shatter:
                     return Flung(18f);
-                case AiAttack.ImportedColdPillars:
+                case AiAttack.AbsoluteWinter:
                     // The gather's end.
                     return WinterGather(1f, time);
                 default:
@@ -750,16 +750,16 @@ namespace Conflux.Presentation
         {
             StateId id = ai.State;
             // While spread the rig is fully hidden, whatever the attack.
-            if (id.Stage == AiStage.Spread)
+            if (id.Stage == AiStage.Sunk)
                 return 0f;
             float phase = Mathf.Clamp01(StateClock.Phase(in ai, renderTick));
-            if (id.Attack == AiAttack.ImportedColdPillars)
+            if (id.Attack == AiAttack.AbsoluteWinter)
             {
                 // The pillars' drop fades the rig out across its phase, and their rest brings it
                 // back in.
-                if (id.Stage == AiStage.Drop)
+                if (id.Stage == AiStage.Vanish)
                     return 1f - Mathf.SmoothStep(0f, 1f, phase);
-                if (id.Stage == AiStage.Rest)
+                if (id.Stage == AiStage.Appear)
                     return Mathf.SmoothStep(0f, 1f, phase);
             }
             return 1f;
@@ -769,17 +769,17 @@ namespace Conflux.Presentation
         {
             switch (attack)
             {
-                case AiAttack.FrostSquall:
-                case AiAttack.CoupledSanctuary:
-                case AiAttack.CallTheCold:
-                case AiAttack.FocalTrap:
+                case AiAttack.IceSpearVolley:
+                case AiAttack.PillarWeb:
+                case AiAttack.FrostTornado:
+                case AiAttack.RimeTrace:
                     return FeedbackRules.ShakeTier.Small;
-                case AiAttack.CaveCollapse:
-                case AiAttack.CavernGathering:
-                case AiAttack.Chokepoint:
-                case AiAttack.Volley:
+                case AiAttack.Shatter:
+                case AiAttack.RimeSpiral:
+                case AiAttack.RimeWall:
+                case AiAttack.RimeStand:
                     return FeedbackRules.ShakeTier.Medium;
-                case AiAttack.ImportedColdPillars:
+                case AiAttack.AbsoluteWinter:
                     return FeedbackRules.ShakeTier.Heavy;
                 default:
                     return FeedbackRules.ShakeTier.None;
@@ -787,14 +787,14 @@ namespace Conflux.Presentation
         }
         public static bool ReleasesVolley(StateId was, StateId now)
         {
-            // A FrostSquall wind-up counts as released when the state changes to FrostSquall's
-            // strike. It also counts when the state changes to any other attack's Open or Active
+            // An IceSpearVolley wind-up counts as released when the state changes to IceSpearVolley's
+            // strike. It also counts when the state changes to any other attack's WindUp or Active
             // stage. Idle and all other changes do not count.
-            return was.Attack == AiAttack.FrostSquall && was.Stage == AiStage.Open &&
-                now != was && (now.Attack == AiAttack.FrostSquall
-                    ? now.Stage == AiStage.Strike
+            return was.Attack == AiAttack.IceSpearVolley && was.Stage == AiStage.WindUp &&
+                now != was && (now.Attack == AiAttack.IceSpearVolley
+                    ? now.Stage == AiStage.Active
                     : now.Attack != AiAttack.None &&
-                    (now.Stage == AiStage.Open || now.Stage == AiStage.Active));
+                    (now.Stage == AiStage.WindUp || now.Stage == AiStage.Active));
         }
         public static float IntroSince(in AiState ai, bool opening, float renderTick)
         {

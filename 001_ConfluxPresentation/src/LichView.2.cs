@@ -177,7 +177,7 @@ namespace Conflux.Presentation
         void Waves(SimWorld world, BossState s, StateId id, float alpha, float dt)
         {
             _frontSeen.Clear();
-            if (id == new StateId(AiAttack.BoneSpiral, AiStage.Active))
+            if (id == new StateId(AiAttack.RimeTrace, AiStage.Active))
             {
                 foreach (TracePath path in s.Lich.Paths)
                 {
@@ -369,7 +369,7 @@ namespace Conflux.Presentation
             if (_webLines == 0) return;
 
             _webStruckAt = Time.time;
-            var impact = _fx != null ? _fx.ImpactOf(Element.Ice, EffectLook.ElementView.Heavy) : null;
+            var impact = _fx != null ? _fx.ImpactOf(Element.Frost, EffectLook.ElementView.Heavy) : null;
             float halfWidth = (float)(Tuning.LichWebWidth * SimScalar.FromRaw(2147483648L));
 
             float total = 0f;

@@ -16,7 +16,7 @@ namespace Conflux.Presentation
 
             switch (moment)
             {
-                case LichMoment.FrostShattered:
+                case LichMoment.Shattered:
                     _frost?.OnShattered();
                     Erupt();
                     _pulseAt = Time.time;
@@ -29,13 +29,13 @@ namespace Conflux.Presentation
                     WebStrike();
                     _pulseAt = Time.time;
                     Glints(transform.position + Vector3.up * 3f, 50, 1.5f, 4f);
-                    _onShake?.Invoke(at, LichLook.ShakeOf(AiAttack.Web));
+                    _onShake?.Invoke(at, LichLook.ShakeOf(AiAttack.PillarWeb));
                     break;
                 case LichMoment.WallsBurst:
                     OnWallsBurst();
                     _pulseAt = Time.time;
                     Glints(transform.position + Vector3.up * 3f, 50, 1.5f, 4f);
-                    _onShake?.Invoke(at, LichLook.ShakeOf(AiAttack.Walls));
+                    _onShake?.Invoke(at, LichLook.ShakeOf(AiAttack.RimeWall));
                     break;
                 case LichMoment.WallsRaised:
                     OnWallsRaised();
@@ -48,27 +48,27 @@ namespace Conflux.Presentation
                 case LichMoment.TornadoSpawned:
                     TornadoSpawned(at);
                     Glints(HandsAt(), 24, 0.5f, 3.5f);
-                    _onShake?.Invoke(at, LichLook.ShakeOf(AiAttack.Tornado));
+                    _onShake?.Invoke(at, LichLook.ShakeOf(AiAttack.FrostTornado));
                     break;
-                case LichMoment.SpiralReleased:
+                case LichMoment.SpiralStarted:
                     Glints(HandsAt(), 24, 0.5f, 3.5f);
-                    _onShake?.Invoke(at, LichLook.ShakeOf(AiAttack.Spiral));
+                    _onShake?.Invoke(at, LichLook.ShakeOf(AiAttack.RimeSpiral));
                     break;
-                case LichMoment.SnareCast:
+                case LichMoment.TraceStarted:
                     Glints(HandsAt(), 24, 0.5f, 3.5f);
-                    _onShake?.Invoke(at, LichLook.ShakeOf(AiAttack.Snare));
+                    _onShake?.Invoke(at, LichLook.ShakeOf(AiAttack.RimeTrace));
                     break;
-                case LichMoment.DomeRaised:
+                case LichMoment.StandStarted:
                     Mist(transform.position, 14, 1.2f, 2.2f);
                     Glints(HandsAt(), 24, 0.5f, 3.5f);
-                    _onShake?.Invoke(at, LichLook.ShakeOf(AiAttack.Dome));
+                    _onShake?.Invoke(at, LichLook.ShakeOf(AiAttack.RimeStand));
                     break;
-                case LichMoment.DomeFlash:
+                case LichMoment.StandFailed:
                     _domeFlashAt = Time.time;
                     Glints(HandsAt(), 30, 0.5f, 4f);
-                    _onShake?.Invoke(at, LichLook.ShakeOf(AiAttack.Dome));
+                    _onShake?.Invoke(at, LichLook.ShakeOf(AiAttack.RimeStand));
                     break;
-                case LichMoment.ChainCast:
+                case LichMoment.ChainLaunched:
                     Glints(HandsAt(), 24, 0.5f, 3.5f);
                     break;
                 case LichMoment.ChainJumped:
@@ -107,7 +107,7 @@ namespace Conflux.Presentation
             // 0.6, raised to 0.9.
             float spikeStep = Mathf.Max(0.9f, total / EruptSpikes);
             float burstStep = Mathf.Max(EruptBurstEvery, total / EruptBursts);
-            OneShotEffect impact = _fx != null ? _fx.ImpactOf(Element.Ice, EffectLook.ElementView.Heavy) : null;
+            OneShotEffect impact = _fx != null ? _fx.ImpactOf(Element.Frost, EffectLook.ElementView.Heavy) : null;
             // Both carries start at half a step so the first spike and burst land half a step in
             // from the start of the first patch rather than on its end.
             float burstCarry = burstStep * 0.5f;
@@ -176,7 +176,7 @@ namespace Conflux.Presentation
         /// </summary>
         private static float Centreline(in FrostPatch patch, out Vec2 from, out Vec2 to)
         {
-            if (patch.Shape == FrostShape.Centred)
+            if (patch.Shape == FrostShape.Box)
             {
                 from = patch.A - patch.B;
                 to = patch.A + patch.B;
@@ -193,7 +193,7 @@ namespace Conflux.Presentation
         {
             if (_dead || _fx == null) return;
 
-            OneShotEffect impact = _fx.ImpactOf(Element.Ice, EffectLook.ElementView.Heavy);
+            OneShotEffect impact = _fx.ImpactOf(Element.Frost, EffectLook.ElementView.Heavy);
             if (impact != null)
             {
                 OneShotEffect effect = Instantiate(impact, SimSpace.ToWorld(at, 0.3f), Quaternion.identity);
@@ -212,7 +212,7 @@ namespace Conflux.Presentation
             // Shakes are skipped once the world has no boss, so late window ticks after the fight
             // do not shake the camera.
             if (_loop is null || _loop.EventWorld.Boss is null) return;
-            _onShake?.Invoke(at, LichLook.ShakeOf(AiAttack.Winter));
+            _onShake?.Invoke(at, LichLook.ShakeOf(AiAttack.AbsoluteWinter));
         }
 
         public void Die()
@@ -362,8 +362,8 @@ namespace Conflux.Presentation
 
             // The tiny raw threshold rules out a near-zero spin start vector before it is
             // normalized.
-            bool spiral = id.Attack == AiAttack.Spiral && lich.SpinSign != 0 && lich.SpinStart.LengthSquared > SimScalar.FromRaw(4294L);
-            if (spiral && id.Stage == AiStage.Release)
+            bool spiral = id.Attack == AiAttack.RimeSpiral && lich.SpinSign != 0 && lich.SpinStart.LengthSquared > SimScalar.FromRaw(4294L);
+            if (spiral && id.Stage == AiStage.Active)
             {
                 // During release the facing is driven purely by the spiral turn, ignoring the
                 // boss's own facing.
@@ -372,11 +372,11 @@ namespace Conflux.Presentation
             }
             else
             {
-                Quaternion facing = ViewMotion.Turn(transform.rotation, ViewMotion.Facing(boss.Facing, transform.rotation), id.Stage == AiStage.Reposition ? 30f : 10f, dt);
+                Quaternion facing = ViewMotion.Turn(transform.rotation, ViewMotion.Facing(boss.Facing, transform.rotation), id.Stage == AiStage.Turn ? 30f : 10f, dt);
                 float left = seconds - since;
                 // In the last 0.35 seconds of the windup the facing eases into the spin start with
                 // a smoothstep, so release begins without a snap.
-                if (spiral && id.Stage == AiStage.Windup && left < 0.35f)
+                if (spiral && id.Stage == AiStage.WindUp && left < 0.35f)
                 {
                     float k = Mathf.Clamp01(1f - left / 0.35f);
                     facing = Quaternion.Slerp(facing, ViewMotion.Facing(lich.SpinStart, facing), k * k * (3f - 2f * k));
@@ -406,7 +406,7 @@ namespace Conflux.Presentation
             MeasureGlide(boss, id, centre, dt);
             Entered(boss, body, in ai, since);
 
-            bool windup = id.Stage == AiStage.Windup && id.Attack != AiAttack.None;
+            bool windup = id.Stage == AiStage.WindUp && id.Attack != AiAttack.None;
             // Telegraph start is only raised here for a client view; each windup is raised once,
             // keyed on its start tick.
             if (!_loop.OwnsSimulation && windup && _confirmedWindStart != ai.StateStartTick)
@@ -438,7 +438,7 @@ namespace Conflux.Presentation
                 target = LichLook.For(in inputs);
             }
 
-            bool casting = !intro && (windup || id.Stage == AiStage.Channel || id.Stage == AiStage.Conjure);
+            bool casting = !intro && (windup || id.Stage == AiStage.Fuse || id.Stage == AiStage.Gathering);
             if (casting)
             {
                 // The pose at cast entry is captured once per state and start tick, so a repeat of
@@ -496,7 +496,7 @@ namespace Conflux.Presentation
             DrawShadow(centre, body, shown);
 
             bool wallsSinking = TrackWalls(boss, id, tick, time, dt);
-            bool walls = !inRift && id == new StateId(AiAttack.Walls, AiStage.Channel);
+            bool walls = !inRift && id == new StateId(AiAttack.RimeWall, AiStage.Fuse);
             _live.Clear();
             // Outside a windup or wall channel the telegraph is given a fixed one second
             // remaining.
@@ -522,11 +522,11 @@ namespace Conflux.Presentation
 
         private static float SettledSink(StateId id, float since, bool inRift, bool opening)
         {
-            // Only Submerge, rift and a non-opening Emerge start partly sunk; an opening Emerge
+            // Only SeatStep, rift and a non-opening Emerging start partly sunk; an opening Emerging
             // starts fully shown because the intro drives the sink itself.
-            if (id.Stage == AiStage.Submerge) return Mathf.Clamp01(since / SinkSeconds);
+            if (id.Stage == AiStage.SeatStep) return Mathf.Clamp01(since / SinkSeconds);
             if (inRift) return 1f;
-            if (id.Stage == AiStage.Emerge && !opening) return 1f - Mathf.Clamp01(since / (float)Tuning.BossEmergeSeconds);
+            if (id.Stage == AiStage.Emerging && !opening) return 1f - Mathf.Clamp01(since / (float)Tuning.BossEmergeSeconds);
             return 0f;
         }
 
@@ -547,7 +547,7 @@ namespace Conflux.Presentation
         private void MeasureGlide(BossState state, StateId id, Vec2 centre, float dt)
         {
             float target = 0f;
-            bool gliding = id.Attack == AiAttack.None && (id.Stage == AiStage.Idle || id.Stage == AiStage.Move) && state.Lich.Gliding;
+            bool gliding = id.Attack == AiAttack.None && (id.Stage == AiStage.Idle || id.Stage == AiStage.Chase) && state.Lich.Gliding;
             if (_hadCentre && dt > 0.0001f && gliding)
             {
                 // Speeds over the raw multiple of glide speed are treated as jumps and give no
@@ -610,22 +610,22 @@ namespace Conflux.Presentation
             if (LichLook.ReleasesVolley(previous, current))
             {
                 Glints(HandsAt(), 40, 0.5f, 6f);
-                _onShake?.Invoke(at, LichLook.ShakeOf(AiAttack.Volley));
+                _onShake?.Invoke(at, LichLook.ShakeOf(AiAttack.IceSpearVolley));
             }
 
-            if (current.Attack == AiAttack.Web && current.Stage == AiStage.Strike)
+            if (current.Attack == AiAttack.PillarWeb && current.Stage == AiStage.Active)
             {
                 Glints(HandsAt(), 50, 1.2f, 5f);
                 return;
             }
-            if (current.Attack == AiAttack.Walls && current.Stage == AiStage.Channel)
+            if (current.Attack == AiAttack.RimeWall && current.Stage == AiStage.Fuse)
             {
                 Glints(HandsAt(), 30, 0.6f, 3f);
                 return;
             }
             if (current.Stage == AiStage.Dazed && previous.Stage != AiStage.Dazed)
             {
-                OneShotEffect impact = _fx != null ? _fx.ImpactOf(Element.Ice, EffectLook.ElementView.Heavy) : null;
+                OneShotEffect impact = _fx != null ? _fx.ImpactOf(Element.Frost, EffectLook.ElementView.Heavy) : null;
                 if (impact != null)
                 {
                     OneShotEffect effect = Instantiate(impact, SimSpace.ToWorld(at, 2.6f), Quaternion.identity);
@@ -637,13 +637,13 @@ namespace Conflux.Presentation
                 _onImpact?.Invoke(at, FeedbackRules.ShakeTier.None, 1f);
                 return;
             }
-            // Leaving Dazed straight into Recover plays no mist.
-            if (previous.Stage == AiStage.Dazed && current.Stage != AiStage.Dazed && current.Stage != AiStage.Recover)
+            // Leaving Dazed straight into Recovery plays no mist.
+            if (previous.Stage == AiStage.Dazed && current.Stage != AiStage.Dazed && current.Stage != AiStage.Recovery)
             {
                 Mist(SimSpace.ToWorld(at, 0.5f), 30, 1.4f, 2.4f);
                 return;
             }
-            if (current.Attack == AiAttack.Winter && current.Stage == AiStage.Conjure)
+            if (current.Attack == AiAttack.AbsoluteWinter && current.Stage == AiStage.Gathering)
             {
                 Mist(SimSpace.ToWorld(at, 0.6f), 40, 2f, 2.5f);
             }
@@ -688,7 +688,7 @@ namespace Conflux.Presentation
                         break;
                     // Every beat from index 2 on plays the full eruption.
                     default:
-                        OneShotEffect impact = _fx != null ? _fx.ImpactOf(Element.Ice, EffectLook.ElementView.Heavy) : null;
+                        OneShotEffect impact = _fx != null ? _fx.ImpactOf(Element.Frost, EffectLook.ElementView.Heavy) : null;
                         if (impact != null)
                         {
                             OneShotEffect effect = Instantiate(impact, SimSpace.ToWorld(at, 2.8f), Quaternion.identity);

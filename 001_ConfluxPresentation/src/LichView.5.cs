@@ -221,7 +221,7 @@ namespace Conflux.Presentation
             float flank = 0f;
             // During the burst the ring swells with the active phase and stays at full swell
             // through recovery: up to 8 times the spin and 1.5 times the radius.
-            if (id.Attack == AiAttack.LichOrbiterBurst && (id.Stage == AiStage.Active || id.Stage == AiStage.Recovery))
+            if (id.Attack == AiAttack.RimeSpiral && (id.Stage == AiStage.Active || id.Stage == AiStage.Recovery))
             {
                 float swell = id.Stage == AiStage.Recovery ? 1f : Mathf.Clamp01(phase);
                 spin *= 1f + 7f * swell;
@@ -229,13 +229,13 @@ namespace Conflux.Presentation
             }
             // The dark spikes override the burst: the ring pulls to a fixed 0.9 radius at 6 metres
             // up, spinning four times as fast, until the cooldown.
-            if (id.Attack == AiAttack.LichDarkSpikes && id.Stage != AiStage.Cooldown)
+            if (id.Attack == AiAttack.Shatter && id.Stage != AiStage.Recovery)
             {
                 spin *= 4f;
                 radius = 0.9f;
                 height = 6f;
             }
-            if (id.Attack == AiAttack.IceSpear && id.Stage == AiStage.Active)
+            if (id.Attack == AiAttack.IceSpearVolley && id.Stage == AiStage.Active)
             {
                 flank = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(phase * 1.6f));
             }
@@ -253,13 +253,13 @@ namespace Conflux.Presentation
             }
             // While sealed, the slump share slows the spin by up to 85% and draws the ring towards
             // a 1.9 radius, down near the floor.
-            float rest = id.Stage == AiStage.Seal ? LichLook.SlumpShare(since, seconds) : 0f;
+            float rest = id.Stage == AiStage.Staggered ? LichLook.SlumpShare(since, seconds) : 0f;
             spin *= 1f - 0.85f * rest;
             radius = Mathf.Lerp(radius, 1.9f, rest);
             // The turn is accumulated rather than computed from time, so changes in spin speed
             // never make the ring jump.
             _orbitTurn += spin * dt;
-            bool spray = id.Attack == AiAttack.IceSpear && id.Stage == AiStage.Cooldown;
+            bool spray = id.Attack == AiAttack.IceSpearVolley && id.Stage == AiStage.Recovery;
             float draw = spray ? Mathf.Clamp01((since - 0.2f) / 0.9f) : 1f;
             Vector3 centre = new Vector3(transform.position.x, 0f, transform.position.z);
             float drift = transform.position.y + height;
@@ -268,7 +268,7 @@ namespace Conflux.Presentation
             float spiral = 0f;
             // The launch needs a spin sign and a start vector of non-negligible length, because
             // that start is normalised below.
-            if (id.Attack == AiAttack.LichOrbiterBurst && lich.SpinSign != 0 && lich.SpinStart.LengthSquared > SimScalar.FromRaw(4294L))
+            if (id.Attack == AiAttack.RimeSpiral && lich.SpinSign != 0 && lich.SpinStart.LengthSquared > SimScalar.FromRaw(4294L))
             {
                 if (id.Stage == AiStage.Active)
                 {
@@ -283,7 +283,7 @@ namespace Conflux.Presentation
                     spiral = 1f;
                     _launchStart = state.Ai.StateStartTick;
                 }
-                else if (id.Stage == AiStage.Cooldown)
+                else if (id.Stage == AiStage.Recovery)
                 {
                     spiral = 1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(since / 0.5f));
                     _launchStart = state.Ai.StateStartTick - Tuning.Ticks(Tuning.LichSpiralSeconds);

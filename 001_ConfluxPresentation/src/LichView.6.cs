@@ -27,7 +27,7 @@ namespace Conflux.Presentation
             // Flashes only play when _fx is set and has a heavy void impact.
             if (_fx != null)
             {
-                var flash = _fx.ImpactOf(Element.Void, EffectLook.ElementView.Heavy);
+                var flash = _fx.ImpactOf(Element.Frost, EffectLook.ElementView.Heavy);
                 if (flash != null)
                 {
                     foreach (var lift in new[]
@@ -83,7 +83,7 @@ namespace Conflux.Presentation
                     if (dispose) Destroy(mesh);
                     continue;
                 }
-                foreach (var part in ForgeBreak.Cut(mesh, local, softness: 0.55f))
+                foreach (var part in ForgeBreak.Cut(mesh, local, cell: 0.55f))
                 {
                     var p = new GameObject("LichPiece");
                     p.transform.SetParent(_shapes, false);

@@ -78,10 +78,10 @@ namespace Conflux.Presentation
 
         private void Winter(BossState s, StateId id, float fine)
         {
-            // The window spans both the wind-up (Start) and the storm (Hold). The telegraph and
+            // The window spans both the wind-up (Gathering) and the storm (Bursting). The telegraph and
             // the hidden pillar shadows follow the whole window.
-            bool window = id.Attack == AiAttack.WinterFlurry && (id.Stage == AiStage.Start || id.Stage == AiStage.Hold);
-            bool windUp = window && id.Stage == AiStage.Start;
+            bool window = id.Attack == AiAttack.AbsoluteWinter && (id.Stage == AiStage.Gathering || id.Stage == AiStage.Bursting);
+            bool windUp = window && id.Stage == AiStage.Gathering;
             float show = 1f, left = 1f;
             if (windUp)
             {
@@ -108,7 +108,7 @@ namespace Conflux.Presentation
             _winter.Telegraph(_one, EnemyLook.TelegraphColour, show, left, _cancelSeen && !window);
 
             _winter.BeginPaint();
-            if (window && id.Stage == AiStage.Hold)
+            if (window && id.Stage == AiStage.Bursting)
                 WinterStorm(s, pillars, light, half, fine - s.Ai.StateStartTick);
             _winter.EndPaint();
             // In the wind-up, the shade fades in three times faster than the telegraph and is full
@@ -675,7 +675,7 @@ namespace Conflux.Presentation
                     Stand(Slot(i), walls[i], i);
             }
 
-            bool raising = id == new StateId(AiAttack.FrostWalls, AiStage.Raise);
+            bool raising = id == new StateId(AiAttack.RimeWall, AiStage.Fuse);
             // Outside the raise, walls show fully risen with no charge.
             _wallRise = raising ? Mathf.Clamp01(StateClock.Since(in s.Ai, fine) / WallRiseSeconds) : 1f;
             _wallCharge = raising ? Mathf.Clamp01(StateClock.Phase(in s.Ai, fine)) : 0f;

@@ -271,10 +271,10 @@ namespace Conflux.Presentation
             bool active = id.Stage == AiStage.Active;
             // Lanes show through both the wind-up and the active stage. Lines already in flight
             // are handled every frame whatever the state.
-            if (id.Attack == AiAttack.LichSpiral && (winding || active))
+            if (id.Attack == AiAttack.RimeSpiral && (winding || active))
                 SpiralLanes(s, id, body, centre, tier, _loop.WarningTick);
             SpiralLines(world, s);
-            if (id.Attack == AiAttack.LichSpinTornado && winding)
+            if (id.Attack == AiAttack.FrostTornado && winding)
             {
                 var pull = BossTelegraphs.Ring(centre, (float)LichSpinMoves.PullRange(s), 0.1f);
                 // The pull ring fades in over the first 40% of the wind-up.
@@ -282,15 +282,15 @@ namespace Conflux.Presentation
             }
             Tornado(world, s, _loop.Alpha, now, dt);
             // The dome is hidden during the rift attack and updated otherwise.
-            if (id.Attack == AiAttack.LichRift)
+            if (id.Attack == AiAttack.AbsoluteWinter)
                 HideDome();
             else
                 Dome(s, centre, dt);
             Chain(world, s, _loop.Alpha, now);
-            if (id.Attack == AiAttack.LichSpinTrace && winding)
+            if (id.Attack == AiAttack.RimeTrace && winding)
                 Footprints(s, phase);
             Waves(world, s, id, _loop.Alpha, dt);
-            if (id.Attack == AiAttack.LichWebForm && winding)
+            if (id.Attack == AiAttack.PillarWeb && winding)
                 CacheWeb(s);
             WebFlash();
             WallFlash();
@@ -586,7 +586,7 @@ namespace Conflux.Presentation
             SimScalar two = SimScalar.FromRaw(8589934592L);
             switch (id.Attack)
             {
-                case AiAttack.IceSpear:
+                case AiAttack.IceSpearVolley:
                 {
                     int n = Tuning.Tier(Tuning.IceSpearCountTier, tier);
                     Vec2 face = s.Facing;
@@ -602,7 +602,7 @@ namespace Conflux.Presentation
                     }
                     break;
                 }
-                case AiAttack.LichSpiral:
+                case AiAttack.RimeSpiral:
                 {
                     var trail = s.Lich;
                     // The same guard as SpiralLanes: no spin, or too short a start vector, means
@@ -615,13 +615,13 @@ namespace Conflux.Presentation
                             (float)(Tuning.LichSpiralWidth * half)));
                     break;
                 }
-                case AiAttack.LichSpinTornado:
+                case AiAttack.FrostTornado:
                     into.Add(BossTelegraphs.Circle(centre, (float)LichSpinMoves.TornadoRadius));
                     break;
-                case AiAttack.LichSpinTrace:
+                case AiAttack.RimeTrace:
                     TraceTelegraph(s, into);
                     break;
-                case AiAttack.LichWebForm:
+                case AiAttack.PillarWeb:
                     // Marks are read in pairs as lane ends. An odd trailing mark is ignored.
                     for (int i = 0; i + 1 < s.Marks.Count; i += 2)
                         into.Add(BossTelegraphs.LaneClip(s.Marks[i], s.Marks[i + 1],

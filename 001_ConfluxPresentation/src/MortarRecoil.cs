@@ -67,7 +67,7 @@ namespace Conflux.Presentation
             _barrel.position -= _barrel.up * (0.13f * Mathf.Abs(transform.lossyScale.x) * t);
             SyncOutline();
             // Pause only the local punch under the Sim's own freeze; Sim still resolves.
-            if (EnemyLook.BodyPose(caster, world.Tick, false) != ControlEffect.TimeFrozen) _age += Time.deltaTime;
+            if (EnemyLook.BodyPose(caster, world.Tick, false) != ControlEffect.Freeze) _age += Time.deltaTime;
         }
     }
 }

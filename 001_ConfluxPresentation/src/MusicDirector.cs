@@ -26,7 +26,7 @@ namespace Conflux.Presentation
         {
             Theme = theme;
             if (over) Set(MusicState.RunEnd);
-            else if (phase == Conflux.Sim.RoomPhase.Hub && State == MusicState.Tense) { }
+            else if (phase == Conflux.Sim.RoomPhase.Fighting && State == MusicState.Tense) { }
             else Set(MusicState.Normal);
         }
 

@@ -22,16 +22,16 @@ namespace Conflux.Presentation
             // The second lookup excludes the first element, so a mix needs two different elements.
             var second = Partners.FirstArea(world, Carrier, ref o, first.Element, false);
             return second.IsNone
-                ? new BeamSample(ReactionRules.For(Element.Earth, first.Element),
-                    first.Element, Element.Neutral)
-                : new BeamSample(ReactedState.Mixed, first.Element, second.Element);
+                ? new BeamSample(ReactionRules.For(Element.Fire, first.Element),
+                    first.Element, Element.None)
+                : new BeamSample(ReactedState.Conflux, first.Element, second.Element);
         }
         /// <summary>
-        /// The orb is probed as an earth ability, so a single touched area reacts as earth with its
+        /// The orb is probed as a fire ability, as orbs always act, so a single touched area reacts as fire with its
         /// element.
         /// </summary>
         private static readonly EffectState Carrier = new EffectState
-        { Source = AbilityId.Orb, Element = Element.Earth, Body = Body.Untouched };
+        { Source = AbilityId.CinderOrbit, Element = Element.Fire, Body = Body.Summon };
     }
 
     // Presentation-only memory: a reaction the beam touched keeps showing for a couple
@@ -45,7 +45,7 @@ namespace Conflux.Presentation
         // recolours only then).
         public bool Step(in BeamSample sample, int tick)
         {
-            if (sample.State != ReactedState.Neutral)
+            if (sample.State != ReactedState.None)
             {
                 _seenTick = tick;
                 bool changed = sample.State != Shown.State
@@ -53,7 +53,7 @@ namespace Conflux.Presentation
                 Shown = sample;
                 return changed;
             }
-            if (Shown.State == ReactedState.Neutral) return false;
+            if (Shown.State == ReactedState.None) return false;
             // The hold lasts HoldTicks ticks after the last touch; a tick earlier than the last
             // touch, such as after a rewind, drops it at once.
             if (tick - _seenTick < OrbReactions.HoldTicks && tick >= _seenTick) return false; // keep showing

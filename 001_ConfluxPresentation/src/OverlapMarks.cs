@@ -209,7 +209,7 @@ namespace Conflux.Presentation
                         int lo = Mathf.Min(ids[0], Mathf.Min(ids[1], ids[2])), hi = Mathf.Max(ids[0], Mathf.Max(ids[1], ids[2]));
                         var key = (lo, ids[0] + ids[1] + ids[2] - lo - hi, hi);
                         staleScratch.Remove(key);
-                        Show(loop, library, marks, key, ReactedState.Triple, boundsMin: min, boundsMax: max, shapeA, shapeB, shapeC, effectA, effectB, effectC,
+                        Show(loop, library, marks, key, ReactedState.Conflux, boundsMin: min, boundsMax: max, shapeA, shapeB, shapeC, effectA, effectB, effectC,
                             ownerAlpha: Mathf.Max(alphaOf != null ? alphaOf(effectA.OwnerId) : 1f, Mathf.Max(alphaOf != null ? alphaOf(effectB.OwnerId) : 1f, alphaOf != null ? alphaOf(effectC.OwnerId) : 1f)));
                     }
             // Keys that no pair or triple claimed this frame end here. Removal comes first, so an
@@ -231,7 +231,7 @@ namespace Conflux.Presentation
                 // at this tick adds no area.
                 if (kind == Element.None || !HazardSystem.Ticks(hazard.Kind) || !Partners.Live(hazard, tick)) continue;
                 Capsule shape;
-                if (hazard.Kind != HazardKind.CrushingCavern)
+                if (hazard.Kind != HazardKind.FrostCreep)
                 {
                     var partner = Partner.Of(hazard);
                     shape = Partners.ShapeOf(ref partner, tick);
@@ -246,13 +246,13 @@ namespace Conflux.Presentation
             Partner ground = default;
             // Each ground partner carries its own mark.
             for (int g = 0, gn = Partners.GroundCount(world); g < gn; g++)
-                if (Partners.GroundAt(world, g, ref ground))
+                if (Partners.GroundAt(world, g, out ground))
                     into.Add(new WorldArea { Kind = WorldKind.Hazard,
-                        Key = world.Boss.Kind == EnemyKind.HoundHorde
+                        Key = world.Boss.Kind == EnemyKind.LibraryBoss
                             ? HoundTrailKeyBase + g : ground.Id, Element = ground.Element,
                         Shape = Partners.ShapeOf(ref ground, tick) });
             var run = world.Run?.Layout?.Grid;
-            var frost = world.Run is { Phase: RoomPhase.Combat } ? world.Run.Frost : null;
+            var frost = world.Run is { Phase: RoomPhase.Fighting } ? world.Run.Frost : null;
             // The frost flags are read as row-major grid cells, so they are used only when the
             // list covers every cell of the grid.
             if (run != null && frost != null && frost.Count >= run.Columns * run.Rows)
@@ -284,7 +284,7 @@ namespace Conflux.Presentation
                         }
                         if (!merged)
                             into.Add(FrostRect(run, new WorldArea { Kind = WorldKind.Frost, Key = FrostRunKeyBase + row * run.Columns + column,
-                                Element = Element.Ice, FirstRow = row, LastRow = row, FirstColumn = column, LastColumn = last }));
+                                Element = Element.Frost, FirstRow = row, LastRow = row, FirstColumn = column, LastColumn = last }));
                         // Skips past the run; the loop increment then moves to the first cell
                         // after it.
                         column = last;
@@ -311,7 +311,7 @@ namespace Conflux.Presentation
                     // Orb keys are orbit id times 8 plus orb index, which stay distinct only while
                     // an orbit has at most 8 orbs.
                     into.Add(new WorldArea { Kind = WorldKind.Cinder, Key = orbit.Id * 8 + o,
-                        OwnerId = orbit.OwnerId, Element = Element.Flame,
+                        OwnerId = orbit.OwnerId, Element = Element.Fire,
                         Shape = Capsule.Circle(position, orbit.HitRadius) });
                 }
             }
@@ -325,14 +325,14 @@ namespace Conflux.Presentation
                     var patch = patches[k];
                     // Patch keys come from list position, so a mark follows whatever patch now
                     // sits at that index.
-                    into.Add(new WorldArea { Kind = WorldKind.Frost, Key = LichFrostKeyBase + k, Element = Element.Ice,
+                    into.Add(new WorldArea { Kind = WorldKind.Frost, Key = LichFrostKeyBase + k, Element = Element.Frost,
                         Shape = LichFrost.Footprint(ref patch), Box = LichBox(patch), LichPatch = patch });
                 }
         }
 
         /// The renderer's own box fields (half extents, bevel, outline) for a lich band patch.
         static Vector4 LichBox(in FrostPatch patch)
-            => patch.Shape != FrostShape.Band ? Vector4.zero
+            => patch.Shape != FrostShape.Box ? Vector4.zero
                 : new Vector4((float)patch.B.Length, (float)patch.HalfWidth, 0f, 3f);
 
         /// The confirmed run rectangle as one capsule, with the renderer's box (half extents,
@@ -367,7 +367,7 @@ namespace Conflux.Presentation
         /// The renderer's own lava box (half extents and bevel), so a mark carves exactly the circle
         /// of lava and grates the hazard renderer cuts holes for.
         static Vector4 GrateBox(HazardState hazard)
-            => hazard.Kind != HazardKind.LavaRift ? Vector4.zero
+            => hazard.Kind != HazardKind.Lava ? Vector4.zero
                 : new Vector4((float)hazard.Radius, (float)hazard.Radius,
                     Mathf.Min((float)Tuning.GrateBevel, (float)hazard.Radius), 1f);
         static void CollectAttacks(SimWorld world, float alpha, List<WorldArea> into)
@@ -386,7 +386,7 @@ namespace Conflux.Presentation
                     // cavern creep is.
                     var radius = Mathf.Lerp((float)WardenAttacks.RingRadius(warden, tick, ring), (float)WardenAttacks.RingRadius(warden, tick + 1, ring), alpha);
                     // Each ring's key is its index, so a ring keeps its mark while it runs.
-                    AddAttack(into, ring, EnemyAttackDecl.Ring(wardenEnemy.Id, Element.Ice,
+                    AddAttack(into, ring, EnemyAttackDecl.Ring(wardenEnemy.Id, Element.Frost,
                         warden.RingCentre, SimScalar.FromSingle(radius), SimScalar.FromSingle(margin), SimScalar.FromSingle(0f)));
                 }
             }
@@ -394,12 +394,12 @@ namespace Conflux.Presentation
             var bossEnemy = boss != null ? world.FindEnemy(boss.EnemyId) : null;
             if (bossEnemy == null) return;
             // The lich's winter attack, only while that attack is active.
-            if (boss.Kind == EnemyKind.Lich && boss.Ai.State.Attack == AiAttack.Winter && boss.Ai.State.Stage == AiStage.Active)
+            if (boss.Kind == EnemyKind.CatacombBoss && boss.Ai.State.Attack == AiAttack.AbsoluteWinter && boss.Ai.State.Stage == AiStage.Bursting)
             {
                 // The winter attack uses the fixed key 101, which stays apart from the ring keys
                 // while there are fewer than 101 rings.
                 AddAttack(into, 101,
-                    EnemyAttackDecl.Winter(bossEnemy.Id, Element.Ice, boss.Seat, boss.Lich.WinterSeat,
+                    EnemyAttackDecl.Winter(bossEnemy.Id, Element.Frost, boss.Seat, boss.Lich.WinterSeat,
                         boss.Pillars, SimScalar.FromSingle(0f), SimScalar.FromSingle(0f)));
             }
         }
@@ -566,12 +566,12 @@ namespace Conflux.Presentation
             // An attack is moved to the B side, where the hollow and the band tests read it.
             if (sample.Kind == WorldKind.Attack) (sample, rest) = (rest, sample);
             if (third.Kind == WorldKind.Attack) (third, rest) = (rest, third);
-            trio = new WorldPair { Reaction = ReactedState.Triple,
+            trio = new WorldPair { Reaction = ReactedState.Conflux,
                 A = sample.Shape, B = rest.Shape, BoxA = sample.Box,
                 Third = third.Shape, AreaA = (sample.Kind, sample.Key), AreaB = (rest.Kind, rest.Key),
                 HasC = true, AreaC = (third.Kind, third.Key) };
             // A band attack shows as a hollow ring.
-            if (rest.Kind == WorldKind.Attack && rest.Attack.Cover == CoverKind.Band)
+            if (rest.Kind == WorldKind.Attack && rest.Attack.Cover == CoverKind.Annulus)
                 trio.HollowB = Mathf.Max((float)(rest.Attack.Radius - rest.Attack.HalfWidth), 0.001f);
             return TryGetTripleRegion(sample.Shape, rest.Shape, third.Shape, out trio.Min, out trio.Max);
         }
@@ -624,14 +624,14 @@ namespace Conflux.Presentation
             if (b.Kind == WorldKind.Attack)
             {
                 var attack = b.Attack;
-                if (attack.Cover == CoverKind.Band)
+                if (attack.Cover == CoverKind.Annulus)
                 {
                     pair.HollowB = Mathf.Max((float)(attack.Radius - attack.HalfWidth), 0.001f);
                     // A band attack's region comes from the band clip, not from plain bounds, and
                     // it gets no winter cut.
                     return BandRegion(attack, a.Shape, out pair.Min, out pair.Max);
                 }
-                if (attack.Cover == CoverKind.Winter)
+                if (attack.Cover == CoverKind.ArenaMinusShadows)
                     pair.Cut = Shadow(scratch, attack, a.Shape);
             }
             // The winter case falls through to the plain bounds as well; the cut only changes how
@@ -1044,7 +1044,7 @@ namespace Conflux.Presentation
                     : label.Hazard != null ? GrateBox(label.Hazard) : Vector4.zero };
             // An aura is replaced by the flame band at the footprint's near and far distances from
             // the origin; no band there means no strike.
-            if (attack.Cover == CoverKind.Aura)
+            if (attack.Cover == CoverKind.FlameSweep)
             {
                 var footprint = label.Footprint;
                 float near = (float)Vec2.Distance(Geometry.ClosestPointOnSegment(footprint.A, footprint.B, attack.Origin), attack.Origin);
@@ -1056,9 +1056,9 @@ namespace Conflux.Presentation
                 // The band's lower edge becomes the hollow, kept above zero.
                 pair.HollowB = Mathf.Max((float)lower, 0.001f);
             }
-            if (attack.Cover == CoverKind.Winter)
+            if (attack.Cover == CoverKind.ArenaMinusShadows)
                 pair.Cut = Shadow(scratch, attack, label.Footprint);
-            if (attack.Cover == CoverKind.Band)
+            if (attack.Cover == CoverKind.Annulus)
             {
                 pair.HollowB = Mathf.Max((float)(attack.Radius - attack.HalfWidth), 0.001f);
                 // A band strike with a third shape skips the band clip and uses the triple region.

@@ -64,8 +64,8 @@ namespace Conflux.Presentation
         /// <summary>A player's colour, one per class — the same one that dresses them.</summary>
         public static Color PlayerColour(ClassId id) => id switch
         {
-            ClassId.Fire  => UiPalette.Fire.Ink,
-            ClassId.Frost => UiPalette.Frost.Ink,
+            ClassId.Pyromancer  => UiPalette.Fire.Ink,
+            ClassId.Cryomancer => UiPalette.Frost.Ink,
             _             => UiPalette.Storm.Ink,
         };
 
@@ -75,8 +75,8 @@ namespace Conflux.Presentation
         /// <summary>The lowercase key a class is named by. One mapping here so a new class edits one place.</summary>
         public static string ClassKey(ClassId id) => id switch
         {
-            ClassId.Fire  => "fire",
-            ClassId.Frost => "frost",
+            ClassId.Pyromancer  => "fire",
+            ClassId.Cryomancer => "frost",
             _             => "storm",
         };
 
@@ -88,7 +88,7 @@ namespace Conflux.Presentation
         {
             Callout.Rally   => UiPalette.CalloutRally,
             Callout.Attack  => UiPalette.Blood,
-            Callout.Ambush  => UiPalette.CritText,
+            Callout.Careful  => UiPalette.CritText,
             Callout.Retreat => UiPalette.CalloutRetreat,
             _               => UiPalette.Bone,
         };

@@ -129,7 +129,7 @@ namespace Conflux.Presentation
                 _shockMismatchTick = _chillMismatchTick = _blindMismatchTick = _brittleMismatchTick = _volatileMismatchTick = null;
             // Each status is reconciled on its own; the shown flags are passed by value, so
             // ShowStatus is what moves them.
-            Step(StatusKind.Shock, _shocked, state.ShockedEndTick, ref _shockMismatchTick);
+            Step(StatusKind.Shocked, _shocked, state.ShockedEndTick, ref _shockMismatchTick);
             Step(StatusKind.Chill, _chilled, state.ChillEndTick, ref _chillMismatchTick);
             Step(StatusKind.Blind, _blind, state.BlindEndTick, ref _blindMismatchTick);
             Step(StatusKind.Brittle, _brittle, state.BrittleEndTick, ref _brittleMismatchTick);
@@ -155,7 +155,7 @@ namespace Conflux.Presentation
         {
             // Any nonzero end tick counts as active here, with no comparison to the current tick,
             // so a seeded status stays up until reconciliation or an event turns it off.
-            if (state.ShockedEndTick != 0) ShowStatus(StatusKind.Shock, true, arc);
+            if (state.ShockedEndTick != 0) ShowStatus(StatusKind.Shocked, true, arc);
             if (state.ChillEndTick != 0) ShowStatus(StatusKind.Chill, true, null);
             if (state.BlindEndTick != 0) ShowStatus(StatusKind.Blind, true, null);
             if (state.BrittleEndTick != 0) ShowStatus(StatusKind.Brittle, true, null);
@@ -164,7 +164,7 @@ namespace Conflux.Presentation
 
         public void ShowStatus(StatusKind kind, bool on, Material arc)
         {
-            if (kind == StatusKind.Shock)
+            if (kind == StatusKind.Shocked)
             {
                 _shocked = on;
                 // The arcs are built once, on the first shock that comes with a material, and are
@@ -272,9 +272,9 @@ namespace Conflux.Presentation
             var id = (ClassId)_dressedClass;
             // The worn items are compared slot by slot, and the outfit is worn again only when one
             // of the three differs.
-            if (PlayerLooks.ItemFor(PlayerId, id, CosmeticSlot.Head) == _wear.Worn(CosmeticSlot.Head)
-                && PlayerLooks.ItemFor(PlayerId, id, CosmeticSlot.Body) == _wear.Worn(CosmeticSlot.Body)
-                && PlayerLooks.ItemFor(PlayerId, id, CosmeticSlot.Tail) == _wear.Worn(CosmeticSlot.Tail))
+            if (PlayerLooks.ItemFor(PlayerId, id, CosmeticSlot.Hat) == _wear.Worn(CosmeticSlot.Hat)
+                && PlayerLooks.ItemFor(PlayerId, id, CosmeticSlot.Cape) == _wear.Worn(CosmeticSlot.Cape)
+                && PlayerLooks.ItemFor(PlayerId, id, CosmeticSlot.Staff) == _wear.Worn(CosmeticSlot.Staff))
                 return;
             _wear.Wear(id, PlayerLooks.For(PlayerId), _local != null);
         }
@@ -913,7 +913,7 @@ namespace Conflux.Presentation
             Vec2 toAim = aim - SimSpace.ToSim(drawnAt);
             // An aim within about a tenth of a unit squared of the body leaves the facing as it
             // is, so it does not spin on a tiny or zero vector.
-            if (toAim.LengthSquared <= FixedMath.One / 10) return player.Facing;
+            if (toAim.LengthSquared <= SimScalar.One / 10) return player.Facing;
             return toAim.Normalized();
         }
 
@@ -980,7 +980,7 @@ namespace Conflux.Presentation
             // Several presses in one frame play a single pose: the utility pose if any slot other
             // than 0 was pressed.
             if (posed) _animator.CastSlot(utility ? 1 : 0, false);
-            if ((pressed & Buttons.DashBurst) != 0 && PressFeedback.DashPoseReady(match, player))
+            if ((pressed & Buttons.Dash) != 0 && PressFeedback.DashPoseReady(match, player))
             {
                 _poses.Note(4, untilTick);
                 _animator.Dash();

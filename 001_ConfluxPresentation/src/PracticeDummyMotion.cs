@@ -88,7 +88,7 @@ namespace Conflux.Presentation
             {
                 // Projectiles and melee swings carry their own travel direction; for other effects
                 // the hit is read as pushing outward from the effect's centre.
-                direction = effect.Body == Body.Projectile || effect.Body == Body.Melee
+                direction = effect.Body == Body.Projectile || effect.Body == Body.Beam
                     ? effect.Direction
                     : hit.Position - effect.Position;
             }

@@ -43,7 +43,7 @@ namespace Conflux.Presentation
             }
             // While channelling, slot 0 and melee abilities stay blocked; others may pose.
             if (player.ChannelEffectId != 0
-                && (slot == 0 || AbilityCatalog.Get(ability).Body == Body.Melee))
+                && (slot == 0 || AbilityCatalog.Get(ability).Body == Body.Beam))
             {
                 return false;
             }

@@ -59,7 +59,7 @@ namespace Conflux.Presentation
         /// Nullable: without the game's audio host or its pool the preview plays nothing rather
         /// than failing.
         /// </summary>
-        public static PreviewAudio Create(PreviewSandbox sandbox, Heard heard) =>
+        public static PreviewAudio Create(PreviewSandbox sandbox, Heard heard = Heard.Card) =>
             AudioView.Instance != null && AudioView.Instance.Pool != null
                 ? new PreviewAudio(AudioView.Instance, sandbox, heard) : null;
 
@@ -104,7 +104,7 @@ namespace Conflux.Presentation
                     {
                         _loops.Ended(e.Subject);
                     }
-                    if (e.Type == SimEventType.AbilityInterrupted) Interrupt(e.Subject);
+                    if (e.Type == SimEventType.TelegraphCancelled) Interrupt(e.Subject);
 
                     _calls.Clear();
                     _cues.For(e, eventWorld, loop.EffectLookup, casterId, _calls);
@@ -119,7 +119,7 @@ namespace Conflux.Presentation
                 loop.EndPresentationEvent();
             }
 
-            _pulses.Step(world.Effects, world.Tick, maySpawnNative: false, _frame, 0, world);
+            _pulses.Step(world.Effects, world.Tick, quiet: false, _frame, 0, world);
             // Cancelled pulses go through the same interrupt path, and this runs before dispatch
             // so their cues for this frame are removed first.
             foreach (var cancelled in _pulses.Cancelled) Interrupt(cancelled);
@@ -130,7 +130,7 @@ namespace Conflux.Presentation
                 SoundRules.OnePerKey(_frame, call => DistanceTo(call, listener), casterId);
                 foreach (var call in _frame) Dispatch(call);
             }
-            _loops.Update(loop, maySpawn: false);
+            _loops.Update(loop, quiet: true);
             RunScheduled();
         }
 
@@ -170,7 +170,7 @@ namespace Conflux.Presentation
                 && _host.Bank.TryGet(call.Key, out var entry)) clipLength = entry.Clips[0].length;
             var schedule = default(PresentationCueSchedule);
             if (!PresentationCueTiming.TrySchedule(call.Delay, call.AlignEnd, call.Hold,
-                    call.Age, clipLength, call.Pitch, ref schedule)) return;
+                    call.Age, clipLength, call.Pitch, out schedule)) return;
             var scheduled = new CueCall(call.Key, call.Position, call.Positional, call.Owner,
                 call.Pitch, 0f, false, schedule.HoldSeconds, call.Source, atAge: 0f, gainDb: call.GainDb);
             // Waits under a millisecond fire at once rather than waiting a frame in the pending

@@ -505,7 +505,7 @@ namespace Conflux.Presentation
                         dead.Die(_deathShards, _sparks, 1f);
                     }
                     break;
-                case SimEventType.EnemyDamaged:
+                case SimEventType.EnemyHit:
                     if (!_enemies.TryGetValue(e.Subject, out EnemyView hurt) || hurt == null)
                     {
                         break;
@@ -531,14 +531,14 @@ namespace Conflux.Presentation
                         }
                     }
                     break;
-                case SimEventType.SpellCast:
+                case SimEventType.AbilityCast:
                     if (_player != null && e.Subject == _world.PlayerId)
                     {
                         _player.Cast(e.Other);
                         _player.CastFeedback(e.Element, EffectLook.CastWeight(e.Ability), 1, e.Other);
                     }
                     break;
-                case SimEventType.UltimateSelected:
+                case SimEventType.UltimateCast:
                     if (_player != null && e.Subject == _world.PlayerId)
                     {
                         Element selected = AbilityCatalog.Get(e.Ability).Element;
@@ -570,7 +570,7 @@ namespace Conflux.Presentation
                         _effigies[e.Subject] = Adopt(EffigyView.Create(library, transform, summoned, (float)e.ReactionAmount, 1f));
                     }
                     break;
-                case SimEventType.EffigyStruck:
+                case SimEventType.EffigyHit:
                     if (_effigies.TryGetValue(e.Subject, out EffigyView struck) && struck != null)
                     {
                         struck.Hit(e.Owner != 0);
@@ -656,7 +656,7 @@ namespace Conflux.Presentation
                     EffectMoments.EndMark(_marks, loop.FindEffect(e.Subject), 1, 0f);
                     Adopt(_looks.FirestormLanded(loop.FindEffect(e.Subject), 1f));
                     break;
-                case SimEventType.EffectChain:
+                case SimEventType.ArcStruck:
                     // A chain needs a known starting enemy; the target may be missing and is
                     // passed on as null.
                     if (!_enemies.TryGetValue(e.Subject, out EnemyView from))
@@ -666,12 +666,12 @@ namespace Conflux.Presentation
                     _enemies.TryGetValue(e.Other, out EnemyView to);
                     EffectMoments.ArcStruck(library, from, to, e.Position, e.Element, 1f);
                     break;
-                case SimEventType.LightningPierce:
+                case SimEventType.ShockSpread:
                     _enemies.TryGetValue(e.Subject, out EnemyView pierced);
                     _enemies.TryGetValue(e.Other, out EnemyView reached);
                     EffectMoments.ShockSpread(library, reached, pierced, true, true, 1f);
                     break;
-                case SimEventType.ReactionResolved:
+                case SimEventType.Reaction:
                     PlayReaction(e.Reaction, e.Position);
                     if (!e.FromArea)
                     {
@@ -682,15 +682,15 @@ namespace Conflux.Presentation
                             hold.SetReactionPoint(SimSpace.ToWorld(e.Position, 1));
                     }
                     break;
-                case SimEventType.EffectDetonated:
-                    PlayReaction(ReactedState.Vaporize, e.Position,
+                case SimEventType.EnemyExploded:
+                    PlayReaction(ReactedState.Conflux, e.Position,
                         (float)(e.ReactionAmount > SimScalar.FromRaw(0) ? e.ReactionAmount : Tuning.VolatileExplosionRadius));
                     break;
-                case SimEventType.UltimateFacetCast:
-                case SimEventType.UltimateFacetStruck:
+                case SimEventType.FirestormMeteor:
+                case SimEventType.HeatShockPulse:
                     Adopt(_looks.ForEvent(e, 1f));
                     break;
-                case SimEventType.LightningRodCharged:
+                case SimEventType.LightningRodStrike:
                     _lightningRodStages[e.Subject] = e.Other;
                     Adopt(_looks.ForEvent(e, 1f));
                     break;

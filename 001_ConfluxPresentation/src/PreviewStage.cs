@@ -85,8 +85,8 @@ namespace Conflux.Presentation
         {
             stage = null;
             if (member == null || card.Ability == AbilityId.None) { return false; }
-            if (card.Kind != CardKind.Ability && card.Kind != CardKind.Facet
-                && card.Kind != CardKind.Reforge)
+            if (card.Kind != CardKind.NewAbility && card.Kind != CardKind.NewFacet
+                && card.Kind != CardKind.TierUp)
             {
                 return false;
             }
@@ -262,7 +262,7 @@ namespace Conflux.Presentation
 
             // Hold for as long as the ability's delay and duration last, rounded up.
             var life = (int)SimMath.Ceiling((ability.Delay + ability.Duration) * (SimScalar)30);
-            var held = ability.Body == Body.Area;
+            var held = ability.Body == Body.Beam;
 
             // A stage's own hold wins; an area cast is held for its duration, and
             // anything else is tapped.
@@ -273,7 +273,7 @@ namespace Conflux.Presentation
             // Let go of the key a little before the recast.
             if (stage.RecastTick > 0)
             {
-                // This keeps the key released at least 2 ticks before the recast. With Unmaking,
+                // This keeps the key released at least 2 ticks before the recast. With Backdraft,
                 // RecastTick = 3 + 36 = 39, so pressed is at most 34.
                 pressed = Math.Min(pressed, stage.RecastTick - stage.CastTick - 2);
             }
@@ -348,9 +348,9 @@ namespace Conflux.Presentation
             {
                 case PreviewLayout.Bolt:
                 {
-                    // Bolts loop by default. Charged below turns this off.
+                    // Bolts loop by default. Knockback below turns this off.
                     s.Repeats = true;
-                    if (facet == FacetId.PiercingBolt)
+                    if (facet == FacetId.Homing)
                     {
                         s.Caster = V(-6f, 0f);
                         s.Aim = V(5f, 0f);
@@ -358,7 +358,7 @@ namespace Conflux.Presentation
                         s.Focus = V(-0.8f, -2f);
                         s.Distance = 18f;
                     }
-                    else if (facet == FacetId.Ricochet)
+                    else if (facet == FacetId.Fork)
                     {
                         var target = V(0f, -0.6f);
                         s.Caster = V(0f, -3.8f);
@@ -370,7 +370,7 @@ namespace Conflux.Presentation
                         s.Focus = V(0f, 0.9f);
                         s.Distance = 12f;
                     }
-                    else if (facet == FacetId.PiercingSlug)
+                    else if (facet == FacetId.Pierce)
                     {
                         s.Caster = V(-6f, 0f);
                         s.Aim = V(0f, 0f);
@@ -378,7 +378,7 @@ namespace Conflux.Presentation
                         s.Focus = V(-1.2f, 0.3f);
                         s.Distance = DefaultDistance;
                     }
-                    else if (facet == FacetId.ZigZag)
+                    else if (facet == FacetId.Explosive)
                     {
                         s.Caster = V(0f, -3.8f);
                         s.Aim = V(0f, 0f);
@@ -387,7 +387,7 @@ namespace Conflux.Presentation
                         s.Focus = V(0f, -0.3f);
                         s.Distance = 10f;
                     }
-                    else if (facet == FacetId.Charged)
+                    else if (facet == FacetId.Knockback)
                     {
                         // Held for a tap rather than repeated.
                         s.Repeats = false;
@@ -412,7 +412,7 @@ namespace Conflux.Presentation
                 }
 
                 case PreviewLayout.Wall:
-                    if (facet == FacetId.Staggering)
+                    if (facet == FacetId.Firesweep)
                     {
                         s.Caster = V(-7.5f, 0f);
                         s.Aim = V(-4.5f, 0f);
@@ -422,7 +422,7 @@ namespace Conflux.Presentation
                         s.Distance = 12.5f;
                         return FirstTick + T(3.2f);
                     }
-                    if (facet == FacetId.Pillar)
+                    if (facet == FacetId.FiringLine)
                     {
                         // A short press, then a second cast of its own.
                         s.Caster = V(0f, -4.4f);
@@ -433,7 +433,7 @@ namespace Conflux.Presentation
                         // With HoldTicks set, For uses 6 for pressed. ThenTick 15 is an absolute
                         // tick, 12 after FirstTick.
                         s.HoldTicks = 6;
-                        s.Then = AbilityId.ConductorDraw;
+                        s.Then = AbilityId.Bolt;
                         s.ThenTick = 15;
                         return FirstTick + T(3.6f);
                     }
@@ -441,7 +441,7 @@ namespace Conflux.Presentation
                     s.Aim = V(0f, 0f);
                     s.Focus = V(0f, 0.1f);
                     s.Distance = DefaultDistance;
-                    if (facet == FacetId.Unmaking)
+                    if (facet == FacetId.Backdraft)
                     {
                         s.Dummies = new[] { V(-2f, 1.7f), V(0f, 1.9f), V(2f, 1.7f), V(-1f, -1.7f), V(1.2f, -1.8f) };
                         s.Distance = 11f;
@@ -451,7 +451,7 @@ namespace Conflux.Presentation
                         return s.RecastTick + T(1.4f);
                     }
                     s.Dummies = new[] { V(-2f, 0.1f), V(0f, -0.2f), V(2f, 0.2f), V(-1f, 1.6f), V(1f, 1.6f) };
-                    if (facet == FacetId.TallWalls)
+                    if (facet == FacetId.EscalatingBurn)
                     {
                         s.Dummies = new[] { V(-2.5f, -0.25f), V(0f, 0.18f), V(2.5f, 0.15f), V(0f, 2.1f) };
                         // Read by target order. Only three values are given for four dummies.
@@ -460,10 +460,10 @@ namespace Conflux.Presentation
                         s.Distance = 11.8f;
                         return FirstTick + T(7.3f);
                     }
-                    return FirstTick + T(facet == FacetId.WideWalls ? 5.4f : 3.5f);
+                    return FirstTick + T(facet == FacetId.UndyingFlame ? 5.4f : 3.5f);
 
                 case PreviewLayout.PlacedBurst:
-                    if (facet == FacetId.PlacedEruption)
+                    if (facet == FacetId.RollingBoulder)
                     {
                         s.Caster = V(-8.4f, -0.6f);
                         s.Aim = V(-5f, -0.6f);
@@ -479,7 +479,7 @@ namespace Conflux.Presentation
                         V(-1.2f, -1.7f), V(1.2f, -1.7f), V(0f, 2.4f) };
                     s.Focus = V(0f, 0.1f);
                     s.Distance = 12.5f;
-                    if (facet == FacetId.CrossingArms)
+                    if (facet == FacetId.Polarity)
                     {
                         // A wider group, slowly moving, with the cast made a little later.
                         s.Caster = V(-6f, -1.8f);
@@ -491,7 +491,7 @@ namespace Conflux.Presentation
                         // in.
                         s.CastTick = FirstTick + T(0.4f);
                     }
-                    if (facet == FacetId.SeekerEruption)
+                    if (facet == FacetId.Concussion)
                     {
                         // At the target rather than where the ability landed.
                         s.Dummies = new[] { s.Aim, V(-1.6f, 1.2f), V(1.9f, -0.8f), V(3.5f, 1f), V(-4.8f, 0.4f) };
@@ -499,12 +499,12 @@ namespace Conflux.Presentation
                         s.CastTick = FirstTick + T(0.35f);
                         return FirstTick + T(3f);
                     }
-                    if (facet == FacetId.QuickEruption) { return FirstTick + T(5.2f); }
-                    if (facet == FacetId.BuildingEruption) { return FirstTick + T(4.6f); }
+                    if (facet == FacetId.ImpactCrater) { return FirstTick + T(5.2f); }
+                    if (facet == FacetId.Afterfall) { return FirstTick + T(4.6f); }
                     return 0;
 
                 case PreviewLayout.CasterBurst:
-                    if (facet == FacetId.NarrowPatch)
+                    if (facet == FacetId.FrostStep)
                     {
                         s.Caster = V(-3.8f, -4.4f);
                         s.Aim = V(0f, 0f);
@@ -527,7 +527,7 @@ namespace Conflux.Presentation
                         // frost gives 3 + T(2.65) = 3 + 80 = 83.
                         return s.CastTick + T((float)Tuning.LingeringFrostSeconds + 0.65f);
                     }
-                    if (facet == FacetId.MobilePatch)
+                    if (facet == FacetId.EchoingNova)
                     {
                         // Cast, then walked to the side.
                         s.Caster = V(-1.2f, 0f);
@@ -546,7 +546,7 @@ namespace Conflux.Presentation
                     s.Dummies = Ring(V(0f, 0f), 2.4f, 6, startDegrees: 90f);
                     s.Focus = V(0f, 0.2f);
                     s.Distance = 11.5f;
-                    if (facet == FacetId.WiderPatch)
+                    if (facet == FacetId.SharpEdge)
                     {
                         // Framed wider for the bigger patch.
                         s.Focus = V(0f, 1.2f);
@@ -555,7 +555,7 @@ namespace Conflux.Presentation
                     return 0;
 
                 case PreviewLayout.Orbit:
-                    if (facet == FacetId.MobileOrbit)
+                    if (facet == FacetId.FireDance)
                     {
                         // The caster dashes along its route while the orbit runs.
                         s.Caster = V(-3.6f, 0f);
@@ -569,7 +569,7 @@ namespace Conflux.Presentation
                         s.Distance = 17f;
                         return FirstTick + T(2.6f);
                     }
-                    if (facet == FacetId.RecallingOrbit)
+                    if (facet == FacetId.Slingshot)
                     {
                         s.Caster = V(0f, -1.5f);
                         s.Aim = V(0f, 1f);
@@ -583,7 +583,7 @@ namespace Conflux.Presentation
                         s.RecastTick = 36;
                         return s.RecastTick + T(1.6f);
                     }
-                    if (facet == FacetId.AlignedOrbit)
+                    if (facet == FacetId.Corona)
                     {
                         s.Caster = V(0f, -1.6f);
                         s.Aim = V(0f, 1f);
@@ -607,7 +607,7 @@ namespace Conflux.Presentation
                     s.Aim = V(0f, 0f);
                     s.Focus = V(0f, 0f);
                     s.Distance = 14.5f;
-                    if (facet == FacetId.RecallingSnare)
+                    if (facet == FacetId.GlacialBastion)
                     {
                         // Allies in place of dummies, moving to new spots partway through.
                         s.Dummies = new Vec2[0];
@@ -621,28 +621,28 @@ namespace Conflux.Presentation
                         return FirstTick + T(3.8f);
                     }
                     s.Dummies = new[] { V(0f, 0.2f), V(-2.6f, 1f), V(2.6f, 1f), V(-1.6f, -2.2f), V(1.6f, -2.2f), V(0f, 3f) };
-                    if (facet == FacetId.FollowingFields)
+                    if (facet == FacetId.ImbueFrost)
                     {
                         s.Caster = V(-7f, 0f);
                         s.Dummies = new[] { V(5f, 0f), V(4.8f, 1.6f) };
-                        s.Then = AbilityId.ConductorDraw;
+                        s.Then = AbilityId.Bolt;
                         // The second cast comes at tick 24.
                         s.ThenTick = FirstTick + T(0.7f);
                         return FirstTick + T(4.5f);
                     }
-                    if (facet == FacetId.LingeringTouch)
+                    if (facet == FacetId.FlashFreeze)
                     {
                         s.RecastTick = FirstTick + T(1.3f);
                         return s.RecastTick + T(2.3f);
                     }
-                    if (facet == FacetId.NarrowField) { return FirstTick + T(6.4f); }
-                    if (facet == FacetId.WideField) { return FirstTick + T(7.2f); }
+                    if (facet == FacetId.DeepeningCold) { return FirstTick + T(6.4f); }
+                    if (facet == FacetId.Frostwind) { return FirstTick + T(7.2f); }
                     return FirstTick + T(4.5f);
                 }
 
                 case PreviewLayout.Effigy:
                 {
-                    if (facet == FacetId.WanderingEffigy)
+                    if (facet == FacetId.FrozenIdol)
                     {
                         s.Caster = V(-5.5f, 0f);
                         s.Aim = V(0.6f, 0f);
@@ -655,7 +655,7 @@ namespace Conflux.Presentation
                         s.Distance = 19f;
                         return FirstTick + T(5.2f);
                     }
-                    if (facet == FacetId.WanderingFoe)
+                    if (facet == FacetId.Sentinel)
                     {
                         // Low enough health for a kill to show in the loop.
                         s.Caster = V(-7.2f, -1.6f);
@@ -675,31 +675,31 @@ namespace Conflux.Presentation
                     s.EnemiesAttack = true;
                     s.Focus = V(-0.4f, 0f);
                     s.Distance = 11.5f;
-                    if (facet == FacetId.ShatteringVow)
+                    if (facet == FacetId.ShatteringEffigy)
                     {
                         // A tight ring of still dummies, with only this facet kept in the kit.
                         s.Dummies = Ring(V(0f, 0f), ShatterRing, 5,
                             startDegrees: 18f);
                         s.EnemySpeed = 0f;
                         s.EnemiesAttack = false;
-                        // Every other facet of PackageBrace is dropped from the kit, so only
-                        // ShatteringVow shows in the preview.
-                        s.Kit = Keeping(s.Kit, AbilityId.PackageBrace, FacetId.ShatteringVow);
+                        // Every other facet of IceEffigy is dropped from the kit, so only
+                        // ShatteringEffigy shows in the preview.
+                        s.Kit = Keeping(s.Kit, AbilityId.IceEffigy, FacetId.ShatteringEffigy);
                         s.FoeHealth = 50;
                         s.RecastTick = FirstTick + T(1.8f);
                         return s.RecastTick + T(1.8f);
                     }
-                    if (facet == FacetId.PairedBatons)
+                    if (facet == FacetId.Entomb)
                     {
                         s.RecastTick = FirstTick + T(1.8f);
                         return s.RecastTick + T(2.2f);
                     }
-                    return FirstTick + T(facet == FacetId.WidePaces ? 4.2f : 4.4f);
+                    return FirstTick + T(facet == FacetId.Lifeline ? 4.2f : 4.4f);
                 }
 
                 case PreviewLayout.Beam:
                 {
-                    if (facet == FacetId.Amplified)
+                    if (facet == FacetId.ScatteringBeam)
                     {
                         // The outer pair moves out with the facet's tier.
                         var pair = ShatterRing + 0.38f * Math.Max(0,
@@ -712,7 +712,7 @@ namespace Conflux.Presentation
                         s.Distance = 12f;
                         return FirstTick + T(3.6f);
                     }
-                    if (facet == FacetId.LooseLaying)
+                    if (facet == FacetId.Thunderlance)
                     {
                         s.Caster = V(-5.6f, 0f);
                         s.Aim = V(2f, 0f);
@@ -723,7 +723,7 @@ namespace Conflux.Presentation
                         s.RecastTick = FirstTick + T(1.3f);
                         return s.RecastTick + T(1.3f);
                     }
-                    if (facet == FacetId.StepLaying)
+                    if (facet == FacetId.RunningCurrent)
                     {
                         s.Caster = V(-5f, -1.6f);
                         s.Aim = V(2f, 0.2f);
@@ -745,7 +745,7 @@ namespace Conflux.Presentation
 
                 case PreviewLayout.Orb:
                 {
-                    if (facet == FacetId.StickyOrb)
+                    if (facet == FacetId.Detonation)
                     {
                         s.Caster = V(-6.6f, 0f);
                         s.Aim = V(0f, 0f);
@@ -756,9 +756,9 @@ namespace Conflux.Presentation
                         s.RecastTick = FirstTick + T(1.2f);
                         return s.RecastTick + T(1.3f);
                     }
-                    // The check is made against the BridgingSpark entry of the kit. Order matters:
-                    // this branch must come before the plain BridgingSpark one below.
-                    if (facet == FacetId.BridgingSpark && Has(s.Kit, AbilityId.BridgingSpark, FacetId.StickyOrb))
+                    // The check is made against the LightningOrb entry of the kit. Order matters:
+                    // this branch must come before the plain ChargedTrail one below.
+                    if (facet == FacetId.ChargedTrail && Has(s.Kit, AbilityId.LightningOrb, FacetId.Detonation))
                     {
                         // A wider stage when the kit also carries the sticky orb.
                         s.Caster = V(-14f, 0f);
@@ -769,7 +769,7 @@ namespace Conflux.Presentation
                         s.Distance = 17f;
                         return FirstTick + T(4.8f);
                     }
-                    if (facet == FacetId.BridgingSpark)
+                    if (facet == FacetId.ChargedTrail)
                     {
                         s.Caster = V(-9.2f, 0f);
                         s.Aim = V(0f, 0f);
@@ -779,7 +779,7 @@ namespace Conflux.Presentation
                         s.Distance = 14f;
                         return FirstTick + T(3.6f);
                     }
-                    if (facet == FacetId.Ambush)
+                    if (facet == FacetId.Magnetic)
                     {
                         s.Caster = V(6.2f, -3.2f);
                         s.Aim = V(-4f, 2.6f);
@@ -789,7 +789,7 @@ namespace Conflux.Presentation
                         s.Distance = 13f;
                         return FirstTick + T(3.4f);
                     }
-                    if (facet == FacetId.Intrusion)
+                    if (facet == FacetId.Seeking)
                     {
                         // The group sits closer to the line as the facet's tier rises.
                         s.Caster = V(-7f, 0f);
@@ -808,7 +808,7 @@ namespace Conflux.Presentation
                     s.Dummies = new[] { V(-4.6f, 0.7f), V(-1.6f, -1.2f), V(1.4f, 0.6f), V(4.2f, -0.8f) };
                     s.Focus = V(-0.9f, -0.3f);
                     s.Distance = 15f;
-                    return FirstTick + T(facet == FacetId.Memory ? 7.2f : 4.35f);
+                    return FirstTick + T(facet == FacetId.Discharge ? 7.2f : 4.35f);
                 }
 
                 default:

@@ -46,7 +46,7 @@ namespace Conflux.Presentation
             _stage = stage;
             Origin = origin;
 
-            var simulation = new Simulation(RoomShape.Empty, worldSeed: 1);
+            var simulation = new Simulation(RoomShape.Empty, seed: 1);
             // Before the party exists: PlayerIds are deterministic from the
             // counter, and the review's moment is recorded against this id.
             simulation.World.RestoreNextId(playerId);
@@ -68,7 +68,7 @@ namespace Conflux.Presentation
             var tier = stage.UltimateTier > 1 ? 1 + stage.UltimateTier * 4 : 1;
             // On an ultimate stage waves are stopped so that only the scripted dummies stand in
             // the room.
-            simulation.StageRoom(tier, 1, run.Current, playerPresent: !stage.IsUltimate);
+            simulation.StageRoom(tier, 1, run.Current, cleared: stage.IsUltimate);
             if (stage.IsUltimate)
                 simulation.StopWaves();
             PlayerId = run.Players[0].PlayerId;
@@ -82,7 +82,7 @@ namespace Conflux.Presentation
             foreach (var player in run.Players)
                 // Every member is untouchable, except the caster on a stage
                 // that shows it taking hits.
-                if (stage.Facet != FacetId.GlassBlade || player.PlayerId != PlayerId)
+                if (stage.Facet != FacetId.Lifeline || player.PlayerId != PlayerId)
                     simulation.World.FindPlayer(player.PlayerId).InvulnerableEndTick = int.MaxValue;
 
             var caster = simulation.World.FindPlayer(PlayerId);
@@ -106,7 +106,7 @@ namespace Conflux.Presentation
 
         private EnemyState Spawn(SimWorld world, Vec2 at, int index)
         {
-            var foe = world.SpawnEnemy(EnemyKind.Husk, Origin + at, modifier: EnemyModifier.None);
+            var foe = world.SpawnEnemy(EnemyKind.Dummy, Origin + at, modifier: EnemyModifier.None);
 
             foe.Speed = SimScalar.FromSingle(_stage.EnemySpeed);
             // The raw value is 1 << 32, which the trailing note reads as 1.
@@ -128,7 +128,7 @@ namespace Conflux.Presentation
             // kept.
             var others = new ClassId[2];
             var n = 0;
-            foreach (var id in new[] { ClassId.Warden, ClassId.Healer, ClassId.Prism })
+            foreach (var id in new[] { ClassId.Pyromancer, ClassId.Cryomancer, ClassId.Stormcaller })
                 if (id != caster && n < others.Length) others[n++] = id;
             // index % n alternates between the remaining classes, so index 0 and 1 differ whenever
             // two remain.
@@ -142,7 +142,7 @@ namespace Conflux.Presentation
             // loop's effects finish.
             if (_restart)
                 foreach (var effect in World.Effects)
-                    if (!effect.Dead) effect.End(EndReason.Failed);
+                    if (!effect.Dead) effect.End(EndReason.OwnerGone);
             if (_restart || LoopTick >= _stage.LoopTicks) Reset();
             _restart = false;
             // The preview's ticks stay out of the profiling observers.
@@ -178,7 +178,7 @@ namespace Conflux.Presentation
                 // The loop restarts the whole state: whatever the last one caught is over.
                 foe.ChillEndTick = foe.BrittleEndTick = foe.FreezeEndTick = 0;
                 // Every other dummy starts chilled.
-                if (_stage.Facet == FacetId.Confluence && i % 2 == 0)
+                if (_stage.Facet == FacetId.DeepFreeze && i % 2 == 0)
                     foe.ChillEndTick = World.Tick + 30;
                 // Stun and brand from the last loop are cleared too.
                 foe.StunEndTick = foe.BrandEndTick = 0;
@@ -197,7 +197,7 @@ namespace Conflux.Presentation
                 // An ultimate stage starts with none of the caster's own effects
                 // alive and the ultimate ready again.
                 foreach (var effect in World.Effects)
-                    if (!effect.Dead && effect.OwnerId == PlayerId) effect.End(EndReason.Failed);
+                    if (!effect.Dead && effect.OwnerId == PlayerId) effect.End(EndReason.OwnerGone);
                 // Tempest fields are cleared by hand so a streak from the last loop cannot carry
                 // over.
                 player.TempestEndTick = 0;
@@ -206,9 +206,9 @@ namespace Conflux.Presentation
                 player.UltimateCooldown = SimScalar.Zero;
             }
 
-            if (_stage.Facet == FacetId.GlassBlade) player.Health = player.MaxHealth;
+            if (_stage.Facet == FacetId.Lifeline) player.Health = player.MaxHealth;
             // A channel left open from the previous loop would otherwise swallow the first press.
-            CastingSystem.EndChannel(World, player, interrupted: false);
+            CastingSystem.EndChannel(World, player, fireLance: false);
             player.Position = Origin + _stage.Caster;
             player.AimPoint = Origin + _stage.Aim;
             player.Facing = (player.AimPoint - player.Position).Normalized();

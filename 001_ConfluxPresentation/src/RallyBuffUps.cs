@@ -22,7 +22,7 @@ namespace Conflux.Presentation
 
             var casting = false;
             for (var i = 0; i < events.Count && !casting; i++)
-                casting = events[i].Type == SimEventType.RallyCast;
+                casting = events[i].Type == SimEventType.RallyGiven;
 
             foreach (var player in world.Players)
             {

@@ -266,7 +266,7 @@ namespace Conflux.Presentation
 		{
 			switch (e.Type)
 			{
-				case Conflux.Sim.SimEventType.BecameDead:
+				case Conflux.Sim.SimEventType.PlayerDied:
 					// Any ring still standing for this body closes on its own schedule.
 					if (_rings.TryGetValue(e.Subject, out var stale))
 					{
@@ -280,7 +280,7 @@ namespace Conflux.Presentation
 					Unlight(e.Subject, viewOf);
 					break;
 
-				case Conflux.Sim.SimEventType.Revived:
+				case Conflux.Sim.SimEventType.PlayerRevived:
 					if (_rings.TryGetValue(e.Subject, out var drained))
 					{
 						if (drained != null)

@@ -68,8 +68,8 @@ namespace Conflux.Presentation
                     _emitters.Add(created);
                 }
                 var particles = _emitters[i];
-                var charged = kit.Theme == RoomTheme.TestChamber;
-                var pressure = kit.Theme == RoomTheme.Facility;
+                var charged = kit.Theme == RoomTheme.Forge;
+                var pressure = kit.Theme == RoomTheme.Catacomb;
                 particles.transform.localPosition = _sources[i] + Vector3.up * (pressure ? 1.6f : 0.55f);
                 particles.transform.localRotation = Quaternion.Euler(-90f, 0f, 0f);
                 var main = particles.main;
@@ -86,7 +86,7 @@ namespace Conflux.Presentation
                 main.gravityModifier = pressure ? 0.0015f : charged ? 0.025f : -0.0005f;
                 main.startColor = charged ? new Color(1f, 0.46f, 0.12f, 0.38f)
                     : pressure ? new Color(0.65f, 0.82f, 0.93f, 0.28f)
-                    : kit.Theme == RoomTheme.Lab ? new Color(0.7f, 0.59f, 0.86f, 0.17f)
+                    : kit.Theme == RoomTheme.Library ? new Color(0.7f, 0.59f, 0.86f, 0.17f)
                     : new Color(0.9f, 0.8f, 0.58f, 0.13f);
                 var emission = particles.emission;
                 emission.enabled = true;

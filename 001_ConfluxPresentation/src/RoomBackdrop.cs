@@ -50,7 +50,7 @@ namespace Conflux.Presentation
             var half = new Vector4((float)((SimScalar)layout.Grid.Columns * RoomGrid.CellSize * SimScalar.FromRaw(2147483648L)),
                 (float)((SimScalar)layout.Grid.Rows * RoomGrid.CellSize * SimScalar.FromRaw(2147483648L)), 0f, 0f);
             _material.SetVector("_RoomHalfSize", half);
-            var exposure = layout.Theme == RoomTheme.Estate ? 1.15f : 1.6f;
+            var exposure = layout.Theme == RoomTheme.Sanctum ? 1.15f : 1.6f;
             _material.SetFloat("_Exposure", practice ? CourtyardExposure : exposure);
             // -1 marks that no explicit sample time is set; Sample writes a real time over it.
             _material.SetFloat("_SampleTime", -1f);

@@ -24,12 +24,12 @@ namespace Conflux.Presentation
                 {
                     continue;
                 }
-                // Ranking: BlackMirror 5, UnquietAltar 4, Pillory and Stocks 3, Gibbet 1; any
+                // Ranking: Large 5, Dais 4, LargeLong and LowWall 3, Pillar 1; any
                 // other stamp is never picked.
-                var priority = slot.Stamp == StampKind.BlackMirror ? 5
-                    : slot.Stamp == StampKind.UnquietAltar ? 4
-                    : slot.Stamp == StampKind.Pillory || slot.Stamp == StampKind.Stocks ? 3
-                    : slot.Stamp == StampKind.Gibbet ? 1
+                var priority = slot.Stamp == StampKind.Large ? 5
+                    : slot.Stamp == StampKind.Dais ? 4
+                    : slot.Stamp == StampKind.LargeLong || slot.Stamp == StampKind.LowWall ? 3
+                    : slot.Stamp == StampKind.Pillar ? 1
                     : 0;
                 if (priority == 0)
                 {
@@ -57,12 +57,12 @@ namespace Conflux.Presentation
         {
             switch (kind)
             {
-                case StampKind.BlackMirror:
-                case StampKind.UnquietAltar:
+                case StampKind.Large:
+                case StampKind.Dais:
                     return new Vector2(3.4f, 3.4f);
-                case StampKind.Pillory:
+                case StampKind.LargeLong:
                     return new Vector2(6f, 1.2f);
-                case StampKind.Stocks:
+                case StampKind.LowWall:
                     return new Vector2(6f, 1f);
                 default:
                     return new Vector2(1.2f, 1.2f);
@@ -73,11 +73,11 @@ namespace Conflux.Presentation
         {
             switch (kind)
             {
-                case StampKind.BlackMirror:
-                case StampKind.UnquietAltar:
+                case StampKind.Large:
+                case StampKind.Dais:
                     return 0;
-                case StampKind.Pillory:
-                case StampKind.Stocks:
+                case StampKind.LargeLong:
+                case StampKind.LowWall:
                     return 1;
                 default:
                     return 2;

@@ -28,7 +28,7 @@ namespace Conflux.Presentation
         {
             Ensure();
             Clear();
-            if (room.HasService || room.Archetype == Sim.RoomArchetype.FusionChamber) return;
+            if (room.HasService || room.Archetype == Sim.RoomArchetype.Round) return;
             Vector4 continuity = SanctumComposition.FloorFrame(room);
             int slot = RoomComposition.InteriorSlot(room);
             Vector2 motifDirection = slot >= 0
@@ -61,7 +61,7 @@ namespace Conflux.Presentation
                         length < 5.5f || length > 9f)
                         continue;
                     Vector2 along = across / length;
-                    float depth = room.Theme == Sim.RoomTheme.Council ? 3.6f : 2.25f;
+                    float depth = room.Theme == Sim.RoomTheme.Catacomb ? 3.6f : 2.25f;
                     Vector2 start = origin + outward * .08f;
                     // For an 8-unit span at the default depth of 2.25, the centre lies 4 along the
                     // wall and 0.08 + 1.125 = 1.205 out from it.
@@ -86,16 +86,16 @@ namespace Conflux.Presentation
                     // The yaw looks back toward the wall, against outward. Atan2(x, z) gives 0
                     // along +Z, so outward (0, 1) yields 180 degrees.
                     if (i == 0) FocusYaw = Mathf.Atan2(-outward.x, -outward.y) * Mathf.Rad2Deg;
-                    Color lightColour = room.Theme == Sim.RoomTheme.ArmourerModule ? new Color(1, .34f, .06f)
-                        : (room.Theme == Sim.RoomTheme.Intake ? new Color(1, .8f, .38f)
+                    Color lightColour = room.Theme == Sim.RoomTheme.Forge ? new Color(1, .34f, .06f)
+                        : (room.Theme == Sim.RoomTheme.Library ? new Color(1, .8f, .38f)
                         : (room.Theme == Sim.RoomTheme.Sanctum ? new Color(.5f, .36f, .95f) : new Color(.18f, .62f, 1)));
                     Light l = _lights[i];
-                    float side = room.Theme == Sim.RoomTheme.Intake ? .55f : room.Theme == Sim.RoomTheme.Sanctum ? length * .35f : length * .27f;
-                    float into = room.Theme == Sim.RoomTheme.Council ? .25f : room.Theme == Sim.RoomTheme.Intake ? 1.55f : 1.25f;
+                    float side = room.Theme == Sim.RoomTheme.Library ? .55f : room.Theme == Sim.RoomTheme.Sanctum ? length * .35f : length * .27f;
+                    float into = room.Theme == Sim.RoomTheme.Catacomb ? .25f : room.Theme == Sim.RoomTheme.Library ? 1.55f : 1.25f;
                     Vector2 light = start + along * side + outward * into;
                     l.transform.localPosition = new Vector3(light.x, .75f, light.y);
                     l.color = lightColour;
-                    l.intensity = room.Theme == Sim.RoomTheme.Council ? .2f : room.Theme == Sim.RoomTheme.ArmourerModule ? 1.1f : .7f;
+                    l.intensity = room.Theme == Sim.RoomTheme.Catacomb ? .2f : room.Theme == Sim.RoomTheme.Forge ? 1.1f : .7f;
                     l.range = 4.5f;
                     // Lights are only switched on while the component is active. OnEnable restores
                     // them otherwise.

@@ -57,13 +57,13 @@ namespace Conflux.Presentation
             _theme = room.Theme;
             switch (_theme)
             {
-                case Sim.RoomTheme.Intake: _stone = new Color(.43f, .39f, .3f); _trim = new Color(.44f, .32f, .13f); break;
+                case Sim.RoomTheme.Library: _stone = new Color(.43f, .39f, .3f); _trim = new Color(.44f, .32f, .13f); break;
                 case Sim.RoomTheme.Sanctum: _stone = new Color(.22f, .18f, .2f); _trim = new Color(.34f, .25f, .12f); break;
-                case Sim.RoomTheme.ArmourerModule: _stone = new Color(.23f, .25f, .28f); _trim = new Color(.3f, .2f, .13f); break;
+                case Sim.RoomTheme.Forge: _stone = new Color(.23f, .25f, .28f); _trim = new Color(.3f, .2f, .13f); break;
                 default: _stone = new Color(.31f, .38f, .42f); _trim = new Color(.37f, .45f, .49f); break;
             }
             // Only the armourer theme switches the masonry shader to metal.
-            _material.SetFloat("_Metal", _theme == Sim.RoomTheme.ArmourerModule ? 1 : 0);
+            _material.SetFloat("_Metal", _theme == Sim.RoomTheme.Forge ? 1 : 0);
             _vertices.Clear(); _normals.Clear(); _colors.Clear(); _triangles.Clear();
             Sim.Circle? bound = room.Shape.Bound;
             if (bound != null)
@@ -116,7 +116,7 @@ namespace Conflux.Presentation
         {
             // The courtyard borrows the Intake theme, which only affects rib projection here,
             // since only Sanctum differs.
-            _theme = Sim.RoomTheme.Intake;
+            _theme = Sim.RoomTheme.Library;
             _stone = new Color(.15f, .17f, .2f); _trim = new Color(.25f, .19f, .08f);
             _material.SetFloat("_Metal", 0);
             _vertices.Clear(); _normals.Clear(); _colors.Clear(); _triangles.Clear();

@@ -30,10 +30,10 @@ namespace Conflux.Presentation
             if (shown != Service.None) Place(run);
             // The activeSelf check skips SetActive when nothing changes, so enable and disable
             // callbacks fire only on a real switch.
-            if (_stall != null && _stall.activeSelf != (shown == Service.Merchant))
-                _stall.SetActive(shown == Service.Merchant);
-            if (_campfire != null && _campfire.activeSelf != (shown == Service.Healer))
-                _campfire.SetActive(shown == Service.Healer);
+            if (_stall != null && _stall.activeSelf != (shown == Service.Shop))
+                _stall.SetActive(shown == Service.Shop);
+            if (_campfire != null && _campfire.activeSelf != (shown == Service.Rest))
+                _campfire.SetActive(shown == Service.Rest);
         }
 
         /// <summary>
@@ -44,7 +44,7 @@ namespace Conflux.Presentation
         /// </summary>
         public static Service ShownService(RunState run, bool serviceBeat)
         {
-            if (run == null || run.Phase != RoomPhase.RoomCleared) return Service.None;
+            if (run == null || run.Phase != RoomPhase.Cleared) return Service.None;
             if (!serviceBeat && !run.PostClearServiceBox.HasValue) return Service.None;
             return Interactables.ServiceOf(run.Type);
         }

@@ -115,7 +115,7 @@ namespace Conflux.Presentation
             _inlay.sharedMaterial = _inlayMaterial;
             // SetRole skips a role it already holds, so a null _role makes this first call always
             // apply.
-            SetRole(HubRole.None);
+            SetRole(HubRole.Solo);
             SetCountdown(0f);
         }
 
@@ -144,16 +144,16 @@ namespace Conflux.Presentation
             // A repeated role returns early, so per-frame calls from Sample cost nothing.
             if (_inlay == null || _role == role) return;
             _role = role;
-            bool chosen = role != HubRole.None;
+            bool chosen = role != HubRole.Solo;
             _inlay.enabled = chosen;
             _waystoneLight.enabled = chosen;
-            Color hue = role == HubRole.Advanced
+            Color hue = role == HubRole.Host
                 ? Color.Lerp(ElementPalette.Deepened(HubLook.HostGold), HubLook.HostGold, 0.25f)
                 : new Color(0.18f, 0.55f, 1f);
             var block = new MaterialPropertyBlock();
-            Color core = role == HubRole.Advanced ? hue : Color.Lerp(hue, Color.white, 0.3f);
+            Color core = role == HubRole.Host ? hue : Color.Lerp(hue, Color.white, 0.3f);
             core *= 1.5f; core.a = 1f;
-            Color ember = role == HubRole.Advanced ? ElementPalette.Deepened(HubLook.HostGold) : hue;
+            Color ember = role == HubRole.Host ? ElementPalette.Deepened(HubLook.HostGold) : hue;
             ember *= 1.3f; ember.a = 1f;
             Color glow = hue; glow.a = 0.55f;
             block.SetColor("_Core", core);

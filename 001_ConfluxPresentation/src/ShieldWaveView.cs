@@ -18,7 +18,7 @@ public sealed class ShieldWaveView : MonoBehaviour
     const float CrestDepth = 0.24f;
     const float OpacityGain = 1.6f;
     EffectRibbon _ribbon;
-    Element _element = Element.Lightning;
+    Element _element = Element.Storm;
     readonly Vector3[] _arc = new Vector3[Columns];
 
     /// <summary>
@@ -86,7 +86,7 @@ public sealed class ShieldWaveWarningView : MonoBehaviour
         if (prototype == null) return;
         if (_look == null) _look = new BossTelegraphs(prototype.FootprintRenderer, transform, "Shield warning");
         Vec2 releaseAim = default, point = default;
-        ShieldWaveSystem.Preview(loop.World, enemy, ref releaseAim, ref point);
+        ShieldWaveSystem.Preview(loop.World, enemy, out releaseAim, out point);
         Vec2 forward = loop.InterpolatedFacing(enemy.Id, enemy.AttackDirection).Normalized();
         Vector3 direction = SimSpace.ToWorld(forward, 0f), right = new(direction.z, 0f, -direction.x);
         Vector3 origin = SimSpace.ToWorld(enemy.AttackOrigin, 0f), impact = origin + direction *

@@ -329,7 +329,7 @@ namespace Conflux.Presentation
         Vector3 at = UnityEngine.Random.insideUnitSphere * (SwingTail + .25f * strength);
         switch (_element)
         {
-          case Element.Lightning:
+          case Element.Storm:
             Shape(_motes, head + at * 1.3f, UnityEngine.Random.insideUnitSphere * .3f,
               UnityEngine.Random.Range(.15f, .28f), UnityEngine.Random.Range(.18f, .3f),
               Color.Lerp(_colour, Alpha(Color.white, _colour.a), .75f));
@@ -404,7 +404,7 @@ namespace Conflux.Presentation
         Vector3 at = UnityEngine.Random.insideUnitSphere * SwingTail;
         switch (_signature)
         {
-          case Element.Lightning:
+          case Element.Storm:
             Shape(_shards, head + at, UnityEngine.Random.onUnitSphere * UnityEngine.Random.Range(3f, 4.5f) * size,
               ShapeFloor * size, .16f, Color.Lerp(_colour, white, .6f));
             break;
@@ -428,13 +428,13 @@ namespace Conflux.Presentation
         float a = t * OrbitSpeed + i * Mathf.PI * 2f / Orbiters;
         // The orbit radius runs from 60% to 100% of OrbitRadius as charge goes from 0 to 1.
         float radius = OrbitRadius * (.6f + .4f * charge) * _size;
-        float bob = _signature == Element.Lightning
+        float bob = _signature == Element.Storm
           ? .35f * Mathf.Sin(a * .5f) : .18f * Mathf.Sin(a * 2f);
         Vector3 at = head + new Vector3(Mathf.Cos(a) * radius,
           bob * radius, Mathf.Sin(a) * radius);
         switch (_signature)
         {
-          case Element.Lightning:
+          case Element.Storm:
             Shape(_flourish, at, Vector3.zero, .11f * charge, .22f,
               Color.Lerp(_colour, white, .45f));
             break;
@@ -459,7 +459,7 @@ namespace Conflux.Presentation
       Color white = Alpha(Color.white, _colour.a);
       switch (_signature)
       {
-        case Element.Lightning:
+        case Element.Storm:
           Shape(_flash, head, Vector3.zero, FlashSize * s, FlashLife,
             Color.Lerp(_colour, white, .85f));
           Shape(_ring, head, Vector3.zero, RingSize * s, RingLife,
@@ -692,7 +692,7 @@ namespace Conflux.Presentation
     /// </summary>
     public static float TurnPivot(in AiState ai, float renderTick)
     {
-      if (ai.State.Stage != AiStage.TurnRecover) return 0f;
+      if (ai.State.Stage != AiStage.Turn) return 0f;
       float phase = Phase(in ai, renderTick);
       if (phase < 0f) return 0f;
       // A window shorter than the full lean gives a smaller peak. For example, a 0.175 s window

@@ -20,7 +20,7 @@ namespace Conflux.Presentation
         /// Facet thresholds are read once, when the class is first used, and drive ScatterTier.
         /// </summary>
         static readonly FacetDef ScatteringFacet =
-            FacetCatalog.Get(FacetId.BlizzardScattering);
+            FacetCatalog.Get(FacetId.ScatteringBeam);
         const float SurgeWidth = 1.3f;
         const float SurgeJag = 0.8f;
         const float SurgeBright = 0.9f;
@@ -93,8 +93,8 @@ namespace Conflux.Presentation
             // Bound here rather than statically because StrandColours reads instance fields.
             _strandColours = new BeamPaint.Colours(StrandColours);
             _spine = new BoltLines(transform, _core, _halo,
-                                   pointsPerSpan: 17, maxForks: 2,
-                                   forkSegments: 5);
+                                   points: 17, forks: 2,
+                                   forkPoints: 5);
             _spine.Taper(true);
             _strands = new BoltLines[Strands];
             // Scatter strands are made lazily in LateUpdate, so entries stay null until first
@@ -118,9 +118,9 @@ namespace Conflux.Presentation
         BoltLines NewStrand(bool scattering = false, bool branches = false)
         {
             var line = new BoltLines(transform, _core, scattering ? _halo : null,
-                                     pointsPerSpan: 17,
-                                     maxForks: branches ? 1 : 0,
-                                     forkSegments: 5);
+                                     points: 17,
+                                     forks: branches ? 1 : 0,
+                                     forkPoints: 5);
             if (scattering) line.SetForkStyle(0.9f, 1f);
             line.SetOpacity(_view.OwnerAlpha);
             line.Taper(true);
@@ -347,12 +347,12 @@ namespace Conflux.Presentation
         static Color PairTone(ReactedState state) => state == ReactedState.Blizzard
             ? Lightning.BlizzardBeam : ElementPalette.For(state);
 
-        static Color Tone(in BeamSpan span) => span.State == ReactedState.Pair
-            ? ElementPalette.For(ReactedState.Pair) : PairTone(span.State);
+        static Color Tone(in BeamSpan span) => span.State == ReactedState.Conflux
+            ? ElementPalette.For(ReactedState.Conflux) : PairTone(span.State);
 
         static void CoreColours(in BeamSpan span, out Color start, out Color end)
         {
-            if (span.State == ReactedState.Pair)
+            if (span.State == ReactedState.Conflux)
             {
                 ElementPalette.Braid(span.First, span.Second, out start, out end);
             }
@@ -386,7 +386,7 @@ namespace Conflux.Presentation
             CoreColours(span, out start, out end);
             // On a paired span, odd strands take the end colour and even ones the start, so
             // neighbouring strands alternate the two elements.
-            if (span.State == ReactedState.Pair)
+            if (span.State == ReactedState.Conflux)
             {
                 if (_paintStrand % 2 == 1) start = end;
                 else end = start;

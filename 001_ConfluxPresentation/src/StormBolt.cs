@@ -89,8 +89,8 @@ namespace Conflux.Presentation
                 _jagSeconds = profile.JagSeconds;
                 _afterSeconds = profile.AfterSeconds;
                 _bolt = new BoltLines(transform, _core, _halo,
-                                      pointsPerSpan: 17, maxForks: _forks,
-                                      forkSegments: 9);
+                                      points: 17, forks: _forks,
+                                      forkPoints: 9);
                 // A forked homing bolt starts from its previous sim position rather than the
                 // caster's hand.
                 _origin = state.Forked && state.HomingHeading != Vec2.Zero
@@ -155,12 +155,12 @@ namespace Conflux.Presentation
                 var before = Lightning.Glow; before.a *= strength;
                 var after = ElementPalette.For(state.Reacted); after.a *= strength;
                 _bolt.Show(width, Lightning.Fading(before, fade), Lightning.Fading(after, fade),
-                    split, projected: true);
+                    split, forks: true);
                 return;
             }
             var colour = Colour(state);
             colour.a *= strength;
-            _bolt.Show(width, Lightning.Fading(colour, fade), projected: true);
+            _bolt.Show(width, Lightning.Fading(colour, fade), forks: true);
         }
 
         static float SplitFraction(Vector3 tail, Vector3 head, Vector3 point)

@@ -263,7 +263,7 @@ namespace Conflux.Presentation
                 StopGathering();
                 // Only a detonation draws the bolt and cracks. Any other ending just stops the
                 // gather particles and turns this component off.
-                if (state.EndReason == EndReason.Detonate)
+                if (state.EndReason == EndReason.Fired)
                     {
                     Crack(Vector3.Distance(start, end));
                     Jag(start, end);

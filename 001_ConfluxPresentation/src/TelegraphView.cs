@@ -77,7 +77,7 @@ namespace Conflux.Presentation
         {
             // A Breather that is not Tempest-aligned hides both the footprint and the rim, and
             // nothing is laid out for it.
-            var sustainedBody = enemy.Kind == EnemyKind.Breather && enemy.ElementalAffinity != Element.Tempest;
+            var sustainedBody = enemy.Kind == EnemyKind.Bombardier && enemy.ElementalAffinity != Element.Storm;
             if (_footprint != null) _footprint.enabled = !sustainedBody;
             var rim = Rim();
             if (rim != null) rim.enabled = !sustainedBody;
@@ -364,7 +364,7 @@ namespace Conflux.Presentation
             gameObject.SetActive(true);
             _loop = loop; EnemyId = enemy.Id; _startTick = enemy.Ai.StateStartTick;
             _endTick = enemy.Ai.StateEndTick;
-            _bead = enemy.Attack == AttackKind.Direct;
+            _bead = enemy.Attack == AttackKind.Spit;
             _charge = enemy.Attack == AttackKind.Charge;
             // The lock tick sits ChargeLockTicks before the end of the window; it is only used
             // when the attack is a charge.
@@ -388,7 +388,7 @@ namespace Conflux.Presentation
         {
             Show(loop, new EnemyState
             {
-                Attack = AttackKind.Landing,
+                Attack = AttackKind.Leap,
                 AttackPoint = delivery.Point,
                 Ai = new AiState
                 {

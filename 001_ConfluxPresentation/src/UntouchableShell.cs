@@ -238,7 +238,7 @@ namespace Conflux.Presentation
                 // the body, leaving out the tail and everything under it.
                 var havePositive = false;
                 var bounds = default(Bounds);
-                if (_view.Kind == EnemyKind.Hound)
+                if (_view.Kind == EnemyKind.LibraryBoss)
                 {
                     var rig = _view.GetComponentInChildren<HoundRig>(includeInactive: true);
                     if (rig == null)

@@ -132,7 +132,7 @@ namespace Conflux.Presentation
 
         public IReadOnlyList<T> Views => _views;
 
-        public void PrepareOne(int target, System.Action<T> prepare)
+        public void PrepareOne(int target, System.Action<T> prepare = null)
         {
             if (_prefab == null)
                 return;

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Conflux.Game.Content;
 using Conflux.Net;
 using Conflux.Sim;
 
@@ -52,14 +51,14 @@ namespace Conflux.Presentation
                 var v = events[e];
                 // Only a step with Other at zero sets the delay, which is the same test For uses
                 // to play the sink. If several such steps arrive, the last one in the list wins.
-                if (v.Type == SimEventType.BossStep && v.Other == 0)
+                if (v.Type == SimEventType.WardenStepped && v.Other == 0)
                 {
                     _stepOut = (float)v.Amount;
                     continue;
                 }
                 // A negative Other marks a warden death, the same test the Died case in For uses
                 // to choose the death sounds.
-                if (v.Type == SimEventType.Died && v.Other < 0)
+                if (v.Type == SimEventType.WardenPhaseChanged && v.Other < 0)
                     _deadWardens.Add(v.Subject);
             }
         }
@@ -74,27 +73,27 @@ namespace Conflux.Presentation
             var warden = world?.Warden;
             switch (e.Type)
             {
-                case SimEventType.OrderCast:
+                case SimEventType.TelegraphStarted:
                     // A cast by any enemy that is not the current warden breaks out, so it returns
                     // false and is left to other handlers.
                     if (warden == null || warden.EnemyId != e.Subject) break;
                     WindUp(warden, in e, into);
                     break;
 
-                case SimEventType.BossStep:
+                case SimEventType.WardenStepped:
                     if (e.Other == 0)
                         into.Add(new CueCall("warden.sink", e.Position, true, 0, 0.55f, 0f, false, 0, 0, 0, 0));
                     return true;
 
-                case SimEventType.MoveHit:
+                case SimEventType.WardenAttuned:
                     Emerge(in e, into);
                     return true;
 
-                case SimEventType.BossHold:
+                case SimEventType.WardenHoldMoment:
                     HoldMoment(in e, into);
                     return true;
 
-                case SimEventType.Downed:
+                case SimEventType.WardenStaggered:
                     // Only a positive Amount sounds a stagger. A zero or negative Amount is still
                     // taken and plays nothing.
                     if (e.Amount > SimScalar.FromRaw(0))
@@ -108,17 +107,17 @@ namespace Conflux.Presentation
                     }
                     return true;
 
-                case SimEventType.Died:
+                case SimEventType.WardenPhaseChanged:
                     if (e.Other >= 0) return true;
                     Add(into, "warden.death",       e.Position, 0.55f);
                     Add(into, "warden.death.pyro",  e.Position, 1.00f);
                     Add(into, "warden.death.burst", e.Position, 1.00f, 0.4f);
                     return true;
 
-                case SimEventType.GateCharged:
+                case SimEventType.WardenRising:
                     return true;
 
-                case SimEventType.RiftClose:
+                case SimEventType.BossRiftClosing:
                     if (warden == null || warden.EnemyId != e.Subject) break;
                     // The close sound starts 0.05 s before ShutSeconds have run out.
                     Add(into, "boss.rift_close", e.Position, 0.6f, WardenRift.ShutSeconds - 0.05f);
@@ -133,7 +132,7 @@ namespace Conflux.Presentation
                     Strike("warden.attune.ward",           e.Position, 0.7f, swell, into, e.Subject);
                     return true;
 
-                case SimEventType.MoveCombust:
+                case SimEventType.BossWindowTick:
                     if (warden == null || warden.EnemyId != e.Subject) break;
                     // A count of zero or less is taken and plays nothing.
                     if (e.Other <= 0) return true;
@@ -143,19 +142,19 @@ namespace Conflux.Presentation
                     Add(into, "warden.strike.nova_combustion", e.Position, 1.20f);
                     return true;
 
-                case SimEventType.Hit:
+                case SimEventType.EnemyHit:
                     // Whatever killed it was played by its wind-up, and what this would add is a
                     // bolt on a target that is already falling.
                     return _deadWardens.Contains(e.Subject);
 
-                case SimEventType.WallAdded:
+                case SimEventType.HostileSpawned:
                     // An EnemyId of zero never claims a wall, so walls whose Other is zero are not
                     // recorded as shards.
-                    if (warden != null && warden.EnemyId != 0 && e.Other == warden.EnemyId)
+                    if (warden != null && warden.EnemyId != 0 && e.Owner == warden.EnemyId)
                         _shards.Add(e.Subject);
                     return false;
 
-                case SimEventType.WallRemoved:
+                case SimEventType.HostileEnded:
                     // Walls that were never recorded as shards pass through with false.
                     if (!_shards.Remove(e.Subject))
                         return false;
@@ -168,7 +167,7 @@ namespace Conflux.Presentation
                     }
                     return true;
 
-                case SimEventType.Damaged:
+                case SimEventType.PlayerHit:
                     // Any one shard reaching the player is the attack reaching the player, and
                     // counting more than one would play the hit several times over the same bodies.
                     if (warden != null && warden.EnemyId != 0 && e.Other == warden.EnemyId && warden.Attack == WardenAttack.ShardVolley && !_shardHurt)
@@ -179,22 +178,22 @@ namespace Conflux.Presentation
                     }
                     return false;
 
-                case SimEventType.Hazard:
+                case SimEventType.HazardStarted:
                     switch ((HazardKind)(e.Other))
                     {
-                        case HazardKind.Cinder:
+                        case HazardKind.Embers:
                             Add(into, "hazard.embers", e.Position, 1.0f);
                             return true;
-                        case HazardKind.WarmBurnout:
+                        case HazardKind.Rime:
                             Add(into, "hazard.rime", e.Position, 1.0f);
                             return true;
-                        case HazardKind.Spark:
+                        case HazardKind.Static:
                             Add(into, "hazard.static", e.Position, 1.0f);
                             return true;
-                        case HazardKind.Flareup:
+                        case HazardKind.RiftEruption:
                             Add(into, "hazard.eruption", e.Position, 1f);
                             return true;
-                        case HazardKind.Gust:
+                        case HazardKind.StormPatch:
                             return true;
                         default: return false;
                     }
@@ -207,25 +206,25 @@ namespace Conflux.Presentation
         {
             switch ((WardenHoldMoment)(e.Other))
             {
-                case WardenHoldMoment.Attune:
+                case WardenHoldMoment.DomesRising:
                     Add(into, "warden.attune.ward",     e.Position, 0.55f);
                     break;
-                case WardenHoldMoment.StormGlide:
+                case WardenHoldMoment.DomeHeld:
                     Add(into, "warden.attune.storm",    e.Position, 0.35f);
                     break;
-                case WardenHoldMoment.ColdSink:
+                case WardenHoldMoment.DomeEmptied:
                     Add(into, "warden.sink",            e.Position, 0.45f);
                     break;
-                case WardenHoldMoment.GateBreak:
+                case WardenHoldMoment.ShellOpened:
                     Add(into, "warden.stagger.break",   e.Position, 0.55f);
                     break;
-                case WardenHoldMoment.Sink:
+                case WardenHoldMoment.ShellClosed:
                     Add(into, "warden.sink",            e.Position, 0.40f);
                     break;
-                case WardenHoldMoment.Emerge:
+                case WardenHoldMoment.CollapseTell:
                     Add(into, "warden.emerge",          e.Position, 0.7f);
                     break;
-                case WardenHoldMoment.BurstRelease:
+                case WardenHoldMoment.RingBurst:
                     Add(into, "warden.hold.burst_slam", e.Position, 0.85f);
                     // The boom needs Amount to truncate to zero. For example, 0.9 gives 0 and
                     // plays the boom, while 1.2 gives 1 and does not.
@@ -267,7 +266,7 @@ namespace Conflux.Presentation
                     Strike("warden.strike.ember_rain_meteor", at, 1f, windUp, into, source);
                     break;
 
-                case WardenAttack.Firestorm:
+                case WardenAttack.FlameSweep:
                     Swell("warden.windup.flame_sweep",  at, 1f, windUp, into, source);
                     Strike("warden.strike.flame_sweep", at, 1f, windUp, into, source);
                     Bed("warden.bed.flame_sweep",       at, windUp, 0.7f, into, source);
@@ -278,7 +277,7 @@ namespace Conflux.Presentation
                     Strike("warden.strike.shard_volley", at, 1.15f, windUp, into, source);
                     break;
 
-                case WardenAttack.HoarRing:
+                case WardenAttack.GlacialRing:
                     Swell("warden.windup.glacial_ring",  at, 0.8f, windUp, into, source);
                     var ringLife = (float)WardenRules.RingSeconds(state.Floor);
                     // The ring strike leads the wind-up by 0.1 s. Strike clamps it to zero if the

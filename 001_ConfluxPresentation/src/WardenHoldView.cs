@@ -121,8 +121,8 @@ namespace Conflux.Presentation
             // Domes rise over 0.4 s but drop in 0.12 s.
             _rise = Mathf.MoveTowards(_rise, holds ? 1f : 0f, dt / (holds ? 0.4f : 0.12f));
 
-            bool charging = state.Ai.State == new StateId(AiAttack.WardenCollapse, AiStage.Telegraph);
-            bool open = state.Ai.State == new StateId(AiAttack.WardenCollapse, AiStage.Execute);
+            bool charging = state.Ai.State == new StateId(AiAttack.RiftHold, AiStage.WindUp);
+            bool open = state.Ai.State == new StateId(AiAttack.RiftHold, AiStage.Bursting);
             float charge = charging ? Mathf.Clamp01(StateClock.Phase(in state.Ai, fine)) : 0f;
 
             _shellRise = Mathf.MoveTowards(_shellRise, WardenLook.ShellUp(state) ? 1f : 0f, dt / 0.3f);
@@ -166,7 +166,7 @@ namespace Conflux.Presentation
             float raised = Mathf.SmoothStep(0f, 1f, _rise);
             float radius = (float)Tuning.WardenDomeRadius;
             float tick = (float)fine;
-            bool released = state.Ai.State == new StateId(AiAttack.WardenCollapse, AiStage.Execute);
+            bool released = state.Ai.State == new StateId(AiAttack.RiftHold, AiStage.Bursting);
             float releasedSeconds = (float)Tuning.TickSeconds;
             // A flare that falls from 1 to 0 over the first 0.2 s of the collapse and stays 0
             // outside it.

@@ -322,16 +322,16 @@ namespace Conflux.Presentation
         {
             switch (state.Stage)
             {
-                case AiStage.Windup: return WardenClip.Wind;
+                case AiStage.WindUp: return WardenClip.Wind;
                 case AiStage.Active: return WardenClip.Hold;
-                case AiStage.BossShimmer: return WardenClip.Shimmer;
-                case AiStage.BossRiftStep: return WardenClip.Step;
-                case AiStage.BossTeleport: return WardenClip.Teleport;
-                case AiStage.BossSlumped: return WardenClip.Slump;
-                case AiStage.BossHidden: return WardenClip.Hidden;
-                case AiStage.BossEmerge: return WardenClip.Emerge;
-                case AiStage.BossSinking: return WardenClip.Sink;
-                case AiStage.BossDead: return WardenClip.Dead;
+                case AiStage.ElementTelegraph: return WardenClip.Shimmer;
+                case AiStage.RiftStep: return WardenClip.Step;
+                case AiStage.Teleport: return WardenClip.Teleport;
+                case AiStage.Staggered: return WardenClip.Slump;
+                case AiStage.Sunk: return WardenClip.Hidden;
+                case AiStage.Emerging: return WardenClip.Emerge;
+                case AiStage.RiftOpening: return WardenClip.Sink;
+                case AiStage.Dead: return WardenClip.Dead;
                 default: return WardenClip.Stand;
             }
         }
@@ -354,16 +354,16 @@ namespace Conflux.Presentation
             return WardenStance.Pose.Lerp(WardenStance.Pose.Rest, wound, Mathf.SmoothStep(0f, 1f, since / Mathf.Max(0.01f, blend)));
         }
 
-        public static bool Winding(in AiState ai) => ai.State.Stage == AiStage.Windup;
+        public static bool Winding(in AiState ai) => ai.State.Stage == AiStage.WindUp;
 
         public static bool Running(in AiState ai, WardenAttack attack, int tick) =>
             ai.State.Stage == AiStage.Active && ai.State.Attack == AiAttacks.Of(attack) && tick < ai.StateEndTick;
 
         public static bool Struck(StateId after) =>
-            after.Stage != AiStage.BossSlumped && after.Stage != AiStage.BossSinking && after.Stage != AiStage.BossDead;
+            after.Stage != AiStage.Staggered && after.Stage != AiStage.RiftOpening && after.Stage != AiStage.Dead;
 
         public static bool Struck(StateId after, WardenAttack wound) =>
-            Struck(after) && (after.Attack != AiAttack.WardenNova || wound == WardenAttack.Nova);
+            Struck(after) && (after.Attack != AiAttack.ConfluxNova || wound == WardenAttack.ConfluxNova);
 
         public static float SecondsLeft(in AiState ai, float renderTick)
         {
@@ -423,17 +423,17 @@ namespace Conflux.Presentation
         {
             switch (attack)
             {
-                case WardenAttack.Strike:
+                case WardenAttack.ShardVolley:
                 case WardenAttack.ArcLines:
-                case WardenAttack.Thunder:
+                case WardenAttack.ThunderCall:
                 case WardenAttack.GlacialRing:
                     return FeedbackRules.ShakeTier.Small;
                 case WardenAttack.FlameSweep:
                 case WardenAttack.RimLash:
-                case WardenAttack.DomeCollapse:
-                case WardenAttack.Teleport:
+                case WardenAttack.RiftSlam:
+                case WardenAttack.EmberRain:
                     return FeedbackRules.ShakeTier.Medium;
-                case WardenAttack.Nova:
+                case WardenAttack.ConfluxNova:
                     return FeedbackRules.ShakeTier.Heavy;
                 default:
                     return FeedbackRules.ShakeTier.None;
@@ -491,7 +491,7 @@ namespace Conflux.Presentation
         {
             if (s == null) return Color.black;
             WardenPhase phase = shown ?? s.Phase;
-            if (phase == WardenPhase.Idle) return WithAlpha(Core(s.Current), 0.35f);
+            if (phase == WardenPhase.Rising) return WithAlpha(Core(s.Current), 0.35f);
             return Seam(LitBlend(s.Current, GlowCount(s, phase), tick + alpha, 0f), phase, SeamGlow(s, tick));
         }
 
@@ -501,7 +501,7 @@ namespace Conflux.Presentation
             chase = 0f;
             if (s == null) return 1;
             WardenPhase phase = shown ?? s.Phase;
-            if (phase == WardenPhase.Idle || GlowCount(s, phase) < 3) return 1;
+            if (phase == WardenPhase.Rising || GlowCount(s, phase) < 3) return 1;
             float glow = SeamGlow(s, tick);
             first = Seam(Core(LitElement(s.Current, 0)), phase, glow);
             second = Seam(Core(LitElement(s.Current, 1)), phase, glow);
@@ -512,7 +512,7 @@ namespace Conflux.Presentation
 
         public static int GlowCount(WardenState s, WardenPhase phase)
         {
-            if (s != null && phase != WardenPhase.Idle) return WardenRules.ElementCount(s.Encounter, WardenRules.PhaseIndex(phase));
+            if (s != null && phase != WardenPhase.Rising) return WardenRules.ElementCount(s.Encounter, WardenRules.PhaseIndex(phase));
             return 0;
         }
 
@@ -528,7 +528,7 @@ namespace Conflux.Presentation
                 int step = Mathf.Min(2, Mathf.FloorToInt(chase));
                 colour = Color.Lerp(Core(LitElement(s.Current, step)), Core(LitElement(s.Current, step + 1)), Edge(0.75f, 1f, chase - step));
             }
-            if (shown != WardenPhase.Idle) return Color.Lerp(Color.black, colour, SeamGlow(s, tick));
+            if (shown != WardenPhase.Rising) return Color.Lerp(Color.black, colour, SeamGlow(s, tick));
             return colour;
         }
 
@@ -548,7 +548,7 @@ namespace Conflux.Presentation
 
         private static Color Seam(Color colour, WardenPhase phase, float glow)
         {
-            if (phase == WardenPhase.Final) colour = Color.Lerp(colour, NovaWhiteGold, 0.35f);
+            if (phase == WardenPhase.Confluence) colour = Color.Lerp(colour, NovaWhiteGold, 0.35f);
             return WithAlpha(Color.Lerp(Color.black, colour, glow), 1f);
         }
 
@@ -569,8 +569,8 @@ namespace Conflux.Presentation
 
         public static bool IsLit(WardenState s, int tick, int index, WardenPhase? shown = null)
         {
-            WardenPhase phase = shown ?? (s != null ? s.Phase : WardenPhase.Idle);
-            if (s == null || phase == WardenPhase.Idle) return false;
+            WardenPhase phase = shown ?? (s != null ? s.Phase : WardenPhase.Rising);
+            if (s == null || phase == WardenPhase.Rising) return false;
             WardenClip clip = Clip(s.Ai.State);
             if (clip == WardenClip.Shimmer || clip == WardenClip.Step) return false;
             int count = WardenRules.ElementCount(s.Encounter, WardenRules.PhaseIndex(phase));
@@ -596,8 +596,8 @@ namespace Conflux.Presentation
 
         public static float HeartPulse(WardenPhase phase, float time, float flare)
         {
-            float hertz = phase == WardenPhase.Final ? 1.9f : phase == WardenPhase.Middle ? 1.4f : 1f;
-            float depth = phase == WardenPhase.Final ? 0.14f : 0.09f;
+            float hertz = phase == WardenPhase.Confluence ? 1.9f : phase == WardenPhase.Fractured ? 1.4f : 1f;
+            float depth = phase == WardenPhase.Confluence ? 0.14f : 0.09f;
             return 1f + depth * Mathf.Sin(2f * Mathf.PI * hertz * time) + 0.35f * Mathf.Clamp01(flare);
         }
 
@@ -628,7 +628,7 @@ namespace Conflux.Presentation
         {
             AiMachine machine = AiMachines.For(EnemyKind.Warden);
             if (!machine.Has(ai.State)) return false;
-            if (ai.State.Stage == AiStage.BossEmerge && tick >= ai.StateEndTick) return false;
+            if (ai.State.Stage == AiStage.Emerging && tick >= ai.StateEndTick) return false;
             return !machine.Row(ai.State).Targeted;
         }
 
@@ -643,7 +643,7 @@ namespace Conflux.Presentation
         public static bool InIntro(WardenState s, float renderTick, out float poseSince)
         {
             poseSince = 0f;
-            if (s == null || !s.InOpening() || s.Ai.State.Stage != AiStage.BossIntro) return false;
+            if (s == null || !s.InOpening() || s.Ai.State.Stage != AiStage.Intro) return false;
             poseSince = StateClock.Since(s.Ai, renderTick) - (float)Tuning.BossZoomInSeconds;
             return true;
         }

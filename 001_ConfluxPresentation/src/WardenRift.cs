@@ -167,16 +167,16 @@ namespace Conflux.Presentation
             flare = 0f;
             switch (stage)
             {
-                case Conflux.Sim.AiStage.BossRiftOpening:
+                case Conflux.Sim.AiStage.RiftOpening:
                     float gate = (float)Conflux.Sim.Tuning.BossGateSeconds;
                     // Nothing shows during the gate; the open then eases over BossRiftOpenSeconds,
                     // with the break pulse centred at BossRiftOpeningSeconds.
                     if (since < gate) return 0f;
                     return Ease((since - gate) / (float)Conflux.Sim.Tuning.BossRiftOpenSeconds)
                         * Breaking(since - (float)Conflux.Sim.Tuning.BossRiftOpeningSeconds);
-                case Conflux.Sim.AiStage.BossRiftOpen:
+                case Conflux.Sim.AiStage.Sunk:
                     return Breaking(since);
-                case Conflux.Sim.AiStage.BossRiftClosing:
+                case Conflux.Sim.AiStage.RiftClosing:
                     return Close(since, out flare);
                 default:
                     return 0f;

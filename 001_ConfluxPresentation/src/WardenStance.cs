@@ -104,20 +104,20 @@ namespace Conflux.Presentation
         {
             switch (attack)
             {
-                case WardenAttack.Sweep:
+                case WardenAttack.FlameSweep:
                     return Kind.Coil;
-                case WardenAttack.Slam:
+                case WardenAttack.RiftSlam:
                     return Kind.Overhead;
-                case WardenAttack.Cast:
-                case WardenAttack.Raze:
+                case WardenAttack.ShardVolley:
+                case WardenAttack.EmberRain:
                     return Kind.Channel;
-                case WardenAttack.Rise:
-                case WardenAttack.Disrupt:
+                case WardenAttack.ThunderCall:
+                case WardenAttack.ArcLines:
                     return Kind.Sky;
-                case WardenAttack.Shelter:
-                case WardenAttack.Lull:
+                case WardenAttack.GlacialRing:
+                case WardenAttack.RimLash:
                     return Kind.Crouch;
-                case WardenAttack.Nova:
+                case WardenAttack.ConfluxNova:
                     return Kind.Gather;
                 default:
                     return Kind.None;
@@ -126,14 +126,14 @@ namespace Conflux.Presentation
 
         public static Kind Of(in StateId state, WardenAttack attack)
         {
-            // The Blight wind-up alone shows Collapse. Every other Blight stage is None, whatever
+            // The RiftHold wind-up alone shows Collapse. Every other RiftHold stage is None, whatever
             // attack is passed.
-            if (state == new StateId(AiAttack.Blight, AiStage.WindUp))
+            if (state == new StateId(AiAttack.RiftHold, AiStage.WindUp))
             {
                 return Kind.Collapse;
             }
 
-            return state.Attack == AiAttack.Blight ? Kind.None : Of(attack);
+            return state.Attack == AiAttack.RiftHold ? Kind.None : Of(attack);
         }
 
         /// <summary>

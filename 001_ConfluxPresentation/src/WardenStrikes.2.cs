@@ -64,7 +64,7 @@ namespace Conflux.Presentation {
             _at = body.Position;
             _radius = (float)body.Radius;
             _encounter = s.Encounter;
-            if (_attack != WardenAttack.MeteorShower)
+            if (_attack != WardenAttack.EmberRain)
             {
                 return;
             }
@@ -93,11 +93,11 @@ namespace Conflux.Presentation {
         {
             switch (_attack)
             {
-                case WardenAttack.MeteorShower:
+                case WardenAttack.EmberRain:
                     // A shower shakes once, at its first mark, rather than once per meteor.
                     if (_marks.Count > 0)
                     {
-                        Shake?.Invoke(_marks[0], WardenLook.ShakeOf(WardenAttack.MeteorShower));
+                        Shake?.Invoke(_marks[0], WardenLook.ShakeOf(WardenAttack.EmberRain));
                     }
                     foreach (var meteor in _meteors)
                     {
@@ -125,8 +125,8 @@ namespace Conflux.Presentation {
 
                     break;
                 }
-                case WardenAttack.MagicNova:
-                    Shake?.Invoke(_at, WardenLook.ShakeOf(WardenAttack.MagicNova));
+                case WardenAttack.ConfluxNova:
+                    Shake?.Invoke(_at, WardenLook.ShakeOf(WardenAttack.ConfluxNova));
                     break;
                 case WardenAttack.FlameSweep:
                     Shake?.Invoke(_at, WardenLook.ShakeOf(WardenAttack.FlameSweep));
@@ -402,7 +402,7 @@ namespace Conflux.Presentation {
         /// </summary>
         public void Thunder(WardenState s, int tick)
         {
-            if (s.Attack != WardenAttack.ThunderSpread)
+            if (s.Attack != WardenAttack.ThunderCall)
             {
                 // A thunder cast that ends after its last bolt's tick still lands its remaining bolts.
                 if (_thunderStart >= 0 && tick >= _thunderEnd)
@@ -424,7 +424,7 @@ namespace Conflux.Presentation {
             {
                 // A stale cast that is neither winding up nor running is ignored, and its start
                 // tick is not adopted.
-                if (!WardenLook.Winding(in s.Ai) && !WardenLook.Running(in s.Ai, WardenAttack.ThunderSpread, tick))
+                if (!WardenLook.Winding(in s.Ai) && !WardenLook.Running(in s.Ai, WardenAttack.ThunderCall, tick))
                 {
                     return;
                 }
@@ -461,7 +461,7 @@ namespace Conflux.Presentation {
                 }
 
                 _thunderFired |= 1 << i;
-                Shake?.Invoke(_thunderMarks[i], WardenLook.ShakeOf(WardenAttack.ThunderSpread));
+                Shake?.Invoke(_thunderMarks[i], WardenLook.ShakeOf(WardenAttack.ThunderCall));
                 SkyBolt(SimSpace.ToWorld(_thunderMarks[i], 0.04f));
             }
         }
@@ -547,7 +547,7 @@ namespace Conflux.Presentation {
             // Without an owner the holder is released only by its own running effect.
             owner?.Own(holder);
             holder.transform.position = (start + end) * 0.5f;
-            var stormEffect = effects.ElementalView(Element.Lightning, EffectLook.ElementView.Lance);
+            var stormEffect = effects.ElementalView(Element.Storm, EffectLook.ElementView.Lance);
             if (stormEffect != null)
             {
                 // The crack sits at the lane's middle, turned to lie along it.
@@ -730,7 +730,7 @@ namespace Conflux.Presentation {
             }
 
             // Ice's own projectile impact is the scrap.
-            var scrap = _fx.ImpactOf(Element.Ice, EffectLook.ElementView.Projectile);
+            var scrap = _fx.ImpactOf(Element.Frost, EffectLook.ElementView.Projectile);
             if (scrap == null || Time.time < _puffAt)
             {
                 return;
@@ -752,7 +752,7 @@ namespace Conflux.Presentation {
                 return;
             }
 
-            var scrap = _fx.ImpactOf(Element.Ice, EffectLook.ElementView.Projectile);
+            var scrap = _fx.ImpactOf(Element.Frost, EffectLook.ElementView.Projectile);
             if (scrap == null)
             {
                 return;
@@ -882,7 +882,7 @@ namespace Conflux.Presentation {
 
             // The embers the ring throws up as it sweeps by are the ICE's own shards, so it reads
             // as ICE wherever the ring shows.
-            var ember = _fx != null ? _fx.ImpactOf(Element.Ice, EffectLook.ElementView.Projectile) : null;
+            var ember = _fx != null ? _fx.ImpactOf(Element.Frost, EffectLook.ElementView.Projectile) : null;
             // Each row starts at a random angle, and each spear is jittered within its slot.
             float start = UnityEngine.Random.Range(0f, 360f);
             for (int i = 0; i < count; i++)
@@ -1018,7 +1018,7 @@ namespace Conflux.Presentation {
             // Copied so the marks list can change after this call without affecting the running
             // wave.
             var kept = new List<Vec2>(marks);
-            var elements = new[] { Element.Fire, Element.Ice, Element.Lightning };
+            var elements = new[] { Element.Fire, Element.Frost, Element.Storm };
             int index = 0;
             float carry = 0f;
             float last = 0f;

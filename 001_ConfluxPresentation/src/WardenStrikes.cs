@@ -261,7 +261,7 @@ namespace Conflux.Presentation
             _fx = fx;
 
             // The spear is the same mesh the ice beam's shatter shards use.
-            var beam = fx != null ? fx.ElementalView(Element.Ice, EffectLook.ElementView.Piercing) : null;
+            var beam = fx != null ? fx.ElementalView(Element.Frost, EffectLook.ElementView.Piercing) : null;
             // Any missing link along beam, shard, mesh filter or renderer leaves the spear mesh or
             // material null.
             var shard = beam != null ? beam.transform.Find("Shard") : null;

@@ -351,7 +351,7 @@ namespace Conflux.Presentation
             if (_arcMark == null) {
                 return;
             }
-            PlayerState target = winding && state.Attack == WardenAttack.Arc && !_cancelSeen ? world.FindPlayer(state.TargetId) : null;
+            PlayerState target = winding && state.Attack == WardenAttack.ArcLines && !_cancelSeen ? world.FindPlayer(state.TargetId) : null;
             if (target == null || !target.Alive) {
                 _arcMark.Root.SetActive(false);
                 return;
@@ -1155,8 +1155,8 @@ namespace Conflux.Presentation
             bool arcLocked = false;
             float laneYaw = 0f;
             int lane = 0;
-            if (state.Attack == WardenAttack.Arc && !_cancelSeen) {
-                if (WardenLook.Winding(in state.Ai) || WardenLook.Running(in state.Ai, WardenAttack.Arc, world.Tick)) {
+            if (state.Attack == WardenAttack.ArcLines && !_cancelSeen) {
+                if (WardenLook.Winding(in state.Ai) || WardenLook.Running(in state.Ai, WardenAttack.ArcLines, world.Tick)) {
                     PlayerState target = world.FindPlayer(state.TargetId);
                     if (target != null && target.Alive) {
                         // Uses the same interpolated aim as the arc telegraph, so the body lines
@@ -1221,7 +1221,7 @@ namespace Conflux.Presentation
                 goalYaw = _arcGoal;
             }
             // Pivot states turn with a faster, stiffer profile than normal facing.
-            float turned = state.Ai.State.Stage == AiStage.WardenPivot
+            float turned = state.Ai.State.Stage == AiStage.Turn
                 ? WardenLook.TurnStep(yaw, goalYaw, ref _yawVelocity, dt, 420f, 2400f, 8f)
                 : WardenLook.TurnStep(yaw, goalYaw, ref _yawVelocity, dt);
             transform.rotation = Quaternion.Euler(0f, turned, 0f);
@@ -1502,7 +1502,7 @@ namespace Conflux.Presentation
             }
             if (state.Phase != _lastPhase || state.Current != _lastCurrent) {
                 // A change that stays within the Dormant phase does not flare.
-                if (_lastPhase != WardenPhase.Dormant || state.Phase != WardenPhase.Dormant) {
+                if (_lastPhase != WardenPhase.Rising || state.Phase != WardenPhase.Rising) {
                     _flareStart = Time.time;
                 }
                 _lastPhase = state.Phase;
@@ -1540,12 +1540,12 @@ namespace Conflux.Presentation
                     RingLaunched(enemy);
                     return;
                 }
-                if (_windAttack == WardenAttack.Nova) {
+                if (_windAttack == WardenAttack.ConfluxNova) {
                     Novaed(world, enemy, state);
                 }
             } else {
                 _strikes?.Cancelled();
-                if (_windAttack == WardenAttack.Nova && _novaShown) {
+                if (_windAttack == WardenAttack.ConfluxNova && _novaShown) {
                     _novaCancelAt = Time.time;
                 }
             }
@@ -1698,7 +1698,7 @@ namespace Conflux.Presentation
             if (_loop == null) {
                 return;
             }
-            _onShake?.Invoke(at, WardenLook.ShakeOf(WardenAttack.Nova));
+            _onShake?.Invoke(at, WardenLook.ShakeOf(WardenAttack.ConfluxNova));
         }
 
         /// <summary>
@@ -1799,7 +1799,7 @@ namespace Conflux.Presentation
             if (_novaBase[0] == null) {
                 return;
             }
-            bool windingNova = winding && state.Attack == WardenAttack.Nova && !_cancelSeen;
+            bool windingNova = winding && state.Attack == WardenAttack.ConfluxNova && !_cancelSeen;
             if (windingNova) {
                 if (!_novaWasWinding) {
                     _novaWindStart = Time.time;
@@ -1813,7 +1813,7 @@ namespace Conflux.Presentation
                 _novaCancelAt = float.NegativeInfinity;
             }
             _novaWasWinding = windingNova;
-            bool running = WardenLook.Running(in state.Ai, WardenAttack.Nova, tick);
+            bool running = WardenLook.Running(in state.Ai, WardenAttack.ConfluxNova, tick);
             int window = Tuning.Ticks(Tuning.UltimateWindowSeconds);
             float sinceWindow = 0f;
             float pulseSeconds = 0f;
@@ -2271,14 +2271,14 @@ namespace Conflux.Presentation
             if (state.Staggered(tick)) {
                 pulse *= 0.75f + 0.12f * Mathf.Sin(time * 26f);
             }
-            if (state.Phase == WardenPhase.Dormant) {
+            if (state.Phase == WardenPhase.Rising) {
                 pulse *= 0.4f;
             }
             pulse *= 1f + 0.22f * _stanceGlow;
             SetWorldSize(_heart.transform, size * pulse);
             float hit = FeedbackRules.BossFlare(Time.time - _flashStart, 0.18f);
             EnsureHeartFacets();
-            float intensity = HeartIntensity * (0.8f + 0.5f * flare + 0.7f * _stanceGlow) * (_shown == WardenPhase.Dormant ? 0.35f : 1f);
+            float intensity = HeartIntensity * (0.8f + 0.5f * flare + 0.7f * _stanceGlow) * (_shown == WardenPhase.Rising ? 0.35f : 1f);
             for (int facet = 0; facet < 6; facet++) {
                 Color colour = WardenLook.HeartFacet(state, tick, _shown, facet) * intensity;
                 SetGem(_heart, Color.Lerp(colour, new Color(4f, 4f, 4f, 1f), hit), 0.85f, facet);
@@ -2370,7 +2370,7 @@ namespace Conflux.Presentation
                     continue;
                 }
                 crystal.enabled = visible > 0.01f;
-                SetGem(crystal, new Color(crack.r, crack.g, crack.b, 1f) * (1.15f * stagger * (state.Phase == WardenPhase.Dormant ? 0.3f : 1f)), 0.8f);
+                SetGem(crystal, new Color(crack.r, crack.g, crack.b, 1f) * (1.15f * stagger * (state.Phase == WardenPhase.Rising ? 0.3f : 1f)), 0.8f);
             }
         }
 
@@ -2462,7 +2462,7 @@ namespace Conflux.Presentation
                     _outgoingTint = _lastTint;
                     _outgoingAt = Time.time;
                     // Handing over into a Nova shatters the old shapes instead of popping them.
-                    _outgoingShatter = state.Attack == WardenAttack.Nova;
+                    _outgoingShatter = state.Attack == WardenAttack.ConfluxNova;
                     _outgoingProgress = _lastProgress;
                     DrawOutgoing();
                 }
@@ -2474,12 +2474,12 @@ namespace Conflux.Presentation
                 _lastTint = tint;
                 _lastProgress = progress;
                 _lastWasLash = state.Attack == WardenAttack.RimLash;
-                _lastWasNova = state.Attack == WardenAttack.Nova;
+                _lastWasNova = state.Attack == WardenAttack.ConfluxNova;
                 bool winding = WardenLook.Winding(in state.Ai);
                 // The commit flash builds up toward the end of the wind. A running Thunder Call
                 // flashes as if fully committed.
                 float flash = DangerLook.Flash(TelegraphView.CommitFlash(winding ? WardenLook.SecondsLeft(in state.Ai, tick + alpha) : 1f), Preferences.FlashScale);
-                if (state.Attack == WardenAttack.Nova && winding) {
+                if (state.Attack == WardenAttack.ConfluxNova && winding) {
                     flash = Mathf.Max(flash, DangerLook.Flash(WardenLook.NovaPulse(progress, Time.time), Preferences.FlashScale));
                 }
                 TelegraphFlash = flash;
@@ -2578,7 +2578,7 @@ namespace Conflux.Presentation
                         into.Add(FlameBand(centre, s.Facing, band));
                     }
                     return;
-                case WardenAttack.Shards: {
+                case WardenAttack.ShardVolley: {
                     int count = WardenRules.ShardCount(s.Encounter);
                     for (int i = 0; i < count; i++) {
                         // Spreads the shards evenly across the fan, centred on the facing. A
@@ -2596,7 +2596,7 @@ namespace Conflux.Presentation
                 case WardenAttack.GlacialRing:
                     into.Add(GlacialPath(centre, (float)WardenAttacks.RingToFrom(s, centre)));
                     return;
-                case WardenAttack.Arc: {
+                case WardenAttack.ArcLines: {
                     float aimDegrees = ArcDrawDegrees(aim, tick, alpha);
                     Vec2 firstLine = new Vec2(SimScalar.FromSingle(Mathf.Cos(aimDegrees * Mathf.Deg2Rad)), SimScalar.FromSingle(Mathf.Sin(aimDegrees * Mathf.Deg2Rad)));
                     int lines = WardenRules.ArcLineCount(s.Encounter);
@@ -2626,7 +2626,7 @@ namespace Conflux.Presentation
                 case WardenAttack.RimLash:
                     into.Add(Annulus(centre, (float)Tuning.RimLashInner, (float)Tuning.WardenReach, 3f));
                     return;
-                case WardenAttack.Nova: {
+                case WardenAttack.ConfluxNova: {
                     ArenaDisc(world, s.Rift, out Vec2 arenaCentre, out float arenaRadius);
                     into.Add(Arena(arenaCentre, arenaRadius, s.Marks));
                     return;

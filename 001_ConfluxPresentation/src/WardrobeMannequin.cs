@@ -56,12 +56,12 @@ namespace Conflux.Presentation
             var w = Wear;
             if (w != null)
             {
-                var a0 = PlayerAchievements.Equipped(cls, CosmeticSlot.BackSlot);
+                var a0 = PlayerAchievements.Equipped(cls, CosmeticSlot.Cape);
                 var a1 = PlayerAchievements.Equipped(cls, CosmeticSlot.Hat);
-                var a2 = PlayerAchievements.Equipped(cls, CosmeticSlot.Pickup);
+                var a2 = PlayerAchievements.Equipped(cls, CosmeticSlot.Staff);
                 // Polled every frame, so equipping something elsewhere shows on the figure without
                 // any event being raised.
-                if (a0 != w.Worn(CosmeticSlot.BackSlot) || a1 != w.Worn(CosmeticSlot.Hat) || a2 != w.Worn(CosmeticSlot.Pickup))
+                if (a0 != w.Worn(CosmeticSlot.Cape) || a1 != w.Worn(CosmeticSlot.Hat) || a2 != w.Worn(CosmeticSlot.Staff))
                     WearEquipped(cls);
             }
         }
@@ -73,7 +73,7 @@ namespace Conflux.Presentation
         void WearEquipped(ClassId cls)
         {
             // The final true is passed on to CosmeticWear; its meaning is set there.
-            if (Wear != null) Wear.Wear(cls, PlayerAchievements.Equipped(cls, CosmeticSlot.BackSlot), PlayerAchievements.Equipped(cls, CosmeticSlot.Hat), PlayerAchievements.Equipped(cls, CosmeticSlot.Pickup), true);
+            if (Wear != null) Wear.Wear(cls, PlayerAchievements.Equipped(cls, CosmeticSlot.Cape), PlayerAchievements.Equipped(cls, CosmeticSlot.Hat), PlayerAchievements.Equipped(cls, CosmeticSlot.Staff), true);
         }
 
         /// <summary>Paint the body in <paramref name="cls"/>'s material and wear its cosmetics.

@@ -6,6 +6,7 @@ using Conflux.Characters;
 using Conflux.Game;
 using Conflux.Net;
 using Conflux.Sim;
+using Callout = Conflux.Sim.Callout;
 
 namespace Conflux.Presentation
 {
@@ -246,7 +247,7 @@ namespace Conflux.Presentation
             // The telegraph target is the count the reserve reports plus every drawn enemy. For
             // example, 20 and 50 give 64, because of the cap.
             _telegraphTarget = Mathf.Min(64, ready + _enemies.Count);
-            int shooters = _enemyReserve?.PreparedCount(EnemyKind.Shooter) ?? 0;
+            int shooters = _enemyReserve?.PreparedCount(EnemyKind.Spitter) ?? 0;
             int runners = _enemyReserve?.PreparedCount(EnemyKind.Runner) ?? 0;
             int shields = _enemyReserve?.PreparedCount(EnemyKind.Shielder) ?? 0;
             int bruisers = _enemyReserve?.PreparedCount(EnemyKind.Bruiser) ?? 0;
@@ -254,10 +255,10 @@ namespace Conflux.Presentation
             int chargers = _enemyReserve?.PreparedCount(EnemyKind.Charger) ?? 0;
             foreach (var enemy in _enemies.Values)
             {
-                if (enemy != null && enemy.Kind == EnemyKind.Shooter) shooters++;
+                if (enemy != null && enemy.Kind == EnemyKind.Spitter) shooters++;
                 // Splitlings attack with the runner streak, so they count toward the runner
                 // target.
-                if (enemy != null && (enemy.Kind == EnemyKind.Runner || enemy.Kind == EnemyKind.Splitling)) runners++;
+                if (enemy != null && (enemy.Kind == EnemyKind.Runner || enemy.Kind == EnemyKind.SmallRunner)) runners++;
                 if (enemy != null && enemy.Kind == EnemyKind.Shielder) shields++;
                 if (enemy != null && enemy.Kind == EnemyKind.Bruiser) bruisers++;
                 if (enemy != null && enemy.Kind == EnemyKind.Leaper) leapers++;
@@ -387,7 +388,7 @@ namespace Conflux.Presentation
                 foreach (EnemyState enemy in world.Enemies)
                     if (enemy.Alive && enemy.WindingUp) return;
             }
-            using var timingScope = FrameSpikeProbe.Measure(FrameSpikeProbe.Timing.EnemyEffect);
+            using var timingScope = FrameSpikeProbe.Measure(FrameSpikeProbe.Timing.EnemyPreparation);
             // The pools are filled in a fixed order, and the first one below its target gets the
             // single step of this frame. Telegraphs come first.
             if (_telegraphPool != null)
@@ -570,7 +571,7 @@ namespace Conflux.Presentation
                 // while playing.
                 if (Application.isPlaying && _runner.Mode != SceneMode.Hub)
                     _dischargeViews.PrepareDischarge(_effects.ElementalView(
-                        Element.Lightning, EffectLook.ElementView.Burst), 4);
+                        Element.Storm, EffectLook.ElementView.Burst), 4);
                 foreach (EffectView view in _effectViews.Values) Discard(view);
                 _effectViews.Clear();
                 _firstMissingEffectTick.Clear();
@@ -753,7 +754,7 @@ namespace Conflux.Presentation
                         else system.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
             }
             using var timingScope = FrameSpikeProbe.Measure(
-                FrameSpikeProbe.Timing.VisualFrame);
+                FrameSpikeProbe.Timing.View);
             // Players are drawn before any event is handled, because events look up player views
             // by id.
             DrawPlayers();
@@ -801,9 +802,9 @@ namespace Conflux.Presentation
                     // Room and outcome animations follow one durable tick cursor; replaying the
                     // current loop's retained boundary batch would repeat the animation.
                     if (loop.OwnsSimulation || (!RoomOutcome.Includes(events[i].Type)
-                        && events[i].Type != SimEventType.HazardSpawned
-                        && events[i].Type != SimEventType.SpawnWarned
-                        && events[i].Type != SimEventType.WardenAttackStarted))
+                        && events[i].Type != SimEventType.HazardWarned
+                        && events[i].Type != SimEventType.SpawnWarning
+                        && events[i].Type != SimEventType.TelegraphStarted))
                     {
                         // The index is bound so the loop knows which event its presentation is
                         // drawing.
@@ -822,7 +823,7 @@ namespace Conflux.Presentation
             // events are judged against the confirmed lists.
             if (!loop.OwnsSimulation && !loop.PresentationSuppressed)
                 ReconcileConfirmedWorld(loop);
-            // Kill pieces are shared only after every EnemyKilled and EnemyRetired of the frame,
+            // Kill pieces are shared only after every EnemyDied and SplitPending of the frame,
             // because swelling corpses must be known first.
             ShareKillPieces();
             DrawPracticeDummies(loop);
@@ -841,7 +842,7 @@ namespace Conflux.Presentation
                 _demolition = gameObject.AddComponent<DemolitionView>();
             if (_demolition != null) _demolition.Show(loop, _effects);
             if (_orbitalDrop != null
-                || loop.World.Run?.Current.Has(RoomModifier.OrbitalBarrage) == true)
+                || loop.World.Run?.Current.Has(RoomModifier.OrbitalDrop) == true)
                 OrbitalDrop().Show(loop, _enemyPrefabs);
 
             SyncEffigies(loop);
@@ -936,7 +937,7 @@ namespace Conflux.Presentation
                 if (outcome.Tick > updated)
                 {
                     if (e.Type == SimEventType.EffigyEnded) _pendingEffigyEnds.Add(e.Subject);
-                    if (e.Type == SimEventType.EffigyCreated) _pendingEffigySummons.Add(e.Subject);
+                    if (e.Type == SimEventType.EffigySummoned) _pendingEffigySummons.Add(e.Subject);
                     continue;
                 }
                 _playedRoomOutcome = recorded.Id;
@@ -947,12 +948,12 @@ namespace Conflux.Presentation
                     && updated - outcome.Tick < 5.0;
                 switch (e.Type)
                 {
-                    case SimEventType.HazardLive:
+                    case SimEventType.HazardStruck:
                         // This continue skips to the next outcome. Late lava strikes, or strikes
                         // after hazards were cleared, draw nothing.
                         if (!immediate || _confirmedClearHazards) continue;
                         StrikeHazard(loop, e, (float)outcome.Radius, HazardImpactRoot()); break;
-                    case SimEventType.HazardRemoved: EndHazard(loop.World, e.Subject, immediate); break;
+                    case SimEventType.HazardEnded: EndHazard(loop.World, e.Subject, immediate); break;
                     case SimEventType.HazardsRemoved:
                         // Marks hazards as cleared so that MarkUnseenHazards stops redrawing them
                         // for a non-owning loop.
@@ -964,9 +965,9 @@ namespace Conflux.Presentation
                         if (cancelled != null && cancelled.WindingUp
                             && cancelled.Ai.StateStartTick > outcome.Tick) continue;
                         Handle(loop, e); break;
-                    case SimEventType.ShotLanded:
+                    case SimEventType.HostileEnded:
                         EndShot(loop.World, e, immediate, true); break;
-                    case SimEventType.RiftIntroEnded: Handle(loop, e); break;
+                    case SimEventType.BossPhaseChanged: Handle(loop, e); break;
                     case SimEventType.EffigyEnded:
                         EndEffigy(loop.World, e, outcome.RetiredEffigy, immediate); break;
                     default:
@@ -1310,10 +1311,10 @@ namespace Conflux.Presentation
             if (_levelsThisFrame.Count > 0 && _effects.LevelUp != null)
             {
                 bool shared = false;
-                // Stops at the first PartyShare, which marks every level in this frame as a shared
+                // Stops at the first RoomCleared, which marks every level in this frame as a shared
                 // payout.
                 for (int i = 0; i < events.Count && !shared; i++)
-                    shared = events[i].Type == SimEventType.PartyShare;
+                    shared = events[i].Type == SimEventType.RoomCleared;
                 RunState run = _runner.Loop.World.Run;
                 foreach (KeyValuePair<int, int> levels in _levelsThisFrame)
                 {
@@ -1330,7 +1331,7 @@ namespace Conflux.Presentation
                         // The lead is this player's xp from this frame's events. For example, Xp
                         // events of 40 and 25 give a lead of 65.
                         for (int i = 0; i < events.Count; i++)
-                            if (events[i].Type == SimEventType.Xp && events[i].Subject == levels.Key)
+                            if (events[i].Type == SimEventType.XpGained && events[i].Subject == levels.Key)
                                 lead += Mathf.RoundToInt((float)events[i].Amount);
                         ClearRollup.Before(shares.Level, shares.Xp, lead,
                             out int from, out int target);
@@ -1346,7 +1347,7 @@ namespace Conflux.Presentation
                 }
             }
             // Held crossings are scheduled once the clear readout shows its level-up beat.
-            if (_levelUpHeld.Count > 0 && _runner.ClearBeats.Shown(ClearBeat.LevelUps))
+            if (_levelUpHeld.Count > 0 && _runner.ClearBeats.Shown(ClearBeat.Pay))
             {
                 // Held offsets become absolute unscaled times at the moment the beat appears. For
                 // example, an offset of 0.8 s while unscaledTime is 12.0 plays at 12.8.
@@ -1410,13 +1411,13 @@ namespace Conflux.Presentation
             {
                 SimEvent e = events[i];
                 Color colour;
-                if (e.Type == SimEventType.ClassChanged)
+                if (e.Type == SimEventType.ClassSwapped)
                 {
                     // Other == -1 marks a change that is not flashed.
                     if (e.Other == -1) continue;
                     colour = HubLook.ClassColor((ClassId)(int)e.Amount);
                 }
-                else if (e.Type == SimEventType.HeartTaken)
+                else if (e.Type == SimEventType.ClassClaimed)
                 {
                     // Only a change of class dresses the body anew.
                     bool descended = (SimScalar)e.Other != e.Amount;
@@ -1551,9 +1552,9 @@ namespace Conflux.Presentation
             return id != 0 && (world.FindEnemy(id)?.Alive ?? false);
         }
         private static bool BossHazard(HazardKind kind)
-            => kind == HazardKind.TurretMark || kind == HazardKind.NovaTide
-            || kind == HazardKind.RampartBlast || kind == HazardKind.RampartMark
-            || kind == HazardKind.WorldSeam || kind == HazardKind.StormKeep
+            => kind == HazardKind.Embers || kind == HazardKind.Rime
+            || kind == HazardKind.ChargeTrail || kind == HazardKind.FrostCreep
+            || kind == HazardKind.RiftEruption || kind == HazardKind.Static
             || HazardLook.DrawnByBoss(kind);
 
         /// <summary>
@@ -1565,7 +1566,7 @@ namespace Conflux.Presentation
             _shockTargetsThisFrame.Clear();
             int spreads = 0;
             for (int i = 0; i < events.Count && spreads < 64; i++)
-                if (events[i].Type == SimEventType.ElementSpread) spreads++;
+                if (events[i].Type == SimEventType.ShockSpread) spreads++;
             // Reaching 64 spreads marks the frame as dense.
             _denseShockSpread = spreads >= 64;
         }
@@ -1609,13 +1610,13 @@ namespace Conflux.Presentation
         {
             // Library bodies hear their own events before the switch handles the rest.
             if (e.Type == SimEventType.TelegraphStarted
-                || e.Type == SimEventType.LexicanCast
+                || e.Type == SimEventType.BossStrike
                 || e.Type == SimEventType.TelegraphCancelled
-                || e.Type == SimEventType.LexicanActionStarted
-                || e.Type == SimEventType.BoonRollClosed
-                || e.Type == SimEventType.LexicanDetonated
-                || e.Type == SimEventType.LexicanBoundStarted
-                || e.Type == SimEventType.LexicanCharmStarted)
+                || e.Type == SimEventType.BossCharged
+                || e.Type == SimEventType.BossWindowTick
+                || e.Type == SimEventType.BossDazed
+                || e.Type == SimEventType.BossStackToppled
+                || e.Type == SimEventType.HoundZoneMoment)
                 if (_enemies.TryGetValue(e.Subject, out EnemyView library)
                     && library.TryGetComponent<LibraryView>(out var work))
                     work.OnEvent(e);
@@ -1629,7 +1630,7 @@ namespace Conflux.Presentation
                     SpawnEnemy(loop, e.Subject, e.Position);
                     break;
 
-                case SimEventType.EnemyKilled:
+                case SimEventType.EnemyDied:
                     // Dropping the missing record stops the reconcile pass from discarding this
                     // body a second time after Die.
                     _firstMissingEnemyTick.Remove(e.Subject);
@@ -1652,7 +1653,7 @@ namespace Conflux.Presentation
                     if (_enemies.Remove(e.Subject, out EnemyView dead))
                     {
                         // Every forge hears its rampart break.
-                        if (dead.Kind == EnemyKind.Rampart)
+                        if (dead.Kind == EnemyKind.Anvil)
                             foreach (ForgeView other in _forges.Values)
                                 if (other != null) other.OnAnvilBroke(e.Position);
                         EffectMoments.Died(_effects, loop.EventWorld, dead);
@@ -1665,11 +1666,11 @@ namespace Conflux.Presentation
                     }
                     break;
 
-                case SimEventType.EnemyRetired:
+                case SimEventType.SplitPending:
                     // The value in Other asks for that many splitlings, prepared in advance but
                     // capped at 32.
                     for (int slot = 0; slot < Mathf.Min(32, e.Other); slot++)
-                        _enemyReserve?.Prepare(EnemyKind.Splitling);
+                        _enemyReserve?.Prepare(EnemyKind.SmallRunner);
                     // Only a body killed earlier this frame swells. A retire with no kill this
                     // frame draws nothing.
                     if (_diedThisFrame.TryGetValue(e.Subject, out EnemyView dividing))
@@ -1678,16 +1679,16 @@ namespace Conflux.Presentation
                         _swelling[e.Subject] = dividing;
                     }
                     break;
-                case SimEventType.FacetStage:
-                case SimEventType.FacetEnded:
+                case SimEventType.FirestormMeteor:
+                case SimEventType.HeatShockPulse:
                     FacetLooks.ForEvent(e, PlayerAlpha(e.Owner));
                     break;
-                case SimEventType.LightningRodStage:
+                case SimEventType.LightningRodStrike:
                     _lightningRodStages[e.Subject] = e.Other;
                     FacetLooks.ForEvent(e, PlayerAlpha(e.Owner));
                     break;
 
-                case SimEventType.SplitResolved:
+                case SimEventType.SplitBurst:
                     _firstMissingSplitTick.Remove(e.Subject);
                     if (_swelling.Remove(e.Subject, out EnemyView burstBody) && burstBody != null) burstBody.Burst();
                     // The children announce themselves through their own spawns; this is
@@ -1696,7 +1697,7 @@ namespace Conflux.Presentation
                     Flash(_effects.Impact, e.Position, EnemyLook.BurstFlash, 1f);
                     break;
 
-                case SimEventType.Damaged:
+                case SimEventType.EnemyHit:
                 {
                     // Targets of direct, positive hits are recorded, so effects that shake only on
                     // a hit can check for one at their end.
@@ -1754,7 +1755,7 @@ namespace Conflux.Presentation
                     break;
                 }
 
-                case SimEventType.BlindPulsed:
+                case SimEventType.HitCancelled:
                     // A blind miss shows nothing; otherwise the player dodged.
                     if (FeedbackRules.IsBlindMiss(e)) break;
                     if (!_players.TryGetValue(e.Subject, out PlayerView dodged)) break;
@@ -1762,12 +1763,12 @@ namespace Conflux.Presentation
                     else dodged.Dodge(PlayerAlpha(e.Subject));
                     break;
 
-                case SimEventType.WardAbsorbed:
+                case SimEventType.PlayerWardHit:
                     if (!_players.TryGetValue(e.Subject, out PlayerView player)) break;
                     player.WardHit();
                     break;
 
-                case SimEventType.WardShattered:
+                case SimEventType.PlayerWardBroken:
                 {
                     _wardBrokeThisFrame = true;
                     if (_players.TryGetValue(e.Subject, out PlayerView shattered))
@@ -1776,7 +1777,7 @@ namespace Conflux.Presentation
                         Conflux.Game.SimSpace.ToWorld(e.Position), PlayerAlpha(e.Subject));
                     break;
                 }
-                case SimEventType.PartyRallied:
+                case SimEventType.RallyGiven:
                     if (_rallyPulse != null) _rallyPulse.Play(
                         Conflux.Game.SimSpace.ToWorld(e.Position), PlayerAlpha(e.Subject));
                     break;
@@ -1793,10 +1794,10 @@ namespace Conflux.Presentation
                     // assurance has no element, so it keeps the white it always had.
                     Element worn = WardenRules.ClassElementOf(loop.EventWorld, e.Subject);
                     burst.Play(PlayerAlpha(e.Subject), rallied,
-                        worn == Element.Assurance ? RallyBuffUp.FlashColour : ElementPalette.For(worn));
+                        worn == Element.None ? RallyBuffUp.FlashColour : ElementPalette.For(worn));
                     break;
                 }
-                case SimEventType.PlayerDamaged:
+                case SimEventType.PlayerHit:
                 {
                     if (_players.TryGetValue(e.Subject, out PlayerView hurt))
                     {
@@ -1819,13 +1820,13 @@ namespace Conflux.Presentation
                     break;
                 }
 
-                case SimEventType.DomeStruck:
+                case SimEventType.ShotBlocked:
                 {
                     if (!_effectViews.TryGetValue(e.Other, out EffectView dome)) break;
                     dome.TriggerDomeRipple(Conflux.Game.SimSpace.ToWorld(e.Position, 0.04f));
                     break;
                 }
-                case SimEventType.TelegraphStarted:
+                case SimEventType.EnemyAttacked:
                     // A preview outcome whose enemy has since started a newer windup is treated as
                     // already arrived, and it must not replace that telegraph.
                     bool arrived = outcomeTick != null
@@ -1838,7 +1839,7 @@ namespace Conflux.Presentation
                         // A Cannon Body's lunge is drawn by its own Gun pose, so its
                         // swing's footprint retires rather than firing on its behalf.
                         if (loop.EventWorld.FindEnemy(e.Subject)?.Attack
-                            == AttackKind.SweepAroundGun) previous.End();
+                            == AttackKind.Bombard) previous.End();
                         else previous.Strike();
                     }
                     if (_enemies.TryGetValue(e.Subject, out EnemyView attacker))
@@ -1866,7 +1867,7 @@ namespace Conflux.Presentation
                     }
                     break;
 
-                case SimEventType.FoeStunned:
+                case SimEventType.EnemyStunned:
                     if (_enemies.TryGetValue(e.Subject, out EnemyView prey))
                     {
                         // A pale stun counts only as a crash of a rushing charger. A stun in the
@@ -1890,7 +1891,7 @@ namespace Conflux.Presentation
                         ShakeAt(e.Position, FeedbackRules.ShakeTier.Medium, "charger-crash");
                     break;
 
-                case SimEventType.WardenAttackStarted:
+                case SimEventType.TelegraphStarted:
                 {
                     if (_wardens.TryGetValue(e.Subject, out WardenView neutralized)
                         && neutralized != null) { neutralized.OnTelegraphStarted((float)e.Amount); break; }
@@ -1898,13 +1899,13 @@ namespace Conflux.Presentation
                         && neutralizedForge != null) { neutralizedForge.OnTelegraphStarted(); break; }
                     if (_liches.TryGetValue(e.Subject, out LichView neutralizedLich)
                         && neutralizedLich != null) { neutralizedLich.OnTelegraphStarted(); break; }
-                    // Sages draw their own attacks, so they get no telegraph here.
-                    if (loop.EventWorld.FindEnemy(e.Subject)?.Kind == EnemyKind.Sages) break;
+                    // Tomes draw their own attacks, so they get no telegraph here.
+                    if (loop.EventWorld.FindEnemy(e.Subject)?.Kind == EnemyKind.Tome) break;
                     ShowTelegraph(loop, e.Subject);
                     break;
                 }
 
-                case SimEventType.ForgeExhaustChanged:
+                case SimEventType.BossExhaustBurst:
                     if (_forges.TryGetValue(e.Subject, out ForgeView exhausted) && exhausted != null)
                         exhausted.OnExhaustBurst();
                     break;
@@ -1919,7 +1920,7 @@ namespace Conflux.Presentation
                     break;
                 }
 
-                case SimEventType.AegisStaggered:
+                case SimEventType.WardenStaggered:
                 {
                     // A broken guard draws back; the recovery that follows it has no event of
                     // its own to mark the moment the rim comes up.
@@ -1930,48 +1931,48 @@ namespace Conflux.Presentation
                     break;
                 }
 
-                case SimEventType.FoundryWind:
+                case SimEventType.WardenWind:
                     // Only the loop that owns the simulation turns the wind.
                     if (loop.OwnsSimulation
                         && _wardens.TryGetValue(e.Subject, out WardenView winding) && winding != null)
                         winding.OnWind(e.Other != 0, (float)e.Amount);
                     break;
 
-                case SimEventType.NovaRiftMarked:
+                case SimEventType.WardenRising:
                     if (_effects.Telegraph != null)
                         WardenRift.BeginIntro(_effects.Telegraph.FootprintRenderer, e.Position,
                             (float)e.Amount);
                     break;
 
-                case SimEventType.BossVanished:
+                case SimEventType.BossRising:
                 {
                     // An engaged opening intro handled by the boss sequence plays its own
                     // entrance, not this seat intro.
                     if (loop.EventWorld.Boss == null || _effects.Telegraph == null) break;
                     BossState disappeared = loop.EventWorld.Boss;
-                    if (disappeared.Phase == BossPhase.Engaged && disappeared.OpeningIntro
+                    if (disappeared.Phase == BossPhase.One && disappeared.OpeningIntro
                         && BossSequence.Applies(disappeared.Kind)) break;
                     BossSeat.Intro(_effects.Telegraph.FootprintRenderer, disappeared.Kind, e.Position,
                         (float)e.Amount);
                     // The entrance turns the camera toward the boss.
-                    if (disappeared.Phase == BossPhase.Engaged && _cameraRig != null)
+                    if (disappeared.Phase == BossPhase.One && _cameraRig != null)
                         _cameraRig.Cue.Play(FeedbackRules.WardenIntroCue(), SimSpace.ToWorld(e.Position), Time.unscaledTime);
                     break;
                 }
 
-                case SimEventType.BossSinkStarted:
+                case SimEventType.BossSank:
                     if (loop.EventWorld.Boss == null || _effects.Telegraph == null) break;
                     BossSeat.Sink(_effects.Telegraph.FootprintRenderer, loop.EventWorld.Boss.Kind,
                         e.Position, (float)Tuning.BossSinkSeconds);
                     break;
 
-                case SimEventType.NovaRiftShut:
+                case SimEventType.BossRiftClosing:
                     // An opening intro closes no sunk seat.
                     if (loop.EventWorld.Boss == null || loop.EventWorld.Boss.OpeningIntro) break;
                     BossSeat.CloseSunk(WardenRift.ShutSeconds);
                     break;
 
-                case SimEventType.RiftIntroEnded:
+                case SimEventType.BossPhaseChanged:
                     // A non-negative Other leaves the seats open.
                     if (e.Other >= 0) break;
                     BossSeat.CloseAll();
@@ -1992,21 +1993,21 @@ namespace Conflux.Presentation
                     break;
                 }
 
-                case SimEventType.ShotFired:
+                case SimEventType.HostileSpawned:
                     ShowShot(loop, e.Subject);
                     break;
 
-                case SimEventType.LichAnchorUsed:
+                case SimEventType.BossBlinked:
                     if (_liches.TryGetValue(e.Subject, out LichView warded) && warded != null)
                         warded.OnBlinked(e.Other, e.Position);
                     break;
 
-                case SimEventType.LichMomentStarted:
+                case SimEventType.LichMoment:
                     if (_liches.TryGetValue(e.Subject, out LichView moment) && moment != null)
                         moment.OnMoment((LichMoment)(byte)e.Other, e.Position);
                     break;
 
-                case SimEventType.BoonRollClosed:
+                case SimEventType.BossWindowTick:
                     if (_wardens.TryGetValue(e.Subject, out WardenView rolling)
                         && rolling != null) rolling.OnWindowTick(e.Position);
                     else if (_forges.TryGetValue(e.Subject, out ForgeView goading)
@@ -2015,11 +2016,11 @@ namespace Conflux.Presentation
                         drum.OnWindowTick(e.Position, e.Other);
                     break;
 
-                case SimEventType.ShotLanded:
+                case SimEventType.HostileEnded:
                     EndShot(loop.EventWorld, e, animate: true, confirmed: false);
                     break;
 
-                case SimEventType.EffigyCreated:
+                case SimEventType.EffigySummoned:
                 {
                     _summonMarks.Summoned(e.Other);
                     EffigyState state = loop.EventWorld.FindEffigy(e.Subject);
@@ -2035,7 +2036,7 @@ namespace Conflux.Presentation
                     break;
                 }
 
-                case SimEventType.EffigyDamaged:
+                case SimEventType.EffigyHit:
                     if (_effigies.TryGetValue(e.Subject, out EffigyView wounded)) wounded.Hit(e.Owner != 0);
                     break;
 
@@ -2043,7 +2044,7 @@ namespace Conflux.Presentation
                     EndEffigy(loop.EventWorld, e, null, true);
                     break;
 
-                case SimEventType.SpawnWarned:
+                case SimEventType.SpawnWarning:
                     _enemyReserve?.Prepare((EnemyKind)e.Other);
                     Flash(_effects.SpawnWarning, e.Position, EnemyLook.TelegraphColour, yMetres: 0.04f);
                     break;
@@ -2053,7 +2054,7 @@ namespace Conflux.Presentation
                     if (_enemies.TryGetValue(e.Subject, out EnemyView caster)) caster.BreakWard();
                     break;
 
-                case SimEventType.ShieldPresented:
+                case SimEventType.AttackBlocked:
                     if (_enemies.TryGetValue(e.Subject, out EnemyView presenter)) presenter.PulseShield();
                     break;
 
@@ -2061,7 +2062,7 @@ namespace Conflux.Presentation
                     if (_players.TryGetValue(e.Subject, out PlayerView dashed)) dashed.Dash(PlayerAlpha(e.Subject));
                     break;
 
-                case SimEventType.PlayerCast:
+                case SimEventType.AbilityCast:
                 {
                     if (!_players.TryGetValue(e.Subject, out PlayerView casting)) break;
                     casting.Cast(e.Other);
@@ -2069,26 +2070,26 @@ namespace Conflux.Presentation
                     casting.CastFeedback(e.Element, EffectLook.CastWeight(e.Ability), alpha, e.Other);
                     break;
                 }
-                case SimEventType.NewmoonLaunched:
+                case SimEventType.OrbThrown:
                     if (_orbitViews.TryGetValue(e.Subject, out OrbitView thrownNewmoon) && thrownNewmoon != null)
                         thrownNewmoon.Throw(SimSpace.ToWorld(e.Position));
                     if (_players.TryGetValue(e.Other, out PlayerView thrower)
                         && thrower != null)
-                        thrower.CastFeedback(Element.Kinesis, CastWeight.Light,
+                        thrower.CastFeedback(Element.Fire, CastWeight.Light,
                             PlayerAlpha(e.Other), 0);
                     break;
 
-                case SimEventType.FieldSpawned:
+                case SimEventType.EffectSpawned:
                     if (loop.OwnsSimulation || !ConfirmedEffectEnd.Owns(loop.FindEffect(e.Subject)))
                         ShowEffect(loop, e.Subject);
                     break;
 
-                case SimEventType.FieldExpired:
+                case SimEventType.EffectEnded:
                     if (loop.OwnsSimulation || !ConfirmedEffectEnd.Owns(loop.FindEffect(e.Subject)))
                         EndEffect(loop, e.Subject);
                     break;
 
-                case SimEventType.ArcJumped:
+                case SimEventType.ArcStruck:
                 {
                     if (!_enemies.TryGetValue(e.Subject, out EnemyView to)) break;
                     _enemies.TryGetValue(e.Other, out EnemyView from);
@@ -2097,7 +2098,7 @@ namespace Conflux.Presentation
                     break;
                 }
 
-                case SimEventType.CooldownPassiveDischarged:
+                case SimEventType.PassiveProc:
                     CooldownReadout.PlayPassive(e, PlayerAlpha(e.Subject));
                     break;
 
@@ -2107,28 +2108,28 @@ namespace Conflux.Presentation
                         _enemies, PlayerAlpha(e.Owner != 0 ? e.Owner : e.Subject));
                     break;
 
-                case SimEventType.ElementSpread:
+                case SimEventType.ShockSpread:
                     ShowShockSpread(e.Other, e.Subject, PlayerAlpha(e.Owner));
                     break;
 
-                case SimEventType.BarrelDetonated:
+                case SimEventType.BarrelExploded:
                     Pings.EndAttack(e.Subject);
                     DemolitionView.PlayBlast(_effects, _groundMarks, e.Position,
                         (float)e.Amount);
                     break;
 
-                case SimEventType.ReactionDetonated:
-                    PlayReaction(ReactedState.Volatile, e.Position,
+                case SimEventType.EnemyExploded:
+                    PlayReaction(ReactedState.Conflux, e.Position,
                         splashRadius: (float)(e.ReactionAmount > SimScalar.FromRaw(0)
                             ? e.ReactionAmount : Tuning.VolatileExplosionRadius));
                     break;
 
-                case SimEventType.VolatileDetonated:
-                    PlayReaction(ReactedState.Volatile, e.Position,
+                case SimEventType.PlayerExploded:
+                    PlayReaction(ReactedState.Conflux, e.Position,
                         splashRadius: (float)Tuning.VolatileExplosionRadius);
                     break;
 
-                case SimEventType.ReactionApplied:
+                case SimEventType.Reaction:
                     if (EffectMoments.IsHazardPair(loop.EventWorld, e)) break;
                     if (FeedbackRules.PlaysReactionBurst(e))
                         PlayReaction(e.Reaction, e.Position);
@@ -2141,15 +2142,15 @@ namespace Conflux.Presentation
                         remaining.SetReactionPoint(Conflux.Game.SimSpace.ToWorld(e.Position, gameplayHeightMetres: 1f));
                     break;
 
-                case SimEventType.HazardSpawned:
+                case SimEventType.HazardWarned:
                     ShowHazard(loop, e);
                     break;
 
-                case SimEventType.HazardLive:
+                case SimEventType.HazardStarted:
                     StrikeHazard(loop, e, 0f, HazardImpactRoot());
                     break;
 
-                case SimEventType.HazardRemoved:
+                case SimEventType.HazardEnded:
                     EndHazard(loop.EventWorld, e.Subject, animate: true);
                     break;
 
@@ -2159,13 +2160,13 @@ namespace Conflux.Presentation
                     Pings.EndBarrelAttacks();
                     break;
 
-                case SimEventType.PlayerRevealed:
+                case SimEventType.RoomStarted:
                     // Only the owning loop resets here; a confirmed view follows its room marker.
                     if (!loop.OwnsSimulation) break;
                     ResetRoomPresentation();
                     break;
 
-                case SimEventType.RoomChanged:
+                case SimEventType.RoomChosen:
                     // Nothing of the old room's shock links, reserve or corpses carries over.
                     ClearShockLinks(); _enemyReserve?.Clear(); ClearSwellingCorpses();
                     break;
@@ -2183,24 +2184,24 @@ namespace Conflux.Presentation
                             _effects.ArcMaterial);
                     break;
 
-                case SimEventType.RevivalStarted:
+                case SimEventType.ReviveStarted:
                     _revives?.Handle(e, _viewOf);
                     break;
-                case SimEventType.RallyPointPlaced:
+                case SimEventType.Pinged:
                     PlacePing(loop.EventWorld, e);
                     break;
 
-                case SimEventType.Revived:
+                case SimEventType.PlayerRevived:
                     _revives?.Handle(e, _viewOf);
                     PlayRevival(e.Subject, e.Position);
                     break;
 
-                case SimEventType.OrbMarked:
+                case SimEventType.OrbDropped:
                     ShowOrbMarker(e.Subject, e.Position);
                     break;
 
-                case SimEventType.OrbTaken:
-                case SimEventType.OrbRetired:
+                case SimEventType.OrbPicked:
+                case SimEventType.OrbExpired:
                     // Only the loop awaiting confirmation reconciles this directly.
                     // Confirmed views take an orb's marker from the authoritative world.
                     if (!loop.OwnsSimulation) _endedOrbIds.Add(e.Subject);
@@ -2367,9 +2368,9 @@ namespace Conflux.Presentation
                 || _effects.Telegraph == null)
                 return;
             StateId state = boss.Ai.State;
-            bool descending = state.Stage == AiStage.Descent
+            bool descending = state.Stage == AiStage.Sunk
                 && boss.Ai.StateStartTick < boss.SinkEndTick;
-            bool holding = state.Stage == AiStage.ForgeHold;
+            bool holding = state.Stage == AiStage.SeatStep;
             if (!descending && !holding) return;
             BossSeat.Sink(_effects.Telegraph.FootprintRenderer, boss.Kind, enemy.Position,
                 (float)Tuning.BossSinkSeconds);
@@ -2554,8 +2555,8 @@ namespace Conflux.Presentation
                 if (age < 0)
                 {
                     // Not yet due: a boulder, or a splash that hit, is drawn once it has started.
-                    if ((state.IsBoulder || state.Body == Body.Splash
-                        && state.EndReason == EndReason.HitSomeone)
+                    if ((state.IsBoulder || state.Body == Body.Burst
+                        && state.EndReason == EndReason.Fired)
                         && updated >= state.StartTick) ShowEffect(loop, id, seed: true, state);
                     continue;
                 }
@@ -2568,7 +2569,7 @@ namespace Conflux.Presentation
                     continue;
                 }
                 // A meteor that hit keeps one confirmed impact view, drawn at its age.
-                if (state.EndReason != EndReason.HitSomeone)
+                if (state.EndReason != EndReason.Fired)
                 {
                     // A meteor expiring in the sky has no fire to tell, so its held view could
                     // only leak past the end of the fall's own share of the release.
@@ -2643,13 +2644,13 @@ namespace Conflux.Presentation
             // A boulder's burst is drawn only while it is still fresh.
             bool fresh = age * (double)Tuning.TickSeconds < 0.75;
             bool boulderBurst = state.IsBoulder && fresh
-                && state.EndReason is EndReason.Finished
-                    or EndReason.HitWall;
+                && state.EndReason is EndReason.Expired
+                    or EndReason.Wall;
             // Only the impact claim knows whether the server's instant landed on a body. A
             // splash that came up one shell short is still animating when the durable end
             // arrives, and discarding its running particles here would erase a normal splash.
-            bool confirmedBurst = state.Body == Body.Splash
-                && state.EndReason == EndReason.HitSomeone;
+            bool confirmedBurst = state.Body == Body.Burst
+                && state.EndReason == EndReason.Fired;
             int id = state.Id;
             // A boulder burst is shown as a seed. A confirmed splash hit is shown as a live spawn,
             // so its own spawn feedback plays.
@@ -2664,7 +2665,7 @@ namespace Conflux.Presentation
                 // A splash hit too old for feedback is discarded, because its impact will not be
                 // drawn to finish it.
                 bool unresolvedImpact = confirmedBurst && !playbackPresent;
-                if (state.EndReason == EndReason.NoTarget || unresolvedImpact)
+                if (state.EndReason == EndReason.OwnerGone || unresolvedImpact)
                     view.DiscardConfirmedBurst();
                 else
                 {
@@ -2906,7 +2907,7 @@ namespace Conflux.Presentation
         private void ShowHazard(GameLoop loop, SimEvent e)
         {
             HazardKind kind = (HazardKind)e.Other;
-            if (kind == HazardKind.OrbitalStrike)
+            if (kind == HazardKind.OrbitalDrop)
             {
                 HazardState orbital = FindHazard(loop.EventWorld, e.Subject);
                 if (orbital != null) _enemyReserve?.Prepare(orbital.DropEnemy);
@@ -2925,9 +2926,9 @@ namespace Conflux.Presentation
 
         // The room's lava and volatile tiers set how early a hazard warns.
         private static int LavaTier(SimWorld world)
-            => world.Run == null ? 0 : world.Run.Current.TierOf(RoomModifier.LavaPools);
+            => world.Run == null ? 0 : world.Run.Current.TierOf(RoomModifier.LavaFloor);
         private static int VolatileTier(SimWorld world)
-            => world.Run == null ? 1 : Math.Max(1, world.Run.Current.TierOf(RoomModifier.Shutdown));
+            => world.Run == null ? 1 : Math.Max(1, world.Run.Current.TierOf(RoomModifier.VolatileDead));
 
         /// <summary>
         /// Draws a pooled hazard and replaces any view under the same id.
@@ -2939,7 +2940,7 @@ namespace Conflux.Presentation
             GroundUnion(loop);
             HazardView view = _hazardPool.Take();
             view.Show(_effects, loop, id, kind, at, radius, warnedTick, liveTick,
-                kind == HazardKind.Trap ? GrateLip() : 0f, endTick, segmentEnd);
+                kind == HazardKind.Lava ? GrateLip() : 0f, endTick, segmentEnd);
             _hazards[id] = view;
             return view;
         }
@@ -2966,7 +2967,7 @@ namespace Conflux.Presentation
         {
             HazardKind kind = (HazardKind)e.Other;
             _firstMissingHazardTick.Remove(e.Subject);
-            if (kind == HazardKind.OrbitalStrike)
+            if (kind == HazardKind.OrbitalDrop)
             {
                 // The orbital token is ended, because the drop view draws the impact.
                 if (_hazards.Remove(e.Subject, out HazardView zoneToken) && zoneToken != null)
@@ -2975,7 +2976,7 @@ namespace Conflux.Presentation
                 ShakeAt(e.Position, FeedbackRules.ShakeTier.Small, "orbital-drop");
                 return;
             }
-            if (kind == HazardKind.Stormfront)
+            if (kind == HazardKind.Strike)
                 ShakeAt(e.Position, FeedbackRules.ShakeTier.Small, "stormfront-strike");
             if (HazardLook.DrawnByBoss(kind))
             {
@@ -2986,14 +2987,14 @@ namespace Conflux.Presentation
                 return;
             }
             // A seam or tide shatters any lich patch where it strikes.
-            if (kind == HazardKind.WorldSeam || kind == HazardKind.NovaTide)
+            if (kind == HazardKind.RiftEruption || kind == HazardKind.Rime)
                 foreach (LichView lich in _liches.Values)
                     if (lich != null) lich.OnPatchShattered(e.Position,
-                        kind == HazardKind.WorldSeam ? 3f : (float)Tuning.GraveWailRadius);
+                        kind == HazardKind.RiftEruption ? 3f : (float)Tuning.GraveWailRadius);
             // Trap and patch strikes below need the pool.
             if (_hazardPool == null) return;
 
-            if (kind == HazardKind.Trap)
+            if (kind == HazardKind.Lava)
             {
                 // A trap that struck without being shown is drawn from its planned state, then
                 // struck.
@@ -3027,7 +3028,7 @@ namespace Conflux.Presentation
             }
             view.SetStrikeFootprint(e.Position, e.SegmentEnd);
             view.Strike();
-            if (kind == HazardKind.Stormfront)
+            if (kind == HazardKind.Strike)
             {
                 Flash(_effects.Impact, e.Position, HazardLook.Crackle, 0.34f, parent);
                 return;
@@ -3067,7 +3068,7 @@ namespace Conflux.Presentation
         // The radius a hazard is drawn at when it strikes without having been shown.
         private static float FallbackRadius(SimWorld world, HazardKind kind)
         {
-            if (kind == HazardKind.Stormfront) return (float)Tuning.StrikeRadius;
+            if (kind == HazardKind.Strike) return (float)Tuning.StrikeRadius;
             if (kind == HazardKind.MortarMark) return 3f;
             if (kind == HazardKind.Barrel) return 0.75f;
             return (float)Tuning.VolatileDeadRadiusNormal;
@@ -3118,7 +3119,7 @@ namespace Conflux.Presentation
                     HazardState hazard = hazards[i];
                     if (!_hazards.ContainsKey(hazard.Id) && !HazardLook.DrawnByBoss(hazard.Kind))
                     {
-                        if (hazard.Kind == HazardKind.OrbitalStrike)
+                        if (hazard.Kind == HazardKind.OrbitalDrop)
                             _enemyReserve?.Prepare(hazard.DropEnemy);
                         ShowHazard(loop, hazard.Id, hazard.Kind, hazard.Position,
                             (float)hazard.Radius,
@@ -3265,7 +3266,7 @@ namespace Conflux.Presentation
                     radius = PingLook.RingRadius((float)marked.Radius);
                 }
             }
-            else if (kind == Callout.Here)
+            else if (kind == Callout.Rally)
             {
                 snapPlayer = e.Subject;
                 height = 3.6f;

@@ -7,8 +7,8 @@ namespace Conflux.Game
     public static class SimSpace
     {
         /// <summary>Sim plane to scene: X is world X, the plane is scene Z, height is up.</summary>
-        public static Vector3 ToWorld(Vec2 point, float y = 0f) =>
-            new Vector3((float)point.X, y, (float)point.Y);
+        public static Vector3 ToWorld(Vec2 point, float gameplayHeightMetres = 0f) =>
+            new Vector3((float)point.X, gameplayHeightMetres, (float)point.Y);
 
         /// <summary>Scene position to the plane.</summary>
         public static Vec2 ToSim(Vector3 point) =>

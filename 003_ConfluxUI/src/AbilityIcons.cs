@@ -40,10 +40,10 @@ namespace Conflux.UI
         /// Only Hold borrows art: fire shows the Primary icon, cold the Secondary and lightning the
         /// Utility; any other element, or any other ability, keeps its own id.
         /// </summary>
-        public static AbilityId Art(AbilityId ability, Element element) => ability == AbilityId.Hold
-            ? element == Element.Fire ? AbilityId.Primary
-            : element == Element.Cold ? AbilityId.Secondary
-            : element == Element.Lightning ? AbilityId.Utility
+        public static AbilityId Art(AbilityId ability, Element element) => ability == AbilityId.Bolt
+            ? element == Element.Fire ? AbilityId.Fireball
+            : element == Element.Frost ? AbilityId.IceLance
+            : element == Element.Storm ? AbilityId.ArcLightning
             : ability
             : ability;
 

@@ -18,13 +18,13 @@ namespace Conflux.UI
         /// </summary>
         public bool Take(in SimEvent e)
         {
-            if (e.Type == SimEventType.BarrierWarded)
+            if (e.Type == SimEventType.PlayerWardHit)
             {
                 _warded.Add(e.Subject);
                 return false;
             }
 
-            if (e.Type != SimEventType.DamageTaken)
+            if (e.Type != SimEventType.PlayerHit)
             {
                 return false;
             }

@@ -107,7 +107,7 @@ namespace Conflux.UI
                     PhaseMarks(w.Encounter), Health(w, body), StaggerFill(w, body),
                     StunActive(w, tick), StunLeft(w, tick, renderTick),
                     EnemyKind.Warden, w.Encounter, w.InRift, w.EnemyId != 0,
-                    w.Phase == WardenPhase.Open && w.EnemyId == 0, w.InHold || w.Staggered(tick));
+                    w.Phase == WardenPhase.Rising && w.EnemyId == 0, w.InHold || w.Staggered(tick));
                 return true;
             }
             if (world.Boss is not { } boss) return false;
@@ -132,8 +132,8 @@ namespace Conflux.UI
         /// <summary>Whether the guard meter is open: always while staggered; Cuckoo only while venting,
         /// the Archivist only in its tome window, other bosses always.</summary>
         public static bool StaggerOpen(BossState s, int tick)
-            => s.Staggered(tick) || (s.Kind == EnemyKind.Cuckoo ? s.Venting
-                : s.Kind != EnemyKind.Archivist || s.InTomeWindow);
+            => s.Staggered(tick) || (s.Kind == EnemyKind.ForgeBoss ? s.Venting
+                : s.Kind != EnemyKind.LibraryBoss || s.InTomeWindow);
 
         /// <summary>What the meter pictures: while closed, the guard remaining; once stunned, the
         /// recovery draining.</summary>

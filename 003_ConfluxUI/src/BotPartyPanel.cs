@@ -116,10 +116,10 @@ namespace Conflux.UI
         {
             return theme switch
             {
-                BotTheme.MeleeDnd => "Drafts for bosses and elites: focused damage on one enemy.",
-                BotTheme.AreaPack => "Drafts for packs: wide bursts, zones and lingering burns.",
-                BotTheme.Crowd => "Drafts to hold enemies in place: freezes, stuns and slows.",
-                BotTheme.Protection => "Drafts to protect the party: taunts, walls and shields.",
+                BotTheme.SingleTarget => "Drafts for bosses and elites: focused damage on one enemy.",
+                BotTheme.AreaClear => "Drafts for packs: wide bursts, zones and lingering burns.",
+                BotTheme.CrowdControl => "Drafts to hold enemies in place: freezes, stuns and slows.",
+                BotTheme.Support => "Drafts to protect the party: taunts, walls and shields.",
                 _ => "Takes a theme the party lacks, then follows the cards it holds.",
             };
         }
@@ -146,9 +146,9 @@ namespace Conflux.UI
                     _blurbs[seat].text = Blurb(loadout.Theme);
                     // Fire and Frost have their own ink colours; any other class falls back to the
                     // Storm colour.
-                    _rows[seat].style.borderLeftColor = loadout.Class == ClassId.Fire
+                    _rows[seat].style.borderLeftColor = loadout.Class == ClassId.Pyromancer
                         ? UiPalette.Fire.Ink
-                        : loadout.Class == ClassId.Frost ? UiPalette.Frost.Ink : UiPalette.Storm.Ink;
+                        : loadout.Class == ClassId.Cryomancer ? UiPalette.Frost.Ink : UiPalette.Storm.Ink;
                 }
             }
             ToggleButton.Text = Expanded ? "Close" : "Open";
@@ -198,7 +198,7 @@ namespace Conflux.UI
             if (!_canEdit() || !current.Present) return;
             // Relies on the theme enum running in order up to Protection. After Protection comes
             // Random, and Random + 1 must land on the first theme for the cycle to close.
-            var theme = current.RequestedTheme == BotTheme.Protection ? BotTheme.Random : current.RequestedTheme + 1;
+            var theme = current.RequestedTheme == BotTheme.Support ? BotTheme.None : current.RequestedTheme + 1;
             _select(seat, current.RequestedClass, theme);
             Refresh();
         }

@@ -42,35 +42,35 @@ public static class BuildText
                         + $"{S(Tuning.EchoStoneDelay * SimScalar.FromRaw(2L << 32))} s later."
                     : $"Every {Ord(t.A)} basic attack fires a copy "
                         + $"{S(Tuning.EchoStoneDelay)} s later.";
-            case RelicId.EmberEngine:
+            case RelicId.SigilOfRecovery:
                 return More(t.Modifiers[0].Value)
                     + "% more ability cooldown recovery rate."
-                    + (t.Rule is RuleId.EmberEngineCritReset
+                    + (t.Rule is RuleId.WandReset
                         ? $" Each cast has a {P(t.A)}% chance to reset its cooldown."
                         : "");
-            case RelicId.RangefinderLens:
+            case RelicId.FarLens:
                 return $"Basic attacks deal more dmg the farther the target: none at "
                     + $"{N(Tuning.LensNear)} m, up to {P(t.A)}% more at "
                     + $"{N(Tuning.LensFar)} m and beyond.";
-            case RelicId.MagnifyingLens:
+            case RelicId.NearLens:
                 return $"Basic attacks deal more dmg the nearer the target: none at "
                     + $"{N(Tuning.LensNear)} m, up to {P(t.A)}% more at point-blank.";
-            case RelicId.Coalstone:
+            case RelicId.OverchargeRod:
                 return More(t.Modifiers[0].Value)
                     + "% more ability dmg."
-                    + (t.Rule is RuleId.VolatileCoalstoneCrit
+                    + (t.Rule is RuleId.OverchargeCrit
                         ? $" Their hits have a {P(t.A)}% chance to crit for "
                             + $"{N(Tuning.CritMultiplier)}x dmg."
                         : "");
-            case RelicId.IgnitorGland:
+            case RelicId.ConductorsBaton:
                 return $"Ability hits mark enemies for {N(Tuning.MarkSeconds)} s. "
                     + $"Marked enemies take {P(t.A)}% more dmg from all sources.";
-            case RelicId.BurningHunger:
-            case RelicId.PrismaticCore:
-            case RelicId.GraveRod:
-            case RelicId.Crucible:
-            case RelicId.Polarizer:
-            case RelicId.MercyCharm:
+            case RelicId.EmberHeart:
+            case RelicId.PlasmaPrism:
+            case RelicId.RimeHeart:
+            case RelicId.SteamPrism:
+            case RelicId.StormHeart:
+            case RelicId.BlizzardPrism:
                 // These relics share one shape: the first modifier names the status and its damage
                 // bonus, and a second modifier, when present, adds a status-effect bonus.
                 var status = t.Modifiers[0].Status;
@@ -88,36 +88,36 @@ public static class BuildText
                 return Treads(t, AbilityId.FrostTrail, AbilityId.FrostBlast, "Frost", "frost");
             case RelicId.StormTreads:
                 return Treads(t, AbilityId.StormTrail, AbilityId.StormBlast, "Storm", "lightning");
-            case RelicId.QuickSilverBoots:
+            case RelicId.SwiftWraps:
                 return More(t.Modifiers[0].Value)
                     + "% more move speed."
-                    + (t.Rule is RuleId.QuickSilverBootsFreePathing
+                    + (t.Rule is RuleId.SwiftWraps
                         ? " Free Pathing lets you move through enemies. Walls and obstacles still block you."
                         : "");
-            case RelicId.MomentumEngine:
+            case RelicId.SprintersLaces:
             {
                 return More(t.Modifiers[0].Value)
                     + "% more dash recharge rate."
                     + (t.Modifiers.Length > 1 ? " +1 dash charge." : "");
             }
-            case RelicId.WardensStandard:
+            case RelicId.RallyBoots:
                 // The damage clause appears only when B is above 1, since a multiplier of exactly
                 // 1 would read as "0% more".
                 return $"At the end of each dash, you and living allies within "
                     + $"{N(Tuning.RallyRadius)} m gain {More(t.A)}% more move speed"
                     + (t.B > SimScalar.One ? $" and {More(t.B)}% more dmg" : "")
                     + $" for {N(Tuning.RallySeconds)} s.";
-            case RelicId.IndomitableSpirit:
+            case RelicId.IronCharm:
             {
                 var @base = Less(t.Modifiers[0].Value);
-                var extra = t.Rule is RuleId.IndomitableSpiritWhileWarded
+                var extra = t.Rule is RuleId.IronPendantLow
                     ? $" Another {Less(t.A)}% less while under {P(t.B)}% health."
                     : "";
                 return $"{@base}% less dmg taken.{extra}";
             }
-            case RelicId.BloodreaverCore:
+            case RelicId.BloodVial:
                 return $"Regain {P(t.A)}% of the health you lose over {N(t.B)} s.";
-            case RelicId.Stonebinder:
+            case RelicId.WardStone:
                 // A positive B switches the refill rule from buy-and-full-heal to every room.
                 return $"A ward worth {P(t.A)}% of your max health, "
                     + (t.B > SimScalar.Zero
@@ -125,7 +125,7 @@ public static class BuildText
                         : "refilled when bought and when you are fully healed.")
                     + $" When it breaks, it stuns enemies within "
                     + $"{N(Tuning.WardStunRadius)} m for {N(Tuning.WardStunSeconds)} s.";
-            case RelicId.FrostTalisman:
+            case RelicId.FrostShell:
             {
                 // Exactly one second reads as "once per second" instead of "every 1 s".
                 var cadence = Tuning.FrostTalismanCooldown == SimScalar.One
@@ -134,13 +134,13 @@ public static class BuildText
                 return $"When hit, deals {P(t.A)}% of the hit as Frost dmg to enemies within "
                     + $"{N(t.B)} m and Chills them. " + cadence;
             }
-            case RelicId.VitalityAmulet:
+            case RelicId.LastBreath:
                 // The tier's A value at 2.0 or above (raw 2L << 32) reads as two saves per room;
                 // anything lower reads as one.
                 return (t.A >= SimScalar.FromRaw(2L << 32) ? "Twice" : "Once")
                     + " per room, a killing hit leaves you at 1 health."
                     + (t.B > SimScalar.Zero ? $" You can't be hurt for {N(t.B)} s after." : "");
-            case RelicId.Phantomweave:
+            case RelicId.PhantomVeil:
                 return $"{P(t.A)}% chance to dodge a hit."
                     + (t.B > SimScalar.Zero
                         ? $" A dodge returns a dash charge, at most once every {N(Tuning.PhantomRefundCooldown)} s."
@@ -174,34 +174,34 @@ public static class BuildText
                         Ord(from.A),
                         Ord(to.A)
                     );
-            case RelicId.EmberEngine:
+            case RelicId.SigilOfRecovery:
                 return newTier
                     ? New($"{P(to.A)}% chance to reset on cast")
                     : Move(
                         "Cooldown recovery",
                         "+" + More(from.Modifiers[0].Value) + "%",
                         "+" + More(to.Modifiers[0].Value) + "%");
-            case RelicId.RangefinderLens:
-            case RelicId.MagnifyingLens:
+            case RelicId.FarLens:
+            case RelicId.NearLens:
                 return Move("Max bonus", $"+{P(from.A)}%", $"+{P(to.A)}%");
-            case RelicId.Coalstone:
+            case RelicId.OverchargeRod:
                 return newTier
                     ? New($"{P(to.A)}% chance to crit for {N(Tuning.CritMultiplier)}x dmg")
                     : Move(
                         "Damage",
                         "+" + More(from.Modifiers[0].Value) + "%",
                         "+" + More(to.Modifiers[0].Value) + "%");
-            case RelicId.IgnitorGland:
+            case RelicId.ConductorsBaton:
                 return Move(
                     "Mark bonus",
                     $"+{P(from.A)}%",
                     $"+{P(to.A)}%");
-            case RelicId.BurningHunger:
-            case RelicId.PrismaticCore:
-            case RelicId.GraveRod:
-            case RelicId.Crucible:
-            case RelicId.Polarizer:
-            case RelicId.MercyCharm:
+            case RelicId.EmberHeart:
+            case RelicId.PlasmaPrism:
+            case RelicId.RimeHeart:
+            case RelicId.SteamPrism:
+            case RelicId.StormHeart:
+            case RelicId.BlizzardPrism:
             {
                 var status = to.Modifiers[0].Status;
                 return newTier
@@ -233,44 +233,44 @@ public static class BuildText
                     : New(
                         $"{N(emberBlast.Radius)} m, {N(emberBlast.Damage)} dmg explosion at dash end");
             }
-            case RelicId.QuickSilverBoots:
+            case RelicId.SwiftWraps:
                 return newTier
                     ? New("Free Pathing through enemies")
                     : Move(
                         "Move speed",
                         $"+{More(from.Modifiers[0].Value)}%",
                         $"+{More(to.Modifiers[0].Value)}%");
-            case RelicId.MomentumEngine:
+            case RelicId.SprintersLaces:
                 return newTier
                     ? New("+1 dash charge")
                     : Move(
                         "Dash recharge",
                         $"+{More(from.Modifiers[0].Value)}%",
                         $"+{More(to.Modifiers[0].Value)}%");
-            case RelicId.WardensStandard:
+            case RelicId.RallyBoots:
                 return newTier
                     ? New($"buff adds {More(to.B)}% more dmg")
                     : Move(
                         "Speed buff",
                         $"+{More(from.A)}%",
                         $"+{More(to.A)}%");
-            case RelicId.IndomitableSpirit:
+            case RelicId.IronCharm:
                 return newTier
                     ? New($"{Less(to.A)}% less again under {P(to.B)}% health")
                     : Move(
                         "Damage taken",
                         $"−{Less(from.Modifiers[0].Value)}%",
                         $"−{Less(to.Modifiers[0].Value)}%");
-            case RelicId.BloodreaverCore:
+            case RelicId.BloodVial:
                 return newTier
                     ? Move("Regained", P(from.A) + "%", P(to.A) + "%")
                     + ", over " + N(to.B) + " s"
                     : Move("Regained", P(from.A) + "%", P(to.A) + "%");
-            case RelicId.Stonebinder:
+            case RelicId.WardStone:
                 return newTier
                     ? New("ward refills at the start of every room")
                     : Move("Ward", P(from.A) + "%", P(to.A) + "%") + " of max health";
-            case RelicId.FrostTalisman:
+            case RelicId.FrostShell:
                 return newTier
                     ? Move(
                         "Burst radius",
@@ -281,7 +281,7 @@ public static class BuildText
                         $"{P(from.A)}%",
                         $"{P(to.A)}%")
                     + " of the hit";
-            case RelicId.VitalityAmulet:
+            case RelicId.LastBreath:
                 // Tier 2 adds the invulnerability window and tier 3 doubles saves; the text fixes
                 // the counts at 1 and 2 instead of reading them from the tier.
                 return newTier
@@ -290,7 +290,7 @@ public static class BuildText
                         "1",
                         "2")
                     : New("can't be hurt for " + N(to.B) + " s after");
-            case RelicId.Phantomweave:
+            case RelicId.PhantomVeil:
                 return newTier
                     ? Move(
                         "Dodge",
@@ -345,17 +345,17 @@ public static class BuildText
 
     private static string ItemStatusName(StatusKind status) => status switch
     {
-        StatusKind.Burning => "Burning",
-        StatusKind.Chilled => "Chilled",
+        StatusKind.Burn => "Burning",
+        StatusKind.Chill => "Chilled",
         StatusKind.Shocked => "Shocked",
-        StatusKind.Blinded => "Blinded",
+        StatusKind.Blind => "Blinded",
         _ => status.ToString()
     };
 
     private static string StatusNoun(StatusKind status) => status switch
     {
-        StatusKind.Burning => "Burning",
-        StatusKind.Chilled => "Chilled",
+        StatusKind.Burn => "Burning",
+        StatusKind.Chill => "Chilled",
         StatusKind.Shocked => "Shock",
         _ => status.ToString(),
     };
@@ -396,7 +396,7 @@ public static class BuildText
     public static string SlotName(EquipSlot slot) => slot.ToString();
 
     public static string Ability(AbilityId id)
-        => SkillText.Ability(id, StatSheet.Neutral, -1, Element.Neutral).Text;
+        => SkillText.Ability(id, StatSheet.Neutral, -1, Element.None).Text;
 
     private static readonly Dictionary<AbilityId, string> Names = new Dictionary<AbilityId, string>
     {
@@ -418,7 +418,7 @@ public static class BuildText
         [AbilityId.FrostBlast] = "Frost Blast",
         [AbilityId.StormBlast] = "Storm Blast",
         [AbilityId.FrostTrail] = "Frost Trail",
-        [AbilityId.FrostTalisman] = "Frost Talisman",
+        [AbilityId.FrostShell] = "Frost Talisman",
         [AbilityId.CinderOrbit] = "Cinder Orbit",
         [AbilityId.IceEffigy] = "Ice Effigy",
         [AbilityId.Thunderclap] = "Thunderclap",
@@ -446,27 +446,27 @@ public static class BuildText
         // kind gives empty text.
         var sentence = mod.Kind switch
         {
-            RoomModifierKind.Airdrops => $"{t * 20}% of enemies land from above, dealing 20 base "
+            RoomModifierKind.OrbitalDrop => $"{t * 20}% of enemies land from above, dealing 20 base "
                 + $"damage on impact, scaled by floor.",
-            RoomModifierKind.Barrels => $"Up to {2 * t} explosive barrels replenish during combat."
+            RoomModifierKind.Demolition => $"Up to {2 * t} explosive barrels replenish during combat."
                 + " Blasts hit players and enemies.",
-            RoomModifierKind.OnDeathVolatile => $"Slain enemies explode after "
+            RoomModifierKind.VolatileDead => $"Slain enemies explode after "
                 + $"{Number(Tuning.Tier(Tuning.VolatileDeadFuse, t))} s, dealing {Number(Tuning.VolatileDeadBaseDamage)} base dmg "
                 + $"(+{Number((Tuning.FloorScale - SimScalar.One) * SimScalar.FromRaw(100L << 32))}% per floor): "
                 + $"{Number(Tuning.VolatileDeadRadiusRunner)} m for small runners, "
                 + $"{Number(Tuning.VolatileDeadRadiusNormal)} m for most enemies, "
                 + $"{Number(Tuning.VolatileDeadRadiusElite)} m for elites.",
-            RoomModifierKind.OnDeathBrood => $"{Percent(Tuning.Tier(Tuning.BroodSplitChance, t))} of kills split into "
+            RoomModifierKind.Brood => $"{Percent(Tuning.Tier(Tuning.BroodSplitChance, t))} of kills split into "
                 + $"{Tuning.Tier(Tuning.BroodChildren, t).ToString(C)} Small Runners.",
-            RoomModifierKind.OnDeathShroud =>
+            RoomModifierKind.Shrouded =>
                 $"{Percent(Tuning.Tier(Tuning.ShroudShare, t))} of normal enemies carry a "
                 + $"{Percent(Tuning.WardFraction)} Ward.",
             RoomModifierKind.Swift => $"Enemies move {Percent(Tuning.Tier(Tuning.SwiftSpeed, t))} faster.",
             RoomModifierKind.Enrage => $"Enemies below half health attack and wind up {Tuning.Tier(Tuning.EnrageCutPercent, t).ToString(C)}% faster.",
-            RoomModifierKind.Lava => $"Grates cover {Tuning.Tier(Tuning.GrateSharePercent, t).ToString(C)}% of the floor. Half "
+            RoomModifierKind.LavaFloor => $"Grates cover {Tuning.Tier(Tuning.GrateSharePercent, t).ToString(C)}% of the floor. Half "
                 + $"erupt every {Number(Tuning.LavaCycle)} s for {Number(Tuning.LavaBaseDps)} base Fire dmg/s "
                 + $"(+{Number((Tuning.FloorScale - SimScalar.One) * SimScalar.FromRaw(100L << 32))}% per floor).",
-            RoomModifierKind.Storm => $"{Tuning.Tier(Tuning.StormStrikes, t).ToString(C)} lightning "
+            RoomModifierKind.Stormfront => $"{Tuning.Tier(Tuning.StormStrikes, t).ToString(C)} lightning "
                 + $"{(Tuning.Tier(Tuning.StormStrikes, t) == 1 ? "strike" : "strikes")} "
                 + $"every {Number(Tuning.Tier(Tuning.StormInterval, t))} s for {Number(Tuning.StormBaseDamage)} base dmg "
                 + $"(+{Number((Tuning.FloorScale - SimScalar.One) * SimScalar.FromRaw(100L << 32))}% per floor). A hit Shocks.",
@@ -489,7 +489,7 @@ public static class BuildText
         return m.Kind switch
         {
             ModKind.Increased => $"{Percent(m.Value)} increased {subject}",
-            ModKind.Decreased => m.Value >= SimScalar.One
+            ModKind.More => m.Value >= SimScalar.One
                 ? $"{Percent(m.Value - SimScalar.One)} more {subject}"
                 : $"{Percent(SimScalar.One - m.Value)} less {subject}",
             _ => $"+{Number(m.Value)} {subject}",
@@ -501,16 +501,16 @@ public static class BuildText
         var noun = Noun(m);
         return m.Scope switch
         {
-            ScopeKind.Elemental => $"{m.Element} {noun}",
-            ScopeKind.TwoElements => $"{m.Element} and {m.OtherElement} {noun}",
+            ScopeKind.Element => $"{m.Element} {noun}",
+            ScopeKind.ElementPair => $"{m.Element} and {m.OtherElement} {noun}",
             ScopeKind.Ability => $"{AbilityName(m.Ability)} {noun}",
-            ScopeKind.AnyReaction => $"{m.Reaction} {noun}",
-            ScopeKind.AnyArcDamage => $"Bolt {noun}",
-            ScopeKind.Skills => $"Q and E {noun}",
-            ScopeKind.Generic => $"ability {noun}",
-            ScopeKind.Ultimate when m.Stat == StatId.Duration => "ultimate duration",
+            ScopeKind.Reaction => $"{m.Reaction} {noun}",
+            ScopeKind.BasicAttack => $"Bolt {noun}",
+            ScopeKind.QAndE => $"Q and E {noun}",
+            ScopeKind.Abilities => $"ability {noun}",
+            ScopeKind.Ultimates when m.Stat == StatId.Duration => "ultimate duration",
             ScopeKind.Form => $"{FormName(m.Form)} {noun}",
-            ScopeKind.Status when m.Stat == StatId.HitBonus => noun,
+            ScopeKind.Status when m.Stat == StatId.HitDamageVsStatus => noun,
             ScopeKind.Status => $"{StatusName(m.Status)} {noun}",
             _ => noun,
         };
@@ -520,8 +520,8 @@ public static class BuildText
     {
         AbilityForm.Zone => "zone",
         AbilityForm.Projectile => "projectile",
-        AbilityForm.BurstProjectile => "burst",
-        AbilityForm.AutoTurret => "summon and channel",
+        AbilityForm.Burst => "burst",
+        AbilityForm.Sustained => "summon and channel",
         _ => form.ToString(),
     };
 
@@ -532,19 +532,19 @@ public static class BuildText
         StatId.DamageTaken => "damage taken",
         StatId.Damage => "dmg",
         StatId.Area => "area",
-        StatId.CooldownRecoveryRate => "cooldown recovery rate",
-        StatId.DashRechargeRate => "dash recharge rate",
+        StatId.CooldownRecovery => "cooldown recovery rate",
+        StatId.DashRecharge => "dash recharge rate",
         StatId.DirectDamage => "direct dmg",
         StatId.ReactionDamage => "reaction dmg",
-        StatId.UltimateCharge => "ultimate charge",
+        StatId.UltimateCooldownRecovery => "ultimate charge",
         StatId.StatusEffect when m.Scope != ScopeKind.Status => "status effect",
         StatId.StatusEffect => "effect",
-        StatId.Blind => "duration",
-        StatId.HitBonus => $"dmg with hits against {HitStatusName(m.Status)} enemies",
+        StatId.StatusSeconds => "duration",
+        StatId.HitDamageVsStatus => $"dmg with hits against {HitStatusName(m.Status)} enemies",
         StatId.MaxHealth => "max health",
-        StatId.StatusDps => "status dmg",
+        StatId.StatusDamage => "status dmg",
         StatId.MoveSpeed => "move speed",
-        StatId.ExtraDashes => "dash charges",
+        StatId.DashCharges => "dash charges",
         StatId.GoldGain => "gold from kills",
         StatId.OrbChance => "healing orb chance",
         _ => m.Stat.ToString(),
@@ -552,8 +552,8 @@ public static class BuildText
 
     private static string HitStatusName(StatusKind status) => status switch
     {
-        StatusKind.Burning => "Burning",
-        StatusKind.Chilled => "Chilled",
+        StatusKind.Burn => "Burning",
+        StatusKind.Chill => "Chilled",
         StatusKind.Shocked => "Shocked",
         _ => status.ToString(),
     };
@@ -567,4 +567,14 @@ public static class BuildText
 
     private static string Number(float value)
         => Math.Round(value, 2).ToString("0.##", C);
+
+    // The same helpers for the fixed-point values that relic tiers and Tuning hold.
+    private static string Ord(SimScalar n) => Ord((float)n);
+    private static string N(SimScalar value) => N((float)value);
+    private static string S(SimScalar value) => S((float)value);
+    private static string P(SimScalar fraction) => P((float)fraction);
+    private static string More(SimScalar multiplier) => More((float)multiplier);
+    private static string Less(SimScalar multiplier) => Less((float)multiplier);
+    private static string Percent(SimScalar fraction) => Percent((float)fraction);
+    private static string Number(SimScalar value) => Number((float)value);
 }

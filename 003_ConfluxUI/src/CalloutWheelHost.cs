@@ -111,7 +111,7 @@ namespace Conflux.UI
                 _touchLayer.RemoveFromHierarchy();
         }
 
-        private void Show(Vector2 centre, SimWorld world, int playerId, Callout highlighted, bool cooling)
+        private void Show(Vector2 centre, SimWorld world, int playerId, Sim.Callout highlighted, bool cooling)
         {
             _wheel.Show(centre, CalloutLook.PlayerColour(playerId));
             _wheel.Highlight(highlighted);

@@ -166,7 +166,7 @@ namespace Conflux.UI
             pickFooter.Add(Footer);
             _confirm = Kit.Button("Confirm", Confirm);
             _confirm.AddToClassList("k-button--main");
-            _confirm.Cue = UiCue.Forward;
+            _confirm.Cue = UiCue.Confirm;
             _confirm.SetEnabled(false);
             var actions = new VisualElement();
             actions.AddToClassList("enlightenment-actions");
@@ -345,11 +345,11 @@ namespace Conflux.UI
             var c = _cards[i];
             var filled = card.Kind != CardKind.None;
             c.Button.style.display = filled ? DisplayStyle.Flex : DisplayStyle.None;
-            var power = card.Kind == CardKind.Facet || card.Kind == CardKind.Upgrade;
+            var power = card.Kind == CardKind.NewFacet || card.Kind == CardKind.TierUp;
             _tags[i].text = filled ? CardText.Tag(card).ToUpperInvariant() : string.Empty;
-            c.Button.EnableInClassList(AbilityClass, card.Kind == CardKind.Ability);
-            c.Button.EnableInClassList(FacetClass, card.Kind == CardKind.Facet);
-            c.Button.EnableInClassList(UpgradeClass, card.Kind == CardKind.Upgrade);
+            c.Button.EnableInClassList(AbilityClass, card.Kind == CardKind.NewAbility);
+            c.Button.EnableInClassList(FacetClass, card.Kind == CardKind.NewFacet);
+            c.Button.EnableInClassList(UpgradeClass, card.Kind == CardKind.TierUp);
             c.Button.RemoveFromClassList(UltimateClass);
             c.Button.RemoveFromClassList(UltimateFacetClass);
             _tierBoxes[i].style.display = power ? DisplayStyle.Flex : DisplayStyle.None;
@@ -378,7 +378,7 @@ namespace Conflux.UI
                 _slots[i, s].EnableInClassList("pick-slot--held", slot.State == CardText.SlotState.Held);
                 _slots[i, s].EnableInClassList("pick-slot--gaining", slot.State == CardText.SlotState.Gaining);
             }
-            var element = card.Ability == AbilityId.None ? Element.Neutral : Kits.ElementOf(member, card.Ability);
+            var element = card.Ability == AbilityId.None ? Element.None : Kits.ElementOf(member, card.Ability);
             // An element class is applied only when the element's integer value is 0, 1 or 2. Any
             // other value, such as Neutral unless it falls in that range, clears all three
             // classes.
@@ -446,8 +446,8 @@ namespace Conflux.UI
             if (_runIcons == null) return null;
             return kind switch
             {
-                CardKind.Boon => _runIcons.Gold,
-                CardKind.Special => _runIcons.For(RoomType.Respite),
+                CardKind.Gold => _runIcons.Gold,
+                CardKind.Heal => _runIcons.For(RoomType.Rest),
                 _ => null,
             };
         }
@@ -481,7 +481,7 @@ namespace Conflux.UI
         public void Confirm()
         {
             if (_locked || _selection < 0) return;
-            var action = _mode switch
+            PlayerAction? action = _mode switch
             {
                 PickKind.Ultimate => PlayerAction.ChooseUltimate(UltimateCatalog.All[_selection]),
                 PickKind.UltimateFacet => PlayerAction.ChooseUltimateFacet(_selection + 1),
@@ -489,7 +489,7 @@ namespace Conflux.UI
             };
             // The screen locks only if a handler exists and accepted the action. A refused or
             // unsent pick leaves the selection live, so the player can try again.
-            if (action == null || Act == null || !Act(action)) return;
+            if (action == null || Act == null || !Act(action.Value)) return;
             _locked = true;
             _reroll.SetEnabled(false);
             _confirm.SetEnabled(false);

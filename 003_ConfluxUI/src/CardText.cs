@@ -17,9 +17,9 @@ namespace Conflux.UI
         /// </summary>
         public static string Tag(Card card) => card.Kind switch
         {
-            CardKind.Ability => "New ability",
-            CardKind.Facet => "New facet",
-            CardKind.FacetUpgrade => "Facet upgrade",
+            CardKind.NewAbility => "New ability",
+            CardKind.NewFacet => "New facet",
+            CardKind.TierUp => "Facet upgrade",
             _ => "Boon",
         };
 
@@ -28,10 +28,10 @@ namespace Conflux.UI
         /// </summary>
         public static string Name(Card card) => card.Kind switch
         {
-            CardKind.Ability => BuildText.AbilityName(card.Ability),
-            CardKind.Facet or CardKind.FacetUpgrade => FacetName(card.Facet),
-            CardKind.Renown => "Gold",
-            CardKind.Mend => "Mend",
+            CardKind.NewAbility => BuildText.AbilityName(card.Ability),
+            CardKind.NewFacet or CardKind.TierUp => FacetName(card.Facet),
+            CardKind.Gold => "Gold",
+            CardKind.Heal => "Mend",
             CardKind.Might => "Might",
             _ => string.Empty,
         };
@@ -41,7 +41,7 @@ namespace Conflux.UI
         /// be built with no owner.
         /// </summary>
         static Element ClassElement(RunPlayer member)
-            => member != null ? ClassCatalog.Get(member.Class)?.Element ?? Element.Neutral : Element.Neutral;
+            => member != null ? ClassCatalog.Get(member.Class)?.Element ?? Element.None : Element.None;
 
         /// <summary>
         /// The card's promise, read against the owning member's sheet.
@@ -54,20 +54,20 @@ namespace Conflux.UI
             switch (card.Kind)
             {
                 // An ability card IS the ability at tier I.
-                case CardKind.Ability: return SkillText.Ability(card.Ability, member?.Sheet, -1, Element.Neutral).Text;
+                case CardKind.NewAbility: return SkillText.Ability(card.Ability, member?.Sheet, -1, Element.None).Text;
                 // A new facet reads at its first level, in the member's element.
-                case CardKind.Facet: return SkillText.Facet(card.Facet, card.Tier, member?.Sheet, -1, 0, ClassElement(member)).Text;
+                case CardKind.NewFacet: return SkillText.Facet(card.Facet, card.Tier, member?.Sheet, -1, 0, ClassElement(member)).Text;
                 // A facet upgrade shows the level it rises from.
-                case CardKind.FacetUpgrade: return SkillText.Facet(card.Facet, card.Tier, member?.Sheet, -1, card.Tier - 1, ClassElement(member)).Text;
+                case CardKind.TierUp: return SkillText.Facet(card.Facet, card.Tier, member?.Sheet, -1, card.Tier - 1, ClassElement(member)).Text;
                 // For a gold card the tier field carries the gold amount, not a tier.
-                case CardKind.Renown: return "Gain " + card.Tier.ToString(inv) + " gold.";
-                case CardKind.Mend: return "Restore " + Percent(Tuning.CardHealFraction) + " of your max health.";
+                case CardKind.Gold: return "Gain " + card.Tier.ToString(inv) + " gold.";
+                case CardKind.Heal: return "Restore " + Percent(Tuning.CardHealFraction) + " of your max health.";
                 case CardKind.Might: return "+" + Percent(Tuning.MightPerStack) + " damage for the rest of the run.";
                 default: return string.Empty;
             }
         }
 
-        public static bool IsFacet(Card card) => card.Kind is CardKind.Facet or CardKind.FacetUpgrade;
+        public static bool IsFacet(Card card) => card.Kind is CardKind.NewFacet or CardKind.TierUp;
 
         /// <summary>
         /// The ability a facet card belongs to, so the tile can name it
@@ -96,7 +96,7 @@ namespace Conflux.UI
                 var held = position >= 0 ? member.Facets[index] : FacetId.None;
                 // Only the first slot holding the upgraded facet is marked as rising; the flag
                 // keeps a duplicate from being marked twice.
-                if (card.Kind == CardKind.FacetUpgrade && held == card.Facet && !gaining)
+                if (card.Kind == CardKind.TierUp && held == card.Facet && !gaining)
                 {
                     // The slot shows the step up, so an upgrade card at tier 3 reads "tier 2 →
                     // tier 3".
@@ -107,7 +107,7 @@ namespace Conflux.UI
                 {
                     slots[i] = new FacetSlot(FacetName(held) + " " + BuildText.TierName(member.FacetTiers[index]), SlotState.Held);
                 }
-                else if (card.Kind == CardKind.Facet && !gaining)
+                else if (card.Kind == CardKind.NewFacet && !gaining)
                 {
                     // A fresh facet fills the first empty slot only; any later empty slot stays
                     // "Empty".

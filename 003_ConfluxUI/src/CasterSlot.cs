@@ -32,12 +32,12 @@ namespace Conflux.UI
     /// </summary>
     public readonly struct SlotLook
     {
-        public SlotLook(SlotState state, float sweep, float secondsLeft,
-            float activeLeft, bool recast, int maxCharges = 0, int charges = 0, float recharge = 0)
+        public SlotLook(SlotState state, float fill = 0f, float needs = 0f,
+            float activeLeft = 0f, bool recast = false, int charges = 0, int chargesReady = 0, float refill = 0)
         {
-            State = state; Sweep = sweep; SecondsLeft = secondsLeft; ActiveLeft = activeLeft;
+            State = state; Sweep = fill; SecondsLeft = needs; ActiveLeft = activeLeft;
             Recast = recast;
-            MaxCharges = maxCharges; Charges = charges; Recharge = recharge;
+            MaxCharges = charges; Charges = chargesReady; Recharge = refill;
         }
 
         /// <summary>true when the slot is a stack read: MaxCharges discrete units, of which Charges are

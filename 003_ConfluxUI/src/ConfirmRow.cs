@@ -19,7 +19,7 @@ namespace Conflux.UI
             Warning = MenuKit.Text("m-warning", warning);
             Add(Warning);
             Cancel = MenuKit.ButtonFor(cancelText, cancel);
-            Confirm = MenuKit.ButtonFor(confirmText, confirm, destructive: true);
+            Confirm = MenuKit.ButtonFor(confirmText, confirm, danger: true);
             Add(MenuKit.Row(Cancel, Confirm));
             // Starts hidden - the list always builds it, it only appears when asked for.
             style.display = DisplayStyle.None;

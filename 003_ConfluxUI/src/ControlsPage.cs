@@ -88,13 +88,13 @@ namespace Conflux.UI
             _conflict.style.display = DisplayStyle.None;
             _conflictText = MenuKit.Text("m-warning", "");
             _conflict.Add(_conflictText);
-            _swap = MenuKit.ButtonFor("Swap", Swap, primary: true);
+            _swap = MenuKit.ButtonFor("Swap", Swap, main: true);
             _conflict.Add(MenuKit.Row(_swap, MenuKit.ButtonFor("Pick again", PickAgain), MenuKit.ButtonFor("Undo", Undo)));
             Add(_conflict);
 
             _reset = MenuKit.ButtonFor("Reset to defaults", ResetAll);
-            _back = MenuKit.ButtonFor("Back", back, primary: true);
-            _back.Cue = UiCue.Cancel;
+            _back = MenuKit.ButtonFor("Back", back, main: true);
+            _back.Cue = UiCue.Back;
             Add(MenuKit.Row(_reset, _back));
         }
 

@@ -94,7 +94,7 @@ namespace Conflux.UI
 
             // Starts at index 1 and wraps to 0 last, so every outline point is checked once in
             // order.
-            for (var n = chamfer.Count, i = 1; i <= n; i++)
+            for (int n = chamfer.Count, i = 1; i <= n; i++)
             {
                 var point = chamfer[i % n];
                 // Only corners the hand has not yet passed belong to the shade.

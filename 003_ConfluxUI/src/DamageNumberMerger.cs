@@ -163,7 +163,7 @@ namespace Conflux.UI
 
             // The element is set only to fill the field; a player hit's colour comes from
             // PlayerColour, not from the element.
-            var number = Start(playerId, Element.Water, ReactedState.None, Number.NotBurn,
+            var number = Start(playerId, Element.None, ReactedState.None, Number.NotBurn,
                 amount, now, anchor, drift, teammate);
             number.PlayerHit = true;
             number.Source = sourceId;
@@ -197,7 +197,7 @@ namespace Conflux.UI
         /// The pop's starting scale: a status number starts at full size,
         /// any other at 1.35 or the cap, whichever is smaller.
         /// </summary>
-        public static float PopStart(bool status, float cap) =>
+        public static float PopStart(bool status, float cap = float.PositiveInfinity) =>
             status ? 1f : Mathf.Min(1.35f, cap);
 
         /// <summary>

@@ -175,7 +175,7 @@ namespace Conflux.UI
                 if (hasTitle && !panel.IconSeeded)
                 {
                     panel.IconSeeded = true;
-                    SetIcon(panel.Icon, _icons != null ? _icons.For(RoomReward.RandomBlessing) : null);
+                    SetIcon(panel.Icon, _icons != null ? _icons.For(RoomReward.None) : null);
                 }
 
                 string card = DoorVoteLook.Card(world, localPlayerId, door);
@@ -189,7 +189,7 @@ namespace Conflux.UI
                 // placement waits until it is.
                 if (Layer.panel != null)
                 {
-                    panel.Pin.Place(ArchAnchor(run, door, camera), safe, blockers, clampY: false);
+                    panel.Pin.Place(ArchAnchor(run, door, camera), safe, blockers, immediateDodge: false);
                 }
             }
         }
@@ -225,7 +225,7 @@ namespace Conflux.UI
             // The door index is checked against the offer count and the arena is checked for null
             // before ArchAnchor reads either.
             bool show = camera != null && !covered && run != null && !run.Over
-                && run.Phase == RoomPhase.Reward && run.DoorsLocked
+                && run.Phase == RoomPhase.Cleared && run.DoorsLocked
                 && run.BossHealTick == 0 && door < run.Offer.Count && run.Arena != null;
             // The pin is reset only when the hint goes from hidden to shown, so it does not ease
             // in from where it last was.
@@ -238,7 +238,7 @@ namespace Conflux.UI
             SetDisplay(panel.HintText, levelUpsRequired);
             if (Layer.panel == null) return;
             panel.HintPin.Place(
-                ArchAnchor(run, door, camera), safe, blockers, clampY: false);
+                ArchAnchor(run, door, camera), safe, blockers, immediateDodge: false);
         }
 
         private static void SetIcon(VisualElement icon, UnityEngine.Sprite sprite)

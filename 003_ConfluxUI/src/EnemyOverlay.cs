@@ -160,7 +160,7 @@ namespace Conflux.UI
                 SimEvent ev = events[e];
                 switch (ev.Type)
                 {
-                    case SimEventType.HitDealt:
+                    case SimEventType.EnemyHit:
                         _tracker.Hit(ev.Subject, Time.time);
                         AddNumber(world, in ev);
                         break;
@@ -371,7 +371,7 @@ namespace Conflux.UI
             float drift = (float)(_drift.NextDouble() * 2.0 - 1.0);
             // Untyped damage-over-time ticks go to the burn path, which merges ticks per subject.
             // Element-typed DoT goes through the normal path with the status flag set.
-            bool dot = hit.Group == DamageGroup.DamageOverTime && hit.Element == Conflux.Sim.Element.None;
+            bool dot = hit.Group == DamageGroup.Status && hit.Element == Conflux.Sim.Element.None;
             if (dot)
             {
                 _numbers.AddBurnTick(hit.Subject, world.Tick, (float)hit.Amount, Time.time, anchor, drift);
@@ -381,7 +381,7 @@ namespace Conflux.UI
             // An owner of 0 or less never counts as a teammate.
             bool teammate = owner > 0 && owner != _runner.PlayerId;
             _numbers.Add(hit.Subject, hit.Element, hit.Reaction, (float)hit.Amount, Time.time,
-                         anchor, drift, teammate, hit.Group == DamageGroup.DamageOverTime, hit.Crit);
+                         anchor, drift, teammate, hit.Group == DamageGroup.Status, hit.Crit);
         }
 
         void DrawNumbers(float now)

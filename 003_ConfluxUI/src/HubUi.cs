@@ -150,7 +150,7 @@ public sealed class FloorIntroOrnament : VisualElement
                         Alpha(accent, Mathf.Sin(phase * Mathf.PI) * 0.95f));
                 }
                 break;
-            case RoomTheme.Workshop:
+            case RoomTheme.Library:
                 GlowLine(p, center + new Vector2(3f, -12f), center + new Vector2(-5f, 1f), accent);
                 GlowLine(p, center + new Vector2(-5f, 1f), center + new Vector2(5f, -1f), accent);
                 GlowLine(p, center + new Vector2(5f, -1f), center + new Vector2(-3f, 12f), accent);
@@ -426,9 +426,9 @@ public static class HealthBarModel
     {
         switch (kind)
         {
-            case EnemyKind.ImperfectMimic:
-            case EnemyKind.ImperfectCache:
-            case EnemyKind.SealedTome:
+            case EnemyKind.Dummy:
+            case EnemyKind.Anvil:
+            case EnemyKind.Tome:
                 return 1f;
         }
         return Alpha(secondsSinceHit);
@@ -436,7 +436,7 @@ public static class HealthBarModel
 
     /// <summary>A sealed tome's bar shows only inside its tome window.</summary>
     public static float Alpha(EnemyKind kind, float secondsSinceHit, bool tomeWindow) =>
-        kind == EnemyKind.SealedTome && !tomeWindow ? 0f : Alpha(kind, secondsSinceHit);
+        kind == EnemyKind.Tome && !tomeWindow ? 0f : Alpha(kind, secondsSinceHit);
 
     /// <summary>As above, with the tome window read from the boss state.</summary>
     public static float Alpha(EnemyKind kind, float secondsSinceHit, BossState boss) =>

@@ -121,9 +121,9 @@ namespace Conflux.UI
         private readonly string[] _wardrobeBrowsed =
             new string[WardrobeSlots.Length];
         private static readonly ClassId[] WardrobeClasses =
-            { ClassId.Soldier, ClassId.Scout, ClassId.Mage };
+            { ClassId.Pyromancer, ClassId.Cryomancer, ClassId.Stormcaller };
         private static readonly CosmeticSlot[] WardrobeSlots =
-            { CosmeticSlot.Cape, CosmeticSlot.Hat, CosmeticSlot.Accessory };
+            { CosmeticSlot.Cape, CosmeticSlot.Hat, CosmeticSlot.Staff };
 
         // Announces the cosmetics that newly earned achievements unlock on the notice toast.
         public void AnnounceEarned(IReadOnlyList<string> ids)
@@ -434,9 +434,9 @@ namespace Conflux.UI
 
             var choices = new[]
             {
-                WaystoneAction.Invite, WaystoneAction.Host, WaystoneAction.FirstJoin,
-                WaystoneAction.CloseParty, WaystoneAction.MainMenu, WaystoneAction.AdditionalJoin,
-                WaystoneAction.Leave, WaystoneAction.Back, WaystoneAction.Close
+                WaystoneAction.JoinAnother, WaystoneAction.HostParty, WaystoneAction.Join,
+                WaystoneAction.CloseParty, WaystoneAction.ConfirmLeave, WaystoneAction.CloseAndJoin,
+                WaystoneAction.LeaveParty, WaystoneAction.Cancel, WaystoneAction.ConfirmClose
             };
             var cells = new List<VisualElement>();
             foreach (var chosen in choices)
@@ -451,7 +451,7 @@ namespace Conflux.UI
             var actions = MenuKit.Row(cells.ToArray());
             actions.AddToClassList("hub-join-row");
             panel.Add(actions);
-            SetPage(HubRole.Solo, WaystoneStep.Root);
+            SetPage(HubRole.Solo, WaystoneStep.Menu);
             return panel;
         }
 
@@ -565,7 +565,7 @@ namespace Conflux.UI
             var note = WaystoneMenu.Note(role, step);
             _waystoneNote.text = note;
             _waystoneNote.style.display = string.IsNullOrEmpty(note) ? DisplayStyle.None : DisplayStyle.Flex;
-            var confirming = step != WaystoneStep.Root;
+            var confirming = step != WaystoneStep.Menu;
             _waystoneNote.EnableInClassList("m-warning", confirming);
             _waystoneNote.EnableInClassList("m-muted", !confirming);
             foreach (var pair in _buttons)
@@ -621,12 +621,12 @@ namespace Conflux.UI
             }
             switch (action)
             {
-                case WaystoneAction.Host:
+                case WaystoneAction.HostParty:
                     ClosePanel();
                     PartyDoor.BeginHost();
                     break;
-                case WaystoneAction.FirstJoin:
-                    // FirstJoin only acts for a solo player; in any other role the press does
+                case WaystoneAction.Join:
+                    // Join only acts for a solo player; in any other role the press does
                     // nothing.
                     if (PartyDoor.Role == HubRole.Solo)
                     {
@@ -637,12 +637,12 @@ namespace Conflux.UI
                     ClosePanel();
                     PartyDoor.CloseParty();
                     break;
-                case WaystoneAction.Leave:
+                case WaystoneAction.LeaveParty:
                     ClosePanel();
                     PartyDoor.Leave();
                     break;
-                // Every other action, including Invite, MainMenu, AdditionalJoin, Back and Close,
-                // only closes the panel here.
+                // Every other action, including JoinAnother, ConfirmLeave, CloseAndJoin, Cancel and
+                // ConfirmClose, only closes the panel here.
                 default:
                     ClosePanel();
                     break;
@@ -658,8 +658,8 @@ namespace Conflux.UI
             _codeStatus.EnableInClassList("hub-code-status--ready", complete);
             _codeStatus.RemoveFromClassList("hub-code-status--error");
             // Both join buttons need all six characters and an idle party door.
-            _buttons[WaystoneAction.FirstJoin].SetEnabled(complete && !PartyDoor.Busy);
-            _buttons[WaystoneAction.AdditionalJoin].SetEnabled(complete && !PartyDoor.Busy);
+            _buttons[WaystoneAction.Join].SetEnabled(complete && !PartyDoor.Busy);
+            _buttons[WaystoneAction.CloseAndJoin].SetEnabled(complete && !PartyDoor.Busy);
         }
 
         private void SubmitFromField()
@@ -1075,7 +1075,7 @@ namespace Conflux.UI
             // hides it even with the overlay flag still up.
             var shown = runner != null && runner.Overlays.WardrobePanel &&
                         _flow.Prompt.Kind == HubPromptKind.Wardrobe &&
-                        runner.Screens.Current == RunScreen.Hub && !runner.Overlays.Menu.IsOpen;
+                        runner.Screens.Current == RunScreen.None && !runner.Overlays.Menu.IsOpen;
             var open = _wardrobePanel.style.display == DisplayStyle.Flex;
             if (shown == open)
             {
@@ -1089,7 +1089,7 @@ namespace Conflux.UI
                 return;
             }
             // Each open starts on the class you're playing.
-            _wardrobeClass = RunLaunch.Claimed ?? Preferences.Class ?? ClassId.Soldier;
+            _wardrobeClass = RunLaunch.Claimed ?? Preferences.Class ?? ClassId.Pyromancer;
             Array.Clear(_wardrobeBrowsed, 0, _wardrobeBrowsed.Length);
             // Opening the wardrobe counts as having seen every earned achievement, which hides the
             // new dots.
@@ -1146,8 +1146,8 @@ namespace Conflux.UI
         // True for a station whose prop gets its own floating marker box. A station without one
         // gets a floating text label instead.
         public static bool HasMarker(HubStations.Station station) =>
-            station.Kind != HubPromptKind.Portal &&
-            station.Kind != HubPromptKind.Exit;
+            station.Kind != HubPromptKind.Rift &&
+            station.Kind != HubPromptKind.Practice;
 
         // The station's marker; null when it has none.
         public InteractableMarker MarkerAt(int station)
@@ -1167,13 +1167,13 @@ namespace Conflux.UI
             }
             switch (station.Kind)
             {
-                case HubPromptKind.UnlockClass:
+                case HubPromptKind.Pedestal:
                     return _runIcons.ForClass(station.Class);
                 case HubPromptKind.Waystone:
                     return _runIcons.HubWaystone;
                 case HubPromptKind.Ledger:
                     return _runIcons.HubLedger;
-                case HubPromptKind.BotParty:
+                case HubPromptKind.Companions:
                     return _runIcons.HubCompanions;
                 case HubPromptKind.Wardrobe:
                     return _runIcons.HubWardrobe;
@@ -1184,7 +1184,7 @@ namespace Conflux.UI
 
         private void ShowStationLabels(string card, SimRunner runner)
         {
-            var screenOpen = runner != null && runner.Screens.Current != RunScreen.Hub;
+            var screenOpen = runner != null && runner.Screens.Current != RunScreen.None;
             // No anchors while a screen is up, so nothing is placed behind it.
             var anchors = _stations != null && !screenOpen ? _stations.LabelAnchors : null;
             var open = runner != null && runner.Overlays.Any;
@@ -1221,7 +1221,7 @@ namespace Conflux.UI
                 else
                 {
                     // An unmarked station shows its label only while its callout is the plain hint.
-                    var shown = anchor != null && HubCallouts.For(station, prompt, isCard) == Callout.Hint;
+                    var shown = anchor != null && HubCallouts.For(station, prompt, isCard) == Game.Callout.Label;
                     _stationLabels[i].style.display = shown ? DisplayStyle.Flex : DisplayStyle.None;
                     if (shown)
                     {
@@ -1246,7 +1246,7 @@ namespace Conflux.UI
                 var marker = _stations != null ? _stations.MarkerAt(i) : null;
                 // Reasons are indexed by vote marker, four of them, and only a refused vote shows
                 // its reason.
-                var show = !screenOpen && marker != null && _stations.MarkerStates[i] == VoteMarkerState.Refused;
+                var show = !screenOpen && marker != null && _stations.MarkerStates[i] == VoteMarkerState.NoClass;
                 _reasons[i].style.display = show ? DisplayStyle.Flex : DisplayStyle.None;
                 if (show)
                 {
@@ -1268,7 +1268,7 @@ namespace Conflux.UI
                 return;
             }
             // The prompt's text goes on the marker only when its callout asks for the marker panel.
-            var text = HubCallouts.For(station, prompt, voteCard) == Callout.MarkerPanel
+            var text = HubCallouts.For(station, prompt, voteCard) == Game.Callout.Prompt
                 ? HubFlow.PromptText(prompt, _flow.Role) : null;
             var anchorPoint = anchor != null
                 ? new Vec2(SimScalar.FromSingle(anchor.position.x), SimScalar.FromSingle(anchor.position.z))
@@ -1276,7 +1276,7 @@ namespace Conflux.UI
             marker.PinToEdge = false;
             // Ledger, bot party and wardrobe markers sit on the station anchor at the ledger
             // height. Other markers sit on the prompt's point at 1.6 units.
-            var labeled = station.Kind == HubPromptKind.Ledger || station.Kind == HubPromptKind.BotParty || station.Kind == HubPromptKind.Wardrobe;
+            var labeled = station.Kind == HubPromptKind.Ledger || station.Kind == HubPromptKind.Companions || station.Kind == HubPromptKind.Wardrobe;
             // Passive markers get no station name, so only the icon and any prompt text appear.
             var passive = station.Kind == HubPromptKind.Waystone || labeled;
             var point = labeled ? anchorPoint : prompt.Point;
@@ -1290,7 +1290,7 @@ namespace Conflux.UI
             }
             // A shrine with no measured prop still gets zero-size bounds at its anchor, so the
             // marker has a point to fit to.
-            if (bounds == null && station.Kind == HubPromptKind.UnlockClass && anchor != null)
+            if (bounds == null && station.Kind == HubPromptKind.Pedestal && anchor != null)
             {
                 bounds = new Bounds(anchor.position, Vector3.zero);
             }
@@ -1326,7 +1326,7 @@ namespace Conflux.UI
                 return null;
             }
             // Shrine props are found under "Shrines/" by class, and other props by station name.
-            var name = station.Kind == HubPromptKind.UnlockClass ? "Shrines/" + station.Class : station.Name;
+            var name = station.Kind == HubPromptKind.Pedestal ? "Shrines/" + station.Class : station.Name;
             var prop = root.transform.Find(name);
             if (prop == null)
             {
@@ -1420,13 +1420,13 @@ namespace Conflux.UI
         {
             PlaceWaystoneWorldDocument(runner);
             var shown = runner != null && runner.Overlays.HubPanel &&
-                        runner.Screens.Current == RunScreen.Hub && !runner.Overlays.Menu.IsOpen;
+                        runner.Screens.Current == RunScreen.None && !runner.Overlays.Menu.IsOpen;
             var open = _waystonePanel.style.display == DisplayStyle.Flex;
             // A panel left open while the party's role changed goes back to the new role's first page.
             if (shown && open && _panelKeyedTo.HasValue && _panelKeyedTo.Value != PartyDoor.Role)
             {
                 _panelKeyedTo = PartyDoor.Role;
-                SetPage(PartyDoor.Role, WaystoneStep.Root);
+                SetPage(PartyDoor.Role, WaystoneStep.Menu);
             }
             // Past this point only the open or close edge does work, so a panel that stays open is
             // not re-paged or cleared every frame.
@@ -1444,7 +1444,7 @@ namespace Conflux.UI
             // The key is set before SetPage so the role check above compares against the role this
             // page was built for.
             _panelKeyedTo = PartyDoor.Role;
-            SetPage(PartyDoor.Role, WaystoneStep.Root);
+            SetPage(PartyDoor.Role, WaystoneStep.Menu);
             Motion.Enter(_waystonePanel);
         }
 
@@ -1710,8 +1710,8 @@ namespace Conflux.UI
                 _mobile.ViewCamera = Camera.main;
                 _mobile.BindLoop(runner.Loop);
                 _mobile.PingBlocked = runner.Overlays.Any;
-                _mobile.Refresh(mobileWorld, mobileWorld?.FindPlayer(runner.PlayerId), runner.Overlays.BlocksInput || runner.Screens.Current != RunScreen.Hub,
-                    runner.Overlays.Menu.Page == MenuPage.Tutorial);
+                _mobile.Refresh(mobileWorld, mobileWorld?.FindPlayer(runner.PlayerId), runner.Overlays.BlocksInput || runner.Screens.Current != RunScreen.None,
+                    runner.Overlays.Menu.Page == MenuPage.Settings);
             }
             // Prompt is null before OnEnable builds the view and after OnDisable, so the rest of
             // the frame is skipped then.
@@ -1722,11 +1722,11 @@ namespace Conflux.UI
             _container.EnableInClassList("hub-content--touch", MobileInputMode.Enabled);
 
             // The hub layer hides whenever a screen other than the hub is up.
-            var current = _flow != null && _flow.Runner != null ? _flow.Runner.Screens.Current : RunScreen.Hub;
-            _container.style.display = current == RunScreen.Hub ? DisplayStyle.Flex : DisplayStyle.None;
+            var current = _flow != null && _flow.Runner != null ? _flow.Runner.Screens.Current : RunScreen.None;
+            _container.style.display = current == RunScreen.None ? DisplayStyle.Flex : DisplayStyle.None;
             if (_version != null)
             {
-                _version.style.display = _flow == null || _flow.Runner == null || _flow.Runner.Overlays.Menu.Page == MenuPage.None
+                _version.style.display = _flow == null || _flow.Runner == null || _flow.Runner.Overlays.Menu.Page == MenuPage.Closed
                     ? DisplayStyle.Flex : DisplayStyle.None;
             }
             _botParty?.Refresh();
@@ -1734,8 +1734,8 @@ namespace Conflux.UI
             {
                 var runner = _flow?.Runner;
                 var show = runner != null && runner.Overlays.CompanionsPanel &&
-                           _flow.Prompt.Kind == HubPromptKind.BotParty &&
-                           runner.Screens.Current == RunScreen.Hub && !runner.Overlays.Menu.IsOpen;
+                           _flow.Prompt.Kind == HubPromptKind.Companions &&
+                           runner.Screens.Current == RunScreen.None && !runner.Overlays.Menu.IsOpen;
                 // The bot panel is expanded only on its edge from hidden to shown, so a player who
                 // collapses it isn't overridden every frame.
                 if (show && _botPartyHost.style.display == DisplayStyle.None)
@@ -1774,7 +1774,7 @@ namespace Conflux.UI
 
             var runner2 = _flow.Runner;
             var world = runner2 != null && runner2.Loop != null ? runner2.Loop.World : null;
-            var screenUp = current != RunScreen.Hub ||
+            var screenUp = current != RunScreen.None ||
                 (runner2 != null && runner2.Overlays.Menu.IsOpen);
             // Pings are numbered only when there's more than one player.
             ShowPings(screenUp, world != null && world.Players.Count > 1);
@@ -1791,7 +1791,7 @@ namespace Conflux.UI
                 _wheelHost.Update(_callouts, world, runner2 != null ? runner2.PlayerId : -1, screenUp);
             }
             _cursor.Drive(world != null, runner2 == null || runner2.Overlays.Any ||
-                current != RunScreen.Hub, _camera, runner2 != null ? runner2.PlayerId : -1);
+                current != RunScreen.None, _camera, runner2 != null ? runner2.PlayerId : -1);
             // The vote card runs before the station labels, which need its card and _cardZone. The
             // waystone panel also runs before them, so its markers hide in the same frame.
             var card = ShowVoteCard(world, runner2);

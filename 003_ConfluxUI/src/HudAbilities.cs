@@ -30,7 +30,7 @@ namespace Conflux.UI
 
             Dash = new SlotElement(KeyNames.Dash);
             Dash.AddToClassList("hud-dash");
-            Dash.SetElement(Element.Plasma);
+            Dash.SetElement(Element.None);
             Add(Dash);
         }
 
@@ -46,7 +46,7 @@ namespace Conflux.UI
                 SlotElement element = Slots[i];
                 AbilityId ability = player.Slots[i];
                 // An empty slot takes Plasma, so it never asks the catalog for AbilityId.None.
-                Element ofElement = ability == AbilityId.None ? Element.Plasma : Kits.ElementOf(world, player, AbilityCatalog.Get(ability));
+                Element ofElement = ability == AbilityId.None ? Element.None : Kits.ElementOf(world, player, AbilityCatalog.Get(ability));
                 ShowKit(element, member, ability, ofElement, icons);
                 element.SetKey(KeyNames.Slot(i));
 
@@ -169,7 +169,7 @@ namespace Conflux.UI
             AbilityId id = player.Slots[slot];
             if (id == AbilityId.None)
             {
-                return new SlotView(AbilityId.None, Element.Plasma, KeyNames.Slot(slot), 0f, 0f, false);
+                return new SlotView(AbilityId.None, Element.None, KeyNames.Slot(slot), 0f, 0f, false);
             }
 
             AbilityDef ability = AbilityCatalog.Get(id);
@@ -291,11 +291,11 @@ namespace Conflux.UI
             // The cleared-room lines fall through to the wave line in two cases: when locked doors
             // are in a room that is neither Boss nor Shop, and when unlocked doors are not yet
             // shown.
-            if (run.Phase == RoomPhase.Clear)
+            if (run.Phase == RoomPhase.Cleared)
             {
                 if (run.DoorsLocked)
                 {
-                    if (run.Type == RoomType.Boss)
+                    if (run.Type == RoomType.Rest)
                     {
                         return "Party must rest";
                     }
@@ -332,7 +332,7 @@ namespace Conflux.UI
             RunState run = world?.Run;
             // The line appears only while a live, non-practice run sits cleared with locked doors.
             // Otherwise null means no line at all.
-            if (run == null || run.Over || run.Practice != null || run.Phase != RoomPhase.Clear || !run.DoorsLocked)
+            if (run == null || run.Over || run.Practice != null || run.Phase != RoomPhase.Cleared || !run.DoorsLocked)
             {
                 return null;
             }
@@ -445,7 +445,7 @@ namespace Conflux.UI
                 return string.Empty;
             }
 
-            if (next == PickKind.Ultimate || next == PickKind.Facet)
+            if (next == PickKind.Ultimate || next == PickKind.UltimateFacet)
             {
                 // An owed ultimate or facet pick counts at least once. Level cards and points are
                 // added to it, so the badge's multiplier counts everything still owed. Example: 1
@@ -470,7 +470,7 @@ namespace Conflux.UI
         {
             // Cards count only while some pick is owed, and ultimate picks only for an ultimate or
             // facet pick. Points always count. Negative inputs clamp to zero.
-            return (owed == PickKind.Ultimate || owed == PickKind.Facet ? Math.Max(0, ultimatePicks) : 0) + (owed != PickKind.None ? Math.Max(0, pendingCards) : 0) + Math.Max(0, points);
+            return (owed == PickKind.Ultimate || owed == PickKind.UltimateFacet ? Math.Max(0, ultimatePicks) : 0) + (owed != PickKind.None ? Math.Max(0, pendingCards) : 0) + Math.Max(0, points);
         }
 
         /// <summary>
@@ -478,7 +478,7 @@ namespace Conflux.UI
         /// </summary>
         public static bool TopClusterVisible(RunScreen current)
         {
-            return current != RunScreen.Levelling;
+            return current != RunScreen.Cards;
         }
         /// <summary>Bits on a player's status highlight, environmental statuses included when a world is given.</summary>
         public static StatusVisual PlayerStatuses(PlayerState player, int tick, SimWorld world = null)
@@ -585,7 +585,7 @@ namespace Conflux.UI
         public static bool UltimateWaits(SimWorld world, PlayerState player, RunPlayer member)
         {
             RunState run = world?.Run;
-            return run != null && player != null && member != null && run.Practice == null && !run.Over && run.Phase == RoomPhase.Clear && UltimateRules.Held(member) && UltimateRules.Ready(player);
+            return run != null && player != null && member != null && run.Practice == null && !run.Over && run.Phase == RoomPhase.Cleared && UltimateRules.Held(member) && UltimateRules.Ready(player);
         }
 
         /// <summary>The ultimate row's readout: the wait line while the ultimate waits, else the usual row text.</summary>
@@ -709,7 +709,7 @@ namespace Conflux.UI
 
         public static Color ReactionLabelColour(ReactedState state)
         {
-            return ElementPalette.TextTone(Element.Plasma, state);
+            return ElementPalette.TextTone(Element.None, state);
         }
 
         public readonly struct RoomTipRow
@@ -760,9 +760,9 @@ namespace Conflux.UI
             // The reward after the room follows the room type: rest after a boss, the shop after a
             // shop, otherwise levelling. The Boss flag comes separately from the card's own
             // reward.
-            RoomReward after = run.Type == RoomType.Boss
+            RoomReward after = run.Type == RoomType.Rest
                 ? RoomReward.Rest
-                : run.Type == RoomType.Shop ? RoomReward.Shop : RoomReward.Levelling;
+                : run.Type == RoomType.Shop ? RoomReward.Shop : RoomReward.Xp;
             return new RoomTipData(rows, after, card.Reward == RoomReward.Boss);
         }
 
@@ -803,7 +803,7 @@ namespace Conflux.UI
 
         private static OrbitState OrbitOn(SimWorld world, PlayerState player, int slot)
         {
-            return player.Slots[slot] != AbilityId.Orbit ? null : OrbitSystem.OwnedBy(world, player.Id);
+            return player.Slots[slot] != AbilityId.CinderOrbit ? null : OrbitSystem.OwnedBy(world, player.Id);
         }
 
         public static SlotInput Input(SimWorld world, PlayerState player, int slot, bool blocked, float? renderTick = null)
@@ -816,7 +816,7 @@ namespace Conflux.UI
             // A radial orbit build makes the slot show orbs: carried is the orb count and ready is
             // the ones not thrown, and the slot is not clickable. Without a live orbit the slot
             // keeps one charge and stays clickable.
-            if (filled && slotView.Ability == AbilityId.Orbit && Builds.SheetFor(world, player.Id).Has(RuleId.OrbitRadial))
+            if (filled && slotView.Ability == AbilityId.CinderOrbit && Builds.SheetFor(world, player.Id).Has(RuleId.Slingshot))
             {
                 OrbitState orbit = OrbitOn(world, player, slot);
                 if (orbit != null)

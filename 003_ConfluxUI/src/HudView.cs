@@ -142,7 +142,7 @@ namespace Conflux.UI
             _points = new PointsBadge();
             _points.AddToClassList("points-anchor");
             _points.AddManipulator(new Clickable(
-                () => { if (_runner != null && !_runner.Overlays.Any) _runner.Screens.Apply(ScreenInput.Toggle); }));
+                () => { if (_runner != null && !_runner.Overlays.Any) _runner.Screens.Apply(ScreenInput.Tree); }));
             _points.style.display = DisplayStyle.None;
             _vitals.Add(_points);
 
@@ -435,7 +435,7 @@ namespace Conflux.UI
         }
 
         /// Tips open only on the combat screen with no overlay.
-        private bool SkillTipBlocked() => _runner.Screens.Current != RunScreen.Combat || _runner.Overlays.Any;
+        private bool SkillTipBlocked() => _runner.Screens.Current != RunScreen.None || _runner.Overlays.Any;
 
         private void OnDisable()
         {
@@ -622,21 +622,21 @@ namespace Conflux.UI
                 _mobile.ViewCamera = _camera != null ? _camera : Camera.main;
                 _mobile.BindLoop(loop);
                 _mobile.Refresh(world, world?.FindPlayer(_runner.PlayerId),
-                    _runner.Overlays.Any || _runner.Screens.Current != RunScreen.Combat || FloorIntroRules.Active(world, world?.Tick ?? 0),
-                    _runner.Overlays.Menu.Page == MenuPage.Lobby);
+                    _runner.Overlays.Any || _runner.Screens.Current != RunScreen.None || FloorIntroRules.Active(world, world?.Tick ?? 0),
+                    _runner.Overlays.Menu.Page == MenuPage.Settings);
                 _mobile.FlashCastPresses(_runner.GuestCastPresses);
                 _mobile.PulseNotHere(_runner.LocalPresses);
             }
             var director = world?.Director;
             var run = world?.Run;
 
-            var screen = _runner != null ? _runner.Screens.Current : RunScreen.Combat;
+            var screen = _runner != null ? _runner.Screens.Current : RunScreen.None;
             var topClusterVisible = HudModel.TopClusterVisible(screen);
 
             // The camera is cached after the first lookup, and looked up again only if it was
             // destroyed.
             if (_camera == null) _camera = Camera.main;
-            var prompts = screen != RunScreen.Combat || _runner != null && _runner.Overlays.Any;
+            var prompts = screen != RunScreen.None || _runner != null && _runner.Overlays.Any;
             var roomOnScreen = RoomOnScreen();
             _fade.Show(RoomFade.Target(world, roomOnScreen, RoomStartedThisFrame(loop),
                 loop?.OwnsSimulation == false ? loop.WarningTick : (float?)null), Time.unscaledDeltaTime);
@@ -647,7 +647,7 @@ namespace Conflux.UI
             _container.style.display = floorIntro ? DisplayStyle.None : DisplayStyle.Flex;
             _floorIntro.Show(world, loop != null ? loop.WarningTick : 0f,
                 roomOnScreen && _fade.Alpha <= 0f, prompts);
-            var clearing = _runner != null && !_runner.ClearBeats.Shown(ClearBeat.Headline);
+            var clearing = _runner != null && !_runner.ClearBeats.Shown(ClearBeat.Doors);
             var blockers = SafeRect();
             var serviceBlockers = Blockers();
             var waitingId = _runner != null ? _runner.PlayerId : -1;
@@ -685,13 +685,13 @@ namespace Conflux.UI
             _bossCard.Show(world, _boss.Title, topClusterVisible);
             _boss.Show(world, topClusterVisible, Time.deltaTime, _bossCard.Intro,
                 loop?.OwnsSimulation == false ? loop.WarningTick : (float?)null);
-            var topRunVisible = screen == RunScreen.LevelUp ? DisplayStyle.None : DisplayStyle.Flex;
+            var topRunVisible = screen == RunScreen.Cards ? DisplayStyle.None : DisplayStyle.Flex;
             _abilities.style.display = touch ? DisplayStyle.Flex : topRunVisible;
             _ultimate.style.display = touch ? DisplayStyle.Flex : topRunVisible;
             _vignette.style.display = topRunVisible;
             // The version label follows the level-up rule only on the pause menu during combat.
             // Everywhere else it stays visible.
-            _version.style.display = _runner.Overlays.Menu.Page == MenuPage.Pause && screen == RunScreen.Combat ? topRunVisible : DisplayStyle.Flex;
+            _version.style.display = _runner.Overlays.Menu.Page == MenuPage.Main && screen == RunScreen.None ? topRunVisible : DisplayStyle.Flex;
             _topRight.style.display = topClusterVisible ? DisplayStyle.Flex : DisplayStyle.None;
             var spectating = _runner != null && _runner.Spectating;
             var fallen = _runner != null && _runner.Fallen;
@@ -746,15 +746,15 @@ namespace Conflux.UI
                 // The event is copied into a local because the FeedbackRules checks take it by
                 // ref.
                 if (FeedbackRules.PlayerHitJolts(ref hitEvent)) _lastPlayerHit = Time.time;
-                if (events[i].Type == SimEventType.Damaged && !FeedbackRules.IsDashDodge(ref hitEvent)
+                if (events[i].Type == SimEventType.PlayerHit && !FeedbackRules.IsDashDodge(ref hitEvent)
                     && !FeedbackRules.IsBlindMiss(ref hitEvent))
                 {
                     // Damage that is not dodged or missed flashes equip slot 3 for half a second.
                     // A parry flashes slot 0.
                     _flashUntil[3] = Time.unscaledTime + .5f;
                 }
-                else if (events[i].Type == SimEventType.Parried) _flashUntil[0] = Time.unscaledTime + .5f;
-                else if (events[i].Type == SimEventType.WardBroke) _vitals.ShatterWard();
+                else if (events[i].Type == SimEventType.CooldownReset) _flashUntil[0] = Time.unscaledTime + .5f;
+                else if (events[i].Type == SimEventType.PlayerWardBroken) _vitals.ShatterWard();
             }
             // The vignette shows the stronger of two values: the steady low-health tint and the
             // fading tint from a recent hit. It is off under prompts and when dead.
@@ -763,11 +763,11 @@ namespace Conflux.UI
                 FeedbackRules.VignetteOpacity(Time.time - _lastPlayerHit));
             _partyStreak.Read(world.Run);
             _combo.Show(_partyStreak, WorldView.StreakNow(loop), loop.VisualTick * (float)Tuning.TickSeconds, Time.unscaledTime);
-            var gameplayInputBlocked = !me.Alive || screen != RunScreen.Combat
+            var gameplayInputBlocked = !me.Alive || screen != RunScreen.None
                 || _runner.Overlays.Any;
             // A screen or overlay ended the inspection without a hover Leave — close instead of
             // freezing a panel the player can no longer see.
-            if (screen != RunScreen.Combat || _runner.Overlays.Any) CloseSkillTip();
+            if (screen != RunScreen.None || _runner.Overlays.Any) CloseSkillTip();
             else UpdateSkillTip();
 
             if (!touch)
@@ -785,7 +785,7 @@ namespace Conflux.UI
                 _ultimate.Show(
                     HudModel.UltimateInput(me, member, gameplayInputBlocked, auraLeft),
                     _icons != null && ultimate != AbilityId.None ? _icons.For(ultimate, member.UltimateFacet) : null,
-                    ultimate != AbilityId.None ? AbilityCatalog.Get(ultimate).Element : Element.Ward, choice);
+                    ultimate != AbilityId.None ? AbilityCatalog.Get(ultimate).Element : Element.None, choice);
                 var portrait = member != null ? member.UltimateFacet : 0;
                 _ultimate.Slot.SetUltimateFacet(portrait == 0 ? null : _icons?.For(ultimate, portrait),
                     portrait == 0 ? 0 : UltimateRules.FacetTier(run, member));
@@ -820,7 +820,7 @@ namespace Conflux.UI
             if (member != null) StartRollup(loop.FrameEvents, me.Id, member);
             // The rollup starts its clock only once the clear sequence has shown the XP beat.
             // Until then it is pending, and values are shown as they were before the gain.
-            if (_rollPending && _runner.ClearBeats.Shown(ClearBeat.XpPoints))
+            if (_rollPending && _runner.ClearBeats.Shown(ClearBeat.Pay))
             {
                 _rollPending = false;
                 _rollStart = Time.unscaledTime;
@@ -868,7 +868,7 @@ namespace Conflux.UI
             _points.style.display = string.IsNullOrEmpty(badge) || !topClusterVisible || !progress
                 ? DisplayStyle.None : DisplayStyle.Flex;
             // Practice runs without cooldowns show a notice, except on the level-up screen.
-            var practicing = PracticeRules.NoCooldowns(world) && screen != RunScreen.LevelUp;
+            var practicing = PracticeRules.NoCooldowns(world) && screen != RunScreen.Cards;
             _cooldownsOff.style.display = practicing ? DisplayStyle.Flex : DisplayStyle.None;
             // Tracked every frame, even while the badge is hidden.
             _points.Track(countedPoints, _runner.Loop, Time.time);
@@ -1104,7 +1104,7 @@ namespace Conflux.UI
             Room.Tip.style.marginTop = pulse > 0f ? pulse : StyleKeyword.Null;
             // OR-ing in 1 forces the low bit on, so the key is never 0. That keeps 0 free to mean
             // "no room tip open", even when the hash itself comes out as 0.
-            var key = HashCode.Combine(run.Floor, run.Room, (int)run.Current, run.Finale) | 1;
+            var key = HashCode.Combine(run.Floor, run.Room, run.Current, run.Finale) | 1;
             // A touch-opened tip closes when the encounter changes under it.
             if (MobileInputMode.Enabled && _touchRoom && _roomTipKey != 0 && key != _roomTipKey)
             {

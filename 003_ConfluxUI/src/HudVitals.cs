@@ -134,13 +134,13 @@ namespace Conflux.UI
             // stay hidden.
             var goldAge = age < 0f ? -1f : age - 0.4f;
             SetTag(_goldGain, gold, string.Empty, ref _goldTagShown, door == RoomReward.Gold, age, 2f);
-            SetTag(_xpGain, xp, " XP", ref _xpTagShown, door == RoomReward.Experience, goldAge,
+            SetTag(_xpGain, xp, " XP", ref _xpTagShown, door == RoomReward.Xp, goldAge,
                 Mathf.Max(2f, xpSweep + 2f - 1.2f));
             ShowGlint(age);
             // The row flashes only for the first 0.35 s of its own clock and only when the door
             // paid that reward.
             var flashGold = door == RoomReward.Gold && age >= 0f && age < 0.35f;
-            var flashXp = door == RoomReward.Experience && goldAge >= 0f && goldAge < 0.35f;
+            var flashXp = door == RoomReward.Xp && goldAge >= 0f && goldAge < 0.35f;
             if (flashGold != _goldFlash) { _goldRow.EnableInClassList("hud-flash", _goldFlash = flashGold); }
             if (flashXp != _xpFlash) { _xpRow.EnableInClassList("hud-flash", _xpFlash = flashXp); }
         }

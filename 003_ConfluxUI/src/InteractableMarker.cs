@@ -64,7 +64,7 @@ namespace Conflux.UI
         readonly EdgePin _pin;
         bool _pinToEdge = true;
 
-        public InteractableMarker(Transform worldParent, VisualElement host, Material glow)
+        public InteractableMarker(Transform worldParent, VisualElement host, Material glow = null)
         {
             _host = host;
             _ringMesh = new Mesh { name = "Interactable Ring", hideFlags = HideFlags.DontSave };

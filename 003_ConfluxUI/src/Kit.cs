@@ -10,7 +10,7 @@ namespace Conflux.UI
         ///     Frames any element with two layers of the given shape behind its content: a face
         ///     (the k-face class) and, behind that, a stroke (the k-edge class).
         /// </summary>
-        public static T Framed<T>(T host, ShapeKind kind = ShapeKind.Chamfer) where T : VisualElement
+        public static T Framed<T>(this T host, ShapeKind kind = ShapeKind.Chamfer) where T : VisualElement
         {
             // Each layer is a separate ShapeElement so the face and stroke can be styled apart
             // through their classes.
@@ -65,11 +65,11 @@ namespace Conflux.UI
             return label;
         }
 
-        public static KitButton Button(string text, Action onClick, bool main = false, bool danger = false)
+        public static KitButton Button(string text, Action onClick = null, bool main = false, bool danger = false)
         {
             var button = new KitButton(onClick) { Text = text };
-            // A main button swaps the default Activate cue for Select, which plays on click.
-            if (main) { button.AddToClassList("k-button--main"); button.Cue = UiCue.Select; }
+            // A main button swaps the default Click cue for Confirm, which plays on click.
+            if (main) { button.AddToClassList("k-button--main"); button.Cue = UiCue.Confirm; }
             if (danger) button.AddToClassList("k-button--danger");
             return button;
         }
@@ -117,7 +117,7 @@ namespace Conflux.UI
         }
 
         public new Label Label { get; }
-        public UiCue Cue { get; set; } = UiCue.Activate;
+        public UiCue Cue { get; set; } = UiCue.Click;
 
         public string Text
         {

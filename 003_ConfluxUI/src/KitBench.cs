@@ -83,7 +83,7 @@ namespace Conflux.UI
         public static IReadOnlyList<BenchAbility> Rows(RunPlayer member)
         {
             var rows = new List<BenchAbility>(1 + FacetCatalog.Draftable.Count);
-            rows.Add(Row(member, AbilityId.Basic));
+            rows.Add(Row(member, AbilityId.Bolt));
             foreach (var ability in FacetCatalog.Draftable) rows.Add(Row(member, ability));
             return rows;
         }
@@ -145,7 +145,7 @@ namespace Conflux.UI
 
             // The basic never toggles; any other ability can be dropped when held, or taken
             // while fewer than three are in the spellbook.
-            var canToggle = ability != AbilityId.Basic && (held || member.Spellbook.Count < 3);
+            var canToggle = ability != AbilityId.Bolt && (held || member.Spellbook.Count < 3);
             // The toggle uses FacetId.None with tier 0 to drop a held ability and tier 1 to take
             // it.
             return new BenchAbility(ability, held, canToggle,

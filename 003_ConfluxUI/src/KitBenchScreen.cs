@@ -114,7 +114,7 @@ namespace Conflux.UI
             // Basic Attack is pulled out first so it never appears in an Element column, even when
             // its catalog Element matches one.
             foreach (var row in rows)
-                if (row.Ability == AbilityId.BasicAttack) Card(basic, row, classElement);
+                if (row.Ability == AbilityId.Bolt) Card(basic, row, classElement);
             foreach (var element in Columns)
             {
                 // Each column belongs to one Element; Basic Attack has
@@ -123,7 +123,7 @@ namespace Conflux.UI
                 // Rows whose Element is not Fire, Frost or Storm land in no column and are not
                 // shown.
                 foreach (var row in rows)
-                    if (row.Ability != AbilityId.BasicAttack &&
+                    if (row.Ability != AbilityId.Bolt &&
                         AbilityCatalog.Get(row.Ability).Element == element)
                         Card(column, row, element);
             }
@@ -300,7 +300,7 @@ namespace Conflux.UI
             // Hovering the art or the name shows the skill's tooltip.
             HoverAbility(frame, row.Ability);
             HoverAbility(nameLabel, row.Ability);
-            if (row.Ability == AbilityId.BasicAttack)
+            if (row.Ability == AbilityId.Bolt)
                 Text(top, "bench-always", "Always held").pickingMode = PickingMode.Ignore;
             else
             {
@@ -345,7 +345,7 @@ namespace Conflux.UI
                 if (MobileInputMode.Enabled || _member == null) return;
                 _tipAnchor = target;
                 _tip.ShowAbility(ability,
-                    ability == AbilityId.BasicAttack ? 0 : -1,
+                    ability == AbilityId.Bolt ? 0 : -1,
                     _member.Sheet, null, 0, _member, Element.None);
                 PlaceTip();
             });

@@ -171,7 +171,7 @@ namespace Conflux.UI
             _content.Add(_settings);
             _controls = new ControlsPage(() => _runner != null ? _runner.Input : null,
                 back: () => Menu?.Back(),
-                advanced: tab => { Menu?.Back(); _settings.ShowTab(tab); });
+                tab: tab => { Menu?.Back(); _settings.ShowTab(tab); });
             _content.Add(_controls);
             _content.Add(VersionLabel.New());
 
@@ -240,7 +240,7 @@ namespace Conflux.UI
             // Below 440 px of safe width, the end-run confirmation switches to its narrow layout.
             _confirmAbandon.EnableInClassList("m-confirm-end-run--narrow", safe.width < 440f);
             _recoveryReopen.style.display = Shown(
-                PartyDoor.Role == HubRole.Off && PartyPump.HasRecoveryTarget);
+                PartyDoor.Role == HubRole.Solo && PartyPump.HasRecoveryTarget);
 
             // First frame in the hub: the welcome card.
             if (!_titleOffered && _runner.Mode == SceneMode.Hub)
@@ -287,14 +287,14 @@ namespace Conflux.UI
                 // The options list starts scrolled to the top each time the main page opens.
                 if (p == MenuPage.Main) _mainOptions.scrollOffset = Vector2.zero;
                 _confirmAbandon.style.display = Shown(p == MenuPage.ConfirmAbandon);
-                _confirmLeave.style.display = Shown(p == MenuPage.ConfirmLeaveParty);
+                _confirmLeave.style.display = Shown(p == MenuPage.ConfirmLeave);
                 _settings.style.display = Shown(p == MenuPage.Settings);
                 if (p == MenuPage.Settings) _settings.Refresh();
                 _controls.style.display = Shown(p == MenuPage.Controls);
                 if (p == MenuPage.Controls) _controls.Refresh();
                 // Title and Closed have no panel to animate in, so they pass null.
                 VisualElement focus = p == MenuPage.Main ? _main
-                    : p == MenuPage.ConfirmAbandon ? _confirmAbandon : p == MenuPage.ConfirmLeaveParty ? _confirmLeave
+                    : p == MenuPage.ConfirmAbandon ? _confirmAbandon : p == MenuPage.ConfirmLeave ? _confirmLeave
                     : p == MenuPage.Settings ? _settings : p == MenuPage.Controls ? (VisualElement)_controls : null;
                 Motion.Enter(focus);
             }
@@ -419,9 +419,9 @@ namespace Conflux.UI
             bool runActive = _runner.Mode == SceneMode.Run && run != null && !run.Over;
             // A guest in an active run must confirm, because leaving also quits the run. A host in
             // an active run gets no action here.
-            if (role != HubRole.Off && runActive)
+            if (role != HubRole.Solo && runActive)
             {
-                if (role == HubRole.Guest) Menu?.Go(MenuPage.ConfirmLeaveParty);
+                if (role == HubRole.Guest) Menu?.Go(MenuPage.ConfirmLeave);
                 return;
             }
             Menu?.Close();

@@ -15,7 +15,7 @@ namespace Conflux.UI
 
         private static readonly Buttons[] Actions =
         {
-            Buttons.Attack, Buttons.Skill1, Buttons.Skill2, Buttons.Skill3, Buttons.Dash, Buttons.Ultimate,
+            Buttons.Primary, Buttons.Secondary, Buttons.SlotQ, Buttons.SlotE, Buttons.Dash, Buttons.Ultimate,
         };
 
         private static readonly string[] Names = { "ATTACK", "1", "2", "3", "DASH", "ULT" };
@@ -67,7 +67,7 @@ namespace Conflux.UI
         public bool PingWheelOpen => _armed && _pingGesture.WheelOpen;
         /// <summary>The wheel's hub in panel space, y flipped back down.</summary>
         public Vector2 PingWheelCentre => YUp(_pingGesture.Origin);
-        public Callout PingHighlighted => _pingGesture.Highlighted;
+        public Sim.Callout PingHighlighted => _pingGesture.Highlighted;
         public bool PingCooling => !_pingThrottle.Ready(_aimTime());
         public static Vector2 PingCentre(bool mirrored)
         {
@@ -173,7 +173,7 @@ namespace Conflux.UI
             _ping = new MobilePointerControl { name = "mobile-ping", tooltip = "Ping" };
             _ping.AddToClassList("mobile-ping");
             _pingHalo = Child(_ping, "mobile-ping-halo");
-            _pingGlyph = new CalloutIcon(Callout.ArchiveEmpty);
+            _pingGlyph = new CalloutIcon(Sim.Callout.Ping);
             _pingGlyph.AddToClassList("mobile-ping-glyph");
             _ping.Add(_pingGlyph);
             _actions.Add(_ping);
@@ -341,15 +341,15 @@ namespace Conflux.UI
             if (unavailable) return null;
             if (service == Service.Shop) return "Shop";
             if (service == Service.Rest) return "Rest";
-            if (service == Service.Encounter || practice == PracticeProp.Encounter) return "Spawn";
-            if (service == Service.Ascension || practice == PracticeProp.Ascension) return "Equipment";
-            if (practice == PracticeProp.Reset) return "Reset build";
-            if (practice == PracticeProp.Cooldown) return "Cooldowns";
-            if (practice == PracticeProp.Class || hub == HubPromptKind.Class) return "Choose class";
-            if (hub == HubPromptKind.Party) return "Party";
-            if (hub == HubPromptKind.Collection) return "Archive";
+            if (service == Service.Spawner || practice == PracticeProp.Spawner) return "Spawn";
+            if (service == Service.Rack || practice == PracticeProp.Rack) return "Equipment";
+            if (practice == PracticeProp.Shrine) return "Reset build";
+            if (practice == PracticeProp.Lever) return "Cooldowns";
+            if (practice == PracticeProp.Pedestal || hub == HubPromptKind.Pedestal) return "Choose class";
+            if (hub == HubPromptKind.Waystone) return "Party";
+            if (hub == HubPromptKind.Ledger) return "Archive";
             if (hub == HubPromptKind.Companions) return "Configure companions";
-            if (hub == HubPromptKind.Appearance) return "Change appearance";
+            if (hub == HubPromptKind.Wardrobe) return "Change appearance";
             return null;
         }
 
@@ -636,7 +636,7 @@ namespace Conflux.UI
                 UpdateAim(gesture);
                 if (gesture.Cancelled) continue;
                 anyAim = true;
-                if (gesture.Action != Buttons.Attack && !gesture.Steers) aiming = true;
+                if (gesture.Action != Buttons.Primary && !gesture.Steers) aiming = true;
             }
             _cancel.style.display = aiming && _cancelAvailable ? DisplayStyle.Flex : DisplayStyle.None;
             // The ping is hidden while any aim is active, and TogglePing also refuses to arm then.
@@ -778,7 +778,7 @@ namespace Conflux.UI
             _aimRings[index].style.top = localPosition.y - gesture.WheelRadius;
             _aimRings[index].style.width = 2f * gesture.WheelRadius;
             _aimRings[index].style.height = 2f * gesture.WheelRadius;
-            if (gesture.Action != Buttons.Attack && !gesture.Steers) PlaceCancel(gesture.WheelCentre, gesture.WheelRadius);
+            if (gesture.Action != Buttons.Primary && !gesture.Steers) PlaceCancel(gesture.WheelCentre, gesture.WheelRadius);
             _input.Touch.Begin(
                 pointer,
                 gesture.Action,
@@ -842,7 +842,7 @@ namespace Conflux.UI
             // Steering channels cancel when the finger actually dragged, because the drag only
             // steers and the release should not fire. Other gestures cancel when flagged or
             // released inside the cancel zone. Attack never uses the cancel zone.
-            if (gesture.Steers ? gesture.Dragged : gesture.Cancelled || gesture.Action != Buttons.Attack && InCancel(position))
+            if (gesture.Steers ? gesture.Dragged : gesture.Cancelled || gesture.Action != Buttons.Primary && InCancel(position))
                 _input.Touch.Cancel(pointer);
             else _input.Touch.End(pointer, Time.unscaledTimeAsDouble, false);
             _aims.Remove(pointer);
@@ -927,7 +927,7 @@ namespace Conflux.UI
             Vec2 aim = gesture.Dragged && gesture.Action == Buttons.Dash
                 ? TouchTargeting.Along(_player.Position, fullIntent != Vec2.Zero ? fullIntent : _lastDirection, gesture.Targeting)
                 : gesture.Adjustment.Update(predicted, fullIntent, gesture.Dragged, _player.Position, gesture.Targeting, delaySeconds);
-            bool cancel = gesture.Action != Buttons.Attack && InCancel(gesture.Current);
+            bool cancel = gesture.Action != Buttons.Primary && InCancel(gesture.Current);
             _input.Touch.Adjust(gesture.Pointer, aim, gesture.Dragged, cancel, gesture.Action == Buttons.Dash || TouchTargeting.Directional(gesture.Targeting));
             Vec2 direction = (aim - _player.Position).Normalized();
             // A zero direction is ignored so that _lastDirection always keeps a usable facing for
@@ -1113,7 +1113,7 @@ namespace Conflux.UI
         private void SurfaceEnd(int pointer, Vector2 at)
         {
             double time = _aimTime();
-            Callout? chosen = _pingGesture.End(YUp(at), time);
+            Sim.Callout? chosen = _pingGesture.End(YUp(at), time);
             if (chosen == null) return;
             PlayerAction action = PlayerAction.Ping(chosen.Value, _pingPoint);
             // The throttle is consumed only when the ping was actually queued, so a refused ping
@@ -1133,7 +1133,7 @@ namespace Conflux.UI
             // Panel to screen pixels: y is flipped because screen y runs up. Panel (100, 50) on a
             // 1000×500 panel and a 2000×1000 screen gives (200, 900).
             Vector2 screen = new Vector2(at.x * Screen.width / panelSize.x, Screen.height - at.y * Screen.height / panelSize.y);
-            return _input.TryScreenOnGround(ViewCamera, screen, ref point);
+            return _input.TryScreenOnGround(ViewCamera, screen, out point);
         }
 
         private void RefreshPing(SimWorld world, PlayerState player)
@@ -1172,7 +1172,7 @@ namespace Conflux.UI
         {
             IReadOnlyList<SimEvent> events = _boundLoop?.FrameEvents;
             if (events == null) return false;
-            for (int i = 0; i < events.Count; i++) if (events[i].Type == SimEventType.RoomAdvanced) return true;
+            for (int i = 0; i < events.Count; i++) if (events[i].Type == SimEventType.RoomStarted) return true;
             return false;
         }
 

@@ -110,10 +110,10 @@ namespace Conflux.UI
                         gold: member?.Gold,
                         health: Mathf.CeilToInt(Mathf.Max(0f, (float)player.Health)),
                         maxHealth: Mathf.CeilToInt((float)player.MaxHealth));
-                    row.Tag.Set(player.Id, member != null ? member.Class : PlayerClasses.Of(player.Id), readyCross: true);
-                    row.Root.EnableInClassList("party-row--fire", member != null && member.Class == ClassId.Fire);
-                    row.Root.EnableInClassList("party-row--frost", member != null && member.Class == ClassId.Frost);
-                    row.Root.EnableInClassList("party-row--storm", member != null && member.Class == ClassId.Storm);
+                    row.Tag.Set(player.Id, member != null ? member.Class : PlayerClasses.Of(player.Id), shown: true);
+                    row.Root.EnableInClassList("party-row--fire", member != null && member.Class == ClassId.Pyromancer);
+                    row.Root.EnableInClassList("party-row--frost", member != null && member.Class == ClassId.Cryomancer);
+                    row.Root.EnableInClassList("party-row--storm", member != null && member.Class == ClassId.Stormcaller);
                     ShowItems(row, member, run);
                     shown++;
                 }
@@ -364,16 +364,16 @@ namespace Conflux.UI
                 hash = hash * 31 + (int)member.Equipped[i] * 4 + member.Tiers[i];
             // Slot 3 holding a MirrorCurse also adds its charge state and whether the run is in a
             // room, because Spent reads both of these.
-            if (member.Equipped[3] == RelicId.MirrorCurse)
+            if (member.Equipped[3] == RelicId.LastBreath)
                 hash = hash * 31 + (member.LastBreathLeft > 0 ? 2 : 1) + (InRoom(run) ? 4 : 0);
             return hash;
         }
 
-        public static bool InRoom(RunState run) => run != null && run.Phase == RoomPhase.Room;
+        public static bool InRoom(RunState run) => run != null && run.Phase == RoomPhase.Fighting;
 
         /// <summary>A spent mirror reads as dimmed — inside the room only, where a dimmed chip means its
         /// cover is actually gone.</summary>
         public static bool Spent(RunPlayer member, int slot, RunState run) =>
-            member.Equipped[slot] == RelicId.MirrorCurse && member.LastBreathLeft <= 0 && InRoom(run);
+            member.Equipped[slot] == RelicId.LastBreath && member.LastBreathLeft <= 0 && InRoom(run);
     }
 }

@@ -251,7 +251,7 @@ namespace Conflux.UI
 			badge.style.justifyContent = Justify.Center;
 			badge.style.display = DisplayStyle.None;
 
-			var icon = new CalloutIcon(Conflux.Sim.Callout.Follow) { style = { width = IconSize, height = IconSize } };
+			var icon = new CalloutIcon(Conflux.Sim.Callout.Ping) { style = { width = IconSize, height = IconSize } };
 			badge.Add(icon);
 
 			var tag = new PlayerTag();

@@ -114,9 +114,9 @@ namespace Conflux.UI
             // the flash.
             for (int i = 0; i < events.Count; i++)
             {
-                if (events[i].Type == SimEventType.SiphonHeal && _bars.TryGetValue(events[i].Subject, out var healed))
+                if (events[i].Type == SimEventType.LastBreath && _bars.TryGetValue(events[i].Subject, out var healed))
                     healed.SavedUntil = Time.time + 0.75f;
-                else if (events[i].Type == SimEventType.WardShatter && _bars.TryGetValue(events[i].Subject, out var ward))
+                else if (events[i].Type == SimEventType.PlayerWardBroken && _bars.TryGetValue(events[i].Subject, out var ward))
                     ward.Segments.ShatterWard(Time.time);
                 else if (events[i].Type == SimEventType.UltimateCast) CastName(events[i].Subject, events[i].Ability);
             }
@@ -184,8 +184,8 @@ namespace Conflux.UI
             for (int i = 0; i < events.Count; i++)
             {
                 var hit = events[i];
-                if (hit.Type == SimEventType.Dodged) AddTaken(in hit, false, false, true);
-                else if (hit.Type == SimEventType.DamageDealt) AddTaken(in hit, FeedbackRules.IsStatusDamage(ref hit), _blocked.Take(in hit));
+                if (hit.Type == SimEventType.HitCancelled) AddTaken(in hit, false, false, true);
+                else if (hit.Type == SimEventType.PlayerHit) AddTaken(in hit, FeedbackRules.IsStatusDamage(ref hit), _blocked.Take(in hit));
                 else _blocked.Take(in hit);
             }
             // Pairings are dropped every frame, so a block is never matched with damage from a
@@ -220,7 +220,7 @@ namespace Conflux.UI
                 float progress = 0f;
                 // Only downed players can have an active marker. Existing markers still get Show
                 // with active false, so they can play their collapse or restore.
-                if (!player.Alive && presentation != null) active = presentation.Marker(player.Id, ref progress, ref collapsing, ref restored);
+                if (!player.Alive && presentation != null) active = presentation.Marker(player.Id, out progress, out collapsing, out restored);
                 if (!_revives.TryGetValue(player.Id, out var marker))
                 {
                     // A marker is never created for a player whose revive is not active.
@@ -352,7 +352,7 @@ namespace Conflux.UI
         private void AddTaken(in SimEvent hit, bool status, bool blocked = false, bool dodged = false)
         {
             // Numbers under the feet are only added when visibility is set to All.
-            if (Preferences.Current.DamageNumberVisibility != FloatingTextVisibility.All) return;
+            if (Preferences.Current.DamageNumberVisibility != FloatingTextVisibility.On) return;
             // A non-positive amount is dropped unless it is shown as a Blocked or Dodged message.
             if (hit.Amount <= SimScalar.FromRaw(0) && !blocked && !dodged) return;
             var anchor = _feet.TryGetValue(hit.Subject, out var feet) ? feet : SimSpace.ToWorld(hit.Position, 0f);
@@ -514,7 +514,7 @@ namespace Conflux.UI
         { bar.Root.EnableInClassList("player-bar--local", local); ShowName(bar, local ? "YOU" : name); }
 
         /// <summary>Design-audit overlay: a static player bar without blocking clicks.</summary>
-        public static VisualElement Sample(string name, float fill, int segments, bool down)
+        public static VisualElement Sample(string name, float fill, int segments, bool down = false)
         {
             var bar = Build(name, name == null);
             bar.Root.style.position = Position.Relative; bar.Root.style.translate = new Translate(0, 0);

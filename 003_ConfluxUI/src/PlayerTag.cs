@@ -24,7 +24,7 @@ namespace Conflux.UI
         {
             pickingMode = PickingMode.Ignore;
             AddToClassList("player-tag");
-            Set(0, ClassId.Marksman, false);
+            Set(0, ClassId.Pyromancer, false);
         }
 
         /// <summary>Which player this slot currently tags.</summary>

@@ -142,7 +142,7 @@ namespace Conflux.UI
             else _exit.style.display = DisplayStyle.None;
 
             // The reach prompt shows only on the game screen.
-            var prompt = showing && _runner.Screens.Current == RunScreen.Game ? _runner.PracticePrompt : PracticePrompt.None;
+            var prompt = showing && _runner.Screens.Current == RunScreen.None ? _runner.PracticePrompt : PracticePrompt.None;
             ShowPrompt(run, prompt);
 
             var geometry = showing ? PracticeInteract.GeometryFor(run.Layout) : default;
@@ -248,6 +248,6 @@ namespace Conflux.UI
         /// <summary>
         /// Pedestal order: index 0 Marksman, 1 Wizard, 2 Warlock.
         /// </summary>
-        static readonly ClassId[] Classes = { ClassId.Marksman, ClassId.Wizard, ClassId.Warlock };
+        static readonly ClassId[] Classes = { ClassId.Pyromancer, ClassId.Cryomancer, ClassId.Stormcaller };
     }
 }

@@ -52,14 +52,14 @@ namespace Conflux.UI
         /// <summary>The designed stand order per slot.</summary>
         public static readonly RelicId[][] DisplayOrder =
         {
-            new[] { RelicId.SpiralStrings, RelicId.QuartetStrings, RelicId.SkeletalEye,
-                RelicId.RapidFire, RelicId.WindSilence, RelicId.VolleyFletching },
-            new[] { RelicId.WildMagicAlembic, RelicId.CaptiveAlembic, RelicId.StarlitMitre,
-                RelicId.BermudansWildMagic, RelicId.OfThePolychrome, RelicId.OfTheParhelia },
-            new[] { RelicId.TaintedSigil, RelicId.NecromanticSigil, RelicId.MirroredSigil,
-                RelicId.DragonRiderSigil, RelicId.SpiteEye, RelicId.SpiteGranules },
-            new[] { RelicId.Shimsham, RelicId.Chompsham, RelicId.BlackSkull,
-                RelicId.EmberVial, RelicId.WardingCube, RelicId.HollowCrown },
+            new[] { RelicId.SigilOfRecovery, RelicId.EchoStone, RelicId.FarLens,
+                RelicId.OverchargeRod, RelicId.NearLens, RelicId.ConductorsBaton },
+            new[] { RelicId.PlasmaPrism, RelicId.EmberHeart, RelicId.RimeHeart,
+                RelicId.StormHeart, RelicId.SteamPrism, RelicId.BlizzardPrism },
+            new[] { RelicId.EmberTreads, RelicId.StormTreads, RelicId.FrostTreads,
+                RelicId.SwiftWraps, RelicId.SprintersLaces, RelicId.RallyBoots },
+            new[] { RelicId.FrostShell, RelicId.BloodVial, RelicId.LastBreath,
+                RelicId.IronCharm, RelicId.WardStone, RelicId.PhantomVeil },
         };
 
         /// <summary>The slot's designed index — int.MaxValue for any id the

@@ -62,7 +62,7 @@ namespace Conflux.UI
         /// </summary>
         public void Spawn(in SimEvent e)
         {
-            if (e.Type != SimEventType.Reacted || e.Reaction == ReactedState.None) return;
+            if (e.Type != SimEventType.Reaction || e.Reaction == ReactedState.None) return;
 
             var worldPosition = SimSpace.ToWorld(e.Position, StartHeight);
             int slot = 0;

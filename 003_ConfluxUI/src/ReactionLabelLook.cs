@@ -47,10 +47,10 @@ namespace Conflux.UI
         {
             switch (state)
             {
-                case ReactedState.Superheated: first = Element.Fire; second = Element.Storm; break;
-                case ReactedState.Chilled: first = Element.Fire; second = Element.Frost; break;
-                case ReactedState.Supercharged: first = Element.Frost; second = Element.Storm; break;
-                default: first = Element.Conflux; second = Element.Conflux; break;
+                case ReactedState.Plasma: first = Element.Fire; second = Element.Storm; break;
+                case ReactedState.Steam: first = Element.Fire; second = Element.Frost; break;
+                case ReactedState.Blizzard: first = Element.Frost; second = Element.Storm; break;
+                default: first = Element.None; second = Element.None; break;
             }
         }
 
@@ -65,7 +65,7 @@ namespace Conflux.UI
         {
             Parents(state, out var first, out var second);
             // Conflux and any state without a recipe use the single HUD colour instead of a split.
-            if (first == Element.Conflux) return HudModel.ReactionLabelColour(state);
+            if (first == Element.None) return HudModel.ReactionLabelColour(state);
             // (count + 1) / 2 gives the first parent the larger half. With 5 characters,
             // characters 0–2 take the first parent and 3–4 take the second.
             return ElementColour(index < (count + 1) / 2 ? first : second);

@@ -86,7 +86,7 @@ public sealed class ReviveMarker
 
         // Dimmed to 80% while idle, before the fade multiplies in: full while actively lifting or draining.
         Root.style.opacity = _shown * (on && !lifting && !draining ? IdleOpacity : 1f);
-        Pin.Place(anchor, safe, blockers, moving: false);
+        Pin.Place(anchor, safe, blockers, immediateDodge: false);
     }
 
     /// <summary>Fades out without losing position.</summary>

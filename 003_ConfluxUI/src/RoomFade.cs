@@ -47,7 +47,7 @@ public sealed class RoomFade : VisualElement
 
         // No fade without a voted door and a running countdown; an end tick of 0 means no
         // countdown is set.
-        if (run.Phase != RoomPhase.Start || run.VotedDoor == -1 || run.DoorCountdownEndTick == 0)
+        if (run.Phase != RoomPhase.Cleared || run.VotedDoor == -1 || run.DoorCountdownEndTick == 0)
         {
             return 0f;
         }

@@ -118,7 +118,7 @@ public sealed class RoomTip : VisualElement
         {
             SetIcon(_afterIcon, _icons != null ? _icons.For(tip.After) : null);
             // Any reward other than Cart reads as a rest.
-            _afterText.text = tip.After == RoomReward.Cart ? "Then a Shop" : "Then a Rest";
+            _afterText.text = tip.After == RoomReward.Shop ? "Then a Shop" : "Then a Rest";
         }
 
         _bossRow.style.display = tip.Boss ? DisplayStyle.Flex : DisplayStyle.None;

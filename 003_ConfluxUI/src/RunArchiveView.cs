@@ -176,9 +176,9 @@ namespace Conflux.UI
             {
                 var names = string.Join(", ", (saved.Players ?? Array.Empty<RunReportPlayer>()).Where(p => p.PlayerId > 0).Select(p => p.Name));
                 var service = RunArchiveStore.ServiceStatus(saved.RunId);
-                string verified = saved.Complete ? RunServiceWire.StatusText(service.State, service.Reason, service.Code) : "Partial report";
+                string verified = saved.Complete ? RunServiceWire.StatusText(service.status, service.reason, service.rank) : "Partial report";
                 // Pending achievements are listed only while the run's upload is still pending.
-                string[] earns = service.State == "pending"
+                string[] earns = service.status == "pending"
                     ? RunArchiveStore.Earns(saved.RunId).Select(TitleText.Of).Where(name => name.Length > 0).ToArray()
                     : Array.Empty<string>();
                 var row = Row(++rank, names, PartyName(saved.PartySize) + " · " + verified, saved.ClearedFloor, saved.ClearedRoom,
@@ -187,7 +187,7 @@ namespace Conflux.UI
                 SetRowId(row, saved.RunId);
                 // A rejected run with a reason shows that reason as its tooltip. Every other run
                 // shows the floor and room it reached.
-                row.tooltip = service.State == "rejected" && !string.IsNullOrEmpty(service.Reason) ? service.Reason
+                row.tooltip = service.status == "rejected" && !string.IsNullOrEmpty(service.reason) ? service.reason
                     : $"Reached Floor {saved.Floor}, Room {saved.Room}. Open full report.";
             }
             if (reports.Length == 0) Empty("Your story starts with a run", "Finish an expedition to save its team stats, builds and combat timeline here.");
@@ -320,7 +320,7 @@ namespace Conflux.UI
             var viewer = new RunReportView { style = { left = 0, right = 0, top = 0, bottom = 0 } };
             // The report opens on its first seat with a positive player id, or on player id 0 if
             // there is none.
-            viewer.Show(report, report.Players?.FirstOrDefault(player => player.PlayerId > 0)?.PlayerId ?? 0, _abilities, _icons, archivedReport: true, _statuses);
+            viewer.Show(report, report.Players?.FirstOrDefault(player => player.PlayerId > 0)?.PlayerId ?? 0, _abilities, _icons, historical: true, _statuses);
             // Returning clears the viewer and hides the layer, leaving the list underneath exactly
             // as it was.
             viewer.ReturnToHub += () => { _viewerLayer.Clear(); _viewerLayer.style.display = DisplayStyle.None; };
@@ -345,7 +345,7 @@ namespace Conflux.UI
             {
                 var result = await RunArchiveUploads.Drain(() => request != _request,
                     text => { if (request == _request) _status.text = text; });
-                int uploaded = result.Uploaded, retained = result.Duplicates, remaining = result.Remaining;
+                int uploaded = result.uploaded, retained = result.rejected, remaining = result.retry;
                 if (request == _request)
                 {
                     // Refresh runs first, and the drain summary is written afterwards so it

@@ -93,10 +93,10 @@ public sealed class RunIcons : ScriptableObject {
 	public Sprite For(RoomReward reward) { foreach (var e in _rewards) if (e.Reward == reward) return e.Icon; return null; }
 
 	public Sprite For(RoomModifier modifier) {
-		// Duplicated shares Plated's icon and Elite shares Named's, so only Plated and Named
-		// entries need assigning; an entry keyed Duplicated or Elite is never reached.
-		if (modifier == RoomModifier.Duplicated) modifier = RoomModifier.Plated;
-		if (modifier == RoomModifier.Elite) modifier = RoomModifier.Named;
+		// Horde shares Brood's icon and Escort shares Shrouded's, so only Brood and Shrouded
+		// entries need assigning; an entry keyed Horde or Escort is never reached.
+		if (modifier == RoomModifier.Horde) modifier = RoomModifier.Brood;
+		if (modifier == RoomModifier.Escort) modifier = RoomModifier.Shrouded;
 		foreach (var e in _modifiers) if (e.Modifier == modifier) return e.Icon;
 		return null;
 	}

@@ -420,7 +420,7 @@ namespace Conflux.UI
 
         Sprite SpellIcon(AbilityId ability, RunReportPlayer player)
         {
-            var element = ClassCatalog.Get((ClassId)player.Class)?.Element ?? Element.Force;
+            var element = ClassCatalog.Get((ClassId)player.Class)?.Element ?? Element.None;
             return _abilities?.For(AbilityIcons.Art(ability, element));
         }
 
@@ -456,7 +456,7 @@ namespace Conflux.UI
         {
             if (build == null || abilities == null) return string.Empty;
             return string.Join(", ", abilities.SelectMany(a => build.KitFacets((AbilityId)a))
-                .Select(f => CardText.FacetName(f.Facet) + " " + BuildText.TierName(f.Tier)));
+                .Select(f => CardText.FacetName(f.facet) + " " + BuildText.TierName(f.tier)));
         }
 
         void PlayerPicker(VisualElement parent, Action changed)
@@ -529,7 +529,7 @@ namespace Conflux.UI
                     // A build without a recorded kit is described with the Force element and not
                     // the class element.
                     var spellElement = build.Kit == null || build.Kit.Length == 0
-                        ? Element.Force : ClassCatalog.Get((ClassId)p.Class)?.Element ?? Element.Force;
+                        ? Element.None : ClassCatalog.Get((ClassId)p.Class)?.Element ?? Element.None;
                     Text(inspectBody, "report-note", SkillText.Ability(ability, sheet, spellSlot, spellElement).Text);
                     if (kitFacets.Count > 0)
                         foreach (var (facet, tier) in kitFacets)
@@ -572,7 +572,7 @@ namespace Conflux.UI
                     inspectBody.Clear(); Text(inspectBody, "report-eyebrow", "Selected spell · Ultimate");
                     InspectionHeading(inspectBody, BuildText.AbilityName(ultimateAbility),
                         _abilities?.For(ultimateAbility));
-                    Text(inspectBody, "report-note", SkillText.Ability(ultimateAbility, SavedSheet(p), -1, Element.Force).Text);
+                    Text(inspectBody, "report-note", SkillText.Ability(ultimateAbility, SavedSheet(p), -1, Element.None).Text);
                     Text(inspectBody, "report-note", SkillText.UltimateRow());
                     string facetName = SkillText.UltimateFacetName(ultimateAbility, build.UltimateFacet);
                     if (facetName.Length > 0)
@@ -1200,8 +1200,8 @@ namespace Conflux.UI
                 var kind = (StatusKind)pair.Key;
                 // Eruption and Erosion use fixed visuals. Every other kind goes through the
                 // applied-status mapping.
-                var visual = kind == StatusKind.Eruption ? StatusVisual.Erupting
-                    : kind == StatusKind.Erosion ? StatusVisual.Vulnerable : (StatusVisual)EnemyStatusLook.FromApplied(kind);
+                var visual = kind == StatusKind.Volatile ? StatusVisual.Erupting
+                    : kind == StatusKind.Brittle ? StatusVisual.Vulnerable : (StatusVisual)EnemyStatusLook.FromApplied(kind);
                 if (_statuses != null) Icon(item, "report-status-icon", _statuses.For(visual));
                 var words = Child(item, "report-status-words");
                 Text(words, "report-status-name", kind.ToString());
@@ -1295,7 +1295,7 @@ namespace Conflux.UI
             // that ability.
             if (ability != AbilityId.None && RunReport.UltimateOf(_report, player, build) == ability)
                 return SkillText.UltimateFacetName(ability, build.UltimateFacet);
-            return string.Join(", ", build.KitFacets(ability).Select(f => CardText.FacetName(f.Facet)));
+            return string.Join(", ", build.KitFacets(ability).Select(f => CardText.FacetName(f.facet)));
         }
         /// <summary>
         /// Negative values are shown as 0. Rounded whole numbers use comma grouping in every

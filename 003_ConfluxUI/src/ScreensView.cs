@@ -201,7 +201,7 @@ namespace Conflux.UI
             try
             {
                 // A joining member reports under the actor it claims; everyone else reports as themselves.
-                int localActor = upload == RunArchiveUpload.Join ? claimActor
+                int localActor = upload == RunArchiveUpload.Claim ? claimActor
                     : _runner.UsesAuthority ? _runner.AuthoritySummaryActor : _runner.PlayerId;
                 string playerName = PlayerAchievements.Title;
                 RunArchiveStore.Save(report, upload, claimActor, playerName, PlayerAchievements.PendingEarns(report, localActor));
@@ -211,7 +211,7 @@ namespace Conflux.UI
                 // Any status other than "pending" means the store already holds a decision for
                 // this run, and sending again would duplicate it.
                 if (accepted != "pending") return;
-                RunServiceStatus result = upload == RunArchiveUpload.Join
+                RunServiceStatus result = upload == RunArchiveUpload.Claim
                     ? await RunArchiveCloud.Claim(report.RunId, claimActor, playerName)
                     : await RunArchiveCloud.Upload(report, playerName);
                 RunArchiveStore.MarkStatus(report.RunId, result.status, result.reason, result.rank);
@@ -255,8 +255,8 @@ namespace Conflux.UI
             if (_root == null) return;                 // not built yet
 
             if (_version != null)
-                _version.style.display = _runner != null && _runner.Screens.Current != RunScreen.Closed
-                    && _runner.Overlays.Menu.Page == MenuPage.Gameplay ? DisplayStyle.Flex : DisplayStyle.None;
+                _version.style.display = _runner != null && _runner.Screens.Current != RunScreen.None
+                    && _runner.Overlays.Menu.Page == MenuPage.Settings ? DisplayStyle.Flex : DisplayStyle.None;
 
             MobileControls.FitGameplay(_root, MobileInputMode.Enabled);
 
@@ -281,7 +281,7 @@ namespace Conflux.UI
                     _summaryVeil.style.display = DisplayStyle.None;               // the menu's veil takes over
                     if (Summary != null) Summary.style.display = DisplayStyle.None;
                     if (_authorityReportCard != null) _authorityReportCard.style.display = DisplayStyle.None;
-                    _shown = RunScreen.Closed;
+                    _shown = RunScreen.None;
                 }
                 // In the Hub the loop has no run, so the tree browses a preview of the chosen class.
                 if (loop != null && _runner.Mode == SceneMode.Hub) BrowseInTheHub(loop);
@@ -303,7 +303,7 @@ namespace Conflux.UI
                     bool firstClaim = _report.RankedEligible
                         && (RunLaunch.Party == null || RunLaunch.Party.IsHost)      // solo, or the party's host
                         && !_runner.Spectating;
-                    SaveReport(_report, firstClaim ? RunArchiveUpload.Claim : RunArchiveUpload.No);
+                    SaveReport(_report, firstClaim ? RunArchiveUpload.Host : RunArchiveUpload.None);
                 }
             }
             // A finished run clears the plan every frame, so planned picks can never survive into
@@ -404,7 +404,7 @@ namespace Conflux.UI
                 if (Tree != null && _shown == RunScreen.Tree)
                 {
                     Left(_shown);
-                    _shown = RunScreen.Closed;
+                    _shown = RunScreen.None;
                     _backdrop.style.display = DisplayStyle.None;
                     Tree.style.display = DisplayStyle.None;
                     UiLayers.ShowWorld(_root.parent, true);
@@ -429,7 +429,7 @@ namespace Conflux.UI
             if (!Tree.BrowseOnly) Tree.BrowseOnly = true;
 
             // Only the tree opens in the Hub.
-            var want = _runner.Screens.Current == RunScreen.Tree ? RunScreen.Tree : RunScreen.Closed;
+            var want = _runner.Screens.Current == RunScreen.Tree ? RunScreen.Tree : RunScreen.None;
             if (want != _shown)
             {
                 Left(_shown);
@@ -457,7 +457,7 @@ namespace Conflux.UI
             var service = Interactables.ServiceOf(run.Type);
             // The marker stays hidden until the room is cleared and the services beat has played,
             // so it never appears before that beat.
-            if (service == Service.None || run.Over || run.Phase != RoomPhase.Cleared || !_runner.ClearBeats.Shown(ClearBeat.Services))
+            if (service == Service.None || run.Over || run.Phase != RoomPhase.Cleared || !_runner.ClearBeats.Shown(ClearBeat.Service))
             {
                 _marker.Hide();
                 return;
@@ -508,8 +508,8 @@ namespace Conflux.UI
             var blockers = _hud?.ServiceMarkerBlockers(out blocked);
             var safe = _hud != null ? _hud.SafeRect() : default(Rect);
             string readout = ServiceGateLook.Readout(_runner.Loop.World, PlayerNames.For);
-            _marker.Show(_camera, point, half, _runner.ServicePoint, used ? MarkerState.Spent : MarkerState.Ready,
-                _runIcons?.For(run.Type), null, prompt, current == RunScreen.Closed, safe, blockers, null,
+            _marker.Show(_camera, point, half, _runner.ServicePoint, used ? MarkerState.Used : MarkerState.Ready,
+                _runIcons?.For(run.Type), null, prompt, current == RunScreen.None, safe, blockers, null,
                 1.6f, readout, blocked, 3.8f, 0.1f);
         }
 
@@ -588,7 +588,7 @@ namespace Conflux.UI
                     && !_runner.AuthorityHost && !_runner.Spectating && RunServiceWire.ValidRunId(_report.RunId);
                 // The host claims the run; any other member names its own actor on the run only
                 // when the run id is valid.
-                SaveReport(_report, canClaim ? RunArchiveUpload.Claim : canNameUpload ? RunArchiveUpload.Join : RunArchiveUpload.No,
+                SaveReport(_report, canClaim ? RunArchiveUpload.Host : canNameUpload ? RunArchiveUpload.Claim : RunArchiveUpload.None,
                     canNameUpload ? _runner.AuthoritySummaryActor : 0);
             }
             Summary.style.display = DisplayStyle.Flex;
@@ -607,7 +607,7 @@ namespace Conflux.UI
             Tree = new TreeScreen(run.Tree, _abilityIcons, _runIcons, Plan);
             Tree.style.display = DisplayStyle.None;
             Tree.Act += Queue;
-            Tree.CloseRequested += () => _runner.Screens.Apply(ScreenInput.Close);
+            Tree.CloseRequested += () => _runner.Screens.Apply(ScreenInput.Cancel);
             _root.Add(Tree);
             // The graph MOVES with the screen — that is the whole opening — but the veil and the dots do not:
             // those stay exactly where the menu put them, so nothing else on screen changes while it is drawn.
@@ -616,19 +616,19 @@ namespace Conflux.UI
             Shop = new ShopScreen(_runIcons);
             // Picks go through the runner's queue; the screens never change sim state themselves.
             Shop.Act += a => _runner.Queue(a);
-            Shop.CloseRequested += () => _runner.Screens.Apply(ScreenInput.Close);
+            Shop.CloseRequested += () => _runner.Screens.Apply(ScreenInput.Cancel);
 
             Spawner = new SpawnerScreen();
-            Spawner.CloseRequested += () => _runner.Screens.Apply(ScreenInput.Close);
+            Spawner.CloseRequested += () => _runner.Screens.Apply(ScreenInput.Cancel);
             Spawner.Act += a => _runner.Queue(a);
 
             Rack = new RackScreen(_runIcons);
-            Rack.CloseRequested += () => _runner.Screens.Apply(ScreenInput.Close);
+            Rack.CloseRequested += () => _runner.Screens.Apply(ScreenInput.Cancel);
             Rack.Act += a => _runner.Queue(a);
 
             Bench = new KitBenchScreen(_abilityIcons);
-            Bench.CloseRequested += () => _runner.Screens.Apply(ScreenInput.Close);
-            Bench.TreeRequested += () => _runner.Screens.Apply(ScreenInput.OpenTree);
+            Bench.CloseRequested += () => _runner.Screens.Apply(ScreenInput.Cancel);
+            Bench.TreeRequested += () => _runner.Screens.Apply(ScreenInput.Tree);
             Bench.Act += a => _runner.Queue(a);
 
             Summary = new RunReportView();
@@ -636,7 +636,7 @@ namespace Conflux.UI
 
             Cards = new CardScreen(_abilityIcons, _runIcons);
             Cards.Act += a => _runner.Queue(a);
-            Cards.CloseRequested += () => _runner.Screens.Apply(ScreenInput.Close);
+            Cards.CloseRequested += () => _runner.Screens.Apply(ScreenInput.Cancel);
 
             Tree.AddToClassList("motion"); Shop.AddToClassList("motion"); Spawner.AddToClassList("motion");
             Rack.AddToClassList("motion"); Bench.AddToClassList("motion"); Summary.AddToClassList("motion");
@@ -732,8 +732,8 @@ namespace Conflux.UI
         {
             return mode switch
             {
-                PickKind.Skill => -1,
-                PickKind.Ultimate => -(10 + (int)member.Ultimate * 3 + ultimateTier),
+                PickKind.Ultimate => -1,
+                PickKind.UltimateFacet => -(10 + (int)member.Ultimate * 3 + ultimateTier),
                 _ => member.HandKey(),
             };
         }
@@ -743,17 +743,17 @@ namespace Conflux.UI
             stage = null;
             switch (mode)
             {
-                case PickKind.Skill:
-                    // The skill pick previews the first catalog ultimates, one per card, at tier
+                case PickKind.Ultimate:
+                    // The ultimate pick previews the first catalog ultimates, one per card, at tier
                     // 1; a catalog with fewer entries leaves later cards blank.
                     return i < UltimateCatalog.All.Length
-                        && PreviewStage.TryForUltimate(member, UltimateCatalog.All[i], 0, ref stage, 1);
-                case PickKind.Ultimate:
-                    // An ultimate pick shows only two cards, each previewing the next two facet
+                        && PreviewStage.TryForUltimate(member, UltimateCatalog.All[i], 0, out stage, 1);
+                case PickKind.UltimateFacet:
+                    // An ultimate facet pick shows only two cards, each previewing the next two facet
                     // steps.
-                    return i < 2 && PreviewStage.TryForUltimate(member, member.Ultimate, i + 1, ref stage, ultimateTier);
+                    return i < 2 && PreviewStage.TryForUltimate(member, member.Ultimate, i + 1, out stage, ultimateTier);
                 default:
-                    return PreviewStage.TryFor(member, ref member.Hand[i], ref stage);
+                    return PreviewStage.TryFor(member, in member.Hand[i], out stage);
             }
         }
 

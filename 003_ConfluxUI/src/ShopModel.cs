@@ -208,7 +208,7 @@ namespace Conflux.UI
                 // still show their upgrade prices, so tier 3 shows the 2-to-3 price.
                 if (ownedTier <= 0)
                 {
-                    state = tier == 1 ? TierState.Available : TierState.Locked;
+                    state = tier == 1 ? TierState.Offer : TierState.Future;
                     // Upgrading from tier n is priced as UpgradePrice(n), hence tier - 1 for the
                     // rung being reached.
                     if (tier > 1) price = ItemShop.UpgradePrice(tier - 1);

@@ -63,7 +63,7 @@ namespace Conflux.UI
             }
 
             // Strikes every tick, or strikes over time, or is the hearth: all of these read as a duration.
-            if ((d.HitsOnTicks && d.Body != Body.Beam) || EffectLook.StrikesOverTime(id) || id == AbilityId.Hearth)
+            if ((d.HitsOnTicks && d.Body != Body.Beam) || EffectLook.StrikesOverTime(id) || id == AbilityId.CinderOrbit)
             {
                 tags.Add(SkillTag.Duration);
             }
@@ -79,17 +79,17 @@ namespace Conflux.UI
             {
                 switch (rule)
                 {
-                    case RuleId.StarsOnMiss: tags.Add(SkillTag.Burst); break;
-                    case RuleId.Recast: tags.Add(SkillTag.Recast); break;
-                    case RuleId.PushOnCast: tags.Add(SkillTag.Knockback); break;
-                    case RuleId.SeedOnHealShot: tags.Add(SkillTag.Duration); break;
-                    case RuleId.PierceSlow: tags.Add(SkillTag.Duration); break;
+                    case RuleId.Explosive: tags.Add(SkillTag.Burst); break;
+                    case RuleId.Backdraft: tags.Add(SkillTag.Recast); break;
+                    case RuleId.Knockback: tags.Add(SkillTag.Knockback); break;
+                    case RuleId.ImpactCrater: tags.Add(SkillTag.Duration); break;
+                    case RuleId.LingeringFrost: tags.Add(SkillTag.Duration); break;
                     // A split on pierce drops the Pierce tag even though the base ability pierces.
-                    case RuleId.SplitOnPierce: tags.Remove(SkillTag.Pierce); break;
+                    case RuleId.Fork: tags.Remove(SkillTag.Pierce); break;
 
                     // Arriving and splitting turns a beam into a delayed burst, so Channel is
                     // taken away.
-                    case RuleId.SplitOnArrive:
+                    case RuleId.Thunderlance:
                         tags.Add(SkillTag.Burst);
                         tags.Add(SkillTag.Delayed);
                         tags.Remove(SkillTag.Channel);

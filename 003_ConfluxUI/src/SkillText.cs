@@ -14,12 +14,12 @@ namespace Conflux.UI
 
         public static string UltimateFacetName(AbilityId ultimate, int option) => (ultimate, option) switch
         {
-            (AbilityId.FireUltimate, 1)  => "Firestorm",
-            (AbilityId.FireUltimate, 2)  => "Heat Shock",
-            (AbilityId.FrostUltimate, 1) => "Icebreak",
-            (AbilityId.FrostUltimate, 2) => "Glacial Draw",
-            (AbilityId.StormUltimate, 1) => "Lightning Rod",
-            (AbilityId.StormUltimate, 2) => "Stormline",
+            (AbilityId.Inferno, 1)  => "Firestorm",
+            (AbilityId.Inferno, 2)  => "Heat Shock",
+            (AbilityId.Whiteout, 1) => "Icebreak",
+            (AbilityId.Whiteout, 2) => "Glacial Draw",
+            (AbilityId.Tempest, 1) => "Lightning Rod",
+            (AbilityId.Tempest, 2) => "Stormline",
             _ => string.Empty,
         };
 
@@ -52,7 +52,7 @@ namespace Conflux.UI
             ["duration"]         = new Token(Fold.Value, StatId.Duration, d => (float)d.Duration, Unit.Seconds),
             ["delay"]            = new Token(d => (float)d.Delay, Unit.Seconds),
             ["knockback"]        = new Token(d => (float)d.Knockback, Unit.Metres),
-            ["cooldown"]         = new Token(Fold.Time, StatId.Cooldown, d => (float)d.Cooldown, Unit.Seconds),
+            ["cooldown"]         = new Token(Fold.Time, StatId.CooldownRecovery, d => (float)d.Cooldown, Unit.Seconds),
             ["dash-recharge"]    = new Token(Fold.TimeNoContext, StatId.DashRecharge, _ => (float)Tuning.DashRecharge, Unit.Seconds),
             ["dash-distance"]    = new Token(_ => (float)(Tuning.DashSpeed * Tuning.DashDuration), Unit.Metres),
             ["dash-safe"]        = new Token(_ => (float)Tuning.DashInvulnerable, Unit.Seconds),
@@ -134,98 +134,98 @@ namespace Conflux.UI
             [AbilityId.Meteor]        = "After {delay} s, a meteor lands at the aim, dealing {damage} Fire dmg to enemies within {radius} m.",
             [AbilityId.IceLance]      = "Fires an ice lance that pierces 1 enemy, dealing {damage} Frost dmg to each and applying Chill.",
             [AbilityId.FrostNova]     = "Deals {damage} Frost dmg to enemies within {radius} m of you.",
-            [AbilityId.FrostField]    = "Creates {a:radius} m radius frost zone at the aim for {duration} s, dealing {dps} Frost dmg/s to enemies inside.",
-            [AbilityId.Stormbolt]     = "Fires a bolt that deals {damage} Storm dmg to its target, applying Shock, then chains to {chain-count} more nearby enemies within {chain-range} m of it. Each chain deals {chain-loss} less dmg than the previous hit.",
-            [AbilityId.StormBeam]     = "Channels {an:length} m beam for up to {duration} s, dealing {dps} Storm dmg/s to enemies it touches. The beam turns toward your aim at 90°/s. You can't move or attack while channelling. Recast or dash to end it early.",
-            [AbilityId.StormOrb]      = "Sends {a:radius} m radius orb forward for {duration} s, dealing {dps} Storm dmg/s to enemies inside.",
-            [AbilityId.FireUltimate]  = "Creates {a:radius} m radius flame aura around you for {duration} s, dealing {dps} Fire dmg/s to enemies inside.",
-            [AbilityId.FrostUltimate] = "Creates {a:radius} m radius frost aura around you for {duration} s, dealing {dps} Frost dmg/s to enemies inside. Freezes enemies inside for {freeze-seconds} s, once per cast.",
-            [AbilityId.StormUltimate] = "Creates {a:strike-range} m radius storm aura around you for {strike-duration} s. Every 0.33 s it strikes the nearest enemy inside, dealing {damage} Storm dmg to enemies within {strike-splash} m of it.",
-            [AbilityId.CinderOrbs]    = "{orbs} fire orbs of {orb-radius} m radius circle you at {orbit-radius} m for {duration} s, each dealing {damage} Fire dmg to enemies it passes through and applying Burn, once per enemy each revolution.",
+            [AbilityId.GlacialField]    = "Creates {a:radius} m radius frost zone at the aim for {duration} s, dealing {dps} Frost dmg/s to enemies inside.",
+            [AbilityId.ArcLightning]     = "Fires a bolt that deals {damage} Storm dmg to its target, applying Shock, then chains to {chain-count} more nearby enemies within {chain-range} m of it. Each chain deals {chain-loss} less dmg than the previous hit.",
+            [AbilityId.ArcBeam]     = "Channels {an:length} m beam for up to {duration} s, dealing {dps} Storm dmg/s to enemies it touches. The beam turns toward your aim at 90°/s. You can't move or attack while channelling. Recast or dash to end it early.",
+            [AbilityId.LightningOrb]      = "Sends {a:radius} m radius orb forward for {duration} s, dealing {dps} Storm dmg/s to enemies inside.",
+            [AbilityId.Inferno]  = "Creates {a:radius} m radius flame aura around you for {duration} s, dealing {dps} Fire dmg/s to enemies inside.",
+            [AbilityId.Whiteout] = "Creates {a:radius} m radius frost aura around you for {duration} s, dealing {dps} Frost dmg/s to enemies inside. Freezes enemies inside for {freeze-seconds} s, once per cast.",
+            [AbilityId.Tempest] = "Creates {a:strike-range} m radius storm aura around you for {strike-duration} s. Every 0.33 s it strikes the nearest enemy inside, dealing {damage} Storm dmg to enemies within {strike-splash} m of it.",
+            [AbilityId.CinderOrbit]    = "{orbs} fire orbs of {orb-radius} m radius circle you at {orbit-radius} m for {duration} s, each dealing {damage} Fire dmg to enemies it passes through and applying Burn, once per enemy each revolution.",
             [AbilityId.IceEffigy]     = "Summons an ice effigy at the aim for {duration} s with {effigy-health} of your max health, dealing {summon-damage} Frost dmg to enemies within {taunt-radius} m of it. They are forced to attack it once, and it applies Chill to each enemy that hits it.",
-            [AbilityId.ThunderClap]   = "Deals {damage} Storm dmg to enemies within {radius} m of the aim.",
+            [AbilityId.Thunderclap]   = "Deals {damage} Storm dmg to enemies within {radius} m of the aim.",
             [AbilityId.EmberTrail]    = "The line of fire Ember Treads leaves behind a dash.",
             [AbilityId.StormTrail]    = "The line of lightning Storm Treads leaves behind a dash.",
-            [AbilityId.EmberBurst]    = "The blast of fire Ember Treads sets off where a dash ends.",
-            [AbilityId.FrostBurst]    = "The blast of frost Frost Treads sets off where a dash ends.",
-            [AbilityId.StormBurst]    = "The blast of lightning Storm Treads sets off where a dash ends.",
+            [AbilityId.EmberBlast]    = "The blast of fire Ember Treads sets off where a dash ends.",
+            [AbilityId.FrostBlast]    = "The blast of frost Frost Treads sets off where a dash ends.",
+            [AbilityId.StormBlast]    = "The blast of lightning Storm Treads sets off where a dash ends.",
             [AbilityId.FrostTrail]    = "The line of frost Frost Treads leaves behind a dash.",
-            [AbilityId.FrostTalismanBurst] = "The frost burst the Frost Talisman releases when you are hit.",
-            [AbilityId.BasicAttack]   = "Fires a bolt of your element, dealing {damage} dmg of that element to the first enemy it hits and applying its status (Burn, Chill or Shock).",
+            [AbilityId.FrostShell] = "The frost burst the Frost Talisman releases when you are hit.",
+            [AbilityId.Bolt]   = "Fires a bolt of your element, dealing {damage} dmg of that element to the first enemy it hits and applying its status (Burn, Chill or Shock).",
         };
 
         private static readonly Dictionary<RuleId, string> Rules = new()
         {
-            [RuleId.ShockReach]       = "Your Shock spreads to enemies within {overload-range} m instead of {shock-range} m.",
+            [RuleId.Overload]       = "Your Shock spreads to enemies within {overload-range} m instead of {shock-range} m.",
             [RuleId.LingeringFlames]  = "When an enemy with your Burn dies, its remaining Burn dmg passes to the nearest enemy within {lingering-range} m (scaled by Fire area).",
             [RuleId.Wildfire]         = "Each tick of your Burn also deals {wildfire-share} of its dmg to other enemies within {wildfire-radius} m of the burning enemy.",
             [RuleId.Quickening]       = "Casting your ultimate hastens all your cooldown by {quickening-share} of their full cooldown.",
             [RuleId.Unyielding]       = "Others revive you {unyielding-less} faster. Grants invulnerability for {unyielding-seconds}s after getting revived.",
             [RuleId.CloseCall]        = "Dodging a hit with dash replenishes {closecall-share} of a dash charge.",
-            [RuleId.SpreadingBlind]   = "A Blinded enemy that dies spreads your Blind to enemies within {spread-radius} m (scaled by area).",
-            [RuleId.SpreadingBrittle] = "A Brittle enemy that dies spreads your Brittle to enemies within {spread-radius} m (scaled by area).",
+            [RuleId.PressureFront]   = "A Blinded enemy that dies spreads your Blind to enemies within {spread-radius} m (scaled by area).",
+            [RuleId.Splinter] = "A Brittle enemy that dies spreads your Brittle to enemies within {spread-radius} m (scaled by area).",
             [RuleId.ChainReaction]    = "Your Volatile blast ({spread-radius} m, scaled by area) makes the enemies it hits Volatile, storing {chain-share} of what the dead enemy stored.",
         };
 
         private static readonly Dictionary<FacetId, string> FacetTemplates = new()
         {
-            [FacetId.BoltFork]         = "On its first hit, the bolt splits into {a-n} bolts in a {fork-fan}° fan, each dealing {fork-share} of its dmg.",
-            [FacetId.BoltPierce]       = "Passes through {a-n} enemies, dealing {pierce-loss} less dmg after each.",
-            [FacetId.BoltExplosive]    = "Each hit bursts, dealing {explosive-share} of its dmg to other enemies within {a-area} m of it.",
-            [FacetId.BoltPush]         = "Each hit pushes the enemy {a-push} m along the bolt's flight.",
+            [FacetId.Fork]         = "On its first hit, the bolt splits into {a-n} bolts in a {fork-fan}° fan, each dealing {fork-share} of its dmg.",
+            [FacetId.Pierce]       = "Passes through {a-n} enemies, dealing {pierce-loss} less dmg after each.",
+            [FacetId.Explosive]    = "Each hit bursts, dealing {explosive-share} of its dmg to other enemies within {a-area} m of it.",
+            [FacetId.Knockback]         = "Each hit pushes the enemy {a-push} m along the bolt's flight.",
             [FacetId.Backdraft]        = "When the wall ends, it erupts, dealing {a-dmg} Fire dmg to enemies within {backdraft-radius} m of it. Recast to erupt early.",
             [FacetId.Firesweep]        = "Slides {a-m} m forward over {b-s} s from where it was cast, pushing enemies along, then burns in place. Recast to stop it early.",
-            [FacetId.Kindling]         = "Adds {a-dps} Fire dmg/s every second the wall stands.",
-            [FacetId.FlameGate]        = "Allied basic projectiles that pass through the wall deal {a-pct} more dmg for the rest of their flight.",
+            [FacetId.EscalatingBurn]         = "Adds {a-dps} Fire dmg/s every second the wall stands.",
+            [FacetId.FiringLine]        = "Allied basic projectiles that pass through the wall deal {a-pct} more dmg for the rest of their flight.",
             [FacetId.Afterfall]        = "On impact, it breaks into {a-n} rock chunks that scatter within the blast and land {shower-delay} s later, each dealing {shower-damage} Fire dmg to enemies within {shower-radius} m.",
             [FacetId.ImpactCrater]     = "On impact, leaves {a:crater-radius} m radius burning zone for {crater-seconds} s, dealing {a-dps} Fire dmg/s.",
-            [FacetId.MeteorStun]       = "Each impact stuns enemies hit for {a-stun} s.",
+            [FacetId.Concussion]       = "Each impact stuns enemies hit for {a-stun} s.",
             [FacetId.RollingBoulder]   = "The impact sets a boulder rolling {a-m} m away from you, dealing {boulder-damage} Fire dmg to enemies it touches.",
-            [FacetId.MoreOrbs]         = "{a-n} more orb{s}, {a-orbs} in all.",
+            [FacetId.Corona]         = "{a-n} more orb{s}, {a-orbs} in all.",
             [FacetId.Slingshot]        = "Launches all orbs outwards when the orbit ends. Each flies up to {sling-reach} m and explodes in a {sling-radius} m radius, dealing {a-dmg} Fire dmg to enemies hit. Recast to launch early.",
-            [FacetId.OrbRepel]         = "Orb hits push enemies {a-push} m away from you.",
+            [FacetId.HeatShove]         = "Orb hits push enemies {a-push} m away from you.",
             [FacetId.SearingBrand]     = "Brands enemies hit for {brand-seconds} s. A branded enemy takes {a-spct} more dmg from every source.",
             [FacetId.EchoingNova]      = "The nova erupts again {echo-delay} s later where you stand, dealing {a-dmg} Frost dmg.",
-            [FacetId.NovaFreeze]       = "Freezes enemies hit for {a-freeze} s.",
+            [FacetId.DeepFreeze]       = "Freezes enemies hit for {a-freeze} s.",
             [FacetId.LingeringFrost]   = "Each nova leaves frost ground for {lingering-frost-seconds} s, dealing {a-dps} Frost dmg/s.",
-            [FacetId.FrostBlink]       = "Blinks you to the aim first, up to {a-m} m away; the nova goes off where you land.",
+            [FacetId.FrostStep]       = "Blinks you to the aim first, up to {a-m} m away; the nova goes off where you land.",
             [FacetId.DeepeningCold]    = "Adds {a-dps} Frost dmg/s every second the field stands.",
-            [FacetId.Bulwark]          = "Allies and allied summons inside take {a-spct} less dmg. The field blocks enemy projectiles and leaping enemies.",
-            [FacetId.ColdFocus]        = "Allies and allied summons inside the field have {a-pct} more cooldown recovery. Applies to basic attacks and other active abilities.",
-            [FacetId.DeepFreeze]       = "When the field ends, it freezes every enemy inside for {a-freeze} s. Recast to end it early.",
+            [FacetId.GlacialBastion]          = "Allies and allied summons inside take {a-spct} less dmg. The field blocks enemy projectiles and leaping enemies.",
+            [FacetId.Frostwind]        = "Allies and allied summons inside the field have {a-pct} more cooldown recovery. Applies to basic attacks and other active abilities.",
+            [FacetId.FlashFreeze]       = "When the field ends, it freezes every enemy inside for {a-freeze} s. Recast to end it early.",
             [FacetId.ShatteringEffigy] = "When it ends, it shatters, dealing {a-dmg} Frost dmg to enemies within {radius} m of it. Recast to shatter early.",
             [FacetId.FrozenIdol]       = "Has {a-pct} of your max health and lasts {b-s} s. Pulses every second, dealing {pulse-damage} Frost dmg to enemies within {taunt-radius} m of it.",
             [FacetId.Sentinel]         = "Every {a-s} s, it fires a frost bolt at the nearest enemy, dealing {sentinel-damage} Frost dmg.",
-            [FacetId.PartingFreeze]    = "When it ends, it freezes enemies within {taunt-radius} m for {a-freeze} s. Recast to end it early.",
+            [FacetId.Entomb]    = "When it ends, it freezes enemies within {taunt-radius} m for {a-freeze} s. Recast to end it early.",
             [FacetId.Thunderlance]     = "When the channel ends, it fires {a:lance-width} m wide, {lance-length} m long lance, dealing {a-dmg} Storm dmg to enemies it hits.",
-            [FacetId.MobileChannel]    = "You can move at {a-pct} speed and dash while channelling.",
-            [FacetId.RisingCurrent]    = "Adds {a-dps} Storm dmg/s every second of the channel.",
-            [FacetId.Thunderstruck]    = "Each beam tick stuns enemies hit for {a-stun} s.",
-            [FacetId.Vortex]           = "Pulls enemies within {a-area} m of the orb toward it at {b-push} m/s.",
+            [FacetId.RunningCurrent]    = "You can move at {a-pct} speed and dash while channelling.",
+            [FacetId.Surge]    = "Adds {a-dps} Storm dmg/s every second of the channel.",
+            [FacetId.Paralysis]    = "Each beam tick stuns enemies hit for {a-stun} s.",
+            [FacetId.Magnetic]           = "Pulls enemies within {a-area} m of the orb toward it at {b-push} m/s.",
             [FacetId.Detonation]       = "When the orb ends, it explodes, dealing {a-dmg} Storm dmg to enemies within {detonation-radius} m. Recast to explode early.",
             [FacetId.Discharge]        = "Every {discharge-interval} s, lightning strikes beneath the orb, dealing {a-dmg} Storm dmg to enemies within {discharge-radius} m of the strike.",
             [FacetId.ChargedTrail]     = "Leaves a trail that lasts {trail-seconds} s, dealing {a-dps} Storm dmg/s.",
             [FacetId.Aftershock]       = "Claps again at the same spot {aftershock-delay} s later, dealing {a-dmg} Storm dmg.",
-            [FacetId.ClapStun]         = "Each clap stuns enemies hit for {a-stun} s.",
+            [FacetId.Thunderstruck]         = "Each clap stuns enemies hit for {a-stun} s.",
             [FacetId.StaticGround]     = "Each clap leaves shocked ground for {ground-seconds} s, dealing {a-dps} Storm dmg/s to enemies on it.",
-            [FacetId.SwiftRecovery]    = "Each enemy hit reduces this ability’s remaining cooldown by {a-s} s.",
-            [FacetId.SeekingBolt]      = "Launches toward your aim and locks onto an enemy within {a-n}° of that heading.",
-            [FacetId.FeedingFlames]    = "Enemies killed under the effect of Flame Wall extend the wall by {a-s} s.",
-            [FacetId.ImpactPull]       = "At cast start, pulls enemies within {a-area} m toward the impact center.",
+            [FacetId.Feedback]    = "Each enemy hit reduces this ability’s remaining cooldown by {a-s} s.",
+            [FacetId.Homing]      = "Launches toward your aim and locks onto an enemy within {a-n}° of that heading.",
+            [FacetId.UndyingFlame]    = "Enemies killed under the effect of Flame Wall extend the wall by {a-s} s.",
+            [FacetId.Polarity]       = "At cast start, pulls enemies within {a-area} m toward the impact center.",
             [FacetId.FireDance]        = "When dashing, each orbiting cinder sends out a 120° crescent of fire that travels {fire-dance-travel} m and deals {a-dmg} Fire dmg.",
-            [FacetId.ColdSnap]         = "Deals {a-pct} more dmg to enemies already Chilled before the hit.",
-            [FacetId.FrostGate]        = "Allied basic projectiles that pass through the field freeze enemies they hit directly for {a-freeze} s.",
+            [FacetId.SharpEdge]         = "Deals {a-pct} more dmg to enemies already Chilled before the hit.",
+            [FacetId.ImbueFrost]        = "Allied basic projectiles that pass through the field freeze enemies they hit directly for {a-freeze} s.",
             [FacetId.Lifeline]         = "While you’re within {lifeline-range} m of your effigy, it takes {a-pct} of your incoming dmg. Attackers that hit you are Chilled.",
-            [FacetId.WideBeam]         = "The beam fans outward at a {a-n}° angle while channelling.",
-            [FacetId.OrbSeeking]       = "Steers toward the densest group of enemies, turning at up to {a-n}°/s.",
-            [FacetId.FocusedImpact]    = "Deals up to {a-pct} more dmg at the center, falling off toward the edge.",
+            [FacetId.ScatteringBeam]         = "The beam fans outward at a {a-n}° angle while channelling.",
+            [FacetId.Seeking]       = "Steers toward the densest group of enemies, turning at up to {a-n}°/s.",
+            [FacetId.EyeOfTheStorm]    = "Deals up to {a-pct} more dmg at the center, falling off toward the edge.",
         };
 
         private static readonly (string Word, StatusKind Kind)[] StatusWords =
         {
             ("Burn", StatusKind.Burn),
             ("Chill", StatusKind.Chill),
-            ("Shock", StatusKind.Shock),
+            ("Shock", StatusKind.Shocked),
         };
 
         private readonly struct Token
@@ -273,7 +273,7 @@ namespace Conflux.UI
             if (!Abilities.TryGetValue(id, out var template) || !AbilityCatalog.TryGet(id, out var def))
                 return new SkillDescription(string.Empty);
             // The staff's bolt is a commitment, not a skin choice: it takes the element stoked to.
-            if (id == AbilityId.BasicAttack && element != Element.None)
+            if (id == AbilityId.Bolt && element != Element.None)
                 template = $"Fires a {element} bolt, dealing {{damage}} {element} dmg to the first enemy it hits and applying {StatusNoun(element)}.";
             return Resolve(template, def, sheet, slot, null, 0, 0, element);
         }
@@ -322,7 +322,7 @@ namespace Conflux.UI
         {
             // Only Minor and Major nodes that have a rule template are resolved. All other nodes
             // show their own Text unchanged.
-            if (node.Kind is NodeKind.Minor or NodeKind.Major && Rules.TryGetValue(node.Rule, out var template))
+            if (node.Kind is NodeKind.Normal or NodeKind.Notable && Rules.TryGetValue(node.Rule, out var template))
                 return Resolve(template, null, sheet, -1);
             return new SkillDescription(node.Text);
         }
@@ -342,8 +342,8 @@ namespace Conflux.UI
             sheet ??= StatSheet.Neutral;
             // The staff's cooldown follows the bolt being cast - a char and a frost bolt are not the
             // same cast time once the current element is asked against.
-            var element = id == AbilityId.BasicAttack ? boltElement : def.Element;
-            var raw = (float)sheet.Time(StatId.Cooldown, def.Cooldown, new StatContext(element, def.Id, slot));
+            var element = id == AbilityId.Bolt ? boltElement : def.Element;
+            var raw = (float)sheet.Time(StatId.CooldownRecovery, def.Cooldown, new StatContext(element, def.Id, slot));
             // Slot 0 never takes the combo. For other slots it divides the time: 50% turns 6 s
             // into 4 s.
             if (slot != 0 && comboPercent > 0) raw /= 1f + comboPercent / 100f;
@@ -361,15 +361,15 @@ namespace Conflux.UI
             sheet ??= StatSheet.Neutral;
             // Status power is read with a base of 1 as a multiplier, under the status's own
             // context.
-            var sheetPower = (float)sheet.Value(StatId.StatusPower, SimScalar.FromRaw(1L << 32), StatContext.ForStatus(status));
+            var sheetPower = (float)sheet.Value(StatId.StatusEffect, SimScalar.FromRaw(1L << 32), StatContext.ForStatus(status));
             switch (status)
             {
                 case StatusKind.Burn:
-                    var burnSeconds = (float)sheet.Value(StatId.StatusDuration, Tuning.StatusDuration, StatContext.ForStatus(StatusKind.Burn));
+                    var burnSeconds = (float)sheet.Value(StatId.StatusSeconds, Tuning.StatusDuration, StatContext.ForStatus(StatusKind.Burn));
                     return $"Burns for {Moved((float)Tuning.BurnPerSecond, (float)Tuning.BurnPerSecond * sheetPower, Unit.Percent)} of the hit's dmg per second for {Moved((float)Tuning.StatusDuration, burnSeconds, Unit.Seconds)}{Nb}s";
                 // Overload raises the number of shock targets from 3 to 5, and the ember figure
                 // follows it.
-                case StatusKind.Shock: return $"Deals {Moved((float)Tuning.ShockFraction, (float)Tuning.ShockFraction * sheetPower, Unit.Percent)} of the hit to up to {Moved(3f, sheet.Has(RuleId.Overload) ? 5 : 3, Unit.Damage)} nearby enemies chosen at random";
+                case StatusKind.Shocked: return $"Deals {Moved((float)Tuning.ShockFraction, (float)Tuning.ShockFraction * sheetPower, Unit.Percent)} of the hit to up to {Moved(3f, sheet.Has(RuleId.Overload) ? 5 : 3, Unit.Damage)} nearby enemies chosen at random";
                 case StatusKind.Chill: return $"{Moved((float)Tuning.ChillSlow, (float)Tuning.ChillSlow * sheetPower, Unit.Percent)} slow";
             }
             return string.Empty;
@@ -582,7 +582,7 @@ namespace Conflux.UI
             "freeze" => new Token(_ => value, Unit.Seconds),
             "pct" => new Token(_ => value, Unit.Percent),
             "area" => new Token(Fold.Scaled, StatId.Area, _ => value, Unit.Metres),
-            "spct" => new Token(Fold.GeneralStatusEffect, StatId.StatusPower, _ => value, Unit.Percent),
+            "spct" => new Token(Fold.GeneralStatusEffect, StatId.StatusEffect, _ => value, Unit.Percent),
             _ => throw new System.ArgumentException($"No facet token kind '{kind}'.", nameof(kind)),
         };
 
@@ -590,12 +590,12 @@ namespace Conflux.UI
         {
             var template = (ultimate, option) switch
             {
-                (AbilityId.FireUltimate, 1) => "Every {eruption-interval} s, a meteor falls inside the aura, dealing {firestorm-damage} Fire dmg to enemies within {firestorm-radius} m.",
-                (AbilityId.FireUltimate, 2) => "Every {eruption-interval} s, a random {heatshock-radius} m radius ground eruption stuns enemies hit for {heatshock-seconds} s.",
-                (AbilityId.FrostUltimate, 1) => "Every {eruption-interval} s, launches an {icebreak-width} m wide ice wave that travels {icebreak-travel} m in your facing direction, dealing {icebreak-damage} Frost dmg. Freezes enemies hit for {icebreak-freeze} s. Each enemy can be frozen once per ultimate cast.",
-                (AbilityId.FrostUltimate, 2) => "Pulls enemies toward its center at {glacial-draw-speed} m/s. Freezes enemies for {glacial-draw-freeze} s, once per cast.",
-                (AbilityId.StormUltimate, 1) => "Locks onto one enemy. Each consecutive strike after the first deals +{lightning-rod-bonus} dmg, stacking up to 3 times. The bonus resets when switching targets.",
-                (AbilityId.StormUltimate, 2) => "Strikes the farthest enemy in range. The {stormline-width} m wide lightning line deals a separate hit of {stormline-damage} Storm dmg to enemies on it.",
+                (AbilityId.Inferno, 1) => "Every {eruption-interval} s, a meteor falls inside the aura, dealing {firestorm-damage} Fire dmg to enemies within {firestorm-radius} m.",
+                (AbilityId.Inferno, 2) => "Every {eruption-interval} s, a random {heatshock-radius} m radius ground eruption stuns enemies hit for {heatshock-seconds} s.",
+                (AbilityId.Whiteout, 1) => "Every {eruption-interval} s, launches an {icebreak-width} m wide ice wave that travels {icebreak-travel} m in your facing direction, dealing {icebreak-damage} Frost dmg. Freezes enemies hit for {icebreak-freeze} s. Each enemy can be frozen once per ultimate cast.",
+                (AbilityId.Whiteout, 2) => "Pulls enemies toward its center at {glacial-draw-speed} m/s. Freezes enemies for {glacial-draw-freeze} s, once per cast.",
+                (AbilityId.Tempest, 1) => "Locks onto one enemy. Each consecutive strike after the first deals +{lightning-rod-bonus} dmg, stacking up to 3 times. The bonus resets when switching targets.",
+                (AbilityId.Tempest, 2) => "Strikes the farthest enemy in range. The {stormline-width} m wide lightning line deals a separate hit of {stormline-damage} Storm dmg to enemies on it.",
                 _ => string.Empty,
             };
             return template.Length == 0
@@ -679,7 +679,7 @@ namespace Conflux.UI
                     // PowerPerSecond with no context, and the product is again converted to per
                     // second. The base figure is never passed through PerSecond a second time
                     // here.
-                    return (float)(sheet.Value(StatId.Damage, SimScalar.FromSingle(baseValue), context) * sheet.Value(StatId.PowerPerSecond, SimScalar.FromSingle(1f)))
+                    return (float)(sheet.Value(StatId.Damage, SimScalar.FromSingle(baseValue), context) * sheet.Value(StatId.DirectDamage, SimScalar.FromSingle(1f)))
                         * PerSecond(token, def);
                 case Fold.Scaled:
                     // Scaled applies the stat as a multiplier on 1 and then multiplies the base,
@@ -702,12 +702,12 @@ namespace Conflux.UI
                 case Fold.ChainCount:
                     // WideArc replaces the base chain count with 3, and Stormline takes one away.
                     // With both held, the count is 2.
-                    return (sheet.Has(RuleId.WideArc) ? 3f : baseValue) - (sheet.Has(RuleId.Stormline) ? 1f : 0f);
+                    return (sheet.Has(RuleId.WideArc) ? 3f : baseValue) - (sheet.Has(RuleId.FocusedBolt) ? 1f : 0f);
                 case Fold.ChainRange:
                     // Chain range always uses Stormbolt's own context, whatever ability the text
                     // describes.
                     return (sheet.Has(RuleId.WideArc) ? (float)Tuning.WideArcRange : baseValue)
-                        * (float)sheet.Value(StatId.Area, SimScalar.FromSingle(1f), new StatContext(Element.Storm, AbilityId.Stormbolt, -1));
+                        * (float)sheet.Value(StatId.Area, SimScalar.FromSingle(1f), new StatContext(Element.Storm, AbilityId.ArcLightning, -1));
                 default:
                     return baseValue;
             }

@@ -58,7 +58,7 @@ public sealed class SkillTooltip : VisualElement
     public Label Keywords => _keywords;
 
     public void ShowAbility(AbilityId id, int slot, StatSheet sheet, SkillTree tree, int comboPercent = 0, RunPlayer member = null,
-        Element boltElement = Element.Neutral)
+        Element boltElement = Element.None)
     {
         // A member's class element takes priority; boltElement is used only when there is no
         // member.

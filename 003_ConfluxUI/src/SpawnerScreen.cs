@@ -14,11 +14,11 @@ namespace Conflux.UI
         /// </summary>
         public static readonly EnemyKind[] Kinds =
         {
-            EnemyKind.Spike, EnemyKind.Mimic, EnemyKind.MagmaKnight, EnemyKind.Bulwark,
-            EnemyKind.Skirmisher, EnemyKind.Duelist, EnemyKind.AntiMage, EnemyKind.IceMage,
+            EnemyKind.Runner, EnemyKind.Spitter, EnemyKind.Bruiser, EnemyKind.Shielder,
+            EnemyKind.Leaper, EnemyKind.Charger, EnemyKind.Bombardier, EnemyKind.Mender,
         };
         public static readonly EnemyModifier[] Modifiers =
-            { EnemyModifier.None, EnemyModifier.Tormented, EnemyModifier.Heavy, EnemyModifier.Swift, EnemyModifier.Charged };
+            { EnemyModifier.None, EnemyModifier.Enraged, EnemyModifier.Warded, EnemyModifier.Swift, EnemyModifier.Brood };
         public static readonly int[] Counts = { 1, 3, 5 };
 
         public static string Name(EnemyKind kind) => kind.ToString();

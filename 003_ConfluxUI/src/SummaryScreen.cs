@@ -77,7 +77,7 @@ namespace Conflux.UI
             _reactionRow = Child(Body, "chip-row");
 
             var buttons = Child(Body, "panel-buttons");
-            var back = Kit.Button("Back to hub", () => PressReturnToHub(), primary: true);
+            var back = Kit.Button("Back to hub", () => PressReturnToHub(), main: true);
             buttons.Add(back);
             var again = Kit.Button("New run (Enter)", () => PressNewRun());
             buttons.Add(again);
@@ -364,8 +364,8 @@ namespace Conflux.UI
 
         static string SectionName(DamageSection section) => section switch
         {
-            DamageSection.Ability => "Skills",
-            DamageSection.Status => "Statuses",
+            DamageSection.Skills => "Skills",
+            DamageSection.Statuses => "Statuses",
             _ => "Other",
         };
 
@@ -374,7 +374,7 @@ namespace Conflux.UI
         public static string SplitText(RunTally.Part part)
         {
             // Only ability rows with some reacted damage get a second line.
-            if (part.Section != DamageSection.Ability || part.Reacted <= 0) return null;
+            if (part.Section != DamageSection.Skills || part.Reacted <= 0) return null;
             var names = new List<string>();
             foreach (var state in part.ReactionsByAmount()) names.Add(state.ToString());
             var reacted = "reaction " + Amount(part.Reacted) + " (" + string.Join(", ", names) + ")";
@@ -384,19 +384,19 @@ namespace Conflux.UI
 
         static string NameOf(RunTally.Part part) => part.Section switch
         {
-            DamageSection.Ability => BuildText.AbilityName(part.Ability),
-            DamageSection.Status => part.Spread ? "Shock spread"
+            DamageSection.Skills => BuildText.AbilityName(part.Ability),
+            DamageSection.Statuses => part.Spread ? "Shock spread"
                 : part.Element == Element.Fire ? "Burn"
                 : part.Element + " status",   // status-applied damage carries no source status
-            var _ => part.Reaction == ReactedState.Normal ? "Volatile and other"
+            var _ => part.Reaction == ReactedState.None ? "Volatile and other"
                 : part.Reaction.ToString(),
         };
 
         Sprite IconOf(RunTally.Part part) => part.Section switch
         {
-            DamageSection.Ability => _abilities != null ? _abilities.For(part.Ability) : null,
+            DamageSection.Skills => _abilities != null ? _abilities.For(part.Ability) : null,
             // Rows without their own art show none: a title-strip glyph for one would mislabel it.
-            DamageSection.Status => _statusIcons == null ? null
+            DamageSection.Statuses => _statusIcons == null ? null
                 : part.Spread ? _statusIcons.For(StatusVisual.ShockSpread)
                 : part.Element == Element.Fire ? _statusIcons.For(StatusVisual.Flame)
                 : null,
@@ -407,9 +407,9 @@ namespace Conflux.UI
         /// or the reaction's own color.</summary>
         static Color ToneOf(RunTally.Part part) => part.Section switch
         {
-            DamageSection.Ability => ElementPalette.Ink(AbilityCatalog.Get(part.Ability).Element),
-            DamageSection.Status => ElementPalette.Ink(part.Element),
-            _ => part.Reaction == ReactedState.Normal ? ElementPalette.Ink(Element.Earth) : ElementPalette.Ink(part.Reaction),
+            DamageSection.Skills => ElementPalette.Ink(AbilityCatalog.Get(part.Ability).Element),
+            DamageSection.Statuses => ElementPalette.Ink(part.Element),
+            _ => part.Reaction == ReactedState.None ? ElementPalette.Ink(Element.None) : ElementPalette.Ink(part.Reaction),
         };
 
         public void PressReturnToHub() => ReturnToHub?.Invoke();

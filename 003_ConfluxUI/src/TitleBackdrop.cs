@@ -501,8 +501,8 @@ public static class TitleText
         if (def == null) return;
         var magister = def.Floor >= 12;
         // Any class other than Frost or Storm falls back to the fire style.
-        label.AddToClassList(def.Class == Sim.ClassId.Frost ? "title-text--frost"
-            : def.Class == Sim.ClassId.Storm ? "title-text--storm" : "title-text--fire");
+        label.AddToClassList(def.Class == Sim.ClassId.Cryomancer ? "title-text--frost"
+            : def.Class == Sim.ClassId.Stormcaller ? "title-text--storm" : "title-text--fire");
         // Tiers are adept below floor 8, master for 8 to 11, and archmage from 12, matching the
         // bullet threshold in Display.
         label.AddToClassList(magister ? "title-text--archmage" : def.Floor >= 8 ? "title-text--master" : "title-text--adept");

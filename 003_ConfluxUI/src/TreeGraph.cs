@@ -84,7 +84,7 @@ namespace Conflux.UI
             // Cluster art goes first so the lines and nodes paint over its
             // empty corners rather than under it.
             foreach (var node in tree.Nodes)
-                if (node.Kind == NodeKind.Class) AddClusterArt(node);
+                if (node.Kind == NodeKind.Keystone) AddClusterArt(node);
 
             _lines = new VisualElement { pickingMode = PickingMode.Ignore };
             _lines.style.position = Position.Absolute;
@@ -94,7 +94,7 @@ namespace Conflux.UI
 
             foreach (var node in tree.Nodes)
             {
-                var big = node.Kind is NodeKind.Class or NodeKind.Ability;
+                var big = node.Kind is NodeKind.Keystone or NodeKind.Ability;
                 Sprite icon = big && runIcons != null ? runIcons.Large(node) : null;
                 var element = BuildNode(node, icon, out _,
                     iconSlot: node.Kind == NodeKind.Start);
@@ -388,7 +388,7 @@ namespace Conflux.UI
             {
                 // Node centres are mapped into view space with the current offset and zoom, the
                 // same transform applied to the content element.
-                var centre = _offset + new Vector2(node.Layout.X, node.Layout.Y) * Zoom;
+                var centre = _offset + new Vector2((float)node.Layout.X, (float)node.Layout.Y) * Zoom;
                 var delta = point - centre;
                 var radius = SizeOf(node.Kind) * Zoom * 0.5f + Mathf.Max(0f, grace);
                 // A cheap square test against the enlarged radius skips most nodes before building
@@ -413,7 +413,7 @@ namespace Conflux.UI
             return best;
         }
 
-        private static ShapeKind NodeShape(NodeKind kind) => kind == NodeKind.Class
+        private static ShapeKind NodeShape(NodeKind kind) => kind == NodeKind.Keystone
             ? ShapeKind.Octagon
             : ShapeKind.Hex;
 
@@ -481,7 +481,7 @@ namespace Conflux.UI
                 element.Add(glyph);
             }
             var lock_ = new Label(
-                kind == NodeKind.Class ? "" : "×")
+                kind == NodeKind.Keystone ? "" : "×")
             { pickingMode = PickingMode.Ignore };
             lock_.AddToClassList("node-lock");
             element.Add(lock_);
@@ -575,7 +575,7 @@ namespace Conflux.UI
             var startNode = tree.Get(start);
             if (startNode != null)
             {
-                var at = new Vector2(startNode.Layout.X, startNode.Layout.Y);
+                var at = new Vector2((float)startNode.Layout.X, (float)startNode.Layout.Y);
                 min = at;
                 max = at;
                 any = true;
@@ -586,7 +586,7 @@ namespace Conflux.UI
                 {
                     var node = tree.Get(id);
                     if (node is null) continue;
-                    var at = new Vector2(node.Layout.X, node.Layout.Y);
+                    var at = new Vector2((float)node.Layout.X, (float)node.Layout.Y);
                     // The first real point replaces the zero seeds instead of widening from the
                     // origin.
                     min = any ? Vector2.Min(min, at) : at;
@@ -645,8 +645,8 @@ namespace Conflux.UI
             foreach (var node in tree.Nodes)
             {
                 float half = SizeOf(node.Kind) * 0.5f;
-                min = Vector2.Min(min, new Vector2(node.Layout.X - half, node.Layout.Y - half));
-                max = Vector2.Max(max, new Vector2(node.Layout.X + half, node.Layout.Y + half));
+                min = Vector2.Min(min, new Vector2((float)node.Layout.X - half, (float)node.Layout.Y - half));
+                max = Vector2.Max(max, new Vector2((float)node.Layout.X + half, (float)node.Layout.Y + half));
             }
             return Rect.MinMaxRect(min.x, min.y, max.x, max.y);
         }
@@ -665,8 +665,8 @@ namespace Conflux.UI
                     // ids are dropped.
                     var other = id > node.Id ? tree.Get(id) : null;
                     if (other is null) continue;
-                    lengths.Add(Vector2.Distance(new Vector2(node.Layout.X, node.Layout.Y),
-                        new Vector2(other.Layout.X, other.Layout.Y)));
+                    lengths.Add(Vector2.Distance(new Vector2((float)node.Layout.X, (float)node.Layout.Y),
+                        new Vector2((float)other.Layout.X, (float)other.Layout.Y)));
                 }
             }
             // A tree with no links falls back to 60 as its spacing.
@@ -832,8 +832,8 @@ namespace Conflux.UI
                     var otherNode = _tree.Get(id);
                     var to = otherNode.Layout;
                     // Lines run between the nodes' rims rather than through them.
-                    var fromCentre = new Vector2(from.X, from.Y);
-                    var toCentre = new Vector2(to.X, to.Y);
+                    var fromCentre = new Vector2((float)from.X, (float)from.Y);
+                    var toCentre = new Vector2((float)to.X, (float)to.Y);
                     var span = toCentre - fromCentre;
                     float distance = span.magnitude;
                     float rimA = SizeOf(node.Kind) * 0.5f, rimB = SizeOf(otherNode.Kind) * 0.5f;
@@ -850,7 +850,7 @@ namespace Conflux.UI
                     // A hub's spoke into its own cluster is dotted; every
                     // other edge is a cased line.
                     bool sameArea = node.Area == otherNode.Area
-                        && (node.Kind == NodeKind.Class || otherNode.Kind == NodeKind.Class);
+                        && (node.Kind == NodeKind.Keystone || otherNode.Kind == NodeKind.Keystone);
                     // A plan edge needs at least one planned end, and each end must be planned or
                     // already learned.
                     bool plan = _plan != null
@@ -972,9 +972,9 @@ namespace Conflux.UI
         private static float SizeOf(NodeKind kind)
             => kind switch
             {
-                NodeKind.Ring => 14f,
+                NodeKind.Fork => 14f,
                 NodeKind.Ability => 36f,
-                NodeKind.Class => 45f,
+                NodeKind.Keystone => 45f,
                 NodeKind.Start => 45f,
                 _ => 30f
             };

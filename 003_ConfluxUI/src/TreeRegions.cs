@@ -19,9 +19,9 @@ namespace Conflux.UI
         {
             switch (area)
             {
-                case TreeArea.FireDamage: return TreeRegion.Fire;
-                case TreeArea.FrostDamage: return TreeRegion.Frost;
-                case TreeArea.StormDamage: return TreeRegion.Storm;
+                case TreeArea.Fire: return TreeRegion.Fire;
+                case TreeArea.Frost: return TreeRegion.Frost;
+                case TreeArea.Storm: return TreeRegion.Storm;
                 case TreeArea.Projectile: return TreeRegion.Projectile;
                 case TreeArea.Zone: return TreeRegion.Zone;
                 case TreeArea.Burst: return TreeRegion.Burst;

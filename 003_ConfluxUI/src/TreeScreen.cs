@@ -156,7 +156,7 @@ public sealed class TreeScreen : VisualElement
         _badge = new PointsBadge();
         _badge.AddToClassList("tree-points");
         _planCluster.Add(_badge);
-        _confirm = Kit.Button(TreeScreenModel.ConfirmText(0), () => Confirm(), primary: true);
+        _confirm = Kit.Button(TreeScreenModel.ConfirmText(0), () => Confirm(), main: true);
         _confirm.AddToClassList("tree-confirm");
         _clear = Kit.Button("Clear", () => ClearPlan());
         _planCluster.Add(_confirm);
@@ -736,7 +736,7 @@ public sealed class TreeScreen : VisualElement
         // Unlearning by right-click is allowed only in practice and only on learned nodes, and is
         // sent at once without staging.
         if (_browseOnly || _run?.Practice is null || _member is null || !_member.Learned.Contains(id)) return;
-        UiSounds.Play(UiCue.Cancel);
+        UiSounds.Play(UiCue.Back);
         Act?.Invoke(new[] { PlayerAction.Unlearn(id) });
         e.StopPropagation();
     }
@@ -749,7 +749,7 @@ public sealed class TreeScreen : VisualElement
         if (_plan.Contains(id))
         {
             _plan.Unplan(_run.Tree, PlanningLearned(), id);
-            UiSounds.Play(UiCue.Cancel);
+            UiSounds.Play(UiCue.Back);
             return;
         }
         var claimed = PlanningLearned();
@@ -761,7 +761,7 @@ public sealed class TreeScreen : VisualElement
         if (reason == PlanRefusal.None)
             reason = _plan.Plan(_run.Tree, claimed, limit, _member.Class, id);
         // A refusal plays the error cue and says why.
-        UiSounds.Play(reason == PlanRefusal.None ? UiCue.Confirm : UiCue.Error);
+        UiSounds.Play(reason == PlanRefusal.None ? UiCue.Confirm : UiCue.Refused);
         if (reason != PlanRefusal.None) ShowMessage(TreeScreenModel.PlanText(reason, _run.Tree, _plan, claimed, _run.Tree.Get(id), limit));
     }
 
@@ -886,7 +886,7 @@ public sealed class TreeScreen : VisualElement
             + (SimScalar)(member.Level - 1) * Tuning.LevelHealth;
         var seen = new HashSet<(StatId Stat, StatContext Context)>();
         var rows = new List<(string Label, StatId Stat, StatContext Context, string Value, string? After)>();
-        var elements = new[] { Element.Fire, Element.Beam, Element.Time };
+        var elements = new[] { Element.Fire, Element.Frost, Element.Storm };
         AbilityId ultimateAbility = member.Ultimate != AbilityId.None ? member.Ultimate : ClassCatalog.Get(member.Class).Ultimate;
         var ultimateContext = new StatContext(Kits.ElementOf(member, ultimateAbility), ultimateAbility, -1,
             ReactedState.None, StatusKind.None);
@@ -908,17 +908,17 @@ public sealed class TreeScreen : VisualElement
         {
             string subject = mod.Stat switch
             {
-                StatId.Health => "Max health",
+                StatId.MaxHealth => "Max health",
                 StatId.MoveSpeed => "Base movement speed",
-                StatId.Cooldown => "Cooldown recovery",
-                StatId.DashReload => "Dash recharge",
+                StatId.CooldownRecovery => "Cooldown recovery",
+                StatId.DashRecharge => "Dash recharge",
                 StatId.DashCharges => "Dash charges",
-                StatId.HitDamage => "Hit damage",
+                StatId.HitDamageVsStatus => "Hit damage",
                 StatId.DamageTaken => "Damage taken",
-                StatId.Duration or StatId.StatusDuration => "Duration",
-                StatId.StatusPower => "Status effect",
-                StatId.Damage or StatId.ReactionDamage or StatId.DotDamage or StatId.SplashDamage => "Damage",
-                StatId.UltimateCharge => "Ultimate charge rate",
+                StatId.Duration or StatId.StatusSeconds => "Duration",
+                StatId.StatusEffect => "Status effect",
+                StatId.Damage or StatId.ReactionDamage or StatId.StatusDamage or StatId.DirectDamage => "Damage",
+                StatId.UltimateCooldownRecovery => "Ultimate charge rate",
                 StatId.GoldGain => "Gold gain",
                 StatId.OrbChance => "Orb chance",
                 _ => mod.Stat.ToString(),
@@ -927,37 +927,37 @@ public sealed class TreeScreen : VisualElement
             {
                 // An element-wide modifier for damage, area or cooldown is split into one row for
                 // each of the three shown elements.
-                case ScopeKind.Any when mod.Stat is StatId.Damage or StatId.WaterSpread or StatId.Cooldown:
+                case ScopeKind.All when mod.Stat is StatId.Damage or StatId.Area or StatId.CooldownRecovery:
                     foreach (Element element in elements)
                         AddRaw(element + " " + subject.ToLowerInvariant(), mod.Stat, ElementContext(mod.Stat, element), inspected);
                     break;
-                case ScopeKind.Any:
+                case ScopeKind.All:
                     AddRaw(subject, mod.Stat, StatContext.None, inspected);
                     break;
                 case ScopeKind.Element:
                     AddRaw(mod.Element + " " + subject.ToLowerInvariant(), mod.Stat, ElementContext(mod.Stat, mod.Element), inspected);
                     break;
-                case ScopeKind.SwitchPair:
+                case ScopeKind.ElementPair:
                     AddRaw(mod.Element + " " + subject.ToLowerInvariant(), mod.Stat, ElementContext(mod.Stat, mod.Element), inspected);
                     AddRaw(mod.OtherElement + " " + subject.ToLowerInvariant(), mod.Stat, ElementContext(mod.Stat, mod.OtherElement), inspected);
                     break;
                 case ScopeKind.Reaction:
                     AddRaw(mod.Reaction + " " + subject.ToLowerInvariant(), mod.Stat, StatContext.ForReaction(mod.Reaction), inspected);
                     // Burn, Voltage and Detonation bonuses also get a Conflux row.
-                    if (mod.Reaction is ReactedState.Burn or ReactedState.Voltage or ReactedState.Detonation)
+                    if (mod.Reaction is ReactedState.Plasma or ReactedState.Steam or ReactedState.Blizzard)
                         AddRaw("Conflux " + subject.ToLowerInvariant(), mod.Stat, StatContext.ForReaction(ReactedState.Conflux), inspected);
                     break;
                 case ScopeKind.Status:
                     string status = BuildText.StatusName(mod.Status);
-                    AddRaw(mod.Stat == StatId.HitDamage ? "Hit damage vs " + status : status + " " + subject.ToLowerInvariant(), mod.Stat, StatContext.ForStatus(mod.Status), inspected);
+                    AddRaw(mod.Stat == StatId.HitDamageVsStatus ? "Hit damage vs " + status : status + " " + subject.ToLowerInvariant(), mod.Stat, StatContext.ForStatus(mod.Status), inspected);
                     break;
-                case ScopeKind.ForcedSlot:
+                case ScopeKind.QAndE:
                     foreach (Element element in elements)
-                        AddRaw((mod.Stat == StatId.Cooldown ? element.ToString() : element + " ability") + " " + subject.ToLowerInvariant(), mod.Stat,
+                        AddRaw((mod.Stat == StatId.CooldownRecovery ? element.ToString() : element + " ability") + " " + subject.ToLowerInvariant(), mod.Stat,
                             new StatContext(element, AbilityId.None, 1, ReactedState.None, StatusKind.None), inspected);
-                    if (mod.Stat != StatId.Cooldown) AddRaw("Ultimate " + subject.ToLowerInvariant(), mod.Stat, ultimateContext, inspected);
+                    if (mod.Stat != StatId.CooldownRecovery) AddRaw("Ultimate " + subject.ToLowerInvariant(), mod.Stat, ultimateContext, inspected);
                     break;
-                case ScopeKind.UltimateAbility:
+                case ScopeKind.Ultimates:
                     AddRaw("Ultimate " + subject.ToLowerInvariant(), mod.Stat, ultimateContext, inspected);
                     break;
             }
@@ -971,24 +971,24 @@ public sealed class TreeScreen : VisualElement
 
         if (node is not null)
             foreach (Modifier mod in node.Modifiers) AddModifier(mod, inspected: true);
-        AddRaw("Max health", StatId.Health, StatContext.None);
+        AddRaw("Max health", StatId.MaxHealth, StatContext.None);
         AddRaw("Base movement speed", StatId.MoveSpeed, StatContext.None);
-        AddRaw("Dash recharge", StatId.DashReload, StatContext.None);
+        AddRaw("Dash recharge", StatId.DashRecharge, StatContext.None);
         AddRaw("Dash charges", StatId.DashCharges, StatContext.None);
         AddRaw("Damage taken", StatId.DamageTaken, StatContext.None);
-        var basic = new StatContext(Kits.ElementOf(member, AbilityId.BasicMelee), AbilityId.BasicMelee, 0,
+        var basic = new StatContext(Kits.ElementOf(member, AbilityId.Bolt), AbilityId.Bolt, 0,
             ReactedState.None, StatusKind.None);
         AddRaw("Basic attack damage", StatId.Damage, basic);
-        AddRaw("Basic attack cooldown recovery", StatId.Cooldown, basic);
+        AddRaw("Basic attack cooldown recovery", StatId.CooldownRecovery, basic);
         AddRaw("Ultimate damage", StatId.Damage, ultimateContext);
-        AddRaw("Ultimate charge rate", StatId.UltimateCharge, StatContext.None);
+        AddRaw("Ultimate charge rate", StatId.UltimateCooldownRecovery, StatContext.None);
         AddRaw("Ultimate duration", StatId.Duration, ultimateContext);
         foreach (Element element in elements)
         {
             var context = new StatContext(element, AbilityId.None, -1, ReactedState.None, StatusKind.None);
             AddRaw(element + " damage", StatId.Damage, context);
-            AddRaw(element + " area", StatId.WaterSpread, context);
-            AddRaw(element + " cooldown recovery", StatId.Cooldown, ElementContext(StatId.Cooldown, element));
+            AddRaw(element + " area", StatId.Area, context);
+            AddRaw(element + " cooldown recovery", StatId.CooldownRecovery, ElementContext(StatId.CooldownRecovery, element));
         }
         foreach (Modifier mod in sheet.Modifiers) AddModifier(mod);
 
@@ -996,18 +996,18 @@ public sealed class TreeScreen : VisualElement
         // depends on culture.
         foreach (var row in rows.OrderBy(r => StatRowOrder(r.Stat, r.Context)).ThenBy(r => r.Label, StringComparer.Ordinal))
             AddStatRow(row.Label, row.Value, row.After);
-        TierDef? dodge = TierRow(RelicId.SwiftSwirl, RuleId.Dodge);
+        TierDef? dodge = TierRow(RelicId.PhantomVeil, RuleId.PhantomVeil);
         if (dodge is not null)
             AddStatRow("Dodge chance",
                 ((float)dodge.A).ToString("0.#%", CultureInfo.InvariantCulture), null);
-        TierDef? crit = TierRow(RelicId.DeadlyAim, RuleId.AbilityCrit);
+        TierDef? crit = TierRow(RelicId.OverchargeRod, RuleId.OverchargeCrit);
         if (crit is not null)
         {
             AddStatRow("Ability crit chance", ((float)crit.A).ToString("0.#%", CultureInfo.InvariantCulture), null);
             AddStatRow("Ability crit damage",
                 ((float)Tuning.CritMultiplier).ToString("0.#%", CultureInfo.InvariantCulture), null);
         }
-        TierDef? cooldownReset = TierRow(RelicId.ShimmeringDew, RuleId.CooldownFloor);
+        TierDef? cooldownReset = TierRow(RelicId.SigilOfRecovery, RuleId.WandReset);
         if (cooldownReset is not null)
             AddStatRow("Active spell cooldown reset chance", ((float)cooldownReset.A).ToString("0.#%", CultureInfo.InvariantCulture), null);
     }
@@ -1016,7 +1016,7 @@ public sealed class TreeScreen : VisualElement
     /// Cooldown reads slot 1 as its context; other stats use slot -1.
     /// </summary>
     private static StatContext ElementContext(StatId stat, Element element) =>
-        new(element, AbilityId.None, stat == StatId.Cooldown ? 1 : -1, ReactedState.None, StatusKind.None);
+        new(element, AbilityId.None, stat == StatId.CooldownRecovery ? 1 : -1, ReactedState.None, StatusKind.None);
 
     /// <summary>
     /// The tuple sorts core stats, then basic attack, then ultimate, then by element, reaction,
@@ -1026,20 +1026,20 @@ public sealed class TreeScreen : VisualElement
     {
         int core = stat switch
         {
-            StatId.Health => 0,
+            StatId.MaxHealth => 0,
             StatId.MoveSpeed => 1,
-            StatId.DashReload => 2,
+            StatId.DashRecharge => 2,
             StatId.DashCharges => 3,
             StatId.DamageTaken => 4,
             _ => -1,
         };
         if (core >= 0) return (0, 0, core, 0);
-        if (context.Ability == AbilityId.BasicMelee) return (0, 0, stat == StatId.Damage ? 5 : 6, 0);
-        if (stat == StatId.UltimateCharge) return (1, 0, 1, 0);
+        if (context.Ability == AbilityId.Bolt) return (0, 0, stat == StatId.Damage ? 5 : 6, 0);
+        if (stat == StatId.UltimateCooldownRecovery) return (1, 0, 1, 0);
         if (UltimateCatalog.IsUltimate(context.Ability)) return (1, 0, stat == StatId.Damage ? 0 : 2, 0);
         if (context.Element != Element.None)
         {
-            int first = stat switch { StatId.Damage => 0, StatId.WaterSpread => 1, StatId.Cooldown => 2, _ => 3 };
+            int first = stat switch { StatId.Damage => 0, StatId.Area => 1, StatId.CooldownRecovery => 2, _ => 3 };
             return (2, (int)context.Element, first, context.Slot);
         }
         if (context.Reaction != ReactedState.None) return (3, (int)context.Reaction, (int)stat, 0);
@@ -1049,9 +1049,9 @@ public sealed class TreeScreen : VisualElement
 
     private static string StatValue(StatSheet sheet, StatId stat, StatContext context, SimScalar health) => stat switch
     {
-        StatId.Health => ((float)sheet.Value(stat, health)).ToString("0.#", C),
+        StatId.MaxHealth => ((float)sheet.Value(stat, health)).ToString("0.#", C),
         StatId.MoveSpeed => ((float)sheet.Value(stat, Tuning.PlayerSpeed)).ToString("0.##", C) + " m/s",
-        StatId.DashReload => ((float)sheet.Time(stat, Tuning.DashRecharge)).ToString("0.##", C) + " s",
+        StatId.DashRecharge => ((float)sheet.Time(stat, Tuning.DashRecharge)).ToString("0.##", C) + " s",
         StatId.DashCharges => (2 + (int)SimMath.Round(sheet.Value(stat, SimScalar.FromRaw(0L)), MidpointRounding.ToEven)).ToString(C),
         _ => ((float)sheet.Value(stat, SimScalar.One, ref context)).ToString("0.#%", C),
     };
@@ -1327,7 +1327,7 @@ public sealed class TreeScreen : VisualElement
             Element source = ability == AbilityId.None ? Element.None : Kits.ElementOf(member, ability);
             HudAbilities.ShowKit(element, member, ability, source, _abilities);
             element.Key.Key = touch ? i == 0 ? "ATK" : i.ToString(C) : KeyNames.Slot(i);
-            var look = new SlotLook(ability == AbilityId.None ? SlotState.Empty : SlotState.Held, 0f, 0f, 0f, false, 0, 0, 0f);
+            var look = new SlotLook(ability == AbilityId.None ? SlotState.Empty : SlotState.Ready, 0f, 0f, 0f, false, 0, 0, 0f);
             element.Apply(in look);
         }
         AbilityId ult = member.Ultimate;
@@ -1335,7 +1335,7 @@ public sealed class TreeScreen : VisualElement
         _ult.Key.Key = touch ? "ULT" : KeyNames.Ultimate;
         _ult.SetElement(present ? Kits.ElementOf(member, ult) : Element.None);
         _ult.SetIcon(present ? _abilities?.For(ult, member.UltimateFacet) : null);
-        var ultLook = new SlotLook(present ? SlotState.Held : SlotState.Empty, 0f, 0f, 0f, false, 0, 0, 0f);
+        var ultLook = new SlotLook(present ? SlotState.Ready : SlotState.Empty, 0f, 0f, 0f, false, 0, 0, 0f);
         _ult.Apply(in ultLook);
     }
 

@@ -135,16 +135,16 @@ namespace Conflux.UI
             var tiers = Heading(page, "Text tiers");
             Cell(tiers, Tier("128", "tier-hit", "t-num", ElementPalette.TextTone(Element.Fire, ReactedState.None)), "1 · your hit");
             Cell(tiers, Tier("128", "tier-teammate", "t-num", ElementPalette.TextTone(Element.Frost, ReactedState.None)), "2 · a teammate's hit");
-            Cell(tiers, Tier("STEAM", "tier-reaction", "t-display", ElementPalette.TextTone(Element.Arcane, ReactedState.Steam)), "3 · reaction");
+            Cell(tiers, Tier("STEAM", "tier-reaction", "t-display", ElementPalette.TextTone(Element.None, ReactedState.Steam)), "3 · reaction");
             Cell(tiers, Tier("46", "tier-dot", "t-num", ElementPalette.TextTone(Element.Fire, ReactedState.None)), "4 · damage over time");
-            var ultimate = UltimateName.Sample(AbilityId.Cataclysm);
+            var ultimate = UltimateName.Sample(AbilityId.Inferno);
             // The ultimate name sits over the caster in play. Making it relative with no translate
             // places it inside the cell.
             ultimate.style.position = Position.Relative;
             ultimate.style.translate = new Translate(0, 0);
             Cell(tiers, ultimate, "5 · ultimate name (over the caster)");
             // Arcane with no reaction is used as the neutral text tone.
-            Cell(tiers, Tier("64", "tier-hit", "t-num", ElementPalette.TextTone(Element.Arcane, ReactedState.None)), "neutral is Bone");
+            Cell(tiers, Tier("64", "tier-hit", "t-num", ElementPalette.TextTone(Element.None, ReactedState.None)), "neutral is Bone");
         }
 
         private static Label Tier(string text, string tier, string face, Color colour)
@@ -161,13 +161,13 @@ namespace Conflux.UI
         {
             var page = AddPage("Slots and controls");
             var states = Heading(page, "Slot states");
-            Cell(states, Slot(AbilityId.MeteorsChant, Element.Fire, "Q", new SlotLook(SlotState.Ready)), "Ready");
-            Cell(states, Slot(AbilityId.Conflagration, Element.Fire, "RMB", new SlotLook(SlotState.Active, 0f, 0f, 0.58f)), "Active");
-            Cell(states, Slot(AbilityId.Conflagration, Element.Fire, "RMB", new SlotLook(SlotState.Active, 0f, 0f, 0.3f, true)), "Active, recast");
-            Cell(states, Slot(AbilityId.MeteorsChant, Element.Fire, "Q", new SlotLook(SlotState.Cooling, fill: 0.62f, needs: 7)), "Cooling");
-            Cell(states, Slot(AbilityId.GlacialDrift, Element.Frost, "R", new SlotLook(SlotState.Cooling, fill: 0.9f, needs: 12)), "Cooling, 12 s");
-            Cell(states, Slot(AbilityId.FeatherOfDoom, Element.Storm, "E", new SlotLook(SlotState.Blocked)), "Blocked");
-            Cell(states, Slot(AbilityId.None, Element.Arcane, "E", new SlotLook(SlotState.Empty)), "Empty");
+            Cell(states, Slot(AbilityId.Meteor, Element.Fire, "Q", new SlotLook(SlotState.Ready)), "Ready");
+            Cell(states, Slot(AbilityId.FlameWall, Element.Fire, "RMB", new SlotLook(SlotState.Active, 0f, 0f, 0.58f)), "Active");
+            Cell(states, Slot(AbilityId.FlameWall, Element.Fire, "RMB", new SlotLook(SlotState.Active, 0f, 0f, 0.3f, true)), "Active, recast");
+            Cell(states, Slot(AbilityId.Meteor, Element.Fire, "Q", new SlotLook(SlotState.Cooling, fill: 0.62f, needs: 7)), "Cooling");
+            Cell(states, Slot(AbilityId.GlacialField, Element.Frost, "R", new SlotLook(SlotState.Cooling, fill: 0.9f, needs: 12)), "Cooling, 12 s");
+            Cell(states, Slot(AbilityId.LightningOrb, Element.Storm, "E", new SlotLook(SlotState.Blocked)), "Blocked");
+            Cell(states, Slot(AbilityId.None, Element.None, "E", new SlotLook(SlotState.Empty)), "Empty");
             Cell(states, Dash(new SlotLook(SlotState.Ready, charges: 2, chargesReady: 2)), "Charges, 2 of 2");
             Cell(states, Dash(new SlotLook(SlotState.Ready, charges: 2, chargesReady: 1, refill: 0.4f)), "1 of 2, refilling");
             // Zero of two charges ready: the slot shows both the cooldown fill and the refill.
@@ -214,7 +214,7 @@ namespace Conflux.UI
             var slot = new SlotElement("SPACE");
             // Without a run icon set the dash slot has no icon.
             slot.SetIcon(_run != null ? _run.Dash : null);
-            slot.SetElement(Element.Arcane);
+            slot.SetElement(Element.None);
             slot.Apply(look);
             return slot;
         }
@@ -271,14 +271,14 @@ namespace Conflux.UI
             var party = new PartyList(_abilities, _run, null, null);
             Relative(party);
             party.ShowRow(0, "Glacial Owl",
-                _abilities != null ? _abilities.For(AbilityId.ChainLightning) : null,
+                _abilities != null ? _abilities.For(AbilityId.Whiteout) : null,
                 0.7f, 5, false, 0.6f, false, 1240, 84, 120);
             party.ShowRow(1, "Stormborn Badger",
-                _abilities != null ? _abilities.For(AbilityId.Maelstrom) : null,
+                _abilities != null ? _abilities.For(AbilityId.Tempest) : null,
                 0.2f, 4, false, 1f, true, 85, 20, 100);
             // The down row: the flag is true and health is 0 of 100.
             party.ShowRow(2, "P4",
-                _abilities != null ? _abilities.For(AbilityId.Cataclysm) : null,
+                _abilities != null ? _abilities.For(AbilityId.Inferno) : null,
                 0f, 4, true, 0f, false, 256, 0, 100);
             Cell(vitals, party, "party list (P4 down)");
             var dockRow = Heading(page, "New actives in the dock");
@@ -290,12 +290,12 @@ namespace Conflux.UI
             Relative(slot);
             // Fill 0.4 is 40% remaining, so the caption reads 60% recovered.
             slot.Show(new SlotInput(true, false, 0f, false, 0.4f, 36f, false, 1, 0, true),
-                _abilities != null ? _abilities.For(AbilityId.Cataclysm) : null, Element.Fire, false);
+                _abilities != null ? _abilities.For(AbilityId.Inferno) : null, Element.Fire, false);
             Cell(ultimate, slot, "cooling, 60% recovered");
             var ready = new UltimateSlot();
             Relative(ready);
             ready.Show(new SlotInput(true, false, 0f, false, 0f, 0f, false, 1, 0, true),
-                _abilities != null ? _abilities.For(AbilityId.ChainLightning) : null, Element.Frost, false);
+                _abilities != null ? _abilities.For(AbilityId.Whiteout) : null, Element.Frost, false);
             Cell(ultimate, ready, "ready");
         }
 
@@ -314,7 +314,7 @@ namespace Conflux.UI
             var remaining = Heading(page, "Remaining enemies");
             var mobRoom = new RoomChip(_run);
             Relative(mobRoom);
-            mobRoom.ShowText("Floor 3 · Room 2", "Wave 1/2", RoomType.Combat, RoomReward.Choice);
+            mobRoom.ShowText("Floor 3 · Room 2", "Wave 1/2", RoomType.Combat, RoomReward.Gold);
             mobRoom.ShowEnemies(18);
             Cell(remaining, mobRoom, "room chip with enemy counter");
             var numbers = Heading(page, "Numbers and names");
@@ -348,11 +348,11 @@ namespace Conflux.UI
             // The slot indices into Equipped and Tiers must stay in range for the arrays RunPlayer
             // allocates. Slot 1 is left empty on purpose.
             var player = new RunPlayer { PlayerId = 1, Class = ClassId.Pyromancer };
-            player.Equipped[0] = RelicId.MomentOfStillness;
+            player.Equipped[0] = RelicId.SigilOfRecovery;
             player.Tiers[0] = 2;
-            player.Equipped[2] = RelicId.SmolderingShell;
+            player.Equipped[2] = RelicId.SwiftWraps;
             player.Tiers[2] = 1;
-            player.Equipped[3] = RelicId.EmberMantle;
+            player.Equipped[3] = RelicId.IronCharm;
             player.Tiers[3] = 3;
             screen.Show(player);
             page.Add(screen);
@@ -473,12 +473,12 @@ namespace Conflux.UI
         {
             var page = AddPage("Skill tree");
             var states = Heading(page, "Node states");
-            var wick = _run != null ? _run.Large(RuleId.EmberWick) : null;
+            var wick = _run != null ? _run.Large(RuleId.Wildfire) : null;
             foreach (var state in new[] { NodeState.Learned, NodeState.Available, NodeState.Reachable, NodeState.Locked, NodeState.Planned })
             {
                 var row = new VisualElement();
                 row.AddToClassList("kit-row");
-                row.Add(TreeGraph.SampleNode(NodeKind.Minor, TreeRegion.Fire, state, null));
+                row.Add(TreeGraph.SampleNode(NodeKind.Normal, TreeRegion.Fire, state, null));
                 row.Add(TreeGraph.SampleNode(NodeKind.Notable, TreeRegion.Frost, state, null));
                 row.Add(TreeGraph.SampleNode(NodeKind.Keystone, TreeRegion.Burst, state, wick));
                 // Spaces the three node kinds apart inside each state row.
@@ -527,10 +527,10 @@ namespace Conflux.UI
                 Vector2.zero, null, null, null, null);
             start.AddSkill(BuildText.AbilityName(pyro.Basic), "LMB",
                 SkillText.Ability(pyro.Basic, StatSheet.Neutral, 0, pyro.Element), null);
-            start.AddSkill(BuildText.AbilityName(AbilityId.Cataclysm), "R",
-                SkillText.Ability(AbilityId.Cataclysm, StatSheet.Neutral, -1, Element.Arcane), null);
-            start.AddSkill(SkillText.UltimateFacetName(AbilityId.Cataclysm, 1), null,
-                new SkillDescription(SkillText.UltimateFacetEffect(AbilityId.Cataclysm, 1, StatSheet.Neutral, 1)), null);
+            start.AddSkill(BuildText.AbilityName(AbilityId.Inferno), "R",
+                SkillText.Ability(AbilityId.Inferno, StatSheet.Neutral, -1, Element.None), null);
+            start.AddSkill(SkillText.UltimateFacetName(AbilityId.Inferno, 1), null,
+                new SkillDescription(SkillText.UltimateFacetEffect(AbilityId.Inferno, 1, StatSheet.Neutral, 1)), null);
             start.style.position = Position.Relative;
             Cell(tips, start, "the start: Bolt, the ultimate and its facet");
             var split = new TreeTooltip();
@@ -540,7 +540,7 @@ namespace Conflux.UI
             // here.
             foreach (var id in UltimateCatalog.All)
                 split.AddSkill(BuildText.AbilityName(id), "R",
-                    SkillText.Ability(id, StatSheet.Neutral, -1, Element.Arcane), null);
+                    SkillText.Ability(id, StatSheet.Neutral, -1, Element.None), null);
             split.style.position = Position.Relative;
             Cell(tips, split, "the three ultimates, with the note");
         }
@@ -552,27 +552,27 @@ namespace Conflux.UI
         private void SkillTooltipPages()
         {
             var spell = AddPage("Tooltips: Bolt");
-            SkillTooltipRow(spell, AbilityId.ArcaneBolt, true, FacetId.FireBoltConvert, FacetId.FrostBoltConvert);
+            SkillTooltipRow(spell, AbilityId.Bolt, true, FacetId.Fork, FacetId.Pierce);
             var fire = AddPage("Tooltips: Fire abilities");
-            SkillTooltipRow(fire, AbilityId.Conflagration, false, FacetId.ConflagrationConsume, FacetId.ConflagrationWall);
-            SkillTooltipRow(fire, AbilityId.MeteorsChant, false, FacetId.MeteorsChantRelic, FacetId.MeteorsChantFaces);
+            SkillTooltipRow(fire, AbilityId.FlameWall, false, FacetId.Backdraft, FacetId.Firesweep);
+            SkillTooltipRow(fire, AbilityId.Meteor, false, FacetId.Afterfall, FacetId.ImpactCrater);
             var frost = AddPage("Tooltips: Frost abilities");
-            SkillTooltipRow(frost, AbilityId.IceBlast, false, FacetId.IceBlastFissured, FacetId.IceBlastBrittleShards);
-            SkillTooltipRow(frost, AbilityId.GlacialDrift, false, FacetId.GlacialDriftBracket, FacetId.GlacialDriftEmberHail);
+            SkillTooltipRow(frost, AbilityId.FrostNova, false, FacetId.EchoingNova, FacetId.DeepFreeze);
+            SkillTooltipRow(frost, AbilityId.GlacialField, false, FacetId.DeepeningCold, FacetId.GlacialBastion);
             var storm = AddPage("Tooltips: Storm abilities");
-            SkillTooltipRow(storm, AbilityId.Stormwall, false, FacetId.StormwallExtended, FacetId.StormwallRipples);
-            SkillTooltipRow(storm, AbilityId.FeatherOfDoom, false, FacetId.FeatherOfDoomSweep, FacetId.FeatherOfDoomShowering);
+            SkillTooltipRow(storm, AbilityId.ArcBeam, false, FacetId.Thunderlance, FacetId.RunningCurrent);
+            SkillTooltipRow(storm, AbilityId.LightningOrb, false, FacetId.Magnetic, FacetId.Detonation);
             var actives = AddPage("Tooltips: new actives (Fire, Frost)");
-            SkillTooltipRow(actives, AbilityId.CinderOrbit, false, FacetId.CinderOrbitVoiding, FacetId.CinderOrbitSparking);
-            SkillTooltipRow(actives, AbilityId.IceEffigy, false, FacetId.IceEffigyCaag, FacetId.IceEffigyCaling);
+            SkillTooltipRow(actives, AbilityId.CinderOrbit, false, FacetId.Corona, FacetId.Slingshot);
+            SkillTooltipRow(actives, AbilityId.IceEffigy, false, FacetId.ShatteringEffigy, FacetId.FrozenIdol);
             SkillTooltipRow(AddPage("Tooltips: new actives (Storm)"), AbilityId.Thunderclap, false,
-                FacetId.ThunderclapFork, FacetId.ThunderclapBackblast);
+                FacetId.Aftershock, FacetId.Thunderstruck);
             var finals = Heading(AddPage("Tooltips: ultimates and dash"), "Ultimates and dash");
             // Tooltips have different heights, so they are aligned to the top rather than
             // stretched.
             finals.style.alignItems = Align.FlexStart;
             var stats = SampleBuild();
-            foreach (var ultimate in new[] { AbilityId.Cataclysm, AbilityId.ChainLightning, AbilityId.Maelstrom })
+            foreach (var ultimate in new[] { AbilityId.Inferno, AbilityId.Whiteout, AbilityId.Tempest })
             {
                 var tip = SkillTip();
                 // Every ultimate card is built against the same sample build, with no facet rule.
@@ -590,10 +590,10 @@ namespace Conflux.UI
         {
             var mods = new List<Modifier>
             {
-                Modifier.Increased(StatId.Cooldown, SimScalar.FromSingle(0.25f)),
+                Modifier.Increased(StatId.CooldownRecovery, SimScalar.FromSingle(0.25f)),
                 Modifier.Increased(StatId.Area, SimScalar.FromSingle(0.2f)),
                 Modifier.Increased(StatId.Damage, SimScalar.FromSingle(0.25f)),
-                Modifier.Increased(StatId.DamageTakenFromFire, SimScalar.FromSingle(0.2f)),
+                Modifier.Increased(StatId.DamageTaken, SimScalar.FromSingle(0.2f)),
             };
             var rules = new List<RuleId>();
             if (rule != RuleId.None) rules.Add(rule);
@@ -617,15 +617,15 @@ namespace Conflux.UI
             foreach (var (facet, heading) in new[]
                      {
                          (FacetId.None, "no facet"),
-                         (facet1, FacetCatalog.Get(facet1).Name),
-                         (facet2, FacetCatalog.Get(facet2).Name),
+                         (facet1, CardText.FacetName(facet1)),
+                         (facet2, CardText.FacetName(facet2)),
                      })
             {
                 var tip = SkillTip();
                 // Basic abilities pass 0 and the others 1.
                 tip.ShowAbility(id, isBasic ? 0 : 1,
                     SampleBuild(facet == FacetId.None ? RuleId.None : FacetCatalog.Get(facet).Rule),
-                    SkillTree.Full, 0, null, Element.Arcane);
+                    SkillTree.Full, 0, null, Element.None);
                 Cell(row, tip, heading);
             }
         }
@@ -644,29 +644,29 @@ namespace Conflux.UI
             // Line 1 is the local player. The id passed to Show and OpenBreakdown below must match
             // it, or the wrong breakdown opens.
             RunTally.Line mine = lines.For(1);
-            mine.Add(DamageSection.Player, AbilityId.Fireball, Element.Arcane, ReactedState.None, false, 7260);
-            mine.Add(DamageSection.Player, AbilityId.MeteorsChant, Element.Arcane, ReactedState.None, false, 4180);
-            mine.Add(DamageSection.Player, AbilityId.Conflagration, Element.Arcane, ReactedState.None, false, 1320);
-            mine.Add(DamageSection.Minion, AbilityId.None, Element.Fire, ReactedState.None, false, 2840);
+            mine.Add(DamageSection.Skills, AbilityId.Fireball, Element.None, ReactedState.None, false, 7260);
+            mine.Add(DamageSection.Skills, AbilityId.Meteor, Element.None, ReactedState.None, false, 4180);
+            mine.Add(DamageSection.Skills, AbilityId.FlameWall, Element.None, ReactedState.None, false, 1320);
+            mine.Add(DamageSection.Other, AbilityId.None, Element.Fire, ReactedState.None, false, 2840);
             // The true flag marks this minion entry apart from the one above. Player 3 has the
             // same kind of entry.
-            mine.Add(DamageSection.Minion, AbilityId.None, Element.Storm, ReactedState.None, true, 610);
-            mine.Add(DamageSection.Player, AbilityId.Conflagration, Element.Arcane, ReactedState.Steam, false, 1450);
-            mine.Add(DamageSection.Player, AbilityId.Fireball, Element.Arcane, ReactedState.Plasma, false, 520);
-            mine.Add(DamageSection.Player, AbilityId.Fireball, Element.Arcane, ReactedState.Steam, false, 310);
-            mine.Add(DamageSection.Trap, AbilityId.None, Element.Arcane, ReactedState.None, false, 240);
+            mine.Add(DamageSection.Other, AbilityId.None, Element.Storm, ReactedState.None, true, 610);
+            mine.Add(DamageSection.Skills, AbilityId.FlameWall, Element.None, ReactedState.Steam, false, 1450);
+            mine.Add(DamageSection.Skills, AbilityId.Fireball, Element.None, ReactedState.Plasma, false, 520);
+            mine.Add(DamageSection.Skills, AbilityId.Fireball, Element.None, ReactedState.Steam, false, 310);
+            mine.Add(DamageSection.Other, AbilityId.None, Element.None, ReactedState.None, false, 240);
             mine.Kills = 64;
             mine.Reactions = 41;
             mine.Gold = 212;
             RunTally.Line partner = lines.For(2);
-            partner.Add(DamageSection.Player, AbilityId.FrostNova, Element.Arcane, ReactedState.None, false, 6120);
-            partner.Add(DamageSection.Player, AbilityId.FrostNova, Element.Arcane, ReactedState.Overload, false, 3190);
+            partner.Add(DamageSection.Skills, AbilityId.FrostNova, Element.None, ReactedState.None, false, 6120);
+            partner.Add(DamageSection.Skills, AbilityId.FrostNova, Element.None, ReactedState.Blizzard, false, 3190);
             partner.Kills = 38;
             partner.Reactions = 27;
             partner.Gold = 131;
             RunTally.Line absent = lines.For(3);
-            absent.Add(DamageSection.Player, AbilityId.LightningStrike, Element.Arcane, ReactedState.None, false, 3900);
-            absent.Add(DamageSection.Minion, AbilityId.None, Element.Storm, ReactedState.None, true, 775);
+            absent.Add(DamageSection.Skills, AbilityId.ArcLightning, Element.None, ReactedState.None, false, 3900);
+            absent.Add(DamageSection.Other, AbilityId.None, Element.Storm, ReactedState.None, true, 775);
             absent.Kills = 19;
             absent.Reactions = 12;
             absent.Gold = 74;
@@ -723,7 +723,7 @@ namespace Conflux.UI
             Relative(counting);
             Cell(held, counting, "countdown");
             var join = Heading(page, "Join pieces");
-            var entry = new CodeEntry(null, joining: true);
+            var entry = new CodeEntry(null, withJoin: true);
             entry.Field.value = "K7QX2M";
             entry.style.width = 420;
             Cell(join, entry, "code entry");
@@ -736,13 +736,13 @@ namespace Conflux.UI
             var panel2 = MenuKit.Panel("hub-waystone-panel");
             panel2.AddToClassList("hub-panel");
             Relative(panel2);
-            panel2.Add(MenuKit.Title(WaystoneMenu.Title(HubRole.Partner)));
+            panel2.Add(MenuKit.Title(WaystoneMenu.Title(HubRole.Guest)));
             panel2.Add(MenuKit.Text("m-muted",
-                WaystoneMenu.Note(HubRole.Partner, WaystoneStep.Open)));
-            panel2.Add(new CodeEntry(null, joining: false));
+                WaystoneMenu.Note(HubRole.Guest, WaystoneStep.Menu)));
+            panel2.Add(new CodeEntry(null, withJoin: false));
             var row = MenuKit.Row(
-                MenuKit.ButtonFor(WaystoneMenu.Label(WaystoneAction.Return), null, WaystoneMenu.IsMain(WaystoneAction.Return), false),
-                MenuKit.ButtonFor(WaystoneMenu.Label(WaystoneAction.OpenRift), null, WaystoneMenu.IsMain(WaystoneAction.OpenRift), false));
+                MenuKit.ButtonFor(WaystoneMenu.Label(WaystoneAction.Cancel), null, WaystoneMenu.IsMain(WaystoneAction.Cancel), false),
+                MenuKit.ButtonFor(WaystoneMenu.Label(WaystoneAction.Join), null, WaystoneMenu.IsMain(WaystoneAction.Join), false));
             row.AddToClassList("hub-join-row");
             panel2.Add(row);
             Cell(join, panel2, "Waystone panel");

@@ -68,7 +68,7 @@ namespace Conflux.UI
         // Its element's tone (VISUAL_IDENTITY.md).
         public Color Colour => _ability == AbilityId.None
             ? UiPalette.Bone
-            : ElementPalette.TextTone(AbilityCatalog.Get(_ability).Element, ReactedState.Normal);
+            : ElementPalette.TextTone(AbilityCatalog.Get(_ability).Element, ReactedState.None);
 
         static string[] LettersFor(AbilityId ability)
         {

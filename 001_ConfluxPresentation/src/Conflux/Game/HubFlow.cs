@@ -71,21 +71,21 @@ namespace Conflux.Game
         public SimRunner Runner => _runner;
 
         /// <summary>Pure text for each room mode; tests and the label share this table.</summary>
-        public static string PromptText(HubPrompt prompt, HubRole role = HubRole.AutonomousSolo)
+        public static string PromptText(HubPrompt prompt, HubRole role = HubRole.Solo)
         {
             switch (prompt.Kind)
             {
-                case HubPromptKind.ClassSelection:
+                case HubPromptKind.Pedestal:
                     ClassId cls = prompt.Class;
                     return Interactables.Prompt(cls.ToString());
-                case HubPromptKind.ClassClaimed:
+                case HubPromptKind.None:
                     return string.Empty;
-                case HubPromptKind.Portal:
+                case HubPromptKind.Waystone:
                     return Interactables.Prompt(
-                        role == HubRole.AutonomousSolo ? WaystoneSoloText : WaystonePartyText);
-                case HubPromptKind.NameFiling:
+                        role == HubRole.Solo ? WaystoneSoloText : WaystonePartyText);
+                case HubPromptKind.Ledger:
                     return Interactables.Prompt(LedgerText);
-                case HubPromptKind.CompanionConfiguration:
+                case HubPromptKind.Companions:
                     return Interactables.Prompt("Configure companions");
                 case HubPromptKind.Wardrobe:
                     return Interactables.Prompt(WardrobeText);
@@ -114,7 +114,7 @@ namespace Conflux.Game
         {
             // Only runs inside the live room scene; any missing piece means there is nothing to
             // drive this frame.
-            if (_runner == null || _runner.Mode != SceneMode.Event
+            if (_runner == null || _runner.Mode != SceneMode.Hub
                                 || _runner.Hub == null || _runner.Loop == null) return;
 
             // Runs before the lookup so claims are already keyed by the current identity when it
@@ -136,13 +136,13 @@ namespace Conflux.Game
 
             // Every room panel shows only while its mode is current, so
             // walking away from a pedestal clears all three together.
-            if (Prompt.Kind != HubPromptKind.CompanionConfiguration)
+            if (Prompt.Kind != HubPromptKind.Companions)
                 _runner.Overlays.CompanionsPanel = false;
             if (Prompt.Kind != HubPromptKind.Wardrobe)
                 _runner.Overlays.WardrobePanel = false;
             // The hub panel opens only on the frame the caster steps onto the waystone, not while
             // standing there, so closing it sticks.
-            bool waystone = Prompt.Kind == HubPromptKind.Portal;
+            bool waystone = Prompt.Kind == HubPromptKind.Waystone;
             bool open = waystone && !_insideWaystone;
             _insideWaystone = waystone;
             if (!waystone)
@@ -224,7 +224,7 @@ namespace Conflux.Game
         {
             switch (Prompt.Kind)
             {
-                case HubPromptKind.ClassSelection:
+                case HubPromptKind.Pedestal:
                     // A refused queue leaves all state unchanged and tells the player to retry.
                     if (!_runner.Queue(PlayerAction.ClaimClass(Prompt.Class)))
                     {
@@ -241,11 +241,11 @@ namespace Conflux.Game
                     Dress(Prompt.Class);
                     return;
 
-                case HubPromptKind.Portal:
+                case HubPromptKind.Waystone:
                     _runner.Overlays.HubPanel = true;
                     return;
 
-                case HubPromptKind.CompanionConfiguration:
+                case HubPromptKind.Companions:
                     _runner.Overlays.CompanionsPanel = true;
                     return;
 
@@ -253,14 +253,14 @@ namespace Conflux.Game
                     _runner.Overlays.WardrobePanel = true;
                     return;
 
-                case HubPromptKind.NameFiling:
+                case HubPromptKind.Ledger:
                     _runner.Overlays.NamePanel = true;
                     return;
 
                 // These kinds have no action on interact.
-                case HubPromptKind.RaceReveal:
-                case HubPromptKind.PortalEntry:
-                case HubPromptKind.Exit:
+                case HubPromptKind.Beacon:
+                case HubPromptKind.Rift:
+                case HubPromptKind.Practice:
                 default:
                     return;
             }
