@@ -316,7 +316,7 @@ public static class GameCursor
             uint dpi = GetDpiForWindow(GetActiveWindow());
             if (dpi > 0) return GetSystemMetricsForDpi(SmCxCursor, dpi);
         }
-        catch (EntryPointNotFoundException) { } // pre-1607 Windows: fall through
+        catch (Exception e) when (e is EntryPointNotFoundException or DllNotFoundException) { } // pre-1607 Windows, or no user32: fall through
         try { return GetSystemMetrics(SmCxCursor); }
         catch (Exception) { return 0; }
     }

@@ -206,10 +206,11 @@ public static partial class WorldSnapshot {
         }
         run.Layout = generated;
         run.Arena = generated.ToPoints();
-        // The generated room's own shape is used only outside practice, before the room is cleared
-        // and while its doors are open. Otherwise the shape returned by Generate is used.
+        // The generated room's open shape is used only outside practice, once the room is cleared
+        // and its doors unlocked, when the run opens the seals. Otherwise the shape returned by
+        // Generate, sealed where the layout has seals, is used.
         if (run.Practice is null
-            && run.Phase != RoomPhase.Cleared
+            && run.Phase == RoomPhase.Cleared
             && !run.DoorsLocked) {
           shape = generated.Shape;
         }

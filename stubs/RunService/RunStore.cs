@@ -6,6 +6,9 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.Json;
+using Conflux.Game;
+using Conflux.Net;
+using Conflux.Sim;
 
 namespace RunService
 {
@@ -53,12 +56,67 @@ namespace RunService
                 File.WriteAllBytes(RecordingPath(id), recording);
                 File.WriteAllText(ReportPath(id), report);
                 record = new RunRecord { Uploader = player, Title = title, UploadedAt = Now() };
-                // Verifying replays the recording with Conflux.Net.RunVerifier (005) and fills in
-                // Status, Reason and Verdict; this service does not reference it yet, so an uploaded
-                // run stays pending.
+                Verify(record, recording);
                 Save(id, record);
                 return Status(id, record);
             }
+        }
+
+        /// <summary>
+        /// Replays the recording with the game's own RunVerifier: a Verified replay makes the run
+        /// verified with its verdict, any other kind rejects it under that kind's name, and a
+        /// verifier that fails rejects it as "infrastructure".
+        /// </summary>
+        private static void Verify(RunRecord record, byte[] recording)
+        {
+            var replay = new Replay();
+            RunVerdict verdict;
+            try
+            {
+                verdict = RunVerifier.Verify(new MemoryStream(recording), null, replay);
+            }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine(e);
+                record.Status = "rejected";
+                record.Reason = "infrastructure";
+                return;
+            }
+            if (verdict.Kind != RunVerdictKind.Verified)
+            {
+                record.Status = "rejected";
+                record.Reason = verdict.Kind.ToString();
+                return;
+            }
+
+            // The host is the uploader's seat 1; bots are the run's companions.
+            int host = verdict.Header.Seats.FirstOrDefault(s => s.SeatId == 1 && s.Kind == RunSeatKind.Human).ActorId;
+            record.Status = "verified";
+            record.Reason = "";
+            record.Verdict = new Verdict
+            {
+                VerifiedAt = Now(), ClearedFloor = verdict.ClearedFloor, ClearedRoom = verdict.ClearedRoom,
+                ElapsedTicks = verdict.ElapsedTicks,
+                Seats = verdict.Occupancy.Select(o => new VerdictSeat
+                {
+                    ActorId = o.ActorId,
+                    Kind = o.Kind == RunSeatKind.Bot ? "companion" : o.ActorId == host ? "host" : "guest",
+                    PlayerId = o.ClaimedPlayerId ?? "",
+                    Earns = replay.Sim?.World.Run?.For(o.ActorId) is { } member
+                        ? AchievementCatalog.EarnedBy(member.Class, verdict.ClearedFloor, verdict.ClearedRoom).ToArray()
+                        : Array.Empty<string>(),
+                }).ToList(),
+            };
+        }
+
+        /// <summary>Keeps the replayed simulation, whose run names each actor's class.</summary>
+        private sealed class Replay : IRunReplayObserver
+        {
+            public Simulation Sim;
+
+            public void Started(Simulation sim) => Sim = sim;
+
+            public void Stepped(SimWorld world, IReadOnlyList<SimEvent> events) { }
         }
 
         /// <summary>POST /runs/{id}/claims: {"actorId":N,"title":"..."} - the caller's seat in a run another player uploaded.</summary>

@@ -85,6 +85,8 @@ namespace UnityEngine
         public static void Step()
         {
             if (!Booted) throw new InvalidOperationException("Boot the engine stand-in first.");
+            // The thread that steps is the main thread: awaits in this frame resume on the frame loop.
+            FrameSynchronizationContext.Install();
             Time.Advance(FrameSeconds);
             Raise(FrameTick);
             PlayerLoop.StartPhase();

@@ -15,6 +15,7 @@ namespace UnityEngine
     public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
     public enum ParticleSystemRenderSpace { View, World, Local, Facing, Velocity }
 
+    [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Component
     {
         // ---- value types of the modules ----

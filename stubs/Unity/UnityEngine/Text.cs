@@ -6,6 +6,7 @@ using System.IO.Compression;
 
 namespace UnityEngine
 {
+    [RequireComponent(typeof(MeshRenderer))]
     public class TextMesh : Component
     {
         public string text { get; set; } = "";
