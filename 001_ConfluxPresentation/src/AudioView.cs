@@ -487,7 +487,7 @@ namespace Conflux.Presentation
                         // in the final batch stays silent.
                         for (int i = 0; i < loop.FrameEvents.Count; i++)
                         {
-                            if (loop.FrameEvents[i].Type is SimEventType.RunEnded or SimEventType.RunEnded)
+                            if (loop.FrameEvents[i].Type is SimEventType.RunEnded or SimEventType.RunLost)
                             {
                                 // Each event is bound before its cues are built so EventWorld
                                 // reflects that event, and the finally always releases the binding

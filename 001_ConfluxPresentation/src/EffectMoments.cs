@@ -216,13 +216,13 @@ namespace Conflux.Presentation
         }
 
         /// <summary>
-        /// True when the event is an area spawn whose subject is one of the world's hazards.
+        /// True when the event is a reaction whose subject is one of the world's hazards.
         /// </summary>
         public static bool IsHazardPair(SimWorld world, in SimEvent e)
         {
             if (e.Type != SimEventType.Reaction)
                 return false;
-            // This is a linear scan over the world's hazards, run on every area-spawn event passed
+            // This is a linear scan over the world's hazards, run on every reaction event passed
             // in.
             foreach (var h in world.Hazards)
             {

@@ -212,8 +212,8 @@ namespace Conflux.Presentation
         {
             { EnemyKind.Runner, (new Vector3(-0.796f, 0.016f, -0.409f), new Vector3(0.834f, 1.627f, 0.531f)) },
             { EnemyKind.SmallRunner, (new Vector3(-0.796f, 0.016f, -0.409f), new Vector3(0.834f, 1.627f, 0.531f)) },
-            { EnemyKind.Spitter, (new Vector3(-0.99f, 0.000f, -0.352f), new Vector3(0.99f, 1.631f, 0.683f)) },
-            { EnemyKind.Leaper, (new Vector3(-0.826f, 0.000f, -0.437f), new Vector3(0.856f, 1.614f, 1.091f)) },
+            { EnemyKind.Leaper, (new Vector3(-0.99f, 0.000f, -0.352f), new Vector3(0.99f, 1.631f, 0.683f)) },
+            { EnemyKind.Spitter, (new Vector3(-0.826f, 0.000f, -0.437f), new Vector3(0.856f, 1.614f, 1.091f)) },
             { EnemyKind.Bruiser, (new Vector3(-0.941f, 0.000f, -0.351f), new Vector3(0.941f, 1.628f, 0.560f)) },
             { EnemyKind.Shielder, (new Vector3(-0.864f, 0.000f, -0.319f), new Vector3(0.864f, 2.067f, 0.440f)) },
             { EnemyKind.Charger, (new Vector3(-0.821f, 0.000f, -0.420f), new Vector3(0.821f, 1.631f, 0.599f)) },
@@ -623,7 +623,9 @@ namespace Conflux.Presentation
                     return BruiserScale;
                 case EnemyKind.Shielder:
                     return ShielderScale;
-                case EnemyKind.Leaper:
+                case EnemyKind.Spitter:
+                    // This case maps the Spitter onto LeaperScale, so changing LeaperScale
+                    // also resizes the spitter.
                     return LeaperScale;
                 case EnemyKind.Charger:
                     return ChargerScale;
@@ -862,7 +864,7 @@ namespace Conflux.Presentation
             // These kinds play the swing across the whole wind-up, never the catalogue's impact
             // ratio.
             if (kind == EnemyKind.Bruiser
-                || kind == EnemyKind.Spitter
+                || kind == EnemyKind.Leaper
                 || kind == EnemyKind.Bombardier
                 || kind == EnemyKind.Anvil
                 || kind == EnemyKind.Shielder

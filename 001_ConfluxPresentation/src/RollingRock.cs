@@ -16,10 +16,8 @@ namespace Conflux.Presentation
         {
             if (seconds < 0f)
             {
-                // The share of the fall still to go: 1 at its start, 0 at the impact. The drop
-                // speeds up toward the ground, as the plain meteor's does.
-                float left = fallSeconds > 0f ? Mathf.Clamp01(-seconds / fallSeconds) : 0f;
-                return Vector3.up * (height * left * (2f - left));
+                // The share of the fall gone by: it drops straight down on the plain meteor's curve.
+                return MeteorFall.RockOffset(fallSeconds > 0f ? 1f + seconds / fallSeconds : 1f, height, Vector3.up);
             }
             return way * (speed * seconds);
         }

@@ -148,7 +148,7 @@ namespace Conflux.Presentation
                     return _deadWardens.Contains(e.Subject);
 
                 case SimEventType.HostileSpawned:
-                    // An EnemyId of zero never claims a wall, so walls whose Other is zero are not
+                    // An EnemyId of zero never claims a wall, so walls whose Owner is zero are not
                     // recorded as shards.
                     if (warden != null && warden.EnemyId != 0 && e.Owner == warden.EnemyId)
                         _shards.Add(e.Subject);

@@ -951,7 +951,7 @@ public sealed class TreeScreen : VisualElement
                     string status = BuildText.StatusName(mod.Status);
                     AddRaw(mod.Stat == StatId.HitDamageVsStatus ? "Hit damage vs " + status : status + " " + subject.ToLowerInvariant(), mod.Stat, StatContext.ForStatus(mod.Status), inspected);
                     break;
-                case ScopeKind.QAndE:
+                case ScopeKind.Abilities:
                     foreach (Element element in elements)
                         AddRaw((mod.Stat == StatId.CooldownRecovery ? element.ToString() : element + " ability") + " " + subject.ToLowerInvariant(), mod.Stat,
                             new StatContext(element, AbilityId.None, 1, ReactedState.None, StatusKind.None), inspected);

@@ -23,7 +23,6 @@ public sealed class AuthorityGameFragments {
     }
     public byte[] Buffer => _fragments.Buffer;
     public int Length => _fragments.Length;
-    public long Discarded => _fragments.Discarded;
     internal bool CompletedWithParity => _fragments.CompletedWithParity;
 
     public static int Packets(int length) { return AuthorityFragments.Packets(length, Payload); }

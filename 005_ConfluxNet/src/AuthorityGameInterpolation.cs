@@ -81,7 +81,7 @@ public sealed class AuthorityGameInterpolation : IGamePresentationPoses
             pose.Facing = e.Facing;
             if (e.Alive && !finished && MovingStage(e.Ai.State.Stage)) pose.Flags |= Eligible;
             if (e.Shielded) { pose.Flags |= Shield; pose.ShieldOffset = e.ShieldOffset; }
-            if (e.WindingUp && e.Attack == AttackKind.Spit) { pose.Flags |= Attack; pose.AttackPoint = e.AttackPoint; }
+            if (e.WindingUp && e.Attack == AttackKind.Charge) { pose.Flags |= Attack; pose.AttackPoint = e.AttackPoint; }
             if (!_staging.Add(pose, out failure)) return false;
         }
         foreach (var effect in world.Effects)

@@ -38,7 +38,6 @@ public sealed class JoinEnvelope
         }
     }
 
-    public int TransportId { get; private set; }
     public int Tick { get; private set; }
     public int EffectiveTick { get; private set; }
     public int ReturningSlot { get; private set; }
@@ -116,10 +115,10 @@ public sealed class JoinEnvelope
     {
         envelope = null;
         if (data is null || length < FixedBytes || length > data.Length || data[0] != RunWire.TagJoin) return false;
-        int at = 1;
+        // Past the tag and the addressed transport id, which the joiner checks on the frame itself.
+        int at = 5;
         var read = new JoinEnvelope
         {
-            TransportId = Int(data, ref at),
             Tick = Int(data, ref at),
             EffectiveTick = Int(data, ref at),
             ReturningSlot = data[at++],

@@ -110,11 +110,11 @@ internal static class BossAi
                 world.Emit(new SimEvent(SimEventType.BossDazed, body.Id, body.Position));
                 break;
             case AiStage.Emerging:
-                // During the opening, Emerging goes on to Intro; outside it, Emerging drops
+                // During the opening, Emerging goes on to RiftClosing; outside it, Emerging drops
                 // straight to Idle.
                 if (s.OpeningIntro)
                 {
-                    Enter(world, s, new StateId(AiStage.Intro));
+                    Enter(world, s, new StateId(AiStage.RiftClosing));
                     world.Emit(new SimEvent(SimEventType.BossRiftClosing, body.Id, s.Seat));
                 }
                 else Enter(world, s, StateId.Idle);

@@ -386,7 +386,7 @@ namespace Conflux.Sim
             BotThreat threat, SimScalar radius, int partyBots, out Vec2 winter)
         {
             winter = player.Position;
-            const int Pillars = 6, Slots = 2, Options = Pillars * Slots;
+            const int Pillars = Tuning.GravePillarCount, Slots = 2, Options = Pillars * Slots;
             Span<int> ids = stackalloc int[4];
             int count = 0, own = -1;
             foreach (var body in world.Players)

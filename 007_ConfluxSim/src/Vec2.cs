@@ -56,7 +56,6 @@ namespace Conflux.Sim
         public static Vec2 operator -(Vec2 a, Vec2 b) { return new Vec2(a.X - b.X, a.Y - b.Y); }
         public static Vec2 operator -(Vec2 value) { return new Vec2(-value.X, -value.Y); }
         public static Vec2 operator *(Vec2 value, SimScalar scale) { return new Vec2(value.X * scale, value.Y * scale); }
-        public static Vec2 operator *(SimScalar scale, Vec2 value) { return new Vec2(value.X * scale, value.Y * scale); }
         public static Vec2 operator /(Vec2 value, SimScalar divisor) { return new Vec2(value.X / divisor, value.Y / divisor); }
         public static bool operator ==(Vec2 a, Vec2 b) { return a.X.Raw == b.X.Raw && a.Y.Raw == b.Y.Raw; }
         public static bool operator !=(Vec2 a, Vec2 b) { return !(a == b); }
