@@ -3,7 +3,6 @@ namespace Unity.Networking.Transport.Error
 {
     public enum StatusCode
     {
-        Success = 0,
         /// <summary>The connection is not connected, or the driver is not in a state for the call.</summary>
         NetworkStateMismatch = -1,
         /// <summary>The payload does not fit in one packet.</summary>

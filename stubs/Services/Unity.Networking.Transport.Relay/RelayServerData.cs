@@ -1,6 +1,4 @@
 // Stands in for Unity Transport's Relay support: the allocation a driver binds through.
-using Unity.Networking.Transport;
-
 namespace Unity.Networking.Transport.Relay
 {
     public struct RelayServerData

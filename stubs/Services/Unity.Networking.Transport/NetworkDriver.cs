@@ -47,9 +47,8 @@ namespace Unity.Networking.Transport
         public NetworkEvent.Type PopEvent(out NetworkConnection connection, out DataStreamReader reader,
             out NetworkPipeline pipeline) => _link.PopEvent(out connection, out reader, out pipeline);
 
-        public JobHandle ScheduleUpdate(JobHandle dependency = default)
+        public JobHandle ScheduleUpdate()
         {
-            dependency.Complete();
             _link.Update();
             return default;
         }

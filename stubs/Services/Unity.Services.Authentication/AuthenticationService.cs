@@ -18,14 +18,8 @@ namespace Unity.Services.Authentication
         /// <summary>The bearer token the run service accepts, or null while signed out.</summary>
         string AccessToken { get; }
 
-        /// <summary>The profile signed in under: "default" unless switched.</summary>
-        string Profile { get; }
-
         /// <summary>Sign in under the current profile; the profile keeps its player id across runs.</summary>
         Task SignInAnonymouslyAsync();
-
-        /// <summary>Sign in as another profile from now on; only while signed out.</summary>
-        void SwitchProfile(string profile);
     }
 
     public static class AuthenticationService

@@ -1,5 +1,4 @@
 // Stands in for Unity Multiplayer Services: one process's membership of a session (see LocalSessions).
-using System;
 using System.Threading.Tasks;
 
 namespace Unity.Services.Multiplayer
@@ -31,11 +30,5 @@ namespace Unity.Services.Multiplayer
             else LocalSessions.RemoveMember(Code, _member);
             if (_handler != null) await _handler.StopAsync();
         }
-
-        public IHostSession AsHost() =>
-            IsHost ? this : throw new InvalidOperationException("only the host of session " + Code + " can act as its host");
-
-        public Task DeleteAsync() =>
-            IsHost ? LeaveAsync() : throw new InvalidOperationException("only the host of session " + Code + " can delete it");
     }
 }

@@ -5,23 +5,19 @@ using System.Collections.Generic;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
-    public enum NativeArrayOptions { UninitializedMemory, ClearMemory }
+    public enum Allocator { Invalid, None, Temp }
 
     public struct NativeArray<T> : IDisposable, IEnumerable<T> where T : struct
     {
         T[] _items;
 
-        public NativeArray(int length, Allocator allocator, NativeArrayOptions options = NativeArrayOptions.ClearMemory)
+        public NativeArray(int length, Allocator allocator)
         {
             if (length < 0) throw new ArgumentOutOfRangeException(nameof(length));
             _items = new T[length];
         }
 
-        public NativeArray(T[] array, Allocator allocator) { _items = (T[])array.Clone(); }
-
         public int Length => _items?.Length ?? 0;
-        public bool IsCreated => _items != null;
 
         public T this[int index]
         {
@@ -29,9 +25,6 @@ namespace Unity.Collections
             set => _items[index] = value;
         }
 
-        public T[] ToArray() => (T[])(_items ?? Array.Empty<T>()).Clone();
-        public void CopyFrom(T[] array) => Array.Copy(array, _items, _items.Length);
-        public void CopyTo(T[] array) => Array.Copy(_items, array, _items.Length);
         public void Dispose() => _items = null;
 
         internal T[] Items => _items ?? Array.Empty<T>();

@@ -3,8 +3,6 @@ namespace Unity.Jobs
 {
     public struct JobHandle
     {
-        public bool IsCompleted => true;
         public void Complete() { }
-        public static JobHandle CombineDependencies(JobHandle job0, JobHandle job1) => default;
     }
 }

@@ -9,21 +9,15 @@ namespace Unity.Profiling
     {
         readonly string _name;
         public ProfilerMarker(string name) { _name = name; }
-        public void Begin() { }
-        public void End() { }
         public override string ToString() => _name;
     }
 
     [Flags]
     public enum ProfilerRecorderOptions
     {
-        None = 0,
         StartImmediately = 1,
-        KeepAliveDuringDomainReload = 2,
-        CollectOnlyOnCurrentThread = 4,
         WrapAroundWhenCapacityReached = 8,
         SumAllSamplesInFrame = 16,
-        GpuRecorder = 64,
         Default = 24,
     }
 
@@ -40,9 +34,7 @@ namespace Unity.Profiling
         public bool Valid => _valid;
         public int Count => 0;
         public long LastValue => 0;
-        public long CurrentValue => 0;
         public void Start() { }
-        public void Stop() { }
         public void Dispose() { }
     }
 }

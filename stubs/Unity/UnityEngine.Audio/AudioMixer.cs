@@ -23,8 +23,6 @@ namespace UnityEngine.Audio
                 _groups.Add(new AudioMixerGroup { Path = path, name = path.Split('/').Last(), audioMixer = this });
         }
 
-        public AudioMixerGroup outputAudioMixerGroup { get; set; }
-
         /// Groups whose path contains subPath, as the engine matches them.
         public AudioMixerGroup[] FindMatchingGroups(string subPath) =>
             _groups.Where(g => string.IsNullOrEmpty(subPath) || g.Path.Contains(subPath, StringComparison.Ordinal)).ToArray();
@@ -34,9 +32,5 @@ namespace UnityEngine.Audio
             _values[name] = value;
             return true;
         }
-
-        public bool GetFloat(string name, out float value) => _values.TryGetValue(name, out value);
-
-        public bool ClearFloat(string name) => _values.Remove(name);
     }
 }

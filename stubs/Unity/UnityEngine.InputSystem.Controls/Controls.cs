@@ -29,8 +29,7 @@ namespace UnityEngine.InputSystem.Controls
 
     public class KeyControl : ButtonControl
     {
-        internal KeyControl(InputDevice device, string name, KeyCode keyCode, char character, string displayName = null)
-            : base(device, name, displayName)
+        internal KeyControl(InputDevice device, string name, KeyCode keyCode, char character) : base(device, name)
         {
             this.keyCode = keyCode;
             this.character = character;
@@ -56,7 +55,7 @@ namespace UnityEngine.InputSystem.Controls
     {
         Vector2 _value;
 
-        internal Vector2Control(InputDevice device, string name, string displayName = null) : base(device, name, displayName) { }
+        internal Vector2Control(InputDevice device, string name) : base(device, name, null) { }
 
         public Vector2 ReadValue() => _value;
 

@@ -5,7 +5,7 @@ using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine.InputSystem
 {
-    public enum InputActionType { Value, Button, PassThrough }
+    public enum InputActionType { Value, Button }
 
     public struct InputBinding
     {

@@ -41,7 +41,6 @@ namespace UnityEngine.InputSystem
 
         // The layout that binding paths name the device by: "Keyboard", "Mouse".
         internal abstract string layout { get; }
-        internal IEnumerable<InputControl> Controls => _controls.Values;
 
         internal T Add<T>(T control) where T : InputControl
         {
@@ -58,8 +57,6 @@ namespace UnityEngine.InputSystem
     public class Pointer : InputDevice
     {
         internal Pointer() { position = Add(new Vector2Control(this, "position")); }
-
-        public static Pointer current => Mouse.current;
 
         public Vector2Control position { get; }
 
@@ -79,7 +76,7 @@ namespace UnityEngine.InputSystem
             backButton = Add(new ButtonControl(this, "backButton", "Back"));
         }
 
-        public static new Mouse current
+        public static Mouse current
         {
             get
             {
@@ -279,9 +276,6 @@ namespace UnityEngine.InputSystem
 
         // Moves the mouse pointer to a screen position in pixels, origin bottom-left.
         public static void MovePointer(Vector2 screenPosition) => InputState.Enqueue(() => InputState.MovePointer(screenPosition));
-
-        // Whether the key or button is held, as of the last input update.
-        public static bool IsPressed(string control) => Find(control).isPressed;
 
         // The combined keys (anyKey, alt, shift, ctrl) follow the real ones and are not pressed themselves.
         static ButtonControl Find(string control)

@@ -34,9 +34,9 @@ namespace UnityEngine.InputSystem
             return list.Count == 0 ? string.Empty : JsonSerializer.Serialize(new OverrideSet { bindings = list });
         }
 
-        public static void LoadBindingOverridesFromJson(this InputActionAsset asset, string json, bool removeExisting = true)
+        public static void LoadBindingOverridesFromJson(this InputActionAsset asset, string json)
         {
-            if (removeExisting) asset.RemoveAllBindingOverrides();
+            asset.RemoveAllBindingOverrides();
             if (string.IsNullOrEmpty(json)) return;
             OverrideSet set = JsonSerializer.Deserialize<OverrideSet>(json) ?? throw new ArgumentException("No binding overrides in the JSON.", nameof(json));
             foreach (OverrideRecord record in set.bindings ?? new List<OverrideRecord>())

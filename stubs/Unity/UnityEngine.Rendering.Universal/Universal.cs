@@ -4,9 +4,9 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Rendering.Universal
 {
-    public enum AntialiasingMode { None, FastApproximateAntialiasing, SubpixelMorphologicalAntiAliasing, TemporalAntiAliasing }
+    public enum AntialiasingMode { None, FastApproximateAntialiasing, SubpixelMorphologicalAntiAliasing }
     public enum AntialiasingQuality { Low, Medium, High }
-    public enum SoftShadowQuality { UsePipelineSettings, Low, Medium, High }
+    public enum SoftShadowQuality { UsePipelineSettings, Low, Medium }
 
     public class UniversalRenderPipelineAsset : RenderPipelineAsset
     {
@@ -31,8 +31,6 @@ namespace UnityEngine.Rendering.Universal
 
         public void SetDirty() { }
     }
-
-    public class UniversalRendererData : ScriptableRendererData { }
 
     public abstract class ScriptableRendererFeature : ScriptableObject, IDisposable
     {

@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Single }
 
     public struct Scene : IEquatable<Scene>
     {
@@ -13,14 +13,8 @@ namespace UnityEngine.SceneManagement
 
         internal Scene(int handle) { _handle = handle; }
 
-        public int handle => _handle;
         public string name => SceneManager.Data(_handle)?.Name;
         public int buildIndex => SceneManager.Data(_handle)?.BuildIndex ?? -1;
-        public bool isLoaded => SceneManager.Data(_handle)?.Loaded ?? false;
-        public string path => SceneManager.Data(_handle) is { BuildIndex: >= 0 } d ? "Assets/Scenes/" + d.Name + ".unity" : "";
-        public int rootCount => GetRootGameObjects().Length;
-
-        public bool IsValid() => SceneManager.Data(_handle) != null;
 
         public GameObject[] GetRootGameObjects()
         {
@@ -55,7 +49,7 @@ namespace UnityEngine.SceneManagement
 
         static readonly List<(string Name, Action Build)> _registered = new();
         static readonly Dictionary<int, SceneData> _scenes = new();
-        static readonly List<(int BuildIndex, LoadSceneMode Mode, AsyncOperation Operation)> _pending = new();
+        static readonly List<(int BuildIndex, AsyncOperation Operation)> _pending = new();
         static SceneData _active;
         static SceneData _building;
         static SceneData _dontDestroy;
@@ -70,38 +64,14 @@ namespace UnityEngine.SceneManagement
 
         internal static SceneData Data(int handle) => _scenes.TryGetValue(handle, out var d) ? d : null;
 
-        public static int sceneCount => _scenes.Values.Count(s => s.Loaded && s != _dontDestroy);
-        public static int sceneCountInBuildSettings => _registered.Count;
-
         public static Scene GetActiveScene() => new(_active?.Handle ?? 0);
-
-        public static bool SetActiveScene(Scene scene)
-        {
-            var data = Data(scene.handle);
-            if (data == null || !data.Loaded || data == _dontDestroy) return false;
-            var old = GetActiveScene();
-            _active = data;
-            activeSceneChanged?.Invoke(old, scene);
-            return true;
-        }
-
-        public static Scene GetSceneByName(string name) =>
-            new(_scenes.Values.FirstOrDefault(s => s.Loaded && s.Name == name)?.Handle ?? 0);
-
-        public static Scene GetSceneByBuildIndex(int buildIndex) =>
-            new(_scenes.Values.FirstOrDefault(s => s.Loaded && s.BuildIndex == buildIndex)?.Handle ?? 0);
-
-        public static Scene GetSceneAt(int index) =>
-            new(_scenes.Values.Where(s => s.Loaded && s != _dontDestroy).ElementAt(index).Handle);
 
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
         public static void LoadScene(int sceneBuildIndex) => LoadScene(sceneBuildIndex, LoadSceneMode.Single);
-        public static void LoadScene(string sceneName, LoadSceneMode mode) => Queue(IndexOf(sceneName), mode);
-        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) => Queue(Check(sceneBuildIndex), mode);
+        public static void LoadScene(string sceneName, LoadSceneMode mode) => Queue(IndexOf(sceneName));
+        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) => Queue(Check(sceneBuildIndex));
 
-        public static AsyncOperation LoadSceneAsync(string sceneName) => Queue(IndexOf(sceneName), LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => Queue(Check(sceneBuildIndex), LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => Queue(IndexOf(sceneName), mode);
+        public static AsyncOperation LoadSceneAsync(string sceneName) => Queue(IndexOf(sceneName));
 
         static int IndexOf(string sceneName)
         {
@@ -119,11 +89,11 @@ namespace UnityEngine.SceneManagement
         }
 
         /// A load completes at the end of the frame it was asked in, as in the engine.
-        static AsyncOperation Queue(int buildIndex, LoadSceneMode mode)
+        static AsyncOperation Queue(int buildIndex)
         {
             if (buildIndex < 0) return null;
             var operation = new AsyncOperation();
-            _pending.Add((buildIndex, mode, operation));
+            _pending.Add((buildIndex, operation));
             return operation;
         }
 
@@ -137,15 +107,15 @@ namespace UnityEngine.SceneManagement
             _active = NewScene(0);
         }
 
-        internal static void LoadFirst() => Build(_active, LoadSceneMode.Single, default);
+        internal static void LoadFirst() => Build(_active, default);
 
         internal static void ProcessPending()
         {
             while (_pending.Count > 0)
             {
-                var (buildIndex, mode, operation) = _pending[0];
+                var (buildIndex, operation) = _pending[0];
                 _pending.RemoveAt(0);
-                Load(buildIndex, mode);
+                Load(buildIndex);
                 operation.Finish();
             }
         }
@@ -157,25 +127,22 @@ namespace UnityEngine.SceneManagement
             return data;
         }
 
-        static void Load(int buildIndex, LoadSceneMode mode)
+        // A load replaces every loaded scene but DontDestroyOnLoad's.
+        static void Load(int buildIndex)
         {
             var previous = GetActiveScene();
-            if (mode == LoadSceneMode.Single)
+            foreach (var scene in _scenes.Values.Where(s => s.Loaded && s != _dontDestroy).ToArray())
             {
-                foreach (var scene in _scenes.Values.Where(s => s.Loaded && s != _dontDestroy).ToArray())
-                {
-                    foreach (var root in new Scene(scene.Handle).GetRootGameObjects()) PlayerLoop.DestroyNow(root);
-                    scene.Loaded = false;
-                    _scenes.Remove(scene.Handle);
-                    sceneUnloaded?.Invoke(new Scene(scene.Handle));
-                }
+                foreach (var root in new Scene(scene.Handle).GetRootGameObjects()) PlayerLoop.DestroyNow(root);
+                scene.Loaded = false;
+                _scenes.Remove(scene.Handle);
+                sceneUnloaded?.Invoke(new Scene(scene.Handle));
             }
-            var data = NewScene(buildIndex);
-            if (mode == LoadSceneMode.Single) _active = data;
-            Build(data, mode, previous);
+            _active = NewScene(buildIndex);
+            Build(_active, previous);
         }
 
-        static void Build(SceneData data, LoadSceneMode mode, Scene previous)
+        static void Build(SceneData data, Scene previous)
         {
             _building = data;
             PlayerLoop.BeginDefer();
@@ -187,12 +154,9 @@ namespace UnityEngine.SceneManagement
                 data.Loaded = true;
                 PlayerLoop.EndDefer();
             }
-            if (mode == LoadSceneMode.Single)
-            {
-                Time.LevelLoaded();
-                activeSceneChanged?.Invoke(previous, new Scene(data.Handle));
-            }
-            sceneLoaded?.Invoke(new Scene(data.Handle), mode);
+            Time.LevelLoaded();
+            activeSceneChanged?.Invoke(previous, new Scene(data.Handle));
+            sceneLoaded?.Invoke(new Scene(data.Handle), LoadSceneMode.Single);
         }
 
         internal static void MoveToDontDestroyOnLoad(GameObject root)

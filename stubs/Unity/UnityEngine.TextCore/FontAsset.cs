@@ -7,14 +7,10 @@ namespace UnityEngine.TextCore
     {
         public float pointSize { get; set; }
         public float capLine { get; set; }
-        public float lineHeight { get; set; }
-        public float ascentLine { get; set; }
-        public float descentLine { get; set; }
     }
 
     public struct GlyphRect
     {
-        public GlyphRect(int x, int y, int width, int height) { this.x = x; this.y = y; this.width = width; this.height = height; }
         public int x { get; set; }
         public int y { get; set; }
         public int width { get; set; }
@@ -23,15 +19,6 @@ namespace UnityEngine.TextCore
 
     public struct GlyphMetrics
     {
-        public GlyphMetrics(float width, float height, float bearingX, float bearingY, float advance)
-        {
-            this.width = width;
-            this.height = height;
-            horizontalBearingX = bearingX;
-            horizontalBearingY = bearingY;
-            horizontalAdvance = advance;
-        }
-
         public float width { get; set; }
         public float height { get; set; }
         public float horizontalBearingX { get; set; }
@@ -44,7 +31,6 @@ namespace UnityEngine.TextCore
         public uint index { get; set; }
         public GlyphMetrics metrics { get; set; }
         public GlyphRect glyphRect { get; set; }
-        public float scale { get; set; } = 1f;
     }
 }
 

@@ -52,8 +52,6 @@ namespace UnityEngine.UIElements
 
     public interface INotifyValueChanged<T>
     {
-        T value { get; set; }
-        void SetValueWithoutNotify(T newValue);
     }
 
     public static class INotifyValueChangedExtensions
@@ -161,22 +159,15 @@ namespace UnityEngine.UIElements
         public bool autoCorrection { get; set; }
         public bool hideMobileInput { get; set; }
         public TouchScreenKeyboardType keyboardType { get; set; }
-        // The caret and the selection's other end; typing always goes at the end.
-        int _cursor, _select;
-
         public override void SetValueWithoutNotify(string newValue)
         {
             newValue ??= string.Empty;
             if (maxLength >= 0 && newValue.Length > maxLength) newValue = newValue.Substring(0, maxLength);
             base.SetValueWithoutNotify(newValue);
-            _cursor = _select = newValue.Length;
         }
 
-        public void SelectRange(int cursorIndex, int selectionIndex)
-        {
-            _cursor = Math.Clamp(cursorIndex, 0, value.Length);
-            _select = Math.Clamp(selectionIndex, 0, value.Length);
-        }
+        // Typing always goes at the end, so no caret or selection is kept.
+        public void SelectRange(int cursorIndex, int selectionIndex) { }
 
         internal override string ValueText => "[" + value + "]";
 
@@ -384,7 +375,7 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public enum MouseButton { LeftMouse, RightMouse, MiddleMouse }
+    public enum MouseButton { LeftMouse }
 
     public struct ManipulatorActivationFilter
     {

@@ -113,7 +113,6 @@ namespace UnityEngine.UIElements
 
     public sealed class AttachToPanelEvent : EventBase<AttachToPanelEvent>
     {
-        public IPanel originPanel { get; internal set; }
         public IPanel destinationPanel { get; internal set; }
         internal override bool Bubbles => false;
         internal override bool TricklesDown => false;
@@ -122,7 +121,6 @@ namespace UnityEngine.UIElements
     public sealed class DetachFromPanelEvent : EventBase<DetachFromPanelEvent>
     {
         public IPanel originPanel { get; internal set; }
-        public IPanel destinationPanel { get; internal set; }
         internal override bool Bubbles => false;
         internal override bool TricklesDown => false;
     }

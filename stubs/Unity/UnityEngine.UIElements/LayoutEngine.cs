@@ -1,6 +1,5 @@
 // Stands in for the Unity engine: a small flexbox layout (sizes, padding, margins, grow/shrink, alignment,
 // absolute insets, measured text) so that layout, worldBound, resolvedStyle sizes and GeometryChangedEvent read back.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine.UIElements

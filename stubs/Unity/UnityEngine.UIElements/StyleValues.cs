@@ -4,7 +4,7 @@ using System;
 namespace UnityEngine.UIElements
 {
     // Null (not set inline) comes first, so a style value never set reads as Null; a value set reads as Undefined.
-    public enum StyleKeyword { Null, Undefined, Auto, None, Initial }
+    public enum StyleKeyword { Null, Undefined, Auto, None }
 
     public enum LengthUnit { Pixel, Percent }
 
@@ -127,10 +127,8 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword { get; set; }
 
         public StyleEnum(T v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleEnum(StyleKeyword k) { value = default; keyword = k; }
 
         public static implicit operator StyleEnum<T>(T v) => new StyleEnum<T>(v);
-        public static implicit operator StyleEnum<T>(StyleKeyword k) => new StyleEnum<T>(k);
         public static bool operator ==(StyleEnum<T> a, StyleEnum<T> b) => a.Equals(b);
         public static bool operator !=(StyleEnum<T> a, StyleEnum<T> b) => !a.Equals(b);
         public bool Equals(StyleEnum<T> o) => keyword == o.keyword && value.Equals(o.value);
@@ -148,7 +146,6 @@ namespace UnityEngine.UIElements
         public StyleBackground(StyleKeyword k) { value = default; keyword = k; }
 
         public static implicit operator StyleBackground(Texture2D v) => new StyleBackground(v);
-        public static implicit operator StyleBackground(StyleKeyword k) => new StyleBackground(k);
     }
 
     public struct StyleTranslate
@@ -157,10 +154,8 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword { get; set; }
 
         public StyleTranslate(Translate v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleTranslate(StyleKeyword k) { value = default; keyword = k; }
 
         public static implicit operator StyleTranslate(Translate v) => new StyleTranslate(v);
-        public static implicit operator StyleTranslate(StyleKeyword k) => new StyleTranslate(k);
     }
 
     public struct StyleScale
@@ -181,10 +176,8 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword { get; set; }
 
         public StyleRotate(Rotate v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleRotate(StyleKeyword k) { value = default; keyword = k; }
 
         public static implicit operator StyleRotate(Rotate v) => new StyleRotate(v);
-        public static implicit operator StyleRotate(StyleKeyword k) => new StyleRotate(k);
     }
 
     public struct StyleTransformOrigin
@@ -193,10 +186,8 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword { get; set; }
 
         public StyleTransformOrigin(TransformOrigin v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleTransformOrigin(StyleKeyword k) { value = default; keyword = k; }
 
         public static implicit operator StyleTransformOrigin(TransformOrigin v) => new StyleTransformOrigin(v);
-        public static implicit operator StyleTransformOrigin(StyleKeyword k) => new StyleTransformOrigin(k);
     }
 
     public struct StyleTextShadow
@@ -205,10 +196,8 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword { get; set; }
 
         public StyleTextShadow(TextShadow v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleTextShadow(StyleKeyword k) { value = default; keyword = k; }
 
         public static implicit operator StyleTextShadow(TextShadow v) => new StyleTextShadow(v);
-        public static implicit operator StyleTextShadow(StyleKeyword k) => new StyleTextShadow(k);
     }
 
     public enum DisplayStyle { Flex, None }

@@ -112,14 +112,11 @@ namespace UnityEngine.UIElements
             return true;
         }
 
-        /// Types text into the text field found by Find (focused first), or else into the focused
-        /// element: a KeyDown and KeyUp for each character.
-        public static bool Type(string text, string field = null)
+        /// Types text into the focused element: a KeyDown and KeyUp for each character.
+        public static bool Type(string text)
         {
-            VisualElement target = field != null ? Find(field) : Focused();
-            if (field != null && target is not null and not TextField) target = target.Q<TextField>();
+            VisualElement target = Focused();
             if (target == null) return false;
-            target.Focus();
             foreach (char c in text)
             {
                 KeyCode code = c >= 'a' && c <= 'z' ? KeyCode.A + (c - 'a') : c >= 'A' && c <= 'Z' ? KeyCode.A + (c - 'A')
@@ -127,21 +124,6 @@ namespace UnityEngine.UIElements
                 SendKey(target, code, c, true);
                 SendKey(target, code, c, false);
             }
-            return true;
-        }
-
-        /// Sends a key event alone (the keyboard device already sends its own): to the focused
-        /// element, or else to the front panel's root.
-        public static bool Key(KeyCode key, bool down, char character = '\0')
-        {
-            VisualElement target = Focused();
-            if (target == null)
-            {
-                List<Panel> panels = Panel.Ordered();
-                if (panels.Count == 0) return false;
-                target = panels[panels.Count - 1].visualTree;
-            }
-            SendKey(target, key, character, down);
             return true;
         }
 
@@ -197,16 +179,11 @@ namespace UnityEngine.UIElements
             return byPrefix;
         }
 
-        /// A pointer (a touch, or the mouse by id 0) going down, moving or coming up at a screen
-        /// position in pixels, origin bottom-left, on the front screen-space panel under it.
-        public static void PointerDown(int pointerId, Vector2 screenPosition, int button = 0) => Pointer(pointerId, screenPosition, button, true);
-        public static void PointerUp(int pointerId, Vector2 screenPosition, int button = 0) => Pointer(pointerId, screenPosition, button, false);
-
         public static void PointerMove(int pointerId, Vector2 screenPosition)
         {
             (Panel panel, VisualElement target, Vector2 at) = Target(pointerId, screenPosition);
             Hover(pointerId, panel, target, at);
-            if (target != null) Send<PointerMoveEvent>(target, pointerId, at, -1, panel);
+            if (target != null) Send<PointerMoveEvent>(target, pointerId, at, -1);
         }
 
         // ---- the event system ----
@@ -289,15 +266,15 @@ namespace UnityEngine.UIElements
                 while (focus != null && !(focus.focusable && focus.enabledInHierarchy)) focus = focus.parent;
                 panel.focusController.SetFocus(focus);
                 panel.Pressed[pointerId] = target;
-                Send<PointerDownEvent>(target, pointerId, at, button, panel, held);
+                Send<PointerDownEvent>(target, pointerId, at, button, held);
                 return;
             }
-            Send<PointerUpEvent>(target, pointerId, at, button, panel, held);
+            Send<PointerUpEvent>(target, pointerId, at, button, held);
             if (panel.Pressed.TryGetValue(pointerId, out VisualElement pressed) && button == 0)
             {
                 VisualElement common = pressed;
                 while (common != null && !common.Contains(target)) common = common.parent;
-                if (common != null && common.Panel == panel) Send<ClickEvent>(common, pointerId, at, button, panel, held);
+                if (common != null && common.Panel == panel) Send<ClickEvent>(common, pointerId, at, button, held);
             }
             if (held == 0)
             {
@@ -306,7 +283,7 @@ namespace UnityEngine.UIElements
             }
         }
 
-        static void Send<T>(VisualElement target, int pointerId, Vector2 at, int button, Panel panel, int held = -1) where T : PointerEventBase<T>, new()
+        static void Send<T>(VisualElement target, int pointerId, Vector2 at, int button, int held = -1) where T : PointerEventBase<T>, new()
         {
             using (var e = PointerEventBase<T>.GetPooled())
             {
@@ -329,9 +306,9 @@ namespace UnityEngine.UIElements
                 if (now != null) p.Hovered[pointerId] = now;
                 else p.Hovered.Remove(pointerId);
                 for (VisualElement e = before; e != null; e = e.parent)
-                    if (now == null || !e.Contains(now)) Send<PointerLeaveEvent>(e, pointerId, at, -1, p);
+                    if (now == null || !e.Contains(now)) Send<PointerLeaveEvent>(e, pointerId, at, -1);
                 for (VisualElement e = now; e != null; e = e.parent)
-                    if (before == null || !e.Contains(before)) Send<PointerEnterEvent>(e, pointerId, at, -1, p);
+                    if (before == null || !e.Contains(before)) Send<PointerEnterEvent>(e, pointerId, at, -1);
             }
         }
     }

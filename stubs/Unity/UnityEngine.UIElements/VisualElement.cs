@@ -9,7 +9,7 @@ namespace UnityEngine.UIElements
     public enum PickingMode { Position, Ignore }
 
     [Flags]
-    public enum UsageHints { None = 0, DynamicTransform = 1, GroupTransform = 2, DynamicColor = 4 }
+    public enum UsageHints { DynamicTransform = 1, GroupTransform = 2, DynamicColor = 4 }
 
     public class VisualElement : IEventHandler
     {
@@ -57,7 +57,6 @@ namespace UnityEngine.UIElements
 
             public VisualElement parent => _owner._parent;
             public int childCount => _owner._children.Count;
-            public VisualElement this[int index] => _owner._children[index];
             public void Add(VisualElement child) => Insert(_owner._children.Count, child);
             public void Insert(int index, VisualElement child) => _owner.InsertChild(index, child);
             public void Remove(VisualElement child) { if (child != null && child._parent == _owner) _owner.RemoveChild(child); }
@@ -84,14 +83,6 @@ namespace UnityEngine.UIElements
             if (contentContainer == this) hierarchy.Insert(index, child);
             else contentContainer.Insert(index, child);
         }
-
-        public void Remove(VisualElement child)
-        {
-            if (contentContainer == this) hierarchy.Remove(child);
-            else contentContainer.Remove(child);
-        }
-
-        public void RemoveAt(int index) => Remove(this[index]);
 
         public void Clear()
         {

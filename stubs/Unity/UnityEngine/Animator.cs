@@ -5,21 +5,13 @@ using System.Text;
 
 namespace UnityEngine
 {
-    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
-
     public class RuntimeAnimatorController : Object
     {
-    }
-
-    public class AnimationClip : Object
-    {
-        public float length { get; set; }
     }
 
     public class AnimatorControllerParameter
     {
         public string name { get; set; }
-        public AnimatorControllerParameterType type { get; set; }
         public int nameHash => Animator.StringToHash(name);
     }
 
@@ -30,11 +22,8 @@ namespace UnityEngine
         internal float Length;
 
         public int shortNameHash => Hash;
-        public int fullPathHash => Hash;
         public float normalizedTime => Time;
         public float length => Length;
-        public float speed => 1f;
-        public bool loop => false;
         public bool IsName(string name) => Animator.StringToHash(name) == Hash;
     }
 
@@ -76,8 +65,6 @@ namespace UnityEngine
             }
             return table;
         }
-
-        public void SetFloat(int id, float value) => _values[id] = value;
 
         /// Moves the stored value toward value over dampTime, one frame's step.
         public void SetFloat(int id, float value, float dampTime, float deltaTime)

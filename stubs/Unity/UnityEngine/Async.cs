@@ -13,9 +13,6 @@ namespace UnityEngine
         Action<AsyncOperation> _completed;
 
         public bool isDone => _done;
-        public float progress => _done ? 1f : 0f;
-        public int priority { get; set; }
-        public bool allowSceneActivation { get; set; } = true;
 
         /// Raised on the frame loop once the operation is done; a handler added after that runs at once.
         public event Action<AsyncOperation> completed
@@ -54,18 +51,16 @@ namespace UnityEngine
         bool _done;
         Action _continuation;
 
-        public bool IsCompleted => _done;
-
         public Awaiter GetAwaiter() => new(this);
 
-        public static Awaitable NextFrameAsync(CancellationToken cancellationToken = default)
+        public static Awaitable NextFrameAsync()
         {
             var a = new Awaitable();
             _nextFrame.Add((a, Time.frameCount));
             return a;
         }
 
-        public static Awaitable EndOfFrameAsync(CancellationToken cancellationToken = default)
+        public static Awaitable EndOfFrameAsync()
         {
             var a = new Awaitable();
             _endOfFrame.Add(a);

@@ -5,9 +5,8 @@ using UnityEngine.Audio;
 
 namespace UnityEngine
 {
-    public enum AudioSpeakerMode { Mono = 1, Stereo = 2, Quad = 3, Surround = 4, Mode5point1 = 5, Mode7point1 = 6, Prologic = 7 }
-    public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioSpeakerMode { Mono = 1, Stereo = 2, Quad = 3, Surround = 4, Mode5point1 = 5, Mode7point1 = 6 }
+    public enum AudioDataLoadState { Unloaded, Loading, Loaded }
 
     public sealed class AudioClip : Object
     {
@@ -46,7 +45,6 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
         public float panStereo { get; set; }

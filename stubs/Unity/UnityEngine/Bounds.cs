@@ -97,28 +97,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; set; }
-        public Transform transform => collider != null ? collider.transform : null;
-    }
-
-    public struct Plane
-    {
-        public Vector3 normal { get; set; }
-        public float distance { get; set; }
-
-        public Plane(Vector3 inNormal, Vector3 inPoint)
-        {
-            normal = inNormal.normalized;
-            distance = -Vector3.Dot(normal, inPoint);
-        }
-
-        public bool Raycast(Ray ray, out float enter)
-        {
-            var vdot = Vector3.Dot(ray.direction, normal);
-            var ndot = -Vector3.Dot(ray.origin, normal) - distance;
-            if (MathF.Abs(vdot) < 1e-9f) { enter = 0f; return false; }
-            enter = ndot / vdot;
-            return enter > 0f;
-        }
     }
 
     [Serializable]
@@ -126,12 +104,5 @@ namespace UnityEngine
     {
         public Vector3 position;
         public Quaternion rotation;
-
-        public Pose(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
-
-        public static Pose identity => new(Vector3.zero, Quaternion.identity);
-        public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
     }
 }

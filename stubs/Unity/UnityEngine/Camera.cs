@@ -3,10 +3,10 @@ using System;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum LightType { Spot, Directional, Point, Rectangle, Disc }
-    public enum LightShadows { None, Hard, Soft }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, RFloat = 14 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
+    public enum LightType { Spot, Directional, Point }
+    public enum LightShadows { None }
+    public enum RenderTextureFormat { ARGB32 = 0 }
     public enum RenderTextureReadWrite { Default, Linear, sRGB }
 
     public class Camera : Behaviour
@@ -116,10 +116,6 @@ namespace UnityEngine
 
     public class RenderTexture : Texture
     {
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
-
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth, format, RenderTextureReadWrite.Default) { }
-
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
         {
             _width = width;

@@ -24,16 +24,13 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => _gameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => _gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => _gameObject.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => _gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => _gameObject.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => _gameObject.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(List<T> results) => _gameObject.GetComponentsInChildren(false, results);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => _gameObject.GetComponentsInChildren(includeInactive, results);
-        public T GetComponentInParent<T>() => _gameObject.GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => _gameObject.GetComponentInParent<T>(includeInactive);
     }
 
@@ -67,10 +64,6 @@ namespace UnityEngine
             if (routine == null) throw new NullReferenceException("routine is null");
             return Coroutines.Start(this, routine);
         }
-
-        public void StopCoroutine(Coroutine routine) => Coroutines.Stop(routine);
-        public void StopCoroutine(IEnumerator routine) => Coroutines.Stop(this, routine);
-        public void StopAllCoroutines() => Coroutines.StopAll(this);
 
     }
 

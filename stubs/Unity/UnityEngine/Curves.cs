@@ -1,11 +1,9 @@
 // Stands in for the Unity engine: gradients and animation curves that evaluate as the engine does.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum GradientMode { Blend, Fixed, PerceptualBlend }
-    public enum WrapMode { Default = 0, Once = 1, Clamp = 1, Loop = 2, PingPong = 4, ClampForever = 8 }
+    public enum GradientMode { Blend, Fixed }
 
     [Serializable]
     public struct GradientColorKey
@@ -131,11 +129,6 @@ namespace UnityEngine
             }
         }
 
-        public int length => _keys.Length;
-        public Keyframe this[int index] => _keys[index];
-        public WrapMode preWrapMode { get; set; } = WrapMode.Clamp;
-        public WrapMode postWrapMode { get; set; } = WrapMode.Clamp;
-
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
         {
             if (timeStart == timeEnd) return new AnimationCurve(new Keyframe(timeStart, valueStart));
@@ -150,17 +143,6 @@ namespace UnityEngine
         }
 
         public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => Linear(timeStart, value, timeEnd, value);
-
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-
-        public int AddKey(Keyframe key)
-        {
-            var list = new List<Keyframe>(_keys);
-            if (list.Exists(k => k.time == key.time)) return -1;
-            list.Add(key);
-            keys = list.ToArray();
-            return Array.FindIndex(_keys, k => k.time == key.time);
-        }
 
         /// Cubic Hermite between neighbouring keys, held flat beyond the ends (clamped wrap).
         public float Evaluate(float time)

@@ -119,9 +119,6 @@ namespace UnityEngine
             Application.isPlaying = false;
         }
 
-        /// Tells behaviours the window gained or lost focus (OnApplicationFocus).
-        public static void SetFocus(bool focused) => PlayerLoop.Broadcast(c => c.OnApplicationFocus, focused);
-
         static void Raise(Action hook)
         {
             if (hook == null) return;

@@ -16,8 +16,6 @@ namespace UnityEngine
         internal int _sceneHandle;
         internal bool _isAsset;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -111,12 +109,6 @@ namespace UnityEngine
             return component != null && (component is not Object o || Alive(o));
         }
 
-        public bool TryGetComponent(Type type, out Component component)
-        {
-            component = GetComponent(type);
-            return component != null;
-        }
-
         public T[] GetComponents<T>()
         {
             var list = new List<T>();
@@ -130,16 +122,6 @@ namespace UnityEngine
             foreach (var c in _components)
                 if (!c._destroyed && c is T t) results.Add(t);
         }
-
-        public Component[] GetComponents(Type type)
-        {
-            var list = new List<Component>();
-            foreach (var c in _components)
-                if (!c._destroyed && type.IsInstanceOfType(c)) list.Add(c);
-            return list.ToArray();
-        }
-
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
 
         public T GetComponentInChildren<T>(bool includeInactive)
         {
@@ -177,8 +159,6 @@ namespace UnityEngine
                 if (Collect(child, includeInactive, into, firstOnly) && firstOnly) return true;
             return false;
         }
-
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
 
         public T GetComponentInParent<T>(bool includeInactive)
         {

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum LineAlignment { View, TransformZ }
-    public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment, Static }
+    public enum LineTextureMode { Stretch }
 
     public class LineRenderer : Renderer
     {
@@ -137,7 +137,6 @@ namespace UnityEngine
         Gradient _gradient = new();
 
         public bool emitting { get; set; } = true;
-        public float widthMultiplier { get; set; } = 1f;
 
         public Gradient colorGradient
         {

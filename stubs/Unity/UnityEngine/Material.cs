@@ -13,9 +13,6 @@ namespace UnityEngine
 
         Shader(string name) { this.name = name; }
 
-        public int maximumLOD { get; set; } = -1;
-        public bool isSupported => true;
-
         public static int PropertyToID(string name)
         {
             lock (_ids)
@@ -36,21 +33,10 @@ namespace UnityEngine
             return shader;
         }
 
-        public static void SetGlobalFloat(string name, float value) => _globals[PropertyToID(name)] = value;
         public static void SetGlobalFloat(int nameID, float value) => _globals[nameID] = value;
-        public static void SetGlobalVector(string name, Vector4 value) => _globals[PropertyToID(name)] = value;
         public static void SetGlobalVector(int nameID, Vector4 value) => _globals[nameID] = value;
-        public static void SetGlobalColor(int nameID, Color value) => _globals[nameID] = (Vector4)value;
         public static void SetGlobalVectorArray(int nameID, Vector4[] values) => _globals[nameID] = (Vector4[])values.Clone();
-        public static void SetGlobalVectorArray(string name, Vector4[] values) => SetGlobalVectorArray(PropertyToID(name), values);
-        public static void SetGlobalVectorArray(int nameID, List<Vector4> values) => _globals[nameID] = values.ToArray();
-        public static void SetGlobalTexture(int nameID, Texture value) => _globals[nameID] = value;
-        public static float GetGlobalFloat(int nameID) => _globals.TryGetValue(nameID, out var v) && v is float f ? f : 0f;
-        public static float GetGlobalFloat(string name) => GetGlobalFloat(PropertyToID(name));
         public static Vector4 GetGlobalVector(int nameID) => _globals.TryGetValue(nameID, out var v) && v is Vector4 f ? f : Vector4.zero;
-        public static Vector4 GetGlobalVector(string name) => GetGlobalVector(PropertyToID(name));
-        public static void EnableKeyword(string keyword) { }
-        public static void DisableKeyword(string keyword) { }
     }
 
     /// Properties by id, shared by Material and MaterialPropertyBlock.
@@ -94,11 +80,6 @@ namespace UnityEngine
 
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = 2000;
-        public string[] shaderKeywords
-        {
-            get => new List<string>(_keywords).ToArray();
-            set => _keywords = new HashSet<string>(value ?? Array.Empty<string>());
-        }
 
         public Color color { get => GetColor(ColorId); set => SetColor(ColorId, value); }
         public Texture mainTexture { get => GetTexture(MainTexId); set => SetTexture(MainTexId, value); }
@@ -107,8 +88,6 @@ namespace UnityEngine
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
 
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
 
         public void SetColor(int nameID, Color value) => _properties.Values[nameID] = value;
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
@@ -120,18 +99,12 @@ namespace UnityEngine
         public float GetFloat(int nameID) => _properties.Values.TryGetValue(nameID, out var v) ? v is float f ? f : v is int i ? i : 0f : 0f;
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
 
-        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
-        public void SetInt(string name, int value) => SetFloat(name, value);
-
         public void SetVector(int nameID, Vector4 value) => _properties.Values[nameID] = value;
         public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
-        public Vector4 GetVector(int nameID) => _properties.Values.TryGetValue(nameID, out var v) ? v is Vector4 w ? w : v is Color c ? (Vector4)c : default : default;
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
 
         public void SetTexture(int nameID, Texture value) => _properties.Values[nameID] = value;
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public Texture GetTexture(int nameID) => _properties.Get<Texture>(nameID, null);
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
 
         // Kept as the shader sees it: <name>_ST = (scale.x, scale.y, offset.x, offset.y).
         public void SetTextureOffset(string name, Vector2 value) => SetST(name, null, value);
@@ -165,23 +138,11 @@ namespace UnityEngine
 
         public void SetColor(int nameID, Color value) => _properties.Values[nameID] = value;
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-        public Color GetColor(int nameID) => _properties.Get(nameID, default(Color));
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public void SetFloat(int nameID, float value) => _properties.Values[nameID] = value;
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public float GetFloat(int nameID) => _properties.Get(nameID, 0f);
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public void SetVector(int nameID, Vector4 value) => _properties.Values[nameID] = value;
         public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
-        public Vector4 GetVector(int nameID) => _properties.Get(nameID, default(Vector4));
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
         public void SetTexture(int nameID, Texture value) => _properties.Values[nameID] = value;
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
-        public Texture GetTexture(int nameID) => _properties.Get<Texture>(nameID, null);
         public void SetVectorArray(int nameID, Vector4[] values) => _properties.Values[nameID] = (Vector4[])values.Clone();
-        public void SetVectorArray(string name, Vector4[] values) => SetVectorArray(Shader.PropertyToID(name), values);
-        public void SetVectorArray(int nameID, List<Vector4> values) => _properties.Values[nameID] = values.ToArray();
-        public Vector4[] GetVectorArray(int nameID) => _properties.Get<Vector4[]>(nameID, null);
-        public bool HasProperty(int nameID) => _properties.Values.ContainsKey(nameID);
     }
 }

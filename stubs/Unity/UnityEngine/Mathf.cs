@@ -30,7 +30,6 @@ namespace UnityEngine
         }
         public static float Pow(float f, float p) => MathF.Pow(f, p);
         public static float Exp(float power) => MathF.Exp(power);
-        public static float Log(float f) => MathF.Log(f);
         public static float Log(float f, float p) => MathF.Log(f, p);
         public static float Log10(float f) => MathF.Log10(f);
         public static float Ceil(float f) => MathF.Ceiling(f);
@@ -103,10 +102,6 @@ namespace UnityEngine
             }
             return output;
         }
-        public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed)
-            => SmoothDamp(current, target, ref currentVelocity, smoothTime, maxSpeed, Time.deltaTime);
-        public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime)
-            => SmoothDamp(current, target, ref currentVelocity, smoothTime, float.PositiveInfinity, Time.deltaTime);
 
         /// Smooth gradient noise on a lattice, in 0..1.
         public static float PerlinNoise(float x, float y)

@@ -138,9 +138,6 @@ namespace UnityEngine
             return r;
         }
 
-        public static bool operator ==(Matrix4x4 a, Matrix4x4 b) => a.Equals(b);
-        public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !a.Equals(b);
-
         public bool Equals(Matrix4x4 other)
         {
             for (var i = 0; i < 16; i++) if (!this[i].Equals(other[i])) return false;

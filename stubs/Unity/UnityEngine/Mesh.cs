@@ -4,10 +4,10 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+    public enum MeshTopology { Triangles = 0 }
 
     [Flags]
-    public enum MeshUpdateFlags { Default = 0, DontValidateIndices = 1, DontResetBoneBounds = 2, DontNotifyMeshUsers = 4, DontRecalculateBounds = 8 }
+    public enum MeshUpdateFlags { Default = 0, DontRecalculateBounds = 8 }
 
     public sealed class Mesh : Object
     {
@@ -17,7 +17,6 @@ namespace UnityEngine
         Color[] _colors = Array.Empty<Color>();
         Vector4[][] _uvs = new Vector4[8][];
         List<int[]> _submeshes = new() { Array.Empty<int>() };
-        List<MeshTopology> _topologies = new() { MeshTopology.Triangles };
         Bounds _bounds;
 
         public Mesh() { }
@@ -33,12 +32,8 @@ namespace UnityEngine
             set
             {
                 value = Math.Max(1, value);
-                while (_submeshes.Count < value) { _submeshes.Add(Array.Empty<int>()); _topologies.Add(MeshTopology.Triangles); }
-                if (_submeshes.Count > value)
-                {
-                    _submeshes.RemoveRange(value, _submeshes.Count - value);
-                    _topologies.RemoveRange(value, _topologies.Count - value);
-                }
+                while (_submeshes.Count < value) _submeshes.Add(Array.Empty<int>());
+                if (_submeshes.Count > value) _submeshes.RemoveRange(value, _submeshes.Count - value);
             }
         }
 
@@ -55,7 +50,6 @@ namespace UnityEngine
             _colors = Array.Empty<Color>();
             _uvs = new Vector4[8][];
             _submeshes = new List<int[]> { Array.Empty<int>() };
-            _topologies = new List<MeshTopology> { MeshTopology.Triangles };
         }
 
         // ---- vertex streams ----
@@ -101,13 +95,11 @@ namespace UnityEngine
         public void GetVertices(List<Vector3> vertices) { vertices.Clear(); vertices.AddRange(_vertices); }
 
         public void SetNormals(IList<Vector3> inNormals) => _normals = Slice(inNormals, 0, inNormals.Count);
-        public void SetNormals(IList<Vector3> inNormals, int start, int length, MeshUpdateFlags flags = MeshUpdateFlags.Default) => _normals = Slice(inNormals, start, length);
 
         public void SetTangents(IList<Vector4> inTangents) => _tangents = Slice(inTangents, 0, inTangents.Count);
-        public void SetTangents(IList<Vector4> inTangents, int start, int length, MeshUpdateFlags flags = MeshUpdateFlags.Default) => _tangents = Slice(inTangents, start, length);
 
         public void SetColors(IList<Color> inColors) => _colors = Slice(inColors, 0, inColors.Count);
-        public void SetColors(IList<Color> inColors, int start, int length, MeshUpdateFlags flags = MeshUpdateFlags.Default) => _colors = Slice(inColors, start, length);
+        public void SetColors(IList<Color> inColors, int start, int length) => _colors = Slice(inColors, start, length);
         public void SetColors(IList<Color32> inColors) => SetColors(inColors, 0, inColors.Count);
 
         public void SetColors(IList<Color32> inColors, int start, int length, MeshUpdateFlags flags = MeshUpdateFlags.Default)
@@ -116,8 +108,6 @@ namespace UnityEngine
             for (var i = 0; i < length; i++) _colors[i] = inColors[start + i];
         }
 
-        public void GetColors(List<Color> colors) { colors.Clear(); colors.AddRange(_colors); }
-
         public void GetColors(List<Color32> colors)
         {
             colors.Clear();
@@ -125,7 +115,6 @@ namespace UnityEngine
         }
 
         public void SetUVs(int channel, IList<Vector2> uvs) => SetUVs(channel, uvs, 0, uvs.Count);
-        public void SetUVs(int channel, IList<Vector3> uvs) => SetUVs(channel, uvs, 0, uvs.Count);
         public void SetUVs(int channel, IList<Vector4> uvs) => SetUVs(channel, uvs, 0, uvs.Count);
 
         public void SetUVs(int channel, IList<Vector2> uvs, int start, int length, MeshUpdateFlags flags = MeshUpdateFlags.Default)
@@ -135,23 +124,10 @@ namespace UnityEngine
             _uvs[channel] = data;
         }
 
-        public void SetUVs(int channel, IList<Vector3> uvs, int start, int length, MeshUpdateFlags flags = MeshUpdateFlags.Default)
-        {
-            var data = new Vector4[length];
-            for (var i = 0; i < length; i++) data[i] = uvs[start + i];
-            _uvs[channel] = data;
-        }
-
-        public void SetUVs(int channel, IList<Vector4> uvs, int start, int length, MeshUpdateFlags flags = MeshUpdateFlags.Default) =>
+        public void SetUVs(int channel, IList<Vector4> uvs, int start, int length) =>
             _uvs[channel] = Slice(uvs, start, length);
 
         public void GetUVs(int channel, List<Vector2> uvs)
-        {
-            uvs.Clear();
-            foreach (var v in _uvs[channel] ?? Array.Empty<Vector4>()) uvs.Add(v);
-        }
-
-        public void GetUVs(int channel, List<Vector3> uvs)
         {
             uvs.Clear();
             foreach (var v in _uvs[channel] ?? Array.Empty<Vector4>()) uvs.Add(v);
@@ -176,7 +152,6 @@ namespace UnityEngine
             set
             {
                 _submeshes = new List<int[]> { (int[])(value ?? Array.Empty<int>()).Clone() };
-                _topologies = new List<MeshTopology> { MeshTopology.Triangles };
                 RecalculateBounds();
             }
         }
@@ -184,14 +159,11 @@ namespace UnityEngine
         public int[] GetTriangles(int submesh) => (int[])_submeshes[submesh].Clone();
         public void GetTriangles(List<int> triangles, int submesh) { triangles.Clear(); triangles.AddRange(_submeshes[submesh]); }
 
-        public void SetTriangles(IList<int> triangles, int submesh, bool calculateBounds = true, int baseVertex = 0) =>
-            SetIndices(triangles, 0, triangles.Count, MeshTopology.Triangles, submesh, calculateBounds, baseVertex);
+        public void SetTriangles(IList<int> triangles, int submesh) =>
+            SetIndices(triangles, 0, triangles.Count, MeshTopology.Triangles, submesh);
 
         public void SetTriangles(IList<int> triangles, int trianglesStart, int trianglesLength, int submesh, bool calculateBounds = true, int baseVertex = 0) =>
             SetIndices(triangles, trianglesStart, trianglesLength, MeshTopology.Triangles, submesh, calculateBounds, baseVertex);
-
-        public void SetIndices(IList<int> indices, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0) =>
-            SetIndices(indices, 0, indices.Count, topology, submesh, calculateBounds, baseVertex);
 
         public void SetIndices(IList<int> indices, int indicesStart, int indicesLength, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0)
         {
@@ -199,7 +171,6 @@ namespace UnityEngine
             var data = new int[indicesLength];
             for (var i = 0; i < indicesLength; i++) data[i] = indices[indicesStart + i] + baseVertex;
             _submeshes[submesh] = data;
-            _topologies[submesh] = topology;
             if (calculateBounds) RecalculateBounds();
         }
 
@@ -218,7 +189,6 @@ namespace UnityEngine
             var normals = new Vector3[_vertices.Length];
             for (var s = 0; s < _submeshes.Count; s++)
             {
-                if (_topologies[s] != MeshTopology.Triangles) continue;
                 var t = _submeshes[s];
                 for (var i = 0; i + 2 < t.Length; i += 3)
                 {
@@ -239,7 +209,6 @@ namespace UnityEngine
             var copy = (Mesh)base.CloneStandalone();
             copy._uvs = (Vector4[][])_uvs.Clone();
             copy._submeshes = new List<int[]>(_submeshes);
-            copy._topologies = new List<MeshTopology>(_topologies);
             return copy;
         }
     }

@@ -7,13 +7,6 @@ namespace UnityEngine
 {
     public enum HideFlags
     {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
         DontSave = 52,
         HideAndDontSave = 61,
     }
@@ -91,8 +84,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
             (T)Cloning.Instantiate(original, parent, true, position, rotation);
 
-        public static Object Instantiate(Object original) => Cloning.Instantiate(original, null, false, null, null);
-
         public static void Destroy(Object obj) => Destroy(obj, 0f);
 
         public static void Destroy(Object obj, float t)
@@ -102,8 +93,6 @@ namespace UnityEngine
         }
 
         public static void DestroyImmediate(Object obj) => PlayerLoop.DestroyNow(obj);
-
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => PlayerLoop.DestroyNow(obj);
 
         public static void DontDestroyOnLoad(Object target)
         {
@@ -126,14 +115,6 @@ namespace UnityEngine
             return null;
         }
 
-        public static Object FindAnyObjectByType(Type type) => FindFirstObjectByType(type);
-
-        public static Object FindFirstObjectByType(Type type)
-        {
-            foreach (var o in Registry.Live(type, false)) return o;
-            return null;
-        }
-
         public static T[] FindObjectsByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object =>
@@ -143,13 +124,6 @@ namespace UnityEngine
         {
             var list = new List<T>();
             foreach (var o in Registry.Live(typeof(T), findObjectsInactive == FindObjectsInactive.Include)) list.Add((T)o);
-            if (sortMode == FindObjectsSortMode.InstanceID) list.Sort((a, b) => a.GetInstanceID().CompareTo(b.GetInstanceID()));
-            return list.ToArray();
-        }
-
-        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode)
-        {
-            var list = new List<Object>(Registry.Live(type, false));
             if (sortMode == FindObjectsSortMode.InstanceID) list.Sort((a, b) => a.GetInstanceID().CompareTo(b.GetInstanceID()));
             return list.ToArray();
         }

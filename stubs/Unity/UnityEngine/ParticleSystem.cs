@@ -6,14 +6,14 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
-    public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
+    public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients }
+    public enum ParticleSystemSimulationSpace { Local, World }
     public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, Circle = 10, Edge = 12, Rectangle = 18 }
-    public enum ParticleSystemNoiseQuality { Low, Medium, High }
-    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
-    public enum ParticleSystemRenderSpace { View, World, Local, Facing, Velocity }
+    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Circle = 10 }
+    public enum ParticleSystemNoiseQuality { Low, Medium }
+    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh }
+    public enum ParticleSystemRenderSpace { View, World }
 
     [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Component
@@ -98,8 +98,6 @@ namespace UnityEngine
                 gradientMax = max;
             }
 
-            public Color Evaluate(float time) => Evaluate(time, 1f);
-
             public Color Evaluate(float time, float lerpFactor) => mode switch
             {
                 ParticleSystemGradientMode.Color => colorMax,
@@ -120,11 +118,8 @@ namespace UnityEngine
             public int cycleCount { get; set; }
             public float repeatInterval { get; set; }
             public float probability { get; set; }
-            public short minCount { get => (short)count.constantMin; set => count = new MinMaxCurve(value, maxCount); }
-            public short maxCount { get => (short)count.constantMax; set => count = new MinMaxCurve(minCount, value); }
 
             public Burst(float time, short count) : this(time, new MinMaxCurve(count)) { }
-            public Burst(float time, short minCount, short maxCount) : this(time, new MinMaxCurve(minCount, maxCount)) { }
 
             public Burst(float time, short minCount, short maxCount, int cycleCount, float repeatInterval) :
                 this(time, new MinMaxCurve(minCount, maxCount), cycleCount, repeatInterval) { }
@@ -154,7 +149,6 @@ namespace UnityEngine
             public float rotation { get => rotation3D.z; set => rotation3D = new Vector3(0f, 0f, value); }
             public Vector3 rotation3D { get; set; }
             public float angularVelocity { get; set; }
-            public uint randomSeed { get; set; }
         }
 
         public struct EmitParams
@@ -176,8 +170,6 @@ namespace UnityEngine
             public float angularVelocity { get => _angularVelocity; set { _angularVelocity = value; HasAngularVelocity = true; } }
             public bool applyShapeToPosition { get; set; }
 
-            public void ResetPosition() => HasPosition = false;
-            public void ResetVelocity() => HasVelocity = false;
             public void ResetStartSize() => HasSize = false;
             public void ResetStartLifetime() => HasLifetime = false;
             public void ResetStartColor() => HasColor = false;
@@ -185,180 +177,106 @@ namespace UnityEngine
             public void ResetAngularVelocity() => HasAngularVelocity = false;
         }
 
-        // ---- stored module data (value types, so a clone gets its own copy) ----
+        // ---- the modules (serializable classes, so a clone gets its own copy) ----
 
-        internal struct MainData
+        [Serializable]
+        public sealed class MainModule
         {
-            public float duration;
-            public bool loop, playOnAwake;
-            public MinMaxCurve startLifetime, startSpeed, startSize, startSizeX, startSizeY, startSizeZ, startRotation, gravityModifier;
-            public bool startSize3D, startRotation3D;
-            public MinMaxGradient startColor;
-            public ParticleSystemSimulationSpace simulationSpace;
-            public ParticleSystemScalingMode scalingMode;
-            public int maxParticles;
-            public float simulationSpeed;
+            public float duration { get; set; } = 5f;
+            public bool loop { get; set; } = true;
+            public bool playOnAwake { get; set; } = true;
+            public MinMaxCurve startLifetime { get; set; } = 5f;
+            public MinMaxCurve startSpeed { get; set; } = 5f;
+            public MinMaxCurve startSize { get; set; } = 1f;
+            public float startSizeMultiplier { get => startSize.constant; set { var size = startSize; size.constant = value; startSize = size; } }
+            public bool startSize3D { get; set; }
+            public MinMaxCurve startSizeX { get; set; } = 1f;
+            public MinMaxCurve startSizeY { get; set; } = 1f;
+            public MinMaxCurve startSizeZ { get; set; } = 1f;
+            public MinMaxCurve startRotation { get; set; }
+            public bool startRotation3D { get; set; }
+            public MinMaxGradient startColor { get; set; } = Color.white;
+            public MinMaxCurve gravityModifier { get; set; }
+            public ParticleSystemSimulationSpace simulationSpace { get; set; }
+            public ParticleSystemScalingMode scalingMode { get; set; }
+            public int maxParticles { get; set; } = 1000;
         }
 
-        internal struct EmissionData
+        [Serializable]
+        public sealed class EmissionModule
         {
-            public bool enabled;
-            public MinMaxCurve rateOverTime, rateOverDistance;
-            public Burst[] bursts;
+            Burst[] _bursts = Array.Empty<Burst>();
+
+            public bool enabled { get; set; } = true;
+            public MinMaxCurve rateOverTime { get; set; } = 10f;
+            public float rateOverTimeMultiplier { get => rateOverTime.constant; set { var rate = rateOverTime; rate.constant = value; rateOverTime = rate; } }
+            public MinMaxCurve rateOverDistance { get; set; }
+            public int burstCount { get => _bursts.Length; set => Array.Resize(ref _bursts, Math.Max(0, value)); }
+            public Burst GetBurst(int index) => _bursts[index];
+            public void SetBurst(int index, Burst burst) => _bursts[index] = burst;
+            public void SetBursts(Burst[] bursts) => _bursts = (Burst[])bursts.Clone();
+            internal Burst[] Bursts => _bursts;
         }
 
-        internal struct ShapeData
+        [Serializable]
+        public sealed class ShapeModule
         {
-            public bool enabled;
-            public ParticleSystemShapeType shapeType;
-            public float radius, radiusThickness, arc, angle, sphericalDirectionAmount;
-            public Vector3 position, rotation, scale;
+            public bool enabled { get; set; } = true;
+            public ParticleSystemShapeType shapeType { get; set; } = ParticleSystemShapeType.Cone;
+            public float radius { get; set; } = 1f;
+            public float radiusThickness { get; set; } = 1f;
+            public float arc { get; set; } = 360f;
+            public float sphericalDirectionAmount { get; set; }
+            public Vector3 position { get; set; }
+            public Vector3 rotation { get; set; }
+            public Vector3 scale { get; set; } = Vector3.one;
         }
 
-        internal struct ToggleData
+        [Serializable]
+        public sealed class ColorOverLifetimeModule
         {
-            public bool enabled;
-            public MinMaxGradient color;
-            public MinMaxCurve size, x, y, z;
+            public bool enabled { get; set; }
+            public MinMaxGradient color { get; set; } = Color.white;
         }
 
-        internal struct NoiseData
+        [Serializable]
+        public sealed class SizeOverLifetimeModule
         {
-            public bool enabled, separateAxes, damping;
-            public MinMaxCurve strengthX, strengthY, strengthZ, frequency, scrollSpeed;
-            public int octaveCount;
-            public ParticleSystemNoiseQuality quality;
+            public bool enabled { get; set; }
+            public MinMaxCurve size { get; set; } = 1f;
         }
 
-        internal MainData _main = new()
+        [Serializable]
+        public sealed class VelocityOverLifetimeModule
         {
-            duration = 5f, loop = true, playOnAwake = true, startLifetime = 5f, startSpeed = 5f, startSize = 1f, startSizeX = 1f,
-            startSizeY = 1f, startSizeZ = 1f, startColor = Color.white, maxParticles = 1000, simulationSpeed = 1f,
-        };
-        internal EmissionData _emission = new() { enabled = true, rateOverTime = 10f, bursts = Array.Empty<Burst>() };
-        internal ShapeData _shape = new() { enabled = true, shapeType = ParticleSystemShapeType.Cone, radius = 1f, radiusThickness = 1f, arc = 360f, angle = 25f, scale = Vector3.one };
-        internal ToggleData _colorOverLifetime = new() { color = Color.white };
-        internal ToggleData _sizeOverLifetime = new() { size = 1f };
-        internal ToggleData _velocityOverLifetime;
-        internal NoiseData _noise = new() { strengthX = 1f, strengthY = 1f, strengthZ = 1f, frequency = 0.5f, damping = true, octaveCount = 1 };
-
-        // ---- the modules ----
-
-        public struct MainModule
-        {
-            readonly ParticleSystem _s;
-            internal MainModule(ParticleSystem s) { _s = s; }
-            public float duration { get => _s._main.duration; set => _s._main.duration = value; }
-            public bool loop { get => _s._main.loop; set => _s._main.loop = value; }
-            public bool playOnAwake { get => _s._main.playOnAwake; set => _s._main.playOnAwake = value; }
-            public MinMaxCurve startLifetime { get => _s._main.startLifetime; set => _s._main.startLifetime = value; }
-            public MinMaxCurve startSpeed { get => _s._main.startSpeed; set => _s._main.startSpeed = value; }
-            public MinMaxCurve startSize { get => _s._main.startSize; set => _s._main.startSize = value; }
-            public float startSizeMultiplier { get => _s._main.startSize.constant; set => _s._main.startSize.constant = value; }
-            public bool startSize3D { get => _s._main.startSize3D; set => _s._main.startSize3D = value; }
-            public MinMaxCurve startSizeX { get => _s._main.startSizeX; set => _s._main.startSizeX = value; }
-            public MinMaxCurve startSizeY { get => _s._main.startSizeY; set => _s._main.startSizeY = value; }
-            public MinMaxCurve startSizeZ { get => _s._main.startSizeZ; set => _s._main.startSizeZ = value; }
-            public MinMaxCurve startRotation { get => _s._main.startRotation; set => _s._main.startRotation = value; }
-            public bool startRotation3D { get => _s._main.startRotation3D; set => _s._main.startRotation3D = value; }
-            public MinMaxGradient startColor { get => _s._main.startColor; set => _s._main.startColor = value; }
-            public MinMaxCurve gravityModifier { get => _s._main.gravityModifier; set => _s._main.gravityModifier = value; }
-            public ParticleSystemSimulationSpace simulationSpace { get => _s._main.simulationSpace; set => _s._main.simulationSpace = value; }
-            public ParticleSystemScalingMode scalingMode { get => _s._main.scalingMode; set => _s._main.scalingMode = value; }
-            public int maxParticles { get => _s._main.maxParticles; set => _s._main.maxParticles = value; }
+            public bool enabled { get; set; }
+            public MinMaxCurve x { get; set; }
+            public MinMaxCurve y { get; set; }
+            public MinMaxCurve z { get; set; }
         }
 
-        public struct EmissionModule
+        [Serializable]
+        public sealed class NoiseModule
         {
-            readonly ParticleSystem _s;
-            internal EmissionModule(ParticleSystem s) { _s = s; }
-            public bool enabled { get => _s._emission.enabled; set => _s._emission.enabled = value; }
-            public MinMaxCurve rateOverTime { get => _s._emission.rateOverTime; set => _s._emission.rateOverTime = value; }
-            public float rateOverTimeMultiplier { get => _s._emission.rateOverTime.constant; set => _s._emission.rateOverTime.constant = value; }
-            public MinMaxCurve rateOverDistance { get => _s._emission.rateOverDistance; set => _s._emission.rateOverDistance = value; }
-            public int burstCount
-            {
-                get => _s._emission.bursts.Length;
-                set => Array.Resize(ref _s._emission.bursts, Math.Max(0, value));
-            }
-            public Burst GetBurst(int index) => _s._emission.bursts[index];
-
-            public void SetBurst(int index, Burst burst)
-            {
-                var copy = (Burst[])_s._emission.bursts.Clone();
-                copy[index] = burst;
-                _s._emission.bursts = copy;
-            }
-
-            public void SetBursts(Burst[] bursts) => _s._emission.bursts = (Burst[])bursts.Clone();
-            public void SetBursts(Burst[] bursts, int size) => _s._emission.bursts = bursts[..size];
+            public bool enabled { get; set; }
+            public bool separateAxes { get; set; }
+            public MinMaxCurve strengthX { get; set; } = 1f;
+            public MinMaxCurve strengthY { get; set; } = 1f;
+            public MinMaxCurve strengthZ { get; set; } = 1f;
+            public MinMaxCurve frequency { get; set; } = 0.5f;
+            public MinMaxCurve scrollSpeed { get; set; }
+            public bool damping { get; set; } = true;
+            public int octaveCount { get; set; } = 1;
+            public ParticleSystemNoiseQuality quality { get; set; }
         }
 
-        public struct ShapeModule
-        {
-            readonly ParticleSystem _s;
-            internal ShapeModule(ParticleSystem s) { _s = s; }
-            public bool enabled { get => _s._shape.enabled; set => _s._shape.enabled = value; }
-            public ParticleSystemShapeType shapeType { get => _s._shape.shapeType; set => _s._shape.shapeType = value; }
-            public float radius { get => _s._shape.radius; set => _s._shape.radius = value; }
-            public float radiusThickness { get => _s._shape.radiusThickness; set => _s._shape.radiusThickness = value; }
-            public float arc { get => _s._shape.arc; set => _s._shape.arc = value; }
-            public float angle { get => _s._shape.angle; set => _s._shape.angle = value; }
-            public float sphericalDirectionAmount { get => _s._shape.sphericalDirectionAmount; set => _s._shape.sphericalDirectionAmount = value; }
-            public Vector3 position { get => _s._shape.position; set => _s._shape.position = value; }
-            public Vector3 rotation { get => _s._shape.rotation; set => _s._shape.rotation = value; }
-            public Vector3 scale { get => _s._shape.scale; set => _s._shape.scale = value; }
-        }
-
-        public struct ColorOverLifetimeModule
-        {
-            readonly ParticleSystem _s;
-            internal ColorOverLifetimeModule(ParticleSystem s) { _s = s; }
-            public bool enabled { get => _s._colorOverLifetime.enabled; set => _s._colorOverLifetime.enabled = value; }
-            public MinMaxGradient color { get => _s._colorOverLifetime.color; set => _s._colorOverLifetime.color = value; }
-        }
-
-        public struct SizeOverLifetimeModule
-        {
-            readonly ParticleSystem _s;
-            internal SizeOverLifetimeModule(ParticleSystem s) { _s = s; }
-            public bool enabled { get => _s._sizeOverLifetime.enabled; set => _s._sizeOverLifetime.enabled = value; }
-            public MinMaxCurve size { get => _s._sizeOverLifetime.size; set => _s._sizeOverLifetime.size = value; }
-        }
-
-        public struct VelocityOverLifetimeModule
-        {
-            readonly ParticleSystem _s;
-            internal VelocityOverLifetimeModule(ParticleSystem s) { _s = s; }
-            public bool enabled { get => _s._velocityOverLifetime.enabled; set => _s._velocityOverLifetime.enabled = value; }
-            public MinMaxCurve x { get => _s._velocityOverLifetime.x; set => _s._velocityOverLifetime.x = value; }
-            public MinMaxCurve y { get => _s._velocityOverLifetime.y; set => _s._velocityOverLifetime.y = value; }
-            public MinMaxCurve z { get => _s._velocityOverLifetime.z; set => _s._velocityOverLifetime.z = value; }
-        }
-
-        public struct NoiseModule
-        {
-            readonly ParticleSystem _s;
-            internal NoiseModule(ParticleSystem s) { _s = s; }
-            public bool enabled { get => _s._noise.enabled; set => _s._noise.enabled = value; }
-            public bool separateAxes { get => _s._noise.separateAxes; set => _s._noise.separateAxes = value; }
-            public MinMaxCurve strengthX { get => _s._noise.strengthX; set => _s._noise.strengthX = value; }
-            public MinMaxCurve strengthY { get => _s._noise.strengthY; set => _s._noise.strengthY = value; }
-            public MinMaxCurve strengthZ { get => _s._noise.strengthZ; set => _s._noise.strengthZ = value; }
-            public MinMaxCurve frequency { get => _s._noise.frequency; set => _s._noise.frequency = value; }
-            public MinMaxCurve scrollSpeed { get => _s._noise.scrollSpeed; set => _s._noise.scrollSpeed = value; }
-            public bool damping { get => _s._noise.damping; set => _s._noise.damping = value; }
-            public int octaveCount { get => _s._noise.octaveCount; set => _s._noise.octaveCount = value; }
-            public ParticleSystemNoiseQuality quality { get => _s._noise.quality; set => _s._noise.quality = value; }
-        }
-
-        public MainModule main => new(this);
-        public EmissionModule emission => new(this);
-        public ShapeModule shape => new(this);
-        public ColorOverLifetimeModule colorOverLifetime => new(this);
-        public SizeOverLifetimeModule sizeOverLifetime => new(this);
-        public VelocityOverLifetimeModule velocityOverLifetime => new(this);
-        public NoiseModule noise => new(this);
+        public MainModule main { get; private set; } = new();
+        public EmissionModule emission { get; private set; } = new();
+        public ShapeModule shape { get; private set; } = new();
+        public ColorOverLifetimeModule colorOverLifetime { get; private set; } = new();
+        public SizeOverLifetimeModule sizeOverLifetime { get; private set; } = new();
+        public VelocityOverLifetimeModule velocityOverLifetime { get; private set; } = new();
+        public NoiseModule noise { get; private set; } = new();
 
         // ---- playback and simulation ----
 
@@ -367,7 +285,6 @@ namespace UnityEngine
         [NonSerialized] List<Particle> _particles = new();
         [NonSerialized] bool _playing, _emitting, _paused, _awoken;
         [NonSerialized] float _time, _emitDebt;
-        [NonSerialized] int _burstsDone;
         [NonSerialized] Vector3 _lastPosition;
         [NonSerialized] System.Random _random;
 
@@ -375,7 +292,6 @@ namespace UnityEngine
 
         public uint randomSeed { get; set; }
         public bool useAutoRandomSeed { get; set; } = true;
-        public float time { get => _time; set => _time = value; }
         public bool isPlaying => _playing && !_paused;
         public bool isEmitting => _emitting && !_paused;
         public int particleCount => _particles.Count;
@@ -399,21 +315,10 @@ namespace UnityEngine
                 s._playing = true;
                 s._emitting = true;
                 s._time = 0f;
-                s._burstsDone = 0;
                 s._emitDebt = 0f;
                 s._lastPosition = s.transform.position;
             }
         }
-
-        public void Pause() => Pause(true);
-
-        public void Pause(bool withChildren)
-        {
-            foreach (var s in Family(withChildren)) s._paused = true;
-        }
-
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
 
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
@@ -437,19 +342,6 @@ namespace UnityEngine
             foreach (var s in Family(withChildren)) s._particles.Clear();
         }
 
-        public bool IsAlive() => IsAlive(true);
-
-        public bool IsAlive(bool withChildren)
-        {
-            foreach (var s in Family(withChildren))
-                if (s._emitting || s._particles.Count > 0) return true;
-            return false;
-        }
-
-        public void Simulate(float t) => Simulate(t, true, true, true);
-        public void Simulate(float t, bool withChildren) => Simulate(t, withChildren, true, true);
-        public void Simulate(float t, bool withChildren, bool restart) => Simulate(t, withChildren, restart, true);
-
         /// Advances the simulation by t seconds (from the start when restart), then holds it paused.
         public void Simulate(float t, bool withChildren, bool restart, bool fixedTimeStep)
         {
@@ -462,8 +354,7 @@ namespace UnityEngine
                     s._playing = true;
                     s._emitting = true;
                     s._time = 0f;
-                    s._burstsDone = 0;
-                    s._emitDebt = 0f;
+                        s._emitDebt = 0f;
                     s._lastPosition = s.transform.position;
                 }
                 const float step = 1f / 30f;
@@ -484,18 +375,18 @@ namespace UnityEngine
 
         void Spawn(EmitParams p)
         {
-            if (_particles.Count >= _main.maxParticles) return;
+            if (_particles.Count >= main.maxParticles) return;
             var roll = Roll;
-            var lifetime = p.HasLifetime ? p.startLifetime : _main.startLifetime.Evaluate(_time / Math.Max(0.0001f, _main.duration), roll);
-            var size = p.HasSize ? p.startSize3D : _main.startSize3D
-                ? new Vector3(_main.startSizeX.Evaluate(0f, roll), _main.startSizeY.Evaluate(0f, roll), _main.startSizeZ.Evaluate(0f, roll))
-                : Vector3.one * _main.startSize.Evaluate(0f, roll);
-            var direction = _shape.enabled && (_shape.shapeType == ParticleSystemShapeType.Sphere || _shape.shapeType == ParticleSystemShapeType.Hemisphere)
+            var lifetime = p.HasLifetime ? p.startLifetime : main.startLifetime.Evaluate(_time / Math.Max(0.0001f, main.duration), roll);
+            var size = p.HasSize ? p.startSize3D : main.startSize3D
+                ? new Vector3(main.startSizeX.Evaluate(0f, roll), main.startSizeY.Evaluate(0f, roll), main.startSizeZ.Evaluate(0f, roll))
+                : Vector3.one * main.startSize.Evaluate(0f, roll);
+            var direction = shape.enabled && (shape.shapeType == ParticleSystemShapeType.Sphere || shape.shapeType == ParticleSystemShapeType.Hemisphere)
                 ? RandomDirection()
                 : Vector3.forward;
-            var offset = _shape.enabled ? _shape.position + direction * (_shape.radius * (1f - _shape.radiusThickness * Roll)) : Vector3.zero;
-            var speed = _main.startSpeed.Evaluate(0f, roll);
-            var world = _main.simulationSpace == ParticleSystemSimulationSpace.World;
+            var offset = shape.enabled ? shape.position + direction * (shape.radius * (1f - shape.radiusThickness * Roll)) : Vector3.zero;
+            var speed = main.startSpeed.Evaluate(0f, roll);
+            var world = main.simulationSpace == ParticleSystemSimulationSpace.World;
             var position = p.HasPosition ? p.position : offset;
             var velocity = p.HasVelocity ? p.velocity : direction * speed;
             if (world)
@@ -510,10 +401,9 @@ namespace UnityEngine
                 startLifetime = lifetime,
                 remainingLifetime = lifetime,
                 startSize3D = size,
-                startColor = p.HasColor ? p.startColor : (Color32)_main.startColor.Evaluate(0f, roll),
-                rotation3D = p.HasRotation ? p.rotation3D : new Vector3(0f, 0f, _main.startRotation.Evaluate(0f, roll) * Mathf.Rad2Deg),
+                startColor = p.HasColor ? p.startColor : (Color32)main.startColor.Evaluate(0f, roll),
+                rotation3D = p.HasRotation ? p.rotation3D : new Vector3(0f, 0f, main.startRotation.Evaluate(0f, roll) * Mathf.Rad2Deg),
                 angularVelocity = p.HasAngularVelocity ? p.angularVelocity : 0f,
-                randomSeed = (uint)Rng.Next(),
             });
         }
 
@@ -525,26 +415,19 @@ namespace UnityEngine
             return new Vector3(MathF.Cos(a) * r, MathF.Sin(a) * r, z);
         }
 
-        public int GetParticles(Particle[] particles) => GetParticles(particles, particles.Length, 0);
+        public int GetParticles(Particle[] particles) => GetParticles(particles, particles.Length);
 
-        public int GetParticles(Particle[] particles, int size) => GetParticles(particles, size, 0);
-
-        public int GetParticles(Particle[] particles, int size, int offset)
+        public int GetParticles(Particle[] particles, int size)
         {
-            var count = Math.Max(0, Math.Min(Math.Min(size, particles.Length), _particles.Count - offset));
-            _particles.CopyTo(offset, particles, 0, count);
+            var count = Math.Min(Math.Min(size, particles.Length), _particles.Count);
+            _particles.CopyTo(0, particles, 0, count);
             return count;
         }
 
-        public void SetParticles(Particle[] particles) => SetParticles(particles, particles.Length, 0);
-
-        public void SetParticles(Particle[] particles, int size) => SetParticles(particles, size, 0);
-
         /// Replaces the live particles; one whose remaining lifetime is zero or less dies.
-        public void SetParticles(Particle[] particles, int size, int offset)
+        public void SetParticles(Particle[] particles, int size)
         {
             var kept = new List<Particle>();
-            for (var i = 0; i < offset && i < _particles.Count; i++) kept.Add(_particles[i]);
             for (var i = 0; i < size && i < particles.Length; i++)
                 if (particles[i].remainingLifetime > 0f) kept.Add(particles[i]);
             _particles = kept;
@@ -552,7 +435,6 @@ namespace UnityEngine
 
         void Advance(float dt)
         {
-            dt *= _main.simulationSpeed;
             var gravity = Physics.gravity;
             for (var i = _particles.Count - 1; i >= 0; i--)
             {
@@ -560,7 +442,7 @@ namespace UnityEngine
                 p.remainingLifetime -= dt;
                 if (p.remainingLifetime <= 0f) { _particles.RemoveAt(i); continue; }
                 var age = 1f - p.remainingLifetime / Math.Max(0.0001f, p.startLifetime);
-                p.velocity += gravity * (_main.gravityModifier.Evaluate(age) * dt);
+                p.velocity += gravity * (main.gravityModifier.Evaluate(age) * dt);
                 p.position += p.velocity * dt;
                 p.rotation3D += new Vector3(0f, 0f, p.angularVelocity * dt);
                 _particles[i] = p;
@@ -568,16 +450,16 @@ namespace UnityEngine
             if (!_emitting) { if (_particles.Count == 0) _playing = false; return; }
             var before = _time;
             _time += dt;
-            if (_emission.enabled)
+            if (emission.enabled)
             {
-                var t = _time / Math.Max(0.0001f, _main.duration);
-                _emitDebt += _emission.rateOverTime.Evaluate(t, Roll) * dt;
+                var t = _time / Math.Max(0.0001f, main.duration);
+                _emitDebt += emission.rateOverTime.Evaluate(t, Roll) * dt;
                 var moved = (transform.position - _lastPosition).magnitude;
-                _emitDebt += _emission.rateOverDistance.Evaluate(t, Roll) * moved;
+                _emitDebt += emission.rateOverDistance.Evaluate(t, Roll) * moved;
                 var whole = (int)_emitDebt;
                 _emitDebt -= whole;
                 Emit(whole);
-                foreach (var burst in _emission.bursts)
+                foreach (var burst in emission.Bursts)
                 {
                     for (var cycle = 0; cycle < Math.Max(1, burst.cycleCount); cycle++)
                     {
@@ -587,13 +469,13 @@ namespace UnityEngine
                 }
             }
             _lastPosition = transform.position;
-            if (_time >= _main.duration)
+            if (_time >= main.duration)
             {
-                if (_main.loop)
+                if (main.loop)
                 {
-                    _time -= _main.duration;
-                    foreach (var burst in _emission.bursts)
-                        if (burst.time < _time && _emission.enabled) Emit((int)burst.count.Evaluate(0f, Roll));
+                    _time -= main.duration;
+                    foreach (var burst in emission.Bursts)
+                        if (burst.time < _time && emission.enabled) Emit((int)burst.count.Evaluate(0f, Roll));
                 }
                 else _emitting = false;
             }
@@ -610,7 +492,7 @@ namespace UnityEngine
                 if (!s._awoken)
                 {
                     s._awoken = true;
-                    if (s._main.playOnAwake) s.Play(false);
+                    if (s.main.playOnAwake) s.Play(false);
                 }
                 if (s._playing && !s._paused) s.Advance(dt);
             }

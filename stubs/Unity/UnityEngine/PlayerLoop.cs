@@ -1,6 +1,5 @@
 // Stands in for the Unity engine: the player loop that calls the lifecycle methods in the engine's order.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -13,7 +12,7 @@ namespace UnityEngine
         static readonly Dictionary<Type, Callbacks> _cache = new();
 
         public MethodInfo Awake, OnEnable, Start, Update, LateUpdate, OnGUI, OnDisable, OnDestroy;
-        public MethodInfo OnApplicationQuit, OnApplicationFocus, OnApplicationPause;
+        public MethodInfo OnApplicationQuit;
         public int Order;
 
         public static Callbacks For(Type type)
@@ -30,32 +29,29 @@ namespace UnityEngine
                 OnDisable = Find(type, "OnDisable"),
                 OnDestroy = Find(type, "OnDestroy"),
                 OnApplicationQuit = Find(type, "OnApplicationQuit"),
-                OnApplicationFocus = Find(type, "OnApplicationFocus", typeof(bool)),
-                OnApplicationPause = Find(type, "OnApplicationPause", typeof(bool)),
                 Order = type.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0,
             };
             _cache[type] = c;
             return c;
         }
 
-        static MethodInfo Find(Type type, string name, params Type[] parameters)
+        static MethodInfo Find(Type type, string name)
         {
             for (var t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(ScriptableObject) && t != typeof(Object); t = t.BaseType)
             {
                 var m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly,
-                    null, parameters, null);
+                    null, Type.EmptyTypes, null);
                 if (m != null) return m;
             }
             return null;
         }
 
-        public static object Invoke(MethodInfo method, object target, params object[] args)
+        public static void Invoke(MethodInfo method, object target)
         {
-            if (method == null) return null;
-            try { return method.Invoke(target, args.Length == 0 ? null : args); }
+            if (method == null) return;
+            try { method.Invoke(target, null); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
             catch (Exception e) { Debug.LogException(e); }
-            return null;
         }
     }
 
@@ -294,8 +290,7 @@ namespace UnityEngine
             {
                 if (mb._started || mb._destroyed || !mb.isActiveAndEnabled) continue;
                 mb._started = true;
-                var result = Callbacks.Invoke(Callbacks.For(mb.GetType()).Start, mb);
-                if (result is IEnumerator routine && Object.Alive(mb)) mb.StartCoroutine(routine);
+                Callbacks.Invoke(Callbacks.For(mb.GetType()).Start, mb);
             }
         }
 
@@ -309,13 +304,13 @@ namespace UnityEngine
             }
         }
 
-        internal static void Broadcast(Func<Callbacks, MethodInfo> pick, params object[] args)
+        internal static void Broadcast(Func<Callbacks, MethodInfo> pick)
         {
             foreach (var mb in Sorted())
             {
                 if (mb._destroyed) continue;
                 var method = pick(Callbacks.For(mb.GetType()));
-                if (method != null) Callbacks.Invoke(method, mb, args);
+                if (method != null) Callbacks.Invoke(method, mb);
             }
         }
     }

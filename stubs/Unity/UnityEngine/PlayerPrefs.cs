@@ -1,7 +1,6 @@
 // Stands in for the Unity engine: player preferences kept in a file in the data folder.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Text.Json;
 
@@ -37,32 +36,16 @@ namespace UnityEngine
         }
 
         public static void SetString(string key, string value) => Set(key, "s:" + value);
-        public static void SetInt(string key, int value) => Set(key, "i:" + value.ToString(CultureInfo.InvariantCulture));
-        public static void SetFloat(string key, float value) => Set(key, "f:" + value.ToString("R", CultureInfo.InvariantCulture));
 
         public static string GetString(string key) => GetString(key, "");
         public static string GetString(string key, string defaultValue) =>
             Values.TryGetValue(key, out var v) && v.StartsWith("s:") ? v.Substring(2) : defaultValue;
-
-        public static int GetInt(string key) => GetInt(key, 0);
-        public static int GetInt(string key, int defaultValue) =>
-            Values.TryGetValue(key, out var v) && v.StartsWith("i:") ? int.Parse(v.Substring(2), CultureInfo.InvariantCulture) : defaultValue;
-
-        public static float GetFloat(string key) => GetFloat(key, 0f);
-        public static float GetFloat(string key, float defaultValue) =>
-            Values.TryGetValue(key, out var v) && v.StartsWith("f:") ? float.Parse(v.Substring(2), CultureInfo.InvariantCulture) : defaultValue;
 
         public static bool HasKey(string key) => Values.ContainsKey(key);
 
         public static void DeleteKey(string key)
         {
             if (Values.Remove(key)) _dirty = true;
-        }
-
-        public static void DeleteAll()
-        {
-            Values.Clear();
-            _dirty = true;
         }
 
         public static void Save()

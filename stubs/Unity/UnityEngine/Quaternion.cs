@@ -21,8 +21,6 @@ namespace UnityEngine
             set => this = Euler(value);
         }
 
-        public Quaternion normalized => Normalize(this);
-
         public static Quaternion Normalize(Quaternion q)
         {
             var m = MathF.Sqrt(Dot(q, q));

@@ -36,7 +36,6 @@ namespace UnityEngine
         public float yMax { get => MathF.Max(_y, _y + _height); set => _height = value - _y; }
 
         public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
-        public bool Contains(Vector3 point) => Contains((Vector2)point);
 
         public bool Overlaps(Rect other) => other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
 
@@ -47,12 +46,5 @@ namespace UnityEngine
         public override bool Equals(object obj) => obj is Rect r && Equals(r);
         public override int GetHashCode() => HashCode.Combine(_x, _y, _width, _height);
         public override string ToString() => $"(x:{_x:F2}, y:{_y:F2}, width:{_width:F2}, height:{_height:F2})";
-    }
-
-    [Serializable]
-    public struct RectInt
-    {
-        public int x, y, width, height;
-        public RectInt(int x, int y, int width, int height) { this.x = x; this.y = y; this.width = width; this.height = height; }
     }
 }

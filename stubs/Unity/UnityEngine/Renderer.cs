@@ -6,12 +6,10 @@ using UnityEngine.Rendering;
 namespace UnityEngine
 {
     public enum MotionVectorGenerationMode { Camera, Object, ForceNoMotion }
-    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
 
     public class Renderer : Component
     {
         Material[] _materials = Array.Empty<Material>();
-        bool[] _instanced = Array.Empty<bool>();
         PropertyStore _block;
         Dictionary<int, PropertyStore> _materialBlocks = new();
 
@@ -29,34 +27,14 @@ namespace UnityEngine
             set
             {
                 if (_materials.Length == 0) sharedMaterials = new[] { value };
-                else { _materials[0] = value; _instanced[0] = false; }
+                else _materials[0] = value;
             }
         }
 
         public Material[] sharedMaterials
         {
             get => (Material[])_materials.Clone();
-            set
-            {
-                _materials = (Material[])(value ?? Array.Empty<Material>()).Clone();
-                _instanced = new bool[_materials.Length];
-            }
-        }
-
-        /// This renderer's own copy of its first material, made on first use as the engine does.
-        public Material material
-        {
-            get
-            {
-                if (_materials.Length == 0) return null;
-                if (!_instanced[0] && _materials[0] != null)
-                {
-                    _materials[0] = new Material(_materials[0]) { name = _materials[0].name + " (Instance)" };
-                    _instanced[0] = true;
-                }
-                return _materials[0];
-            }
-            set => sharedMaterial = value;
+            set => _materials = (Material[])(value ?? Array.Empty<Material>()).Clone();
         }
 
         public void GetSharedMaterials(List<Material> m)
@@ -111,16 +89,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-
-        public Mesh mesh
-        {
-            get
-            {
-                if (sharedMesh == null) sharedMesh = new Mesh();
-                return sharedMesh;
-            }
-            set => sharedMesh = value;
-        }
     }
 
     public class MeshRenderer : Renderer
@@ -132,7 +100,6 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get; set; }
         public Transform[] bones { get; set; } = Array.Empty<Transform>();
-        public SkinQuality quality { get; set; }
 
         internal override Bounds LocalBounds => sharedMesh != null ? sharedMesh.bounds : default;
 
@@ -163,20 +130,6 @@ namespace UnityEngine
 
         internal virtual Bounds LocalShape => new(Vector3.zero, Vector3.one);
 
-        public Bounds bounds
-        {
-            get
-            {
-                var local = LocalShape;
-                var m = transform.localToWorldMatrix;
-                var b = new Bounds(m.MultiplyPoint3x4(local.center), Vector3.zero);
-                for (var i = 0; i < 8; i++)
-                    b.Encapsulate(m.MultiplyPoint3x4(local.center + Vector3.Scale(local.extents,
-                        new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
-                return b;
-            }
-        }
-
         /// Casts the ray against the collider's shape box in its local space.
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
@@ -193,8 +146,6 @@ namespace UnityEngine
             hitInfo = new RaycastHit { point = point, distance = distance, collider = this, normal = -ray.direction };
             return true;
         }
-
-        public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
     }
 
     public class BoxCollider : Collider
@@ -222,7 +173,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
         internal override Bounds LocalShape => sharedMesh != null ? sharedMesh.bounds : default;
     }
 }

@@ -15,9 +15,6 @@ namespace UnityEngine
 
         public static T Load<T>(string path) where T : Object => Load(path) as T;
 
-        public static Object Load(string path, Type systemTypeInstance) =>
-            Load(path) is { } asset && systemTypeInstance.IsInstanceOfType(asset) ? asset : null;
-
         /// The engine's own built-in assets: the primitive meshes and the legacy font.
         public static T GetBuiltinResource<T>(string path) where T : Object
         {
@@ -49,19 +46,11 @@ namespace UnityEngine
                 if (asset is T t && Object.Alive(asset) && !list.Contains(t)) list.Add(t);
             return list.ToArray();
         }
-
-        public static void UnloadAsset(Object assetToUnload) { }
     }
 
+    /// No text asset is registered here, so Resources.Load never hands one back.
     public class TextAsset : Object
     {
-        readonly string _text;
-
-        public TextAsset() : this("") { }
-        public TextAsset(string text) { _text = text ?? ""; }
-
-        public string text => _text;
-        public byte[] bytes => System.Text.Encoding.UTF8.GetBytes(_text);
-        public override string ToString() => _text;
+        public string text { get; }
     }
 }

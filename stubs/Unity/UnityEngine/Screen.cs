@@ -45,8 +45,7 @@ namespace UnityEngine
         public static int vSyncCount { get; set; } = 1;
     }
 
-    public enum CursorMode { Auto, ForceSoftware }
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorMode { Auto }
 
     public static class Cursor
     {
@@ -85,5 +84,5 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLES3 = 11, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
+    public enum GraphicsDeviceType { Null = 4 }
 }

@@ -21,7 +21,6 @@ namespace UnityEngine
 
     public class GUIContent
     {
-        public GUIContent() { }
         public GUIContent(string text) { this.text = text; }
 
         public static GUIContent none => new("");
@@ -72,9 +71,6 @@ namespace UnityEngine
         public static GUISkin skin { get => _skin ??= ScriptableObject.CreateInstance<GUISkin>(); set => _skin = value; }
 
         public static void Label(Rect position, string text) => Drawn.Add(text);
-        public static void Label(Rect position, string text, GUIStyle style) => Drawn.Add(text);
-        public static void Label(Rect position, GUIContent content, GUIStyle style) => Drawn.Add(content?.text);
-        public static void Box(Rect position, string text) => Drawn.Add(text);
         public static void Box(Rect position, GUIContent content, GUIStyle style) => Drawn.Add(content?.text);
         public static void DrawTexture(Rect position, Texture image) { }
     }
@@ -83,8 +79,6 @@ namespace UnityEngine
     {
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex,
             MaterialPropertyBlock properties, bool castShadows, bool receiveShadows) { }
-
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
     }
 
     /// Nothing is rendered here, so a screenshot is a black image of the screen's size, written as PNG.

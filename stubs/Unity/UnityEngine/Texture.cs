@@ -4,9 +4,9 @@ using System.Runtime.InteropServices;
 
 namespace UnityEngine
 {
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGBAHalf = 17, RGBAFloat = 20 }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum TextureFormat { RGBA32 = 4, ARGB32 = 5, RGBAHalf = 17, RGBAFloat = 20 }
 
     public class Texture : Object
     {
@@ -61,13 +61,6 @@ namespace UnityEngine
             _pixels[y * _width + x] = color;
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            x = Math.Clamp(x, 0, Math.Max(0, _width - 1));
-            y = Math.Clamp(y, 0, Math.Max(0, _height - 1));
-            return _pixels.Length == 0 ? default : _pixels[y * _width + x];
-        }
-
         public Color[] GetPixels() => (Color[])_pixels.Clone();
 
         public void SetPixels(Color[] colors) => Array.Copy(colors, _pixels, Math.Min(colors.Length, _pixels.Length));
@@ -78,9 +71,9 @@ namespace UnityEngine
         }
 
         /// Raw texel data in the texture's format: RGBA32 bytes, RGBAHalf halves or RGBAFloat floats.
-        public void SetPixelData<T>(T[] data, int mipLevel, int sourceDataStartIndex = 0) where T : struct
+        public void SetPixelData<T>(T[] data, int mipLevel) where T : struct
         {
-            var bytes = MemoryMarshal.AsBytes(data.AsSpan(sourceDataStartIndex));
+            var bytes = MemoryMarshal.AsBytes(data.AsSpan());
             for (var i = 0; i < _pixels.Length; i++)
             {
                 switch (format)
@@ -121,30 +114,12 @@ namespace UnityEngine
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
-
-        /// pivot is given in 0..1 of the rect and kept in pixels, as the engine does.
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
-            new()
-            {
-                texture = texture,
-                rect = rect,
-                pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
-                pixelsPerUnit = pixelsPerUnit,
-                name = texture != null ? texture.name : "",
-            };
     }
 
     public class Font : Object
     {
-        public Font() { }
         public Font(string name) { this.name = name; }
 
         public Material material { get; set; } = new(Shader.Find("GUI/Text Shader")) { name = "Font Material" };
-        public int fontSize { get; set; } = 16;
-        public bool dynamic => true;
     }
 }

@@ -181,19 +181,12 @@ namespace UnityEngine
         public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
         public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
 
-        public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
-
         public void Rotate(Vector3 eulers, Space relativeTo)
         {
             var q = Quaternion.Euler(eulers);
             if (relativeTo == Space.Self) localRotation = _localRotation * q;
             else rotation = q * rotation;
         }
-
-        public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(new Vector3(xAngle, yAngle, zAngle), Space.Self);
-        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo) => Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo);
-
-        public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
 
         public void Rotate(Vector3 axis, float angle, Space relativeTo)
         {
