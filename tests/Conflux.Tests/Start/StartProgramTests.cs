@@ -9,7 +9,7 @@ namespace Conflux.Tests.Start
     public class StartProgramTests
     {
         [Fact]
-        public void A_claim_at_a_pedestal_and_the_rift_take_the_hub_to_a_running_dungeon_room()
+        public void AClaimAtAPedestalAndTheRiftTakeTheHubToARunningDungeonRoom()
         {
             string data = Path.Combine(Path.GetTempPath(), "conflux-start-test-" + Guid.NewGuid().ToString("N"));
             string script = Path.Combine(data, "claim-and-run.txt");
