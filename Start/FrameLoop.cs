@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Threading;
+using Conflux.UI;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
@@ -27,6 +28,8 @@ namespace Conflux.Start
             "type TEXT       text into the focused field (or the one field on screen)\n" +
             "set NAME VALUE  a toggle, dropdown, slider or text field by name or label\n" +
             "screen          the text of every displayed UI element, by layer\n" +
+            "focus on|off    the window gains or loses the focus\n" +
+            "page N          the UI kit's page N (from 0)\n" +
             "KEY: a control name (w, space, escape, leftButton, rightButton ...) or a path (<Keyboard>/w).";
 
         // Short names for the mouse buttons and escape.
@@ -160,6 +163,19 @@ namespace Conflux.Start
                     Need(args, 0, 0);
                     _out.Write(Screen());
                     _out.Flush();
+                    return;
+                case "focus":
+                    Need(args, 1, 1);
+                    if (args[0] != "on" && args[0] != "off") throw new ArgumentException("takes on or off");
+                    EngineHost.SetFocus(args[0] == "on");
+                    Step();
+                    return;
+                case "page":
+                    Need(args, 1, 1);
+                    UiKitView kit = UnityEngine.Object.FindAnyObjectByType<UiKitView>()
+                        ?? throw new InvalidOperationException("no UI kit in this scene (CONFLUX_UI_KIT=1 opens it)");
+                    kit.Show(int.Parse(args[0]));
+                    Step();
                     return;
                 case "help":
                     _out.WriteLine(Help);

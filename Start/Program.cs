@@ -5,7 +5,7 @@ using UnityEngine;
 namespace Conflux.Start
 {
     /// <summary>
-    /// The start program: the engine's part of starting the game. It registers the two scenes,
+    /// The start program: the engine's part of starting the game. It registers the scenes,
     /// boots the engine stand-in with the game's assemblies and runs its player loop. The game reads
     /// its own flags from the command line; a trailing script file (or else stdin) gives the typed
     /// input that stands in for the keyboard, mouse and screen.
@@ -16,6 +16,7 @@ namespace Conflux.Start
         {
             string script = ScriptPath(args);
             Scenes.Touch = Environment.GetEnvironmentVariable("CONFLUX_TOUCH") == "1";
+            Scenes.UiKit = Environment.GetEnvironmentVariable("CONFLUX_UI_KIT") == "1";
             Scenes.Register();
             EngineHost.Boot(Scenes.GameAssemblies);
             var typed = script != null ? TypedInput.FromFile(script) : TypedInput.FromStdin();

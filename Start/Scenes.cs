@@ -9,7 +9,7 @@ using UnityEngine.UIElements;
 namespace Conflux.Start
 {
     /// <summary>
-    /// The two scenes the game loads by name, built in code from the project's own components with
+    /// The two scenes the game loads by name, and the UI kit's design rig, built in code from the project's own components with
     /// their serialized fields wired, as the scene files of the editor would hold them.
     /// </summary>
     public static class Scenes
@@ -33,10 +33,20 @@ namespace Conflux.Start
         /// </summary>
         public static bool Touch { get; set; }
 
-        /// <summary>The resources the game loads by path, then "Hub" first: the engine loads it at boot.</summary>
+        /// <summary>The UI kit's design rig opens instead of the Hub.</summary>
+        public static bool UiKit { get; set; }
+
+        /// <summary>The design rig's scene, the engine's own in the editor.</summary>
+        public const string UiKitSceneName = "UiKit";
+
+        /// <summary>
+        /// The resources the game loads by path, then "Hub" first (or the design rig when asked):
+        /// the engine loads it at boot.
+        /// </summary>
         public static void Register()
         {
             Assets.RegisterResources();
+            if (UiKit) EngineHost.RegisterScene(UiKitSceneName, BuildUiKit);
             EngineHost.RegisterScene(SimRunner.HubSceneName, BuildHub);
             EngineHost.RegisterScene(SimRunner.RunSceneName, BuildRoom);
         }
@@ -82,6 +92,15 @@ namespace Conflux.Start
             Audio(runner, world, rig);
             GameObject ui = Screen(runner, room, world);
             ui.AddComponent<PracticeLabels>().Set("_runner", runner).Set("_props", practice).Set("_runIcons", Assets.RunIcons);
+        }
+
+        /// <summary>The design rig: one UI document with the kit's pages, its icon sets wired.</summary>
+        static void BuildUiKit()
+        {
+            var go = new GameObject("UI kit");
+            go.AddComponent<UIDocument>().panelSettings = Assets.Panel;
+            go.AddComponent<UiKitView>().Set("_abilities", Assets.AbilityIcons).Set("_statuses", Assets.StatusIcons)
+                .Set("_run", Assets.RunIcons);
         }
 
         /// <summary>The main camera, on the hero camera's rig, placed over the point the scene opens at.</summary>

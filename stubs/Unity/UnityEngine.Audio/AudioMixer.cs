@@ -32,5 +32,7 @@ namespace UnityEngine.Audio
             _values[name] = value;
             return true;
         }
+
+        public bool GetFloat(string name, out float value) => _values.TryGetValue(name, out value);
     }
 }

@@ -21,7 +21,8 @@ namespace UnityEngine
 
         public static bool isPlaying { get; internal set; }
         public static bool isEditor => false;
-        public static bool isFocused => true;
+        /// The window's focus; the start program changes it through EngineHost.SetFocus.
+        public static bool isFocused { get; internal set; } = true;
         public static bool isMobilePlatform => false;
         public static bool isBatchMode => Array.IndexOf(Environment.GetCommandLineArgs(), "-batchmode") >= 0;
         public static int targetFrameRate { get; set; } = -1;

@@ -106,6 +106,15 @@ namespace UnityEngine
             SceneManager.ProcessPending();
         }
 
+        /// The window loses or gains the focus: Application.isFocused changes and every behaviour gets
+        /// OnApplicationFocus, as the engine does.
+        public static void SetFocus(bool focused)
+        {
+            if (Application.isFocused == focused) return;
+            Application.isFocused = focused;
+            PlayerLoop.Broadcast(c => c.OnApplicationFocus, focused);
+        }
+
         /// Ends the game as the engine does on quit: Application.quitting, OnApplicationQuit, then every
         /// object disabled and destroyed, and PlayerPrefs saved.
         public static void Shutdown()

@@ -12,7 +12,7 @@ namespace UnityEngine
         static readonly Dictionary<Type, Callbacks> _cache = new();
 
         public MethodInfo Awake, OnEnable, Start, Update, LateUpdate, OnGUI, OnDisable, OnDestroy;
-        public MethodInfo OnApplicationQuit;
+        public MethodInfo OnApplicationQuit, OnApplicationFocus;
         public int Order;
 
         public static Callbacks For(Type type)
@@ -29,27 +29,28 @@ namespace UnityEngine
                 OnDisable = Find(type, "OnDisable"),
                 OnDestroy = Find(type, "OnDestroy"),
                 OnApplicationQuit = Find(type, "OnApplicationQuit"),
+                OnApplicationFocus = Find(type, "OnApplicationFocus", typeof(bool)),
                 Order = type.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0,
             };
             _cache[type] = c;
             return c;
         }
 
-        static MethodInfo Find(Type type, string name)
+        static MethodInfo Find(Type type, string name, params Type[] parameters)
         {
             for (var t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(ScriptableObject) && t != typeof(Object); t = t.BaseType)
             {
                 var m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly,
-                    null, Type.EmptyTypes, null);
+                    null, parameters, null);
                 if (m != null) return m;
             }
             return null;
         }
 
-        public static void Invoke(MethodInfo method, object target)
+        public static void Invoke(MethodInfo method, object target, params object[] arguments)
         {
             if (method == null) return;
-            try { method.Invoke(target, null); }
+            try { method.Invoke(target, arguments.Length == 0 ? null : arguments); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
             catch (Exception e) { Debug.LogException(e); }
         }
@@ -304,13 +305,13 @@ namespace UnityEngine
             }
         }
 
-        internal static void Broadcast(Func<Callbacks, MethodInfo> pick)
+        internal static void Broadcast(Func<Callbacks, MethodInfo> pick, params object[] arguments)
         {
             foreach (var mb in Sorted())
             {
                 if (mb._destroyed) continue;
                 var method = pick(Callbacks.For(mb.GetType()));
-                if (method != null) Callbacks.Invoke(method, mb);
+                if (method != null) Callbacks.Invoke(method, mb, arguments);
             }
         }
     }

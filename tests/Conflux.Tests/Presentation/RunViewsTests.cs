@@ -4,6 +4,7 @@ using Conflux.Game;
 using Conflux.Presentation;
 using Conflux.Sim;
 using UnityEngine;
+using UnityEngine.Audio;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -84,6 +85,27 @@ namespace Conflux.Tests.Presentation
             Assert.True(Stage.StepUntil(() => sim.Enemies.Count < enemies, 3000));
             Stage.Steps(1);
             Assert.Contains(audio.Pool.GetComponents<AudioSource>(), source => source.isPlaying && source.clip.name.StartsWith("enemy.death"));
+        }
+
+        [Fact]
+        public void LosingTheWindowsFocusMutesTheMasterAsTheProfileAsksAndRegainingItRestoresIt()
+        {
+            var mixer = new AudioMixer("Master");
+            // A fresh start: the view of an earlier test is no longer the bound one.
+            AudioView.ForgetInstance();
+            Stage.Run((runner, world) => new GameObject("Audio").AddComponent<AudioView>()
+                .Wire("_runner", runner).Wire("_world", world).Wire("_mixer", mixer));
+            Preferences.Change(d => d.muteWhenUnfocused = true);
+            try
+            {
+                EngineHost.SetFocus(false);
+                Assert.True(mixer.GetFloat(AudioVolumes.Master, out float unfocused));
+                Assert.Equal(-80f, unfocused);
+                EngineHost.SetFocus(true);
+                Assert.True(mixer.GetFloat(AudioVolumes.Master, out float focused));
+                Assert.Equal(AudioVolumes.ToDb(Preferences.Current.masterVolume), focused);
+            }
+            finally { EngineHost.SetFocus(true); }
         }
 
         [Fact]
