@@ -142,7 +142,7 @@ namespace Conflux.Presentation
             if (marks == null || state == null)
                 return;
             // Projectiles leave a mark only when their ending leaves an impact and was not blocked
-            // by a blast. Channel zones leave one only when they end by frost wake. Every other
+            // by a blast. Bursts leave one only when they fire. Every other
             // body leaves none. GroundMark then decides the frame and footprint.
             if (!(state.Body == Body.Projectile
                     ? FeedbackRules.LeavesImpact(state) && state.EndReason != EndReason.Separated

@@ -107,9 +107,9 @@ namespace Conflux.Presentation
         }
 
         /// <summary>One-shots tied to no source, like the Warden's.</summary>
-        private static void Add(List<CueCall> into, string key, Vec2 at, float pitch, float delay = 0)
+        private static void Add(List<CueCall> into, string key, Vec2 at, float pitch)
         {
-            into.Add(new CueCall(key, at, true, 0, pitch, delay, false, 0, 0, 0, 0));
+            into.Add(new CueCall(key, at, true, 0, pitch, 0, false, 0, 0, 0, 0));
         }
     }
 }

@@ -407,7 +407,7 @@ namespace Conflux.Presentation
         {
             Pose rest = Rest(i.Time);
             StateId id = i.State;
-            // Staggered is checked first, so the attack id has no effect while asleep.
+            // Staggered is checked first, so the attack id has no effect while staggered.
             if (id.Stage == AiStage.Staggered)
             {
                 float also = SlumpShare(i.Since, i.Seconds);

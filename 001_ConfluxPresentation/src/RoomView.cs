@@ -19,9 +19,6 @@ namespace Conflux.Presentation
         /// <summary>The door slots a room may open (DoorView shows three).</summary>
         public const int DoorSlots = 3;
 
-        /// <summary>The lip below the floor a grate sits at when the kit authors no grate.</summary>
-        public const float DefaultGrateLip = -0.137f;
-
         /// <summary>A torch stands on every fourth wall cell, starting at the third.</summary>
         private const int TorchSpacing = 4;
 
@@ -65,8 +62,9 @@ namespace Conflux.Presentation
         /// <summary>The kit the practice courtyard dresses its floor in.</summary>
         public ThemeKit PracticeTheme => _practiceTheme;
 
-        /// <summary>How far below the floor the lava sits under a grate's rim.</summary>
-        public float GrateLip => Kit != null && Kit.Grate.IsSet ? Kit.Grate.Bottom : DefaultGrateLip;
+        /// <summary>How far below the floor the lava sits under a grate's rim; the shared lip
+        /// depth when the kit authors no grate.</summary>
+        public float GrateLip => Kit != null && Kit.Grate.IsSet ? Kit.Grate.Bottom : -HazardLook.GrateLipDepth;
 
         /// <summary>The pillars of the room's obstacle stamps, as built.</summary>
         public IReadOnlyList<Transform> GravePillarPieces => _pillars;

@@ -76,7 +76,7 @@ namespace Conflux.Game
                 _poses = new AuthorityGameInterpolation();
                 _playback = new AuthorityGamePlaybackClock();
                 // The warning clock is built with a delay of two ticks at 30 ticks per second.
-                _warnings = new AuthorityGamePlaybackClock(true);
+                _warnings = new AuthorityGamePlaybackClock(buffered: true);
                 Loop.PresentationPoses = _poses;
                 LocalPrediction = new AuthorityGamePrediction();
             }

@@ -49,7 +49,7 @@ namespace Conflux.Game
                 var kit = ClassId.Pyromancer;
                 var argv = Environment.GetCommandLineArgs();
                 int cls = Array.IndexOf(argv, "-conflux-smoke-class");
-                // An unknown or non-numeric class falls back to Fighter.
+                // An unknown or non-numeric class falls back to Pyromancer.
                 if (cls >= 0 && cls + 1 < argv.Length && int.TryParse(argv[cls + 1], out var seat)
                     && Enum.IsDefined(typeof(ClassId), seat)) kit = (ClassId)seat;
                 RunLaunch.Claim(kit);

@@ -27,7 +27,7 @@ namespace Conflux.Game
 
         public PlayerState AddPlayer(SimWorld world)
         {
-            // The main player gets the fixed Loadout with the Fighter class, and 16 stress casters
+            // The main player gets the fixed Loadout with the Pyromancer class, and 16 stress casters
             // are added after it.
             var player = world.AddPlayer(_playerSpawn, Loadout[0], Loadout[1]);
             player.HubClass = (int)ClassId.Pyromancer;

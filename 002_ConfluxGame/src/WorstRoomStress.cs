@@ -179,7 +179,7 @@ namespace Conflux.Game
         /// </summary>
         public static int BossFloor(int runSeed, EnemyKind boss)
         {
-            // Any boss not named here is looked for under the Castle theme.
+            // Any boss not named here is looked for under the Library theme.
             RoomTheme theme = boss == EnemyKind.Warden ? RoomTheme.Sanctum
                             : boss == EnemyKind.CatacombBoss ? RoomTheme.Catacomb
                             : boss == EnemyKind.ForgeBoss ? RoomTheme.Forge

@@ -143,7 +143,7 @@ namespace Conflux.UI
             ultimate.style.position = Position.Relative;
             ultimate.style.translate = new Translate(0, 0);
             Cell(tiers, ultimate, "5 · ultimate name (over the caster)");
-            // Arcane with no reaction is used as the neutral text tone.
+            // No element with no reaction is used as the neutral text tone.
             Cell(tiers, Tier("64", "tier-hit", "t-num", ElementPalette.TextTone(Element.None, ReactedState.None)), "neutral is Bone");
         }
 

@@ -50,11 +50,11 @@ namespace Conflux.Net
         public AuthorityActionScope Scope;
         public AuthorityActionBatchId Id;
         public int ContextRevision;
+        public const int Capacity = 256;
         /// <summary>
         /// Fixed 256-slot buffer reused across batches; Count marks how many slots are live, and
         /// anything past it is stale.
         /// </summary>
-        public const int Capacity = 256;
         public readonly PlayerAction[] Actions = new PlayerAction[Capacity];
         public int Count;
         int IReadOnlyCollection<PlayerAction>.Count => Count;
@@ -73,11 +73,11 @@ namespace Conflux.Net
     {
         public AuthorityActionScope Scope;
         public int ContextRevision;
+        public const int Capacity = 256;
         /// <summary>
         /// Results are expected to line up with the matching action batch, index for index, within
         /// its 256 slots.
         /// </summary>
-        public const int Capacity = 256;
         public readonly AuthorityActionResult[] Results = new AuthorityActionResult[Capacity];
         public int Count;
     }

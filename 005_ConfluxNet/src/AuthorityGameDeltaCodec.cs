@@ -18,8 +18,8 @@ namespace Conflux.Net
     ///   2 patch: I32 length, I32 prefix, I32 suffix, the bytes between them; prefix and suffix
     ///            come from the baseline payload
     /// </code>
-    /// A record costs at most 14 bytes beside its payload, so 52 + 19 per record plus the arena
-    /// bounds every packet.
+    /// A record costs at most 14 bytes beside its payload, within the 19 per record the callers
+    /// budget, so 52 + 19 per record plus the arena bounds every packet.
     /// </summary>
     public sealed class AuthorityGameDeltaCodec
     {

@@ -296,7 +296,7 @@ namespace Conflux.Net
                         throw new InvalidOperationException(
                             "Presentation ended-effect budget exceeded");
                     int generation = CurrentRoomGeneration;
-                    // An effect ended by a EffectEnded event takes the room generation of that
+                    // An effect ended by an EffectEnded event takes the room generation of that
                     // event, not the current one, so a room swap later in the step does not move
                     // it. The search runs newest first and stays within this step's events.
                     for (int i = Batch.EventCount - 1; i >= _eventFloor; i--)

@@ -76,8 +76,8 @@ public sealed class JoinEnvelope
         Put(envelope, ref at, world.Tick);
         Put(envelope, ref at, effectiveTick);
         envelope[at++] = (byte)returningSlot;
-        Put(envelope, ref at, seatOrigin.X.Raw);
-        Put(envelope, ref at, seatOrigin.Y.Raw);
+        at += SimScalarCodec.Write(envelope, at, seatOrigin.X);
+        at += SimScalarCodec.Write(envelope, at, seatOrigin.Y);
         Put(envelope, ref at, net.InputDelayTicks);
         envelope[at++] = (byte)session.Players.Count;
         foreach (int player in session.Players) Put(envelope, ref at, player);
@@ -123,8 +123,9 @@ public sealed class JoinEnvelope
             EffectiveTick = Int(data, ref at),
             ReturningSlot = data[at++],
         };
-        long x = Long(data, ref at), y = Long(data, ref at);
-        read.SeatOrigin = new Sim.Vec2(Sim.SimScalar.FromRaw(x), Sim.SimScalar.FromRaw(y));
+        var x = SimScalarCodec.Read(data, at, out int used); at += used;
+        var y = SimScalarCodec.Read(data, at, out used); at += used;
+        read.SeatOrigin = new Sim.Vec2(x, y);
         read.InputDelayTicks = Int(data, ref at);
         if (read.Tick < 0 || read.EffectiveTick < -1 || read.ReturningSlot > 4 || read.InputDelayTicks < 0) return false;
 
@@ -200,28 +201,15 @@ public sealed class JoinEnvelope
         return true;
     }
 
-    private static void Put(byte[] buffer, ref int at, int value)
+    internal static void Put(byte[] buffer, ref int at, int value)
     {
         for (int i = 0; i < 4; i++) buffer[at++] = (byte)(value >> (8 * i));
-    }
-
-    private static void Put(byte[] buffer, ref int at, long value)
-    {
-        for (int i = 0; i < 8; i++) buffer[at++] = (byte)(value >> (8 * i));
     }
 
     private static int Int(byte[] buffer, ref int at)
     {
         int value = buffer[at] | buffer[at + 1] << 8 | buffer[at + 2] << 16 | buffer[at + 3] << 24;
         at += 4;
-        return value;
-    }
-
-    private static long Long(byte[] buffer, ref int at)
-    {
-        long value = 0;
-        for (int i = 0; i < 8; i++) value |= (long)buffer[at + i] << (8 * i);
-        at += 8;
         return value;
     }
 }
@@ -253,19 +241,15 @@ public static class JoinChunks
             int bytes = Math.Min(slice, envelope.Length - index * slice);
             var frame = new byte[HeaderBytes + bytes];
             frame[0] = RunWire.TagJoinChunk;
-            BitConverterLE(frame, 1, transportId);
-            BitConverterLE(frame, 5, transfer);
-            BitConverterLE(frame, 9, index);
-            BitConverterLE(frame, 13, count);
-            BitConverterLE(frame, 17, envelope.Length);
+            int at = 1;
+            JoinEnvelope.Put(frame, ref at, transportId);
+            JoinEnvelope.Put(frame, ref at, transfer);
+            JoinEnvelope.Put(frame, ref at, index);
+            JoinEnvelope.Put(frame, ref at, count);
+            JoinEnvelope.Put(frame, ref at, envelope.Length);
             Array.Copy(envelope, index * slice, frame, HeaderBytes, bytes);
             frames.Add(frame);
         }
         return frames;
-    }
-
-    private static void BitConverterLE(byte[] buffer, int at, int value)
-    {
-        for (int i = 0; i < 4; i++) buffer[at + i] = (byte)(value >> (8 * i));
     }
 }

@@ -213,7 +213,7 @@ namespace Conflux.Net
 
             WriteInt32(buffer, ref offset, b.ForgeAttacksStarted);
             // Chain, AI and Lich blocks follow in this order for every boss kind. The Hound block
-            // is written only for HoundOfInfinity.
+            // is written only for LibraryBoss.
             WriteChain(buffer, ref offset, b.Chain);
             WriteAi(buffer, ref offset, b.Ai);
             WriteLich(buffer, ref offset, b.Lich);

@@ -9,10 +9,7 @@ namespace Conflux.Sim
         /// <summary>Turns v counter-clockwise by degrees.</summary>
         public static Vec2 Rotate(Vec2 v, SimScalar degrees)
         {
-            SimScalar radians = degrees * (SimMath.Pi / HalfTurnDegrees);
-            SimScalar cos = SimMath.Cos(radians);
-            SimScalar sin = SimMath.Sin(radians);
-            return new Vec2(v.X * cos - v.Y * sin, v.X * sin + v.Y * cos);
+            return EnemySystem.Rotate(v, degrees);
         }
 
         /// <summary>
