@@ -14,7 +14,7 @@ namespace Conflux.Start
 {
     /// <summary>
     /// The player loop, one frame at a time, with the typed commands in between. Every command but
-    /// <c>screen</c> lets at least one frame pass so the game sees it.
+    /// <c>screen</c> and <c>help</c> lets at least one frame pass so the game sees it.
     /// </summary>
     public sealed class FrameLoop
     {

@@ -18,15 +18,13 @@ namespace Conflux.Start
 
         public bool TryTake(out string line) => _lines.TryTake(out line);
 
-        public static TypedInput FromLines(params string[] lines)
+        public static TypedInput FromFile(string path)
         {
             var input = new TypedInput();
-            foreach (string line in lines) input._lines.Add(line);
+            foreach (string line in File.ReadAllLines(path)) input._lines.Add(line);
             input._lines.CompleteAdding();
             return input;
         }
-
-        public static TypedInput FromFile(string path) => FromLines(File.ReadAllLines(path));
 
         public static TypedInput FromStdin()
         {
