@@ -5,6 +5,7 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Conflux.Game;
 using Unity.Services.Authentication;
 using Unity.Services.Core;
 
@@ -99,7 +100,7 @@ namespace RunService
             if (path.Length is 2 or 3 && path[0] == "runs")
             {
                 string id = path[1];
-                if (!ValidRunId(id)) return Reply.Error(400, "That is not a run id.");
+                if (!RunServiceWire.ValidRunId(id)) return Reply.Error(400, "That is not a run id.");
                 if (post && path.Length == 2) return store.Upload(id, player, request.ContentType, Body(request));
                 if (get && path.Length == 2) return store.Detail(id);
                 if (post && path[2] == "claims") return store.Claim(id, player, Body(request));
@@ -115,17 +116,6 @@ namespace RunService
             const string Bearer = "Bearer ";
             if (header == null || !header.StartsWith(Bearer, StringComparison.Ordinal)) return null;
             return LocalAuthentication.PlayerOfToken(header.Substring(Bearer.Length).Trim());
-        }
-
-        /// <summary>Exactly 32 lowercase hex characters, as the game makes run ids.</summary>
-        private static bool ValidRunId(string id)
-        {
-            if (id.Length != 32) return false;
-            foreach (char c in id)
-            {
-                if (!(c is >= '0' and <= '9' or >= 'a' and <= 'f')) return false;
-            }
-            return true;
         }
 
         private static byte[] Body(HttpListenerRequest request)

@@ -36,9 +36,11 @@ namespace RunService
             if (!parts.TryGetValue("recording", out var recording) || recording.Length == 0 || !parts.TryGetValue("report", out var reportBytes))
                 return Reply.Error(400, "An upload holds the run's recording and its report.");
             string report = Encoding.UTF8.GetString(reportBytes);
-            var summary = ReportSummary.Read(report);
+            var summary = ReadReport(report);
             if (summary == null || summary.RunId != id) return Reply.Error(400, "The report does not describe this run.");
-            if (!summary.Ranked) return Reply.Error(400, "Only a complete ranked run can be published.");
+            // RunArchiveCloud.CanPublish's test of the report.
+            if (!(summary.Complete && summary.RankedEligible && summary.CoverageStartTick == summary.StartTick))
+                return Reply.Error(400, "Only a complete ranked run can be published.");
             string title = parts.TryGetValue("title", out var titleBytes) ? Encoding.UTF8.GetString(titleBytes) : "";
 
             lock (_gate)
@@ -139,8 +141,8 @@ namespace RunService
             {
                 var record = Load(id);
                 if (record == null) return Reply.Error(404, "This run has not reached the run service yet.");
-                var summary = ReportSummary.Read(File.ReadAllText(ReportPath(id)));
-                if (actor <= 0 || summary == null || !summary.Players.Exists(p => p.Actor == actor))
+                var summary = ReadReport(File.ReadAllText(ReportPath(id)));
+                if (actor <= 0 || summary == null || !Array.Exists(summary.Players, p => p.PlayerId == actor))
                     return Reply.Error(400, "This run has no player " + actor + ".");
                 if (record.Claims.Exists(c => c.ActorId == actor && c.PlayerId != player))
                     return Reply.Error(409, "Another player has claimed this seat.");
@@ -168,7 +170,7 @@ namespace RunService
         private Reply Status(string id, RunRecord record)
         {
             int rank = record.Status == "verified" ? Ranked().FindIndex(r => r.Id == id) + 1 : 0;
-            return Reply.Ok(new { status = record.Status, reason = record.Reason ?? "", rank });
+            return Reply.Ok(new RunServiceStatus { status = record.Status, reason = record.Reason ?? "", rank = rank });
         }
 
         /// <summary>GET /board: the verified runs, best first.</summary>
@@ -219,15 +221,15 @@ namespace RunService
         }
 
         /// <summary>The verified runs: furthest cleared first, then fastest, then first verified.</summary>
-        private List<(string Id, RunRecord Record, ReportSummary Report)> Ranked()
+        private List<(string Id, RunRecord Record, RunReport Report)> Ranked()
         {
-            var runs = new List<(string Id, RunRecord Record, ReportSummary Report)>();
+            var runs = new List<(string Id, RunRecord Record, RunReport Report)>();
             foreach (string folder in Directory.GetDirectories(_runs))
             {
                 string id = Path.GetFileName(folder);
                 var record = Load(id);
                 if (record?.Status != "verified" || record.Verdict == null) continue;
-                var report = ReportSummary.Read(File.ReadAllText(ReportPath(id)));
+                var report = ReadReport(File.ReadAllText(ReportPath(id)));
                 if (report != null) runs.Add((id, record, report));
             }
             return runs
@@ -239,28 +241,28 @@ namespace RunService
                 .ToList();
         }
 
-        /// <summary>A RunBoardEntry: the report's players become the party's seats.</summary>
-        private static object Entry(int rank, (string Id, RunRecord Record, ReportSummary Report) run)
+        /// <summary>The board's entry for a run: the report's players become the party's seats.</summary>
+        private static RunBoardEntry Entry(int rank, (string Id, RunRecord Record, RunReport Report) run)
         {
             var verdict = run.Record.Verdict;
-            var party = new List<object>();
+            var party = new List<RunBoardSeat>();
             foreach (var player in run.Report.Players)
             {
                 // Actor 0 gathers unattributed damage; it is no seat.
-                if (player.Actor <= 0) continue;
-                var seat = verdict.Seats.Find(s => s.ActorId == player.Actor) ?? new VerdictSeat { ActorId = player.Actor, Kind = "guest" };
+                if (player.PlayerId <= 0) continue;
+                var seat = verdict.Seats.Find(s => s.ActorId == player.PlayerId) ?? new VerdictSeat { ActorId = player.PlayerId, Kind = "guest" };
                 var holder = Holder(run.Record, seat);
-                party.Add(new
+                party.Add(new RunBoardSeat
                 {
                     name = player.Name, kind = seat.Kind, cls = player.Class,
                     confirmed = seat.Kind == "companion" || holder != null, title = holder?.Title ?? "",
                 });
             }
-            return new
+            return new RunBoardEntry
             {
-                rank, clearedFloor = verdict.ClearedFloor, clearedRoom = verdict.ClearedRoom, elapsedTicks = verdict.ElapsedTicks,
+                rank = rank, clearedFloor = verdict.ClearedFloor, clearedRoom = verdict.ClearedRoom, elapsedTicks = verdict.ElapsedTicks,
                 partySize = run.Report.PartySize, id = run.Id, version = run.Report.Version, outcome = run.Report.Outcome,
-                verifiedAt = verdict.VerifiedAt, party,
+                verifiedAt = verdict.VerifiedAt, party = party.ToArray(),
             };
         }
 
@@ -279,6 +281,19 @@ namespace RunService
             }
             return record.Claims.Find(c => c.ActorId == seat.ActorId
                 && (string.IsNullOrEmpty(seat.PlayerId) || seat.PlayerId == c.PlayerId));
+        }
+
+        /// <summary>The uploaded report as the game reads it, or null when it is no report the game reads.</summary>
+        private static RunReport ReadReport(string json)
+        {
+            try
+            {
+                return RunReportWire.Deserialize(json);
+            }
+            catch (Exception e) when (e is RunArchiveRejectedException or FormatException or ArgumentException)
+            {
+                return null;
+            }
         }
 
         private string RecordingPath(string id) => Path.Combine(_runs, id, "recording.cfxrun");

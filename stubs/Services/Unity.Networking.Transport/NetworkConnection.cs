@@ -13,6 +13,5 @@ namespace Unity.Networking.Transport
         public bool Equals(NetworkConnection other) => Id == other.Id;
         public override bool Equals(object obj) => obj is NetworkConnection other && Equals(other);
         public override int GetHashCode() => Id;
-        public override string ToString() => "NetworkConnection[" + Id + "]";
     }
 }

@@ -21,7 +21,5 @@ namespace Unity.Networking.Transport
         public NetworkEndpoint WithPort(ushort port) => new NetworkEndpoint { Address = Address, Port = port };
 
         internal IPEndPoint ToIPEndPoint() => new IPEndPoint(Address ?? IPAddress.Any, Port);
-
-        public override string ToString() => IsValid ? Address + ":" + Port : "(none)";
     }
 }

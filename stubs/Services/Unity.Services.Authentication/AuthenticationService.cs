@@ -1,5 +1,4 @@
 // Stands in for Unity Authentication: anonymous sign-in, one player id and access token per profile.
-using System;
 using System.Threading.Tasks;
 using Unity.Services.Core;
 
@@ -7,9 +6,6 @@ namespace Unity.Services.Authentication
 {
     public interface IAuthenticationService
     {
-        /// <summary>Raised when a sign-in completes.</summary>
-        event Action SignedIn;
-
         bool IsSignedIn { get; }
 
         /// <summary>The signed-in player's id, or null while signed out.</summary>

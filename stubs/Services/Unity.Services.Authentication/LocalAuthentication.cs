@@ -21,12 +21,10 @@ namespace Unity.Services.Authentication
         private const string IdCharacters = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789";
         private static readonly Regex ProfileShape = new Regex("^[A-Za-z0-9_-]{1,30}$");
 
-        public event Action SignedIn;
-
         public bool IsSignedIn { get; private set; }
         public string PlayerId { get; private set; }
         public string AccessToken { get; private set; }
-        public string Profile { get; private set; } = "default";
+        public string Profile { get; internal set; } = "default";
 
         public Task SignInAnonymouslyAsync()
         {
@@ -36,16 +34,7 @@ namespace Unity.Services.Authentication
             PlayerId = account.playerId;
             AccessToken = account.accessToken;
             IsSignedIn = true;
-            SignedIn?.Invoke();
             return Task.CompletedTask;
-        }
-
-        public void SwitchProfile(string profile)
-        {
-            CheckProfile(profile);
-            if (IsSignedIn && profile != Profile)
-                throw new InvalidOperationException("sign out before switching from profile '" + Profile + "' to '" + profile + "'");
-            Profile = profile;
         }
 
         internal static void CheckProfile(string profile)

@@ -10,7 +10,7 @@ namespace Unity.Services.Core
 
         public static Task InitializeAsync(InitializationOptions options = null)
         {
-            if (options?.Profile != null) LocalAuthentication.Shared.SwitchProfile(options.Profile);
+            if (options?.Profile != null) LocalAuthentication.Shared.Profile = options.Profile;
             State = ServicesInitializationState.Initialized;
             return Task.CompletedTask;
         }

@@ -9,16 +9,14 @@ namespace Unity.Services.Multiplayer
         private readonly INetworkHandler _handler;
         private bool _left;
 
-        internal LocalSession(string id, string code, string member, bool isHost, INetworkHandler handler)
+        internal LocalSession(string code, string member, bool isHost, INetworkHandler handler)
         {
-            Id = id;
             Code = code;
             IsHost = isHost;
             _member = member;
             _handler = handler;
         }
 
-        public string Id { get; }
         public string Code { get; }
         public bool IsHost { get; }
 

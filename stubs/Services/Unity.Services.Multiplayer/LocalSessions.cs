@@ -10,7 +10,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Unity.Networking.Transport;
 using Unity.Networking.Transport.Relay;
-using Unity.Services.Authentication;
 using Unity.Services.Core;
 
 namespace Unity.Services.Multiplayer
@@ -32,12 +31,8 @@ namespace Unity.Services.Multiplayer
 
         public async Task<IHostSession> CreateSessionAsync(SessionOptions options)
         {
-            if (options == null) throw new ArgumentNullException(nameof(options));
-            string player = SignedInPlayer();
-            if (options.MaxPlayers < 1) throw new ArgumentOutOfRangeException(nameof(options), options.MaxPlayers, "a session holds at least one player");
-
             int port = options.RelayNetwork ? FreeLoopbackPort() : 0;
-            var member = new SessionMember { Member = Guid.NewGuid().ToString("N"), PlayerId = player, Process = ThisProcess };
+            var member = new SessionMember { Member = Guid.NewGuid().ToString("N"), Process = ThisProcess };
             var record = ServicesFolder.Locked(Folder, () =>
             {
                 ClearOld();
@@ -47,14 +42,14 @@ namespace Unity.Services.Multiplayer
 
                 var made = new SessionRecord
                 {
-                    Id = Guid.NewGuid().ToString(), Code = code, HostProcess = ThisProcess, Port = port,
+                    Code = code, HostProcess = ThisProcess, Port = port,
                     Relay = options.RelayNetwork, MaxPlayers = options.MaxPlayers, Members = { member },
                 };
                 Write(made);
                 return made;
             });
 
-            var session = new LocalSession(record.Id, record.Code, member.Member, true, options.NetworkHandler);
+            var session = new LocalSession(record.Code, member.Member, true, options.NetworkHandler);
             if (record.Relay && options.NetworkHandler != null)
             {
                 try
@@ -73,9 +68,8 @@ namespace Unity.Services.Multiplayer
 
         public async Task<ISession> JoinSessionByCodeAsync(string sessionCode, JoinSessionOptions options = null)
         {
-            string player = SignedInPlayer();
             string code = Normalize(sessionCode);
-            var member = new SessionMember { Member = Guid.NewGuid().ToString("N"), PlayerId = player, Process = ThisProcess };
+            var member = new SessionMember { Member = Guid.NewGuid().ToString("N"), Process = ThisProcess };
             var record = ServicesFolder.Locked(Folder, () =>
             {
                 var found = Read(code);
@@ -99,7 +93,7 @@ namespace Unity.Services.Multiplayer
             });
 
             var handler = options?.NetworkHandler;
-            var session = new LocalSession(record.Id, record.Code, member.Member, false, handler);
+            var session = new LocalSession(record.Code, member.Member, false, handler);
             if (record.Relay && handler != null)
             {
                 try
@@ -114,14 +108,6 @@ namespace Unity.Services.Multiplayer
                 }
             }
             return session;
-        }
-
-        private static string SignedInPlayer()
-        {
-            var auth = LocalAuthentication.Shared;
-            if (!auth.IsSignedIn)
-                throw new SessionException("sign in before creating or joining a session", SessionError.NotAuthorized);
-            return auth.PlayerId;
         }
 
         private static string Normalize(string code)
@@ -233,7 +219,6 @@ namespace Unity.Services.Multiplayer
 
         private sealed class SessionRecord
         {
-            public string Id;
             public string Code;
             public string HostProcess;
             public int Port;
@@ -246,7 +231,6 @@ namespace Unity.Services.Multiplayer
         private sealed class SessionMember
         {
             public string Member;
-            public string PlayerId;
             public string Process;
         }
     }

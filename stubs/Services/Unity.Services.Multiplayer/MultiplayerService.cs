@@ -5,7 +5,7 @@ namespace Unity.Services.Multiplayer
 {
     public interface IMultiplayerService
     {
-        /// <summary>Create a session hosted by the signed-in player; its handler starts as the host.</summary>
+        /// <summary>Create a session hosted by this process; its handler starts as the host.</summary>
         Task<IHostSession> CreateSessionAsync(SessionOptions options);
 
         /// <summary>

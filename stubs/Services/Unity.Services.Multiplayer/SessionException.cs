@@ -5,8 +5,6 @@ namespace Unity.Services.Multiplayer
 {
     public enum SessionError
     {
-        /// <summary>Nobody is signed in.</summary>
-        NotAuthorized,
         /// <summary>The code is empty, of the wrong length, or holds a character no code has.</summary>
         InvalidJoinCode,
         /// <summary>No session ever had this code (or its record has been cleared away).</summary>
@@ -22,9 +20,6 @@ namespace Unity.Services.Multiplayer
     {
         public SessionException(string message, SessionError error) : base(error + ": " + message)
         {
-            Error = error;
         }
-
-        public SessionError Error { get; }
     }
 }
