@@ -8,7 +8,6 @@ namespace UnityEngine.Audio
     public class AudioMixerGroup : Object
     {
         internal string Path;
-        public AudioMixer audioMixer { get; internal set; }
     }
 
     public class AudioMixer : Object
@@ -20,12 +19,12 @@ namespace UnityEngine.Audio
         public AudioMixer(params string[] groupPaths)
         {
             foreach (var path in groupPaths)
-                _groups.Add(new AudioMixerGroup { Path = path, name = path.Split('/').Last(), audioMixer = this });
+                _groups.Add(new AudioMixerGroup { Path = path, name = path.Split('/').Last() });
         }
 
         /// Groups whose path contains subPath, as the engine matches them.
         public AudioMixerGroup[] FindMatchingGroups(string subPath) =>
-            _groups.Where(g => string.IsNullOrEmpty(subPath) || g.Path.Contains(subPath, StringComparison.Ordinal)).ToArray();
+            _groups.Where(g => g.Path.Contains(subPath, StringComparison.Ordinal)).ToArray();
 
         public bool SetFloat(string name, float value)
         {

@@ -45,8 +45,7 @@ namespace UnityEngine.InputSystem.Controls
     {
         readonly Func<bool> _source;
 
-        internal SyntheticButtonControl(InputDevice device, string name, Func<bool> source, string displayName = null)
-            : base(device, name, displayName) { _source = source; }
+        internal SyntheticButtonControl(InputDevice device, string name, Func<bool> source) : base(device, name) { _source = source; }
 
         internal void Refresh() => Set(_source() ? 1f : 0f);
     }
@@ -59,11 +58,6 @@ namespace UnityEngine.InputSystem.Controls
 
         public Vector2 ReadValue() => _value;
 
-        internal bool Set(Vector2 value)
-        {
-            if (_value == value) return false;
-            _value = value;
-            return true;
-        }
+        internal void Set(Vector2 value) => _value = value;
     }
 }

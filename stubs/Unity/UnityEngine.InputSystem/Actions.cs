@@ -34,7 +34,7 @@ namespace UnityEngine.InputSystem
                 if (_maps != null) return _maps;
                 _maps = new List<InputActionMap>();
                 if (_origin != null && _origin != this)
-                    foreach (InputActionMap map in _origin.Maps) _maps.Add(map.Copy(this));
+                    foreach (InputActionMap map in _origin.Maps) _maps.Add(map.Copy());
                 _origin = this;
                 return _maps;
             }
@@ -42,7 +42,7 @@ namespace UnityEngine.InputSystem
 
         public InputActionMap AddActionMap(string name)
         {
-            var map = new InputActionMap(name) { asset = this };
+            var map = new InputActionMap(name);
             Maps.Add(map);
             return map;
         }
@@ -63,15 +63,15 @@ namespace UnityEngine.InputSystem
         public InputActionMap(string name) { this.name = name; }
 
         public string name { get; }
-        public InputActionAsset asset { get; internal set; }
         public IReadOnlyList<InputAction> actions => _actions;
         // Whether any of its actions is enabled.
         public bool enabled => _actions.Exists(a => a.enabled);
 
+        // Values and presses are read alike here, so the type is not kept.
         public InputAction AddAction(string name, InputActionType type = InputActionType.Value, string binding = null)
         {
-            var action = new InputAction(name, type) { actionMap = this };
-            if (!string.IsNullOrEmpty(binding)) action.AddBinding(binding);
+            var action = new InputAction(name) { actionMap = this };
+            if (!string.IsNullOrEmpty(binding)) action.Bindings.Add(new InputBinding { path = binding });
             _actions.Add(action);
             return action;
         }
@@ -87,12 +87,12 @@ namespace UnityEngine.InputSystem
         public void Enable() { foreach (InputAction action in _actions) action.Enable(); }
         public void Disable() { foreach (InputAction action in _actions) action.Disable(); }
 
-        internal InputActionMap Copy(InputActionAsset into)
+        internal InputActionMap Copy()
         {
-            var copy = new InputActionMap(name) { asset = into };
+            var copy = new InputActionMap(name);
             foreach (InputAction action in _actions)
             {
-                InputAction a = copy.AddAction(action.name, action.type);
+                InputAction a = copy.AddAction(action.name);
                 foreach (InputBinding binding in action.bindings) a.Bindings.Add(new InputBinding
                 {
                     name = binding.name, path = binding.path, isComposite = binding.isComposite, isPartOfComposite = binding.isPartOfComposite,
@@ -111,14 +111,9 @@ namespace UnityEngine.InputSystem
         bool _down;
         int _pressedAt = -1;
 
-        public InputAction(string name = null, InputActionType type = InputActionType.Value)
-        {
-            this.name = name;
-            this.type = type;
-        }
+        internal InputAction(string name) { this.name = name; }
 
         public string name { get; }
-        public InputActionType type { get; }
         public InputActionMap actionMap { get; internal set; }
         public IReadOnlyList<InputBinding> bindings => Bindings;
         public bool enabled { get; private set; }
@@ -135,8 +130,6 @@ namespace UnityEngine.InputSystem
                 return list;
             }
         }
-
-        public void AddBinding(string path) => Bindings.Add(new InputBinding { path = path });
 
         // A composite binding ("2DVector") whose parts follow it, added with With("up", "<Keyboard>/w").
         public CompositeSyntax AddCompositeBinding(string composite)

@@ -139,7 +139,7 @@ namespace UnityEngine.InputSystem
             f3Key = (KeyControl)this["f3"];
             shiftKey = Synthetic("shift", () => leftShift.isPressed || rightShift.isPressed);
             altKey = Synthetic("alt", () => leftAlt.isPressed || rightAlt.isPressed);
-            anyKey = Synthetic("anyKey", () => _keys.Exists(k => k.isPressed), "Any Key");
+            anyKey = Synthetic("anyKey", () => _keys.Exists(k => k.isPressed));
         }
 
         KeyControl Key(string name, KeyCode code, char character)
@@ -149,9 +149,9 @@ namespace UnityEngine.InputSystem
             return key;
         }
 
-        SyntheticButtonControl Synthetic(string name, Func<bool> source, string displayName = null)
+        SyntheticButtonControl Synthetic(string name, Func<bool> source)
         {
-            SyntheticButtonControl control = Add(new SyntheticButtonControl(this, name, source, displayName));
+            SyntheticButtonControl control = Add(new SyntheticButtonControl(this, name, source));
             _synthetic.Add(control);
             return control;
         }
@@ -179,9 +179,6 @@ namespace UnityEngine.InputSystem
         {
             foreach (SyntheticButtonControl control in _synthetic) control.Refresh();
         }
-
-        // Whether shift is held, for the character a key types.
-        internal bool Shifted => shiftKey.isPressed;
     }
 
     // The frame loop's input update: queued device changes become this frame's state.
@@ -196,7 +193,6 @@ namespace UnityEngine.InputSystem
 
         // The presses and releases of this update, in order (the UI stand-in turns them into events).
         internal static readonly List<(ButtonControl control, bool down)> Transitions = new List<(ButtonControl, bool)>();
-        internal static bool PointerMoved { get; private set; }
 
         // Runs after the devices and actions are updated (UI event dispatch hooks in here).
         internal static event Action Updated;
@@ -210,7 +206,6 @@ namespace UnityEngine.InputSystem
         {
             UpdateCount++;
             Transitions.Clear();
-            PointerMoved = false;
             Action[] changes = Queue.ToArray();
             Queue.Clear();
             Keyboard keyboard = Keyboard.current;
@@ -222,11 +217,6 @@ namespace UnityEngine.InputSystem
             InputAction.UpdateEnabled();
             InputActionRebindingExtensions.RebindingOperation.UpdateRunning();
             Updated?.Invoke();
-        }
-
-        internal static void MovePointer(Vector2 position)
-        {
-            if (Mouse.current.position.Set(position)) PointerMoved = true;
         }
 
         // A control named by a path ("<Keyboard>/w") or by its name alone ("w", "leftButton").
@@ -275,9 +265,9 @@ namespace UnityEngine.InputSystem
         }
 
         // Moves the mouse pointer to a screen position in pixels, origin bottom-left.
-        public static void MovePointer(Vector2 screenPosition) => InputState.Enqueue(() => InputState.MovePointer(screenPosition));
+        public static void MovePointer(Vector2 screenPosition) => InputState.Enqueue(() => Mouse.current.position.Set(screenPosition));
 
-        // The combined keys (anyKey, alt, shift, ctrl) follow the real ones and are not pressed themselves.
+        // The combined keys (anyKey, alt, shift) follow the real ones and are not pressed themselves.
         static ButtonControl Find(string control)
             => InputState.Find(control) is ButtonControl button && button is not SyntheticButtonControl ? button
                 : throw new ArgumentException("No key or button is named " + control + ".", nameof(control));

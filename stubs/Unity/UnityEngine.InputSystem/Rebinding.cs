@@ -88,14 +88,13 @@ namespace UnityEngine.InputSystem
             float _wait;
             ButtonControl _candidate;
             double _matchedAt;
+            bool _started, _completed, _canceled;
 
             internal RebindingOperation(InputAction action, int bindingIndex)
             {
                 _action = action;
                 _bindingIndex = bindingIndex;
             }
-
-            bool started, completed, canceled;
 
             public RebindingOperation WithControlsHavingToMatchPath(string path) { _include.Add(path); return this; }
             public RebindingOperation WithControlsExcluding(string path) { _exclude.Add(path); return this; }
@@ -106,17 +105,17 @@ namespace UnityEngine.InputSystem
 
             public RebindingOperation Start()
             {
-                if (started) return this;
+                if (_started) return this;
                 InputState.Ensure();
-                started = true;
+                _started = true;
                 Running.Add(this);
                 return this;
             }
 
             public void Cancel()
             {
-                if (!started || completed || canceled) return;
-                canceled = true;
+                if (!_started || _completed || _canceled) return;
+                _canceled = true;
                 Running.Remove(this);
                 _onCancel?.Invoke(this);
             }
@@ -124,7 +123,7 @@ namespace UnityEngine.InputSystem
             public void Dispose()
             {
                 Running.Remove(this);
-                started = false;
+                _started = false;
             }
 
             // Looks at this update's presses for each running operation.
@@ -150,7 +149,7 @@ namespace UnityEngine.InputSystem
                     _matchedAt = Time.unscaledTimeAsDouble;
                 }
                 if (_candidate == null || Time.unscaledTimeAsDouble - _matchedAt < _wait) return;
-                completed = true;
+                _completed = true;
                 Running.Remove(this);
                 _action.ApplyBindingOverride(_bindingIndex, _candidate.path);
                 _onComplete?.Invoke(this);

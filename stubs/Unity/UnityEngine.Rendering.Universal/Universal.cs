@@ -4,8 +4,8 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Rendering.Universal
 {
-    public enum AntialiasingMode { None, FastApproximateAntialiasing, SubpixelMorphologicalAntiAliasing }
-    public enum AntialiasingQuality { Low, Medium, High }
+    public enum AntialiasingMode { None, SubpixelMorphologicalAntiAliasing }
+    public enum AntialiasingQuality { High }
     public enum SoftShadowQuality { UsePipelineSettings, Low, Medium }
 
     public class UniversalRenderPipelineAsset : RenderPipelineAsset
@@ -40,17 +40,13 @@ namespace UnityEngine.Rendering.Universal
 
         public void SetActive(bool active) => m_Active = active;
 
-        public void Dispose() => Dispose(true);
-
-        protected virtual void Dispose(bool disposing) { }
+        public void Dispose() { }
     }
 
     [Serializable]
     public class ScreenSpaceAmbientOcclusionSettings
     {
         [SerializeField] internal bool Downsample;
-        [SerializeField] internal float Intensity = 3f;
-        [SerializeField] internal float Radius = 0.035f;
     }
 
     public class ScreenSpaceAmbientOcclusion : ScriptableRendererFeature

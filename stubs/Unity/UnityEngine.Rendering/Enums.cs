@@ -6,10 +6,7 @@ namespace UnityEngine.Rendering
     public enum ReflectionProbeUsage { Off, BlendProbes }
     public enum IndexFormat { UInt16, UInt32 }
 
-    public enum BlendMode
-    {
-        Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha,
-    }
+    public enum BlendMode { OneMinusSrcAlpha = 10 }
 
     public enum RenderQueue { Transparent = 3000 }
 }

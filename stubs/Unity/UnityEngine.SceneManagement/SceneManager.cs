@@ -7,7 +7,7 @@ namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single }
 
-    public struct Scene : IEquatable<Scene>
+    public struct Scene
     {
         readonly int _handle;
 
@@ -32,8 +32,7 @@ namespace UnityEngine.SceneManagement
 
         public static bool operator ==(Scene a, Scene b) => a._handle == b._handle;
         public static bool operator !=(Scene a, Scene b) => a._handle != b._handle;
-        public bool Equals(Scene other) => _handle == other._handle;
-        public override bool Equals(object obj) => obj is Scene s && Equals(s);
+        public override bool Equals(object obj) => obj is Scene s && s._handle == _handle;
         public override int GetHashCode() => _handle;
     }
 
@@ -44,7 +43,6 @@ namespace UnityEngine.SceneManagement
             public string Name;
             public int BuildIndex;
             public int Handle;
-            public bool Loaded;
         }
 
         static readonly List<(string Name, Action Build)> _registered = new();
@@ -56,8 +54,6 @@ namespace UnityEngine.SceneManagement
         static int _nextHandle;
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
-        public static event Action<Scene> sceneUnloaded;
-        public static event Action<Scene, Scene> activeSceneChanged;
 
         /// The scene new game objects go to: the one being built, else the active one.
         internal static int ActiveHandle => (_building ?? _active)?.Handle ?? 0;
@@ -66,10 +62,8 @@ namespace UnityEngine.SceneManagement
 
         public static Scene GetActiveScene() => new(_active?.Handle ?? 0);
 
-        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-        public static void LoadScene(int sceneBuildIndex) => LoadScene(sceneBuildIndex, LoadSceneMode.Single);
-        public static void LoadScene(string sceneName, LoadSceneMode mode) => Queue(IndexOf(sceneName));
-        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) => Queue(Check(sceneBuildIndex));
+        public static void LoadScene(string sceneName) => Queue(IndexOf(sceneName));
+        public static void LoadScene(int sceneBuildIndex) => Queue(sceneBuildIndex);
 
         public static AsyncOperation LoadSceneAsync(string sceneName) => Queue(IndexOf(sceneName));
 
@@ -79,13 +73,6 @@ namespace UnityEngine.SceneManagement
             if (index < 0)
                 Debug.LogError($"Scene '{sceneName}' couldn't be loaded because it has not been added to the build settings or the AssetBundle has not been loaded.");
             return index;
-        }
-
-        static int Check(int buildIndex)
-        {
-            if (buildIndex >= 0 && buildIndex < _registered.Count) return buildIndex;
-            Debug.LogError($"Scene with build index {buildIndex} couldn't be loaded because it has not been added to the build settings.");
-            return -1;
         }
 
         /// A load completes at the end of the frame it was asked in, as in the engine.
@@ -107,7 +94,7 @@ namespace UnityEngine.SceneManagement
             _active = NewScene(0);
         }
 
-        internal static void LoadFirst() => Build(_active, default);
+        internal static void LoadFirst() => Build(_active);
 
         internal static void ProcessPending()
         {
@@ -130,19 +117,16 @@ namespace UnityEngine.SceneManagement
         // A load replaces every loaded scene but DontDestroyOnLoad's.
         static void Load(int buildIndex)
         {
-            var previous = GetActiveScene();
-            foreach (var scene in _scenes.Values.Where(s => s.Loaded && s != _dontDestroy).ToArray())
+            foreach (var scene in _scenes.Values.Where(s => s != _dontDestroy).ToArray())
             {
                 foreach (var root in new Scene(scene.Handle).GetRootGameObjects()) PlayerLoop.DestroyNow(root);
-                scene.Loaded = false;
                 _scenes.Remove(scene.Handle);
-                sceneUnloaded?.Invoke(new Scene(scene.Handle));
             }
             _active = NewScene(buildIndex);
-            Build(_active, previous);
+            Build(_active);
         }
 
-        static void Build(SceneData data, Scene previous)
+        static void Build(SceneData data)
         {
             _building = data;
             PlayerLoop.BeginDefer();
@@ -151,11 +135,9 @@ namespace UnityEngine.SceneManagement
             finally
             {
                 _building = null;
-                data.Loaded = true;
                 PlayerLoop.EndDefer();
             }
             Time.LevelLoaded();
-            activeSceneChanged?.Invoke(previous, new Scene(data.Handle));
             sceneLoaded?.Invoke(new Scene(data.Handle), LoadSceneMode.Single);
         }
 
@@ -163,7 +145,7 @@ namespace UnityEngine.SceneManagement
         {
             if (_dontDestroy == null)
             {
-                _dontDestroy = new SceneData { Name = "DontDestroyOnLoad", BuildIndex = -1, Handle = ++_nextHandle, Loaded = true };
+                _dontDestroy = new SceneData { Name = "DontDestroyOnLoad", BuildIndex = -1, Handle = ++_nextHandle };
                 _scenes[_dontDestroy.Handle] = _dontDestroy;
             }
             root._sceneHandle = _dontDestroy.Handle;

@@ -269,7 +269,7 @@ namespace UnityEngine.UIElements
     {
         float _value;
 
-        public float lowValue { get; set; }
+        // The value runs from 0 to this.
         public float highValue { get; set; }
 
         public float value
@@ -277,7 +277,7 @@ namespace UnityEngine.UIElements
             get => _value;
             set
             {
-                value = Mathf.Clamp(value, lowValue, Mathf.Max(lowValue, highValue));
+                value = Mathf.Clamp(value, 0f, highValue);
                 if (_value == value) return;
                 _value = value;
                 valueChanged?.Invoke(value);
@@ -360,11 +360,6 @@ namespace UnityEngine.UIElements
             if (x0 < offset.x) offset.x = x0;
             else if (x0 + at.width > offset.x + view.width) offset.x = x0 + at.width - view.width;
             scrollOffset = offset;
-        }
-
-        internal override void DefaultAction(EventBase e)
-        {
-            if (e is WheelEvent wheel) scrollOffset += new Vector2(wheel.delta.x, wheel.delta.y) * 18f;
         }
 
         sealed class ScrollContent : VisualElement

@@ -72,12 +72,11 @@ namespace UnityEngine.UIElements
         public int pointerId { get; internal set; }
     }
 
+    // Not sent by the stand-in: no device has a wheel.
     public sealed class WheelEvent : EventBase<WheelEvent>
     {
-        public Vector3 delta { get; internal set; }
-        public Vector2 mousePosition { get; internal set; }
-        public Vector2 localMousePosition => currentTarget is VisualElement v ? v.WorldToLocal(mousePosition) : mousePosition;
-        internal override bool IsInput => true;
+        public Vector3 delta { get; }
+        public Vector2 localMousePosition { get; }
     }
 
     public abstract class KeyboardEventBase<T> : EventBase<T> where T : KeyboardEventBase<T>, new()
@@ -90,22 +89,15 @@ namespace UnityEngine.UIElements
     public sealed class KeyDownEvent : KeyboardEventBase<KeyDownEvent> { }
     public sealed class KeyUpEvent : KeyboardEventBase<KeyUpEvent> { }
 
-    public sealed class NavigationSubmitEvent : EventBase<NavigationSubmitEvent>
-    {
-        internal override bool IsInput => true;
-    }
-
-    public sealed class NavigationMoveEvent : EventBase<NavigationMoveEvent>
-    {
-        internal override bool IsInput => true;
-    }
+    // Not sent by the stand-in: navigation is not driven.
+    public sealed class NavigationSubmitEvent : EventBase<NavigationSubmitEvent> { }
+    public sealed class NavigationMoveEvent : EventBase<NavigationMoveEvent> { }
 
     public sealed class FocusInEvent : EventBase<FocusInEvent> { }
     public sealed class FocusOutEvent : EventBase<FocusOutEvent> { }
 
     public sealed class GeometryChangedEvent : EventBase<GeometryChangedEvent>
     {
-        public Rect oldRect { get; internal set; }
         public Rect newRect { get; internal set; }
         internal override bool Bubbles => false;
         internal override bool TricklesDown => false;
@@ -120,7 +112,6 @@ namespace UnityEngine.UIElements
 
     public sealed class DetachFromPanelEvent : EventBase<DetachFromPanelEvent>
     {
-        public IPanel originPanel { get; internal set; }
         internal override bool Bubbles => false;
         internal override bool TricklesDown => false;
     }

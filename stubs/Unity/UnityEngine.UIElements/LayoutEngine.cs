@@ -11,7 +11,7 @@ namespace UnityEngine.UIElements
         // Lays out the panel; sends GeometryChangedEvent for each changed element and tells whether any changed.
         internal static bool Run(Panel panel)
         {
-            var changed = new List<(VisualElement element, Rect old)>();
+            var changed = new List<VisualElement>();
             Vector2 size = panel.Size;
             if (panel.WorldSpace)
             {
@@ -25,12 +25,11 @@ namespace UnityEngine.UIElements
             }
             else Place(panel.visualTree, new Rect(0f, 0f, size.x, size.y), changed);
 
-            foreach ((VisualElement element, Rect old) in changed)
+            foreach (VisualElement element in changed)
             {
                 if (element.Panel != panel) continue;
                 using (var e = GeometryChangedEvent.GetPooled())
                 {
-                    e.oldRect = old;
                     e.newRect = element.layout;
                     VisualElement.Dispatch(e, element);
                 }
@@ -38,16 +37,16 @@ namespace UnityEngine.UIElements
             return changed.Count > 0;
         }
 
-        static void Set(VisualElement element, Rect rect, List<(VisualElement, Rect)> changed)
+        static void Set(VisualElement element, Rect rect, List<VisualElement> changed)
         {
             if (element._laidOut && element._layout == rect) return;
-            changed.Add((element, element._laidOut ? element._layout : default));
+            changed.Add(element);
             element._layout = rect;
             element._laidOut = true;
             element._repaint = true;
         }
 
-        static void Place(VisualElement element, Rect rect, List<(VisualElement, Rect)> changed)
+        static void Place(VisualElement element, Rect rect, List<VisualElement> changed)
         {
             Set(element, rect, changed);
             Arrange(element, changed);
@@ -78,23 +77,23 @@ namespace UnityEngine.UIElements
         }
 
         // Padding plus border on each side: left, top, right, bottom.
-        static Vector4 Inset(VisualElement e, float of)
+        internal static Vector4 Inset(VisualElement e, float of)
         {
-            IStyle s = e.style;
+            InlineStyle s = e.style;
             return new Vector4(Px(s.paddingLeft, of) + Num(s.borderLeftWidth, 0f), Px(s.paddingTop, of) + Num(s.borderTopWidth, 0f),
                 Px(s.paddingRight, of) + Num(s.borderRightWidth, 0f), Px(s.paddingBottom, of) + Num(s.borderBottomWidth, 0f));
         }
 
         static Vector4 Margin(VisualElement e, float of)
         {
-            IStyle s = e.style;
+            InlineStyle s = e.style;
             return new Vector4(Px(s.marginLeft, of), Px(s.marginTop, of), Px(s.marginRight, of), Px(s.marginBottom, of));
         }
 
         // The element's border-box size when nothing stretches it.
         static Vector2 Measure(VisualElement e, Vector2 available)
         {
-            IStyle s = e.style;
+            InlineStyle s = e.style;
             Vector4 inset = Inset(e, available.x);
             bool hasW = Known(s.width, available.x, out float w);
             bool hasH = Known(s.height, available.y, out float h);
@@ -136,7 +135,7 @@ namespace UnityEngine.UIElements
         }
 
         // Places the children inside an element already placed.
-        static void Arrange(VisualElement e, List<(VisualElement, Rect)> changed)
+        static void Arrange(VisualElement e, List<VisualElement> changed)
         {
             Rect box = e.layout;
             Vector4 inset = Inset(e, e.parent != null ? e.parent.layout.width : box.width);
@@ -171,7 +170,7 @@ namespace UnityEngine.UIElements
             float free = mainSize - used;
             for (int i = 0; i < n; i++)
             {
-                IStyle s = flow[i].style;
+                InlineStyle s = flow[i].style;
                 if (free > 0f && grow > 0f) main[i] += free * Num(s.flexGrow, 0f) / grow;
                 else if (free < 0f && shrink > 0f) main[i] += free * Num(s.flexShrink, 1f) * main[i] / shrink;
                 main[i] = row ? Clamp(main[i], s.minWidth, s.maxWidth, content.width) : Clamp(main[i], s.minHeight, s.maxHeight, content.height);
@@ -205,16 +204,16 @@ namespace UnityEngine.UIElements
         // A relatively positioned element moves by its insets.
         static Vector2 RelativeShift(VisualElement c, Rect content)
         {
-            IStyle s = c.style;
+            InlineStyle s = c.style;
             float x = Has(s.left) ? Px(s.left, content.width) : Has(s.right) ? -Px(s.right, content.width) : 0f;
             float y = Has(s.top) ? Px(s.top, content.height) : Has(s.bottom) ? -Px(s.bottom, content.height) : 0f;
             return new Vector2(x, y);
         }
 
         // An absolutely positioned element: by its insets within the parent's padding box, else by the parent's alignment.
-        static void PlaceAbsolute(VisualElement c, VisualElement parent, Rect box, Rect content, List<(VisualElement, Rect)> changed)
+        static void PlaceAbsolute(VisualElement c, VisualElement parent, Rect box, Rect content, List<VisualElement> changed)
         {
-            IStyle s = c.style, ps = parent.style;
+            InlineStyle s = c.style, ps = parent.style;
             float bl = Num(ps.borderLeftWidth, 0f), bt = Num(ps.borderTopWidth, 0f);
             float pw = Mathf.Max(0f, box.width - bl - Num(ps.borderRightWidth, 0f)), ph = Mathf.Max(0f, box.height - bt - Num(ps.borderBottomWidth, 0f));
             Vector4 m = Margin(c, pw);

@@ -1,79 +1,8 @@
 // Stands in for the Unity engine: an element's inline style, and the values resolved from it.
 namespace UnityEngine.UIElements
 {
-    public interface IStyle
-    {
-        StyleEnum<Align> alignItems { get; set; }
-        StyleEnum<Align> alignSelf { get; set; }
-        StyleColor backgroundColor { get; set; }
-        StyleBackground backgroundImage { get; set; }
-        StyleColor borderBottomColor { get; set; }
-        StyleLength borderBottomLeftRadius { get; set; }
-        StyleLength borderBottomRightRadius { get; set; }
-        StyleFloat borderBottomWidth { get; set; }
-        StyleColor borderLeftColor { get; set; }
-        StyleFloat borderLeftWidth { get; set; }
-        StyleColor borderRightColor { get; set; }
-        StyleFloat borderRightWidth { get; set; }
-        StyleColor borderTopColor { get; set; }
-        StyleLength borderTopLeftRadius { get; set; }
-        StyleLength borderTopRightRadius { get; set; }
-        StyleFloat borderTopWidth { get; set; }
-        StyleLength bottom { get; set; }
-        StyleColor color { get; set; }
-        StyleEnum<DisplayStyle> display { get; set; }
-        StyleEnum<FlexDirection> flexDirection { get; set; }
-        StyleFloat flexGrow { get; set; }
-        StyleFloat flexShrink { get; set; }
-        StyleLength fontSize { get; set; }
-        StyleLength height { get; set; }
-        StyleEnum<Justify> justifyContent { get; set; }
-        StyleLength left { get; set; }
-        StyleLength letterSpacing { get; set; }
-        StyleLength marginBottom { get; set; }
-        StyleLength marginLeft { get; set; }
-        StyleLength marginRight { get; set; }
-        StyleLength marginTop { get; set; }
-        StyleLength maxHeight { get; set; }
-        StyleLength maxWidth { get; set; }
-        StyleLength minHeight { get; set; }
-        StyleLength minWidth { get; set; }
-        StyleFloat opacity { get; set; }
-        StyleEnum<Overflow> overflow { get; set; }
-        StyleLength paddingBottom { get; set; }
-        StyleLength paddingLeft { get; set; }
-        StyleLength paddingRight { get; set; }
-        StyleLength paddingTop { get; set; }
-        StyleEnum<Position> position { get; set; }
-        StyleLength right { get; set; }
-        StyleRotate rotate { get; set; }
-        StyleScale scale { get; set; }
-        StyleTextShadow textShadow { get; set; }
-        StyleLength top { get; set; }
-        StyleTransformOrigin transformOrigin { get; set; }
-        StyleTranslate translate { get; set; }
-        StyleColor unityBackgroundImageTintColor { get; set; }
-        StyleEnum<FontStyle> unityFontStyleAndWeight { get; set; }
-        StyleEnum<TextAnchor> unityTextAlign { get; set; }
-        StyleEnum<Visibility> visibility { get; set; }
-        StyleEnum<WhiteSpace> whiteSpace { get; set; }
-        StyleLength width { get; set; }
-    }
-
-    public interface IResolvedStyle
-    {
-        Color backgroundColor { get; }
-        Background backgroundImage { get; }
-        DisplayStyle display { get; }
-        float fontSize { get; }
-        float height { get; }
-        float opacity { get; }
-        Visibility visibility { get; }
-        float width { get; }
-    }
-
-    // What code sets on an element; every value starts as not set (keyword Null).
-    sealed class InlineStyle : IStyle
+    // What code sets on an element (the engine's IStyle); every value starts as not set (keyword Null).
+    public sealed class InlineStyle
     {
         public StyleEnum<Align> alignItems { get; set; }
         public StyleEnum<Align> alignSelf { get; set; }
@@ -132,6 +61,18 @@ namespace UnityEngine.UIElements
         public StyleLength width { get; set; }
     }
 
+    public interface IResolvedStyle
+    {
+        Color backgroundColor { get; }
+        Background backgroundImage { get; }
+        DisplayStyle display { get; }
+        float fontSize { get; }
+        float height { get; }
+        float opacity { get; }
+        Visibility visibility { get; }
+        float width { get; }
+    }
+
     // The values in effect: what was set inline, else the inherited value or the default.
     sealed class ResolvedStyle : IResolvedStyle
     {
@@ -140,7 +81,7 @@ namespace UnityEngine.UIElements
 
         internal ResolvedStyle(VisualElement owner) { _owner = owner; }
 
-        IStyle Inline => _owner.style;
+        InlineStyle Inline => _owner.style;
 
         public Color backgroundColor => Inline.backgroundColor.keyword == StyleKeyword.Undefined ? Inline.backgroundColor.value : Color.clear;
         public Background backgroundImage => Inline.backgroundImage.keyword == StyleKeyword.Undefined ? Inline.backgroundImage.value : default;
@@ -169,19 +110,5 @@ namespace UnityEngine.UIElements
                 return Visibility.Visible;
             }
         }
-
-        internal float paddingLeft => Px(Inline.paddingLeft, ParentWidth);
-        internal float paddingRight => Px(Inline.paddingRight, ParentWidth);
-        internal float paddingTop => Px(Inline.paddingTop, ParentWidth);
-        internal float paddingBottom => Px(Inline.paddingBottom, ParentWidth);
-        internal float borderLeftWidth => Px(Inline.borderLeftWidth);
-        internal float borderRightWidth => Px(Inline.borderRightWidth);
-        internal float borderTopWidth => Px(Inline.borderTopWidth);
-        internal float borderBottomWidth => Px(Inline.borderBottomWidth);
-
-        float ParentWidth => _owner.parent != null ? _owner.parent.layout.width : 0f;
-
-        internal static float Px(StyleLength value, float of) => value.keyword == StyleKeyword.Undefined ? value.value.Resolve(of) : 0f;
-        internal static float Px(StyleFloat value) => value.keyword == StyleKeyword.Undefined ? value.value : 0f;
     }
 }

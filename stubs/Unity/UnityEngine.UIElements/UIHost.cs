@@ -58,9 +58,9 @@ namespace UnityEngine.UIElements
             foreach (VisualElement child in element.ChildList) Collect(child, depth, opacity, lines);
         }
 
-        /// The displayed element with this name, or else whose text is this (ignoring case, then as a
-        /// part of it), searching the front layer first; null when there is none.
-        public static VisualElement Find(string nameOrText)
+        // The displayed element with this name, or else whose text is this (ignoring case, then as a
+        // part of it), searching the front layer first; null when there is none.
+        static VisualElement Find(string nameOrText)
         {
             VisualElement byText = null, byPart = null;
             List<Panel> panels = Panel.Ordered();
@@ -179,13 +179,6 @@ namespace UnityEngine.UIElements
             return byPrefix;
         }
 
-        public static void PointerMove(int pointerId, Vector2 screenPosition)
-        {
-            (Panel panel, VisualElement target, Vector2 at) = Target(pointerId, screenPosition);
-            Hover(pointerId, panel, target, at);
-            if (target != null) Send<PointerMoveEvent>(target, pointerId, at, -1);
-        }
-
         // ---- the event system ----
 
         static VisualElement Focused()
@@ -201,7 +194,7 @@ namespace UnityEngine.UIElements
         {
             Mouse mouse = Mouse.current;
             Vector2 position = mouse.position.ReadValue();
-            if (position != _mouse || InputState.PointerMoved)
+            if (position != _mouse)
             {
                 _mouse = position;
                 PointerMove(PointerId.mousePointerId, position);
@@ -213,10 +206,17 @@ namespace UnityEngine.UIElements
                 else if (control is KeyControl key && Focused() is VisualElement focused)
                 {
                     char c = key.character;
-                    if (c >= 'a' && c <= 'z' && Keyboard.current.Shifted) c = char.ToUpperInvariant(c);
+                    if (c >= 'a' && c <= 'z' && Keyboard.current.shiftKey.isPressed) c = char.ToUpperInvariant(c);
                     SendKey(focused, key.keyCode, down ? c : '\0', down);
                 }
             }
+        }
+
+        static void PointerMove(int pointerId, Vector2 screenPosition)
+        {
+            (Panel panel, VisualElement target, Vector2 at) = Target(pointerId, screenPosition);
+            Hover(pointerId, panel, target, at);
+            if (target != null) Send<PointerMoveEvent>(target, pointerId, at, -1);
         }
 
         static void SendKey(VisualElement target, KeyCode code, char character, bool down)

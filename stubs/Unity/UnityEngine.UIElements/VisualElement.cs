@@ -41,7 +41,7 @@ namespace UnityEngine.UIElements
         public UsageHints usageHints { get; set; }
         public PickingMode pickingMode { get; set; }
         public bool focusable { get; set; }
-        public IStyle style { get; }
+        public InlineStyle style { get; }
         public IResolvedStyle resolvedStyle { get; }
         public ICustomStyle customStyle { get; } = new CustomStyle();
         public IVisualElementScheduler schedule { get; }
@@ -165,7 +165,7 @@ namespace UnityEngine.UIElements
             if (_panel == null || _detaching) return;
             _detaching = true;
             Panel panel = _panel;
-            using (var e = DetachFromPanelEvent.GetPooled()) { e.originPanel = panel; Dispatch(e, this); }
+            using (var e = DetachFromPanelEvent.GetPooled()) Dispatch(e, this);
             foreach (VisualElement child in _children.ToArray()) child.Detach();
             panel.Detached(this);
             _panel = null;
@@ -235,19 +235,18 @@ namespace UnityEngine.UIElements
 
         public Rect layout => _layout;
 
+        // The box inside padding and border, as the layout places the children.
         public Rect contentRect
         {
             get
             {
-                var s = (ResolvedStyle)resolvedStyle;
-                float l = s.paddingLeft + s.borderLeftWidth, t = s.paddingTop + s.borderTopWidth;
-                float r = s.paddingRight + s.borderRightWidth, b = s.paddingBottom + s.borderBottomWidth;
-                return new Rect(l, t, Mathf.Max(0f, _layout.width - l - r), Mathf.Max(0f, _layout.height - t - b));
+                Vector4 inset = LayoutEngine.Inset(this, _parent != null ? _parent._layout.width : _layout.width);
+                return new Rect(inset.x, inset.y, Mathf.Max(0f, _layout.width - inset.x - inset.z), Mathf.Max(0f, _layout.height - inset.y - inset.w));
             }
         }
 
         // The world position of this element's top-left corner: its layout and translate, up the tree.
-        Vector2 WorldOrigin
+        internal Vector2 Origin
         {
             get
             {
@@ -274,12 +273,10 @@ namespace UnityEngine.UIElements
         {
             get
             {
-                Vector2 at = WorldOrigin;
+                Vector2 at = Origin;
                 return new Rect(at.x, at.y, _layout.width, _layout.height);
             }
         }
-
-        internal Vector2 Origin => WorldOrigin;
 
         public virtual bool ContainsPoint(Vector2 localPoint)
             => localPoint.x >= 0f && localPoint.y >= 0f && localPoint.x <= _layout.width && localPoint.y <= _layout.height;

@@ -31,9 +31,8 @@ namespace UnityEngine
             OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer :
             OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
 
-        /// The player's version; the start program sets it (EngineHost.Version), else the entry assembly's.
-        public static string version => EngineHost.Version
-            ?? Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3) ?? "0.0.0";
+        /// The player's version: the entry assembly's.
+        public static string version => Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3) ?? "0.0.0";
 
         public static string unityVersion => "stand-in " + typeof(Application).Assembly.GetName().Version;
 

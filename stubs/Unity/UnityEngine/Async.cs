@@ -10,20 +10,11 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         volatile bool _done;
-        Action<AsyncOperation> _completed;
 
         public bool isDone => _done;
 
-        /// Raised on the frame loop once the operation is done; a handler added after that runs at once.
-        public event Action<AsyncOperation> completed
-        {
-            add
-            {
-                if (_done) value?.Invoke(this);
-                else _completed += value;
-            }
-            remove => _completed -= value;
-        }
+        /// Raised on the frame loop once the operation is done.
+        public event Action<AsyncOperation> completed;
 
         /// Marks the operation done, from any thread; completed is raised on the frame loop.
         internal void Finish()
@@ -36,8 +27,8 @@ namespace UnityEngine
         {
             if (_done) return;
             _done = true;
-            var handlers = _completed;
-            _completed = null;
+            var handlers = completed;
+            completed = null;
             try { handlers?.Invoke(this); }
             catch (Exception e) { Debug.LogException(e); }
         }
@@ -126,18 +117,6 @@ namespace UnityEngine
         }
 
         public override void Post(SendOrPostCallback d, object state) => _queue.Enqueue((d, state));
-
-        public override void Send(SendOrPostCallback d, object state)
-        {
-            if (OnLoopThread) { d(state); return; }
-            using var done = new ManualResetEventSlim();
-            Post(s =>
-            {
-                try { d(s); }
-                finally { done.Set(); }
-            }, state);
-            done.Wait();
-        }
 
         public override SynchronizationContext CreateCopy() => this;
 

@@ -5,11 +5,9 @@ namespace UnityEngine
 {
     public enum RuntimeInitializeLoadType
     {
-        AfterSceneLoad = 0,
-        BeforeSceneLoad = 1,
-        AfterAssembliesLoaded = 2,
-        BeforeSplashScreen = 3,
-        SubsystemRegistration = 4,
+        AfterSceneLoad,
+        BeforeSceneLoad,
+        SubsystemRegistration,
     }
 
     [AttributeUsage(AttributeTargets.Method)]
@@ -33,7 +31,7 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
     public sealed class RequireComponent : Attribute
     {
-        public Type m_Type0, m_Type1, m_Type2;
+        public Type m_Type0;
         public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
     }
 
@@ -49,40 +47,30 @@ namespace UnityEngine
         public string menuName { get; set; }
     }
 
-    public abstract class PropertyAttribute : Attribute
-    {
-    }
-
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
-    public sealed class HeaderAttribute : PropertyAttribute
+    public sealed class HeaderAttribute : Attribute
     {
-        public readonly string header;
-        public HeaderAttribute(string header) { this.header = header; }
+        public HeaderAttribute(string header) { }
     }
 
     [AttributeUsage(AttributeTargets.Field)]
-    public sealed class RangeAttribute : PropertyAttribute
+    public sealed class RangeAttribute : Attribute
     {
-        public readonly float min;
-        public readonly float max;
-        public RangeAttribute(float min, float max) { this.min = min; this.max = max; }
+        public RangeAttribute(float min, float max) { }
     }
 
     [AttributeUsage(AttributeTargets.Field)]
-    public sealed class MinAttribute : PropertyAttribute
+    public sealed class MinAttribute : Attribute
     {
-        public readonly float min;
-        public MinAttribute(float min) { this.min = min; }
+        public MinAttribute(float min) { }
     }
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class HideInInspector : Attribute { }
 
     [AttributeUsage(AttributeTargets.Field)]
-    public sealed class ColorUsageAttribute : PropertyAttribute
+    public sealed class ColorUsageAttribute : Attribute
     {
-        public readonly bool showAlpha;
-        public readonly bool hdr;
-        public ColorUsageAttribute(bool showAlpha, bool hdr) { this.showAlpha = showAlpha; this.hdr = hdr; }
+        public ColorUsageAttribute(bool showAlpha, bool hdr) { }
     }
 }

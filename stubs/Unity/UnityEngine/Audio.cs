@@ -6,31 +6,19 @@ using UnityEngine.Audio;
 namespace UnityEngine
 {
     public enum AudioSpeakerMode { Mono = 1, Stereo = 2, Quad = 3, Surround = 4, Mode5point1 = 5, Mode7point1 = 6 }
-    public enum AudioDataLoadState { Unloaded, Loading, Loaded }
+    public enum AudioDataLoadState { Unloaded, Loaded }
 
     public sealed class AudioClip : Object
     {
-        public int samples { get; private set; }
-        public int channels { get; private set; } = 1;
-        public int frequency { get; private set; } = 44100;
-        public float length => frequency > 0 ? samples / (float)frequency : 0f;
-        public AudioDataLoadState loadState { get; private set; } = AudioDataLoadState.Loaded;
+        public float length { get; private set; }
+
+        /// Clips hold no data here, so each is loaded from the start.
+        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new()
-            {
-                name = name,
-                samples = lengthSamples,
-                channels = channels,
-                frequency = frequency,
-            };
+            new() { name = name, length = frequency > 0 ? lengthSamples / (float)frequency : 0f };
 
-        public bool LoadAudioData()
-        {
-            loadState = AudioDataLoadState.Loaded;
-            return true;
-        }
-
+        public bool LoadAudioData() => true;
     }
 
     /// Plays nothing, but keeps the play state on the audio clock: a clip that does not loop stops
@@ -62,14 +50,9 @@ namespace UnityEngine
             }
         }
 
+        /// Seeks: the clip reads as started that long ago.
         public float time
         {
-            get
-            {
-                if (double.IsNaN(_startedAt) || clip == null || clip.length <= 0f) return 0f;
-                var t = (float)Math.Max(0d, (AudioSettings.dspTime - _startedAt) * pitch);
-                return loop ? t % clip.length : Math.Min(t, clip.length);
-            }
             set => _startedAt = AudioSettings.dspTime - value / (pitch == 0f ? 1f : pitch);
         }
 
@@ -113,37 +96,22 @@ namespace UnityEngine
     /// Captures the mixer's output; nothing is heard here, so what it renders is silence.
     public static class AudioRenderer
     {
-        static bool _running;
         static double _rendered;
 
         public static bool Start()
         {
-            _running = true;
             _rendered = Time.unscaledTimeAsDouble;
             return true;
         }
 
-        public static bool Stop()
-        {
-            var was = _running;
-            _running = false;
-            return was;
-        }
+        public static void Stop() { }
 
         /// Sample frames due for this captured frame: the output rate times the frame's time.
-        public static int GetSampleCountForCaptureFrame()
-        {
-            if (!_running) return 0;
-            var due = Time.unscaledTimeAsDouble - _rendered;
-            return (int)Math.Round(due * AudioSettings.outputSampleRate);
-        }
+        public static int GetSampleCountForCaptureFrame() =>
+            (int)Math.Round((Time.unscaledTimeAsDouble - _rendered) * AudioSettings.outputSampleRate);
 
-        public static bool Render(NativeArray<float> buffer)
-        {
-            if (!_running) return false;
-            for (var i = 0; i < buffer.Length; i++) buffer[i] = 0f;
+        /// The buffer comes zeroed, which is the silence rendered.
+        public static void Render(NativeArray<float> buffer) =>
             _rendered += buffer.Length / (double)(AudioSettings.outputSampleRate * (int)AudioSettings.speakerMode);
-            return true;
-        }
     }
 }

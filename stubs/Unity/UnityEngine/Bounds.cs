@@ -11,19 +11,19 @@ namespace UnityEngine
 
         public Bounds(Vector3 center, Vector3 size) { _center = center; _extents = size * 0.5f; }
 
-        public Vector3 center { get => _center; set => _center = value; }
-        public Vector3 extents { get => _extents; set => _extents = value; }
+        public Vector3 center => _center;
+        public Vector3 extents => _extents;
         public Vector3 size { get => _extents * 2f; set => _extents = value * 0.5f; }
-        public Vector3 min { get => _center - _extents; set => SetMinMax(value, max); }
-        public Vector3 max { get => _center + _extents; set => SetMinMax(min, value); }
+        public Vector3 min => _center - _extents;
+        public Vector3 max => _center + _extents;
 
-        public void SetMinMax(Vector3 min, Vector3 max)
+        public void Encapsulate(Vector3 point)
         {
-            _extents = (max - min) * 0.5f;
-            _center = min + _extents;
+            var lo = Vector3.Min(min, point);
+            var hi = Vector3.Max(max, point);
+            _extents = (hi - lo) * 0.5f;
+            _center = lo + _extents;
         }
-
-        public void Encapsulate(Vector3 point) => SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
 
         public void Encapsulate(Bounds bounds)
         {
@@ -81,22 +81,15 @@ namespace UnityEngine
 
     public struct Ray
     {
-        Vector3 _origin;
-        Vector3 _direction;
+        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
 
-        public Ray(Vector3 origin, Vector3 direction) { _origin = origin; _direction = direction.normalized; }
-
-        public Vector3 origin { get => _origin; set => _origin = value; }
-        public Vector3 direction { get => _direction; set => _direction = value.normalized; }
-
+        public Vector3 origin { get; }
+        public Vector3 direction { get; }
     }
 
+    /// The one caller asks only whether a collider was hit, so the hit keeps nothing.
     public struct RaycastHit
     {
-        public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
-        public float distance { get; set; }
-        public Collider collider { get; set; }
     }
 
     [Serializable]

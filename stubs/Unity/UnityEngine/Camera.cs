@@ -4,15 +4,13 @@ using System;
 namespace UnityEngine
 {
     public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
-    public enum LightType { Spot, Directional, Point }
+    public enum LightType { Directional, Point }
     public enum LightShadows { None }
     public enum RenderTextureFormat { ARGB32 = 0 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public enum RenderTextureReadWrite { sRGB }
 
     public class Camera : Behaviour
     {
-        float? _aspect;
-
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
@@ -43,23 +41,15 @@ namespace UnityEngine
                 float h = targetTexture != null ? targetTexture.height : Screen.height;
                 return new Rect(rect.x * w, rect.y * h, rect.width * w, rect.height * h);
             }
-            set
-            {
-                float w = targetTexture != null ? targetTexture.width : Screen.width;
-                float h = targetTexture != null ? targetTexture.height : Screen.height;
-                rect = new Rect(value.x / w, value.y / h, value.width / w, value.height / h);
-            }
         }
 
         public float aspect
         {
             get
             {
-                if (_aspect.HasValue) return _aspect.Value;
                 var r = pixelRect;
                 return r.height > 0f ? r.width / r.height : 1f;
             }
-            set => _aspect = value;
         }
 
         float TanHalf => MathF.Tan(fieldOfView * Mathf.Deg2Rad * 0.5f);
@@ -78,28 +68,15 @@ namespace UnityEngine
             return new Vector3(r.x + v.x * r.width, r.y + v.y * r.height, v.z);
         }
 
-        public Vector3 ViewportToWorldPoint(Vector3 position)
-        {
-            var x = position.x * 2f - 1f;
-            var y = position.y * 2f - 1f;
-            var local = new Vector3(x * TanHalf * aspect * position.z, y * TanHalf * position.z, position.z);
-            return transform.position + transform.rotation * local;
-        }
-
-        public Vector3 ScreenToViewportPoint(Vector3 position)
+        /// A ray from the near plane through the screen point.
+        public Ray ScreenPointToRay(Vector3 position)
         {
             var r = pixelRect;
-            return new Vector3((position.x - r.x) / r.width, (position.y - r.y) / r.height, position.z);
+            var x = ((position.x - r.x) / r.width * 2f - 1f) * TanHalf * aspect;
+            var y = ((position.y - r.y) / r.height * 2f - 1f) * TanHalf;
+            var through = transform.rotation * new Vector3(x, y, 1f);
+            return new Ray(transform.position + through * nearClipPlane, through);
         }
-
-        /// A ray from the near plane through the viewport point.
-        public Ray ViewportPointToRay(Vector3 position)
-        {
-            var near = ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane));
-            return new Ray(near, near - transform.position);
-        }
-
-        public Ray ScreenPointToRay(Vector3 position) => ViewportPointToRay(ScreenToViewportPoint(position));
     }
 
     public class Light : Behaviour
@@ -120,15 +97,9 @@ namespace UnityEngine
         {
             _width = width;
             _height = height;
-            this.depth = depth;
-            this.format = format;
         }
-
-        public int depth { get; set; }
-        public RenderTextureFormat format { get; set; }
 
         public bool Create() => true;
         public void Release() { }
-
     }
 }

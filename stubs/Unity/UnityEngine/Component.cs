@@ -71,11 +71,9 @@ namespace UnityEngine
     {
         public ScriptableObject() { Registry.AddScriptable(this); }
 
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-
-        public static ScriptableObject CreateInstance(Type type)
+        public static T CreateInstance<T>() where T : ScriptableObject
         {
-            var instance = (ScriptableObject)Activator.CreateInstance(type, true);
+            var instance = (T)Activator.CreateInstance(typeof(T), true);
             PlayerLoop.ScriptableCreated(instance);
             return instance;
         }

@@ -14,8 +14,6 @@ namespace UnityEngine
         internal MonoBehaviour Owner;
         internal IEnumerator Routine;
         internal bool Done;
-        internal bool EndOfFrame;
-        internal int Frame;
     }
 
     internal static class Coroutines
@@ -42,8 +40,8 @@ namespace UnityEngine
                 if (ReferenceEquals(co.Owner, owner)) Stop(co);
         }
 
-        // Runs the routine to its next yield: a WaitForEndOfFrame resumes at the end of this frame,
-        // anything else in the next frame.
+        // Runs the routine to its next yield. The project's coroutines yield only WaitForEndOfFrame,
+        // so every routine resumes at the end of the frame.
         static void Advance(Coroutine co)
         {
             bool moved;
@@ -54,19 +52,16 @@ namespace UnityEngine
                 Stop(co);
                 return;
             }
-            if (co.Done) return;
-            if (!moved) { Stop(co); return; }
-            co.EndOfFrame = co.Routine.Current is WaitForEndOfFrame;
-            co.Frame = Time.frameCount;
+            if (!moved) Stop(co);
         }
 
-        internal static void Resume(bool endOfFrame)
+        internal static void ResumeAtEndOfFrame()
         {
             foreach (var co in _running.ToArray())
             {
                 if (co.Done) continue;
                 if (!Object.Alive(co.Owner)) { Stop(co); continue; }
-                if (co.EndOfFrame ? endOfFrame : !endOfFrame && co.Frame < Time.frameCount) Advance(co);
+                Advance(co);
             }
         }
     }

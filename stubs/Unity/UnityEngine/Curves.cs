@@ -3,7 +3,7 @@ using System;
 
 namespace UnityEngine
 {
-    public enum GradientMode { Blend, Fixed }
+    public enum GradientMode { Blend }
 
     [Serializable]
     public struct GradientColorKey
@@ -22,7 +22,7 @@ namespace UnityEngine
     }
 
     [Serializable]
-    public class Gradient : IEquatable<Gradient>
+    public class Gradient
     {
         GradientColorKey[] _colorKeys = { new(Color.white, 0f), new(Color.white, 1f) };
         GradientAlphaKey[] _alphaKeys = { new(1f, 0f), new(1f, 1f) };
@@ -61,34 +61,19 @@ namespace UnityEngine
             return new Color(c.x, c.y, c.z, a.x);
         }
 
-        Vector4 Sample<T>(T[] keys, float t, Func<T, float> time, Func<T, Vector4> value, Vector4 fallback)
+        static Vector4 Sample<T>(T[] keys, float t, Func<T, float> time, Func<T, Vector4> value, Vector4 fallback)
         {
             if (keys.Length == 0) return fallback;
             if (t <= time(keys[0])) return value(keys[0]);
             for (var i = 1; i < keys.Length; i++)
             {
                 if (t > time(keys[i])) continue;
-                if (mode == GradientMode.Fixed) return value(keys[i]);
                 var span = time(keys[i]) - time(keys[i - 1]);
                 var u = span <= 0f ? 1f : (t - time(keys[i - 1])) / span;
                 return value(keys[i - 1]) + (value(keys[i]) - value(keys[i - 1])) * u;
             }
             return value(keys[keys.Length - 1]);
         }
-
-        public bool Equals(Gradient other)
-        {
-            if (other is null) return false;
-            if (mode != other.mode || _colorKeys.Length != other._colorKeys.Length || _alphaKeys.Length != other._alphaKeys.Length) return false;
-            for (var i = 0; i < _colorKeys.Length; i++)
-                if (_colorKeys[i].color != other._colorKeys[i].color || _colorKeys[i].time != other._colorKeys[i].time) return false;
-            for (var i = 0; i < _alphaKeys.Length; i++)
-                if (_alphaKeys[i].alpha != other._alphaKeys[i].alpha || _alphaKeys[i].time != other._alphaKeys[i].time) return false;
-            return true;
-        }
-
-        public override bool Equals(object obj) => obj is Gradient g && Equals(g);
-        public override int GetHashCode() => HashCode.Combine(mode, _colorKeys.Length, _alphaKeys.Length);
     }
 
     [Serializable]
@@ -111,11 +96,9 @@ namespace UnityEngine
     }
 
     [Serializable]
-    public class AnimationCurve : IEquatable<AnimationCurve>
+    public class AnimationCurve
     {
         Keyframe[] _keys;
-
-        public AnimationCurve() { _keys = Array.Empty<Keyframe>(); }
 
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
 
@@ -142,13 +125,11 @@ namespace UnityEngine
             return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, 0f), new Keyframe(timeEnd, valueEnd, 0f, 0f));
         }
 
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => Linear(timeStart, value, timeEnd, value);
-
         /// Cubic Hermite between neighbouring keys, held flat beyond the ends (clamped wrap).
         public float Evaluate(float time)
         {
             if (_keys.Length == 0) return 0f;
-            if (_keys.Length == 1 || time <= _keys[0].time) return _keys[0].value;
+            if (time <= _keys[0].time) return _keys[0].value;
             var last = _keys[_keys.Length - 1];
             if (time >= last.time) return last.value;
             for (var i = 1; i < _keys.Length; i++)
@@ -158,7 +139,6 @@ namespace UnityEngine
                 var a = _keys[i - 1];
                 var dt = b.time - a.time;
                 if (dt <= 0f) return b.value;
-                if (float.IsInfinity(a.outTangent) || float.IsInfinity(b.inTangent)) return a.value;
                 var t = (time - a.time) / dt;
                 var t2 = t * t;
                 var t3 = t2 * t;
@@ -167,16 +147,5 @@ namespace UnityEngine
             }
             return last.value;
         }
-
-        public bool Equals(AnimationCurve other)
-        {
-            if (other is null || other._keys.Length != _keys.Length) return false;
-            for (var i = 0; i < _keys.Length; i++)
-                if (!_keys[i].Equals(other._keys[i])) return false;
-            return true;
-        }
-
-        public override bool Equals(object obj) => obj is AnimationCurve c && Equals(c);
-        public override int GetHashCode() => _keys.Length;
     }
 }

@@ -27,9 +27,6 @@ namespace UnityEngine
         public static bool QuitRequested { get; internal set; }
         public static int ExitCode { get; internal set; }
 
-        /// Application.version; null gives the entry assembly's version.
-        public static string Version { get; set; }
-
         /// Registers a scene by name; build creates its GameObjects. The first registered loads at Boot.
         public static void RegisterScene(string name, Action build) => SceneManager.Register(name, build);
 
@@ -53,18 +50,12 @@ namespace UnityEngine
             Application.isPlaying = true;
             Booted = true;
             var methods = new List<(MethodInfo Method, RuntimeInitializeLoadType Type)>();
-            foreach (var assembly in gameAssemblies.Distinct())
+            foreach (var assembly in gameAssemblies)
+            foreach (var type in assembly.GetTypes())
+            foreach (var method in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
             {
-                Type[] types;
-                try { types = assembly.GetTypes(); }
-                catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
-                foreach (var type in types)
-                foreach (var method in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                {
-                    var attribute = method.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>();
-                    if (attribute != null && method.GetParameters().Length == 0 && !method.ContainsGenericParameters)
-                        methods.Add((method, attribute.loadType));
-                }
+                var attribute = method.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>();
+                if (attribute != null) methods.Add((method, attribute.loadType));
             }
             void Run(RuntimeInitializeLoadType type)
             {
@@ -72,16 +63,14 @@ namespace UnityEngine
                     if (loadType == type) Callbacks.Invoke(method, null);
             }
             Run(RuntimeInitializeLoadType.SubsystemRegistration);
-            Run(RuntimeInitializeLoadType.AfterAssembliesLoaded);
-            Run(RuntimeInitializeLoadType.BeforeSplashScreen);
             SceneManager.PrepareFirst();
             Run(RuntimeInitializeLoadType.BeforeSceneLoad);
             SceneManager.LoadFirst();
             Run(RuntimeInitializeLoadType.AfterSceneLoad);
         }
 
-        /// One frame: Time steps, FrameTick, Start, Update, coroutines and awaited continuations,
-        /// LateUpdate, particles, LateFrameTick, OnGUI, camera render callbacks, the end of the frame, destruction, then pending scene loads.
+        /// One frame: Time steps, FrameTick, Start, Update, awaited continuations, LateUpdate, particles,
+        /// LateFrameTick, OnGUI, camera render callbacks, the end of the frame (coroutines), destruction, then pending scene loads.
         public static void Step()
         {
             if (!Booted) throw new InvalidOperationException("Boot the engine stand-in first.");
@@ -91,7 +80,6 @@ namespace UnityEngine
             Raise(FrameTick);
             PlayerLoop.StartPhase();
             PlayerLoop.Call(c => c.Update);
-            Coroutines.Resume(false);
             Awaitable.CompleteNextFrame();
             FrameSynchronizationContext.Instance.Pump();
             PlayerLoop.Call(c => c.LateUpdate);
@@ -100,7 +88,7 @@ namespace UnityEngine
             GUI.Drawn.Clear();
             PlayerLoop.Call(c => c.OnGUI);
             Rendering.RenderPipelineManager.RenderCameras();
-            Coroutines.Resume(true);
+            Coroutines.ResumeAtEndOfFrame();
             Awaitable.CompleteEndOfFrame();
             PlayerLoop.ProcessDestroys();
             SceneManager.ProcessPending();

@@ -3,7 +3,7 @@ namespace UnityEngine
 {
     public enum FontStyle { Normal, Bold }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter }
+    public enum TextAnchor { UpperLeft, UpperCenter, MiddleLeft, MiddleCenter }
 
     public enum TextAlignment { Left }
 

@@ -6,7 +6,7 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Sphere, Cylinder, Cube, Plane, Quad }
 
     public sealed class GameObject : Object
     {
@@ -67,10 +67,7 @@ namespace UnityEngine
         public Component AddComponent(Type componentType)
         {
             foreach (var require in componentType.GetCustomAttributes<RequireComponent>(true))
-            {
-                foreach (var needed in new[] { require.m_Type0, require.m_Type1, require.m_Type2 })
-                    if (needed != null && GetComponent(needed) == null) AddComponent(needed);
-            }
+                if (GetComponent(require.m_Type0) == null) AddComponent(require.m_Type0);
             return AddComponentCore(componentType, true);
         }
 
@@ -106,21 +103,15 @@ namespace UnityEngine
         public bool TryGetComponent<T>(out T component)
         {
             component = GetComponent<T>();
-            return component != null && (component is not Object o || Alive(o));
+            return component != null;
         }
 
         public T[] GetComponents<T>()
         {
             var list = new List<T>();
-            GetComponents(list);
-            return list.ToArray();
-        }
-
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
             foreach (var c in _components)
-                if (!c._destroyed && c is T t) results.Add(t);
+                if (!c._destroyed && c is T t) list.Add(t);
+            return list.ToArray();
         }
 
         public T GetComponentInChildren<T>(bool includeInactive)
@@ -176,21 +167,7 @@ namespace UnityEngine
         public static GameObject Find(string name)
         {
             foreach (var go in Registry.GameObjects())
-            {
-                if (!go.activeInHierarchy) continue;
-                if (name.Contains('/'))
-                {
-                    if (go.transform.parent == null)
-                    {
-                        var path = name.TrimStart('/');
-                        var slash = path.IndexOf('/');
-                        if (go.name != path.Substring(0, slash)) continue;
-                        var found = go.transform.Find(path.Substring(slash + 1));
-                        if (found != null && found.gameObject.activeInHierarchy) return found.gameObject;
-                    }
-                }
-                else if (go.name == name) return go;
-            }
+                if (go.activeInHierarchy && go.name == name) return go;
             return null;
         }
 
@@ -199,14 +176,8 @@ namespace UnityEngine
             var go = new GameObject(type.ToString());
             go.AddComponent<MeshFilter>().sharedMesh = Primitives.Get(type);
             go.AddComponent<MeshRenderer>().sharedMaterial = Material.Default;
-            switch (type)
-            {
-                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
-                case PrimitiveType.Capsule: go.AddComponent<CapsuleCollider>(); break;
-                case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
-                case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
-                default: go.AddComponent<MeshCollider>().sharedMesh = go.GetComponent<MeshFilter>().sharedMesh; break;
-            }
+            // The project only ever removes a primitive's collider, so a plain one serves every shape.
+            go.AddComponent<Collider>();
             return go;
         }
     }

@@ -40,9 +40,7 @@ namespace UnityEngine
         public void MarkDynamic() { }
         public void UploadMeshData(bool markNoLongerReadable) { }
 
-        public void Clear() => Clear(true);
-
-        public void Clear(bool keepVertexLayout)
+        public void Clear()
         {
             _vertices = Array.Empty<Vector3>();
             _normals = Array.Empty<Vector3>();
@@ -115,7 +113,7 @@ namespace UnityEngine
         }
 
         public void SetUVs(int channel, IList<Vector2> uvs) => SetUVs(channel, uvs, 0, uvs.Count);
-        public void SetUVs(int channel, IList<Vector4> uvs) => SetUVs(channel, uvs, 0, uvs.Count);
+        public void SetUVs(int channel, IList<Vector4> uvs) => _uvs[channel] = Slice(uvs, 0, uvs.Count);
 
         public void SetUVs(int channel, IList<Vector2> uvs, int start, int length, MeshUpdateFlags flags = MeshUpdateFlags.Default)
         {
@@ -123,9 +121,6 @@ namespace UnityEngine
             for (var i = 0; i < length; i++) data[i] = uvs[start + i];
             _uvs[channel] = data;
         }
-
-        public void SetUVs(int channel, IList<Vector4> uvs, int start, int length) =>
-            _uvs[channel] = Slice(uvs, start, length);
 
         public void GetUVs(int channel, List<Vector2> uvs)
         {
@@ -227,8 +222,7 @@ namespace UnityEngine
                 PrimitiveType.Plane => Plane(),
                 PrimitiveType.Cube => Cube(),
                 PrimitiveType.Sphere => Lathe(Profile(16, a => new Vector2(0.5f * MathF.Sin(a * MathF.PI), -0.5f * MathF.Cos(a * MathF.PI)))),
-                PrimitiveType.Cylinder => Lathe(new[] { new Vector2(0f, -1f), new Vector2(0.5f, -1f), new Vector2(0.5f, 1f), new Vector2(0f, 1f) }),
-                _ => Lathe(Capsule()),
+                _ => Lathe(new[] { new Vector2(0f, -1f), new Vector2(0.5f, -1f), new Vector2(0.5f, 1f), new Vector2(0f, 1f) }),
             };
             mesh.name = type.ToString();
             mesh.RecalculateBounds();
@@ -297,22 +291,6 @@ namespace UnityEngine
             var p = new Vector2[steps + 1];
             for (var i = 0; i <= steps; i++) p[i] = at(i / (float)steps);
             return p;
-        }
-
-        static Vector2[] Capsule()
-        {
-            var p = new List<Vector2>();
-            for (var i = 0; i <= 8; i++)
-            {
-                var a = i / 8f * MathF.PI / 2f;
-                p.Add(new Vector2(0.5f * MathF.Sin(a), -0.5f - 0.5f * MathF.Cos(a)));
-            }
-            for (var i = 0; i <= 8; i++)
-            {
-                var a = i / 8f * MathF.PI / 2f;
-                p.Add(new Vector2(0.5f * MathF.Cos(a), 0.5f + 0.5f * MathF.Sin(a)));
-            }
-            return p.ToArray();
         }
 
         /// Revolves a (radius, height) profile about the y axis.

@@ -12,7 +12,7 @@ namespace UnityEngine
     }
 
     public enum FindObjectsInactive { Exclude, Include }
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
     public class Object
     {
@@ -124,7 +124,6 @@ namespace UnityEngine
         {
             var list = new List<T>();
             foreach (var o in Registry.Live(typeof(T), findObjectsInactive == FindObjectsInactive.Include)) list.Add((T)o);
-            if (sortMode == FindObjectsSortMode.InstanceID) list.Sort((a, b) => a.GetInstanceID().CompareTo(b.GetInstanceID()));
             return list.ToArray();
         }
     }

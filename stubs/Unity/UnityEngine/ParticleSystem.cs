@@ -8,12 +8,12 @@ namespace UnityEngine
     public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
     public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients }
     public enum ParticleSystemSimulationSpace { Local, World }
-    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
+    public enum ParticleSystemScalingMode { Hierarchy, Shape }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Circle = 10 }
-    public enum ParticleSystemNoiseQuality { Low, Medium }
+    public enum ParticleSystemShapeType { Sphere = 0, Cone = 4, Box = 5, Circle = 10 }
+    public enum ParticleSystemNoiseQuality { Medium }
     public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh }
-    public enum ParticleSystemRenderSpace { View, World }
+    public enum ParticleSystemRenderSpace { World }
 
     [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Component
@@ -55,8 +55,6 @@ namespace UnityEngine
                 curveMin = min;
                 curveMax = max;
             }
-
-            public float Evaluate(float time) => Evaluate(time, 1f);
 
             public float Evaluate(float time, float lerpFactor) => mode switch
             {
@@ -117,22 +115,18 @@ namespace UnityEngine
             public MinMaxCurve count { get; set; }
             public int cycleCount { get; set; }
             public float repeatInterval { get; set; }
-            public float probability { get; set; }
 
-            public Burst(float time, short count) : this(time, new MinMaxCurve(count)) { }
+            public Burst(float time, short count) : this(time, new MinMaxCurve(count), 1, 0.01f) { }
 
             public Burst(float time, short minCount, short maxCount, int cycleCount, float repeatInterval) :
                 this(time, new MinMaxCurve(minCount, maxCount), cycleCount, repeatInterval) { }
 
-            public Burst(float time, MinMaxCurve count) : this(time, count, 1, 0.01f) { }
-
-            public Burst(float time, MinMaxCurve count, int cycleCount, float repeatInterval)
+            Burst(float time, MinMaxCurve count, int cycleCount, float repeatInterval)
             {
                 this.time = time;
                 this.count = count;
                 this.cycleCount = cycleCount;
                 this.repeatInterval = repeatInterval;
-                probability = 1f;
             }
         }
 
@@ -146,17 +140,15 @@ namespace UnityEngine
             public float startSize { get => startSize3D.x; set => startSize3D = new Vector3(value, value, value); }
             public Vector3 startSize3D { get; set; }
             public Color32 startColor { get; set; }
-            public float rotation { get => rotation3D.z; set => rotation3D = new Vector3(0f, 0f, value); }
-            public Vector3 rotation3D { get; set; }
-            public float angularVelocity { get; set; }
+            public float rotation { get; set; }
         }
 
+        /// Rotation is kept but never applied: nothing reads a particle's rotation back.
         public struct EmitParams
         {
-            internal bool HasPosition, HasVelocity, HasSize, HasLifetime, HasColor, HasRotation, HasAngularVelocity;
+            internal bool HasPosition, HasVelocity, HasSize, HasLifetime, HasColor;
             Vector3 _position, _velocity, _size;
-            Vector3 _rotation;
-            float _lifetime, _angularVelocity;
+            float _lifetime;
             Color32 _color;
 
             public Vector3 position { get => _position; set { _position = value; HasPosition = true; } }
@@ -165,16 +157,16 @@ namespace UnityEngine
             public Vector3 startSize3D { get => _size; set { _size = value; HasSize = true; } }
             public float startLifetime { get => _lifetime; set { _lifetime = value; HasLifetime = true; } }
             public Color32 startColor { get => _color; set { _color = value; HasColor = true; } }
-            public float rotation { get => _rotation.z; set { _rotation = new Vector3(0f, 0f, value); HasRotation = true; } }
-            public Vector3 rotation3D { get => _rotation; set { _rotation = value; HasRotation = true; } }
-            public float angularVelocity { get => _angularVelocity; set { _angularVelocity = value; HasAngularVelocity = true; } }
+            public float rotation { get; set; }
+            public Vector3 rotation3D { get; set; }
+            public float angularVelocity { get; set; }
             public bool applyShapeToPosition { get; set; }
 
             public void ResetStartSize() => HasSize = false;
             public void ResetStartLifetime() => HasLifetime = false;
             public void ResetStartColor() => HasColor = false;
-            public void ResetRotation() => HasRotation = false;
-            public void ResetAngularVelocity() => HasAngularVelocity = false;
+            public void ResetRotation() { }
+            public void ResetAngularVelocity() { }
         }
 
         // ---- the modules (serializable classes, so a clone gets its own copy) ----
@@ -381,7 +373,7 @@ namespace UnityEngine
             var size = p.HasSize ? p.startSize3D : main.startSize3D
                 ? new Vector3(main.startSizeX.Evaluate(0f, roll), main.startSizeY.Evaluate(0f, roll), main.startSizeZ.Evaluate(0f, roll))
                 : Vector3.one * main.startSize.Evaluate(0f, roll);
-            var direction = shape.enabled && (shape.shapeType == ParticleSystemShapeType.Sphere || shape.shapeType == ParticleSystemShapeType.Hemisphere)
+            var direction = shape.enabled && shape.shapeType == ParticleSystemShapeType.Sphere
                 ? RandomDirection()
                 : Vector3.forward;
             var offset = shape.enabled ? shape.position + direction * (shape.radius * (1f - shape.radiusThickness * Roll)) : Vector3.zero;
@@ -402,8 +394,6 @@ namespace UnityEngine
                 remainingLifetime = lifetime,
                 startSize3D = size,
                 startColor = p.HasColor ? p.startColor : (Color32)main.startColor.Evaluate(0f, roll),
-                rotation3D = p.HasRotation ? p.rotation3D : new Vector3(0f, 0f, main.startRotation.Evaluate(0f, roll) * Mathf.Rad2Deg),
-                angularVelocity = p.HasAngularVelocity ? p.angularVelocity : 0f,
             });
         }
 
@@ -442,9 +432,8 @@ namespace UnityEngine
                 p.remainingLifetime -= dt;
                 if (p.remainingLifetime <= 0f) { _particles.RemoveAt(i); continue; }
                 var age = 1f - p.remainingLifetime / Math.Max(0.0001f, p.startLifetime);
-                p.velocity += gravity * (main.gravityModifier.Evaluate(age) * dt);
+                p.velocity += gravity * (main.gravityModifier.Evaluate(age, 1f) * dt);
                 p.position += p.velocity * dt;
-                p.rotation3D += new Vector3(0f, 0f, p.angularVelocity * dt);
                 _particles[i] = p;
             }
             if (!_emitting) { if (_particles.Count == 0) _playing = false; return; }
@@ -464,7 +453,7 @@ namespace UnityEngine
                     for (var cycle = 0; cycle < Math.Max(1, burst.cycleCount); cycle++)
                     {
                         var at = burst.time + cycle * burst.repeatInterval;
-                        if (at >= before && at < _time && Roll <= burst.probability) Emit((int)burst.count.Evaluate(0f, Roll));
+                        if (at >= before && at < _time) Emit((int)burst.count.Evaluate(0f, Roll));
                     }
                 }
             }

@@ -29,17 +29,14 @@ namespace UnityEngine
             }
         }
 
-        static void Set(string key, string value)
+        public static void SetString(string key, string value)
         {
             Values[key] = value;
             _dirty = true;
         }
 
-        public static void SetString(string key, string value) => Set(key, "s:" + value);
-
         public static string GetString(string key) => GetString(key, "");
-        public static string GetString(string key, string defaultValue) =>
-            Values.TryGetValue(key, out var v) && v.StartsWith("s:") ? v.Substring(2) : defaultValue;
+        public static string GetString(string key, string defaultValue) => Values.TryGetValue(key, out var v) ? v : defaultValue;
 
         public static bool HasKey(string key) => Values.ContainsKey(key);
 

@@ -15,11 +15,7 @@ namespace UnityEngine
 
         public static Quaternion identity => new(0f, 0f, 0f, 1f);
 
-        public Vector3 eulerAngles
-        {
-            get => ToEuler(this);
-            set => this = Euler(value);
-        }
+        public Vector3 eulerAngles => ToEuler(this);
 
         public static Quaternion Normalize(Quaternion q)
         {
@@ -150,8 +146,9 @@ namespace UnityEngine
             return new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n);
         }
 
-        public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
+        public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
         {
+            t = Mathf.Clamp01(t);
             var dot = Dot(a, b);
             if (dot < 0f) { b = new Quaternion(-b.x, -b.y, -b.z, -b.w); dot = -dot; }
             if (dot > 0.9995f) return LerpUnclamped(a, b, t);
@@ -161,8 +158,6 @@ namespace UnityEngine
             var wb = MathF.Sin(t * theta) / sin;
             return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb);
         }
-
-        public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
 
         static Quaternion LerpUnclamped(Quaternion a, Quaternion b, float t)
         {

@@ -15,25 +15,21 @@ namespace UnityEngine
 
         public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new(xmin, ymin, xmax - xmin, ymax - ymin);
 
-        public float x { get => _x; set => _x = value; }
-        public float y { get => _y; set => _y = value; }
-        public float width { get => _width; set => _width = value; }
-        public float height { get => _height; set => _height = value; }
+        public float x => _x;
+        public float y => _y;
+        public float width => _width;
+        public float height => _height;
 
-        public Vector2 position { get => new(_x, _y); set { _x = value.x; _y = value.y; } }
-        public Vector2 size { get => new(_width, _height); set { _width = value.x; _height = value.y; } }
-        public Vector2 center
-        {
-            get => new(_x + _width / 2f, _y + _height / 2f);
-            set { _x = value.x - _width / 2f; _y = value.y - _height / 2f; }
-        }
-        public Vector2 min { get => new(xMin, yMin); set { xMin = value.x; yMin = value.y; } }
-        public Vector2 max { get => new(xMax, yMax); set { xMax = value.x; yMax = value.y; } }
+        public Vector2 position => new(_x, _y);
+        public Vector2 size => new(_width, _height);
+        public Vector2 center => new(_x + _width / 2f, _y + _height / 2f);
+        public Vector2 min => new(xMin, yMin);
+        public Vector2 max => new(xMax, yMax);
 
-        public float xMin { get => MathF.Min(_x, _x + _width); set { var old = xMax; _x = value; _width = old - _x; } }
-        public float yMin { get => MathF.Min(_y, _y + _height); set { var old = yMax; _y = value; _height = old - _y; } }
-        public float xMax { get => MathF.Max(_x, _x + _width); set => _width = value - _x; }
-        public float yMax { get => MathF.Max(_y, _y + _height); set => _height = value - _y; }
+        public float xMin => MathF.Min(_x, _x + _width);
+        public float yMin => MathF.Min(_y, _y + _height);
+        public float xMax => MathF.Max(_x, _x + _width);
+        public float yMax => MathF.Max(_y, _y + _height);
 
         public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
 

@@ -32,38 +32,18 @@ namespace UnityEngine
             }
         }
 
-        /// Every game object, prefabs included, for Resources.FindObjectsOfTypeAll.
-        internal static IEnumerable<GameObject> AllGameObjects()
-        {
-            for (var i = 0; i < _gameObjects.Count; i++)
-                if (!_gameObjects[i]._destroyed) yield return _gameObjects[i];
-        }
-
+        /// Live components of the type on scene game objects; the project searches only for components.
         internal static IEnumerable<Object> Live(Type type, bool includeInactive)
         {
-            if (type.IsAssignableFrom(typeof(GameObject)))
+            foreach (var go in GameObjects())
             {
-                foreach (var go in GameObjects())
-                    if (includeInactive || go.activeInHierarchy) yield return go;
-                if (type == typeof(GameObject)) yield break;
-            }
-            if (typeof(Component).IsAssignableFrom(type) || type.IsAssignableFrom(typeof(Component)) || type.IsInterface)
-            {
-                foreach (var go in GameObjects())
+                if (!includeInactive && !go.activeInHierarchy) continue;
+                for (var i = 0; i < go._components.Count; i++)
                 {
-                    if (!includeInactive && !go.activeInHierarchy) continue;
-                    for (var i = 0; i < go._components.Count; i++)
-                    {
-                        var c = go._components[i];
-                        if (c._destroyed || !type.IsInstanceOfType(c)) continue;
-                        yield return c;
-                    }
+                    var c = go._components[i];
+                    if (c._destroyed || !type.IsInstanceOfType(c)) continue;
+                    yield return c;
                 }
-            }
-            if (typeof(ScriptableObject).IsAssignableFrom(type) || type.IsAssignableFrom(typeof(ScriptableObject)))
-            {
-                foreach (var so in Scriptables())
-                    if (type.IsInstanceOfType(so)) yield return so;
             }
         }
 

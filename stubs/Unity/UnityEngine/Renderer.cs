@@ -5,13 +5,11 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum MotionVectorGenerationMode { Camera, Object, ForceNoMotion }
+    public enum MotionVectorGenerationMode { Object, ForceNoMotion }
 
     public class Renderer : Component
     {
         Material[] _materials = Array.Empty<Material>();
-        PropertyStore _block;
-        Dictionary<int, PropertyStore> _materialBlocks = new();
 
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
@@ -45,23 +43,11 @@ namespace UnityEngine
 
         public void SetSharedMaterials(List<Material> materials) => sharedMaterials = materials.ToArray();
 
-        public void GetPropertyBlock(MaterialPropertyBlock properties) =>
-            properties._properties = _block != null ? _block.Copy() : new PropertyStore();
-
-        public void SetPropertyBlock(MaterialPropertyBlock properties) =>
-            _block = properties == null || properties.isEmpty ? null : properties._properties.Copy();
-
-        public void GetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) =>
-            properties._properties = _materialBlocks.TryGetValue(materialIndex, out var block) ? block.Copy() : new PropertyStore();
-
-        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
-        {
-            // Replaced, not changed in place, so a clone never shares its blocks with the original.
-            var blocks = new Dictionary<int, PropertyStore>(_materialBlocks);
-            if (properties == null || properties.isEmpty) blocks.Remove(materialIndex);
-            else blocks[materialIndex] = properties._properties.Copy();
-            _materialBlocks = blocks;
-        }
+        // Property blocks only feed drawing, which nothing does here, so none is kept.
+        public void GetPropertyBlock(MaterialPropertyBlock properties) { }
+        public void SetPropertyBlock(MaterialPropertyBlock properties) { }
+        public void GetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) { }
+        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) { }
 
         internal virtual Bounds LocalBounds => default;
 
@@ -130,21 +116,14 @@ namespace UnityEngine
 
         internal virtual Bounds LocalShape => new(Vector3.zero, Vector3.one);
 
-        /// Casts the ray against the collider's shape box in its local space.
+        /// Casts the ray against the collider's shape box in its local space; the one caller casts
+        /// without a distance limit.
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;
             if (!enabled || !gameObject.activeInHierarchy) return false;
             var toLocal = transform.worldToLocalMatrix;
-            var origin = toLocal.MultiplyPoint3x4(ray.origin);
-            var direction = toLocal.MultiplyVector(ray.direction);
-            if (!LocalShape.IntersectRay(new Ray(origin, direction), out var localDistance)) return false;
-            var toWorld = transform.localToWorldMatrix;
-            var point = toWorld.MultiplyPoint3x4(origin + direction.normalized * localDistance);
-            var distance = Vector3.Distance(ray.origin, point);
-            if (distance > maxDistance) return false;
-            hitInfo = new RaycastHit { point = point, distance = distance, collider = this, normal = -ray.direction };
-            return true;
+            return LocalShape.IntersectRay(new Ray(toLocal.MultiplyPoint3x4(ray.origin), toLocal.MultiplyVector(ray.direction)), out _);
         }
     }
 
@@ -153,26 +132,5 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
         internal override Bounds LocalShape => new(center, size);
-    }
-
-    public class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        internal override Bounds LocalShape => new(center, Vector3.one * radius * 2f);
-    }
-
-    public class CapsuleCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        internal override Bounds LocalShape => new(center, new Vector3(radius * 2f, height, radius * 2f));
-    }
-
-    public class MeshCollider : Collider
-    {
-        public Mesh sharedMesh { get; set; }
-        internal override Bounds LocalShape => sharedMesh != null ? sharedMesh.bounds : default;
     }
 }

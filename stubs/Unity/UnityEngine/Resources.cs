@@ -31,19 +31,12 @@ namespace UnityEngine
             return made as T;
         }
 
+        /// Live scriptable objects of the type; the project asks only for scriptable assets.
         public static T[] FindObjectsOfTypeAll<T>() where T : Object
         {
             var list = new List<T>();
-            foreach (var go in Registry.AllGameObjects())
-            {
-                if (go is T g) list.Add(g);
-                foreach (var c in go._components)
-                    if (!c._destroyed && c is T t) list.Add(t);
-            }
             foreach (var so in Registry.Scriptables())
                 if (so is T t) list.Add(t);
-            foreach (var asset in _assets.Values)
-                if (asset is T t && Object.Alive(asset) && !list.Contains(t)) list.Add(t);
             return list.ToArray();
         }
     }

@@ -4,7 +4,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
+    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, Windowed }
 
     public struct Resolution
     {
@@ -50,14 +50,8 @@ namespace UnityEngine
     public static class Cursor
     {
         public static bool visible { get; set; } = true;
-        internal static Texture2D Texture { get; private set; }
-        internal static Vector2 Hotspot { get; private set; }
 
-        public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode)
-        {
-            Texture = texture;
-            Hotspot = hotspot;
-        }
+        public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode) { }
     }
 
     public static class SystemInfo

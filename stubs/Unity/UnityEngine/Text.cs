@@ -37,13 +37,11 @@ namespace UnityEngine
             alignment = other.alignment;
             fontSize = other.fontSize;
             wordWrap = other.wordWrap;
-            fontStyle = other.fontStyle;
         }
 
         public TextAnchor alignment { get; set; }
         public int fontSize { get; set; }
         public bool wordWrap { get; set; }
-        public FontStyle fontStyle { get; set; }
 
         /// A size from the text's line count and longest line at a plain character width.
         public Vector2 CalcSize(GUIContent content)

@@ -6,15 +6,15 @@ namespace UnityEngine
 {
     public enum FilterMode { Point, Bilinear }
     public enum TextureWrapMode { Repeat, Clamp }
-    public enum TextureFormat { RGBA32 = 4, ARGB32 = 5, RGBAHalf = 17, RGBAFloat = 20 }
+    public enum TextureFormat { RGBA32 = 4, RGBAHalf = 17 }
 
     public class Texture : Object
     {
         protected int _width;
         protected int _height;
 
-        public virtual int width { get => _width; set => _width = value; }
-        public virtual int height { get => _height; set => _height = value; }
+        public int width => _width;
+        public int height => _height;
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapModeU { get; set; } = TextureWrapMode.Repeat;
         public TextureWrapMode wrapModeV { get; set; } = TextureWrapMode.Repeat;
@@ -39,11 +39,8 @@ namespace UnityEngine
         {
             _width = width;
             _height = height;
-            format = textureFormat;
             _pixels = new Color[Math.Max(0, width * height)];
         }
-
-        public TextureFormat format { get; }
 
         public static Texture2D whiteTexture => _white ??= Solid("UnityWhite", Color.white);
         public static Texture2D blackTexture => _black ??= Solid("UnityBlack", Color.black);
@@ -70,34 +67,12 @@ namespace UnityEngine
             for (var i = 0; i < Math.Min(colors.Length, _pixels.Length); i++) _pixels[i] = colors[i];
         }
 
-        /// Raw texel data in the texture's format: RGBA32 bytes, RGBAHalf halves or RGBAFloat floats.
+        /// Raw texel data as RGBA32 bytes, the one format it is given in.
         public void SetPixelData<T>(T[] data, int mipLevel) where T : struct
         {
             var bytes = MemoryMarshal.AsBytes(data.AsSpan());
-            for (var i = 0; i < _pixels.Length; i++)
-            {
-                switch (format)
-                {
-                    case TextureFormat.RGBAHalf:
-                        if ((i + 1) * 8 > bytes.Length) return;
-                        var h = MemoryMarshal.Cast<byte, Half>(bytes.Slice(i * 8, 8));
-                        _pixels[i] = new Color((float)h[0], (float)h[1], (float)h[2], (float)h[3]);
-                        break;
-                    case TextureFormat.RGBAFloat:
-                        if ((i + 1) * 16 > bytes.Length) return;
-                        var f = MemoryMarshal.Cast<byte, float>(bytes.Slice(i * 16, 16));
-                        _pixels[i] = new Color(f[0], f[1], f[2], f[3]);
-                        break;
-                    case TextureFormat.ARGB32:
-                        if ((i + 1) * 4 > bytes.Length) return;
-                        _pixels[i] = new Color32(bytes[i * 4 + 1], bytes[i * 4 + 2], bytes[i * 4 + 3], bytes[i * 4]);
-                        break;
-                    default:
-                        if ((i + 1) * 4 > bytes.Length) return;
-                        _pixels[i] = new Color32(bytes[i * 4], bytes[i * 4 + 1], bytes[i * 4 + 2], bytes[i * 4 + 3]);
-                        break;
-                }
-            }
+            for (var i = 0; i < _pixels.Length && (i + 1) * 4 <= bytes.Length; i++)
+                _pixels[i] = new Color32(bytes[i * 4], bytes[i * 4 + 1], bytes[i * 4 + 2], bytes[i * 4 + 3]);
         }
 
         public void Apply() { }

@@ -15,7 +15,6 @@ namespace UnityEngine
         public static double unscaledTimeAsDouble => _unscaledTime;
         public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
         public static float timeSinceLevelLoad => (float)(_time - _levelStart);
         public static float realtimeSinceStartup => (float)_clock.Elapsed.TotalSeconds;
@@ -27,7 +26,7 @@ namespace UnityEngine
         {
             frameCount++;
             unscaledDeltaTime = captureFramerate > 0 ? 1f / captureFramerate : frameSeconds;
-            deltaTime = unscaledDeltaTime * timeScale;
+            deltaTime = unscaledDeltaTime;
             _time += deltaTime;
             _unscaledTime += unscaledDeltaTime;
         }

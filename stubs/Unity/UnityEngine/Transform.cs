@@ -24,11 +24,7 @@ namespace UnityEngine
             set => localRotation = Quaternion.Euler(value);
         }
 
-        public Transform parent
-        {
-            get => _parent;
-            set => SetParent(value, true);
-        }
+        public Transform parent => _parent;
 
         public Transform root
         {
@@ -136,31 +132,13 @@ namespace UnityEngine
             set => localRotation = _parent != null ? Quaternion.Inverse(_parent.rotation) * value : value;
         }
 
-        public Vector3 eulerAngles
-        {
-            get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value);
-        }
+        public Vector3 eulerAngles => rotation.eulerAngles;
 
         public Vector3 lossyScale => _parent != null ? Vector3.Scale(_parent.lossyScale, _localScale) : _localScale;
 
-        public Vector3 forward
-        {
-            get => rotation * Vector3.forward;
-            set => rotation = Quaternion.LookRotation(value);
-        }
-
-        public Vector3 right
-        {
-            get => rotation * Vector3.right;
-            set => rotation = Quaternion.FromToRotation(Vector3.right, value);
-        }
-
-        public Vector3 up
-        {
-            get => rotation * Vector3.up;
-            set => rotation = Quaternion.FromToRotation(Vector3.up, value);
-        }
+        public Vector3 forward => rotation * Vector3.forward;
+        public Vector3 right => rotation * Vector3.right;
+        public Vector3 up => rotation * Vector3.up;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
         {

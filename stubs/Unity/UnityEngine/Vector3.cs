@@ -13,20 +13,7 @@ namespace UnityEngine
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public Vector3(float x, float y) { this.x = x; this.y = y; z = 0f; }
 
-        public float this[int index]
-        {
-            get => index switch { 0 => x, 1 => y, 2 => z, _ => throw new IndexOutOfRangeException() };
-            set
-            {
-                switch (index)
-                {
-                    case 0: x = value; break;
-                    case 1: y = value; break;
-                    case 2: z = value; break;
-                    default: throw new IndexOutOfRangeException();
-                }
-            }
-        }
+        public float this[int index] => index switch { 0 => x, 1 => y, 2 => z, _ => throw new IndexOutOfRangeException() };
 
         public static Vector3 zero => new(0f, 0f, 0f);
         public static Vector3 one => new(1f, 1f, 1f);
@@ -40,15 +27,16 @@ namespace UnityEngine
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => MathF.Sqrt(x * x + y * y + z * z);
 
-        public Vector3 normalized => Normalize(this);
-
-        public void Normalize() => this = Normalize(this);
-
-        public static Vector3 Normalize(Vector3 v)
+        public Vector3 normalized
         {
-            var m = v.magnitude;
-            return m > 1e-5f ? v / m : zero;
+            get
+            {
+                var m = magnitude;
+                return m > 1e-5f ? this / m : zero;
+            }
         }
+
+        public void Normalize() => this = normalized;
 
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
@@ -73,10 +61,10 @@ namespace UnityEngine
             var dot = Math.Clamp(Dot(na, nb), -1f, 1f);
             var theta = MathF.Acos(dot) * t;
             Vector3 dir;
-            if (MathF.Abs(dot) > 0.9995f) dir = Normalize(LerpUnclamped(na, nb, t));
+            if (MathF.Abs(dot) > 0.9995f) dir = LerpUnclamped(na, nb, t).normalized;
             else
             {
-                var rel = Normalize(nb - na * dot);
+                var rel = (nb - na * dot).normalized;
                 dir = na * MathF.Cos(theta) + rel * MathF.Sin(theta);
             }
             return dir * (ma + (mb - ma) * t);
@@ -84,26 +72,23 @@ namespace UnityEngine
         public static Vector3 Max(Vector3 a, Vector3 b) => new(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y), MathF.Max(a.z, b.z));
         public static Vector3 Min(Vector3 a, Vector3 b) => new(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y), MathF.Min(a.z, b.z));
         public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
-        public static Vector3 Project(Vector3 v, Vector3 onNormal)
+        public static Vector3 ProjectOnPlane(Vector3 v, Vector3 planeNormal)
         {
-            var sq = Dot(onNormal, onNormal);
-            return sq < 1e-15f ? zero : onNormal * (Dot(v, onNormal) / sq);
+            var sq = Dot(planeNormal, planeNormal);
+            return sq < 1e-15f ? v : v - planeNormal * (Dot(v, planeNormal) / sq);
         }
-        public static Vector3 ProjectOnPlane(Vector3 v, Vector3 planeNormal) => v - Project(v, planeNormal);
-        public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime, float maxSpeed, float deltaTime)
+        public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime)
         {
             var vx = currentVelocity.x;
             var vy = currentVelocity.y;
             var vz = currentVelocity.z;
             var r = new Vector3(
-                Mathf.SmoothDamp(current.x, target.x, ref vx, smoothTime, maxSpeed, deltaTime),
-                Mathf.SmoothDamp(current.y, target.y, ref vy, smoothTime, maxSpeed, deltaTime),
-                Mathf.SmoothDamp(current.z, target.z, ref vz, smoothTime, maxSpeed, deltaTime));
+                Mathf.SmoothDamp(current.x, target.x, ref vx, smoothTime, float.PositiveInfinity, Time.deltaTime),
+                Mathf.SmoothDamp(current.y, target.y, ref vy, smoothTime, float.PositiveInfinity, Time.deltaTime),
+                Mathf.SmoothDamp(current.z, target.z, ref vz, smoothTime, float.PositiveInfinity, Time.deltaTime));
             currentVelocity = new Vector3(vx, vy, vz);
             return r;
         }
-        public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime)
-            => SmoothDamp(current, target, ref currentVelocity, smoothTime, float.PositiveInfinity, Time.deltaTime);
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);

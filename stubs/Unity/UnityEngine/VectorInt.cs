@@ -26,10 +26,7 @@ namespace UnityEngine
 
         public Vector3Int(int x, int y, int z) { this.x = x; this.y = y; this.z = z; }
 
-        public static bool operator ==(Vector3Int a, Vector3Int b) => a.x == b.x && a.y == b.y && a.z == b.z;
-        public static bool operator !=(Vector3Int a, Vector3Int b) => !(a == b);
-
-        public bool Equals(Vector3Int other) => this == other;
+        public bool Equals(Vector3Int other) => x == other.x && y == other.y && z == other.z;
         public override bool Equals(object obj) => obj is Vector3Int v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(x, y, z);
         public override string ToString() => $"({x}, {y}, {z})";
