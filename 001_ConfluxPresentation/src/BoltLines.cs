@@ -109,6 +109,8 @@ namespace Conflux.Presentation
       // The halo is left out here, so heat never changes the halo's material.
       _core.SetPropertyBlock(block);
       foreach (LineRenderer fork in _forks) fork.SetPropertyBlock(block);
+      // The swap above drops any fade, so the last fade is painted again on top.
+      if (_opacity >= 0f) { float opacity = _opacity; _opacity = -1f; SetOpacity(opacity); }
     }
 
     /// <summary>
