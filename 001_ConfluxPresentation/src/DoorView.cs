@@ -578,9 +578,9 @@ namespace Conflux.Presentation
 			fit.SetParent(holder, worldPositionStays: false);
 			n.SetParent(fit, false);
 			fit.localScale = size;
-			// Brings the piece's top to MarkerRise once scaled: the top sits at Bottom + Size.y
+			// Brings the piece's bottom to MarkerRise once scaled: the bottom sits at Bottom
 			// and scales by size.y.
-			float bottom = (piece.Bottom + piece.Size.y) * size.y;
+			float bottom = piece.Bottom * size.y;
 			fit.localPosition = new Vector3(
 				-piece.Centre.x * size.x, MarkerRise - bottom, -piece.Centre.z * size.z);
 			var r = n.GetComponentInChildren<Renderer>();
