@@ -2544,9 +2544,9 @@ namespace Conflux.Presentation
             if (_lance && _loop != null) { PlaceLance(); return; }
             bool moving = _state.Body == Body.Zone && _state.Velocity.LengthSquared > SimScalar.Zero;
             bool follows = _state.Body == Body.Burst && PulseRules.FollowsCaster(_state);
-            // After the end, and for still lines or bursts, the sim position is used as-is. Only
-            // moving things are interpolated.
-            bool fixedPosition = _ended
+            // After the end, without a loop, and for still lines or bursts, the sim position is
+            // used as-is. Only moving things are interpolated.
+            bool fixedPosition = _ended || _loop == null
                 || ((_state.Body == Body.Zone || _state.Body == Body.Burst) && !moving && !follows);
             Vec2 at = fixedPosition ? _state.Position : _loop.Interpolated(_state.Id, _state.Position);
             switch (_state.Body)
