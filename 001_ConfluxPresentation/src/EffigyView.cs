@@ -380,6 +380,7 @@ namespace Conflux.Presentation
                     _light.intensity = _lightIntensity
                         * Mathf.Clamp01(1f - _meltAge / FootRadius);
                 // A melting figure keeps its pips at zero and does not refresh them from health.
+                SetPips(0);
                 return;
             }
             if (_state != null)
