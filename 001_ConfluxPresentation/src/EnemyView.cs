@@ -363,8 +363,8 @@ namespace Conflux.Presentation
 
             if (Kind == EnemyKind.Dummy)
             {
-                _dummyMotion = GetComponent<PracticeDummyMotion>()
-                    ?? gameObject.AddComponent<PracticeDummyMotion>();
+                _dummyMotion = GetComponent<PracticeDummyMotion>();
+                if (_dummyMotion == null) { _dummyMotion = gameObject.AddComponent<PracticeDummyMotion>(); }
                 _dummyMotion.Bind(transform.Find("Model"));
             }
             // Carried shields are equipment geometry, not presentation inferred from movement.

@@ -286,8 +286,8 @@ namespace Conflux.Game
             if (TouchEnabled)
             {
                 // Resolved at the moment of the read, like _pointerOverUi's Camera.main.
-                if (_touchViewport == null && Camera.main != null) _touchViewport = Camera.main.GetComponent<MobileViewport>()
-                    ?? Camera.main.gameObject.AddComponent<MobileViewport>();
+                if (_touchViewport == null && Camera.main != null) _touchViewport = Camera.main.GetComponent<MobileViewport>();
+                if (_touchViewport == null && Camera.main != null) _touchViewport = Camera.main.gameObject.AddComponent<MobileViewport>();
                 // Unscaled time keeps touch timing running while the game's time scale is paused
                 // or slowed.
                 Touch.Advance(Time.unscaledTimeAsDouble);
