@@ -818,12 +818,12 @@ namespace Conflux.Presentation
                 // The flash's ring shrinks onto its centre while swell climbs.
                 pose.Swell = ago < CircleAppearSeconds
                     ? Mathf.Lerp(1.1f, 0.95f, Ease(ago / CircleAppearSeconds))
-                    : Mathf.Lerp(0.95f, 1f, Ease((ago - CircleAppearSeconds) / 0.36f));
+                    : Mathf.Lerp(0.95f, 1f, Ease(Mathf.Clamp01((ago - CircleAppearSeconds) / 0.36f)));
                 // The head snaps back to -20 degrees within 0.1 s, then rocks forward to 6 degrees
                 // over 0.4 s.
                 pose.Lean = ago < 0.1f
                     ? Mathf.Lerp(-10f, -20f, Ease(ago / 0.1f))
-                    : Mathf.Lerp(-20f, 6f, Ease((ago - 0.1f) / 0.4f));
+                    : Mathf.Lerp(-20f, 6f, Ease(Mathf.Clamp01((ago - 0.1f) / 0.4f)));
                 return Hold(rest, pose, SinceStrike(in i));
             }
             HammerPose raised = Blend(rest, settled, Ease(Raise(i.Phase)));
