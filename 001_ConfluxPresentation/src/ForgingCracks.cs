@@ -208,8 +208,8 @@ namespace Conflux.Presentation
 
             _molten.enabled = false;
             _glow.enabled = false;
-            _head.enabled = false;
-            // While arming, only the char, the glints and the band show; the molten core and glow
+            _head.enabled = _head.sharedMaterial != null;
+            // While arming, only the char, the glints, the band and the heads show; the molten core and glow
             // wait for the burst.
             CrackRibbons.Tint(_char, _block, 1f, 1f);
             // A flutter, not a light show: the floor reads as heat still leaving the rock for a moment before it settles.
