@@ -71,7 +71,10 @@ namespace Conflux.Presentation
                 Vector3 gripAt = _shield.transform.position + transform.TransformVector(_gripCentre + Vector3.right * (side * _gripHalfWidth));
                 Reach(_upperArms[arm], _lowerArms[arm], _palms[arm], gripAt,
                     transform.TransformDirection(new Vector3(side, -0.55f, -0.15f)));
-                _grips[arm].transform.SetPositionAndRotation(gripAt, transform.rotation);
+                if (_grips[arm] != null)
+                {
+                    _grips[arm].transform.SetPositionAndRotation(gripAt, transform.rotation);
+                }
             }
         }
 
