@@ -310,11 +310,11 @@ namespace Conflux.Presentation
                 var t = i * 6;
                 triangles[t] = v;
                 // Winding picked so the face points up (+y) and is seen from above.
-                triangles[t + 1] = v + 2;
-                triangles[t + 2] = v + 1;
+                triangles[t + 1] = v + 1;
+                triangles[t + 2] = v + 2;
                 triangles[t + 3] = v + 1;
-                triangles[t + 4] = v + 2;
-                triangles[t + 5] = v + 3;
+                triangles[t + 4] = v + 3;
+                triangles[t + 5] = v + 2;
             }
             mesh.vertices = vertices;
             mesh.uv = uvs;
