@@ -61,6 +61,7 @@ namespace Conflux.Presentation
         /// </summary>
         public static PreviewAudio Create(PreviewSandbox sandbox, Heard heard = Heard.Card) =>
             AudioView.Instance != null && AudioView.Instance.Pool != null
+                && AudioView.Instance.PreviewPool != null
                 ? new PreviewAudio(AudioView.Instance, sandbox, heard) : null;
 
         private PreviewAudio(AudioView host, PreviewSandbox sandbox, Heard heard)
