@@ -164,7 +164,7 @@ namespace Conflux.Presentation
             var width = Mathf.Lerp(_enemyGeometry ? EnemyFromWidth : FromWidth, _enemyGeometry ? EnemyToWidth : ToWidth, t);
             // Fades in over the first 12% of the rise; the fade out uses Seconds (0.45) as the
             // lower SmoothStep edge on t, ending at t=1.
-            var fade = Mathf.Clamp01(t / 0.12f) * (1f - Mathf.SmoothStep(Seconds, 1f, t));
+            var fade = Mathf.Clamp01(t / 0.12f) * (1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(Seconds, 1f, t)));
             var center = transform.position + Vector3.up * height;
             WardBreakPulse.PaintBand(quad, _block ?? (_block = new MaterialPropertyBlock()),
                                      center, radius, width, _ringColour,

@@ -172,7 +172,7 @@ namespace Conflux.Presentation
 					Mathf.Sin(Mathf.PI * Mathf.Clamp01(down * 4f));
 				width = 1.8f * flow
 					* Mathf.Sqrt(1f - down);
-				decay = 1f - Mathf.SmoothStep(0.35f, 1f, down);
+				decay = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.35f, 1f, down));
 			}
 
 			anchor = transform.position;
