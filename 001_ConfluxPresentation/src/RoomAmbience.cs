@@ -59,7 +59,7 @@ namespace Conflux.Presentation
                 // shrinks and grows one child per new index.
                 if (i == _emitters.Count)
                 {
-                    var child = new GameObject("Local Atmosphere");
+                    var child = new GameObject("Local Atmosphere") { hideFlags = HideFlags.DontSave };
                     child.transform.SetParent(transform, false);
                     var created = child.AddComponent<ParticleSystem>();
                     // Stopped and cleared at creation so an emitter never plays with default

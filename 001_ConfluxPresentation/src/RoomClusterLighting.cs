@@ -111,6 +111,7 @@ namespace Conflux.Presentation
                 if (_count == _lights.Count)
                 {
                     var child = new GameObject("Sanctum Cluster Light");
+                    child.hideFlags = HideFlags.DontSave;
                     child.transform.SetParent(transform, false);
                     _lights.Add(child.AddComponent<Light>());
                 }

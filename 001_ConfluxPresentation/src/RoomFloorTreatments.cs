@@ -164,7 +164,7 @@ namespace Conflux.Presentation
             // The renderer doubles as the marker that everything below was already built, so this
             // runs once per component.
             if (_renderer != null) return;
-            _node = new GameObject("Floor treatments");
+            _node = new GameObject("Floor treatments") { hideFlags = HideFlags.DontSave };
             _node.transform.SetParent(transform, false);
             _mesh = new Mesh { name = "Flush floor construction", hideFlags = HideFlags.HideAndDontSave };
             _mesh.MarkDynamic();
