@@ -4,7 +4,8 @@ using UnityEngine;
 namespace Conflux.Presentation;
 
 /// <summary>The lightning a storm strike falls as. Attached to the strike's own pulse effect; it starts
-/// drawing once the pulse is dead, flashes for its lifetime and then disables itself.</summary>
+/// drawing once the pulse is dead, flashes for its lifetime and then hides; it stays enabled, so a pooled host
+/// raised again starts a new flash.</summary>
 [RequireComponent(typeof(EffectView))]
 [DefaultExecutionOrder(100)]
 public sealed class SkyBolt : MonoBehaviour
@@ -104,6 +105,12 @@ public sealed class SkyBolt : MonoBehaviour
         _glow = new BoltLines(transform, _core, null, 17, 0, 5);
     }
 
+    void OnEnable()
+    {
+        _age = -1f;
+        _nextJag = 0f;
+    }
+
     void LateUpdate()
     {
         EffectState state = _view.State;
@@ -113,8 +120,8 @@ public sealed class SkyBolt : MonoBehaviour
 
         if (_age < 0f)
         {
-            // Effects that do not strike from the sky disable this component on first sight.
-            if (!EffectLook.StrikesFromSky(state)) { enabled = false; return; }
+            // Effects that do not strike from the sky draw nothing.
+            if (!EffectLook.StrikesFromSky(state)) return;
             _age = 0f;
             // The bolt falls to the strike point from a slightly offset point high above it.
             _foot = transform.position + Vector3.up * 0.05f;
@@ -129,7 +136,6 @@ public sealed class SkyBolt : MonoBehaviour
             _bolt.Hide();
             _glow.Hide();
             GroundStrength(0f);
-            enabled = false;
             return;
         }
 
