@@ -57,7 +57,7 @@ namespace Conflux.Presentation
                 // A single sample is drawn as a full disc.
                 Cap(scratch[0], Vector3.right, inner, outer, true);
             }
-            else
+            else if (count > 1)
             {
                 for (var i = 0; i < count; i++)
                 {
