@@ -27,7 +27,11 @@ namespace Conflux.Game
             if (confirmedPress)
                 Blocked = fromPointer && overUi != null && overUi();
             else if (!held)
+            {
+                bool releaseBlocked = Blocked;
                 Blocked = false;
+                return !releaseBlocked;
+            }
             return !Blocked;
         }
 
