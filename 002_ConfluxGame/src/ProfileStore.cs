@@ -57,7 +57,7 @@ public sealed class ProfileStore
 
         string json;
         try { json = File.ReadAllText(Path); }
-        catch (IOException e)
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             Debug.LogWarning($"[Profile] could not read {Path} ({e.Message}); using defaults for this session");
             return new ProfileData();

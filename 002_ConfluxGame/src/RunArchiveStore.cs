@@ -242,7 +242,7 @@ namespace Conflux.Game
                 // writes to that id may replace it.
                 return item?.Report != null && item.Report.Schema == 1 ? item : null;
             }
-            catch (Exception exception) when (exception is IOException || exception is ArgumentException) { Debug.LogWarning("Could not read saved run report: " + Path.GetFileName(path)); return null; }
+            catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException || exception is ArgumentException) { Debug.LogWarning("Could not read saved run report: " + Path.GetFileName(path)); return null; }
         }
         static List<(string Path, Record Report)> Records(bool includeQueue = true)
         {

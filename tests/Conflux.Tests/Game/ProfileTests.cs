@@ -70,5 +70,14 @@ namespace Conflux.Tests.Game
             store.Save(new ProfileData { classId = 1 });
             Assert.Equal(1, store.Load().classId);
         }
+
+        [Fact]
+        public void AProfileThatMayNotBeReadGivesTheDefaults()
+        {
+            string path = NewProfile();
+            // A file this process may not read, even as root: a write-only kernel setting.
+            File.CreateSymbolicLink(path, "/proc/sys/vm/drop_caches");
+            Assert.Equal(ProfileData.NoClass, new ProfileStore(path).Load().classId);
+        }
     }
 }
