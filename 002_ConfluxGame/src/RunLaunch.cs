@@ -148,7 +148,7 @@ namespace Conflux.Game
             ActiveTransport = transport;
             _party = transport != null ? new Party(transport, NewSeed()) : null;
             if (_party != null) _party.LocalAuthId = RelayTransport.SignedInPlayerId;
-            JoinCode = transport != null ? joinCode : null;
+            JoinCode = transport != null ? (joinCode ?? transport.JoinCode) : null;
             if (transport != null && transport.SupportsAuthorityDatagrams)
                 _authority = transport.IsHost
                     ? AuthorityGameNetwork.Host(transport, Math.Max(1, NewSeed()), GameVersion.Current, AuthorityGameLimits.Default)
