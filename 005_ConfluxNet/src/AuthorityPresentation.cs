@@ -243,6 +243,8 @@ namespace Conflux.Net
 				Array.Clear(_decoded, 0, _decoded.Length);
 				_batch = batch;
 				_revision = batch.Revision;
+				_event = -1;
+				_worldBound = false;
 			}
 		}
 
