@@ -13,7 +13,7 @@ namespace Conflux.Net
 		/// </summary>
 		const int Header = 32, Payload = 992, Window = 8;
 		byte[] _send, _receive;
-		int _sendPhase, _ack, _next, _receivePhase, _received;
+		int _sendPhase, _ack, _next, _sent, _receivePhase, _received;
 		double _retry;
 
 		public bool Acknowledged => _send != null && _ack == Parts(_send.Length);
@@ -27,7 +27,7 @@ namespace Conflux.Net
 				return false;
 			// The bytes are copied so later changes by the caller do not alter the transfer. The
 			// phase must strictly increase.
-			_send = (byte[])bytes.Clone(); _sendPhase = phase; _ack = _next = 0; _retry = 0;
+			_send = (byte[])bytes.Clone(); _sendPhase = phase; _ack = _next = _sent = 0; _retry = 0;
 			return true;
 		}
 
@@ -43,6 +43,7 @@ namespace Conflux.Net
 			WriteHeader(packet, DataMagic, scope, _sendPhase, _send.Length, _next);
 			int start = _next * Payload, length = Math.Min(Payload, _send.Length - start);
 			Buffer.BlockCopy(_send, start, packet, Header, length); _next++;
+			if (_next > _sent) _sent = _next;
 			return Header + length;
 		}
 
@@ -82,8 +83,8 @@ namespace Conflux.Net
 				Read(packet, 20) != _sendPhase || Read(packet, 24) != _send.Length) return false;
 			int ack = Read(packet, 28);
 			// An ack must move forward and cannot cover parts that were never sent.
-			if (ack <= _ack || ack > _next || ack > Parts(_send.Length)) return false;
-			_ack = ack; return true;
+			if (ack <= _ack || ack > _sent || ack > Parts(_send.Length)) return false;
+			_ack = ack; if (_next < ack) _next = ack; return true;
 		}
 
 		static bool Matches(AuthorityActionScope scope, byte[] packet, int length, int magic)
