@@ -702,11 +702,13 @@ public sealed class RunWire : IDisposable
         int actions = command.Actions?.Count ?? 0;
         int bytes   = CommandHeaderBytes + CommandCodec.BytesFor(actions);
         // A command too large for one frame is not split; the run is failed instead, since a
-        // partial command stream cannot be kept in step.
-        if (bytes > _transport.MaxFrameBytes)
+        // partial command stream cannot be kept in step. The outbox is capped at the largest
+        // command the codec can encode, below some transports' frame size.
+        int carried = Math.Min(_transport.MaxFrameBytes, _outbox.Length);
+        if (bytes > carried)
         {
             Fail($"a command with {actions} actions needs {bytes} bytes but this transport carries " +
-                 $"{_transport.MaxFrameBytes}; the command stream cannot be completed and the run must end");
+                 $"{carried}; the command stream cannot be completed and the run must end");
             return;
         }
 
