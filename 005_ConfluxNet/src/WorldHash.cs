@@ -603,9 +603,9 @@ namespace Conflux.Net {
             Mix(ref h, b.ForgeAttacksStarted);
             Mix(ref h, b.Chain);
             Mix(ref h, b.Lich);
-            // Hound state is hashed only for Warden-kind bosses. Other kinds write nothing here,
-            // not even a presence byte.
-            if (b.Kind == EnemyKind.Warden) Mix(ref h, b.Hound);
+            // Hound state is hashed for every boss kind, like the lich state above, with no
+            // presence byte.
+            Mix(ref h, b.Hound);
         }
 
         static void Mix(ref ulong h, HoundState s) {
