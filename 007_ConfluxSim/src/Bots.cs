@@ -10,7 +10,7 @@ namespace Conflux.Sim
     /// </summary>
     internal sealed class BotRescuePolicy
     {
-        readonly Dictionary<(int Bot, int Body, Vec2 Goal, int Ticks, bool Holding), bool> _holdResults = new();
+        readonly Dictionary<(int Bot, int Body, Vec2 Goal, int Ticks, bool Holding, IReadOnlyList<BotThreat> Threats), bool> _holdResults = new();
         readonly BotForecastGeometry _holdGeometry = new();
         readonly bool[] _preservesHold = new bool[5];
         public BotRescuePolicy() { }
@@ -242,7 +242,7 @@ namespace Conflux.Sim
                 && !inEffectCover;
             // The key covers every input that varies per call within a refresh. The cache is
             // cleared at the start of each Refresh.
-            var key = (bot.Id, body.Id, point, ticks, heldPreservation);
+            var key = (bot.Id, body.Id, point, ticks, heldPreservation, threats);
             if (!_holdResults.TryGetValue(key, out var holdSafe))
             {
                 _holdGeometry.Refresh(world);
