@@ -358,9 +358,9 @@ internal static class CleanupSystem
 
             if (!other.Alive)
             {
-                // Carried onward: the re-scan sees it this same tick and detonates it too.
+                // Volatile, carried onward or its own: the re-scan sees it this same tick and detonates it too.
                 // Nothing to carry: it must not detonate later.
-                other.Exploded = !carry || !other.IsVolatile(world.Tick);
+                other.Exploded = other.Exploded || !other.IsVolatile(world.Tick);
             }
         }
 

@@ -145,6 +145,30 @@ namespace Conflux.Tests.Sim
             Assert.False(BossGeometry.InSector(V(0, 0), V(1, 0), V(11, 0), S(0.5), S(10), 60));
         }
 
+        [Fact]
+        public void AVolatileEnemyKilledByAnotherBlastDetonatesToo()
+        {
+            var sim = new Simulation(RoomShape.Empty, 1);
+            var run = sim.StartRun(5, ClassId.Pyromancer);
+            int owner = run.Players[0].PlayerId;
+            sim.StageRoom(1, 2, new RoomSpec(RoomReward.None), cleared: true);
+            var at = sim.World.FindPlayer(owner).Position;
+            var first = sim.World.SpawnEnemy(EnemyKind.SmallRunner, at + V(3, 0));
+            var second = sim.World.SpawnEnemy(EnemyKind.SmallRunner, at + V(4, 0));
+            // Both carry their own volatile, with no Chain Reaction learned; the first dies.
+            foreach (var enemy in new[] { first, second })
+            {
+                enemy.VolatileEndTick = sim.World.Tick + 600;
+                enemy.VolatileDamage = S(50);
+                enemy.VolatileOwnerId = owner;
+            }
+            second.Health = S(1);
+            first.Health = SimScalar.Zero;
+            var events = sim.Step(new[] { new PlayerCommand(owner, Vec2.Zero, Vec2.Zero, Buttons.None) });
+            Assert.Contains(events, e => e.Type == SimEventType.EnemyExploded && e.Subject == first.Id);
+            Assert.Contains(events, e => e.Type == SimEventType.EnemyExploded && e.Subject == second.Id);
+        }
+
         private sealed class ScalarNear : System.Collections.Generic.IEqualityComparer<SimScalar>
         {
             public bool Equals(SimScalar a, SimScalar b) => Math.Abs((double)(a - b)) < 1e-5;
