@@ -344,7 +344,7 @@ namespace Conflux.Sim
                 // Burst attacks and attacks that do not cover the field are never counted.
                 if (decl.Burst || decl.Element != wanted.Value || !decl.Covers(seat, out _)) continue;
                 var elementMissing = ReactionRules.Missing(
-                    ReactionRules.For(decl.Element, Element.Storm));
+                    ReactionRules.For(decl.Element, HazardSystem.ElementOf(standing.Hazard.Kind)));
                 if (elementMissing != besideElement) continue;
                 if (EnemyReactionSystem.ThirdTouchingBoth(world, Partner.Of(decl), standing, elementMissing.Value,
                         false, true, decl.SourceKey, out var contact, out _, out _) && !WardenRules.InAnyNovaCircle(world,
