@@ -540,7 +540,7 @@ namespace Conflux.Sim
             else player.Health = SimMath.Max(SimScalar.Zero, player.Health - amount);
             SimScalar dealt = SimMath.Max(SimScalar.Zero, before - player.Health);
             world.Emit(new SimEvent(SimEventType.PlayerHit, player.Id, player.Position, sourceId, amount, element, reaction,
-                                    AbilityId.None, StatusKind.None, Element.Storm, false, group,
+                                    AbilityId.None, StatusKind.None, shocked ? Element.Storm : Element.None, false, group,
                                     0, default(SimScalar), false, default(Vec2), cause));
             // Relics see the amount before reduction, absorption and the effigy, as well as the
             // health actually lost.
