@@ -124,7 +124,7 @@ public static class ShieldWaveSystem
             // The line-of-sight check from the origin stops hits on targets behind cover that the
             // arc's edge reaches.
             if ((d.HitMask & (1 << index)) == 0 && player.Alive && Overlaps(d, world.Tick, player.Position, Tuning.PlayerRadius) && Collision.LineOfSight(world.Room, d.Origin, player.Position))
-            { d.HitMask |= 1 << index; EnemyReactionSystem.Hit(world, player, d.Amount, d.OwnerId, d.Element, default, d.Id, false, default, HitThen.None, default, default, PartnerSide.Enemy, AiAttack.None); }
+            { d.HitMask |= 1 << index; EnemyReactionSystem.Hit(world, player, d.Amount, d.OwnerId, d.Element, AttackShape.Burst, d.Id, false, default, HitThen.None, default, default, PartnerSide.Enemy, AiAttack.None); }
         }
         EffigyState? target = world.FindEffigy(d.TargetId);
         if ((d.HitMask & (1 << 4)) == 0 && target is not null && target.Alive && Overlaps(d, world.Tick, target.Position, Tuning.EffigyRadius) && Collision.LineOfSight(world.Room, d.Origin, target.Position))
