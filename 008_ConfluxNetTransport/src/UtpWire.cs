@@ -436,6 +436,7 @@ namespace Conflux.Net.Transport
                 // Losing the host loses every other member with it.
                 for (int i = 0; i < _knownMembers.Count; i++)
                 {
+                    if (_knownMembers[i] == HostId) continue;
                     _pending.Enqueue(new Pending { Kind = PendingKind.Left, Id = _knownMembers[i] });
                 }
                 _knownMembers.Clear();
