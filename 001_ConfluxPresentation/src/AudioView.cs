@@ -780,7 +780,7 @@ namespace Conflux.Presentation
                 float health = 1f;
                 foreach (var p in world.Players)
                 {
-                    if (p.Alive && p.MaxHealth > SimScalar.FromRaw(0))
+                    if (p.Alive && p.MaxHealth > SimScalar.Zero)
                     {
                         health = Mathf.Min(health, (float)(p.Health / p.MaxHealth));
                     }

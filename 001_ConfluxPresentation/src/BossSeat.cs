@@ -114,7 +114,7 @@ namespace Conflux.Presentation
             // spot, so a repeated intro keeps the portal already open instead of spawning a second
             // one beside it.
             BossSeat seat = _current != null && _current._kind == kind
-                && Vec2.Distance(_current._centre, at) < SimScalar.FromRaw(2147483648L)
+                && Vec2.Distance(_current._centre, at) < SimScalar.Half
                 ? _current
                 : null;
 

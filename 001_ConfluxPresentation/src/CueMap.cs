@@ -337,7 +337,7 @@ namespace Conflux.Presentation
                 case SimEventType.EnemyAttacked:
                     // Only a zero or negative amount plays the attack cue. A null enemy falls back
                     // to the generic attack key.
-                    if (!(e.Amount > SimScalar.FromRaw(0)))
+                    if (!(e.Amount > SimScalar.Zero))
                     {
                         Add(into, AttackCue(world?.FindEnemy(e.Subject)), e.Position, 0);
                     }
@@ -505,7 +505,7 @@ namespace Conflux.Presentation
                     break;
 
                 case SimEventType.EnemyCollided:
-                    if (e.Amount > SimScalar.FromRaw(0) && world != null
+                    if (e.Amount > SimScalar.Zero && world != null
                         && world.FindEnemy(e.Subject)?.Kind == EnemyKind.Charger)
                     {
                         Add(into, "enemy.charger.crash", e.Position, 0);

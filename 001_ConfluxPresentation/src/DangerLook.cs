@@ -171,7 +171,7 @@ namespace Conflux.Presentation
             // An undersized frost list yields an empty outline rather than an index error.
             if (grid == null || frost == null || frost.Count < grid.Columns * grid.Rows) return;
             var bevel = (float)Tuning.FrostCorner;
-            var half = (float)(RoomGrid.CellSize / SimScalar.FromRaw(8589934592L));
+            var half = (float)(RoomGrid.CellSize / SimScalar.Two);
             bool Frost(int cx, int cy) =>
                 cx >= 0 && cy >= 0 && cx < grid.Columns && cy < grid.Rows && frost[cy * grid.Columns + cx];
             void Corner(Vec2 v, int p, float r)

@@ -25,7 +25,7 @@ namespace Conflux.Presentation
         static Mesh _tall, _low;
 
         /// <summary>The gate's width, as the mesh is built.</summary>
-        public static readonly float Width = (float)(SimScalar.FromRaw(8589934592L) * Tuning.DoorRecessHalfWidth
+        public static readonly float Width = (float)(SimScalar.Two * Tuning.DoorRecessHalfWidth
             + SimScalar.FromRaw(429496736L));
         public const float OpenSeconds = .4f;
         /// <summary>The share of the opening spent on the small lift.</summary>

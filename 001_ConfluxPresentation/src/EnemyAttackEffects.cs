@@ -89,7 +89,7 @@ namespace Conflux.Presentation
                     // Streak and rush reach is the capsule's spine length plus a fixed multiple of
                     // its radius, so it covers the whole swept capsule rather than just its centre
                     // line.
-                    float reach = (float)((shape.B - shape.A).Length + shape.Radius * SimScalar.FromRaw(8589934592L));
+                    float reach = (float)((shape.B - shape.A).Length + shape.Radius * SimScalar.Two);
                     return new AttackLook(fx, strike.Origin, direction, reach);
                 case AttackFx.LandRing:
                 case AttackFx.SlamRing:

@@ -470,7 +470,7 @@ namespace Conflux.Presentation
                 _ward.transform.localPosition = EnemyLook.WardCentre(enemy.Kind);
                 _wardScale = _ward.transform.localScale;
                 // The ward shows only while the simulation's ward value is above zero.
-                _ward.enabled = enemy.Ward > SimScalar.FromRaw(0);
+                _ward.enabled = enemy.Ward > SimScalar.Zero;
             }
 
             if (_shield != null) { _shield.enabled = enemy.Shielded; }
@@ -493,7 +493,7 @@ namespace Conflux.Presentation
         private void ShowAnvil(EnemyState enemy)
         {
             // This is the health fraction. A zero maximum health is treated as full health.
-            float crack = ForgeLook.AnvilCrack(enemy.MaxHealth > SimScalar.FromRaw(0L) ? (float)(enemy.Health / enemy.MaxHealth) : 1f);
+            float crack = ForgeLook.AnvilCrack(enemy.MaxHealth > SimScalar.Zero ? (float)(enemy.Health / enemy.MaxHealth) : 1f);
             foreach (Renderer part in _body)
             {
                 if (part == null)
@@ -1451,7 +1451,7 @@ namespace Conflux.Presentation
                 // direction wins when it is non-zero, and the steering heading is smoothed over
                 // 0.1 s otherwise. A smoothed vector under 0.01 in length falls back to the raw
                 // heading.
-                Vec2 face; { Vec2? fixedFacing = EnemyLook.FixedFacing(enemy.Kind); if (fixedFacing.HasValue) { face = fixedFacing.Value; } else if (committed && enemy.AttackDirection.LengthSquared > SimScalar.FromRaw(0L)) { face = enemy.AttackDirection; _lookVector = new Vector2((float)face.X, (float)face.Y); } else { Vec2 heading = _loop.InterpolatedFacing(EnemyId, enemy.Facing); Vector2 source = new Vector2((float)heading.X, (float)heading.Y); _lookVector = _lookVector == Vector2.zero ? source : ViewMotion.SmoothVelocity(_lookVector, source, 0.1f, deltaTime); face = _lookVector.sqrMagnitude < 1e-4f ? heading : new Vec2(SimScalar.FromSingle(_lookVector.x), SimScalar.FromSingle(_lookVector.y)); } }
+                Vec2 face; { Vec2? fixedFacing = EnemyLook.FixedFacing(enemy.Kind); if (fixedFacing.HasValue) { face = fixedFacing.Value; } else if (committed && enemy.AttackDirection.LengthSquared > SimScalar.Zero) { face = enemy.AttackDirection; _lookVector = new Vector2((float)face.X, (float)face.Y); } else { Vec2 heading = _loop.InterpolatedFacing(EnemyId, enemy.Facing); Vector2 source = new Vector2((float)heading.X, (float)heading.Y); _lookVector = _lookVector == Vector2.zero ? source : ViewMotion.SmoothVelocity(_lookVector, source, 0.1f, deltaTime); face = _lookVector.sqrMagnitude < 1e-4f ? heading : new Vec2(SimScalar.FromSingle(_lookVector.x), SimScalar.FromSingle(_lookVector.y)); } }
                 Quaternion toward = ViewMotion.Facing(face, transform.rotation);
                 transform.rotation = ViewMotion.Turn(transform.rotation, toward, _turnSharpness, deltaTime);
             }
@@ -1724,7 +1724,7 @@ namespace Conflux.Presentation
                 _ward.enabled = false;
             }
 
-            bool warded = enemy.Ward > SimScalar.FromRaw(0L);
+            bool warded = enemy.Ward > SimScalar.Zero;
             if (_ward.enabled != warded)
             {
                 _ward.enabled = warded;

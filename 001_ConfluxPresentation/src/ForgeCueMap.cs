@@ -109,7 +109,7 @@ namespace Conflux.Presentation
 
           // A stagger with zero or negative Amount is still claimed for a known forge, but makes
           // no sound.
-          if (e.Amount > SimScalar.FromRaw(0))
+          if (e.Amount > SimScalar.Zero)
           {
             Add(into, "forge.stagger", e.Position, 0.9f);
             Add(into, "forge.stagger.break", e.Position, 0.8f, 0.12f);
@@ -205,11 +205,11 @@ namespace Conflux.Presentation
               // ForgeSlam cue, and one beyond the second gets the softer pitches.
               var far = f != null &&
                         Vec2.Distance(f.Position, e.Position) >
-                          Tuning.HammerCircleAhead[1] + SimScalar.FromRaw(2147483648L);
+                          Tuning.HammerCircleAhead[1] + SimScalar.Half;
 
               // A far hit still cracks; a close one is cued at its ForgeSlam below.
               if (f == null || Vec2.Distance(f.Position, e.Position) <=
-                  Tuning.HammerCircleAhead[0] + SimScalar.FromRaw(2147483648L))
+                  Tuning.HammerCircleAhead[0] + SimScalar.Half)
                 return true;
 
               Add(into, "forge.strike.stomp", e.Position, far ? 0.85f : 0.95f);
@@ -261,7 +261,7 @@ namespace Conflux.Presentation
           if (!_forges.Contains(e.Subject))
             return false;
 
-          if (e.Amount > SimScalar.FromRaw(0))
+          if (e.Amount > SimScalar.Zero)
             Add(into, "forge.strike.bellows", e.Position, 1.25f);
 
           return true;

@@ -73,7 +73,7 @@ namespace Conflux.Presentation
     // The leg fade as a share of the step cycle at the given speed.
     public static float FadeShare(float speed) =>
       Mathf.Clamp(LegFadeSeconds * speed /
-                    (float)(SimScalar.FromRaw(8589934592L) * Tuning.ForgeWalkSpeed *
+                    (float)(SimScalar.Two * Tuning.ForgeWalkSpeed *
                             SimScalar.FromRaw(4080218880L)),
                   0f,
                   0.1f);

@@ -1373,7 +1373,7 @@ public sealed class ForgeView : MonoBehaviour, IBossPresence
                 break;
             case BossAttack.ForgeSweep:
                 var reach = (float)Tuning.Tier(Tuning.ForgeSweepReachTier, tier);
-                var half = (float)(SimScalar.FromRaw(2147483648L) * Tuning.Tier(Tuning.ForgeSweepDegreesTier, tier));
+                var half = (float)(SimScalar.Half * Tuning.Tier(Tuning.ForgeSweepDegreesTier, tier));
                 into.Add(BossTelegraphs.Sector(centre, facing, reach, half));
                 _rims.Add(new Rim { Kind = 1, Centre = centre, Direction = facing, Radius = reach, HalfDegrees = half });
                 break;
@@ -1520,7 +1520,7 @@ public sealed class ForgeView : MonoBehaviour, IBossPresence
     {
         into.Add(BossTelegraphs.SectorClip(centre, s.Facing, 180f, 0f,
             s.Seat, (float)Tuning.BossArenaRadius));
-        _rims.Add(new Rim { Kind = 0, Centre = centre, Radius = (float)(Tuning.ForgeBodyRadius + Tuning.ExhaustPulseBand * SimScalar.FromRaw(2147483648L)) });
+        _rims.Add(new Rim { Kind = 0, Centre = centre, Radius = (float)(Tuning.ForgeBodyRadius + Tuning.ExhaustPulseBand * SimScalar.Half) });
         progress = phase;
         secondsLeft = (ai.StateEndTick - fine) * (float)Tuning.TickSeconds;
     }
@@ -1546,7 +1546,7 @@ public sealed class ForgeView : MonoBehaviour, IBossPresence
         var front = ForgeLook.PulseRadius(s, fine - 1f);
         var fade = PulseFade(s, centre, front);
         if (fade <= 0f) return;
-        var width = (float)(Tuning.ExhaustPulseBand * SimScalar.FromRaw(2147483648L));
+        var width = (float)(Tuning.ExhaustPulseBand * SimScalar.Half);
         // The afterglow trails at most 3 units behind the band and is drawn only when wider than
         // 0.2.
         var wake = Mathf.Min(3f, front - width - (float)Tuning.ForgeBodyRadius);
@@ -1565,7 +1565,7 @@ public sealed class ForgeView : MonoBehaviour, IBossPresence
         // The pulse fades across 1.5 units as its inner edge passes the arena's far rim, measured
         // from the body.
         return Mathf.Clamp01(((float)(Vec2.Distance(centre, s.Seat) + Tuning.BossArenaRadius)
-                              - (front - (float)(Tuning.ExhaustPulseBand * SimScalar.FromRaw(2147483648L)))) / 1.5f);
+                              - (front - (float)(Tuning.ExhaustPulseBand * SimScalar.Half))) / 1.5f);
     }
 
     /// <summary>
@@ -1653,7 +1653,7 @@ public sealed class ForgeView : MonoBehaviour, IBossPresence
     {
         var front = ForgeLook.PulseRadius(s, fine - 1f);
         if (PulseFade(s, centre, front) <= 0f) return;
-        var width = (float)(Tuning.ExhaustPulseBand * SimScalar.FromRaw(2147483648L));
+        var width = (float)(Tuning.ExhaustPulseBand * SimScalar.Half);
         var circumference = 2f * Mathf.PI * front;
         var arena = (float)(Tuning.BossArenaRadius - SimScalar.FromRaw(1717986944L));
 
@@ -1756,7 +1756,7 @@ public sealed class ForgeView : MonoBehaviour, IBossPresence
             renderer.sharedMaterial = _hazeMaterial;
         }
 
-        var width = (float)(Tuning.ExhaustPulseBand * SimScalar.FromRaw(2147483648L));
+        var width = (float)(Tuning.ExhaustPulseBand * SimScalar.Half);
         var outer = front + width;
         var inner = front - width;
         _haze.SetActive(true);

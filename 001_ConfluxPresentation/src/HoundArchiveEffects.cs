@@ -131,7 +131,7 @@ namespace Conflux.Presentation
             {
                 _gather.transform.SetParent(Root, false);
                 _gather.transform.localScale = Vector3.one
-                    * (float)(Conflux.Sim.HoundRules.OrbRadius * Conflux.Sim.SimScalar.FromRaw(2147483648L));
+                    * (float)(Conflux.Sim.HoundRules.OrbRadius * Conflux.Sim.SimScalar.Half);
                 _gather.SetActive(true);
             }
             if (lightning != null)

@@ -766,7 +766,7 @@ namespace Conflux.Presentation
             // A box patch uses A as its centre, B as its half-extent vector along its own axis and
             // HalfWidth across it; its blast capsule still comes from LichFrost.Blast.
             var box = p.Shape == FrostShape.Box;
-            var boxAxis = box && p.B.LengthSquared > SimScalar.FromRaw(0L) ? p.B.Normalized() : new Vec2(SimScalar.FromSingle(1f), SimScalar.FromSingle(0f));
+            var boxAxis = box && p.B.LengthSquared > SimScalar.Zero ? p.B.Normalized() : new Vec2(SimScalar.FromSingle(1f), SimScalar.FromSingle(0f));
             var halfLength = box ? (float)p.B.Length : 0f;
             var halfWidth = (float)p.HalfWidth;
             // The radius is floored at 0.001 so the division cannot blow up; _blastQ holds the

@@ -275,7 +275,7 @@ namespace Conflux.Presentation
 
         void TraceTelegraph(BossState s, List<BossTelegraphs.Shape> into)
         {
-            float width = (float)(Tuning.LichTraceWidth * SimScalar.FromRaw(2147483648L));
+            float width = (float)(Tuning.LichTraceWidth * SimScalar.Half);
             int slot = 0;
             foreach (TracePath path in s.Lich.Paths)
             {
@@ -370,7 +370,7 @@ namespace Conflux.Presentation
 
             _webStruckAt = Time.time;
             var impact = _fx != null ? _fx.ImpactOf(Element.Frost, EffectLook.ElementView.Heavy) : null;
-            float halfWidth = (float)(Tuning.LichWebWidth * SimScalar.FromRaw(2147483648L));
+            float halfWidth = (float)(Tuning.LichWebWidth * SimScalar.Half);
 
             float total = 0f;
             for (int i = 0; i < _webLines; i++)
@@ -464,7 +464,7 @@ namespace Conflux.Presentation
             var colour = LichLook.StrikeFlash(t);
             for (int i = 0; i < _webLines; i++)
             {
-                var lane = BossTelegraphs.LaneClip(_webFrom[i], _webTo[i], (float)(Tuning.LichWebWidth * SimScalar.FromRaw(2147483648L)), boss.Seat, (float)Tuning.BossArenaRadius);
+                var lane = BossTelegraphs.LaneClip(_webFrom[i], _webTo[i], (float)(Tuning.LichWebWidth * SimScalar.Half), boss.Seat, (float)Tuning.BossArenaRadius);
                 _guide.Paint(in lane, colour, 0.6f * (1f - t), Mathf.Pow(1f - t, 1.3f), true);
             }
         }

@@ -19,7 +19,7 @@ public sealed partial class LichView : MonoBehaviour, IBossPresence
       _wallsSeen.AddRange(boss.Lich.Walls);
     }
     var puff = _fx != null ? _fx.ImpactOf(Element.Frost, EffectLook.ElementView.Heavy) : null;
-    var half = (float)(Tuning.LichWallLength * SimScalar.FromRaw(2147483648L));
+    var half = (float)(Tuning.LichWallLength * SimScalar.Half);
     var wid = (float)(Tuning.LichWallBlastHalf);
     // Copy the walls into the flash list before the end of this method clears _wallsSeen, so the
     // flash can still see which walls burst.
@@ -205,13 +205,13 @@ public sealed partial class LichView : MonoBehaviour, IBossPresence
     // and the shake pulse.
     var flash = 0.04f + 0.3f * Mathf.Pow(charge, 2.5f) + shock + 0.5f * Mathf.Max(0f, 1f - grow);
     SetFlash(slot, Mathf.Clamp01(flash));
-    var half = (float)(Tuning.LichWallLength * SimScalar.FromRaw(2147483648L));
+    var half = (float)(Tuning.LichWallLength * SimScalar.Half);
     // Wall shadows use telegraph slots 2 + index. SinkWalls clears the same slots, so the two
     // offsets must match.
     _tele.Shadow(2 + index, BossTelegraphs.Lane(
       slot.Centre - slot.Axis * SimScalar.FromSingle(half - WallRiseSeconds),
       slot.Centre + slot.Axis * SimScalar.FromSingle(half - WallRiseSeconds),
-      (float)(Tuning.LichWallThickness * SimScalar.FromRaw(2147483648L) + SimScalar.FromRaw(944892800L))),
+      (float)(Tuning.LichWallThickness * SimScalar.Half + SimScalar.FromRaw(944892800L))),
       0.32f * Mathf.Min(1f, grow));
     // Scaling the chance by dt keeps the rate per second independent of the frame rate.
     if (_burst != null && UnityEngine.Random.value < dt * (2f + 10f * charge))
@@ -304,7 +304,7 @@ public sealed partial class LichView : MonoBehaviour, IBossPresence
       Tri(a, b, c);
       Tri(a, c, d);
     }
-    var half = (float)(Tuning.LichWallThickness * SimScalar.FromRaw(2147483648L));
+    var half = (float)(Tuning.LichWallThickness * SimScalar.Half);
     var zs = new float[9];
     var riserH = new float[9];
     var outR = new float[9];

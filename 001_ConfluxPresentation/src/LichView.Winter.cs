@@ -97,7 +97,7 @@ namespace Conflux.Presentation
             // get no casters.
             var pillars = s.Pillars ? Pillars(s.Seat) : null;
             var light = s.Lich.WinterSeat;
-            float half = (float)(Tuning.WinterShadowWidth * SimScalar.FromRaw(2147483648L));
+            float half = (float)(Tuning.WinterShadowWidth * SimScalar.Half);
 
             _one.Clear();
             if (windUp)
@@ -702,7 +702,7 @@ namespace Conflux.Presentation
             var boss = _loop?.World.Boss;
             if (boss == null)
                 return;
-            var halfScalar = SimScalar.FromRaw(2147483648L);
+            var halfScalar = SimScalar.Half;
             float half = (float)(Tuning.LichWallLength * halfScalar);
             foreach (var wall in boss.Lich.Walls)
             {

@@ -313,7 +313,7 @@ namespace Conflux.Presentation
             // During wind-up the firing times count from when the active stage will begin, that is
             // the end of the current state.
             int activeStart = active ? s.Ai.StateStartTick : s.Ai.StateEndTick;
-            float half = (float)(Tuning.LichSpiralWidth * SimScalar.FromRaw(2147483648L));
+            float half = (float)(Tuning.LichSpiralWidth * SimScalar.Half);
             for (int k = first; k < lines; k++)
             {
                 float until = (LichSpinMoves.SpiralLineTick(activeStart, tier, k) - fine) * (float)Tuning.TickSeconds;
@@ -351,7 +351,7 @@ namespace Conflux.Presentation
         void SpiralLines(SimWorld world, BossState s)
         {
             _lineSeen.Clear();
-            float half = (float)(Tuning.LichSpiralWidth * SimScalar.FromRaw(2147483648L));
+            float half = (float)(Tuning.LichSpiralWidth * SimScalar.Half);
             int budget = SpikesPerFrame;
             for (int i = 0; i < world.Hostiles.Count; i++)
             {
@@ -390,10 +390,10 @@ namespace Conflux.Presentation
                 // Reach is worked out once per line id and kept, so the strip's far end does not
                 // move while the shot flies.
                 if (!_lineReach.TryGetValue(shot.Id, out float reach))
-                    _lineReach[shot.Id] = reach = Reach(s, origin, dir, (float)(Tuning.BossArenaRadius * SimScalar.FromRaw(8589934592L)), half);
+                    _lineReach[shot.Id] = reach = Reach(s, origin, dir, (float)(Tuning.BossArenaRadius * SimScalar.Two), half);
                 // A shot with zero speed counts as fully flown, which keeps the division away from
                 // zero and dims its strip at once.
-                float flown = shot.Speed > SimScalar.FromRaw(0L) ? travelled / (float)shot.Speed : 1f;
+                float flown = shot.Speed > SimScalar.Zero ? travelled / (float)shot.Speed : 1f;
                 // The strip still ahead is drawn only while some distance remains beyond the shot.
                 if (reach > travelled + 0.05f)
                 {
@@ -435,7 +435,7 @@ namespace Conflux.Presentation
             // reuses the reach of an earlier lane. NaN marks a slot not yet worked out.
             int slot = k % _laneReach.Length;
             if (float.IsNaN(_laneReach[slot]))
-                _laneReach[slot] = Reach(s, from, dir, (float)(Tuning.BossArenaRadius * SimScalar.FromRaw(8589934592L)), half);
+                _laneReach[slot] = Reach(s, from, dir, (float)(Tuning.BossArenaRadius * SimScalar.Two), half);
             return _laneReach[slot];
         }
 
@@ -582,8 +582,8 @@ namespace Conflux.Presentation
 
         void Describe(BossState s, StateId id, EnemyState body, Vec2 centre, int tier, List<BossTelegraphs.Shape> into)
         {
-            SimScalar half = SimScalar.FromRaw(2147483648L);
-            SimScalar two = SimScalar.FromRaw(8589934592L);
+            SimScalar half = SimScalar.Half;
+            SimScalar two = SimScalar.Two;
             switch (id.Attack)
             {
                 case AiAttack.IceSpearVolley:

@@ -99,7 +99,7 @@ namespace Conflux.Presentation
         {
             // A zero or negative hit radius falls back to 1 rather than shrinking the orb to
             // nothing or flipping it.
-            return orbit != null && orbit.HitRadius > SimScalar.FromRaw(0)
+            return orbit != null && orbit.HitRadius > SimScalar.Zero
                 ? (float)(orbit.HitRadius / Tuning.CinderOrbHitRadius)
                 : 1f;
         }

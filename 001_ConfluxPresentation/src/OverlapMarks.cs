@@ -339,7 +339,7 @@ namespace Conflux.Presentation
         /// bevel, fill).
         static WorldArea FrostRect(RoomGrid grid, WorldArea rect)
         {
-            var half = (float)(RoomGrid.CellSize * SimScalar.FromRaw(2147483648L));
+            var half = (float)(RoomGrid.CellSize * SimScalar.Half);
             var first = grid.Centre(rect.FirstColumn, rect.FirstRow);
             var last = grid.Centre(rect.LastColumn, rect.LastRow);
             var centre = (first + last) * SimScalar.FromSingle(0.5f);
@@ -711,7 +711,7 @@ namespace Conflux.Presentation
                 {
                     var decl = attack;
                     // Each cell is tested as a circle around its centre, not as a square.
-                    if (decl.Covers(Capsule.Circle(grid.Centre(column, row), RoomGrid.CellSize * SimScalar.FromRaw(2147483648L)), out _))
+                    if (decl.Covers(Capsule.Circle(grid.Centre(column, row), RoomGrid.CellSize * SimScalar.Half), out _))
                         return true;
                 }
             return false;
@@ -726,7 +726,7 @@ namespace Conflux.Presentation
             // shared by every pair and strike until then.
             if (scratch.Shelters == null || scratch.ShelterSeat != winter.Origin || scratch.ShelterLight != winter.Light)
             {
-                float width = (float)(Tuning.WinterShadowWidth * SimScalar.FromRaw(2147483648L));
+                float width = (float)(Tuning.WinterShadowWidth * SimScalar.Half);
                 var pillars = RoomGen.GravePillars(winter.Origin);
                 scratch.Shelters = new Capsule[pillars.Length];
                 for (var i = 0; i < pillars.Length; i++)

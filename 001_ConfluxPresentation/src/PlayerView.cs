@@ -604,7 +604,7 @@ namespace Conflux.Presentation
             DrawShock(pose.Alive);
             ShowBurn(pose.Alive && pose.IsBurning ? EnemyStatusLook.BurnStrength((float)pose.BurnStored) : 0f);
             // The bubble shows only while the ward value is above zero.
-            ShowWard(pose.Alive && pose.Ward > SimScalar.FromRaw(0L));
+            ShowWard(pose.Alive && pose.Ward > SimScalar.Zero);
             ShowRally(pose.Alive && pose.RallyEndTick > _loop.World.Tick);
             _afterimage?.Update(Time.time);
             _dashLook?.Update(Time.time, transform.position);

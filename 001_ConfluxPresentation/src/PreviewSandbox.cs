@@ -684,7 +684,7 @@ namespace Conflux.Presentation
                     break;
                 case SimEventType.EnemyExploded:
                     PlayReaction(ReactedState.Conflux, e.Position,
-                        (float)(e.ReactionAmount > SimScalar.FromRaw(0) ? e.ReactionAmount : Tuning.VolatileExplosionRadius));
+                        (float)(e.ReactionAmount > SimScalar.Zero ? e.ReactionAmount : Tuning.VolatileExplosionRadius));
                     break;
                 case SimEventType.FirestormMeteor:
                 case SimEventType.HeatShockPulse:

@@ -110,7 +110,7 @@ namespace Conflux.Presentation
 
             foe.Speed = SimScalar.FromSingle(_stage.EnemySpeed);
             // The raw value is 1 << 32, which the trailing note reads as 1.
-            foe.AttackDamage = _stage.EnemiesAttack ? SimScalar.FromRaw(4294967296L) : SimScalar.Zero; // 1
+            foe.AttackDamage = _stage.EnemiesAttack ? SimScalar.One : SimScalar.Zero; // 1
             // Without this a dummy with zero damage would still go through its attack timing.
             if (!_stage.EnemiesAttack) foe.NextAttackTick = int.MaxValue;
 

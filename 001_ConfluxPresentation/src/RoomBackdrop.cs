@@ -47,8 +47,8 @@ namespace Conflux.Presentation
             _material.SetVector("_AnchorWS", transform.position);
             // Room half size in world units: columns and rows times the cell size, scaled by a
             // fixed-point factor and then converted to float for the shader.
-            var half = new Vector4((float)((SimScalar)layout.Grid.Columns * RoomGrid.CellSize * SimScalar.FromRaw(2147483648L)),
-                (float)((SimScalar)layout.Grid.Rows * RoomGrid.CellSize * SimScalar.FromRaw(2147483648L)), 0f, 0f);
+            var half = new Vector4((float)((SimScalar)layout.Grid.Columns * RoomGrid.CellSize * SimScalar.Half),
+                (float)((SimScalar)layout.Grid.Rows * RoomGrid.CellSize * SimScalar.Half), 0f, 0f);
             _material.SetVector("_RoomHalfSize", half);
             var exposure = layout.Theme == RoomTheme.Sanctum ? 1.15f : 1.6f;
             _material.SetFloat("_Exposure", practice ? CourtyardExposure : exposure);

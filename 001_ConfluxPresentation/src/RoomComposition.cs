@@ -39,7 +39,7 @@ namespace Conflux.Presentation
                 // Within a rank, stamps nearer the origin and with larger Y are preferred.
                 var score = priority * 10000f
                     - (float)(slot.Position.LengthSquared)
-                    + (float)(slot.Position.Y * SimScalar.FromRaw(8589934592L));
+                    + (float)(slot.Position.Y * SimScalar.Two);
                 // Strictly greater, so on an exact tie the earlier slot keeps the pick.
                 if (score > best)
                 {

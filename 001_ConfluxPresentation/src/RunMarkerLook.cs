@@ -29,7 +29,7 @@ namespace Conflux.Presentation
         {
             // Converted to float only after the multiply in the sim's number type, so the scale
             // follows any retuned radius.
-            get { return ScaleFor((float)(global::Conflux.Sim.Tuning.OrbPickupRadius * SimScalar.FromRaw(8589934592L))); }
+            get { return ScaleFor((float)(global::Conflux.Sim.Tuning.OrbPickupRadius * SimScalar.Two)); }
         }
 
         /// <summary>

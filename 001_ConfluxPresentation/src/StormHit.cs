@@ -589,7 +589,7 @@ namespace Conflux.Presentation
             // below a fixed fraction of the last speed squared, i.e. the heading turned sharply or
             // reversed. The second clause skips a stop to zero, so only a real redirect bursts.
             if (_seen && Vec2.Dot(velocity, _lastVelocity) < _lastVelocity.LengthSquared *
-                SimScalar.FromRaw(unchecked((long)0xFAE147AE)) && velocity.LengthSquared > SimScalar.FromRaw(0))
+                SimScalar.FromRaw(unchecked((long)0xFAE147AE)) && velocity.LengthSquared > SimScalar.Zero)
                 Burst(Centre);
             // Stored every frame, so the test compares against the previous frame only. A slow
             // turn spread over many frames never trips it.

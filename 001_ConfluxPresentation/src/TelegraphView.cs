@@ -67,7 +67,7 @@ namespace Conflux.Presentation
         {
             // The raw scalar scales the reach before it is used as both sides of the square
             // footprint.
-            var reach = (float)(SimScalar.FromRaw(8589934592L) * EnemyAttacks.SwingReach(enemy));
+            var reach = (float)(SimScalar.Two * EnemyAttacks.SwingReach(enemy));
             centre = enemy.AttackOrigin;
             size = new Vec2(SimScalar.FromSingle(reach), SimScalar.FromSingle(reach));
             yaw = EffectView.FootprintYaw(direction);
@@ -333,8 +333,8 @@ namespace Conflux.Presentation
             // plus the radius, and the short side scales the radius alone.
             centre = (shape.A + shape.B) * SimScalar.FromSingle(0.5f);
             var half = (shape.B - shape.A) * SimScalar.FromSingle(0.5f);
-            size = new Vec2(half.Length * SimScalar.FromRaw(8589934592L) + shape.Radius * SimScalar.FromRaw(8589934592L),
-                shape.Radius * SimScalar.FromRaw(8589934592L));
+            size = new Vec2(half.Length * SimScalar.Two + shape.Radius * SimScalar.Two,
+                shape.Radius * SimScalar.Two);
             yaw = EffectView.FootprintYaw(half);
         }
 

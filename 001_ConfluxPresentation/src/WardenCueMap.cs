@@ -96,7 +96,7 @@ namespace Conflux.Presentation
                 case SimEventType.WardenStaggered:
                     // Only a positive Amount sounds a stagger. A zero or negative Amount is still
                     // taken and plays nothing.
-                    if (e.Amount > SimScalar.FromRaw(0))
+                    if (e.Amount > SimScalar.Zero)
                     {
                         Add(into, "warden.stagger.crash", e.Position, 0.80f);
                         Add(into, "warden.stagger.pyro",  e.Position, 0.70f);

@@ -254,7 +254,7 @@ namespace Conflux.Presentation
 
         public static bool TetherShows(bool held) => !held;
 
-        public static bool ShellFlares(WardenState s, SimScalar amount) => ShellUp(s) && amount == SimScalar.FromRaw(0L);
+        public static bool ShellFlares(WardenState s, SimScalar amount) => ShellUp(s) && amount == SimScalar.Zero;
 
         public static Color CollapseBand(Element element) => Scaled(Saturated(element), 1.25f, 1f);
         public static Color CollapseHot(Element element) => Scaled(Saturated(element), 3.4f, 1f);
@@ -279,7 +279,7 @@ namespace Conflux.Presentation
             return Mathf.Lerp((float)WardenDomes.CollapseRadius(s, step), (float)WardenDomes.CollapseRadius(s, step + 1), fine - step);
         }
 
-        public static float ArcLaneHalfWidth(bool lead) => (float)(Tuning.ArcLineWidth * SimScalar.FromRaw(2147483648L));
+        public static float ArcLaneHalfWidth(bool lead) => (float)(Tuning.ArcLineWidth * SimScalar.Half);
 
         public static Vec2 ArcLaneEnd(Vec2 from, Vec2 direction, Vec2 simEnd, Vec2 centre, float radius)
         {

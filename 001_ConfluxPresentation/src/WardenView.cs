@@ -475,7 +475,7 @@ namespace Conflux.Presentation
                 Size = new Vec2(diameter, diameter),
                 Yaw = EffectView.FootprintYaw(facing),
                 Shape = 6f,
-                ArcCos = Mathf.Cos((float)(Tuning.FlameSweepDegrees * SimScalar.FromRaw(2147483648L) * SimScalar.FromRaw(74961320L))),
+                ArcCos = Mathf.Cos((float)(Tuning.FlameSweepDegrees * SimScalar.Half * SimScalar.FromRaw(74961320L))),
                 Corner = band.y - band.x,
                 Radii = new Vector4(0f, (float)Tuning.FlameSweepReach, 0f, 0f),
                 FillMode = 0f
@@ -495,7 +495,7 @@ namespace Conflux.Presentation
             Desc drawn = Ring(Vec2.Zero, radius, thickness);
             // Size.X is the outer diameter, and the factor here halves it back to the drawn outer
             // radius.
-            return ((float)(drawn.Size.X * SimScalar.FromRaw(2147483648L)), drawn.Corner);
+            return ((float)(drawn.Size.X * SimScalar.Half), drawn.Corner);
         }
 
         /// <summary>
@@ -514,7 +514,7 @@ namespace Conflux.Presentation
             Desc drawn = GlacialPath(Vec2.Zero, to);
             // Turns the outer diameter back into an outer radius. The inner radius is then the
             // outer radius minus the band width stored in Corner.
-            float outer = (float)(drawn.Size.X * SimScalar.FromRaw(2147483648L));
+            float outer = (float)(drawn.Size.X * SimScalar.Half);
             return (outer - drawn.Corner, outer);
         }
 
@@ -1066,7 +1066,7 @@ namespace Conflux.Presentation
             Face(world, state, enemy);
             Slump(slump, time, state, tick, alpha);
             // A zero max health counts as full health, which avoids a division by zero.
-            float health = enemy.MaxHealth > SimScalar.FromRaw(0L) ? Mathf.Clamp01((float)(enemy.Health / enemy.MaxHealth)) : 1f;
+            float health = enemy.MaxHealth > SimScalar.Zero ? Mathf.Clamp01((float)(enemy.Health / enemy.MaxHealth)) : 1f;
             Color crack = WardenLook.Crack(state, tick, _shown, alpha);
             DetectFlare(state, tick);
             PaintBody(state, tick, alpha, time, dissolve, baseY, health, crack);
@@ -1582,14 +1582,14 @@ namespace Conflux.Presentation
             SimScalar degrees = WardenRules.SlamDegrees(state.Encounter);
             _strikes?.SlamSweep(enemy.Position, facing, state.Encounter);
             float yaw = Mathf.Atan2((float)facing.Y, (float)facing.X);
-            float reach = SlamReach(enemy.Position, facing, (float)(degrees * SimScalar.FromRaw(2147483648L)));
+            float reach = SlamReach(enemy.Position, facing, (float)(degrees * SimScalar.Half));
             // The seeds come from the enemy id and the crack count, so the debris pattern is
             // repeatable for the same slam.
             Chunks(floor, SlamChunks, (float)(enemy.Radius * SimScalar.FromRaw(3865470464L)), reach - 1f, 0.1f, 0.6f, 3.5f, 8f, 0.25f, 0.75f, 1.5f,
                 EnemyId * 131 + _cracks.Count * 17, 0, 4f, 9f, yaw, (float)(degrees * SimScalar.FromRaw(74961320L)), 420f);
             Color glow = WardenLook.Crack(state, tick, null, 0f);
             WardenSlamCrack scar = WardenSlamCrack.Create(_crackDecal, floor + Vector3.up * 0.012f, facing, reach,
-                (float)(degrees * SimScalar.FromRaw(2147483648L)), CrackColour, new Color(glow.r, glow.g, glow.b, 1f),
+                (float)(degrees * SimScalar.Half), CrackColour, new Color(glow.r, glow.g, glow.b, 1f),
                 EnemyId * 131 + _slamScars.Count * 17 + tick);
             // Entries destroyed elsewhere are pruned before the new scar is added.
             _slamScars.RemoveAll(g => g == null);
@@ -2584,7 +2584,7 @@ namespace Conflux.Presentation
                         // Spreads the shards evenly across the fan, centred on the facing. A
                         // single shard goes straight ahead.
                         float degrees = count > 1
-                            ? (float)(-Tuning.ShardFanDegrees * SimScalar.FromRaw(2147483648L) + (SimScalar)i * Tuning.ShardFanDegrees / (SimScalar)(count - 1))
+                            ? (float)(-Tuning.ShardFanDegrees * SimScalar.Half + (SimScalar)i * Tuning.ShardFanDegrees / (SimScalar)(count - 1))
                             : 0f;
                         Vec2 direction = Rotate(s.Facing, degrees);
                         // Lanes start at the body's edge, not its centre.
@@ -2621,7 +2621,7 @@ namespace Conflux.Presentation
                     return;
                 }
                 case WardenAttack.RiftSlam:
-                    into.Add(Sector(centre, s.Facing, (float)Tuning.RiftSlamReach, (float)(WardenRules.SlamDegrees(s.Encounter) * SimScalar.FromRaw(2147483648L))));
+                    into.Add(Sector(centre, s.Facing, (float)Tuning.RiftSlamReach, (float)(WardenRules.SlamDegrees(s.Encounter) * SimScalar.Half)));
                     return;
                 case WardenAttack.RimLash:
                     into.Add(Annulus(centre, (float)Tuning.RimLashInner, (float)Tuning.WardenReach, 3f));

@@ -147,7 +147,7 @@ namespace Conflux.Presentation
             // The floor quad spans the area.
             if (_floor != null)
             {
-                float r = (float)(state.Radius * SimScalar.FromRaw(8589934592L));
+                float r = (float)(state.Radius * SimScalar.Two);
                 _floor.transform.localScale = new Vector3(r, r, 1f);
             }
             // Burst clocks, owned here: the wave length is this site's, one authored curve.
@@ -212,7 +212,7 @@ namespace Conflux.Presentation
             _block.SetColor(ColorId, new Color(0.9f, 0.97f, 1f, _fade * owner));
             _block.SetVector(SpreadId, spread);
             _block.SetVector(FreshId, fresh);
-            _block.SetFloat(MetresId, (float)(state.Radius * SimScalar.FromRaw(8589934592L)));
+            _block.SetFloat(MetresId, (float)(state.Radius * SimScalar.Two));
             _floor.SetPropertyBlock(_block);
         }
 

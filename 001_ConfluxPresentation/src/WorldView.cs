@@ -1701,7 +1701,7 @@ namespace Conflux.Presentation
                 {
                     // Targets of direct, positive hits are recorded, so effects that shake only on
                     // a hit can check for one at their end.
-                    if (e.Group == DamageGroup.Direct && e.Amount > SimScalar.FromRaw(0))
+                    if (e.Group == DamageGroup.Direct && e.Amount > SimScalar.Zero)
                     {
                         _hitThisFrame.Add(e.Other);
                         ShakeAt(e.Position,
@@ -1720,15 +1720,15 @@ namespace Conflux.Presentation
                             hitLich.Hit();
                     }
                     // A hit that dealt nothing struck a dome, cone or shield.
-                    if (e.Amount == SimScalar.FromRaw(0) && _liches.TryGetValue(e.Subject,
+                    if (e.Amount == SimScalar.Zero && _liches.TryGetValue(e.Subject,
                         out LichView patterned) && patterned != null)
                         patterned.DomeStruck();
-                    if (e.Amount == SimScalar.FromRaw(0) && _forges.TryGetValue(e.Subject,
+                    if (e.Amount == SimScalar.Zero && _forges.TryGetValue(e.Subject,
                         out ForgeView struck) && struck != null)
                         struck.ConeStruck();
                     if (_wardens.TryGetValue(e.Subject, out WardenView aegis) && aegis != null)
                         aegis.ShellHit(e.Amount);
-                    if (e.Amount == SimScalar.FromRaw(0)
+                    if (e.Amount == SimScalar.Zero
                         && _enemies.TryGetValue(e.Subject, out EnemyView shieldBearer)
                         && shieldBearer != null && shieldBearer.TryGetComponent<LibraryView>(out var shields))
                         shields.ShieldStruck();
@@ -1848,7 +1848,7 @@ namespace Conflux.Presentation
                         if (!arrived) attacker.Attack();
                         // A positive Amount skips the attack effects. Only the body's attack pose
                         // plays.
-                        if (e.Amount > SimScalar.FromRaw(0)) break;
+                        if (e.Amount > SimScalar.Zero) break;
                         EnemyAttackEffects.Play(_effects, loop.EventWorld.FindEnemy(e.Subject),
                             outcomeTick ?? loop.EventWorld.Tick, loop.EventEnemyLookup,
                             loop.InterpolatedLookup, attacker.CastOrigin, _puffPool,
@@ -1924,7 +1924,7 @@ namespace Conflux.Presentation
                 {
                     // A broken guard draws back; the recovery that follows it has no event of
                     // its own to mark the moment the rim comes up.
-                    if (!(e.Amount > SimScalar.FromRaw(0))) break;
+                    if (!(e.Amount > SimScalar.Zero)) break;
                     if (_wardens.TryGetValue(e.Subject, out WardenView staggered)
                         && staggered != null) staggered.Staggered();
                     BossShakeAs(e.Position, FeedbackRules.ShakeTier.Small, "warden-stagger");
@@ -2120,7 +2120,7 @@ namespace Conflux.Presentation
 
                 case SimEventType.EnemyExploded:
                     PlayReaction(ReactedState.Conflux, e.Position,
-                        splashRadius: (float)(e.ReactionAmount > SimScalar.FromRaw(0)
+                        splashRadius: (float)(e.ReactionAmount > SimScalar.Zero
                             ? e.ReactionAmount : Tuning.VolatileExplosionRadius));
                     break;
 
@@ -2180,7 +2180,7 @@ namespace Conflux.Presentation
 
                 case SimEventType.StatusApplied:
                     if (_players.TryGetValue(e.Subject, out PlayerView afflicted) && afflicted != null)
-                        afflicted.ShowStatus((StatusKind)e.Other, e.Amount > SimScalar.FromRaw(0),
+                        afflicted.ShowStatus((StatusKind)e.Other, e.Amount > SimScalar.Zero,
                             _effects.ArcMaterial);
                     break;
 

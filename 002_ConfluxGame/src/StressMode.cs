@@ -127,7 +127,7 @@ namespace Conflux.Game
             // the held Ultimate button in KitCommand fires on that same tick.
             if (world.Tick % KitUltimateTicks != 0) return;
             // Sim state set before the tick steps: the rule sees cooldown 0 and casts.
-            foreach (PlayerState player in world.Players) player.UltimateCooldown = SimScalar.FromRaw(0);
+            foreach (PlayerState player in world.Players) player.UltimateCooldown = SimScalar.Zero;
         }
 
         /// <summary>The kit pilot's command: the standing command with the ultimate held, a

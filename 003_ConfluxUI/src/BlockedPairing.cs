@@ -31,7 +31,7 @@ namespace Conflux.UI
 
             // The ward must still be held and the damage absorbed to zero or below; a positive
             // amount on a warded subject is an ordinary hit.
-            bool wasWarded = e.Amount <= SimScalar.FromRaw(0L) && _warded.Contains(e.Subject);
+            bool wasWarded = e.Amount <= SimScalar.Zero && _warded.Contains(e.Subject);
             // Removed even when the hit was not blocked, so one ward pairs with at most the next
             // damage event on that subject.
             _warded.Remove(e.Subject);

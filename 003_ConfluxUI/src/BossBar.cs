@@ -53,7 +53,7 @@ namespace Conflux.UI
         {
             // With no body, no enemy id or a non-positive max, the bar reads full; this also
             // avoids dividing by zero.
-            float raised = body == null || s.EnemyId == 0 || body.MaxHealth <= SimScalar.FromRaw(0)
+            float raised = body == null || s.EnemyId == 0 || body.MaxHealth <= SimScalar.Zero
                 ? 1f : (float)(body.Health / body.MaxHealth);
             return Mathf.Clamp01(raised);
         }
@@ -63,14 +63,14 @@ namespace Conflux.UI
             var marks = new List<float>();
             // Only positive thresholds become marks, so an encounter without a phase 2 or 3 adds
             // none.
-            if (WardenRules.Phase2At(encounter) > SimScalar.FromRaw(0)) marks.Add((float)WardenRules.Phase2At(encounter));
-            if (WardenRules.Phase3At(encounter) > SimScalar.FromRaw(0)) marks.Add((float)WardenRules.Phase3At(encounter));
+            if (WardenRules.Phase2At(encounter) > SimScalar.Zero) marks.Add((float)WardenRules.Phase2At(encounter));
+            if (WardenRules.Phase3At(encounter) > SimScalar.Zero) marks.Add((float)WardenRules.Phase3At(encounter));
             return marks;
         }
 
         public static float StaggerFill(WardenState s, EnemyState body)
         {
-            if (body == null || body.MaxHealth <= SimScalar.FromRaw(0)) return 0f;
+            if (body == null || body.MaxHealth <= SimScalar.Zero) return 0f;
             // The meter is full once accumulated stagger reaches the hold threshold share of max
             // health.
             return Mathf.Clamp01((float)(s.Stagger / (Tuning.WardenHoldStaggerThreshold * body.MaxHealth)));
@@ -113,7 +113,7 @@ namespace Conflux.UI
             if (world.Boss is not { } boss) return false;
 
             var enemy = boss.EnemyId != 0 ? world.FindEnemy(boss.EnemyId) : null;
-            float health = enemy == null || boss.EnemyId == 0 || enemy.MaxHealth <= SimScalar.FromRaw(0)
+            float health = enemy == null || boss.EnemyId == 0 || enemy.MaxHealth <= SimScalar.Zero
                 ? 1f : Mathf.Clamp01((float)(enemy.Health / enemy.MaxHealth));
             // Unlike the warden, boss stagger is already a 0..1 share and is only clamped.
             float stagger = Mathf.Clamp01((float)boss.Stagger);

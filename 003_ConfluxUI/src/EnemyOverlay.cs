@@ -351,7 +351,7 @@ namespace Conflux.UI
             EnemyState target = world.FindEnemy(hit.Subject);
             // Zero or negative hits show a number only if the target still exists and its kind
             // pops zero.
-            if (hit.Amount <= SimScalar.FromRaw(0L))
+            if (hit.Amount <= SimScalar.Zero)
             {
                 if (target == null || !BossBarModel.PopsZero(target.Kind, (float)hit.Amount)) return;
             }

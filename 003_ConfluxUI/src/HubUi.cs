@@ -446,14 +446,14 @@ public static class HealthBarModel
     public static float Fill(EnemyState enemy)
     {
         // A maximum of zero or less gives an empty bar rather than a division by zero.
-        if (enemy.MaxHealth <= SimScalar.FromRaw(0L)) return 0f;
+        if (enemy.MaxHealth <= SimScalar.Zero) return 0f;
         return Mathf.Clamp01((float)(enemy.Health / enemy.MaxHealth));
     }
 
     /// <summary>The ward's fill against the same maximum as the bar.</summary>
     public static float Ward(EnemyState enemy)
     {
-        if (enemy.MaxHealth <= SimScalar.FromRaw(0L)) return 0f;
+        if (enemy.MaxHealth <= SimScalar.Zero) return 0f;
         return Mathf.Clamp01((float)(enemy.Ward / enemy.MaxHealth));
     }
 

@@ -648,7 +648,7 @@ namespace Conflux.UI
         public static float Health(PlayerState player)
         {
             // A player with no maximum health shows an empty bar, which avoids dividing by zero.
-            return player.MaxHealth <= SimScalar.FromRaw(0L) ? 0f : Math.Clamp((float)(player.Health / player.MaxHealth), 0f, 1f);
+            return player.MaxHealth <= SimScalar.Zero ? 0f : Math.Clamp((float)(player.Health / player.MaxHealth), 0f, 1f);
         }
 
         /// <summary>
@@ -659,7 +659,7 @@ namespace Conflux.UI
         {
             // Ward is not capped at one, so a ward above MaxHealth reads over 1. Only negatives
             // clamp.
-            return player.MaxHealth <= SimScalar.FromRaw(0L) ? 0f : Math.Max(0f, (float)(player.Ward / player.MaxHealth));
+            return player.MaxHealth <= SimScalar.Zero ? 0f : Math.Max(0f, (float)(player.Ward / player.MaxHealth));
         }
 
 

@@ -276,7 +276,7 @@ namespace Conflux.UI
                 b.Root.style.display = DisplayStyle.Flex;
                 b.Root.style.left = place.x; b.Root.style.top = place.y;
                 // A max of zero or less gives an empty fill instead of a division by zero.
-                float fill = effigy.MaxHealth <= SimScalar.FromRaw(0)
+                float fill = effigy.MaxHealth <= SimScalar.Zero
                     ? 0f : Mathf.Clamp01((float)(effigy.Health / effigy.MaxHealth));
                 b.Ghost = HudModel.Trail(b.Ghost, fill, Time.deltaTime);
                 b.Segments.SetHealth((float)effigy.Health, (float)effigy.MaxHealth, 0f, b.Ghost * (float)effigy.MaxHealth, Time.deltaTime);
@@ -354,7 +354,7 @@ namespace Conflux.UI
             // Numbers under the feet are only added when visibility is set to All.
             if (Preferences.Current.DamageNumberVisibility != FloatingTextVisibility.On) return;
             // A non-positive amount is dropped unless it is shown as a Blocked or Dodged message.
-            if (hit.Amount <= SimScalar.FromRaw(0) && !blocked && !dodged) return;
+            if (hit.Amount <= SimScalar.Zero && !blocked && !dodged) return;
             var anchor = _feet.TryGetValue(hit.Subject, out var feet) ? feet : SimSpace.ToWorld(hit.Position, 0f);
             // Drift is in [-1, 1). DrawTaken moves the label by drift × 4 × age pixels, so a drift
             // of 1 at age 0.5 moves it 2 px.

@@ -205,7 +205,7 @@ namespace Conflux.UI
                 reach.Prop == PracticeProp.Rack ? RackProp : SpawnerProp;
             var box = geometry.Bounds(onProp);
             // Midpoint of the box in X, placed ServicePointGap past its minimum Y edge.
-            var anchor = new Vec2((box.Min.X + box.Max.X) * SimScalar.FromRaw(2147483648L), box.Min.Y - Tuning.ServicePointGap);
+            var anchor = new Vec2((box.Min.X + box.Max.X) * SimScalar.Half, box.Min.Y - Tuning.ServicePointGap);
             _prompt.Set(Interactables.Prompt(PracticeInteract.Label(reach)));
             _promptPlate.style.display = DisplayStyle.Flex;
             InteractPrompt.Place(_promptPlate, _layer, _camera, anchor, 1.6f);

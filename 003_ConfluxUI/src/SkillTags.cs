@@ -57,7 +57,7 @@ namespace Conflux.UI
 
             // A projectile's own radius or length does not count as area; only its splash does.
             // Any other body with a radius or length counts.
-            if (d.SplashRadius > SimScalar.FromRaw(0) || (d.Body != Body.Projectile && (d.Radius > SimScalar.FromRaw(0) || d.Length > SimScalar.FromRaw(0))))
+            if (d.SplashRadius > SimScalar.Zero || (d.Body != Body.Projectile && (d.Radius > SimScalar.Zero || d.Length > SimScalar.Zero)))
             {
                 tags.Add(SkillTag.Area);
             }
@@ -68,9 +68,9 @@ namespace Conflux.UI
                 tags.Add(SkillTag.Duration);
             }
 
-            if (d.Delay > SimScalar.FromRaw(0))      tags.Add(SkillTag.Delayed);
+            if (d.Delay > SimScalar.Zero)      tags.Add(SkillTag.Delayed);
             if (d.Pierce > 0)                        tags.Add(SkillTag.Pierce);
-            if (d.Knockback > SimScalar.FromRaw(0))  tags.Add(SkillTag.Knockback);
+            if (d.Knockback > SimScalar.Zero)  tags.Add(SkillTag.Knockback);
             if (EffectLook.ChainsOnHit(id))          tags.Add(SkillTag.Chain);
 
             // Forks are applied after the catalogue tags so they can remove what the base ability

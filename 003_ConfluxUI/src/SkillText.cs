@@ -338,7 +338,7 @@ namespace Conflux.UI
         {
             // Abilities with a cooldown of zero or less, or that are unknown, show no cooldown
             // row.
-            if (!AbilityCatalog.TryGet(id, out var def) || def.Cooldown <= SimScalar.FromRaw(0L)) return string.Empty;
+            if (!AbilityCatalog.TryGet(id, out var def) || def.Cooldown <= SimScalar.Zero) return string.Empty;
             sheet ??= StatSheet.Neutral;
             // The staff's cooldown follows the bolt being cast - a char and a frost bolt are not the
             // same cast time once the current element is asked against.
@@ -663,7 +663,7 @@ namespace Conflux.UI
         {
             // A non-positive TickInterval, or no def, gives a factor of 1 and not a division by
             // zero.
-            return token.Fold == Fold.HitPerSecond && def != null && def.TickInterval > SimScalar.FromRaw(0L)
+            return token.Fold == Fold.HitPerSecond && def != null && def.TickInterval > SimScalar.Zero
                 ? (float)(SimScalar.FromRaw(1L << 32) / def.TickInterval)
                 : 1f;
         }

@@ -1052,7 +1052,7 @@ public sealed class TreeScreen : VisualElement
         StatId.MaxHealth => ((float)sheet.Value(stat, health)).ToString("0.#", C),
         StatId.MoveSpeed => ((float)sheet.Value(stat, Tuning.PlayerSpeed)).ToString("0.##", C) + " m/s",
         StatId.DashRecharge => ((float)sheet.Time(stat, Tuning.DashRecharge)).ToString("0.##", C) + " s",
-        StatId.DashCharges => (2 + (int)SimMath.Round(sheet.Value(stat, SimScalar.FromRaw(0L)), MidpointRounding.ToEven)).ToString(C),
+        StatId.DashCharges => (2 + (int)SimMath.Round(sheet.Value(stat, SimScalar.Zero), MidpointRounding.ToEven)).ToString(C),
         _ => ((float)sheet.Value(stat, SimScalar.One, ref context)).ToString("0.#%", C),
     };
 

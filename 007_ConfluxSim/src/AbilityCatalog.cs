@@ -59,7 +59,7 @@ namespace Conflux.Sim
             new AbilityDef
             {
                 Id = AbilityId.ArcBeam, Form = AbilityForm.Sustained, Element = Element.Storm, Body = Body.Beam,
-                Damage = 25, TickInterval = Tuning.AreaTickInterval, Cooldown = 15, Length = 8, Radius = SimScalar.FromRaw(2147483648L), Duration = 3,
+                Damage = 25, TickInterval = Tuning.AreaTickInterval, Cooldown = 15, Length = 8, Radius = SimScalar.Half, Duration = 3,
             },
             new AbilityDef
             {

@@ -34,7 +34,7 @@ namespace Conflux.Sim
         {
             // Example: Reach 10, PlayerRadius 0.5, radius 0.35 gives 10 - 0.5 - 0.7 = 8.8. A
             // budget that would go negative is clamped to zero.
-            return SimMath.Max(SimScalar.FromRaw(0), Reach - Tuning.PlayerRadius - SimScalar.FromRaw(2L << SimScalar.FractionBits) * radius);
+            return SimMath.Max(SimScalar.Zero, Reach - Tuning.PlayerRadius - SimScalar.FromRaw(2L << SimScalar.FractionBits) * radius);
         }
 
         /// <summary>The whole ticks that budget buys at this projectile's speed.</summary>
@@ -56,7 +56,7 @@ namespace Conflux.Sim
         {
             // Example: FlameWall deals 10 per tick. With a TickInterval of 0.5 s that is 20 per
             // second. A zero interval yields zero here instead of dividing.
-            get { return HitsOnTicks && TickInterval > SimScalar.FromRaw(0) ? Damage / TickInterval : SimScalar.FromRaw(0); }
+            get { return HitsOnTicks && TickInterval > SimScalar.Zero ? Damage / TickInterval : SimScalar.Zero; }
         }
 
         /// <summary>

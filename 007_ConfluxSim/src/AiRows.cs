@@ -144,12 +144,12 @@ public readonly struct StateDuration
     { Kind = kind; Seconds = seconds; Tier = tier; }
 
     /// <summary>Waits for out-of-band resolution.</summary>
-    public static StateDuration Open => new StateDuration(DurationKind.Open, SimScalar.FromRaw(0), null);
+    public static StateDuration Open => new StateDuration(DurationKind.Open, SimScalar.Zero, null);
     public static StateDuration Of(SimScalar seconds) => new StateDuration(DurationKind.Seconds, seconds, null);
     public static StateDuration OfTier(System.Collections.ObjectModel.ReadOnlyCollection<SimScalar> t) =>
-        new StateDuration(DurationKind.Tier, SimScalar.FromRaw(0), t);
+        new StateDuration(DurationKind.Tier, SimScalar.Zero, t);
     /// <summary>Resolved by whoever entered the state.</summary>
-    public static StateDuration Caller => new StateDuration(DurationKind.Caller, SimScalar.FromRaw(0), null);
+    public static StateDuration Caller => new StateDuration(DurationKind.Caller, SimScalar.Zero, null);
     /// <summary>
     /// Stores the floor-1 length in Seconds; the floor scaling happens when the row is read.
     /// </summary>

@@ -11,7 +11,7 @@ internal static class BossMovement
     /// the step counts as blocked.
     /// </summary>
     private static readonly SimScalar BlockedSlack = SimScalar.FromRaw(4294967L);
-    private static readonly SimScalar SeatArrive = SimScalar.FromRaw(4294967296L);
+    private static readonly SimScalar SeatArrive = SimScalar.One;
     /// <summary>
     /// A shared buffer reused by every walk call and grown but never shrunk, so its entries only
     /// mean something during the current call.

@@ -125,7 +125,7 @@ namespace Conflux.Sim
             SimScalar floor = BossRules.HealthFloor(world, body);
             // A floor of zero means there are no more thresholds. While the boss is invulnerable
             // the check waits, so one threshold cannot fire twice during a sink.
-            if (floor > SimScalar.FromRaw(0) && body.Health <= floor
+            if (floor > SimScalar.Zero && body.Health <= floor
                 && !state.Invulnerable(now))
             {
                 PhaseChange(world, state, body);
@@ -224,13 +224,13 @@ namespace Conflux.Sim
             }
 
             // The Forge's fill drains while it is neither staggered nor venting.
-            if (state.Kind == EnemyKind.ForgeBoss && state.Stagger > SimScalar.FromRaw(0)
+            if (state.Kind == EnemyKind.ForgeBoss && state.Stagger > SimScalar.Zero
                 && !state.Staggered(now) && !state.Venting)
             {
                 // The fill drains by one tick's share of the regen time, with a floor of zero. For
                 // example, at 30 ticks per second and 5 seconds of regen, each tick takes off
                 // 1/150.
-                state.Stagger = SimMath.Max(SimScalar.FromRaw(0),
+                state.Stagger = SimMath.Max(SimScalar.Zero,
                     state.Stagger - Tuning.TickSeconds / Tuning.ForgeStaggerRegenSeconds);
             }
 
@@ -251,7 +251,7 @@ namespace Conflux.Sim
             // Thresholds are ignored while the ultimate is running, so the ultimate plays out in
             // full before the phase changes.
             SimScalar floor = BossRules.HealthFloor(world, body);
-            if (floor > SimScalar.FromRaw(0) && body.Health <= floor
+            if (floor > SimScalar.Zero && body.Health <= floor
                 && !state.Invulnerable(now)
                 && state.Ai.State.Attack != BossRules.UltimateOf(state.Kind))
             {
@@ -402,7 +402,7 @@ namespace Conflux.Sim
             BossChain.Cancel(ref state.Chain);
             state.ForgeAttacksStarted = 0;
             // A vent starts with an empty fill. Back-arc hits during the vent build it from zero.
-            state.Stagger = SimScalar.FromRaw(0);
+            state.Stagger = SimScalar.Zero;
             world.Emit(new SimEvent(SimEventType.BossVented, body.Id, body.Position, 0,
                 Tuning.ForgeVentSeconds));
             return true;
@@ -411,7 +411,7 @@ namespace Conflux.Sim
         static void EmitVentEnded(SimWorld world, EnemyState body)
         {
             world.Emit(new SimEvent(SimEventType.BossVented, body.Id, body.Position, 0,
-                SimScalar.FromRaw(0)));
+                SimScalar.Zero));
         }
 
         /// <summary>
@@ -840,7 +840,7 @@ namespace Conflux.Sim
         internal static void AddStagger(SimWorld world, BossState state, EnemyState body,
             SimScalar fraction)
         {
-            if (fraction <= SimScalar.FromRaw(0)) return;
+            if (fraction <= SimScalar.Zero) return;
             int now = world.Tick;
             // No fill builds while the boss is rising, untouchable or already staggered.
             if (state.Phase == BossPhase.Rising || state.Untouchable(now) || state.Staggered(now))
@@ -858,7 +858,7 @@ namespace Conflux.Sim
         internal static void Stagger(SimWorld world, BossState state, EnemyState body)
         {
             int now = world.Tick;
-            state.Stagger = SimScalar.FromRaw(0);
+            state.Stagger = SimScalar.Zero;
             BossChain.Cancel(ref state.Chain);
             if (state.Venting) EmitVentEnded(world, body);
 
@@ -908,7 +908,7 @@ namespace Conflux.Sim
             DamageGroup group, int ownerId)
         {
             var state = world.Boss;
-            if (state == null || state.EnemyId != body.Id || amount <= SimScalar.FromRaw(0)
+            if (state == null || state.EnemyId != body.Id || amount <= SimScalar.Zero
                 || group == DamageGroup.Reaction)
                 return;
 
@@ -984,7 +984,7 @@ namespace Conflux.Sim
             }
             BossChain.ResetPhase(ref state.Chain);
             state.PhaseChanges++;
-            state.Stagger = SimScalar.FromRaw(0);
+            state.Stagger = SimScalar.Zero;
             if (!state.OnAi)
             {
                 state.StaggerEndTick = 0;

@@ -17,7 +17,7 @@ internal static class BossTurn
     {
         // Headings this short give no usable direction and count as no turn.
         if (toward.LengthSquared < SimScalar.FromRaw(42))
-            return SimScalar.FromRaw(0);
+            return SimScalar.Zero;
         var d = toward.Normalized();
         // Cross product over dot product gives a signed angle, positive counter-clockwise; the
         // constant over Pi converts it to degrees.
@@ -42,6 +42,6 @@ internal static class BossTurn
         // so it does not overshoot.
         if (SimMath.Abs(arc) <= per)
             return toward.Normalized();
-        return BossGeometry.Rotate(facing, arc > SimScalar.FromRaw(0) ? per : -per).Normalized();
+        return BossGeometry.Rotate(facing, arc > SimScalar.Zero ? per : -per).Normalized();
     }
 }

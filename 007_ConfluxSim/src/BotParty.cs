@@ -1416,7 +1416,7 @@ public sealed partial class BotParty
         Vec2 move = Vec2.Zero;
         if (Vec2.Distance(player.Position, goal) >
             (intent == BotIntent.Rescue || intent == BotIntent.Shelter
-                ? SimScalar.FromRaw(214748365L) : SimScalar.FromRaw(2147483648L))
+                ? SimScalar.FromRaw(214748365L) : SimScalar.Half)
             || (intent == BotIntent.Service && !run.InServiceReach(player.Position)))
         {
             // Steers by the raw heading when the goal was derived from it, so a stick heading is

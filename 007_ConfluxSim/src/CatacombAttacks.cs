@@ -9,7 +9,7 @@ namespace Conflux.Sim
     /// </summary>
     public static class CatacombAttacks
     {
-        private static readonly SimScalar Half = SimScalar.FromRaw(2147483648L);
+        private static readonly SimScalar Half = SimScalar.Half;
 
         internal static bool Plants(BossAttack attack) => attack != BossAttack.None;
         /// <summary>

@@ -87,7 +87,7 @@ internal static class CleanupSystem
         // is active, which keeps the random sequence deterministic.
         SimScalar broodChance = broodTier > 0
             ? RoomModifiers.BroodChance(broodTier, RoomModifiers.TierOf(world, RoomModifier.Horde))
-            : SimScalar.FromRaw(0L);
+            : SimScalar.Zero;
 
         // Death blasts from the room modifier apply only while a run exists and is not over;
         // otherwise the tier is treated as zero.

@@ -28,7 +28,7 @@ internal static class Collision
         SimScalar radius, IReadOnlyList<Obb>? solids = null)
     {
         // Subdivide so no single step exceeds roughly half the radius.
-        int steps = SimMath.Max(1, (int)SimMath.Ceiling(delta.Length / (radius * SimScalar.FromRaw(2147483648L))));
+        int steps = SimMath.Max(1, (int)SimMath.Ceiling(delta.Length / (radius * SimScalar.Half)));
         // steps is at least 1, so a zero delta still runs one wall push, and this can move a body
         // that starts embedded.
         Vec2 step = delta / SimScalar.FromInt(steps);
@@ -59,7 +59,7 @@ internal static class Collision
             return MoveCircle(room, from, delta, radius, solids);
         }
 
-        int steps = SimMath.Max(1, (int)SimMath.Ceiling(delta.Length / (radius * SimScalar.FromRaw(2147483648L))));
+        int steps = SimMath.Max(1, (int)SimMath.Ceiling(delta.Length / (radius * SimScalar.Half)));
         Vec2 step = delta / SimScalar.FromInt(steps);
 
         Vec2 position = from;
@@ -133,9 +133,9 @@ internal static class Collision
             Vec2 direction = distance > SimScalar.FromRaw(4294)
                 ? normal / distance
                 : (from - bodies[i].Position).Normalized();
-            if (direction.LengthSquared <= SimScalar.FromRaw(0))
+            if (direction.LengthSquared <= SimScalar.Zero)
             {
-                direction = new Vec2(SimScalar.FromRaw(0x100000000), SimScalar.FromRaw(0));
+                direction = new Vec2(SimScalar.FromRaw(0x100000000), SimScalar.Zero);
             }
 
             // The circle is placed exactly at the required distance along the direction, not
@@ -314,7 +314,7 @@ internal static class Collision
 
         // The same step count as MoveCircle, so a sweep samples at the positions a move would
         // visit.
-        int steps = SimMath.Max(1, (int)SimMath.Ceiling(Vec2.Distance(from, to) / (radius * SimScalar.FromRaw(2147483648L))));
+        int steps = SimMath.Max(1, (int)SimMath.Ceiling(Vec2.Distance(from, to) / (radius * SimScalar.Half)));
         Vec2 step = to - from;
         SimScalar overlap = SimMath.Abs(radius) + SimScalar.FromRaw(0x10000);
 

@@ -7,10 +7,10 @@ internal static class EffectReactions
     /// A non-positive total returns a unchanged, avoiding division by zero.
     /// </summary>
     internal static SimScalar Reacted(SimScalar a, SimScalar b) =>
-        a + b <= SimScalar.FromRaw(0) ? a : a * (SimScalar.One + Tuning.ReactionShare * b / (a + b));
+        a + b <= SimScalar.Zero ? a : a * (SimScalar.One + Tuning.ReactionShare * b / (a + b));
 
     internal static SimScalar Reacted(SimScalar a, SimScalar b, SimScalar c) =>
-        a + b + c <= SimScalar.FromRaw(0) ? a : a * (SimScalar.One + Tuning.ConfluxShare * (b + c) / (a + b + c));
+        a + b + c <= SimScalar.Zero ? a : a * (SimScalar.One + Tuning.ConfluxShare * (b + c) / (a + b + c));
 
     internal static void Resolve(SimWorld world, EffectState a, EffectState b, Vec2 contact)
     {

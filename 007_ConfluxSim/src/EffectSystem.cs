@@ -16,8 +16,8 @@ internal static partial class EffectSystem
     /// </summary>
     internal const int PrimaryBoltStraightTicks = 3;
 
-    private static readonly SimScalar SweepBlockedShare = SimScalar.FromRaw(2147483648L);
-    private static readonly SimScalar SweepStopCosine = SimScalar.FromRaw(2147483648L);
+    private static readonly SimScalar SweepBlockedShare = SimScalar.Half;
+    private static readonly SimScalar SweepStopCosine = SimScalar.Half;
 
     internal static void Advance(SimWorld world)
     {
@@ -339,11 +339,11 @@ internal static partial class EffectSystem
         // without stopping it.
         Vec2 half = wall.LineHalf * SweepBlockedShare;
         int samples = SimMath.Max(1, (int)SimMath.Ceiling(
-            half.Length * SimScalar.FromRaw(8589934592L) / (wall.Radius * SimScalar.FromRaw(2147483648L))));
+            half.Length * SimScalar.Two / (wall.Radius * SimScalar.Half)));
         Vec2 bearing = wall.Velocity;
         for (int i = 0; i <= samples; i++)
         {
-            Vec2 point = wall.Position - half + half * (SimScalar.FromRaw(8589934592L) * i / samples);
+            Vec2 point = wall.Position - half + half * (SimScalar.Two * i / samples);
             // Sample points already inside an outer wall are skipped, so the span's ends resting
             // in solids do not stop it.
             if (Inside(room, point))
@@ -376,7 +376,7 @@ internal static partial class EffectSystem
         {
             for (int i = 0; i <= samples; i++)
             {
-                Vec2 point = wall.Position - half + half * (SimScalar.FromRaw(8589934592L) * i / samples);
+                Vec2 point = wall.Position - half + half * (SimScalar.Two * i / samples);
                 if (!room.BodyBeyondBound(point + step, wall.Radius))
                 {
                     continue;
@@ -388,7 +388,7 @@ internal static partial class EffectSystem
                 }
                 // The normal is reversed and scaled to unit length, so it points inward from the
                 // circular bound toward its centre.
-                normal *= -SimScalar.FromRaw(4294967296L) / normal.Length;
+                normal *= -SimScalar.One / normal.Length;
                 if (Vec2.Dot(normal, step) < -SweepStopCosine * step.Length)
                 {
                     return true;

@@ -25,24 +25,24 @@ namespace Conflux.Sim
                 Cooldown = SimScalar.FromRaw(5153960960L) /* 1.2 */, WindUp = SimScalar.FromRaw(3435973888L) /* 0.8 */, Price = 2, Attack = AttackKind.Spit, UnlockRoom = 1 },
             new EnemyDef { Kind = EnemyKind.Shielder, Radius = SimScalar.FromRaw(3006477056L) /* 0.7 */, Speed = (SimScalar)3, Health = (SimScalar)120, Damage = (SimScalar)14,
                 Cooldown = (SimScalar)2, WindUp = (SimScalar)1, Price = 4, Attack = AttackKind.Swing, TriggerGap = (SimScalar)1, Shielded = true, UnlockRoom = 3 },
-            new EnemyDef { Kind = EnemyKind.Dummy, Radius = SimScalar.FromRaw(2147483648L) /* 0.5 */, Speed = SimScalar.Zero, Health = (SimScalar)1000, Damage = SimScalar.Zero,
-                Cooldown = (SimScalar)1, WindUp = SimScalar.FromRaw(2147483648L) /* 0.5 */, Price = 0, Attack = AttackKind.Lunge, TriggerGap = (SimScalar)1, Heavy = true, UnlockRoom = 0 },
+            new EnemyDef { Kind = EnemyKind.Dummy, Radius = SimScalar.Half /* 0.5 */, Speed = SimScalar.Zero, Health = (SimScalar)1000, Damage = SimScalar.Zero,
+                Cooldown = (SimScalar)1, WindUp = SimScalar.Half /* 0.5 */, Price = 0, Attack = AttackKind.Lunge, TriggerGap = (SimScalar)1, Heavy = true, UnlockRoom = 0 },
             new EnemyDef { Kind = EnemyKind.Leaper, Radius = SimScalar.FromRaw(1932735232L) /* 0.45 */, Speed = (SimScalar)4, Health = (SimScalar)45, Damage = (SimScalar)12,
                 Cooldown = SimScalar.FromRaw(6442450944L) /* 1.5 */, WindUp = (SimScalar)1, Price = 2, Attack = AttackKind.Leap, UnlockRoom = 2 },
             new EnemyDef { Kind = EnemyKind.Charger, Radius = SimScalar.FromRaw(3221225472L) /* 0.75 */, Speed = SimScalar.FromRaw(11166914560L) /* 2.6 */, Health = (SimScalar)160, Damage = (SimScalar)18,
                 Cooldown = (SimScalar)2, WindUp = (SimScalar)1, Price = 4, Attack = AttackKind.Charge, Heavy = true, UnlockRoom = 5 },
             new EnemyDef { Kind = EnemyKind.Warden, Radius = Tuning.WardenBodyRadius, Speed = SimScalar.Zero, Health = Tuning.WardenHealth, Damage = SimScalar.Zero,
-                Cooldown = (SimScalar)1, WindUp = SimScalar.FromRaw(2147483648L) /* 0.5 */, Price = 0, Attack = AttackKind.Slam, TriggerGap = (SimScalar)1, Heavy = true, UnlockRoom = 0 },
+                Cooldown = (SimScalar)1, WindUp = SimScalar.Half /* 0.5 */, Price = 0, Attack = AttackKind.Slam, TriggerGap = (SimScalar)1, Heavy = true, UnlockRoom = 0 },
             new EnemyDef { Kind = EnemyKind.ForgeBoss, Radius = Tuning.ForgeBodyRadius, Speed = Tuning.ForgeWalkSpeed, Health = Tuning.WardenHealth, Damage = SimScalar.Zero,
-                Cooldown = (SimScalar)1, WindUp = SimScalar.FromRaw(2147483648L) /* 0.5 */, Price = 0, Attack = AttackKind.Slam, TriggerGap = (SimScalar)1, Heavy = true, UnlockRoom = 0 },
+                Cooldown = (SimScalar)1, WindUp = SimScalar.Half /* 0.5 */, Price = 0, Attack = AttackKind.Slam, TriggerGap = (SimScalar)1, Heavy = true, UnlockRoom = 0 },
             new EnemyDef { Kind = EnemyKind.CatacombBoss, Radius = Tuning.LichBodyRadius, Speed = Tuning.LichGlideSpeed, Health = Tuning.WardenHealth, Damage = SimScalar.Zero,
-                Cooldown = (SimScalar)1, WindUp = SimScalar.FromRaw(2147483648L) /* 0.5 */, Price = 0, Attack = AttackKind.Slam, TriggerGap = (SimScalar)1, Heavy = true, UnlockRoom = 0 },
+                Cooldown = (SimScalar)1, WindUp = SimScalar.Half /* 0.5 */, Price = 0, Attack = AttackKind.Slam, TriggerGap = (SimScalar)1, Heavy = true, UnlockRoom = 0 },
             new EnemyDef { Kind = EnemyKind.LibraryBoss, Radius = Tuning.HoundBodyRadius, Speed = Tuning.HoundLopeSpeed, Health = Tuning.WardenHealth, Damage = SimScalar.Zero,
-                Cooldown = (SimScalar)1, WindUp = SimScalar.FromRaw(2147483648L) /* 0.5 */, Price = 0, Attack = AttackKind.Slam, TriggerGap = (SimScalar)1, Heavy = true, UnlockRoom = 0 },
+                Cooldown = (SimScalar)1, WindUp = SimScalar.Half /* 0.5 */, Price = 0, Attack = AttackKind.Slam, TriggerGap = (SimScalar)1, Heavy = true, UnlockRoom = 0 },
             new EnemyDef { Kind = EnemyKind.Tome, Radius = Tuning.HoundTomeRadius, Speed = SimScalar.Zero, Health = (SimScalar)1, Damage = SimScalar.Zero,
-                Cooldown = (SimScalar)1, WindUp = SimScalar.FromRaw(2147483648L) /* 0.5 */, Price = 0, Attack = AttackKind.Lunge, TriggerGap = (SimScalar)1, Heavy = true, UnlockRoom = 0 },
+                Cooldown = (SimScalar)1, WindUp = SimScalar.Half /* 0.5 */, Price = 0, Attack = AttackKind.Lunge, TriggerGap = (SimScalar)1, Heavy = true, UnlockRoom = 0 },
             new EnemyDef { Kind = EnemyKind.Anvil, Radius = Tuning.AnvilBodyRadius, Speed = SimScalar.Zero, Health = (SimScalar)1, Damage = SimScalar.Zero,
-                Cooldown = (SimScalar)1, WindUp = SimScalar.FromRaw(2147483648L) /* 0.5 */, Price = 0, Attack = AttackKind.Lunge, TriggerGap = (SimScalar)1, Heavy = true, UnlockRoom = 0 },
+                Cooldown = (SimScalar)1, WindUp = SimScalar.Half /* 0.5 */, Price = 0, Attack = AttackKind.Lunge, TriggerGap = (SimScalar)1, Heavy = true, UnlockRoom = 0 },
         };
 
         static EnemyCatalog()
@@ -397,26 +397,26 @@ namespace Conflux.Sim
         public static readonly SimScalar LineHalfWidth = SimScalar.FromRaw(2791728640L);      // 0.65
         public static readonly SimScalar BookRadius = SimScalar.FromRaw(12884901888L);        // 3
         public static readonly SimScalar CutoffRadius = SimScalar.FromRaw(17179869184L);      // 4
-        public static readonly SimScalar TailInner = SimScalar.FromRaw(8589934592L);          // 2
+        public static readonly SimScalar TailInner = SimScalar.Two;          // 2
         public static readonly SimScalar TrailHalfWidth = SimScalar.FromRaw(6442450944L);     // 1.5
         public static readonly SimScalar RushHalfWidth = SimScalar.FromRaw(6442450944L);      // 1.5
         public static readonly SimScalar StormStepHalfWidth = SimScalar.FromRaw(6442450944L); // 1.5
-        public static readonly SimScalar LungeHalfWidth = SimScalar.FromRaw(8589934592L);     // 2.0
-        public static readonly SimScalar StormStepSweepSeconds = SimScalar.FromRaw(4294967296L); // 1
+        public static readonly SimScalar LungeHalfWidth = SimScalar.Two;     // 2.0
+        public static readonly SimScalar StormStepSweepSeconds = SimScalar.One; // 1
         public static readonly SimScalar StormStepHalfArc = SimScalar.FromRaw(96636764160L); // 22.5 degrees
         public static readonly SimScalar HowlRange = SimScalar.FromRaw(42949672960L);         // 10
-        public static readonly SimScalar OrbRadius = SimScalar.FromRaw(8589934592L);          // 2
+        public static readonly SimScalar OrbRadius = SimScalar.Two;          // 2
         public static readonly SimScalar OrbSpeed = SimScalar.FromRaw(34359738368L);          // 8
         public static readonly SimScalar OrbLifetime = SimScalar.FromRaw(25769803776L);       // 6
-        public static readonly SimScalar OrbHitCooldown = SimScalar.FromRaw(4294967296L);     // 1
-        public static readonly SimScalar PageStormSummonSeconds = SimScalar.FromRaw(2147483648L); // 0.5
-        public static readonly SimScalar FrenzyTellBase = SimScalar.FromRaw(8589934592L);      // 2
-        public static readonly SimScalar DashSeconds = SimScalar.FromRaw(2147483648L);        // 0.5
+        public static readonly SimScalar OrbHitCooldown = SimScalar.One;     // 1
+        public static readonly SimScalar PageStormSummonSeconds = SimScalar.Half; // 0.5
+        public static readonly SimScalar FrenzyTellBase = SimScalar.Two;      // 2
+        public static readonly SimScalar DashSeconds = SimScalar.Half;        // 0.5
 
         /// <summary>Sweep progress: linear from the window's first tick (0) to its last (1). A one-tick window holds the
         /// start angle.</summary>
         public static SimScalar StormStepSweepProgress(SimScalar elapsed, int durationTicks)
-            => SimMath.Clamp(elapsed / (SimScalar)SimMath.Max(1, durationTicks - 1), SimScalar.Zero, SimScalar.FromRaw(4294967296L));
+            => SimMath.Clamp(elapsed / (SimScalar)SimMath.Max(1, durationTicks - 1), SimScalar.Zero, SimScalar.One);
 
         /// <summary>
         /// The sweep goes from -HalfArc to +HalfArc around the locked aim as progress goes from 0
@@ -424,7 +424,7 @@ namespace Conflux.Sim
         /// callers cannot overshoot the arc.
         /// </summary>
         public static Vec2 StormStepSweepDirection(Vec2 lockedAim, SimScalar progress)
-            => BossGeometry.Rotate(lockedAim, -StormStepHalfArc + (SimScalar)2 * StormStepHalfArc * SimMath.Clamp(progress, SimScalar.Zero, SimScalar.FromRaw(4294967296L)));
+            => BossGeometry.Rotate(lockedAim, -StormStepHalfArc + (SimScalar)2 * StormStepHalfArc * SimMath.Clamp(progress, SimScalar.Zero, SimScalar.One));
 
         /// <summary>Beam end along the live sweep direction, clamped to the arena wall.</summary>
         public static Vec2 StormStepBeamEnd(Vec2 seat, Vec2 origin, Vec2 lockedAim, SimScalar progress)
@@ -468,7 +468,7 @@ namespace Conflux.Sim
         /// charge holds at to after the window ends and never overshoots. Example: 5 ticks into a
         /// 10-tick window gives the midpoint.
         /// </summary>
-        public static Vec2 ChargePosition(Vec2 from, Vec2 to, SimScalar ticks, int floor) => from + (to - from) * SimMath.Clamp(ticks / (SimScalar)DashTicks(floor), SimScalar.Zero, SimScalar.FromRaw(4294967296L));
+        public static Vec2 ChargePosition(Vec2 from, Vec2 to, SimScalar ticks, int floor) => from + (to - from) * SimMath.Clamp(ticks / (SimScalar)DashTicks(floor), SimScalar.Zero, SimScalar.One);
 
         /// <summary>A frenzy leg's endpoint: the arena wall along the direction from <paramref name="from"/> to <paramref name="to"/>.</summary>
         public static Vec2 FrenzyWallPoint(Vec2 seat, Vec2 from, Vec2 to)

@@ -92,7 +92,7 @@ public static class EnemyAttacks
     {
         // Clamping onto [0, reach] makes this the distance to the edge segment rather than to the
         // infinite ray.
-        var along = SimMath.Clamp(Vec2.Dot(p, u), SimScalar.FromRaw(0L), length);
+        var along = SimMath.Clamp(Vec2.Dot(p, u), SimScalar.Zero, length);
         return (p - u * along).Length;
     }
 

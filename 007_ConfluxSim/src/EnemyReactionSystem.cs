@@ -107,7 +107,7 @@ namespace Conflux.Sim
                         // a hazard that went live this tick answers even where the attack's prior shape
                         // already covered it; a storm patch does not
                         if ((h.LiveTick != tick || h.Kind == HazardKind.StormPatch) && attack.CoversPrior(in footprint)) continue;
-                        var at = (footprint.A + footprint.B) * SimScalar.FromRaw(2147483648L);
+                        var at = (footprint.A + footprint.B) * SimScalar.Half;
                         if (WardenRules.InAnyNovaCircle(world, at)) continue; // no reaction inside a nova circle
                         if (paysInLabel)
                         {
@@ -224,7 +224,7 @@ namespace Conflux.Sim
             for (int row = r0; row <= r1; row++) for (int col = c0; col <= c1; col++)
             {
                 if (!chilled[row * grid.Columns + col]) continue;
-                var body = Capsule.Circle(grid.Centre(col, row), RoomGrid.CellSize * SimScalar.FromRaw(2147483648L));
+                var body = Capsule.Circle(grid.Centre(col, row), RoomGrid.CellSize * SimScalar.Half);
                 if (WardenRules.InAnyNovaCircle(world, body.A)) continue;
                 if (!ignorePrior && attack.CoversPrior(in body)) return false;
                 // The scan returns early only when no prior shape exists or prior is ignored,
@@ -269,7 +269,7 @@ namespace Conflux.Sim
             if (assignment is null || (labelled & (1 << (int)ReactedState.Conflux)) != 0) return false;
             if (!ThirdTouchingBoth(world, Partner.Of(in attack), in first, assignment.Value, attack.Burst, true, attack.SourceKey,
                                    out var raw, out int thirdId, out var third)) return false;
-            var position = (at + raw) * SimScalar.FromRaw(2147483648L);
+            var position = (at + raw) * SimScalar.Half;
             if (WardenRules.InAnyNovaCircle(world, position)) return false;
             labelled |= 1 << (int)ReactedState.Conflux;
             // With replacesPair set, the pair is marked as done. Without strikePairOnly, the
@@ -350,7 +350,7 @@ namespace Conflux.Sim
                 if (attack.Element != element || attack.SourceKey == selfKey || (attack.Burst && !oneShots)) continue;
                 var third = Partner.Of(in attack);
                 if (!Overlap(world, in x, in third) || !Overlap(world, in y, in third)) continue;
-                at = (attack.Shape.A + attack.Shape.B) * SimScalar.FromRaw(2147483648L);
+                at = (attack.Shape.A + attack.Shape.B) * SimScalar.Half;
                 thirdId = attack.SourceKey; thirdPartner = third;
                 return true;
             }
@@ -362,7 +362,7 @@ namespace Conflux.Sim
                 var partner = Partner.Of(h);
                 if (!Overlap(world, in x, in partner) || !Overlap(world, in y, in partner)) continue;
                 var f = Partners.ShapeOf(in partner, tick);
-                at = (f.A + f.B) * SimScalar.FromRaw(2147483648L);
+                at = (f.A + f.B) * SimScalar.Half;
                 thirdId = h.Id;
                 thirdPartner = partner;
                 return true;
@@ -373,7 +373,7 @@ namespace Conflux.Sim
                     || ground.Id == selfKey || ground.Id == x.Id || ground.Id == y.Id
                     || !Overlap(world, in x, in ground) || !Overlap(world, in y, in ground)) continue;
                 var body = Partners.ShapeOf(in ground, tick);
-                at = (body.A + body.B) * SimScalar.FromRaw(2147483648L);
+                at = (body.A + body.B) * SimScalar.Half;
                 thirdId = ground.Id;
                 thirdPartner = ground;
                 return true;
@@ -385,7 +385,7 @@ namespace Conflux.Sim
                 // The Frost third leaves thirdId at 0 and thirdPartner at Partner.Frost. Its
                 // position comes from x's shape.
                 var body = Partners.ShapeOf(in x, tick);
-                at = (body.A + body.B) * SimScalar.FromRaw(2147483648L);
+                at = (body.A + body.B) * SimScalar.Half;
                 return true;
             }
             return false;
@@ -483,7 +483,7 @@ namespace Conflux.Sim
         {
             // no reaction forms inside a nova circle
             if (element == Element.None || WardenRules.InAnyNovaCircle(world, body.A))
-                return (ReactedState.None, SimScalar.FromRaw(0L), SimScalar.FromRaw(0L));
+                return (ReactedState.None, SimScalar.Zero, SimScalar.Zero);
             bool burst = shape == AttackShape.Burst; Partner a;
             // an enemy burst meets the partner beneath its own declared body
             if (side == PartnerSide.Enemy && burst)
@@ -494,11 +494,11 @@ namespace Conflux.Sim
                     a = Partners.First(world, side, element, body, null, burst, selfId);
             }
             else a = Partners.First(world, side, element, body, null, burst, selfId);
-            if (a.IsNone) return (ReactedState.None, SimScalar.FromRaw(0L), SimScalar.FromRaw(0L));
+            if (a.IsNone) return (ReactedState.None, SimScalar.Zero, SimScalar.Zero);
             // The second partner must differ in element from the first, or no Conflux forms.
             var b = Partners.First(world, side, element, body, a.Element, burst, selfId);
             var va = PartnerValue(world, in a, ticking);
-            if (b.IsNone) return (ReactionRules.For(element, a.Element), va, SimScalar.FromRaw(0L));
+            if (b.IsNone) return (ReactionRules.For(element, a.Element), va, SimScalar.Zero);
             return (ReactedState.Conflux, va, PartnerValue(world, in b, ticking));
         }
 
@@ -506,7 +506,7 @@ namespace Conflux.Sim
         /// A ticking hit takes only a hazard partner's damage; any other partner gives zero.
         /// </summary>
         internal static SimScalar PartnerValue(SimWorld world, in Partner p, bool ticking)
-            => ticking ? (p.Kind == PartnerKind.Hazard ? p.Hazard.Damage : SimScalar.FromRaw(0L))
+            => ticking ? (p.Kind == PartnerKind.Hazard ? p.Hazard.Damage : SimScalar.Zero)
                        : Partners.HitValue(world, in p);
 
         private static void Continue(SimWorld world, PlayerState player, in PendingHit h)
@@ -518,7 +518,7 @@ namespace Conflux.Sim
                 var dir = player.Position - h.ThenFrom;
                 // When the player stands almost on the source, the push falls back to a fixed axis
                 // direction rather than normalizing a near-zero vector.
-                dir = dir.LengthSquared > SimScalar.FromRaw(42L) ? dir.Normalized() : new Vec2(SimScalar.FromRaw(4294967296L), SimScalar.FromRaw(0L));
+                dir = dir.LengthSquared > SimScalar.FromRaw(42L) ? dir.Normalized() : new Vec2(SimScalar.One, SimScalar.Zero);
                 // PushVelocity is overwritten, not added to, so the last resolved shove this tick
                 // wins.
                 player.PushVelocity = dir * (h.ThenPush * Tuning.KnockbackDecay);
@@ -527,7 +527,7 @@ namespace Conflux.Sim
             {
                 var pull = h.ThenFrom - player.Position;
                 // A player almost on the pull point gets zero pull.
-                pull = pull.LengthSquared > SimScalar.FromRaw(42L) ? pull.Normalized() : new Vec2(SimScalar.FromRaw(0L), SimScalar.FromRaw(0L));
+                pull = pull.LengthSquared > SimScalar.FromRaw(42L) ? pull.Normalized() : new Vec2(SimScalar.Zero, SimScalar.Zero);
                 player.PushVelocity = pull * (h.ThenPush * Tuning.KnockbackDecay);
             }
         }

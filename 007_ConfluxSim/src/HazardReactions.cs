@@ -34,12 +34,12 @@ namespace Conflux.Sim
                 // When whole is positive, the reaction is worked out on the whole attack and then
                 // scaled back to this hit's share. For example, with amount 3, whole 12 and a
                 // reacted value of 18, full is 18 * (3 / 12) = 4.5.
-                var paid = whole > SimScalar.FromRaw(0) ? whole : amount;
+                var paid = whole > SimScalar.Zero ? whole : amount;
                 reacted = reaction.Equals(ReactedState.Conflux)
                     ? EffectReactions.Reacted(paid, b, c) : EffectReactions.Reacted(paid, b);
                 // The paid > 0 guard keeps the division away from zero. If whole is not positive,
                 // paid is the hit itself and the reacted value is used unscaled.
-                full = whole > SimScalar.FromRaw(0) && paid > SimScalar.FromRaw(0)
+                full = whole > SimScalar.Zero && paid > SimScalar.Zero
                     ? reacted * (amount / paid) : reacted;
             }
             // If the hit does not land, nothing is applied or dealt and the method returns false.
@@ -119,7 +119,7 @@ namespace Conflux.Sim
                 var stored = p.VolatileDamage;
                 // The state is cleared before any damage is dealt. A death caused by this
                 // explosion therefore cannot set off the same player again in this loop.
-                p.VolatileEndTick = 0; p.VolatileDamage = SimScalar.FromRaw(0);
+                p.VolatileEndTick = 0; p.VolatileDamage = SimScalar.Zero;
                 world.Emit(new SimEvent(SimEventType.PlayerExploded, p.Id, p.Position, 0, stored));
                 // 4 is the status kind passed for the cleared volatile state.
                 world.Emit(new SimEvent(SimEventType.PlayerStatusChanged, p.Id, p.Position, 4));

@@ -287,9 +287,9 @@ namespace Conflux.Sim
             // When the grow time rounds to zero or fewer ticks, this takes the capped progress
             // value directly and avoids a divide by zero. Otherwise, progress is the time since
             // going live divided by the total, clamped to the same range.
-            SimScalar progress = total <= 0 ? SimScalar.FromRaw(4294967296L)
+            SimScalar progress = total <= 0 ? SimScalar.One
                 : SimMath.Clamp((SimScalar)(tick - h.LiveTick) / (SimScalar)total,
-                    SimScalar.FromRaw(0), SimScalar.FromRaw(4294967296L));
+                    SimScalar.Zero, SimScalar.One);
             // Linear interpolation between the start and end radius. The radius starts at
             // LichCreepFrom on the live tick and stops growing once the grow time has passed.
             return Tuning.LichCreepFrom
@@ -420,7 +420,7 @@ namespace Conflux.Sim
                     SimScalar step = player.RegainPool / (SimScalar)player.RegainTicksLeft;
                     player.RegainPool -= step;
                     if (--player.RegainTicksLeft == 0)
-                        player.RegainPool = SimScalar.FromRaw(0);
+                        player.RegainPool = SimScalar.Zero;
                     // Healing is capped at max health. Any excess from the step is lost.
                     player.Health = SimMath.Min(player.MaxHealth,
                         player.Health + step);
@@ -447,11 +447,11 @@ namespace Conflux.Sim
                     // duration.
                     if (player.BurnTicksLeft == 0)
                     {
-                        player.BurnStored = SimScalar.FromRaw(0);
+                        player.BurnStored = SimScalar.Zero;
                         player.BurnNextTick = 0;
                         world.Emit(new SimEvent(
                             SimEventType.PlayerStatusChanged, player.Id,
-                            player.Position, 1, SimScalar.FromRaw(0)));
+                            player.Position, 1, SimScalar.Zero));
                     }
                 }
                 // Each timed status is cleared on its end tick and emits its exit event once. A
@@ -460,25 +460,25 @@ namespace Conflux.Sim
                 {
                     player.ChillEndTick = 0;
                     world.Emit(new SimEvent(SimEventType.PlayerStatusChanged,
-                        player.Id, player.Position, 2, SimScalar.FromRaw(0)));
+                        player.Id, player.Position, 2, SimScalar.Zero));
                 }
                 if (player.ShockedEndTick != 0 && tick >= player.ShockedEndTick)
                 {
                     player.ShockedEndTick = 0;
                     world.Emit(new SimEvent(SimEventType.PlayerStatusChanged,
-                        player.Id, player.Position, 3, SimScalar.FromRaw(0)));
+                        player.Id, player.Position, 3, SimScalar.Zero));
                 }
                 if (player.BlindEndTick != 0 && tick >= player.BlindEndTick)
                 {
                     player.BlindEndTick = 0;
                     world.Emit(new SimEvent(SimEventType.PlayerStatusChanged,
-                        player.Id, player.Position, 5, SimScalar.FromRaw(0)));
+                        player.Id, player.Position, 5, SimScalar.Zero));
                 }
                 if (player.BrittleEndTick != 0 && tick >= player.BrittleEndTick)
                 {
                     player.BrittleEndTick = 0;
                     world.Emit(new SimEvent(SimEventType.PlayerStatusChanged,
-                        player.Id, player.Position, 7, SimScalar.FromRaw(0)));
+                        player.Id, player.Position, 7, SimScalar.Zero));
                 }
             }
         }

@@ -45,7 +45,7 @@ internal static class HoundTomes
         }
         // Full is one whole stagger bar.
         SimScalar Full = SimScalar.FromRaw(UInt32.MaxValue + 1L);
-        SimScalar Zero = SimScalar.FromRaw(0);
+        SimScalar Zero = SimScalar.Zero;
         // Breaking the last tome tops stagger up to exactly Full through AddStagger, so only this
         // path triggers the full-bar effect.
         if (!AnyTome(world))

@@ -8,13 +8,13 @@ internal static class Knockback
     internal static bool Immune(EnemyState enemy)
     {
         // Any positive Ward grants immunity, whatever its size.
-        return enemy.IsBoss || enemy.Ward > SimScalar.FromRaw(0L) || enemy.Kind == EnemyKind.Dummy || EnemyKinds.IsFixture(enemy.Kind);
+        return enemy.IsBoss || enemy.Ward > SimScalar.Zero || enemy.Kind == EnemyKind.Dummy || EnemyKinds.IsFixture(enemy.Kind);
     }
 
     internal static SimScalar Factor(EnemyState enemy)
     {
         // Heavy enemies are scaled by the tuning factor; all others use a fixed raw factor.
-        return enemy.Heavy ? Tuning.HeavyMovementFactor : SimScalar.FromRaw(4294967296L);
+        return enemy.Heavy ? Tuning.HeavyMovementFactor : SimScalar.One;
     }
 
     // Along an explicit direction; a negative direction pulls.
@@ -43,7 +43,7 @@ internal static class Knockback
         // instead of no push.
         if (direction.LengthSquared < SimScalar.FromRaw(4294L))
         {
-            direction = new Vec2(SimScalar.FromRaw(0L), SimScalar.FromRaw(4294967296L));
+            direction = new Vec2(SimScalar.Zero, SimScalar.One);
         }
         Along(world, enemy, direction, metres);
     }

@@ -568,6 +568,6 @@ internal static class WardenMachine
 
         // Zero glide stop for the Warden.
         return new AiMachine(
-            EnemyKind.Warden, SimScalar.FromRaw(0), [.. states], [.. attacks]);
+            EnemyKind.Warden, SimScalar.Zero, [.. states], [.. attacks]);
     }
 }

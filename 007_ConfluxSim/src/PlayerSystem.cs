@@ -123,7 +123,7 @@ namespace Conflux.Sim
                 var knockback = player.PushVelocity * dt;
                 // The decay factor is clamped at zero, so a large decay times dt cannot flip the
                 // push direction.
-                player.PushVelocity *= SimMath.Max(SimScalar.FromRaw(0L), SimScalar.One - Tuning.KnockbackDecay * dt);
+                player.PushVelocity *= SimMath.Max(SimScalar.Zero, SimScalar.One - Tuning.KnockbackDecay * dt);
                 // Very small leftover pushes snap to zero instead of decaying forever.
                 if (player.PushVelocity.LengthSquared < SimScalar.FromRaw(4294L)) player.PushVelocity = Vec2.Zero;
                 var step = walked[p] + separate[p] + knockback;
@@ -279,7 +279,7 @@ namespace Conflux.Sim
                     if (!world.Players[b].Alive || dashing[b]) continue;
                     var gap = position[a] - position[b];
                     var length = gap.Length;
-                    var reach = Tuning.PlayerRadius * SimScalar.FromRaw(8589934592L) - length;
+                    var reach = Tuning.PlayerRadius * SimScalar.Two - length;
                     if (reach <= SimScalar.Zero) continue;
                     // Players at the same spot get a random axis. This draws from world.Random, so
                     // the order of pairs affects every later random result.
@@ -303,7 +303,7 @@ namespace Conflux.Sim
 
         private static Vec2 RandomDirection(SimWorld world)
         {
-            var angle = world.Random.NextFloat() * SimMath.Pi * SimScalar.FromRaw(8589934592L);
+            var angle = world.Random.NextFloat() * SimMath.Pi * SimScalar.Two;
             return new Vec2(SimMath.Cos(angle), SimMath.Sin(angle));
         }
 
@@ -317,7 +317,7 @@ namespace Conflux.Sim
             {
                 var fore = SimScalar.FromRaw(3719550720L);
                 var side = spacing * fore;
-                return center + (index == 0 ? new Vec2(SimScalar.Zero, side * (SimScalar.FromRaw(8589934592L) / SimScalar.FromRaw(12884901888L)))
+                return center + (index == 0 ? new Vec2(SimScalar.Zero, side * (SimScalar.Two / SimScalar.FromRaw(12884901888L)))
                                 : new Vec2((index == 1 ? -spacing : spacing) * SimScalar.Half, -side / SimScalar.FromRaw(12884901888L)));
             }
             // Four or more players fill a two-wide grid. Index 0 to 3 make a square around the

@@ -168,7 +168,7 @@ namespace Conflux.Sim
             int start = practice.NextPoint % count;
             // Starts below any real distance, so the first point scanned always becomes the
             // fallback.
-            SimScalar best = -SimScalar.FromRaw(4294967296L);
+            SimScalar best = -SimScalar.One;
             int bestIndex = start;
             for (int step = 0; step < count; step++)
             {

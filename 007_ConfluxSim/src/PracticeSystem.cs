@@ -116,7 +116,7 @@ namespace Conflux.Sim
                 if (!UltimateRules.Held(member)) continue;
                 // The cooldown is not cleared while the ultimate is active, so its active phase is
                 // not cut short.
-                if (!UltimateRules.Active(world, player)) player.UltimateCooldown = SimScalar.FromRaw(0);
+                if (!UltimateRules.Active(world, player)) player.UltimateCooldown = SimScalar.Zero;
             }
         }
     }

@@ -82,26 +82,26 @@ public static class RelicCatalog
             "Ember Treads",
             EquipSlot.Boots,
             T(NoMods, RuleId.EmberTreads, SimScalar.FromRaw(12884901888L)),
-            T(NoMods, RuleId.EmberTreads, SimScalar.FromRaw(12884901888L), SimScalar.FromRaw(4294967296L)),
-            T(NoMods, RuleId.EmberTreads, SimScalar.FromRaw(12884901888L), SimScalar.FromRaw(4294967296L),
-                SimScalar.FromRaw(4294967296L))),
+            T(NoMods, RuleId.EmberTreads, SimScalar.FromRaw(12884901888L), SimScalar.One),
+            T(NoMods, RuleId.EmberTreads, SimScalar.FromRaw(12884901888L), SimScalar.One,
+                SimScalar.One)),
 
         Def(
             RelicId.FrostShell,
             "Frost Talisman",
             EquipSlot.Amulet,
-            T(NoMods, RuleId.FrostShell, SimScalar.FromRaw(4294967296L), SimScalar.FromRaw(12884901888L)),
-            T(NoMods, RuleId.FrostShell, SimScalar.FromRaw(8589934592L), SimScalar.FromRaw(12884901888L)),
-            T(NoMods, RuleId.FrostShell, SimScalar.FromRaw(8589934592L), SimScalar.FromRaw(21474836480L))),
+            T(NoMods, RuleId.FrostShell, SimScalar.One, SimScalar.FromRaw(12884901888L)),
+            T(NoMods, RuleId.FrostShell, SimScalar.Two, SimScalar.FromRaw(12884901888L)),
+            T(NoMods, RuleId.FrostShell, SimScalar.Two, SimScalar.FromRaw(21474836480L))),
 
         Def(
             RelicId.StormTreads,
             "Storm Treads",
             EquipSlot.Boots,
             T(NoMods, RuleId.StormTreads, SimScalar.FromRaw(12884901888L)),
-            T(NoMods, RuleId.StormTreads, SimScalar.FromRaw(12884901888L), SimScalar.FromRaw(4294967296L)),
-            T(NoMods, RuleId.StormTreads, SimScalar.FromRaw(12884901888L), SimScalar.FromRaw(4294967296L),
-                SimScalar.FromRaw(4294967296L))),
+            T(NoMods, RuleId.StormTreads, SimScalar.FromRaw(12884901888L), SimScalar.One),
+            T(NoMods, RuleId.StormTreads, SimScalar.FromRaw(12884901888L), SimScalar.One,
+                SimScalar.One)),
 
         Def(
             RelicId.BloodVial,
@@ -109,7 +109,7 @@ public static class RelicCatalog
             EquipSlot.Amulet,
             T(NoMods, RuleId.BloodVial, SimScalar.FromRaw(858993472L), SimScalar.FromRaw(34359738368L)),
             T(NoMods, RuleId.BloodVial, SimScalar.FromRaw(1288490240L), SimScalar.FromRaw(34359738368L)),
-            T(NoMods, RuleId.BloodVial, SimScalar.FromRaw(2147483648L), SimScalar.FromRaw(17179869184L))),
+            T(NoMods, RuleId.BloodVial, SimScalar.Half, SimScalar.FromRaw(17179869184L))),
 
         Def(
             RelicId.SigilOfRecovery,
@@ -128,24 +128,24 @@ public static class RelicCatalog
             RelicId.LastBreath,
             "Last Breath Locket",
             EquipSlot.Amulet,
-            T(NoMods, RuleId.LastBreath, SimScalar.FromRaw(4294967296L), SimScalar.FromRaw(0L)),
-            T(NoMods, RuleId.LastBreath, SimScalar.FromRaw(4294967296L), SimScalar.FromRaw(4294967296L)),
-            T(NoMods, RuleId.LastBreath, SimScalar.FromRaw(8589934592L), SimScalar.FromRaw(4294967296L))),
+            T(NoMods, RuleId.LastBreath, SimScalar.One, SimScalar.Zero),
+            T(NoMods, RuleId.LastBreath, SimScalar.One, SimScalar.One),
+            T(NoMods, RuleId.LastBreath, SimScalar.Two, SimScalar.One)),
 
         Def(
             RelicId.EchoStone,
             "Echo Orb",
             EquipSlot.Focus,
-            T(NoMods, RuleId.EchoStone, SimScalar.FromRaw(21474836480L), SimScalar.FromRaw(4294967296L)),
-            T(NoMods, RuleId.EchoStone, SimScalar.FromRaw(12884901888L), SimScalar.FromRaw(4294967296L)),
-            T(NoMods, RuleId.EchoStone, SimScalar.FromRaw(12884901888L), SimScalar.FromRaw(8589934592L))),
+            T(NoMods, RuleId.EchoStone, SimScalar.FromRaw(21474836480L), SimScalar.One),
+            T(NoMods, RuleId.EchoStone, SimScalar.FromRaw(12884901888L), SimScalar.One),
+            T(NoMods, RuleId.EchoStone, SimScalar.FromRaw(12884901888L), SimScalar.Two)),
         Def(
             RelicId.FarLens,
             "Far Lens",
             EquipSlot.Focus,
             T(NoMods, RuleId.FarLens, SimScalar.FromRaw(1288490240L)),
             T(NoMods, RuleId.FarLens, SimScalar.FromRaw(2576980480L)),
-            T(NoMods, RuleId.FarLens, SimScalar.FromRaw(4294967296L))),
+            T(NoMods, RuleId.FarLens, SimScalar.One)),
 
         Def(
             RelicId.OverchargeRod,
@@ -162,7 +162,7 @@ public static class RelicCatalog
             EquipSlot.Focus,
             T(NoMods, RuleId.NearLens, SimScalar.FromRaw(1288490240L)),
             T(NoMods, RuleId.NearLens, SimScalar.FromRaw(2576980480L)),
-            T(NoMods, RuleId.NearLens, SimScalar.FromRaw(4294967296L))),
+            T(NoMods, RuleId.NearLens, SimScalar.One)),
         Def(
             RelicId.ConductorsBaton,
             "Conductor's Baton",
@@ -192,9 +192,9 @@ public static class RelicCatalog
             "Frost Treads",
             EquipSlot.Boots,
             T(NoMods, RuleId.FrostTreads, SimScalar.FromRaw(12884901888L)),
-            T(NoMods, RuleId.FrostTreads, SimScalar.FromRaw(12884901888L), SimScalar.FromRaw(4294967296L)),
-            T(NoMods, RuleId.FrostTreads, SimScalar.FromRaw(12884901888L), SimScalar.FromRaw(4294967296L),
-                SimScalar.FromRaw(4294967296L))),
+            T(NoMods, RuleId.FrostTreads, SimScalar.FromRaw(12884901888L), SimScalar.One),
+            T(NoMods, RuleId.FrostTreads, SimScalar.FromRaw(12884901888L), SimScalar.One,
+                SimScalar.One)),
         Def(
             RelicId.SwiftWraps,
             "Swift Wraps",
@@ -211,14 +211,14 @@ public static class RelicCatalog
             T(M(Modifier.More(StatId.DashRecharge, SimScalar.FromRaw(5153960960L)))),
             T(M(Modifier.More(StatId.DashRecharge, SimScalar.FromRaw(6012954112L)))),
             T(M(Modifier.More(StatId.DashRecharge, SimScalar.FromRaw(6012954112L)),
-                Modifier.Flat(StatId.DashCharges, SimScalar.FromRaw(4294967296L))))),
+                Modifier.Flat(StatId.DashCharges, SimScalar.One)))),
 
         Def(
             RelicId.RallyBoots,
             "Rally Boots",
             EquipSlot.Boots,
-            T(NoMods, RuleId.RallyBoots, SimScalar.FromRaw(4724464128L), SimScalar.FromRaw(4294967296L)),
-            T(NoMods, RuleId.RallyBoots, SimScalar.FromRaw(5153960960L), SimScalar.FromRaw(4294967296L)),
+            T(NoMods, RuleId.RallyBoots, SimScalar.FromRaw(4724464128L), SimScalar.One),
+            T(NoMods, RuleId.RallyBoots, SimScalar.FromRaw(5153960960L), SimScalar.One),
             T(NoMods, RuleId.RallyBoots, SimScalar.FromRaw(5153960960L), SimScalar.FromRaw(4724464128L))),
 
         Def(
@@ -228,7 +228,7 @@ public static class RelicCatalog
             T(M(Modifier.More(StatId.DamageTaken, SimScalar.FromRaw(3865470464L)))),
             T(M(Modifier.More(StatId.DamageTaken, SimScalar.FromRaw(3435973888L)))),
             T(M(Modifier.More(StatId.DamageTaken, SimScalar.FromRaw(3435973888L))),
-                RuleId.IronPendantLow, SimScalar.FromRaw(2147483648L), SimScalar.FromRaw(1288490240L))),
+                RuleId.IronPendantLow, SimScalar.Half, SimScalar.FromRaw(1288490240L))),
 
         Def(
             RelicId.WardStone,
@@ -236,14 +236,14 @@ public static class RelicCatalog
             EquipSlot.Amulet,
             T(NoMods, RuleId.WardGem, SimScalar.FromRaw(429496736L)),
             T(NoMods, RuleId.WardGem, SimScalar.FromRaw(858993472L)),
-            T(NoMods, RuleId.WardGem, SimScalar.FromRaw(858993472L), SimScalar.FromRaw(4294967296L))),
+            T(NoMods, RuleId.WardGem, SimScalar.FromRaw(858993472L), SimScalar.One)),
         Def(
             RelicId.PhantomVeil,
             "Phantom Talisman",
             EquipSlot.Amulet,
             T(NoMods, RuleId.PhantomVeil, SimScalar.FromRaw(429496736L)),
             T(NoMods, RuleId.PhantomVeil, SimScalar.FromRaw(858993472L)),
-            T(NoMods, RuleId.PhantomVeil, SimScalar.FromRaw(1288490240L), SimScalar.FromRaw(4294967296L))),
+            T(NoMods, RuleId.PhantomVeil, SimScalar.FromRaw(1288490240L), SimScalar.One)),
     };
 
     /// <summary>

@@ -25,7 +25,7 @@ public sealed class RoomGrid
     /// Raw values are fixed point with 4294967296 as one unit, so a cell is two units and
     /// 4294967296 is half a cell.
     /// </summary>
-    public static readonly SimScalar CellSize = SimScalar.FromRaw(8589934592L); // two units
+    public static readonly SimScalar CellSize = SimScalar.Two; // two units
 
     private readonly byte[] _cells; // row-major, Columns x Rows
     private readonly List<WallRun> _runs;
@@ -80,7 +80,7 @@ public sealed class RoomGrid
     /// <summary>
     /// Adding one unit, half a cell, to the left/bottom edge gives the middle of the cell.
     /// </summary>
-    public Vec2 Centre(int c, int r) => new(X(c) + SimScalar.FromRaw(4294967296L), Y(r) + SimScalar.FromRaw(4294967296L));
+    public Vec2 Centre(int c, int r) => new(X(c) + SimScalar.One, Y(r) + SimScalar.One);
 
     /// <summary>
     /// This inverts X: with Columns = 5, x = -5 gives column 0 and x = 4.9 gives column 4.
@@ -143,8 +143,8 @@ public sealed class RoomGrid
     internal Box WallBox(WallRun run)
     {
         var (c, r, len, side) = (run.Column, run.Row, run.Length, run.Side);
-        var unit = SimScalar.FromRaw(4294967296L);
-        var zero = SimScalar.FromRaw(0L);
+        var unit = SimScalar.One;
+        var zero = SimScalar.Zero;
         if (side is WallSide.North or WallSide.South)
         {
             // An end reaches one unit further only when the cell past it isn't floor. This lets

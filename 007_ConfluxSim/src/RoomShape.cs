@@ -62,7 +62,7 @@ public sealed class RoomShape
         SimScalar reach = bound.Radius - radius;
         // When the body is as wide as the bound or wider, reach is not positive and the body is
         // never reported beyond it.
-        if (reach > SimScalar.FromRaw(0) && (point - bound.Centre).LengthSquared > reach * reach)
+        if (reach > SimScalar.Zero && (point - bound.Centre).LengthSquared > reach * reach)
             return !InOpening(point);
         return false;
     }

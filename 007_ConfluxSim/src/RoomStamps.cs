@@ -35,7 +35,7 @@ internal static class RoomStamps
         int bestX = -1, bestY = -1;
         // Starts below any squared distance, so with the strict > a footprint whose centre sits
         // exactly on the spawn (distance zero) can still be chosen.
-        var bestDistance = -SimScalar.FromRaw(4294967296L); // strict > below admits the first fit
+        var bestDistance = -SimScalar.One; // strict > below admits the first fit
         for (var r = 0; r < grid.Rows; r++)
         {
             for (var c = 0; c < grid.Columns; c++)
@@ -75,8 +75,8 @@ internal static class RoomStamps
 
     // The footprint's middle: half its size in from its top-left edge.
     private static Vec2 FootprintCentre(RoomGrid grid, int c, int r) =>
-        new(grid.X(c) + (SimScalar)3 * RoomGrid.CellSize * SimScalar.FromRaw(2147483648L),
-            grid.Y(r) + (SimScalar)1 * RoomGrid.CellSize * SimScalar.FromRaw(2147483648L));
+        new(grid.X(c) + (SimScalar)3 * RoomGrid.CellSize * SimScalar.Half,
+            grid.Y(r) + (SimScalar)1 * RoomGrid.CellSize * SimScalar.Half);
 
     /// Grid-scanned stamps in creation order as (kind, origin column, origin row, vertical).
     internal static List<(StampKind kind, int c, int r, bool vertical)> Place(
@@ -675,8 +675,8 @@ internal static class RoomStamps
                         ? grid.Centre(c, r + 1)
                         : grid.Centre(c + 1, r);
                     boxes.Add(Box.FromCentre(mid, v
-                        ? new Vec2(SimScalar.FromRaw(4294967296L), SimScalar.FromRaw(25769803776L))
-                        : new Vec2(SimScalar.FromRaw(25769803776L), SimScalar.FromRaw(4294967296L))));
+                        ? new Vec2(SimScalar.One, SimScalar.FromRaw(25769803776L))
+                        : new Vec2(SimScalar.FromRaw(25769803776L), SimScalar.One)));
                     break;
                 case StampKind.Dais:
                     var centre = grid.Centre(c, r);
@@ -697,8 +697,8 @@ internal static class RoomStamps
                     Bounds(c, r, cells, out var wc0, out var wr0, out var wc1, out var wr1);
                     var shelf = PropBox(kind);
                     // Flush against the wall past the footprint's last row.
-                    var shelfCentreY = grid.Y(wr1 + 1) - shelf.Y * SimScalar.FromRaw(2147483648L);
-                    boxes.Add(Box.FromCentre(new Vec2((grid.X(wc0) + grid.X(wc1 + 1)) * SimScalar.FromRaw(2147483648L),
+                    var shelfCentreY = grid.Y(wr1 + 1) - shelf.Y * SimScalar.Half;
+                    boxes.Add(Box.FromCentre(new Vec2((grid.X(wc0) + grid.X(wc1 + 1)) * SimScalar.Half,
                         shelfCentreY), shelf));
                     break;
                 case StampKind.Prop:
@@ -709,8 +709,8 @@ internal static class RoomStamps
                     Footprint(kind, v, cells);
                     Bounds(c, r, cells, out var pc0, out var pr0, out var pc1, out var pr1);
                     var middle = new Vec2(
-                        (grid.X(pc0) + grid.X(pc1 + 1)) * SimScalar.FromRaw(2147483648L),
-                        (grid.Y(pr0) + grid.Y(pr1 + 1)) * SimScalar.FromRaw(2147483648L));
+                        (grid.X(pc0) + grid.X(pc1 + 1)) * SimScalar.Half,
+                        (grid.Y(pr0) + grid.Y(pr1 + 1)) * SimScalar.Half);
                     var nominal = PropBox(kind);
                     // Vertical stamps swap the nominal width and depth.
                     boxes.Add(Box.FromCentre(middle, v ? new Vec2(nominal.Y, nominal.X) : nominal));
@@ -730,8 +730,8 @@ internal static class RoomStamps
         IReadOnlyList<(StampKind kind, int col, int row, bool vertical)> stamps, IReadOnlyList<int> groups)
     {
         var slots = new List<DressingSlot>();
-        var one = SimScalar.FromRaw(4294967296L);
-        var zero = SimScalar.FromRaw(0L);
+        var one = SimScalar.One;
+        var zero = SimScalar.Zero;
         // Run ends at the same spot share one corner, their inward directions added.
         var cornerAt = new List<Vec2>();
         var cornerInto = new List<Vec2>();
@@ -780,8 +780,8 @@ internal static class RoomStamps
             left--;
             Footprint(kind, v, cells);
             Bounds(c, r, cells, out var c0, out var r0, out var c1, out var r1);
-            var centre = new Vec2((grid.X(c0) + grid.X(c1 + 1)) * SimScalar.FromRaw(2147483648L),
-                (grid.Y(r0) + grid.Y(r1 + 1)) * SimScalar.FromRaw(2147483648L));
+            var centre = new Vec2((grid.X(c0) + grid.X(c1 + 1)) * SimScalar.Half,
+                (grid.Y(r0) + grid.Y(r1 + 1)) * SimScalar.Half);
             // The slot length is the footprint's longer side in cells times CellSize. For example,
             // a 4x2 LargeLong gives 4 cells.
             var length = (SimScalar)Math.Max(c1 - c0 + 1, r1 - r0 + 1) * RoomGrid.CellSize;

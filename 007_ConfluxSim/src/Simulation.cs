@@ -274,18 +274,18 @@ namespace Conflux.Sim
                 // Held slots move back onto the player and are blanked on the seat, so they can be
                 // restored only once.
                 for (var i = 0; i < 4; i++) { player.Slots[i] = seat.HeldSlots[i]; seat.HeldSlots[i] = AbilityId.None; }
-                seat.HeldCharge = SimScalar.FromRaw(0);
+                seat.HeldCharge = SimScalar.Zero;
             }
             // Placement runs before aim is set, because the aim is taken from the placed position.
             PlaceArrival(player);
             // An arriving player faces arena north.
-            player.AimPoint = player.Position + new Vec2(SimScalar.FromRaw(0), SimScalar.FromRaw(1L << 32));
+            player.AimPoint = player.Position + new Vec2(SimScalar.Zero, SimScalar.FromRaw(1L << 32));
             // Refresh happens before health is set, so MaxHealth already includes the squad-wide
             // layers.
             Builds.Refresh(World, seat);               // the cached layers see the whole squad, the newcomer included
             // A returning player's saved health is capped at the refreshed maximum.
             player.Health = returning ? SimMath.Min(seat.HeldHealth, player.MaxHealth) : player.MaxHealth;
-            seat.HeldHealth = SimScalar.FromRaw(0);
+            seat.HeldHealth = SimScalar.Zero;
             // Rebuilding the flow field after placement makes it include the new position.
             World.Flow.Rebuild(World.Players, World.Tick);
             World.Emit(new SimEvent(SimEventType.PlayerArrived, playerId, player.Position,

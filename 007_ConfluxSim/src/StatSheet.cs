@@ -107,8 +107,8 @@ namespace Conflux.Sim
         // The fold every read above shares; what differs is only how the parts combine.
         private void Fold(StatId stat, in StatContext context, out SimScalar flat, out SimScalar increased, out SimScalar more)
         {
-            flat = SimScalar.FromRaw(0L);
-            increased = SimScalar.FromRaw(0L);
+            flat = SimScalar.Zero;
+            increased = SimScalar.Zero;
             more = SimScalar.FromRaw(1L << 32);
             int s = (int)stat;
             // The unsigned compare turns a negative id into a huge one, so one test rejects both

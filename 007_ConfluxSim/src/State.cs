@@ -98,8 +98,8 @@ public sealed class EffectState : IReactor
     /// <summary>
     /// A moving zone is a rolling boulder, and a still one is the impact area.
     /// </summary>
-    public bool IsBoulder => Source == AbilityId.Meteor && Body == Body.Zone && Speed > SimScalar.FromRaw(0);
-    public bool IsOrb => Source == AbilityId.LightningOrb && Body == Body.Zone && Speed > SimScalar.FromRaw(0);
+    public bool IsBoulder => Source == AbilityId.Meteor && Body == Body.Zone && Speed > SimScalar.Zero;
+    public bool IsOrb => Source == AbilityId.LightningOrb && Body == Body.Zone && Speed > SimScalar.Zero;
     public bool ReactsAsArea => IsArea || Body == Body.Beam || (Fired && UltimateRules.IsIcebreak(this));
 
     /// <summary>
@@ -108,8 +108,8 @@ public sealed class EffectState : IReactor
     /// than dividing by zero.
     /// </summary>
     public SimScalar DamagePerSecond => HitsOnce
-        ? (IsArea || UltimateRules.IsIcebreak(this) ? Damage / Tuning.HitValueSeconds : TickIntervalTicks <= 0 ? SimScalar.FromRaw(0) : Damage * 30 / TickIntervalTicks)
-        : TickIntervalTicks <= 0 ? SimScalar.FromRaw(0) : Damage * 30 / TickIntervalTicks;
+        ? (IsArea || UltimateRules.IsIcebreak(this) ? Damage / Tuning.HitValueSeconds : TickIntervalTicks <= 0 ? SimScalar.Zero : Damage * 30 / TickIntervalTicks)
+        : TickIntervalTicks <= 0 ? SimScalar.Zero : Damage * 30 / TickIntervalTicks;
 
     /// <summary>
     /// Areas and beams are valued over Tuning.HitValueSeconds of their rate, so they compare with
@@ -128,7 +128,7 @@ public sealed class EffectState : IReactor
     /// </summary>
     internal SimScalar Ramp01(int tick) => Ramps && RampCapTicks > 0
         ? (SimScalar)SimMath.Clamp(tick - StartTick, 0, RampCapTicks) / RampCapTicks
-        : SimScalar.FromRaw(0L);
+        : SimScalar.Zero;
 
     internal SimScalar DamageAt(int tick) => Damage * RampAt(tick);
     internal SimScalar HitValueAt(int tick) => HitValue * RampAt(tick);
@@ -298,5 +298,5 @@ public sealed class EffigyState
     /// <summary>
     /// Health of exactly zero already counts as destroyed.
     /// </summary>
-    public bool Alive => Health > SimScalar.FromRaw(0L);
+    public bool Alive => Health > SimScalar.Zero;
 }

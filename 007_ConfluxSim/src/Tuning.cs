@@ -222,7 +222,7 @@ public static class Tuning
   /// table's count throws from the indexer.
   /// </summary>
   public static SimScalar Tier(IReadOnlyList<SimScalar> table, int tier)
-    => tier > 0 ? table[tier - 1] : SimScalar.FromRaw(0);
+    => tier > 0 ? table[tier - 1] : SimScalar.Zero;
 
   /// <summary>
   /// Integer version of the 1-based lookup: tier 0 or below gives 0, and a tier past the end
@@ -325,11 +325,11 @@ public static class Tuning
   public static readonly SimScalar EnemySpaceHeavyWeight = (SimScalar)3;
   public static readonly SimScalar EnemySpaceWeight = SimScalar.One;
   public static readonly SimScalar EnemySpaceStandFraction = SimScalar.FromRaw(1503238528);
-  public static readonly SimScalar EnemyBlockLookAhead = SimScalar.FromRaw(8589934592);
+  public static readonly SimScalar EnemyBlockLookAhead = SimScalar.Two;
   public static readonly SimScalar EnemyBlockTurnDegrees = (SimScalar)60;
-  public static readonly SimScalar EnemyBlockFade = SimScalar.FromRaw(2147483648);
-  public static readonly SimScalar EnemyBlockStandFade = SimScalar.FromRaw(2147483648);
-  public static readonly SimScalar EnemyCrowdHeadway = SimScalar.FromRaw(2147483648);
+  public static readonly SimScalar EnemyBlockFade = SimScalar.Half;
+  public static readonly SimScalar EnemyBlockStandFade = SimScalar.Half;
+  public static readonly SimScalar EnemyCrowdHeadway = SimScalar.Half;
   public static readonly SimScalar EnemyBendMaxDegrees = (SimScalar)60;
   public static readonly SimScalar FlowCellSize = SimScalar.Half;
   public static readonly SimScalar FlowWallClearance = SimScalar.FromRaw(1288490240);
@@ -382,7 +382,7 @@ public static class Tuning
 
   public static readonly SimScalar RollingBoulderSpeed = SimScalar.FromRaw(25769803776);
 
-  public static readonly SimScalar AfterfallRadius = SimScalar.FromRaw(8589934592);
+  public static readonly SimScalar AfterfallRadius = SimScalar.Two;
   public static readonly SimScalar ImpactCraterDps = SimScalar.FromRaw(64424509440);
   public static readonly SimScalar ImpactCraterRadius = SimScalar.FromRaw(17179869184);
   public static readonly SimScalar ImpactCraterSeconds = SimScalar.FromRaw(17179869184);
@@ -390,9 +390,9 @@ public static class Tuning
   public static readonly SimScalar DeepeningColdPerSecond = SimScalar.FromRaw(1431655808);
 
   public static readonly SimScalar DeepeningColdCap = SimScalar.FromRaw(11453246464);
-  public static readonly SimScalar ReactionShare = SimScalar.FromRaw(4294967296);
+  public static readonly SimScalar ReactionShare = SimScalar.One;
   public static readonly SimScalar ConfluxShare = SimScalar.One;
-  public static readonly SimScalar VolatileStoreFraction = SimScalar.FromRaw(2147483648);
+  public static readonly SimScalar VolatileStoreFraction = SimScalar.Half;
   public static readonly SimScalar VolatileExplosionRadius = SimScalar.FromRaw(10737418240);
   public static readonly SimScalar BlindVisionRange = SimScalar.FromRaw(34359738368);
   public static readonly SimScalar BlindVisionFloor = SimScalar.FromRaw(12884901888);
@@ -439,7 +439,7 @@ public static class Tuning
   public static readonly SimScalar DoorZoneBack = SimScalar.FromRaw(6442450944);
   public static readonly SimScalar DoorRecessHalfWidth = SimScalar.FromRaw(7516192768);
   public static readonly SimScalar DoorRecessDepth = SimScalar.FromRaw(7516192768);
-  public static readonly SimScalar DoorBrazierSide = SimScalar.FromRaw(8589934592);
+  public static readonly SimScalar DoorBrazierSide = SimScalar.Two;
   public static readonly SimScalar DoorBrazierSize = SimScalar.FromRaw(5153960960);
   public static readonly SimScalar SpawnInset = (SimScalar)3;
   public static readonly SimScalar EnemySpawnMinDistance = (SimScalar)8;
@@ -458,7 +458,7 @@ public static class Tuning
   /// ModifierMaxTier.
   /// </summary>
   public static readonly ReadOnlyCollection<SimScalar> VolatileDeadFuse
-    = Table<SimScalar>(SimScalar.FromRaw(4294967296), SimScalar.FromRaw(3865470464), SimScalar.FromRaw(3435973888),
+    = Table<SimScalar>(SimScalar.One, SimScalar.FromRaw(3865470464), SimScalar.FromRaw(3435973888),
         SimScalar.FromRaw(3006477056), SimScalar.FromRaw(2576980480));
   public static readonly ReadOnlyCollection<SimScalar> BroodSplitChance
     = Table<SimScalar>(SimScalar.FromRaw(858993472), SimScalar.FromRaw(1288490240), SimScalar.FromRaw(1288490240),
@@ -469,10 +469,10 @@ public static class Tuning
   public static readonly ReadOnlyCollection<int> BroodChildren = Table(2, 2, 3, 3, 4);
   public static readonly ReadOnlyCollection<SimScalar> ShroudShare
     = Table<SimScalar>(SimScalar.FromRaw(858993472), SimScalar.FromRaw(1288490240), SimScalar.FromRaw(1717986944),
-        SimScalar.FromRaw(2147483648), SimScalar.FromRaw(2576980480));
+        SimScalar.Half, SimScalar.FromRaw(2576980480));
   public static readonly ReadOnlyCollection<SimScalar> SwiftSpeed
     = Table<SimScalar>(SimScalar.FromRaw(429496736), SimScalar.FromRaw(858993472), SimScalar.FromRaw(1288490240),
-        SimScalar.FromRaw(1717986944), SimScalar.FromRaw(2147483648));
+        SimScalar.FromRaw(1717986944), SimScalar.Half);
   public static readonly SimScalar EnrageThreshold = SimScalar.Half;
   public static readonly ReadOnlyCollection<int> EnrageCutPercent = Table(10, 20, 30, 40, 50);
   public static readonly SimScalar EnrageMinWindUp = SimScalar.FromRaw(858993472);
@@ -489,10 +489,10 @@ public static class Tuning
   public static readonly ReadOnlyCollection<SimScalar> StormInterval
     = Table<SimScalar>((SimScalar)8, (SimScalar)7, (SimScalar)7, (SimScalar)6, (SimScalar)6);
   public static readonly SimScalar StormBaseDamage = SimScalar.FromRaw(68719476736);
-  public static readonly SimScalar StrikeRadius = SimScalar.FromRaw(8589934592);
+  public static readonly SimScalar StrikeRadius = SimScalar.Two;
   public static readonly SimScalar StormPatchSeconds = SimScalar.FromRaw(25769803776);
   public static readonly SimScalar StormPatchBaseDps = SimScalar.FromRaw(25769803776);
-  public static readonly SimScalar StrikeMarkSeconds = SimScalar.FromRaw(4294967296);
+  public static readonly SimScalar StrikeMarkSeconds = SimScalar.One;
   public static readonly SimScalar StrikeSecondMin = SimScalar.FromRaw(17179869184);
   public static readonly SimScalar StrikeSecondMax = SimScalar.FromRaw(25769803776);
   public static readonly SimScalar StrikeSecondGap = SimScalar.FromRaw(17179869184);
@@ -503,21 +503,21 @@ public static class Tuning
   public static readonly SimScalar TempestDuration = SimScalar.FromRaw(25769803776);
   public static readonly SimScalar TempestInterval = SimScalar.FromRaw(1431655808);
   public static readonly SimScalar TempestRange = SimScalar.FromRaw(42949672960);
-  public static readonly SimScalar TempestSplashRadius = SimScalar.FromRaw(8589934592);
+  public static readonly SimScalar TempestSplashRadius = SimScalar.Two;
   public static readonly SimScalar MaxChillSlow = SimScalar.FromRaw(3221225472);
-  public static readonly SimScalar WildfireSplashRadius = SimScalar.FromRaw(8589934592);
-  public static readonly SimScalar WildfireShare = SimScalar.FromRaw(2147483648);
+  public static readonly SimScalar WildfireSplashRadius = SimScalar.Two;
+  public static readonly SimScalar WildfireShare = SimScalar.Half;
   public static readonly SimScalar LingeringFlamesRange = SimScalar.FromRaw(10737418240);
-  public static readonly SimScalar ChainReactionStoreShare = SimScalar.FromRaw(2147483648);
+  public static readonly SimScalar ChainReactionStoreShare = SimScalar.Half;
   /// <summary>
   /// Two entries, so Tier() accepts upgrade steps 1 and 2 only; a third step would throw.
   /// </summary>
   public static readonly ReadOnlyCollection<int> ItemUpgradePrices = Table(800, 1600);
 
-  public static readonly SimScalar SellBackFraction = SimScalar.FromRaw(2147483648);
+  public static readonly SimScalar SellBackFraction = SimScalar.Half;
 
   public static readonly SimScalar EchoStoneDelay = SimScalar.FromRaw(429496736);
-  public static readonly SimScalar FrostTalismanCooldown = SimScalar.FromRaw(4294967296);
+  public static readonly SimScalar FrostTalismanCooldown = SimScalar.One;
   public static readonly SimScalar PhantomRefundCooldown = SimScalar.FromRaw(12884901888);
   public static readonly SimScalar PracticeWardRefill = (SimScalar)5;
   public static readonly SimScalar LevelHealth = (SimScalar)5;
@@ -530,29 +530,29 @@ public static class Tuning
   public static readonly SimScalar WardStunSeconds = (SimScalar)2;
   public static readonly SimScalar RallyRadius = (SimScalar)6;
   public static readonly SimScalar RallySeconds = SimScalar.FromRaw(12884901888);
-  public static readonly SimScalar CritMultiplier = SimScalar.FromRaw(8589934592);
-  public static readonly SimScalar RevivePickupRadius = SimScalar.FromRaw(8589934592);
-  public static readonly SimScalar QuickeningShare = SimScalar.FromRaw(2147483648);
+  public static readonly SimScalar CritMultiplier = SimScalar.Two;
+  public static readonly SimScalar RevivePickupRadius = SimScalar.Two;
+  public static readonly SimScalar QuickeningShare = SimScalar.Half;
   public static readonly SimScalar UnyieldingReviveMore = SimScalar.FromRaw(3006477107);
   public static readonly SimScalar UnyieldingInvulnerableSeconds = (SimScalar)4;
-  public static readonly SimScalar CloseCallShare = SimScalar.FromRaw(2147483648);
+  public static readonly SimScalar CloseCallShare = SimScalar.Half;
   public static readonly SimScalar ReviveHealth = SimScalar.One;
   public static readonly SimScalar ReviveRiseSeconds = SimScalar.One;
   public static readonly SimScalar ReviveShellSeconds = SimScalar.One;
-  public static readonly SimScalar ReviveImmuneSeconds = SimScalar.FromRaw(8589934592);
+  public static readonly SimScalar ReviveImmuneSeconds = SimScalar.Two;
   public static readonly SimScalar PracticeDummySpacing = SimScalar.FromRaw(17179869184);
   public static readonly SimScalar PracticePedestalSpacing = SimScalar.FromRaw(19756849152);
-  public static readonly SimScalar PracticeRowInset = SimScalar.FromRaw(8589934592);
+  public static readonly SimScalar PracticeRowInset = SimScalar.Two;
   public static readonly SimScalar PracticePedestalRowGap = SimScalar.FromRaw(25769803776);
   public static readonly SimScalar PracticeRingToProps = SimScalar.FromRaw(17179869184);
   public static readonly SimScalar PracticeSpawnAhead = SimScalar.FromRaw(15032385536);
-  public static readonly SimScalar PracticeDummyInset = SimScalar.FromRaw(8589934592);
+  public static readonly SimScalar PracticeDummyInset = SimScalar.Two;
   public static readonly SimScalar PracticeRoomMinDepth = SimScalar.FromRaw(128849018880);
   public static readonly SimScalar PracticeRoomMaxDepth = SimScalar.FromRaw(128849018880);
   public static readonly SimScalar PracticeRoomMaxWidth = SimScalar.FromRaw(154618822656);
   public static readonly SimScalar DummyRefillSeconds = (SimScalar)3;
   public static readonly SimScalar DummyMeterSeconds = SimScalar.FromRaw(12884901888);
-  public static readonly SimScalar DummyMeterMinSeconds = SimScalar.FromRaw(4294967296);
+  public static readonly SimScalar DummyMeterMinSeconds = SimScalar.One;
   public static readonly SimScalar PracticeRingStep = SimScalar.FromRaw(12884901888);
   public static readonly SimScalar PracticeRingMax = SimScalar.FromRaw(64424509440);
   public static readonly SimScalar EffigyRadius = SimScalar.Half;
@@ -568,18 +568,18 @@ public static class Tuning
   public static readonly SimScalar FrozenIdolSeconds = (SimScalar)6;
   public static readonly SimScalar FrozenIdolPulseDamage = (SimScalar)10;
   public static readonly SimScalar FrozenIdolPulseSeconds = (SimScalar)1;
-  public static readonly SimScalar AftershockDelay = SimScalar.FromRaw(4294967296);
-  public static readonly SimScalar EchoingNovaDelay = SimScalar.FromRaw(4294967296);
+  public static readonly SimScalar AftershockDelay = SimScalar.One;
+  public static readonly SimScalar EchoingNovaDelay = SimScalar.One;
   public static readonly SimScalar DistantThunderRadius = SimScalar.FromRaw(17179869184);
 
   public static readonly SimScalar CinderOrbitRadius = SimScalar.FromRaw(12884901888);
-  public static readonly SimScalar CinderRevolutionSeconds = SimScalar.FromRaw(4294967296);
-  public static readonly SimScalar CinderOrbHitRadius = SimScalar.FromRaw(4294967296);
-  public static readonly SimScalar FireDanceStartRadius = SimScalar.FromRaw(2147483648);
-  public static readonly SimScalar SlingshotSeconds = SimScalar.FromRaw(2147483648);
+  public static readonly SimScalar CinderRevolutionSeconds = SimScalar.One;
+  public static readonly SimScalar CinderOrbHitRadius = SimScalar.One;
+  public static readonly SimScalar FireDanceStartRadius = SimScalar.Half;
+  public static readonly SimScalar SlingshotSeconds = SimScalar.Half;
   public static readonly SimScalar SlingshotReach = (SimScalar)8;
   public static readonly SimScalar SlingshotRadius = SimScalar.FromRaw(12884901888);
-  public static readonly SimScalar SlingshotOrbRadius = SimScalar.FromRaw(4294967296);
+  public static readonly SimScalar SlingshotOrbRadius = SimScalar.One;
   /// <summary>
   /// Derived from reach over time, so both fields must stay declared above it; editing either
   /// changes the speed.
@@ -590,7 +590,7 @@ public static class Tuning
   public static readonly SimScalar FrostRayStep = SimScalar.FromRaw(1073741824);
   public static readonly SimScalar WardenHealth = SimScalar.FromRaw(21474836480000);
   public static readonly SimScalar WardenIntroSeconds = (SimScalar)2;
-  public static readonly SimScalar BossGateSeconds = SimScalar.FromRaw(2147483648);
+  public static readonly SimScalar BossGateSeconds = SimScalar.Half;
   public static readonly SimScalar BossRiftOpenSeconds = SimScalar.One;
   public static readonly SimScalar BossRiftCloseSeconds = SimScalar.One;
   public static readonly SimScalar BossSinkSeconds = SimScalar.FromRaw(2576980480);
@@ -607,7 +607,7 @@ public static class Tuning
   /// Three entries, one per phase intensity 1..3 as used in PhaseIntensityByMeeting.
   /// </summary>
   public static readonly int[] WardenAttacksPerElementTier = { 3, 3, 3 };
-  public static readonly SimScalar WardenChangeSeconds = SimScalar.FromRaw(2147483648);
+  public static readonly SimScalar WardenChangeSeconds = SimScalar.Half;
   public static readonly SimScalar WardenPulseRadius = SimScalar.FromRaw(21474836480);
   public static readonly SimScalar WardenPulsePush = SimScalar.FromRaw(12884901888);
 
@@ -634,22 +634,22 @@ public static class Tuning
   public static readonly SimScalar ArenaInnerRadius = SimScalar.FromRaw(34359738368);
 
   public static readonly int[] EmberRainCountTier = { 4, 4, 4 };
-  public static readonly SimScalar EmberRainRadius = SimScalar.FromRaw(8589934592);
+  public static readonly SimScalar EmberRainRadius = SimScalar.Two;
   public static readonly SimScalar EmberRainSpreadMin = SimScalar.FromRaw(12884901888);
   public static readonly SimScalar EmberRainSpreadMax = SimScalar.FromRaw(25769803776);
   public static readonly SimScalar EmberRainDamage = SimScalar.FromRaw(77309411328);
 
   public static readonly SimScalar FlameSweepDegrees = SimScalar.FromRaw(515396075520);
   public static readonly SimScalar FlameSweepReach = WardenReach;
-  public static readonly SimScalar FlameSweepBandStart = SimScalar.FromRaw(0);
+  public static readonly SimScalar FlameSweepBandStart = SimScalar.Zero;
   public static readonly SimScalar FlameSweepBandThickness = SimScalar.FromRaw(10737418240);
   public static readonly SimScalar[] FlameSweepGapThicknessTier
-    = { SimScalar.FromRaw(8589934592), SimScalar.FromRaw(8589934592), SimScalar.FromRaw(8589934592) };
+    = { SimScalar.Two, SimScalar.Two, SimScalar.Two };
   public static readonly SimScalar FlameSweepDamage = SimScalar.FromRaw(128849018880);
 
   public static readonly int[] ShardCountTier = { 7, 7, 7 };
   public static readonly SimScalar ShardFanDegrees = SimScalar.FromRaw(257698037760);
-  public static readonly SimScalar WardenBodyRadius = SimScalar.FromRaw(8589934592);
+  public static readonly SimScalar WardenBodyRadius = SimScalar.Two;
   public static readonly SimScalar ShardRange = SimScalar.FromRaw(64105340928);
   /// <summary>
   /// Depends on WardenReach and WardenBodyRadius, both declared above it.
@@ -658,7 +658,7 @@ public static class Tuning
   public static readonly SimScalar ShardDamage = SimScalar.FromRaw(51539607552);
   public static readonly SimScalar RimeRadius = SimScalar.FromRaw(5153960960);
 
-  public static readonly SimScalar GlacialRingFrom = SimScalar.FromRaw(8589934592);
+  public static readonly SimScalar GlacialRingFrom = SimScalar.Two;
   public static readonly SimScalar GlacialRingTo = SimScalar.FromRaw(72695275520);
   public static readonly SimScalar GlacialRingSpeed = SimScalar.FromRaw(34359738368);
   /// <summary>
@@ -674,7 +674,7 @@ public static class Tuning
     = { SimScalar.FromRaw(10737418240), SimScalar.FromRaw(10737418240), SimScalar.FromRaw(10737418240) };
 
   public static readonly SimScalar GlacialRingDamage = SimScalar.FromRaw(107374182400);
-  public static readonly SimScalar GlacialRingWindUp = SimScalar.FromRaw(4294967296);
+  public static readonly SimScalar GlacialRingWindUp = SimScalar.One;
 
   public static readonly SimScalar ThunderCallRadius = (SimScalar)2;
   public static readonly SimScalar ThunderCallDamage = SimScalar.FromRaw(77309411328);
@@ -683,10 +683,10 @@ public static class Tuning
 
   public static readonly int[] ArcLineCountTier = { 10, 10, 10 };
   public static readonly SimScalar ArcLineLength = WardenReach;
-  public static readonly SimScalar ArcLineWidth = SimScalar.FromRaw(8589934592);
+  public static readonly SimScalar ArcLineWidth = SimScalar.Two;
   public static readonly SimScalar ArcLineTrackDegreesPerSecond = SimScalar.FromRaw(193273528320);
   public static readonly SimScalar ArcLineDamage = SimScalar.FromRaw(77309411328);
-  public static readonly SimScalar ArcLineWindUp = SimScalar.FromRaw(8589934592);
+  public static readonly SimScalar ArcLineWindUp = SimScalar.Two;
 
   public static readonly SimScalar RiftSlamReach = WardenReach;
   public static readonly SimScalar RiftSlamDegrees = SimScalar.FromRaw(193273528320);
@@ -700,8 +700,8 @@ public static class Tuning
   public static readonly SimScalar RiftSlamDamage = SimScalar.FromRaw(107374182400);
   public static readonly SimScalar RiftSlamPush = SimScalar.FromRaw(17179869184);
   public static readonly SimScalar RimLashPush = SimScalar.FromRaw(17179869184);
-  public static readonly SimScalar WardenRecoverySeconds = SimScalar.FromRaw(4294967296);
-  public static readonly SimScalar RimLashWindUp = SimScalar.FromRaw(8589934592);
+  public static readonly SimScalar WardenRecoverySeconds = SimScalar.One;
+  public static readonly SimScalar RimLashWindUp = SimScalar.Two;
   public static readonly SimScalar RimLashInner = SimScalar.FromRaw(42949672960);
   public static readonly SimScalar RimLashDamage = SimScalar.FromRaw(128849018880);
 
@@ -713,18 +713,18 @@ public static class Tuning
   public static readonly SimScalar ForgeNovaUltimateTotalDamage = SimScalar.FromRaw(644245094400);
   public static readonly SimScalar NovaSafeRadius = SimScalar.FromRaw(17179869184);
   public static readonly SimScalar NovaDomeBossClearance = SimScalar.FromRaw(25769803776);
-  public static readonly SimScalar NovaWindSpeed = SimScalar.FromRaw(8589934592);
+  public static readonly SimScalar NovaWindSpeed = SimScalar.Two;
   public static readonly SimScalar WardenPatchSeconds = SimScalar.FromRaw(25769803776);
   public static readonly SimScalar WardenPatchDps = SimScalar.FromRaw(103079215104);
-  public static readonly SimScalar IceTrailWidth = SimScalar.FromRaw(2147483648);
+  public static readonly SimScalar IceTrailWidth = SimScalar.Half;
   public static readonly SimScalar IceTrailStepMetres = SimScalar.FromRaw(3221225472);
   public static readonly SimScalar IceTrailSeconds = SimScalar.FromRaw(25769803776);
-  public static readonly SimScalar WardenRiseBeatSeconds = SimScalar.FromRaw(4294967296);
+  public static readonly SimScalar WardenRiseBeatSeconds = SimScalar.One;
   public static readonly SimScalar WardenHealDelaySeconds = SimScalar.FromRaw(18897856512);
   public static readonly SimScalar StaggerSeconds = SimScalar.FromRaw(12884901888);
   public static readonly SimScalar StaggerDamageBonus = SimScalar.FromRaw(1073741824);
   public static readonly SimScalar BossChillShare = SimScalar.FromRaw(1431655808);
-  public static readonly SimScalar BossBrittleShare = SimScalar.FromRaw(2147483648);
+  public static readonly SimScalar BossBrittleShare = SimScalar.Half;
 
   public static readonly SimScalar ForgeBodyRadius = SimScalar.FromRaw(9448928256);
   public static readonly SimScalar ForgeWalkSpeed = SimScalar.FromRaw(12884901888);
@@ -746,14 +746,14 @@ public static class Tuning
   public static readonly SimScalar ForgeCrackSpineWander = SimScalar.FromRaw(1503238554);
   public static readonly SimScalar ForgeCrackJagMin = SimScalar.FromRaw(64424509440);
   public static readonly SimScalar ForgeCrackJagMax = SimScalar.FromRaw(150323855360);
-  public static readonly SimScalar ForgeSlamRecoverySeconds = SimScalar.FromRaw(4294967296);
-  public static readonly SimScalar ForgeStompRecoverySeconds = SimScalar.FromRaw(4294967296);
-  public static readonly SimScalar ForgeSweepRecoverySeconds = SimScalar.FromRaw(4294967296);
-  public static readonly SimScalar SlagPourRecoverySeconds = SimScalar.FromRaw(4294967296);
-  public static readonly SimScalar AnvilRecoverySeconds = SimScalar.FromRaw(4294967296);
-  public static readonly SimScalar VentRecoverySeconds = SimScalar.FromRaw(4294967296);
+  public static readonly SimScalar ForgeSlamRecoverySeconds = SimScalar.One;
+  public static readonly SimScalar ForgeStompRecoverySeconds = SimScalar.One;
+  public static readonly SimScalar ForgeSweepRecoverySeconds = SimScalar.One;
+  public static readonly SimScalar SlagPourRecoverySeconds = SimScalar.One;
+  public static readonly SimScalar AnvilRecoverySeconds = SimScalar.One;
+  public static readonly SimScalar VentRecoverySeconds = SimScalar.One;
   public static readonly SimScalar ForgeStaggerThreshold = SimScalar.FromRaw(128849019);
-  public static readonly SimScalar ForgeStaggerRegenSeconds = SimScalar.FromRaw(4294967296);
+  public static readonly SimScalar ForgeStaggerRegenSeconds = SimScalar.One;
   public static readonly SimScalar ForgeStaggerArcDegrees = SimScalar.FromRaw(515396075520);
 
   public static readonly ReadOnlyCollection<int> ForgeAttacksPerVentTier
@@ -763,14 +763,14 @@ public static class Tuning
   public static readonly SimScalar ExhaustPulseBand = SimScalar.FromRaw(6442450944);
   public static readonly SimScalar ExhaustPulseDamage = SimScalar.FromRaw(128849018880);
   public static readonly SimScalar ExhaustPulseReach = SimScalar.FromRaw(145390551040);
-  public static readonly SimScalar ExhaustPulseSeconds = SimScalar.FromRaw(8589934592);
+  public static readonly SimScalar ExhaustPulseSeconds = SimScalar.Two;
   public static readonly SimScalar StompSeconds = SimScalar.FromRaw(12884901888);
 
   public static readonly ReadOnlyCollection<SimScalar> StompRadiusTier
     = Table(SimScalar.FromRaw(25769803776), SimScalar.FromRaw(25769803776), SimScalar.FromRaw(25769803776));
 
   public static readonly SimScalar ForgeStompSpeedScale = SimScalar.FromRaw(5368709120);
-  public static readonly SimScalar StompInterval = SimScalar.FromRaw(2147483648);
+  public static readonly SimScalar StompInterval = SimScalar.Half;
   public static readonly SimScalar StompDamage = SimScalar.FromRaw(107374182400);
   public static readonly SimScalar StompPush = SimScalar.FromRaw(12884901888);
   public static readonly SimScalar ForgeSweepPush = SimScalar.FromRaw(17179869184);
@@ -786,7 +786,7 @@ public static class Tuning
   public static readonly ReadOnlyCollection<int> SlagPourCountTier
     = Table(4, 4, 4);
 
-  public static readonly SimScalar SlagPourRadius = SimScalar.FromRaw(8589934592);
+  public static readonly SimScalar SlagPourRadius = SimScalar.Two;
 
   public static readonly ReadOnlyCollection<SimScalar> SlagPourSecondsTier
     = Table(SimScalar.FromRaw(34359738368), SimScalar.FromRaw(34359738368), SimScalar.FromRaw(34359738368));
@@ -794,14 +794,14 @@ public static class Tuning
   public static readonly ReadOnlyCollection<int> AnvilCountTier
     = Table(3, 3, 3);
 
-  public static readonly SimScalar AnvilFlightSeconds = SimScalar.FromRaw(4294967296);
-  public static readonly SimScalar AnvilLeadFactor = SimScalar.FromRaw(4294967296);
+  public static readonly SimScalar AnvilFlightSeconds = SimScalar.One;
+  public static readonly SimScalar AnvilLeadFactor = SimScalar.One;
   public static readonly SimScalar AnvilRadius = SimScalar.FromRaw(15032385536);
   public static readonly SimScalar AnvilDamage = SimScalar.FromRaw(107374182400);
   public static readonly SimScalar AnvilPush = SimScalar.FromRaw(17179869184);
-  public static readonly SimScalar AnvilHealthPercent = SimScalar.FromRaw(8589934592);
+  public static readonly SimScalar AnvilHealthPercent = SimScalar.Two;
   public static readonly SimScalar AnvilBodyRadius = SimScalar.FromRaw(6442450944);
-  public static readonly SimScalar VentWindUp = SimScalar.FromRaw(8589934592);
+  public static readonly SimScalar VentWindUp = SimScalar.Two;
 
   public static readonly ReadOnlyCollection<SimScalar> VentPullRangeTier
     = Table(SimScalar.FromRaw(68719476736), SimScalar.FromRaw(68719476736), SimScalar.FromRaw(68719476736));
@@ -812,21 +812,21 @@ public static class Tuning
   public static readonly ReadOnlyCollection<SimScalar> VentRadiusTier
     = Table(SimScalar.FromRaw(34359738368), SimScalar.FromRaw(34359738368), SimScalar.FromRaw(34359738368));
 
-  public static readonly SimScalar ForgeVentStandRecoverySeconds = SimScalar.FromRaw(4294967296);
+  public static readonly SimScalar ForgeVentStandRecoverySeconds = SimScalar.One;
   public static readonly SimScalar VentDamage = SimScalar.FromRaw(128849018880);
   public static readonly SimScalar VentPush = SimScalar.FromRaw(21474836480);
 
   public static readonly SimScalar GreatForgingWidth = SimScalar.FromRaw(10737418240);
-  public static readonly SimScalar GreatForgingRecoverSeconds = SimScalar.FromRaw(4294967296);
+  public static readonly SimScalar GreatForgingRecoverSeconds = SimScalar.One;
   public static readonly SimScalar GreatForgingGrowSpeed = SimScalar.FromRaw(38654705664);
-  public static readonly SimScalar GreatForgingFuseSeconds = SimScalar.FromRaw(2147483648);
+  public static readonly SimScalar GreatForgingFuseSeconds = SimScalar.Half;
   public static readonly SimScalar GreatForgingSegmentLength = SimScalar.FromRaw(15032385536);
 
   public static readonly ReadOnlyCollection<SimScalar> GreatForgingForkFractions
     = Table(SimScalar.FromRaw(1717986918), SimScalar.FromRaw(3006477107));
 
   public static readonly SimScalar GreatForgingForkJitter = SimScalar.FromRaw(171798692);
-  public static readonly SimScalar GreatForgingBurnWidth = SimScalar.FromRaw(4294967296);
+  public static readonly SimScalar GreatForgingBurnWidth = SimScalar.One;
 
   public static readonly SimScalar LichBodyRadius = SimScalar.FromRaw(5153960960);
   public static readonly SimScalar LichGlideSpeed = SimScalar.FromRaw(21474836480);
@@ -838,22 +838,22 @@ public static class Tuning
   public static readonly SimScalar IceSpearFanDegrees = SimScalar.FromRaw(171798691840);
   public static readonly SimScalar IceSpearSpeed = SimScalar.FromRaw(85899345920);
   public static readonly SimScalar IceSpearTrackDegreesPerSecond = SimScalar.FromRaw(193273528320);
-  public static readonly SimScalar IceSpearRadius = SimScalar.FromRaw(2147483648);
+  public static readonly SimScalar IceSpearRadius = SimScalar.Half;
   public static readonly SimScalar IceSpearDamage = SimScalar.FromRaw(77309411328);
 
   public static readonly SimScalar LichCreepFrom = SimScalar.FromRaw(6442450944);
   public static readonly SimScalar LichCreepTo = SimScalar.FromRaw(17179869184);
   public static readonly SimScalar LichCreepGrowSeconds = SimScalar.FromRaw(12884901888);
   public static readonly SimScalar ShatterDamage = SimScalar.FromRaw(128849018880);
-  public static readonly SimScalar GraveWailRadius = SimScalar.FromRaw(8589934592);
-  public static readonly SimScalar WinterShadowWidth = SimScalar.FromRaw(8589934592);
+  public static readonly SimScalar GraveWailRadius = SimScalar.Two;
+  public static readonly SimScalar WinterShadowWidth = SimScalar.Two;
   public static readonly SimScalar WinterShadowLength = SimScalar.FromRaw(25769803776);
   public static readonly SimScalar WinterOutSeconds = SimScalar.FromRaw(1717986944);
   public static readonly SimScalar WinterInSeconds = SimScalar.FromRaw(1717986944);
 
-  public static readonly SimScalar LichRecoverySeconds = SimScalar.FromRaw(4294967296);
+  public static readonly SimScalar LichRecoverySeconds = SimScalar.One;
   public static readonly SimScalar LichGlideStop = SimScalar.FromRaw(25769803776);
-  public static readonly SimScalar LichGlideTrailWidth = SimScalar.FromRaw(8589934592);
+  public static readonly SimScalar LichGlideTrailWidth = SimScalar.Two;
 
   public static readonly ReadOnlyCollection<int> LichAttacksPerShatterTier
     = Table(3, 3, 3);
@@ -861,16 +861,16 @@ public static class Tuning
   public static readonly SimScalar LichShatterReach = SimScalar.FromRaw(5368709120);
   public static readonly SimScalar LichFrostBendDegrees = SimScalar.FromRaw(42949672960);
   public static readonly SimScalar LichFrostSegmentMax = SimScalar.FromRaw(17179869184);
-  public static readonly SimScalar LichVolleyTrailWidth = SimScalar.FromRaw(4294967296);
+  public static readonly SimScalar LichVolleyTrailWidth = SimScalar.One;
 
-  public static readonly SimScalar LichSpiralSeconds = SimScalar.FromRaw(8589934592);
+  public static readonly SimScalar LichSpiralSeconds = SimScalar.Two;
 
   public static readonly ReadOnlyCollection<SimScalar> LichSpiralSweepTier
     = Table(SimScalar.FromRaw(3092376453120), SimScalar.FromRaw(3092376453120), SimScalar.FromRaw(3092376453120));
 
   public static readonly SimScalar LichSpiralStepDegrees = SimScalar.FromRaw(68719476736);
   public static readonly SimScalar LichSpiralSpeed = SimScalar.FromRaw(85899345920);
-  public static readonly SimScalar LichSpiralWidth = SimScalar.FromRaw(4294967296);
+  public static readonly SimScalar LichSpiralWidth = SimScalar.One;
   public static readonly SimScalar LichSpiralDamage = SimScalar.FromRaw(77309411328);
 
   public static readonly SimScalar LichTornadoSeconds = SimScalar.FromRaw(21474836480);
@@ -883,17 +883,17 @@ public static class Tuning
     = Table(SimScalar.FromRaw(21474836480), SimScalar.FromRaw(21474836480), SimScalar.FromRaw(21474836480));
 
   public static readonly SimScalar LichTornadoWidth = SimScalar.FromRaw(17179869184);
-  public static readonly SimScalar LichTornadoTrailWidth = SimScalar.FromRaw(4294967296);
+  public static readonly SimScalar LichTornadoTrailWidth = SimScalar.One;
   public static readonly SimScalar LichTornadoHitSeconds = SimScalar.FromRaw(1431655808);
   public static readonly SimScalar LichTornadoDps = SimScalar.FromRaw(154618822656);
 
-  public static readonly SimScalar LichTraceSeconds = SimScalar.FromRaw(8589934592);
+  public static readonly SimScalar LichTraceSeconds = SimScalar.Two;
   public static readonly SimScalar LichTraceSpeed = SimScalar.FromRaw(103079215104);
-  public static readonly SimScalar LichTraceWidth = SimScalar.FromRaw(4294967296);
+  public static readonly SimScalar LichTraceWidth = SimScalar.One;
   public static readonly SimScalar LichTraceDamage = SimScalar.FromRaw(128849018880);
   public static readonly SimScalar LichTraceLegMax = SimScalar.FromRaw(171798691840);
 
-  public static readonly SimScalar LichWebWidth = SimScalar.FromRaw(8589934592);
+  public static readonly SimScalar LichWebWidth = SimScalar.Two;
 
   public static readonly ReadOnlyCollection<int> LichWebLinesTier
     = Table(10, 10, 10);
@@ -901,13 +901,13 @@ public static class Tuning
   public static readonly SimScalar LichWebDamage = SimScalar.FromRaw(107374182400);
 
   public static readonly SimScalar LichWallLength = SimScalar.FromRaw(17179869184);
-  public static readonly SimScalar LichWallThickness = SimScalar.FromRaw(4294967296);
+  public static readonly SimScalar LichWallThickness = SimScalar.One;
   public static readonly SimScalar LichWallAngle = SimScalar.FromRaw(515396075520);
-  public static readonly SimScalar LichWallAhead = SimScalar.FromRaw(8589934592);
-  public static readonly SimScalar LichWallWindUp = SimScalar.FromRaw(2147483648);
+  public static readonly SimScalar LichWallAhead = SimScalar.Two;
+  public static readonly SimScalar LichWallWindUp = SimScalar.Half;
 
-  public static readonly SimScalar LichWallFuse = SimScalar.FromRaw(8589934592);
-  public static readonly SimScalar LichWallBlastHalf = SimScalar.FromRaw(8589934592);
+  public static readonly SimScalar LichWallFuse = SimScalar.Two;
+  public static readonly SimScalar LichWallBlastHalf = SimScalar.Two;
   public static readonly SimScalar LichWallDamage = SimScalar.FromRaw(128849018880);
 
   public static readonly SimScalar LichStandSeconds = SimScalar.FromRaw(25769803776);
@@ -918,23 +918,23 @@ public static class Tuning
   public static readonly SimScalar WardenDomeRadius = SimScalar.FromRaw(12884901888);
   public static readonly SimScalar WardenDomeDistance = SimScalar.FromRaw(42949672960);
 
-  public static readonly SimScalar HoundTomeRadius = SimScalar.FromRaw(4294967296);
+  public static readonly SimScalar HoundTomeRadius = SimScalar.One;
   public static readonly SimScalar HoundZoneSeconds = SimScalar.FromRaw(25769803776);
   public static readonly SimScalar HoundTomeShare = SimScalar.FromRaw(42949673);
-  public static readonly SimScalar HoundSquallTell = SimScalar.FromRaw(4294967296);
+  public static readonly SimScalar HoundSquallTell = SimScalar.One;
   public static readonly SimScalar HoundSquallRadius = SimScalar.FromRaw(12884901888);
   public static readonly SimScalar HoundSquallSpacing = SimScalar.FromRaw(17179869184);
   public static readonly SimScalar HoundTomeZapGap = SimScalar.FromRaw(1288490189);
 
-  public static readonly SimScalar WardenCollapseTell = SimScalar.FromRaw(4294967296);
+  public static readonly SimScalar WardenCollapseTell = SimScalar.One;
   public static readonly SimScalar WardenCollapseDamage = SimScalar.FromRaw(64424509440);
-  public static readonly SimScalar LichStandTell = SimScalar.FromRaw(4294967296);
+  public static readonly SimScalar LichStandTell = SimScalar.One;
 
   public static readonly SimScalar LichChainSpeed = SimScalar.FromRaw(34359738368);
   public static readonly SimScalar LichChainSettleSpeed = SimScalar.FromRaw(68719476736);
   public static readonly SimScalar LichChainDamage = SimScalar.FromRaw(128849018880);
   public static readonly SimScalar LichChainJumpRange = SimScalar.FromRaw(34359738368);
-  public static readonly SimScalar LichChainPauseSeconds = SimScalar.FromRaw(2147483648);
+  public static readonly SimScalar LichChainPauseSeconds = SimScalar.Half;
   public static readonly SimScalar LichChainRadius = SimScalar.FromRaw(1717986918);
   public static readonly SimScalar LichWinterSeatRadius = SimScalar.FromRaw(36507222016);
 
@@ -943,7 +943,7 @@ public static class Tuning
   public static readonly SimScalar HoundZapGather = SimScalar.FromRaw(858993472);
   public static readonly SimScalar HoundZapTravel = SimScalar.FromRaw(858993472);
   public static readonly SimScalar HoundZapReform = SimScalar.FromRaw(858993472);
-  public static readonly SimScalar HoundZapCooldown = SimScalar.FromRaw(2147483648);
+  public static readonly SimScalar HoundZapCooldown = SimScalar.Half;
   public static readonly SimScalar HoundZapSpeed = SimScalar.FromRaw(150323855360);
   public static readonly SimScalar HoundZapReach = SimScalar.FromRaw(27917287424);
   public static readonly SimScalar HoundZapThreshold = SimScalar.FromRaw(19327352832);
@@ -963,19 +963,19 @@ public static class Tuning
   public static readonly SimScalar HoundSwipeReach = SimScalar.FromRaw(12884901888);
   public static readonly SimScalar HoundBiteTell = SimScalar.FromRaw(2576980480);
   public static readonly SimScalar HoundSwipeTell = SimScalar.FromRaw(3435973888);
-  public static readonly SimScalar HoundRushTell = SimScalar.FromRaw(4294967296);
+  public static readonly SimScalar HoundRushTell = SimScalar.One;
   public static readonly SimScalar HoundRushSpeed = SimScalar.FromRaw(103079215104);
   public static readonly SimScalar HoundRushReach = SimScalar.FromRaw(51539607552);
-  public static readonly SimScalar HoundRecovery = SimScalar.FromRaw(4294967296);
+  public static readonly SimScalar HoundRecovery = SimScalar.One;
   public static readonly SimScalar HoundTurnDegrees = SimScalar.FromRaw(1030792151040);
   public static readonly SimScalar HoundLoopRadius = SimScalar.FromRaw(42949672960);
   public static readonly SimScalar HoundLoopLeadDegrees = SimScalar.FromRaw(107374182400);
 
   public static readonly SimScalar BossBlockedSeconds = SimScalar.FromRaw(3435973888);
-  public static readonly SimScalar BossSidestepSeconds = SimScalar.FromRaw(4294967296);
+  public static readonly SimScalar BossSidestepSeconds = SimScalar.One;
   public static readonly SimScalar BossStuckSeconds = SimScalar.FromRaw(6442450944);
   public static readonly SimScalar BossStuckProgress = SimScalar.FromRaw(429496736);
-  public static readonly SimScalar BossWallMargin = SimScalar.FromRaw(2147483648);
+  public static readonly SimScalar BossWallMargin = SimScalar.Half;
   public static readonly SimScalar BossHealDelaySeconds = SimScalar.FromRaw(18897856512);
   public static readonly SimScalar HoundStackRadius = SimScalar.FromRaw(3650722304);
   public static readonly SimScalar HoundStackRing = SimScalar.FromRaw(36507222016);
@@ -990,8 +990,8 @@ public static class Tuning
   public static readonly SimScalar BoltForkSpreadDegrees = (SimScalar)30;
   public static readonly SimScalar BoltForkFraction = SimScalar.FromRaw(2576980378);
   public static readonly SimScalar BoltPierceFade = SimScalar.FromRaw(3435973837);
-  public static readonly SimScalar BoltExplosiveFraction = SimScalar.FromRaw(2147483648);
-  public static readonly SimScalar HeavyMovementFactor = SimScalar.FromRaw(2147483648);
+  public static readonly SimScalar BoltExplosiveFraction = SimScalar.Half;
+  public static readonly SimScalar HeavyMovementFactor = SimScalar.Half;
   /// <summary>
   /// Three entries per upgrade card, for facet tiers 1..FacetTiers, read through Tier().
   /// </summary>
@@ -1021,7 +1021,7 @@ public static class Tuning
     = new[] { SimScalar.FromRaw(42949672960), SimScalar.FromRaw(64424509440), SimScalar.FromRaw(85899345920) };
 
   public static readonly IReadOnlyList<SimScalar> ConcussionSecondsByTier
-    = new[] { SimScalar.FromRaw(4294967296), SimScalar.FromRaw(6442450944), SimScalar.FromRaw(8589934592) };
+    = new[] { SimScalar.One, SimScalar.FromRaw(6442450944), SimScalar.Two };
   public static readonly IReadOnlyList<SimScalar> RollingBoulderMetersByTier
     = new[] { SimScalar.FromRaw(17179869184), SimScalar.FromRaw(25769803776), SimScalar.FromRaw(34359738368) };
 
@@ -1030,7 +1030,7 @@ public static class Tuning
     = new[] { SimScalar.FromRaw(128849018880), SimScalar.FromRaw(193273528320), SimScalar.FromRaw(257698037760) };
 
   public static readonly IReadOnlyList<SimScalar> HeatShoveMetersByTier
-    = new[] { SimScalar.FromRaw(4294967296), SimScalar.FromRaw(6442450944), SimScalar.FromRaw(8589934592) };
+    = new[] { SimScalar.One, SimScalar.FromRaw(6442450944), SimScalar.Two };
 
   public static readonly IReadOnlyList<SimScalar> SearingBrandFractionByTier
     = new[] { SimScalar.FromRaw(429496730), SimScalar.FromRaw(644245094), SimScalar.FromRaw(858993459) };
@@ -1039,14 +1039,14 @@ public static class Tuning
     = new[] { SimScalar.FromRaw(257698037760), SimScalar.FromRaw(386547056640), SimScalar.FromRaw(515396075520) };
 
   public static readonly IReadOnlyList<SimScalar> DeepFreezeSecondsByTier
-    = new[] { SimScalar.FromRaw(4294967296), SimScalar.FromRaw(6442450944), SimScalar.FromRaw(8589934592) };
+    = new[] { SimScalar.One, SimScalar.FromRaw(6442450944), SimScalar.Two };
 
   public static readonly IReadOnlyList<SimScalar> LingeringFrostDpsByTier = new[] { (SimScalar)10, (SimScalar)15, (SimScalar)20 };
   public static readonly SimScalar LingeringFrostSeconds = (SimScalar)4;
   public static readonly IReadOnlyList<SimScalar> FrostStepMetersByTier = new[] { (SimScalar)4, (SimScalar)6, (SimScalar)8 };
 
   public static readonly IReadOnlyList<SimScalar> DeepeningColdRateByTier
-    = new[] { SimScalar.FromRaw(8589934592), SimScalar.FromRaw(12884901888), SimScalar.FromRaw(17179869184) };
+    = new[] { SimScalar.Two, SimScalar.FromRaw(12884901888), SimScalar.FromRaw(17179869184) };
 
   public static readonly IReadOnlyList<SimScalar> GlacialBastionFractionByTier
     = new[] { SimScalar.FromRaw(858993459), SimScalar.FromRaw(1288490189), SimScalar.FromRaw(1717986918) };
@@ -1055,7 +1055,7 @@ public static class Tuning
     = new[] { SimScalar.FromRaw(858993459), SimScalar.FromRaw(1288490189), SimScalar.FromRaw(1717986918) };
 
   public static readonly IReadOnlyList<SimScalar> FlashFreezeSecondsByTier
-    = new[] { SimScalar.FromRaw(4294967296), SimScalar.FromRaw(6442450944), SimScalar.FromRaw(8589934592) };
+    = new[] { SimScalar.One, SimScalar.FromRaw(6442450944), SimScalar.Two };
 
   public const int AbsoluteZeroStacks = 3;
   public static readonly IReadOnlyList<SimScalar> ShatteringEffigyDamageByTier
@@ -1069,7 +1069,7 @@ public static class Tuning
 
   public static readonly IReadOnlyList<SimScalar> SentinelIntervalSecondsByTier = new[] { SimScalar.One, SimScalar.FromRaw(3435973837), SimScalar.FromRaw(2576980378) };
   public static readonly IReadOnlyList<SimScalar> EntombSecondsByTier
-    = new[] { SimScalar.FromRaw(4294967296), SimScalar.FromRaw(6442450944), SimScalar.FromRaw(8589934592) };
+    = new[] { SimScalar.One, SimScalar.FromRaw(6442450944), SimScalar.Two };
 
   public static readonly IReadOnlyList<SimScalar> ThunderlanceDamageByTier
     = new[] { SimScalar.FromRaw(343597383680), SimScalar.FromRaw(515396075520), SimScalar.FromRaw(687194767360) };
@@ -1084,7 +1084,7 @@ public static class Tuning
     = new[] { SimScalar.FromRaw(1717986918), SimScalar.FromRaw(2576980378), SimScalar.FromRaw(3435973837) };
 
   public static readonly IReadOnlyList<SimScalar> MagneticRadiusByTier
-    = new[] { SimScalar.FromRaw(8589934592), SimScalar.FromRaw(12884901888), SimScalar.FromRaw(17179869184) };
+    = new[] { SimScalar.Two, SimScalar.FromRaw(12884901888), SimScalar.FromRaw(17179869184) };
 
   public static readonly IReadOnlyList<SimScalar> MagneticPullSpeedByTier = new[] { (SimScalar)2, (SimScalar)3, (SimScalar)4 };
 
@@ -1099,7 +1099,7 @@ public static class Tuning
 
   public static readonly SimScalar DetonationRadius = SimScalar.FromRaw(17179869184);
   public static readonly SimScalar DischargeRadius = SimScalar.FromRaw(12884901888);
-  public static readonly SimScalar DischargeInterval = SimScalar.FromRaw(4294967296);
+  public static readonly SimScalar DischargeInterval = SimScalar.One;
   public static readonly SimScalar ChargedTrailSeconds = SimScalar.FromRaw(17179869184);
   public static readonly SimScalar ChargedTrailBendCosine = SimScalar.FromRaw(4252017623);
 
@@ -1107,7 +1107,7 @@ public static class Tuning
     = new[] { SimScalar.FromRaw(171798691840), SimScalar.FromRaw(257698037760), SimScalar.FromRaw(343597383680) };
 
   public static readonly IReadOnlyList<SimScalar> ThunderstruckSecondsByTier
-    = new[] { SimScalar.FromRaw(4294967296), SimScalar.FromRaw(6442450944), SimScalar.FromRaw(8589934592) };
+    = new[] { SimScalar.One, SimScalar.FromRaw(6442450944), SimScalar.Two };
 
   public static readonly IReadOnlyList<SimScalar> StaticGroundDpsByTier
     = new[] { SimScalar.FromRaw(42949672960), SimScalar.FromRaw(64424509440), SimScalar.FromRaw(85899345920) };

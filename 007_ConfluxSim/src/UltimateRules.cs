@@ -112,7 +112,7 @@ namespace Conflux.Sim
             member.UltimateRewards = rewards;
             // A held ultimate starts at zero cooldown, which makes it ready at once; an empty slot
             // gets the full charge requirement.
-            var charge = ultimate != AbilityId.None ? SimScalar.FromRaw(0L) : Tuning.UltimateChargeNeeded;
+            var charge = ultimate != AbilityId.None ? SimScalar.Zero : Tuning.UltimateChargeNeeded;
             // A live player carries the value as cooldown. Without a live player it is parked on
             // the member as HeldCharge.
             if (player != null)
@@ -144,7 +144,7 @@ namespace Conflux.Sim
         /// Ready holds at zero or below, so a cooldown that overshoots past zero still reads as
         /// ready.
         /// </summary>
-        public static bool Ready(PlayerState player) => player.UltimateCooldown <= SimScalar.FromRaw(0L);
+        public static bool Ready(PlayerState player) => player.UltimateCooldown <= SimScalar.Zero;
 
         /// <summary>
         /// A Tempest window that is still open or any live cooldown-holding aura keeps the ultimate

@@ -10,7 +10,7 @@ internal static class WardenAttacks
     {
         WardenAttack.EmberRain => WardenRules.EmberWindUp(floor), WardenAttack.FlameSweep => WardenRules.FlameWindUp(floor), WardenAttack.ShardVolley => WardenRules.ShardWindUp(floor),
         WardenAttack.GlacialRing => WardenRules.RingWindUp(floor), WardenAttack.ThunderCall => WardenRules.ThunderWindUp(floor), WardenAttack.ArcLines => WardenRules.ArcWindUp(floor),
-        WardenAttack.RiftSlam => WardenRules.SlamWindUp(floor), WardenAttack.ConfluxNova => WardenRules.NovaWindUp(floor), WardenAttack.RimLash => WardenRules.LashWindUp(floor), _ => SimScalar.FromRaw(0L),
+        WardenAttack.RiftSlam => WardenRules.SlamWindUp(floor), WardenAttack.ConfluxNova => WardenRules.NovaWindUp(floor), WardenAttack.RimLash => WardenRules.LashWindUp(floor), _ => SimScalar.Zero,
     };
 
     /// <summary>Hits one player, where the rest hit whoever stands in it.</summary>
@@ -80,7 +80,7 @@ internal static class WardenAttacks
         s.WindUpStartTick = start;
         // The default aim is the +X unit vector. It stays that way for single-target casts whose
         // target was never set.
-        s.Aim = new Vec2(SimScalar.FromRaw(1L << 32), SimScalar.FromRaw(0L));
+        s.Aim = new Vec2(SimScalar.FromRaw(1L << 32), SimScalar.Zero);
         if (SingleTarget(attack))
         {
             var aim = world.FindPlayer(s.TargetId);
@@ -98,7 +98,7 @@ internal static class WardenAttacks
             MarkEmberRain(world, s);
         else if (attack == WardenAttack.ArcLines)
             // Random first so the server draw order matches the predecessor for as long as nobody acts.
-            s.Aim = Rotate(new Vec2(SimScalar.FromRaw(1L << 32), SimScalar.FromRaw(0L)), world.Random.NextFloat() * SimScalar.FromRaw(360L << 32));
+            s.Aim = Rotate(new Vec2(SimScalar.FromRaw(1L << 32), SimScalar.Zero), world.Random.NextFloat() * SimScalar.FromRaw(360L << 32));
         else if (attack == WardenAttack.ConfluxNova)
         {
             // The dome is picked before the wind angle is drawn, so the order of random draws
@@ -134,7 +134,7 @@ internal static class WardenAttacks
     internal static void StepNovaWind(SimWorld world, WardenState s)
     {
         // One tick of wind push along the drawn angle, at NovaWindSpeed.
-        var step = Rotate(new Vec2(SimScalar.FromRaw(1L << 32), SimScalar.FromRaw(0L)), s.NovaWindAngle) * (Tuning.NovaWindSpeed * Tuning.TickSeconds);
+        var step = Rotate(new Vec2(SimScalar.FromRaw(1L << 32), SimScalar.Zero), s.NovaWindAngle) * (Tuning.NovaWindSpeed * Tuning.TickSeconds);
         var bodies = PlayerSystem.EnemyBodies(world, out var count);
         foreach (var p in world.Players)
             if (p.Alive && world.Tick >= p.DashEndTick && !ReviveRules.Immune(world, p))
@@ -150,7 +150,7 @@ internal static class WardenAttacks
             s.EnemyId,
             body?.Position ?? s.Rift,
             0,
-            SimScalar.FromRaw(0L));
+            SimScalar.Zero);
         world.Emit(in windEvent);
     }
 
@@ -252,7 +252,7 @@ internal static class WardenAttacks
             // Example with 3 shards: arms are -2, 0 and 2. Dividing by 2*(count-1) = 4 gives
             // -fan/2, 0 and +fan/2.
             var arm = 2 * k - (count - 1);
-            var angle = count > 1 ? (SimScalar)arm * Tuning.ShardFanDegrees / (SimScalar)(2 * (count - 1)) : SimScalar.FromRaw(0L);
+            var angle = count > 1 ? (SimScalar)arm * Tuning.ShardFanDegrees / (SimScalar)(2 * (count - 1)) : SimScalar.Zero;
             var shot = arm == 0 ? s.Facing : Rotate(s.Facing, angle);
             // Each shard spawns on the boss's rim, not at its centre.
             world.FireShard(body.Id, body.Position + shot * body.Radius, shot, damage).Range = Tuning.WardenShardRange;
@@ -289,7 +289,7 @@ internal static class WardenAttacks
     internal static void ClearRing(WardenState s)
     {
         s.RingStartTick = 0;
-        s.RingCentre = new Vec2(SimScalar.FromRaw(0L), SimScalar.FromRaw(0L));
+        s.RingCentre = new Vec2(SimScalar.Zero, SimScalar.Zero);
         s.RingHit.Clear();
     }
 
@@ -307,7 +307,7 @@ internal static class WardenAttacks
         var span = RingSpanTicks(s);
         // Progress is clamped to 0..1. A front before its start stays at GlacialRingFrom, and one
         // past its span stays at the far wall.
-        var progress = SimMath.Clamp((SimScalar)(tick - RingFrontStartTick(s, front)) / (SimScalar)span, SimScalar.FromRaw(0L), SimScalar.FromRaw(1L << 32));
+        var progress = SimMath.Clamp((SimScalar)(tick - RingFrontStartTick(s, front)) / (SimScalar)span, SimScalar.Zero, SimScalar.FromRaw(1L << 32));
         return Tuning.GlacialRingFrom + (RingTo(s) - Tuning.GlacialRingFrom) * progress;
     }
 
@@ -432,7 +432,7 @@ internal static class WardenAttacks
                 {
                     // The spawn-only fixture the specs build by hand: neighbours at fixed offsets,
                     // there to exercise the hit test and the patch.
-                    s.Marks.Add(centre + Rotate(new Vec2(SimScalar.FromRaw(1L << 32), SimScalar.FromRaw(0L)), SimScalar.FromRaw(72L << 32) * (SimScalar)(k + 1)) * SimScalar.FromRaw(19327352832L));
+                    s.Marks.Add(centre + Rotate(new Vec2(SimScalar.FromRaw(1L << 32), SimScalar.Zero), SimScalar.FromRaw(72L << 32) * (SimScalar)(k + 1)) * SimScalar.FromRaw(19327352832L));
                 }
                 else
                 {
@@ -506,7 +506,7 @@ internal static class WardenAttacks
             if (far + radius > inner && near - radius < outer) return true;
         }
         // When no band is touched, both outputs are zero.
-        inner = outer = SimScalar.FromRaw(0L);
+        inner = outer = SimScalar.Zero;
         return false;
     }
 
@@ -647,7 +647,7 @@ internal static class WardenAttacks
     }
 
     private static SimScalar EdgeDistance(Vec2 p, Vec2 u, SimScalar length)
-    { var t = Vec2.Dot(p, u); t = t < SimScalar.FromRaw(0L) ? SimScalar.FromRaw(0L) : t > length ? length : t; return (p - u * t).Length; }
+    { var t = Vec2.Dot(p, u); t = t < SimScalar.Zero ? SimScalar.Zero : t > length ? length : t; return (p - u * t).Length; }
 
     private static void ResolveSlam(SimWorld world, WardenState s, EnemyState body)
     {

@@ -142,7 +142,7 @@ namespace Conflux.UI
 			{
 				line.Add(DamageSection.Skills, e.Ability, Element.None,
 					ReactedState.None, spread: false, (float)(e.Amount - e.ReactionAmount));
-				if (e.ReactionAmount > SimScalar.FromRaw(0))
+				if (e.ReactionAmount > SimScalar.Zero)
 					line.Add(DamageSection.Skills, e.Ability, Element.None,
 						e.Reaction, spread: false, (float)e.ReactionAmount);
 			}

@@ -196,7 +196,7 @@ namespace Conflux.FixedValidation
                     new Box(new Vec2(-SimScalar.FromRaw(15L * 4294967296L), -SimScalar.FromRaw(11L * 4294967296L)), new Vec2(SimScalar.FromRaw(15L * 4294967296L), -SimScalar.FromRaw(10L * 4294967296L))),
                     new Box(new Vec2(-SimScalar.FromRaw(16L * 4294967296L), -SimScalar.FromRaw(10L * 4294967296L)), new Vec2(-SimScalar.FromRaw(15L * 4294967296L), SimScalar.FromRaw(10L * 4294967296L))),
                     new Box(new Vec2(SimScalar.FromRaw(15L * 4294967296L), -SimScalar.FromRaw(10L * 4294967296L)), new Vec2(SimScalar.FromRaw(16L * 4294967296L), SimScalar.FromRaw(10L * 4294967296L))),
-                    new Box(new Vec2(-SimScalar.FromRaw(2L * 4294967296L), -SimScalar.FromRaw(4294967296L)), new Vec2(SimScalar.FromRaw(2L * 4294967296L), SimScalar.FromRaw(4294967296L))),
+                    new Box(new Vec2(-SimScalar.FromRaw(2L * 4294967296L), -SimScalar.One), new Vec2(SimScalar.FromRaw(2L * 4294967296L), SimScalar.One)),
                 }), seed);
 
             // Every scenario starting with "dense" uses four seats; all others use one.
@@ -218,7 +218,7 @@ namespace Conflux.FixedValidation
                 {
                     new Vec2(-SimScalar.FromRaw(12L * 4294967296L), SimScalar.FromRaw(7L * 4294967296L)), new Vec2(SimScalar.FromRaw(12L * 4294967296L), SimScalar.FromRaw(7L * 4294967296L)),
                     new Vec2(-SimScalar.FromRaw(12L * 4294967296L), -SimScalar.FromRaw(7L * 4294967296L)), new Vec2(SimScalar.FromRaw(12L * 4294967296L), -SimScalar.FromRaw(7L * 4294967296L)),
-                    new Vec2(SimScalar.FromRaw(0L), SimScalar.FromRaw(8L * 4294967296L)),
+                    new Vec2(SimScalar.Zero, SimScalar.FromRaw(8L * 4294967296L)),
                 });
             }
             else if (scenario == "forge" || scenario == "catacomb" || scenario == "library")
@@ -226,7 +226,7 @@ namespace Conflux.FixedValidation
                 var kind = scenario == "forge"
                     ? EnemyKind.ForgeBoss
                     : scenario == "catacomb" ? EnemyKind.CatacombBoss : EnemyKind.LibraryBoss;
-                var actor = sim.World.SpawnEnemy(kind, new Vec2(SimScalar.FromRaw(0L), SimScalar.FromRaw(6L * 4294967296L)), EnemyModifier.None);
+                var actor = sim.World.SpawnEnemy(kind, new Vec2(SimScalar.Zero, SimScalar.FromRaw(6L * 4294967296L)), EnemyModifier.None);
                 var boss = new BossState
                 {
                     Kind = kind, EnemyId = actor.Id, Floor = 1, Encounter = 1,
@@ -248,7 +248,7 @@ namespace Conflux.FixedValidation
                     var kind = i % 3 == 0 ? EnemyKind.Bruiser : i % 3 == 1 ? EnemyKind.Spitter : EnemyKind.Bruiser;
                     sim.World.SpawnEnemy(kind, new Vec2(
                         -SimScalar.FromRaw(12L * 4294967296L) + (SimScalar)(i % 13) * SimScalar.FromRaw(2L * 4294967296L),
-                        SimScalar.FromRaw(3L * 4294967296L) + (SimScalar)(i / 13) * SimScalar.FromRaw(2147483648L)), EnemyModifier.None);
+                        SimScalar.FromRaw(3L * 4294967296L) + (SimScalar)(i / 13) * SimScalar.Half), EnemyModifier.None);
                 }
             }
 
@@ -276,7 +276,7 @@ namespace Conflux.FixedValidation
                     }
                     sim.World.SpawnEnemy(
                         kind,
-                        scenario == "dense-coincident" ? new Vec2(SimScalar.FromRaw(0L), SimScalar.FromRaw(6L * 4294967296L)) : new Vec2(x, z),
+                        scenario == "dense-coincident" ? new Vec2(SimScalar.Zero, SimScalar.FromRaw(6L * 4294967296L)) : new Vec2(x, z),
                         EnemyModifier.None);
                 }
             }
