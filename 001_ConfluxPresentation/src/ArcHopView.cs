@@ -277,16 +277,16 @@ namespace Conflux.Presentation
             float fading = _riding
                 ? _front.Fading(_age)
                 : Mathf.InverseLerp(0.3f, 1f, t);
-            Color fadeing = Lightning.Fading(_colour, fading);
+            Color faded = Lightning.Fading(_colour, fading);
             // The flicker applies only once the front has started fading.
-            if (_riding && fading > 0) fadeing.a *= _flicker;
+            if (_riding && fading > 0) faded.a *= _flicker;
             float width = WidthAt(_width, _age, _seconds, _heavySeconds, _heavyWidth);
 
-            Color core = Color.Lerp(Lightning.Core, fadeing,
+            Color core = Color.Lerp(Lightning.Core, faded,
                 _age / Mathf.Max(0.001f, _heavySeconds));
             // Keeps the faded alpha instead of the core colour's alpha.
-            core.a = fadeing.a;
-            _bolt.Show(width, _age < _heavySeconds ? core : fadeing);
+            core.a = faded.a;
+            _bolt.Show(width, _age < _heavySeconds ? core : faded);
             // Clips half a stroke width inside the front's reach so the stroke stays within the
             // front.
             if (_riding) _bolt.Clip(_front.Centre, _front.Reach(_age) - 0.5f * width, _front.Radius);

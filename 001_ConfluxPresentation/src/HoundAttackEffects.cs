@@ -88,8 +88,8 @@ namespace Conflux.Presentation
         public void Show(BossState s, EnemyState body, float tick, float progress, List<BossTelegraphs.Shape> shapes, BossTelegraphs ground, Vector3? renderedPosition = null, Vector3? mouthPosition = null, RoomShape room = null, GameLoop loop = null)
         {
             var stage = s.Ai.State.Stage; var tier = WardenRules.BossTier(s.Encounter);
-            bool tancing = stage == AiStage.WindUp; bool pressure = s.Attack == BossAttack.PageStorm && stage == AiStage.Gathering;
-            bool tancingBook = s.Attack == BossAttack.PageStorm && tancing; bool charges = s.Attack == BossAttack.ThunderHowl && tancing;
+            bool windingUp = stage == AiStage.WindUp; bool pressure = s.Attack == BossAttack.PageStorm && stage == AiStage.Gathering;
+            bool bookWindingUp = s.Attack == BossAttack.PageStorm && windingUp; bool charges = s.Attack == BossAttack.ThunderHowl && windingUp;
             bool frenzy = s.Attack == BossAttack.StormCircuit && (stage == AiStage.Gathering || stage == AiStage.Bursting);
             bool framingStep = stage == AiStage.Sunk;
             bool steppingStep = framingStep || s.Attack == BossAttack.StormCircuit;
@@ -101,12 +101,12 @@ namespace Conflux.Presentation
             if (frenzy) WarningKey = WarningKey * 17 + (stage == AiStage.Bursting ? HoundRules.FrenzyLeg(SimScalar.FromSingle(tick - s.Ai.StateStartTick), s.Floor) : 0);
             // The burst timer restarts only when the key changes, so the charge bursts in one
             // telegraph keep to the 0.17 s rhythm and do not fire again on every frame.
-            if ((tancing || frenzy) && WarningKey != _key) { _key = WarningKey; _nextCharge = tick * (float)Tuning.TickSeconds; }
+            if ((windingUp || frenzy) && WarningKey != _key) { _key = WarningKey; _nextCharge = tick * (float)Tuning.TickSeconds; }
             // Stores the attack geometry during the tell and the strike so that OnEvent can draw
             // impacts later, after BossState may already have moved on to its next attack.
-            if ((tancing || stage == AiStage.Active || frenzy) && s.Attack != BossAttack.None)
+            if ((windingUp || stage == AiStage.Active || frenzy) && s.Attack != BossAttack.None)
             { _attack = s.Attack; _origin = s.Hound.Origin; _aim = s.Aim; _reach = (float)(body.Radius + HoundRules.Reach(s.Attack)); _locked.Clear(); _locked.AddRange(s.Marks); }
-            if (tancing)
+            if (windingUp)
                 switch (s.Attack)
                 {
                     case BossAttack.BoltLines:
@@ -138,12 +138,12 @@ namespace Conflux.Presentation
                         shapes.Add(TailShape(s.Hound.Origin, s.Aim, (float)(body.Radius + HoundRules.Reach(s.Attack))));
                         break;
                 }
-            if (s.Attack == BossAttack.Cutoff && (tancing || stage == AiStage.Active) && s.Marks.Count > 0)
+            if (s.Attack == BossAttack.Cutoff && (windingUp || stage == AiStage.Active) && s.Marks.Count > 0)
             {
                 // While the tell runs, the circle's countdown runs .3 s past the tell's end,
                 // matching when the cutoff lands; in Gueule it ends one tick before the state
                 // ends.
-                float hit = tancing ? s.Ai.StateEndTick + Tuning.Ticks(SimScalar.FromSingle(.3f)) - 1 : s.Ai.StateEndTick - 1;
+                float hit = windingUp ? s.Ai.StateEndTick + Tuning.Ticks(SimScalar.FromSingle(.3f)) - 1 : s.Ai.StateEndTick - 1;
                 shapes.Add(Clock(BossTelegraphs.Circle(s.Marks[0], (float)HoundRules.CutoffRadius), tick, s.WindUpStartTick, hit));
             }
             bool field = s.Ai.State == new StateId(AiAttack.PageHold, AiStage.WindUp);
@@ -164,7 +164,7 @@ namespace Conflux.Presentation
                 _books[i].Root.gameObject.SetActive(on);
                 if (!on) continue;
                 _books[i].Root.position = SimSpace.ToWorld(s.Hound.Books[i], HoundTomeView.BookLift(now, i));
-                _books[i].Pose(now, i, tancingBook ? progress : 0);
+                _books[i].Pose(now, i, bookWindingUp ? progress : 0);
                 // Only the last four books take part in the Emplir spawn. They scale up from near
                 // zero (the .001 keeps the scale nonzero) and rise .65 units as progress goes to
                 // 1.
@@ -182,7 +182,7 @@ namespace Conflux.Presentation
                     // at a higher strength.
                     if (frenzySpawn || ((int)tick + i) % 2 == 0) _storm.Charge(_books[i].Root.position, frenzySpawn ? .65f : .3f);
                 }
-                if (tancingBook)
+                if (bookWindingUp)
                 {
                     float hit = s.Ai.StateEndTick;
                     shapes.Add(Clock(BossTelegraphs.Circle(s.Hound.Books[i], (float)HoundRules.BookRadius), tick, s.WindUpStartTick, hit));
@@ -244,7 +244,7 @@ namespace Conflux.Presentation
                 ground.Paint(in path, new Color(.48f,.19f,.95f,.72f), .06f, 1, true);
             }
             var mouth = mouthPosition ?? (SimSpace.ToWorld(visibleStep ? s.Marks[0] : body.Position, 1.6f) + SimSpace.ToWorld(HoundRules.StormStepSweepDirection(s.Aim, SimScalar.FromSingle(stepReady ? sweep : 0)), 0) * 2);
-            _storm.StepBeam(mouth, SimSpace.ToWorld(liveStepEnd, 0.9f), s.Seat, visibleStep ? s.Marks[0] : Vec2.Zero, now, visibleStep && tancing, stepReady, progress);
+            _storm.StepBeam(mouth, SimSpace.ToWorld(liveStepEnd, 0.9f), s.Seat, visibleStep ? s.Marks[0] : Vec2.Zero, now, visibleStep && windingUp, stepReady, progress);
             if (!framingStep)
                 for (int i = 0; i < s.Hound.Orbs.Count; i++)
                 {
@@ -258,8 +258,8 @@ namespace Conflux.Presentation
             DrawWakeGround(s, tick, renderedPosition, steppingStep);
             ground.EndPaint();
             _storm.Wake(s, tick, renderedPosition);
-            if (tancing && fresh && s.Attack != BossAttack.DoubleBack && s.Attack != BossAttack.HoundBite && s.Attack != BossAttack.ChargedSwipe
-                && !tancingBook && !charges)
+            if (windingUp && fresh && s.Attack != BossAttack.DoubleBack && s.Attack != BossAttack.HoundBite && s.Attack != BossAttack.ChargedSwipe
+                && !bookWindingUp && !charges)
                 _storm.Charge(SimSpace.ToWorld(body.Position, 2.3f), progress);
             _storm.Prune();
         }

@@ -465,9 +465,9 @@ namespace Conflux.Presentation
                     + Mathf.Lerp(Mathf.Sin(cycle - 1.4f),
                                  Mathf.Sin(boundWave - 1.4f), regularTail) * tipScale,
                     0f);
-            float gooverClimb = stage == AiStage.Gathering
+            float gatherSwell = stage == AiStage.Gathering
                 ? Mathf.Sin(Mathf.Clamp01(progress) * Mathf.PI) * 0.06f : 0f;
-            _core.localScale = _coreRest * (1f + gooverClimb + key.Energy * 0.055f);
+            _core.localScale = _coreRest * (1f + gatherSwell + key.Energy * 0.055f);
 
             for (int i = 0; i < _legs.Length; i++)
             {

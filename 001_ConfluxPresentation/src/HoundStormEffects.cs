@@ -157,8 +157,8 @@ namespace Conflux.Presentation
             // A fast sine adds ±0.035 to the width, so the beam shimmers between jags.
             _stepBeam.Show(0.4f + 0.035f * Mathf.Sin(time * 71f), c, true);
             _stepThread.Show(0.16f, c, false);
-            Vector3 iseat = SimSpace.ToWorld(origin, 0f);
-            Vector3 along = tip - iseat; along.y = 0f;
+            Vector3 originAt = SimSpace.ToWorld(origin, 0f);
+            Vector3 along = tip - originAt; along.y = 0f;
             float max = along.magnitude;
             // With the tip on the origin there is no lane direction to divide by. The beam is
             // shown unbounded for this frame.
@@ -174,11 +174,11 @@ namespace Conflux.Presentation
                     // bounded.
                     if (line.name != "Fork" && (i == 0 || i == line.positionCount - 1)) continue;
                     Vector3 p = line.GetPosition(i);
-                    Vector3 v = p - iseat;
+                    Vector3 v = p - originAt;
                     // This projects the point into the lane from the origin to the tip: 0 to max
                     // along it, and ±1.15 across it. For example, a point 1.5 to the side is
                     // pulled in to 1.15.
-                    p = iseat + along * Mathf.Clamp(Vector3.Dot(v, along), 0f, max)
+                    p = originAt + along * Mathf.Clamp(Vector3.Dot(v, along), 0f, max)
                         + side * Mathf.Clamp(Vector3.Dot(v, side), -1.15f, 1.15f);
                     Vector3 d = p - cap; d.y = 0f;
                     float limit = (float)(BossArenaRadius - SimScalar.FromRaw(944892800L));

@@ -861,13 +861,13 @@ namespace Conflux.Presentation
                 // x² eases into the fling, so it starts slowly and snaps in at the cast.
                 return Blend(in rising, in flung, x * x);
             }
-            float rest2 = elapsed - IntroCastAt;
+            float sinceCast = elapsed - IntroCastAt;
             // The flung pose holds for IntroCastHold (0.35 s), then eases back to rest over
             // IntroBackSeconds (0.45 s).
-            if (rest2 <= IntroCastHold)
+            if (sinceCast <= IntroCastHold)
                 return flung;
             return Blend(in flung, in rest,
-                Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((rest2 - IntroCastHold) / IntroBackSeconds)));
+                Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((sinceCast - IntroCastHold) / IntroBackSeconds)));
         }
     }
 }

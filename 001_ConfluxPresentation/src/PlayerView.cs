@@ -508,10 +508,10 @@ namespace Conflux.Presentation
             PlayerState pose = _loop?.World.FindPlayer(PlayerId);
             if (pose == null) return;
             // The run class, not the hub's
-            RunPlayer runned = _loop.World.Run?.For(PlayerId);
+            RunPlayer runPlayer = _loop.World.Run?.For(PlayerId);
             // While a run exists, the run's class wins over the hub class; a negative wanted class
             // leaves the current dress in place.
-            int wanted = runned != null ? (int)runned.Class : pose.HubClass;
+            int wanted = runPlayer != null ? (int)runPlayer.Class : pose.HubClass;
             if (wanted >= 0 && wanted != _dressedClass) Dress((ClassId)wanted);
             KeepWearing();
             // Once the run is over the simulation no longer steps, so the final pose is held here

@@ -106,9 +106,9 @@ public sealed class ShieldWaveWarningView : MonoBehaviour
         _boundary[count++] = origin + SimSpace.ToWorld(
             ShieldWaveSystem.ArcPoint(Vec2.Zero, forward, 32), 0f) - right * radius - direction * radius;
         Vector3 min = origin, max = origin;
-        var side2 = 0f;
-        // side2 ends as the farthest boundary distance from the origin, passed in PolyInfo.
-        foreach (Vector3 point2 in _boundary) { min = Vector3.Min(min, point2); max = Vector3.Max(max, point2); side2 = Mathf.Max(side2, Vector3.Distance(origin, point2)); }
+        var farthest = 0f;
+        // Ends as the farthest boundary distance from the origin, passed in PolyInfo.
+        foreach (Vector3 point2 in _boundary) { min = Vector3.Min(min, point2); max = Vector3.Max(max, point2); farthest = Mathf.Max(farthest, Vector3.Distance(origin, point2)); }
         Vector3 centre = (min + max) * 0.5f;
         // Polygon points are kept relative to the footprint's centre.
         for (var i = 0; i < BoundaryCount; i++)
@@ -123,7 +123,7 @@ public sealed class ShieldWaveWarningView : MonoBehaviour
         {
             Centre = new Vec2(SimScalar.FromSingle(centre.x), SimScalar.FromSingle(centre.z)),
             Size = new Vec2(SimScalar.FromSingle(max.x - min.x + 0.02f), SimScalar.FromSingle(max.z - min.z + 0.02f)),
-            Kind = 12f, Poly = _polygon, PolyInfo = new Vector4(count + 1f, origin.x - centre.x, side2, origin.z - centre.z)
+            Kind = 12f, Poly = _polygon, PolyInfo = new Vector4(count + 1f, origin.x - centre.x, farthest, origin.z - centre.z)
         });
         _look.Telegraph(_shapes, EnemyLook.TelegraphColour, progress,
             (enemy.Ai.StateEndTick - deliveryTick) * (float)Tuning.TickSeconds, false, enemy.Ai.StateStartTick);

@@ -315,11 +315,11 @@ namespace Conflux.Game
                 if (pointerClaimed && PointerDriven(_buttons[i])) continue;
                 // The edge is read once and reused, so the gate and the pressed bit agree on the
                 // same sample.
-                bool pressed1 = _buttons[i].WasPressedThisFrame();
+                bool pressedEdge = _buttons[i].WasPressedThisFrame();
                 // One call per button per frame, recorded once (PointerPressGate holds the gate state).
                 // Mouse-driven actions yield to UI; keyboard-driven actions keep their press through.
-                bool admitted = _uiGates[i].Admit(pressed1, _buttons[i].IsPressed(), PointerDriven(_buttons[i]), _pointerOverUi);
-                if (pressed1 && admitted)
+                bool admitted = _uiGates[i].Admit(pressedEdge, _buttons[i].IsPressed(), PointerDriven(_buttons[i]), _pointerOverUi);
+                if (pressedEdge && admitted)
                     pressed |= ButtonActions[i].button;
             }
             _latch.NotePressed(pressed);

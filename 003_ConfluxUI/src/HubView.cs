@@ -825,9 +825,9 @@ namespace Conflux.UI
                 // An unearned title shows a lock and what it takes to earn it.
                 var locked = new VisualElement { pickingMode = PickingMode.Ignore };
                 locked.AddToClassList("hub-title-locked");
-                var lock1 = new VisualElement { pickingMode = PickingMode.Ignore };
-                lock1.AddToClassList("hub-title-lock");
-                locked.Add(lock1);
+                var lockIcon = new VisualElement { pickingMode = PickingMode.Ignore };
+                lockIcon.AddToClassList("hub-title-lock");
+                locked.Add(lockIcon);
                 var requirement = Kit.Text("hub-title-requirement", AchievementCatalog.Requirement(AchievementCatalog.Get(id)));
                 requirement.pickingMode = PickingMode.Ignore;
                 locked.Add(requirement);
@@ -890,12 +890,12 @@ namespace Conflux.UI
                 if (locked != null)
                 {
                     locked.style.display = owned ? DisplayStyle.None : DisplayStyle.Flex;
-                    var lock1 = locked.Q(classes: "hub-title-lock");
+                    var lockIcon = locked.Q(classes: "hub-title-lock");
                     var lockArt = _runIcons?.Lock;
-                    lock1.style.display = lockArt != null ? DisplayStyle.Flex : DisplayStyle.None;
+                    lockIcon.style.display = lockArt != null ? DisplayStyle.Flex : DisplayStyle.None;
                     if (lockArt != null)
                     {
-                        lock1.style.backgroundImage = new StyleBackground(lockArt);
+                        lockIcon.style.backgroundImage = new StyleBackground(lockArt);
                     }
                 }
             }

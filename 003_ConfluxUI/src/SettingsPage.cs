@@ -179,10 +179,10 @@ namespace Conflux.UI
             _muteUnfocused = Switch(_audio, "Mute when unfocused",
                 on => Preferences.Change(d => d.muteWhenUnfocused = on));
 
-            var back2 = MenuKit.ButtonFor("Back", () => { Leave(); back?.Invoke(); }, true, false);
-            back2.Cue = UiCue.Back;
+            var backButton = MenuKit.ButtonFor("Back", () => { Leave(); back?.Invoke(); }, true, false);
+            backButton.Cue = UiCue.Back;
             Add(_keep);
-            Add(MenuKit.Row(back2));
+            Add(MenuKit.Row(backButton));
             ApplyTouchMode();
             ShowTab(_tab);
         }

@@ -733,19 +733,19 @@ namespace Conflux.UI
             confirm.style.display = DisplayStyle.Flex;
             confirm.style.width = 440;
             Cell(join, confirm, "confirm row");
-            var panel2 = MenuKit.Panel("hub-waystone-panel");
-            panel2.AddToClassList("hub-panel");
-            Relative(panel2);
-            panel2.Add(MenuKit.Title(WaystoneMenu.Title(HubRole.Guest)));
-            panel2.Add(MenuKit.Text("m-muted",
+            var waystonePanel = MenuKit.Panel("hub-waystone-panel");
+            waystonePanel.AddToClassList("hub-panel");
+            Relative(waystonePanel);
+            waystonePanel.Add(MenuKit.Title(WaystoneMenu.Title(HubRole.Guest)));
+            waystonePanel.Add(MenuKit.Text("m-muted",
                 WaystoneMenu.Note(HubRole.Guest, WaystoneStep.Menu)));
-            panel2.Add(new CodeEntry(null, withJoin: false));
+            waystonePanel.Add(new CodeEntry(null, withJoin: false));
             var row = MenuKit.Row(
                 MenuKit.ButtonFor(WaystoneMenu.Label(WaystoneAction.Cancel), null, WaystoneMenu.IsMain(WaystoneAction.Cancel), false),
                 MenuKit.ButtonFor(WaystoneMenu.Label(WaystoneAction.Join), null, WaystoneMenu.IsMain(WaystoneAction.Join), false));
             row.AddToClassList("hub-join-row");
-            panel2.Add(row);
-            Cell(join, panel2, "Waystone panel");
+            waystonePanel.Add(row);
+            Cell(join, waystonePanel, "Waystone panel");
         }
 
         /// <summary>

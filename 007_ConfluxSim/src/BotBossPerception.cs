@@ -423,11 +423,11 @@ internal static class BotBossPerception
             {
                 // The chase projectile is emitted only while the chain is not paused and its
                 // target player exists. int.MaxValue keeps it open until the chain stops.
-                if (s.Lich.ChainPauseEndTick == 0 && w.FindPlayer(s.Lich.ChainTargetId) is { } heroine)
+                if (s.Lich.ChainPauseEndTick == 0 && w.FindPlayer(s.Lich.ChainTargetId) is { } chainTarget)
                     into.Add(BotThreat.Projectile(
                         Key(s.Lich.ChainId, s.Lich.ChainTargetId),
                         s.Lich.ChainAt,
-                        heroine.Position,
+                        chainTarget.Position,
                         Tuning.LichChainRadius,
                         Tuning.LichChainSpeed,
                         w.Tick,

@@ -87,45 +87,45 @@ public static class DoorOffers
         // budget 7 with cap 3 needs 3.
         int floorMin = System.Math.Max(count.min, (budget + cap - 1) / cap);
         int floorMax = System.Math.Min(count.max, budget);
-        // This assumes floorMin <= floorMax and that the pool holds at least count2 kinds.
+        // This assumes floorMin <= floorMax and that the pool holds at least modCount kinds.
         // Otherwise the modulo or the shuffle fails.
-        int count2 = floorMin + (int)(rng.NextUInt() % (uint)(floorMax - floorMin + 1));
+        int modCount = floorMin + (int)(rng.NextUInt() % (uint)(floorMax - floorMin + 1));
 
         List<RoomModifier> pool = new();
         for (int k = 0; k < ModifierKinds; k++)
             if (excluded == null || System.Array.IndexOf(excluded, (RoomModifier)(k + 1)) < 0)
                 pool.Add((RoomModifier)(k + 1));
         RoomModifier[] chosen = pool.ToArray();
-        // This is a partial Fisher-Yates shuffle: only the first count2 entries are chosen.
-        for (int i = 0; i < count2; i++)
+        // This is a partial Fisher-Yates shuffle: only the first modCount entries are chosen.
+        for (int i = 0; i < modCount; i++)
         {
             int j = i + (int)(rng.NextUInt() % (uint)(chosen.Length - i));
             (chosen[i], chosen[j]) = (chosen[j], chosen[i]);
         }
 
-        int[] tiers = new int[count2];
-        for (int i = 0; i < count2; i++)
+        int[] tiers = new int[modCount];
+        for (int i = 0; i < modCount; i++)
             tiers[i] = 1;
         // Each modifier already cost 1 at tier 1. The remaining budget raises random uncapped
         // tiers, and any budget left once all are capped is dropped.
-        for (int spent = budget - count2; spent > 0; spent--)
+        for (int spent = budget - modCount; spent > 0; spent--)
         {
             int open = 0;
-            for (int i = 0; i < count2; i++)
+            for (int i = 0; i < modCount; i++)
                 if (tiers[i] < cap)
                     open++;
             if (open == 0)
                 break;
             int pick = (int)(rng.NextUInt() % (uint)open);
-            for (int i = 0; i < count2; i++)
+            for (int i = 0; i < modCount; i++)
                 if (tiers[i] < cap && pick-- == 0)
                 {
                     tiers[i]++;
                     break;
                 }
         }
-        RoomMod[] mods = new RoomMod[count2];
-        for (int i = 0; i < count2; i++)
+        RoomMod[] mods = new RoomMod[modCount];
+        for (int i = 0; i < modCount; i++)
             mods[i] = new RoomMod(chosen[i], tiers[i]);
         return new RoomSpec(reward, mods);
     }

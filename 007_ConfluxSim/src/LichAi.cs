@@ -147,7 +147,7 @@ internal static class LichMachine
             new Interrupt(AiTrigger.Death, Dead),
         };
         // Like droppable without Stagger, so rows that use it cannot be staggered out of.
-        var ultimations = new[]
+        var unstaggerable = new[]
         {
             new Interrupt(AiTrigger.PhaseChange, Sunk),
             new Interrupt(AiTrigger.Ultimate, UltimateEntry),
@@ -195,7 +195,7 @@ internal static class LichMachine
             {
                 Id = new(AiAttack.None, AiStage.Teleport),
                 Duration = StateDuration.Caller, Can = Can.None, Targeted = false,
-                Interrupts = ultimations,
+                Interrupts = unstaggerable,
             },
             new()
             {
@@ -266,7 +266,7 @@ internal static class LichMachine
                 Requires = Can.Attack,
                 Lane = LaneGuard.None,
                 GroupInterrupts = attack == AiAttack.Shatter
-                    ? ultimations : droppable,
+                    ? unstaggerable : droppable,
             });
         }
 
