@@ -105,7 +105,7 @@ namespace Conflux.Presentation
             // NaN stands for "no hold given", because a default parameter value has to be a
             // constant.
             if (float.IsNaN(holdSeconds))
-                holdSeconds = (float)WardenLook.EmergeSeconds;
+                holdSeconds = WardenLook.EmergeSeconds;
             // Swells shorter than half a second are skipped and no portal is shown.
             if (footprint == null || swellSeconds < 0.5f)
                 return;

@@ -25,7 +25,7 @@ namespace Conflux.Presentation
             var trail = emitter.gameObject.AddComponent<FiringLineTrail>();
             trail._bolt = bolt;
             trail._systems = emitter.GetComponentsInChildren<ParticleSystem>(true);
-            ((Component)emitter).transform.localScale = Vector3.one * Scale;
+            emitter.transform.localScale = Vector3.one * Scale;
             foreach (var system in trail._systems)
             {
                 if (system == null) continue;

@@ -302,7 +302,7 @@ namespace Conflux.Presentation
             _light.type = LightType.Point;
             _light.color = LightColour;
             _light.range = LightRange;
-            _light.intensity = (float)IdleLight;
+            _light.intensity = IdleLight;
             _light.shadows = LightShadows.None;
         }
 

@@ -87,7 +87,7 @@ namespace Conflux.Presentation
         }
         public void Show(BossState s, EnemyState body, float tick, float progress, List<BossTelegraphs.Shape> shapes, BossTelegraphs ground, Vector3? renderedPosition = null, Vector3? mouthPosition = null, RoomShape room = null, GameLoop loop = null)
         {
-            var stage = s.Ai.State.Stage; var tier = WardenRules.BossTier(s.Encounter);
+            var stage = s.Ai.State.Stage;
             bool windingUp = stage == AiStage.WindUp; bool pressure = s.Attack == BossAttack.PageStorm && stage == AiStage.Gathering;
             bool bookWindingUp = s.Attack == BossAttack.PageStorm && windingUp; bool charges = s.Attack == BossAttack.ThunderHowl && windingUp;
             bool frenzy = s.Attack == BossAttack.StormCircuit && (stage == AiStage.Gathering || stage == AiStage.Bursting);

@@ -1174,7 +1174,7 @@ namespace Conflux.Game
                 sim.World.StartHub(_hub.Portal,
                     _hub.HasPracticePortal ? _hub.PracticePortal : null,
                     _hub.PracticeFacing, _hub.RunGateRadius);
-                int count = _session != null ? ((System.Collections.Generic.IReadOnlyCollection<int>)_session.Players).Count : 1;
+                int count = _session != null ? _session.Players.Count : 1;
                 bool waystone = RunLaunch.TakeWaystoneArrival() && count == 1 && _hub.HasWaystone;
                 for (int i = 0; i < count; i++)
                     sim.World.AddPlayer(waystone ? _hub.WaystoneArrival : HubSeat(_hub.PlayerSpawn, i, count), default, default);
@@ -1433,7 +1433,7 @@ namespace Conflux.Game
         private int PartyIndexOf(int playerId)
         {
             var order = _session.Players;
-            for (int i = 0; i < ((System.Collections.Generic.IReadOnlyCollection<int>)order).Count; i++)
+            for (int i = 0; i < order.Count; i++)
                 if (order[i] == playerId) return i;
             return 0;
         }
@@ -1460,7 +1460,7 @@ namespace Conflux.Game
             }
             var order = _session.Players;
             var seat = HubSeat(_hub.PlayerSpawn, PartyIndexOf(playerId),
-                ((System.Collections.Generic.IReadOnlyCollection<int>)order).Count);
+                order.Count);
             // A failed hub arrival ends the session before the exception propagates, so the scene
             // does not carry on half-seated.
             try
@@ -1747,7 +1747,7 @@ namespace Conflux.Game
         private void LetInWhoIsListening()
         {
             var listening = Wire.Listening;
-            for (int i = 0; i < ((System.Collections.Generic.IReadOnlyCollection<int>)listening).Count; i++)
+            for (int i = 0; i < listening.Count; i++)
             {
                 int transportId = listening[i];
                 int asked = Wire.TimesAsked(transportId);
@@ -2146,7 +2146,7 @@ namespace Conflux.Game
             for (int i = 0; i < casters.Length; ++i) casters[i] = run.Players[i].PlayerId;
             RequireOneIdSpace(casters,
                 $"the run started {casters.Length} casters for a party of " +
-                $"{((System.Collections.Generic.IReadOnlyCollection<int>)_session.Players).Count}; " +
+                $"{_session.Players.Count}; " +
                 "SetParty's classes array must carry exactly one entry per session player");
         }
 
@@ -2156,7 +2156,7 @@ namespace Conflux.Game
             for (int i = 0; i < casters.Length; ++i) casters[i] = world.Players[i].Id;
             RequireOneIdSpace(casters,
                 $"the hub seated {casters.Length} casters for a party of " +
-                $"{((System.Collections.Generic.IReadOnlyCollection<int>)_session.Players).Count}; " +
+                $"{_session.Players.Count}; " +
                 "the hub seats exactly one caster per session player");
         }
 
@@ -2165,9 +2165,9 @@ namespace Conflux.Game
             var order = _session.Players;
             // Counts are checked first, so the per-slot comparison never indexes past the caster
             // ids.
-            if (casterIds.Length != ((System.Collections.Generic.IReadOnlyCollection<int>)order).Count)
+            if (casterIds.Length != order.Count)
                 throw new System.InvalidOperationException(miscount);
-            for (int slot = 0; slot < ((System.Collections.Generic.IReadOnlyCollection<int>)order).Count; ++slot)
+            for (int slot = 0; slot < order.Count; ++slot)
                 if (casterIds[slot] != order[slot])
                     throw new System.InvalidOperationException(
                         $"party slot {slot} is session player {order[slot]} but its caster is sim player " +

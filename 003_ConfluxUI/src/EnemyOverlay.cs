@@ -389,7 +389,7 @@ namespace Conflux.UI
             _expired.Clear();
             _numbers.Expire(now, _expired);
             foreach (DamageNumberMerger.Number gone in _expired)
-                if (gone.View is Label goneLabel) ((VisualElement)goneLabel).parent.style.display = DisplayStyle.None;
+                if (gone.View is Label goneLabel) goneLabel.parent.style.display = DisplayStyle.None;
 
             for (int i = 0; i < _numbers.Live.Count; i++)
             {

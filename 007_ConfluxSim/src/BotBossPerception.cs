@@ -91,7 +91,6 @@ internal static class BotBossPerception
     {
             var windUp = s.Ai.State.Stage == AiStage.WindUp;
             var lands = s.Ai.State.Stage == AiStage.Active;
-            var tier = WardenRules.BossTier(s.Encounter);
             var live = windUp ? s.Ai.StateEndTick : w.Tick;
             // Max keeps the window non-empty even when the state end tick has already passed.
             var end = windUp ? live + 1 : SimMath.Max(w.Tick + 1, s.Ai.StateEndTick);

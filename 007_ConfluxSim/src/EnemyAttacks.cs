@@ -98,7 +98,7 @@ public static class EnemyAttacks
 
     public static bool DashHits(EnemyState enemy, SimScalar front, Vec2 at, SimScalar radius)
     {
-        var width = SimMath.Min(Tuning.LungeWidth, Tuning.LungeLength) * SimScalar.FromRaw(unchecked((long)(1u << 31)));
+        var width = SimMath.Min(Tuning.LungeWidth, Tuning.LungeLength) * SimScalar.Half;
         var nearAlong = enemy.Radius + width;
         // farAlong never drops below nearAlong, so a short front gives a point-like strip instead
         // of one pointing backwards.
@@ -114,7 +114,7 @@ public static class EnemyAttacks
     {
         // The width is inset from both ends, so the rounded caps stay within the declared length
         // beyond the body.
-        var inset = SimMath.Min(width, length) * SimScalar.FromRaw(unchecked((long)(1u << 31)));
+        var inset = SimMath.Min(width, length) * SimScalar.Half;
         return new Capsule(
             enemy.AttackOrigin + enemy.AttackDirection * (enemy.Radius + inset),
             enemy.AttackOrigin + enemy.AttackDirection * (enemy.Radius + length - inset),

@@ -359,7 +359,7 @@ public static class Tuning
   /// Static fields initialise in textual order. Any field defined from another field, like this
   /// one, must stay below its source, or it reads the default zero.
   /// </summary>
-  public static readonly SimScalar BeamTurnRate = (SimScalar)ChargeAimTurnRate;
+  public static readonly SimScalar BeamTurnRate = ChargeAimTurnRate;
 
   public static readonly SimScalar OrbCollisionRadius = SimScalar.One;
   public static readonly SimScalar OrbSpeed = (SimScalar)3;
