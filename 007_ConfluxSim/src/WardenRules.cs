@@ -29,10 +29,10 @@ public static class WardenRules
     /// <summary>The Rift's teleport pause — a third of the gap.</summary>
     public static SimScalar TeleportSeconds(int floor) => AttackGap(floor) / 3;
 
-    /// <summary>Where Attuned begins.</summary>
+    /// <summary>Where Fractured begins.</summary>
     public static SimScalar Phase2At(int encounter) => Tuning.PhaseLine2;
 
-    /// <summary>Where Fractured begins.</summary>
+    /// <summary>Where Confluence begins.</summary>
     public static SimScalar Phase3At(int encounter) => Tuning.PhaseLine3;
 
     /// <summary>How many wheels this meeting holds — the intensity table's width.</summary>
@@ -211,7 +211,7 @@ public static class WardenRules
         SimScalar floor = state.Phase == WardenPhase.Attuned ? enemy.MaxHealth * Phase2At(state.Encounter)
                         : state.Phase == WardenPhase.Fractured ? enemy.MaxHealth * Phase3At(state.Encounter)
                         : SimScalar.Zero;
-        // A line of zero falls through to the death floor, so Solo, or a phase line tuned to zero,
+        // A line of zero falls through to the death floor, so Confluence, or a phase line tuned to zero,
         // ends up here.
         if (floor > SimScalar.Zero)
         {
