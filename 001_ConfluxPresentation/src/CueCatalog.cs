@@ -130,7 +130,7 @@ namespace Conflux.Presentation
             new CueSpec(Cues.FreezeCrash, CueGroup.Sfx, CueMix.Spell, 2, 52, false),
             new CueSpec(Cues.CastSentinel, CueGroup.Sfx, CueMix.Spell, 2, 45, false),
 
-            // ---- Combination facet arcs (issue 344) ----
+            // ---- Combination facet arcs ----
             // Each finished pairing gets its own authored identity rather than
             // borrowing one of the six base facet pops, which the player has
             // already heard many times and stop registering as anything new.
@@ -146,15 +146,15 @@ namespace Conflux.Presentation
             new CueSpec(Cues.DeathAsh, CueGroup.Sfx, CueMix.Shared, 3, 38, false),
             new CueSpec(Cues.DeathShatter, CueGroup.Sfx, CueMix.Shared, 3, 38, false),
             new CueSpec(Cues.DeathSparks, CueGroup.Sfx, CueMix.Shared, 3, 38, false),
-            // I3B2: the six named resonance impacts finally have CUES (SoundController
-            // played clips with no scene target — silent since I3B2 went in). Heat
+            // The six named resonance impacts have their own CUES (SoundController
+            // played clips with no scene target, which stayed silent). Heat
             // Shock / Backdraft / Volatile are on a human's hit path this build
             // (applied by the player's own stuff at the boss).
             Spell(Cues.ImpactHeatShock, 60), Spell(Cues.ImpactMeteor, 65),
             new CueSpec(Cues.ImpactFirestorm, CueGroup.Sfx, CueMix.Spell, 2, 65, false),
             Spell(Cues.ImpactBackdraft, 60), Shared(Cues.ImpactVolatile, 65),
             Spell(Cues.ImpactPyroblast, 60),
-            // Per-element loop beds (E-audit): each hazard's body names its own element.
+            // Per-element loop beds: each hazard's body names its own element.
             Loop(Cues.LoopFlameWall, 3), Loop(Cues.LoopGlacialField, 3), Loop(Cues.LoopArcBeam, 4),
             new CueSpec(Cues.LoopCrater, CueGroup.Sfx, CueMix.Spell, 2, 55, true),
             new CueSpec(Cues.LoopStaticGround, CueGroup.Sfx, CueMix.Spell, 2, 55, true),
@@ -213,20 +213,20 @@ namespace Conflux.Presentation
 
             // Player actions ride the spell mix; the player's death is the room's.
             Spell(Cues.PlayerDash, 55), Spell(Cues.PlayerUltimate, 85), Shared(Cues.PlayerDeath, 85),
-            // Browser review, 2026-07-16: the economy screen's verbs spoke the
+            // The economy screen's verbs spoke the
             // APPROVED banks through the generic ui.* pops — instrument tones whose
             // rise / fall / shake duality EconomyRoute could not explain (the switch
             // fell through to Click). Own keys now, each a DIFFERENT stamp pick of
             // its bank (repetition is a named risk in every bank): Upgrade rises in
-            // warmth (step 27), Sell lands down and short (34), Reshuffle presents a
-            // roll (46 under the PD-6b trim).
+            // warmth (27), Sell lands down and short (34), Reshuffle presents a
+            // roll (46).
             Centred(Cues.ItemUpgrade, 60), Centred(Cues.ItemSell, 60), Centred(Cues.ItemReroll, 60),
             Spell(Cues.PlayerBlocked, 55), Spell(Cues.PlayerWardBreak, 65), Spell(Cues.PlayerRally, 55),
             new CueSpec(Cues.PlayerReviving, CueGroup.Sfx, CueMix.Shared, 4, 60, true),
             Shared(Cues.PlayerRevived, 88),
             Centred(Cues.RunWaveStart, 60), Centred(Cues.RunRoomStart, 60),
             Centred(Cues.RunRoomCleared, 60), Centred(Cues.RunDoorsOpen, 55),
-            // Closures (I3C2): vote arming clicks on every D-pad move up to 2 voices
+            // Closures: vote arming clicks on every D-pad move up to 2 voices
             // (repeats may chatter — the call accepted); the batched ballot count rings once.
             new CueSpec(Cues.RunVoteOn, CueGroup.Sfx, CueMix.Centred, 2, 60, false),
             new CueSpec(Cues.RunVoteOff, CueGroup.Sfx, CueMix.Centred, 2, 60, false),
@@ -251,13 +251,13 @@ namespace Conflux.Presentation
             // stamp; never the Unforge's descent, which reads as shrink/sell).
             Ui(Cues.UiTreeHover), Ui(Cues.UiTreePlan),
 
-            // Music owns a dedicated Music bus and low-pass comms mode from B4-10.
+            // Music owns a dedicated Music bus and low-pass comms mode.
             Music(Cues.MusicHub),
-            // I3C1: ONE bed per zone (a third Library peak no longer exists — both
+            // ONE bed per zone (a third Library peak no longer exists — both
             // peaks are one tense trio in every zone).
             Music(Cues.MusicSanctumNormal), Music(Cues.MusicLibraryNormal), Music(Cues.MusicForgeNormal),
             Music(Cues.MusicCatacombNormal),
-            // The arena bed — the Warden's coupled PHRASE (I3A3: six chord loops + the
+            // The arena bed — the Warden's coupled PHRASE (six chord loops + the
             // finale, owned end to end by BossMusicProtocol, NOT the Music tables — the
             // generic tense OPS trio scale-matches across this bed and every gate
             // stays shut while the bed plays: the tension trio yields to the

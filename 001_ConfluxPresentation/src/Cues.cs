@@ -31,7 +31,7 @@ namespace Conflux.Presentation
         // Thunderlance splits charge from discharge: a charge is a held, shared presence
         // under the anticipation telegraph (never heard as a stab); then either a tip
         // Stake or a body BEAM, both spatial spell cues. The departure point is a
-        // scenery glint I2D1 wants (authored label in SceneCatalog).
+        // scenery glint (authored label in SceneCatalog).
         public const string CastThunderlanceCharge = "cast.thunderlance_charge";
         public const string CastThunderlanceFire   = "cast.thunderlance_fire";
         // First-wave sigils. The thrown disc is the Cindercast discharge.
@@ -78,7 +78,7 @@ namespace Conflux.Presentation
         public const string ImpactBackdraft    = "impact.backdraft";
         public const string ImpactVolatile     = "impact.volatile";     // wave into burning ground
         public const string ImpactPyroblast    = "impact.pyroblast";    // hit on an Ignited foe
-        // Per-element loop beds (E-audit): each hazard owns a clip, so a fire field can't
+        // Per-element loop beds: each hazard owns a clip, so a fire field can't
         // hum a frost beam's drone and a storm ground can't sizzle like flames. Flame Wall
         // reaches for an element its own weave didn't take (an ice/static wall) by kind too.
         public const string LoopFlameWall     = "loop.flame_wall";
@@ -139,19 +139,19 @@ namespace Conflux.Presentation
         public const string BarrelFuse = "hazard.barrel_fuse";
         public const string BarrelBlast = "hazard.barrel_blast";
 
-        // ---- Warden's Nova (I3A2: the boss body) ----
+        // ---- Warden's Nova (the boss body) ----
         public const string WardenDrone       = "warden.drone";
         public const string ForgeDrone        = "forge.drone";
         // The Forge's footfall: simulation has no stride channel yet, so the
         // Player renderer's bob trough marks each foot on the ground — an amber
         // quarter-gear pattern from Metal Foundry's make_footfall.
         public const string ForgeStep         = "forge.step";
-        // The I3A4 step (pose.forge.leg, projection.forge_leg: body drives, swing
+        // The leg step (pose.forge.leg, projection.forge_leg: body drives, swing
         // lags one foot behind, one phrase per steppe). The legacy `forge.footfall`
         // 1-D bob was demolished once the leg pass cleared it — the clip
         // (pose.forge.footfall) stays in the bank for any future uncouple use.
         public const string ForgeLeg          = "forge.leg";
-        // ForgeAnvil's heave and throw split by phase (I3A4). Simulation marks
+        // ForgeAnvil's heave and throw split by phase. Simulation marks
         // the windup and the strike start, so the weighted hoist (33–75 ms,
         // pose.forge.windup.anvil) lands on its own and the throw body
         // (pose.forge.strike.anvil) opens the beat the anvil holds aloft. The
@@ -180,7 +180,7 @@ namespace Conflux.Presentation
         public const string WardenStaggerCrash  = "warden.stagger.crash";
         public const string WardenStaggerPyro   = "warden.stagger.pyro";
         public const string WardenStaggerSlam   = "warden.stagger.slam";
-        // Hold Burst, two phases (I3A0 third finding). The slam is the window's
+        // Hold Burst, two phases. The slam is the window's
         // signal; the boom is the emitters unsealing into the hit — its own clip,
         // so the burst is two moments rather than one fused thud.
         public const string WardenHoldBurstSlam = "warden.hold.burst_slam";
@@ -195,10 +195,10 @@ namespace Conflux.Presentation
         public const string WardenShardHitArea = "warden.shard_hit_area";
         public const string HazardEmbers = "hazard.embers";
         public const string HazardRime = "hazard.rime";
-        // Conflux hazard crossings (I2B1): LIGHTNING through a hazard field.
+        // Conflux hazard crossings: LIGHTNING through a hazard field.
         public const string HazardStatic = "hazard.static";           // arc touches an element field
         public const string HazardEruption = "hazard.eruption";       // static field through a live fire field
-        // Boss attack identities (I3A3): the Warden's arena-bed beats — distinct
+        // Boss attack identities: the Warden's arena-bed beats — distinct
         // authored identities, routed to the loop round-robin in CueMix.
         public const string WardenBedFlameSweep = "warden.bed.flame_sweep";
         public const string WardenBedGlacialRing = "warden.bed.glacial_ring";
@@ -248,7 +248,7 @@ namespace Conflux.Presentation
         public const string RunPayCoin = "run.pay_coin";
         public const string RunPayCoinLand = "run.pay_coin_land";
         public const string RunPayXp   = "run.pay_xp";
-        // The stinger class cue (I3C2): a small fanfare / a subdued note above the
+        // The stinger class cue: a small fanfare / a subdued note above the
         // Music bus — SFX class, so the ducked music floor never held it (the only
         // level-up the ear ever heard was the death-chorus flourish under the stinger).
         public const string StingLevelUp       = "sting.level_up";
@@ -257,20 +257,20 @@ namespace Conflux.Presentation
         public const string RunRelicBought = "run.relic_bought";
         public const string RunMerchantOpen = "run.merchant_open";
         public const string RunCampfireLit = "run.campfire_lit";
-        // Item screen verbs (paired to their FEEL cues, I4a1).
+        // Item screen verbs (paired to their FEEL cues).
         public const string ItemUpgrade = "item.upgrade";
         public const string ItemSell = "item.sell";
         public const string ItemReroll = "item.reroll";
-        // Status cues (HH-2): the warded refusal and the ward breaking — consume and
+        // Status cues: the warded refusal and the ward breaking — consume and
         // break are deliberately unlike (a pip going dark vs a violent shatter).
         public const string PlayerBlocked     = "player.blocked";
         public const string PlayerWardBreak   = "player.ward_break";
         public const string PlayerRally       = "player.rally";
-        // Companion life pass (I4d2): going down / the dying thread (loops), the back-up.
+        // Companion life: going down / the dying thread (loops), the back-up.
         public const string PlayerReviving    = "player.reviving";
         public const string PlayerRevived     = "player.revived";
 
-        // Hub dressing (I2C2): claiming the Facet hangs a pillar passing shut — a
+        // Hub dressing: claiming the Facet hangs a pillar passing shut — a
         // discrete mechanical actuation, Centred like the rest of the hub's room voice.
         public const string HubClassClaim = "hub.class_claim";
         // Comms: a teammate's mark reaching you — an Ash-keyed ping, centred and quiet
@@ -286,14 +286,14 @@ namespace Conflux.Presentation
         public const string UiBack = "ui.back";
         public const string UiRefused = "ui.refused";
 
-        // Upgrade Tree (I4a3): the pointer reading a node (rising step, paired to
+        // Upgrade Tree: the pointer reading a node (rising step, paired to
         // the node's hover cue) and the Plan verb taken (falling — a tiny make-real;
         // never the Unforge's descend, which would read as "shrink/sell"). Labelled
         // Centred in AudioDirector: ui.* always is, by class, never by this grouping.
         public const string UiTreeHover = "ui.tree_hover";
         public const string UiTreePlan = "ui.tree_plan";
 
-        // Music beds — DYNAMIC (I3C1). The hub line is hand-authored; every run zone has
+        // Music beds — DYNAMIC. The hub line is hand-authored; every run zone has
         // a normal bed, and every tense state (combat / boss / low HP / a backed-up
         // player) mixes one OPEN bank that fits any zone — a second count-in would
         // never say the three.
@@ -337,7 +337,7 @@ namespace Conflux.Presentation
         // the worker content, not from a spell. Same layering contract: no aliasing,
         // unknown clip skipped. Windups are spatial red (they can kill); strikes are
         // local bursts; the wall names its radius ring as a separate cue but shares
-        // the ring's clip; Conflux converts with hazard.* cues (I2B1).
+        // the ring's clip; Conflux converts with hazard.* cues.
         public static readonly string[] WardenLayers =
         {
             "warden.windup.ember_rain", "warden.windup.flame_sweep",
@@ -378,12 +378,12 @@ namespace Conflux.Presentation
             "forge.windup.stomp", "forge.strike.stomp",
             "forge.windup.sweep", "forge.strike.sweep",
             "forge.windup.slag", "forge.strike.slag",
-            // ForgeAnvil splits the wind-up its body diverged into (I3A4): the
+            // ForgeAnvil splits the wind-up its body diverged into: the
             // measured 369 ms heave stays the hoist's own moment, and the
             // underhand strike — not the full body, which overshot clean past the
             // throw — gets its body cut to its authored 83 → 215 ms interval.
             // The anvil_sink squash beat quantified against the LEG clip: 14 ms,
-            // inside the review audit's 15 ms skim — kept out, every other
+            // inside the 15 ms skim — kept out, every other
             // fixture beat (idle through throw) matches to <5 ms.
             "forge.windup.anvil", "forge.strike.anvil", "forge.anvil.flight",
             "forge.windup.bellows", "forge.strike.bellows",
@@ -392,7 +392,7 @@ namespace Conflux.Presentation
             "forge.stagger", "forge.stagger.break",
             "forge.sink", "forge.emerge", "forge.death", "forge.death.burst",
             "forge.sweep.whoosh", "forge.sweep.sparks",
-            // The Forge's drive and its footfall (I3A4): scenery bed + the
+            // The Forge's drive and its footfall: scenery bed + the
             // per-pose step its projection names. Both worker-authored clips
             // ride the bank — the leg pass is the demolition-gate decision that
             // retires the legacy footfall bob (and forge.step with it, stamped

@@ -58,7 +58,7 @@ namespace Conflux.Presentation
         private LineRenderer _threatLine;
 
         /// <summary>
-        /// The ICED projectiles (§36.4): a shard and the three boss ice strikes. Anything
+        /// The ICED projectiles: a shard and the three boss ice strikes. Anything
         /// else stays keyed.
         /// </summary>
         internal static bool UsesIce(HostileState state)
@@ -210,7 +210,7 @@ namespace Conflux.Presentation
             if (_light != null)
                 _light.color = ElementPalette.Frost;
             // Inert: the shard drifts its decided path and must not burst the moment it
-            // materialises — the break is its own signal (§36.4).
+            // materialises — the break is its own signal.
             _ice = WardenStrikes.Inert(authored,
                 transform.position, transform.rotation);
             _ice.name = "WardenShard";
@@ -239,7 +239,7 @@ namespace Conflux.Presentation
         public bool BossOwned => _state != null && (_state.Shard || _state.BossShot != BossShot.None);
 
         /// <summary>
-        /// Remove this shard without its shatter or lingering aftermath (design.md §36.2).
+        /// Remove this shard without its shatter or lingering aftermath.
         /// </summary>
         public void Cancel()
         {
@@ -296,7 +296,7 @@ namespace Conflux.Presentation
                     Transform parent = impactParent;
                     OneShotEffect burst = Instantiate(
                         authored, transform.position, Quaternion.identity, parent);
-                    // The aftermath is SMALLER than the element's reference burst (§36.4): a
+                    // The aftermath is SMALLER than the element's reference burst: a
                     // shard shatters at shard radius, not at the archetype's.
                     WardenStrikes.ScaleParticles(burst.gameObject, ShatterScale);
                     // The shatter carries the reaction colour only if a reaction landed on the
@@ -353,7 +353,7 @@ namespace Conflux.Presentation
                 ? Element.Frost : _state.ReflectedElement;
             Color line = ElementPalette.For(element, _shownReaction);
             if (_light != null) _light.color = line;
-            // An ice look shows the element's own reacted signature (design.md §19.5).
+            // An ice look shows the element's own reacted signature.
             var iced = _ice != null ? _ice.GetComponent<EffectView>() : null;
             // An ice look recolours through its own reacted signature and leaves the projectile's
             // stopped particles as they are.

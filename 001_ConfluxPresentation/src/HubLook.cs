@@ -29,7 +29,7 @@ namespace Conflux.Presentation
         public static readonly Color Ember = UiPalette.Ember;
 
         /// <summary>
-        /// #540. On both waystones' halos; the shared rest node's own warm "wait here a
+        /// On both waystones' halos; the shared rest node's own warm "wait here a
         /// while" cool pale stays as it is. Gold/blue is an identity tint, not a state.
         /// </summary>
         public static WaystoneGlow Waystone(HubRole role)
@@ -46,7 +46,7 @@ namespace Conflux.Presentation
             }
         }
         /// <summary>
-        /// One route of hub light. Uniform on purpose: #487's review found both marker cards
+        /// One route of hub light. Uniform on purpose: both marker cards are
         /// alight with no seat or state telling them apart—identity is the count badge, the
         /// name and the class tint, not the card's own light.
         /// </summary>
@@ -105,7 +105,7 @@ namespace Conflux.Presentation
         public static readonly Color BookInk = new Color(0.3f, 0.24f, 0.2f);
         public static readonly Color CandleWarm = new Color(1f, 0.74f, 0.42f);
 
-        /// <summary>#583: a plaque no longer sits matte in black—it carries the starting element's own light.</summary>
+        /// <summary>A plaque no longer sits matte in black—it carries the starting element's own light.</summary>
         public const float PlaqueLift = 1.35f;
         public static Color Plaque
         {
@@ -137,7 +137,7 @@ namespace Conflux.Presentation
         public static readonly Color PracticeTint = PracticeMoss;
 
         /// <summary>
-        /// An out-of-combat enemy marker (#601). Greyed—not full by-color, and not invisible,
+        /// An out-of-combat enemy marker. Greyed—not full by-color, and not invisible,
         /// since it still needs to read as somewhere to go.
         /// </summary>
         public static readonly Color MarkerGrey = new Color(0.6f, 0.6f, 0.62f);
@@ -147,7 +147,7 @@ namespace Conflux.Presentation
         public const float MarkerGreyFlat = 0.5f;
 
         /// <summary>
-        /// A ready seat's own idle glow (#601): the class's own element, lifted over the
+        /// A ready seat's own idle glow: the class's own element, lifted over the
         /// floor—the same 1.6x playable-portal lift, so a ready boat reads as lit beside
         /// one that still waits.
         /// </summary>
@@ -162,13 +162,13 @@ namespace Conflux.Presentation
         public static readonly Color MarkerWaiting = Color.white;
 
         /// <summary>
-        /// A waiting seat's own field (#602): white-cased off the band rocker onto an empty
+        /// A waiting seat's own field: white-cased off the band rocker onto an empty
         /// knockout frame, so "waiting" no longer borrows the no-class field.
         /// </summary>
         public static readonly Color MarkerNoClass = Color.white;
 
         /// <summary>
-        /// The launch vote's own gold (#601)—a terracotta, not the class's own element color
+        /// The launch vote's own gold—a terracotta, not the class's own element color
         /// the way an ordinary marker glow is, so "this is what you're about to commit to"
         /// reads as its own state rather than just a busier version of "ready".
         /// </summary>
@@ -186,7 +186,7 @@ namespace Conflux.Presentation
         public const float VoteRimLow = 0.3f;
 
         /// <summary>
-        /// The vote's own pulse (#602, shakedown): a steady double isn't mistakable for
+        /// The vote's own pulse: a steady double isn't mistakable for
         /// another voter's committing, unlike the old warm shine that beat amber-on-amber.
         /// </summary>
         public const float MarkerPulseRate = 3f;
@@ -195,13 +195,13 @@ namespace Conflux.Presentation
         /// <summary>
         /// <see cref="MarkerPulseNow"/> samples this stamped time rather than
         /// <see cref="UnityEngine.Time.time"/>, once the simulation has a sim-time of its own
-        /// to carry it (#560): one timeline for the sim's simulated derived values and this
+        /// to carry it: one timeline for the sim's simulated derived values and this
         /// other caller, which is already a read-only client of exactly that service.
         /// </summary>
         public static float? StagedPulseTime;
 
         /// <summary>
-        /// The client's own view of the simulation's authoritative clock (#560), for the few
+        /// The client's own view of the simulation's authoritative clock, for the few
         /// reads that run without a <see cref="ComputerSnapshot"/> in hand—today
         /// <see cref="HubMarkerGlyph"/>'s own reuse of <see cref="MarkerPulseNow"/>—so those
         /// timings follow a simulation stall rather than wall time the way
@@ -231,7 +231,7 @@ namespace Conflux.Presentation
         public static float MarkerPulseNow => 1f + MarkerPulse * PulseWave;
 
         /// <summary>
-        /// The vote rim's own opacity (#602): <see cref="VoteRimLow"/>..1 over the same
+        /// The vote rim's own opacity: <see cref="VoteRimLow"/>..1 over the same
         /// sine as the glow, so the visible change is breathing, not a strobe.
         /// </summary>
         public static float VoteRimOpacity => Mathf.Lerp(VoteRimLow, 1f, (PulseWave + 1f) * 0.5f);
@@ -243,14 +243,14 @@ namespace Conflux.Presentation
         /// </summary>
         public const float MarkerRimWidth = 0.04f;
 
-        /// <summary>The marker's own color language (#602): its class, named once.</summary>
+        /// <summary>The marker's own color language: its class, named once.</summary>
         public static Color ClassColor(ClassId cls) =>
             ElementPalette.For(ClassCatalog.Get(cls).Element);
 
         /// <summary>A vote holder's raised rim—the element brightness, past what a ready glow can reach.</summary>
         public static readonly Color MarkerShine = new Color(1.2f, 0.92f, 0.35f);
 
-        /// <summary>A vote holder's rim (#602): the element, lit past what a ready glow can reach.</summary>
+        /// <summary>A vote holder's rim: the element, lit past what a ready glow can reach.</summary>
         public static readonly Color MarkerRim = new Color(1.6f, 1.15f, 0.4f);
     }
 }

@@ -6,7 +6,7 @@ namespace Conflux.Presentation
 {
     /// <summary>
     /// Where an agent can stand in the lobby, and how to walk there around what is actually
-    /// there (#178). Built once from the scene's own solid colliders—read back empty, so the
+    /// there. Built once from the scene's own solid colliders—read back empty, so the
     /// marker only has to draw them. Odds and ends are inflated by their own size, so a path
     /// off the grid passes around a critter exactly as one through a doorway does.
     /// </summary>
@@ -20,8 +20,8 @@ namespace Conflux.Presentation
         private const float Slack = 0.1f;
 
         /// <summary>
-        /// Farther here than anywhere: the wall is the reason a click did not route at all
-        /// (#558), so standing one off would route around a wall that is not there to block it.
+        /// Farther here than anywhere: the wall is the reason a click did not route at all,
+        /// so standing one off would route around a wall that is not there to block it.
         /// </summary>
         private const float Reach = 1.5f;
         /// <summary>
@@ -100,9 +100,9 @@ namespace Conflux.Presentation
         }
 
         /// <summary>
-        /// A way from where the agent stands into a zone at all (#178): the centre of the
+        /// A way from where the agent stands into a zone at all: the centre of the
         /// nearest cell the agent can keep to, clamped in. A goal band that lies some way
-        /// into its element—story's own, where the animon is (#607 review): its core only
+        /// into its element—story's own, where the animon is: its core only
         /// reaches agent clearance immediately around itself, so a centre-cell request would
         /// find no cell in the Focus corridor's own far end and leave the band unreached no
         /// matter how the marker's own target band held still.
@@ -201,7 +201,7 @@ namespace Conflux.Presentation
         }
 
         /// <summary>
-        /// The same, towards one point—the floor's own seek target (#558), so a click routes
+        /// The same, towards one point—the floor's own seek target, so a click routes
         /// around what is on the floor instead of walking through it. Exactly where the agent
         /// will stop: the cell the surface picked, so the stop draws on the ground rather than
         /// buried inside the collider the ray hit.
@@ -228,11 +228,11 @@ namespace Conflux.Presentation
         }
 
         /// <summary>
-        /// The start band's own reading point (#607): the first cell centre inside <paramref name="zone"/>'s own
+        /// The start band's own reading point: the first cell centre inside <paramref name="zone"/>'s own
         /// x that the hub's own cell grid still counts walkable at this agent's own
         /// clearance, scanning up the zone's own depth—null when nothing up the band does
         /// (e.g. a cell-size step past anything narrow enough to ever be reachable). The
-        /// story start band's own core ([CharacterModels](#540)'s own far-end geometry): its core reaches agent clearance
+        /// story start band's own core (CharacterModels's own far-end geometry): its core reaches agent clearance
         /// immediately around its own centre, so a plain band-centre pick lands squarely
         /// inside the boss's own clearance box—unreachable no matter how the path does
         /// around it, by design.

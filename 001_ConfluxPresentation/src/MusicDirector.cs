@@ -4,7 +4,7 @@ using UnityEngine.Audio;
 namespace Conflux.Presentation
 {
     // The hub track, the open room's track and the boss's own track, and the
-    // overlay that sits above the last two (game_plan/audio.md — "Music").
+    // overlay that sits above the last two.
     // `MusicPlayer` is a MonoBehaviour because AudioSource scheduling is
     // DSP-timed; everything about which track plays and when is
     // `MusicDirector`, the plain C# class that decides it.
@@ -79,7 +79,7 @@ namespace Conflux.Presentation
     }
 
     // The track's one bar, on the same dsp clock its AudioSources schedule
-    // against (sim_contracts.md's section 11.5).
+    // against.
     public static class MusicClock
     {
         public static double NextBar(double start, double now, double barSeconds)
@@ -252,7 +252,7 @@ namespace Conflux.Presentation
         // The hub's own cue is a finite sequence and already finishes with
         // silence in its own asset: the stem itself stops once
         // it fades there, so silent tail audio is never left playing under
-        // the next arrival's reseed (game_plan/audio.md).
+        // the next arrival's reseed.
         private static void FadeAmbience(Stem stem, float target, float seconds, float dt, float duck)
         {
             if (stem.Source == null || stem.Source.clip == null) return;

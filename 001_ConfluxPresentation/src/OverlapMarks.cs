@@ -93,7 +93,7 @@ namespace Conflux.Presentation
         const int HoundTrailKeyBase = 1 << 26;
 
         /// The shape the player's view draws for an effect: the confirmed one translated by the
-        /// interpolated-extrapolated drift (§7.2), so a paired brand is not offset from its mark.
+        /// interpolated-extrapolated drift, so a paired brand is not offset from its mark.
         static Capsule Drawn(GameLoop loop, EffectState area)
         {
             var shape = area.Shape;
@@ -717,7 +717,7 @@ namespace Conflux.Presentation
             return false;
         }
 
-        /// The boss's own pillar shadows for this footprint (§7.5), built once per winter origin.
+        /// The boss's own pillar shadows for this footprint, built once per winter origin.
         static Capsule? Shadow(WorldScratch scratch, in EnemyAttackDecl winter, in Capsule footprint)
         {
             // A winter attack without the flag has no shadow cut.
@@ -917,7 +917,7 @@ namespace Conflux.Presentation
             }
         }
 
-        /// One opacity per world mark (§7.9): the brightest owner of any friendly area in it.
+        /// One opacity per world mark: the brightest owner of any friendly area in it.
         /// Marks without a friendly area stay at the nominal value of 1.
         static float WorldOpacity(in WorldPair pair, WorldScratch scratch, Func<int, float> alphaOf)
         {
@@ -973,7 +973,7 @@ namespace Conflux.Presentation
             if (Application.isPlaying) mark.View.End(); else Discard(mark);
         }
 
-        /// The strike bursts from the confirmed labels: each is a static one-shot (§7.9), its end
+        /// The strike bursts from the confirmed labels: each is a static one-shot, its end
         /// tick held for half a second and judged against confirmed ticks only.
         static void ShowStrikes(GameLoop loop, EffectLibrary library, WorldScratch scratch)
         {
@@ -1008,7 +1008,7 @@ namespace Conflux.Presentation
                 scratch.StruckTick = Mathf.Max(scratch.StruckTick, strikes[strikes.Count - 1].Tick);
         }
 
-        /// One burst's display (§7.9): a one-shot mark shown through a scratch map and held until
+        /// One burst's display: a one-shot mark shown through a scratch map and held until
         /// its end tick.
         static void ShowStrike(GameLoop loop, EffectLibrary library, WorldScratch scratch, in WorldPair pair, int endTick)
         {

@@ -4,7 +4,7 @@ using UnityEngine;
 namespace Conflux.Presentation
 {
     /// <summary>
-    /// The hitsplash's animation for the one element that needs one (Design §9.3): the Storm's
+    /// The hitsplash's animation for the one element that needs one: the Storm's
     /// sub-room lands as a soft ring that widens out and fades — NOT an AoE disc.
     /// Its clock starts the moment the effect dies and runs on the frame time.
     /// </summary>

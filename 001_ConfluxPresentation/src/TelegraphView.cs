@@ -168,7 +168,7 @@ namespace Conflux.Presentation
 
         /// <summary>A strike lands: the footprint answers with ONE brief brightened flash, then
         /// the whole telegraph fades together over the same window — the shape stays drawn at
-        /// its commit geometry while it cools (Testing: 0.2.0).</summary>
+        /// its commit geometry while it cools.</summary>
         public void Strike()
         {
             // Only a showing telegraph can pop, so a second strike, or a strike after a cancel,
@@ -185,7 +185,7 @@ namespace Conflux.Presentation
 
         /// <summary>The wind-up was stopped before it fired. Unlike a strike, which fades
         /// from FULL, the cancelled telegraph SHATTERS: it fades progressively from
-        /// whatever it had filled to (0.2.0 KI-5g) — staying identifiable as the
+        /// whatever it had filled to — staying identifiable as the
         /// footprint that was there, not a snap to nothing.</summary>
         public void Cancel()
         {
@@ -295,16 +295,16 @@ namespace Conflux.Presentation
         }
 
         /// <summary>How LONG the commit-blink flash runs before the window closes — it
-        /// decays to nothing over the last 100 ms (0.11.1).</summary>
+        /// decays to nothing over the last 100 ms.</summary>
         public const float CommitSeconds = 0.1f;
 
-        /// <summary>How long a SKILL's Pop animation runs after it strikes (Design §5).</summary>
+        /// <summary>How long a SKILL's Pop animation runs after it strikes.</summary>
         public const float PopSeconds = 0.15f;
         public const float CancelSeconds = 0.2f;
         public const float FillOpacity = 0.9f;
         public const float BodyOpacity = 0.55f;
         /// <summary>The commit-blink flash as a function of the time LEFT in the window: full at
-        /// the commit, rising over the last <see cref="CommitSeconds"/> (0.11.1 P2-3).</summary>
+        /// the commit, rising over the last <see cref="CommitSeconds"/>.</summary>
         public static float CommitFlash(float secondsLeft) => secondsLeft >= CommitSeconds
             ? 0f : Mathf.Clamp01(1f - secondsLeft / CommitSeconds);
 

@@ -5,7 +5,7 @@ using UnityEngine;
 namespace Conflux.Presentation
 {
     /// <summary>
-    /// The Tempest's POST-effect read (0.11.0 P1-3): the player's
+    /// The Tempest's POST-effect read: the player's
     /// own reach as a drawn outline while the sinks are lifting it. The radius is the same number
     /// the Game runs.
     /// </summary>

@@ -5,7 +5,7 @@ using UnityEngine;
 namespace Conflux.Presentation
 {
     /// <summary>
-    /// ONE theme's dressing, packaged as an asset (0.8.0 §9.2), so everything a theme
+    /// ONE theme's dressing, packaged as an asset, so everything a theme
     /// contributes reaches the room through this one object instead of being authored
     /// into a scene.
     /// </summary>
@@ -35,7 +35,7 @@ namespace Conflux.Presentation
         [Header("Floor")]
         public ThemePiece[] FloorLarge = Array.Empty<ThemePiece>();
         public ThemePiece FloorSmall;
-        /// <summary>The SHAPE of the room's floor (0.11.0 11.8, Map↔3D parity): the same index
+        /// <summary>The SHAPE of the room's floor (Map↔3D parity): the same index
         /// names the same parquet pattern in every theme.</summary>
         public int FloorPattern;
         public Color FloorTint = Color.white;
@@ -53,7 +53,7 @@ namespace Conflux.Presentation
         public ThemePiece DoorCrown;
         public ThemePiece InteriorFoundation;
 
-        //— The rift door (one home-rift bay per Identity, D4 + Design §6.1) —
+        //— The rift door (one home-rift bay per Identity) —
         [Header("Rift door (the hub's, every kit)")]
         public ThemePiece RiftBay;
         public Material AmbientMaterial;
@@ -86,7 +86,7 @@ namespace Conflux.Presentation
         [Header("Lava floor (0.10.1 Task 11, every kit)")]
         public ThemePiece Grate;
 
-        /// <summary>The lava identity's fill (0.11.1): the grate's rim opens onto a CRUST plane
+        /// <summary>The lava identity's fill: the grate's rim opens onto a CRUST plane
         /// and a molten glow rises above it, sized by <see cref="ThemePiece.LavaRadius"/> and
         /// <see cref="ThemePiece.LavaHeight"/>.</summary>
         [Header("Lava fill (0.11.1, the forge's cauldrons)")]
@@ -97,13 +97,13 @@ namespace Conflux.Presentation
         public StampSkin[] StampPrefabs = Array.Empty<StampSkin>();
         public Color ObstacleTint = Color.white;
 
-        //— D1/D3: theme-specific, max 2, never in a lane —
+        //— theme-specific, max 2, never in a lane —
         [Header("Decoration (small, no box)")]
         public ThemeProp[] WallRunProps = Array.Empty<ThemeProp>();
         public ThemeProp[] FloorProps = Array.Empty<ThemeProp>();
         public ThemeProp[] CornerProps = Array.Empty<ThemeProp>();
 
-        /// <summary>This room's identity variant of this kit (0.9.0 Task 11 §9.2):
+        /// <summary>This room's identity variant of this kit:
         /// the kit named by the room index, when it is THIS theme — otherwise the
         /// kit itself, so an unconfigured room behaves exactly as before.</summary>
         public ThemeKit ForIdentity(int index)
@@ -134,22 +134,22 @@ namespace Conflux.Presentation
         public Vector3 Size;
         public float Bottom;
         public float Yaw;
-        /// <summary>The piece FACES the room (0.11.2 Task 6.2, the facade direction rule): a
+        /// <summary>The piece FACES the room (the facade direction rule): a
         /// front-sided wall face set toward a TOP-DOWN camera culls against the y spin alone.</summary>
         public bool FacesViewer;
-        /// <summary>This theme's identity tint for the piece (0.11.4-polish): a piece shared by
+        /// <summary>This theme's identity tint for the piece: a piece shared by
         /// two identities can wear each identity's palette through a per-kit multiplier instead
         /// of a new material.</summary>
         public Color Tint;
-        //— the shell hooks (0.11.0 Task 6.3): lava cauldron depths and FLUSH
+        //— the shell hooks: lava cauldron depths and FLUSH
         // portal frames travel with the kit instead of being guessed per theme —
 
-        /// <summary>The lava pool's OPENING radius and its GLOW RISE height (0.11.1). Zero keeps
+        /// <summary>The lava pool's OPENING radius and its GLOW RISE height. Zero keeps
         /// the kit's own floor material.</summary>
         public float LavaRadius;
         public float LavaHeight;
 
-        //— review-driven dressing: the light order and the sconce cluster's attach point —
+        //— dressing: the light order and the sconce cluster's attach point —
         public int LightPriority;
         public Vector3 LightAnchor;
 

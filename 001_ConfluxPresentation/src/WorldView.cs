@@ -2884,7 +2884,7 @@ namespace Conflux.Presentation
             var prefab = _effects.Reaction(state);
             if (prefab == null) return;
             // A reaction involving the ground draws at the height of what it reacted
-            // with (#319), not of the floor under it.
+            // with, not of the floor under it.
             var burst = Instantiate(prefab, Conflux.Game.SimSpace.ToWorld(at, gameplayHeightMetres: 1f),
                 Quaternion.identity);
             if (splashRadius > 0f) burst.SizeToSplash(splashRadius);

@@ -9,7 +9,7 @@ namespace Conflux.Game;
 ///
 /// The four screen-space readouts left a fixed-colour rule in an HDR-bloom world, a second authored
 /// scale beside the letterbox gutters, and info that lived nowhere near the thing it describes.
-/// This is the world-space form they moved to (docs/form-language.md, docs/recommendations.md).
+/// This is the world-space form they moved to.
 /// </summary>
 public static class HubCallouts
 {
@@ -28,7 +28,7 @@ public static class HubCallouts
     public static Callout For(HubStations.Station station, HubPrompt prompt, bool voteCard)
     {
         // The doorways own their callout once they are vote surfaces: the card while one
-        // is up, their word otherwise. This is the only place the rule lives (intent §30.2).
+        // is up, their word otherwise. This is the only place the rule lives.
         if (station.Kind == HubPromptKind.Rift || station.Kind == HubPromptKind.Practice)
         {
             // Doorways never return Prompt, so their callout does not depend on where the player

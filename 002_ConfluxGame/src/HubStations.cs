@@ -9,7 +9,7 @@ namespace Conflux.Game;
 ///
 /// Each pedestal's station is the class it answers for. Until characters are chosen, a pedestal
 /// tunes a class: free, no alternate energy, and it says which class it is before you answer for
-/// it (intent §28.1).
+/// it.
 /// </summary>
 public static class HubStations
 {
@@ -47,7 +47,7 @@ public static class HubStations
         new Station(HubPromptKind.Ledger, ClassId.Pyromancer, "Ledger"),
         new Station(HubPromptKind.Rift, ClassId.Pyromancer, RiftName),
         new Station(HubPromptKind.Practice, ClassId.Pyromancer, PracticeName),
-        // The companion station (intent §7.1), and the doorway to choosing yours (§28.2).
+        // The companion station, and the doorway to choosing yours.
         new Station(HubPromptKind.Companions, ClassId.Pyromancer, "Companions"),
         new Station(HubPromptKind.Wardrobe, ClassId.Pyromancer, "Wardrobe"),
     };

@@ -1,6 +1,6 @@
 namespace Conflux.UI
 {
-    // An element marker's three states (GLOBAL_INPUT_UX.md section 7): unavailable, available, no
+    // An element marker's three states: unavailable, available, no
     // longer available for the chosen element.
     public enum MarkerState
     {

@@ -1,6 +1,6 @@
 namespace Conflux.UI
 {
-    // Enemy pip kinds (VISUAL_IDENTITY.md): hollow diamond, double chevron, arrow-castle, filled
+    // Enemy pip kinds: hollow diamond, double chevron, arrow-castle, filled
     // diamond when killed.
     public enum PipKind
     {

@@ -1,6 +1,6 @@
 namespace Conflux.UI
 {
-    // Why a node could not be spent: the reasons GLOBAL_INPUT_UX.md section 9.13 names.
+    // Why a node could not be spent.
     public enum PlanRefusal
     {
         /// <summary>

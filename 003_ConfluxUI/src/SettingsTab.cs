@@ -1,6 +1,6 @@
 namespace Conflux.UI
 {
-    // The settings window's tabs, left to right (GAME_TO_DEVELOPMENT.md).
+    // The settings window's tabs, left to right.
     public enum SettingsTab
     {
         /// <summary>

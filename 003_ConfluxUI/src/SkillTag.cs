@@ -1,6 +1,6 @@
 namespace Conflux.UI
 {
-    // The controlled vocabulary of a card's skill line (GLOBAL_INPUT_UX.md section 5.5).
+    // The controlled vocabulary of a card's skill line.
     public enum SkillTag
     {
         /// <summary>

@@ -1,6 +1,6 @@
 namespace Conflux.UI
 {
-    // The named platforms (GLOBAL_INPUT_UX.md section 9.7, VISUAL_IDENTITY.md section 5.4.4).
+    // The named platforms.
     public enum TreeRegion
     {
         /// <summary>

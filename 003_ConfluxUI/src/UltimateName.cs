@@ -7,7 +7,7 @@ using Conflux.Sim;
 namespace Conflux.UI
 {
     // When the ultimate fires, its name appears over the resource, in the
-    // element's colour, and goes out letter by letter (GLOBAL_INPUT_UX.md 12.4.17).
+    // element's colour, and goes out letter by letter.
     // Presentation reads no clock: the caller passes the simulation's now.
     public sealed class UltimateName : VisualElement
     {
@@ -97,7 +97,7 @@ namespace Conflux.UI
         }
     }
 
-    // The ultimate's Q slot: the glyph plus the charge underfill (GLOBAL_INPUT_UX.md 12.4.17).
+    // The ultimate's Q slot: the glyph plus the charge underfill.
     public sealed class UltimateSlot : VisualElement
     {
         public const string WaitsClass = "slot--waits";

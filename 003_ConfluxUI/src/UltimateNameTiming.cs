@@ -7,7 +7,7 @@ using Conflux.Sim;
 namespace Conflux.UI
 {
     // When the ultimate fires, the name goes out letter by letter through the
-    // element's palette (GLOBAL_INPUT_UX.md 12.4.17): 55 ms a letter, a 120 ms
+    // element's palette: 55 ms a letter, a 120 ms
     // fade, then holding a further 1.2 s.
     public sealed class UltimateNameTiming
     {
@@ -65,7 +65,7 @@ namespace Conflux.UI
             return Mathf.Min(on, 1f - off);
         }
 
-        // Its element's tone (VISUAL_IDENTITY.md).
+        // Its element's tone.
         public Color Colour => _ability == AbilityId.None
             ? UiPalette.Bone
             : ElementPalette.TextTone(AbilityCatalog.Get(_ability).Element, ReactedState.None);

@@ -4,7 +4,7 @@ using UnityEngine.UIElements;
 
 namespace Conflux.UI
 {
-    // The build identity (GAME_TO_DEVELOPMENT.md): on every screen, faint, never a dialog.
+    // The build identity: on every screen, faint, never a dialog.
     public static class VersionLabel
     {
         public static string Version => GameVersion.Current;

@@ -3,7 +3,7 @@ using UnityEngine.UIElements;
 
 namespace Conflux.UI
 {
-    // The restart/abandon hold's progress (GLOBAL_INPUT_UX.md 12.2.13): a complete outline whose
+    // The restart/abandon hold's progress: a complete outline whose
     // visible fraction is the hold's 0..1. The vote cards share this, and only they: one
     // definition, so the outline is drawn from its one name instead of by hand in each.
     public static class VoteRim
