@@ -2,7 +2,7 @@ namespace Conflux.Sim;
 
 /// <summary>What an ultimate is for, as the bot sees it: picked per slot — the
 /// staff ultimate and the hat ultimate are different kits and want different
-/// ground (Balance.md §2.1).</summary>
+/// ground.</summary>
 public enum BotTheme {
     /// <summary>Not for us: the facets pick something else, or it is a
     /// consumable. Held, never cast.</summary>

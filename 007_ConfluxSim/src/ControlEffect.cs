@@ -1,7 +1,7 @@
 namespace Conflux.Sim;
 
 /// <summary>What a spent control is carrying: a stun, a freeze, or — Wildfire —
-/// floating. Balance.md §2.3.</summary>
+/// floating.</summary>
 public enum ControlEffect : byte {
     Stun,
     Freeze,

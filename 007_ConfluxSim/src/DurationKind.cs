@@ -1,6 +1,6 @@
 namespace Conflux.Sim;
 
-/// <summary>How a floor patch decides to expire (Balance.md §3.6): on its own
+/// <summary>How a floor patch decides to expire: on its own
 /// clock (<see cref="AbilityDecl.DurationSeconds"/>), on the owner's defence
 /// tier cadence (Sentinel), on the caller's own clock (Frozen Idol, Thunderlance —
 /// ended by the maintenance task, not by the table), or scaled by whatever the owner

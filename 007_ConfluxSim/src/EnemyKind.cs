@@ -6,7 +6,7 @@ public enum EnemyKind {
     Bruiser,
     Spitter,
     /// <summary>The warded shielder — favours long standoffs, throws marksman
-    /// bolts, electric junction bonus (directives.md §16.2). A named roster
+    /// bolts, electric junction bonus. A named roster
     /// kind: template-driven spawns, never a generic floor draw.</summary>
     Shielder = 5,
     /// <summary>
@@ -18,7 +18,7 @@ public enum EnemyKind {
     /// templates (orbital drops from the late waves), never a generic floor
     /// draw — the forge boss's kind the same way.</summary>
     Leaper,
-    /// <summary>The charger (Balance.md §12.5e): a floor draw — ordinary
+    /// <summary>The charger: a floor draw — ordinary
     /// combat rooms from the sixth layer, up to three per room. It commits to
     /// one launch aimed at the room's CENTRE, wherever the fight is standing:
     /// 400 units on a 1.75 s windup at 600 units/s; a wall (arena or sized

@@ -48,30 +48,27 @@ public enum FacetId {
     Feedback,
     Homing,
     /// <summary>Stormcaller Undying Flame: the status layer, walking alongside the live
-    /// arc (Balance.md §2.11).</summary>
+    /// arc.</summary>
     UndyingFlame,
     /// <summary>Stormcaller Polarity: the Pole pair's third call — a sustained
-    /// bridge plus a ring-wide lift on a settled pack (Balance.md §2.11).</summary>
+    /// bridge plus a ring-wide lift on a settled pack.</summary>
     Polarity,
-    /// <summary>Wildfire Fire Dance: the Q/E string's burn follow-through
-    /// (Balance.md §2.11).</summary>
+    /// <summary>Wildfire Fire Dance: the Q/E string's burn follow-through.</summary>
     FireDance,
-    /// <summary>Wildfire Sharp Edge: the hit bonus against any status
-    /// (Balance.md §2.11).</summary>
+    /// <summary>Wildfire Sharp Edge: the hit bonus against any status.</summary>
     SharpEdge,
-    /// <summary>Wildfire Imbue Frost: the third sword element (Balance.md §2.11).</summary>
+    /// <summary>Wildfire Imbue Frost: the third sword element.</summary>
     ImbueFrost,
     /// <summary>Longshot Lifeline: hp per connect and per hit taken, capped
-    /// per second, plus a consuming graze flowering from a hurt state
-    /// (Balance.md §2.11).</summary>
+    /// per second, plus a consuming graze flowering from a hurt state.</summary>
     Lifeline,
     /// <summary>Lance's third beam: deep aim error scatters across a wider
-    /// against-wall band (Balance.md §2.11).</summary>
+    /// against-wall band.</summary>
     ScatteringBeam,
     /// <summary>The Shatter Family's opener: the backtracking, leader-seeking,
-    /// line-piercing shot (Balance.md §2.11).</summary>
+    /// line-piercing shot.</summary>
     Seeking,
     /// <summary>The Arc Family's closers: per weak hit, doubled arcs and
-    /// tether marks (Balance.md §2.11).</summary>
+    /// tether marks.</summary>
     EyeOfTheStorm,
 }

@@ -24,7 +24,7 @@ public enum HazardKind {
     EliteFrostTrail,
     EliteStormTrail,
     /// <summary>The elevated platform footprint: real punishment for the whole
-    /// lifetime in the footprint, safe outside it (scatter spec).</summary>
+    /// lifetime in the footprint, safe outside it.</summary>
     OrbitalDrop,
     MortarMark,
     Barrel,

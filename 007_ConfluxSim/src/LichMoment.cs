@@ -4,8 +4,8 @@ public enum LichMoment : byte {
     SpiralStarted,
     TornadoSpawned,
     TornadoEnded,
-    /// <summary>The Tome's confirmed tell began (directives.md §8 three-stage
-    /// UX, Modal bolts): the single streaming, curving bolt group
+    /// <summary>The Tome's confirmed tell began:
+    /// the single streaming, curving bolt group
     /// announcing toward the target's then-current path. Integrator/FX firing
     /// moment.</summary>
     TraceStarted,
@@ -19,23 +19,20 @@ public enum LichMoment : byte {
     WallsBurst,
     /// <summary>The diagonal stage began: three per-book marked diagonal
     /// lines reusing the mortar telegraph path — the opaque rock window
-    /// never firing these (squeeze spec).</summary>
+    /// never firing these.</summary>
     Shattered,
     /// <summary>The Duplicator parked its ordinary foot: the final four-second
-    /// stand (directives.md §8, Duplicator FSM) began.</summary>
+    /// stand began.</summary>
     StandStarted,
     /// <summary>A dodge ended the final stand counting for no one.</summary>
     StandFailed,
-    /// <summary>A bolt found a body and the parked original's chain was armed
-    /// (directives.md §8, Modal bolts).</summary>
+    /// <summary>A bolt found a body and the parked original's chain was armed.</summary>
     ChainLaunched,
     /// <summary>A fan ball spent a buffered pick's second life at the range cap
-    /// and found the next player in reach (directives.md §8, Modal bolts).</summary>
+    /// and found the next player in reach.</summary>
     ChainJumped,
-    /// <summary>The chain died on its last jump, the Tome's break timeout
-    /// (directives.md §8, Modal bolts).</summary>
+    /// <summary>The chain died on its last jump, the Tome's break timeout.</summary>
     ChainEnded,
-    /// <summary>A live fan ball reached its owner's body and dealt the blow
-    /// (chain spec amendment).</summary>
+    /// <summary>A live fan ball reached its owner's body and dealt the blow.</summary>
     ChainHit,
 }

@@ -80,16 +80,16 @@ public readonly struct Modifier
     /// <summary>Every non-Basic non-ultimate cast (slots 1-4). Build data tags these blanket modifiers
     /// "non-ultimate cast" (Damned/Inferno Eternal "50% less damage from Abilities").</summary>
     public Modifier ForAbilities() => With(ScopeKind.Abilities, Element.None, Element.None, AbilityId.None, ReactedState.None, StatusKind.None);
-    /// <summary>An ability FORM (docs/sim-ev-delivery.md §B): the cast form (Hailstorm → every impact pays, a rich
+    /// <summary>An ability FORM: the cast form (Hailstorm → every impact pays, a rich
     /// cast sits on it) or the directed form (a Directed Ball marks for Burst and pays the post-burst rich hit). A
     /// modifier tagged with a directed form does NOT double-cash against the rich cast's same-window mark. The value
     /// CARRIES the form: a rich cast's effective form is its CastForm, exactly a directed Throw's DirectedForm —
     /// so `reaches` one tag serves both, and a cast↔directed form control is simply static aggregation ("X% more cast
-    /// speed" buffs whichever form the ability fields). Transcribed from docs/sim-ability-forms.csv. A None form
+    /// speed" buffs whichever form the ability fields). A None form
     /// matches nothing.</summary>
     public Modifier ForForm(AbilityForm form) => With(ScopeKind.Form, Element.None, Element.None, AbilityId.None, ReactedState.None, StatusKind.None, form);
-    /// <summary>Every ultimate cast (docs/sim-build-formulas.md §7 — Exuberance's spell-and-ultimates-damage side).
-    /// The ability roster classifies the player's autocast ULTIMATE (execution, docs/sim-roster-execution.md §K.3)
+    /// <summary>Every ultimate cast (Exuberance's spell-and-ultimates-damage side).
+    /// The ability roster classifies the player's autocast ULTIMATE
     /// as a rich cast; scripted targeted ultimates stay opaque cast_direct and don't match.</summary>
     public Modifier ForUltimates() => With(ScopeKind.Ultimates, Element.None, Element.None, AbilityId.None, ReactedState.None, StatusKind.None);
 

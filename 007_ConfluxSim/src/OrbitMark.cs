@@ -1,6 +1,6 @@
 namespace Conflux.Sim;
 
-/// <summary>Capped whole-pip marks (Balance.md §12.6): each Effigy orb that would hit records one
+/// <summary>Capped whole-pip marks: each Effigy orb that would hit records one
 /// mark (the orb's ordinal, the landing enemy, the tick) instead of biting; the forge boss's turn at
 /// the round end spends them all. Every mark a combat room would not have had passed gets its
 /// consumption tick — the session queue earns Gold at it — and the ledger empties either way.</summary>

@@ -2,10 +2,10 @@ using System.Runtime.CompilerServices;
 
 namespace Conflux.Sim;
 
-/// <summary>A delivered hit, queued for its frame (directives.md §5.3):
+/// <summary>A delivered hit, queued for its frame:
 /// damage, the element token, and the source-keyed one-hit suppression
 /// for ticking effects in the recorded burning order. Direct hits
-/// (player strikes) stay whole; only boss-zone ticks split (§5.3 step 5).</summary>
+/// (player strikes) stay whole; only boss-zone ticks split.</summary>
 public struct PendingHit {
     public PlayerState? Target;
     public EffigyState? TargetEffigy;
@@ -17,11 +17,11 @@ public struct PendingHit {
     public int SourceKey;
     public AttackShape Shape;
     public PartnerSide Side;
-    /// <summary>Per-hit poise tag (directives.md §9.2): whether this blow
+    /// <summary>Per-hit poise tag: whether this blow
     /// carries one and its reaction.</summary>
     public bool Tagged;
     public ReactedState Tag;
-    /// <summary>The reaction's airborne rider (directives.md §9.3), delivered
+    /// <summary>The reaction's airborne rider, delivered
     /// with the hit: a spinner arms its night-springs handoff under
     /// <see cref="HitThen.Pull"/>, a flier takes a body shove. Any other
     /// target receives only the reaction since their own coded one note.
@@ -30,7 +30,7 @@ public struct PendingHit {
     public Vec2 ThenFrom;
     public SimScalar ThenPush;
     /// <summary>What delivered this blow, for the run-end report's attribution
-    /// (directives.md §12.2) — ticking hits, status booms, and projectile
+    /// — ticking hits, status booms, and projectile
     /// meetings ride the same commit, so the cause travels with the hit.</summary>
     public AiAttack Cause;
 }

@@ -1,15 +1,15 @@
 namespace Conflux.Sim
 {
     /// <summary>
-    /// The practice room's powers (Ch. 15): apply one accepted action for a
+    /// The practice room's powers: apply one accepted action for a
     /// member — free learning (learn/unlearn), a disposable class trial, dummy
     /// tools, one session flag (instant cooldown recharge), and live encounter
-    /// tools (Invariant 15; the sandbox setting is run-scoped).
+    /// tools (the sandbox setting is run-scoped).
     /// </summary>
     internal static class PracticeActions
     {
         /// <summary>A kind only the practice room accepts — refused when the
-        /// outcome wasn't minted there (Invariant 10: grafted outcome).</summary>
+        /// outcome wasn't minted there (a grafted outcome).</summary>
         internal static bool PracticeOnly(ActionKind kind)
         {
             // Every kind listed here is refused outside the practice room, so a new sandbox-only
@@ -89,7 +89,7 @@ namespace Conflux.Sim
             world.Emit(new SimEvent(SimEventType.ItemSet, player.Id, player.Position, tool, (SimScalar)(int)relic));
         }
 
-        /// <summary>Victory Chase spawns a real boss actor; Invariant 35's cap has
+        /// <summary>Victory Chase spawns a real boss actor; the one-warden cap has
         /// no practice bypass.</summary>
         internal static RefuseReason? SpawnWardenRefusal(SimWorld world, int floor)
         {
@@ -129,10 +129,10 @@ namespace Conflux.Sim
         }
 
         /// <summary>Queue `count` clones of the chosen type, modifier, and
-        /// practice floor. Each appears after the shared warning beat (Chapter 18
-        /// invariant 18), with its own warning event for the client bill, and at a
+        /// practice floor. Each appears after the shared warning beat,
+        /// with its own warning event for the client bill, and at a
         /// point away from the players — found by scanning the fixed schedule, so
-        /// the same input yields the same points (Invariant 1).</summary>
+        /// the same input yields the same points.</summary>
         internal static void Spawn(SimWorld world, RunState run, int packed)
         {
             PlayerAction.UnpackSpawn(packed, out EnemyKind kind, out EnemyModifier mod, out int count);
@@ -156,7 +156,7 @@ namespace Conflux.Sim
 
         /// <summary>Free floor first; failing that, the schedule point with the
         /// greatest minimum distance. Ties take the schedule order, so both
-        /// agreement-fold machines derive the identical point (Invariant 1).</summary>
+        /// agreement-fold machines derive the identical point.</summary>
         private static Vec2 NextPoint(SimWorld world, RunState run, PracticeState practice)
         {
             System.Collections.Generic.IReadOnlyList<Vec2> point =
@@ -228,7 +228,7 @@ namespace Conflux.Sim
             // Queued spawns that have not yet appeared are cancelled too, and their warnings are
             // not withdrawn.
             run.Practice.Pending.Clear();
-            world.PendingSplits.Clear();     // queued boss children vanish (Invariant 3)
+            world.PendingSplits.Clear();     // queued boss children vanish
             world.Emit(new SimEvent(SimEventType.EnemiesCleared, player.Id, player.Position));
         }
 
@@ -257,7 +257,7 @@ namespace Conflux.Sim
                 default, Element.None, ReactedState.None, node.Ability));
         }
 
-        /// <summary>The practice class switch: DISPOSABLE (Ch. 15) — the old
+        /// <summary>The practice class switch: DISPOSABLE — the old
         /// base tree, facets, spellbook and element progress vanish.</summary>
         internal static void SwapClass(SimWorld world, RunState run, RunPlayer member, PlayerState player, ClassId cls)
         {
@@ -298,7 +298,7 @@ namespace Conflux.Sim
             practice.NoCooldowns = !practice.NoCooldowns;
             if (practice.NoCooldowns)
             {
-                // Crossing ON recharges immediately (Chapter 15 rule 2 — the
+                // Crossing ON recharges immediately (the
                 // recharge clock never accrues for the session).
                 for (int i = 0; i < world.Players.Count; i++)
                 {
@@ -309,7 +309,7 @@ namespace Conflux.Sim
                     for (int s = 1; s < 4; s++) each.CooldownReadyTick[s] = world.Tick;
                 }
             }
-            // Event A names the AFFECTED player (Chapter 28 contract), as every
+            // Event A names the AFFECTED player, as every
             // other practice event does; the state applied rides the discriminator.
             world.Emit(new SimEvent(SimEventType.CooldownsToggled, player.Id, player.Position,
                 practice.NoCooldowns ? 1 : 0));

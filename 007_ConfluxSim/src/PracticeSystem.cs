@@ -38,7 +38,7 @@ namespace Conflux.Sim
 
         /// <summary>Due warnings resolve in schedule order; a point whose
         /// player stands there at the appear tick simply appears — dogpile
-        /// consequences by design (Chapter 15 rule 12).</summary>
+        /// consequences by design.</summary>
         private static void AppearDue(SimWorld world, PracticeState practice)
         {
             int kept = 0;
@@ -54,7 +54,7 @@ namespace Conflux.Sim
         }
 
         /// <summary>A damaged dummy left unhit for the refill time restores its
-        /// full pool (Chapter 15), silently.</summary>
+        /// full pool, silently.</summary>
         private static void RefillDummies(SimWorld world, PracticeState practice)
         {
             int idle = Tuning.Ticks(Tuning.DummyRefillSeconds);
@@ -69,7 +69,7 @@ namespace Conflux.Sim
             }
         }
 
-        /// <summary>The portal vote (Ch. 15): living members standing in the
+        /// <summary>The portal vote: living members standing in the
         /// portal zone vote; while the living all agree the countdown runs, and
         /// its end closes the run.</summary>
         private static void Portal(SimWorld world, RunState run, PracticeState practice)

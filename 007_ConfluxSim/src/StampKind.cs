@@ -8,7 +8,7 @@ public enum StampKind {
     Dais,
     Prop,
     PropLine,
-    /// <summary>Danger scale's own cover units: a 72×72 diamond pillar and a 160 long wall (spec#19).
+    /// <summary>Danger scale's own cover units: a 72×72 diamond pillar and a 160 long wall.
     /// They ride a parallel variety branch after the small stamps' draws, so the five small kinds'
     /// sequence is untouched; placement charges a uniform allowance — the widest visual's circumscribed
     /// radius — so the two sizes cannot overlap or press the walls.</summary>
@@ -20,7 +20,7 @@ public enum StampKind {
     /// body passes (≥ 46 × 3). Presentation embellishes through this kind routinely (the forge's
     /// standing shelf rides it too, the cracks/seams atlas); the catacomb kit alone draws it owned to
     /// drop:1, staying 0.9–1.0 elevated for its visuals' 0.35–0.45 whole band — a wall progression blink
-    /// from the low-cover floor requires the climb anyway (spec#26), and the cap is the atlas's
-    /// standing arrangement (settled 2026-07-12, the presentation's statement).</summary>
+    /// from the low-cover floor requires the climb anyway, and the cap is the atlas's
+    /// standing arrangement (the presentation's statement).</summary>
     WallShelf,
 }

@@ -21,7 +21,7 @@ public enum StatId {
     UltimateCooldownRecovery = 14,
     GoldGain = 15,
     OrbChance = 16,
-    /// <summary>Modal bolts' discriminator (directives.md §8): weak-on-
+    /// <summary>Modal bolts' discriminator: weak-on-
     /// target strengthens this hit class.</summary>
     HitDamageVsStatus = 17,
     DamageTaken = 18,

@@ -1,7 +1,7 @@
 namespace Conflux.Sim;
 
 /// <summary>A Headwind trail's source: a ground zone (fire arc's defensible exception) or a hostile shot
-/// (ice/storm shots, its baseline; directives.md §15.4). Exactly one side is set — the engine's
+/// (ice/storm shots, its baseline). Exactly one side is set — the engine's
 /// two-backing rule, chosen explicitly.</summary>
 public struct TrailSource {
     /// <summary>

@@ -1,6 +1,6 @@
 namespace Conflux.Sim;
 
-/// <summary>The Challenging Warden's cast readings (client form, directives.md §12.5j). Step and Raise are
+/// <summary>The Challenging Warden's cast readings (client form). Step and Raise are
 /// its movement beats; the EncounterDirector published only the two boss casts below.</summary>
 public enum WardenAttack {
     None,

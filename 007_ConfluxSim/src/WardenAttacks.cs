@@ -104,7 +104,7 @@ internal static class WardenAttacks
             // The dome is picked before the wind angle is drawn, so the order of random draws
             // stays fixed.
             s.Marks.Add(WardenTeleport.PickDome(world, s, body));
-            // Drawn last, after the dome's own points (WARDEN_AI.md §6, the order contract).
+            // Drawn last, after the dome's own points (the order contract).
             s.NovaWindAngle = world.Random.NextFloat() * SimScalar.FromRaw(360L << 32);
         }
         var telegraphEvent = new SimEvent(
@@ -126,7 +126,7 @@ internal static class WardenAttacks
         }
     }
 
-    /// <summary>WARDEN_AI.md §4.19 — the room's own wind.</summary>
+    /// <summary>The room's own wind.</summary>
     internal static bool NovaWindBlows(WardenState? s) =>
         s is not null && s.Ai.State.Attack == AiAttack.ConfluxNova
             && (s.Ai.State.Stage == AiStage.WindUp || s.Ai.State.Stage == AiStage.Active);
@@ -142,7 +142,7 @@ internal static class WardenAttacks
     }
 
     /// <summary>The break — the windup survived the very tick it dies on, so nothing else fires that
-    /// frame and the client's <c>charging</c> flag would stay lit (§4.19).</summary>
+    /// frame and the client's <c>charging</c> flag would stay lit.</summary>
     internal static void EmitNovaWindEnded(SimWorld world, WardenState s, EnemyState? body)
     {
         var windEvent = new SimEvent(
@@ -154,7 +154,7 @@ internal static class WardenAttacks
         world.Emit(in windEvent);
     }
 
-    /// <summary>The live path's whole arming step — full windup, sentence held until §4.8 delivers.</summary>
+    /// <summary>The live path's whole arming step — full windup, sentence held until delivery.</summary>
     internal static void Start(SimWorld world, WardenState s, EnemyState body, WardenAttack attack)
     {
         // A cast that would turn first keeps the face it had and winds up at once.
@@ -187,8 +187,8 @@ internal static class WardenAttacks
         // The reciprocal of a near-zero length is absurd; stopping under the player is a clean freeze.
         if (to.LengthSquared < SimScalar.FromRaw(42L)) return;
         var bearing = to.Normalized();
-        // Signed, so the shortest way round is taken rather than always turning one way (§4.16); the
-        // pitch is the section's own, folded into the signed range.
+        // Signed, so the shortest way round is taken rather than always turning one way; the
+        // pitch is folded into the signed range.
         var pitch = SimMath.Atan2(s.Aim.X * bearing.Y - s.Aim.Y * bearing.X, Vec2.Dot(s.Aim, bearing)) * SimScalar.FromRaw(180L << 32) / SimMath.Pi;
         var step = SimScalar.FromRaw(360L << 32) / (SimScalar)WardenRules.ArcLineCount(s.Encounter);
         // Folds the pitch into the signed range of one line spacing. Example: 4 lines give a step
@@ -241,7 +241,7 @@ internal static class WardenAttacks
         }
     }
 
-    /// <summary>The count per class (§7.2) and the pool the floor brings, but fixed fan spacing and
+    /// <summary>The count per class and the pool the floor brings, but fixed fan spacing and
     /// shard speed. Every shard carries <c>Range</c>.</summary>
     private static void ResolveShards(SimWorld world, WardenState s, EnemyState body)
     {
@@ -259,23 +259,21 @@ internal static class WardenAttacks
         }
     }
 
-    /// <summary>The ring's charted radius — centre to far arena wall (ENCOUNTER_REFERENCE §The Glacial
-    /// Ring). The boss's own centre, not <see cref="SimWorld.BossCentre"/>: this fixture's boss starts at
+    /// <summary>The ring's charted radius — centre to far arena wall.
+    /// The boss's own centre, not <see cref="SimWorld.BossCentre"/>: this fixture's boss starts at
     /// the <i>spawn</i> and only walks home during the windup, so measuring from the origin sized the
-    /// radius to the wrong room (#19).</summary>
+    /// radius to the wrong room.</summary>
     public static SimScalar RingTo(WardenState s) => RingToFrom(s, s.RingCentre);
 
     /// <summary>An explicit centre, so a caller apart from the expanding ring can ask the same question
-    /// — a freeze placing its aftershock wants the radius itself, not the sector that expands through it
-    /// (#18 review v3).</summary>
+    /// — a freeze placing its aftershock wants the radius itself, not the sector that expands through it.</summary>
     public static SimScalar RingToFrom(WardenState s, Vec2 centre) => Tuning.BossArenaRadius + Vec2.Distance(centre, s.Rift);
 
     /// <summary>The ring's own charted-and-walked length.</summary>
     public static int RingSpanTicks(WardenState s) => RingSpanTicksFrom(s, s.RingCentre);
 
     /// <summary>An explicit centre, so a caller apart from the expanding ring can measure the same span
-    /// a new sheet will last — a freeze placing its aftershock wants a duration, not the ring's (#18
-    /// review v3).</summary>
+    /// a new sheet will last — a freeze placing its aftershock wants a duration, not the ring's.</summary>
     public static int RingSpanTicksFrom(WardenState s, Vec2 centre) => Tuning.Ticks((RingToFrom(s, centre) - Tuning.GlacialRingFrom) / WardenRules.RingSpeed(s.Floor));
 
     private static void ReleaseRing(SimWorld world, WardenState s, EnemyState body)
@@ -314,7 +312,7 @@ internal static class WardenAttacks
     public static bool RingFrontRunning(WardenState s, int tick, int front) => s.RingStartTick != 0 && tick >= RingFrontStartTick(s, front) && tick <= RingFrontStartTick(s, front) + RingSpanTicks(s);
 
     /// <summary>Half the collision width — half the ring's thickness plus the player's own
-    /// body, so no stepped position separates them from the band (#18 review v3).</summary>
+    /// body, so no stepped position separates them from the band.</summary>
     public static SimScalar RingBandHalfWidth(int encounter) => WardenRules.RingThickness(encounter) * SimScalar.FromRaw(1L << 31) + Tuning.PlayerRadius;
 
     internal static void StepRing(SimWorld world, WardenState s)
@@ -329,7 +327,7 @@ internal static class WardenAttacks
             if (!RingFrontRunning(s, world.Tick, k)) continue;
             var radius = RingRadius(s, world.Tick, k);
             // The conditional prior replaces the whole curve, so the final connected leading edge cannot
-            // inherit old tick-0 geometry when the player skips or lengthens the confirmation (#18).
+            // inherit old tick-0 geometry when the player skips or lengthens the confirmation.
             var decl = EnemyAttackDecl.Ring(s.EnemyId, Element.Frost, center, radius, halfWidth - Tuning.PlayerRadius, damage);
             // A prior radius is given only when this front was also running last tick. On its
             // first tick a front has no earlier edge.
@@ -366,7 +364,7 @@ internal static class WardenAttacks
         if (world.Tick >= s.RingStartTick + RingTotalTicks(s)) ClearRing(s);
     }
 
-    /// <summary>One player's front — so two fronts passing the same tick are two hits, not one (#10).</summary>
+    /// <summary>One player's front — so two fronts passing the same tick are two hits, not one.</summary>
     private static int RingKey(int playerId, int front) => playerId + front * 65536;
 
     // ----- Conflux Nova ---------------------------------------------------------------------------
@@ -618,7 +616,7 @@ internal static class WardenAttacks
         return closest;
     }
 
-    /// <summary>A swipe's angular fan on the boss's face (§7.1).</summary>
+    /// <summary>A swipe's angular fan on the boss's face.</summary>
     public static bool InSwipe(Vec2 origin, Vec2 direction, Vec2 at, SimScalar radius, int encounter = 1) => InSector(origin, direction, at, radius, Tuning.RiftSlamReach, WardenRules.SlamDegrees(encounter));
 
     /// <summary>THE SWIPE IS A FAN (HAND-OFF OPEN-6 ruling): an angular sector on its direction, so the
@@ -683,7 +681,7 @@ internal static class WardenAttacks
     }
 
     /// <summary>The windup resolve strikes the FIRST bolt where it stands NOW, then plays the rest at
-    /// their own gaps (§7.4). The ACTIVE state spans the later bolts plus one extra tick.</summary>
+    /// their own gaps. The ACTIVE state spans the later bolts plus one extra tick.</summary>
     private static int ResolveThunder(SimWorld world, WardenState s, EnemyState body)
     {
         // With no target or no locked mark, nothing strikes and the cast ends this tick.
@@ -705,7 +703,7 @@ internal static class WardenAttacks
             if (world.Tick == ThunderLandTick(s, k)) Strike(world, s, body, k);
     }
 
-    /// <summary>ONE LANDING (§7.4): the boss's burst plus the storm patch — the point on the ground.</summary>
+    /// <summary>ONE LANDING: the boss's burst plus the storm patch — the point on the ground.</summary>
     private static void Strike(SimWorld world, WardenState s, EnemyState body, int k)
     {
         var damage = Tuning.ThunderCallDamage * RunState.BossFloorMultiplier(s.Floor);
