@@ -50,31 +50,31 @@ namespace Conflux.Net
             w.Chain = ReadChain(ref at);
             // Count takes the size of one entry in bytes. A position is 16 bytes (two 8-byte
             // scalars), so marks pass 16 and integer id lists pass 4.
-            int marks = at.Count(16);
+            int marks = at.Count(Vec2Size);
             for (int i = 0; i < marks; i++)
             {
                 w.Marks.Add(at.Vec());
             }
 
-            int rings = at.Count(4);
+            int rings = at.Count(Int32Size);
             for (int i = 0; i < rings; i++)
             {
                 w.RingHit.Add(at.Int32());
             }
 
-            int domes = at.Count(16);
+            int domes = at.Count(Vec2Size);
             for (int i = 0; i < domes; i++)
             {
                 w.HoldDomes.Add(at.Vec());
             }
 
-            int collapseRings = at.Count(4);
+            int collapseRings = at.Count(Int32Size);
             for (int i = 0; i < collapseRings; i++)
             {
                 w.CollapseHit.Add(at.Int32());
             }
 
-            int collapseOrigins = at.Count(16);
+            int collapseOrigins = at.Count(Vec2Size);
             for (int i = 0; i < collapseOrigins; i++)
             {
                 w.CollapseOrigins.Add(at.Vec());
@@ -129,8 +129,8 @@ namespace Conflux.Net
             // example 3 marks and 2 ring hits add 3*16 + 4 + 2*4. The Lich block is added for
             // every kind, but the Hound block only for LibraryBoss, which matches the branch
             // at the end of WriteBoss and ReadBossInto.
-            return 289 + (b.Marks.Count * 16) + 4 + (b.RingHit.Count * 4)
-                + 4 + (b.ChargeHit.Count * 4) + 4 + (b.SecondRingHit.Count * 4) + LichBytesFor(b.Lich)
+            return 289 + (b.Marks.Count * Vec2Size) + 4 + (b.RingHit.Count * Int32Size)
+                + 4 + (b.ChargeHit.Count * Int32Size) + 4 + (b.SecondRingHit.Count * Int32Size) + LichBytesFor(b.Lich)
                 + (b.Kind == EnemyKind.LibraryBoss ? HoundBytesFor(b.Hound) : 0);
         }
 
@@ -264,13 +264,13 @@ namespace Conflux.Net
             b.Aim = at.Vec();
             b.Facing = at.Vec();
             b.TurnResumeTick = at.Int32();
-            int marks = at.Count(16);
+            int marks = at.Count(Vec2Size);
             for (int i = 0; i < marks; i++)
             {
                 b.Marks.Add(at.Vec());
             }
 
-            int rings = at.Count(4);
+            int rings = at.Count(Int32Size);
             for (int i = 0; i < rings; i++)
             {
                 b.RingHit.Add(at.Int32());
@@ -293,7 +293,7 @@ namespace Conflux.Net
             b.BlinkTo = at.Vec();
             b.ChargeEndTick = at.Int32();
             b.ChargeTo = at.Vec();
-            int hit = at.Count(4);
+            int hit = at.Count(Int32Size);
             for (int i = 0; i < hit; i++)
             {
                 b.ChargeHit.Add(at.Int32());
@@ -310,7 +310,7 @@ namespace Conflux.Net
             b.ChargeLeg = at.Int32();
             b.SidestepEndTick = at.Int32();
             b.StuckStage = at.Int32();
-            int second = at.Count(4);
+            int second = at.Count(Int32Size);
             for (int i = 0; i < second; i++)
             {
                 b.SecondRingHit.Add(at.Int32());
@@ -339,13 +339,13 @@ namespace Conflux.Net
         /// </summary>
         private static int HoundBytesFor(HoundState s)
         {
-            int bytes = (16 * (3 + s.TrailStarts.Count + s.TrailEnds.Count + s.Books.Count)) + (4 * (17 + s.TrailHit.Count + s.ImpactHit.Count));
+            int bytes = (Vec2Size * (3 + s.TrailStarts.Count + s.TrailEnds.Count + s.Books.Count)) + (Int32Size * (17 + s.TrailHit.Count + s.ImpactHit.Count));
             foreach (HoundOrb o in s.Orbs)
             {
                 // Each orb takes three positions (48 bytes) plus SpawnTick, EndTick and two count
                 // prefixes, then 4 bytes per hit player and per next-hit tick. With no hits, that
                 // comes to 64 bytes.
-                bytes += (3 * 16) + (4 * (4 + o.HitPlayers.Count + o.NextHitTicks.Count));
+                bytes += (3 * Vec2Size) + (Int32Size * (4 + o.HitPlayers.Count + o.NextHitTicks.Count));
             }
 
             return bytes;
@@ -442,25 +442,25 @@ namespace Conflux.Net
             s.TrailLiveTick = at.Int32();
             s.TrailEndTick = at.Int32();
             s.TrailGraceTick = at.Int32();
-            int starts = at.Count(16);
+            int starts = at.Count(Vec2Size);
             for (int i = 0; i < starts; i++)
             {
                 s.TrailStarts.Add(at.Vec());
             }
 
-            int ends = at.Count(16);
+            int ends = at.Count(Vec2Size);
             for (int i = 0; i < ends; i++)
             {
                 s.TrailEnds.Add(at.Vec());
             }
 
-            int hit = at.Count(4);
+            int hit = at.Count(Int32Size);
             for (int i = 0; i < hit; i++)
             {
                 s.TrailHit.Add(at.Int32());
             }
 
-            int impacts = at.Count(4);
+            int impacts = at.Count(Int32Size);
             for (int i = 0; i < impacts; i++)
             {
                 s.ImpactHit.Add(at.Int32());
@@ -491,13 +491,13 @@ namespace Conflux.Net
                 o.EndTick = at.Int32();
                 o.HitPlayers.Clear();
                 o.NextHitTicks.Clear();
-                int players = at.Count(4);
+                int players = at.Count(Int32Size);
                 for (int p = 0; p < players; p++)
                 {
                     o.HitPlayers.Add(at.Int32());
                 }
 
-                int ticks = at.Count(4);
+                int ticks = at.Count(Int32Size);
                 for (int p = 0; p < ticks; p++)
                 {
                     o.NextHitTicks.Add(at.Int32());
@@ -524,7 +524,7 @@ namespace Conflux.Net
                 s.Orbs.RemoveRange(count, s.Orbs.Count - count);
             }
 
-            int books = at.Count(16);
+            int books = at.Count(Vec2Size);
             for (int i = 0; i < books; i++)
             {
                 s.Books.Add(at.Vec());
@@ -546,10 +546,10 @@ namespace Conflux.Net
             // The fixed part plus fixed-size frost patches and histories, plus 32 bytes per wall
             // (centre and axis). Each path adds 20 bytes (player, source, point count and an
             // 8-byte Front) plus 16 bytes per point.
-            int bytes = 202 + (l.Frost.Count * FrostPatchBytes) + (l.History.Count * TraceHistoryBytes) + (l.Walls.Count * 16 * 2);
+            int bytes = 202 + (l.Frost.Count * FrostPatchBytes) + (l.History.Count * TraceHistoryBytes) + (l.Walls.Count * Vec2Size * 2);
             for (int i = 0; i < l.Paths.Count; i++)
             {
-                bytes += 20 + (l.Paths[i].Points.Count * 16);
+                bytes += 20 + (l.Paths[i].Points.Count * Vec2Size);
             }
 
             return bytes;
@@ -712,7 +712,7 @@ namespace Conflux.Net
                 path.SourceId = at.Int32();
                 // A reused path must lose its old points before the new ones are appended.
                 path.Points.Clear();
-                int points = at.Count(16);
+                int points = at.Count(Vec2Size);
                 for (int i = 0; i < points; i++)
                 {
                     path.Points.Add(at.Vec());
@@ -736,7 +736,7 @@ namespace Conflux.Net
                 l.WebPick[i] = at.Int32();
             }
 
-            int walls = at.Count(PickupBytes);
+            int walls = at.Count(2 * Vec2Size);
             for (int i = 0; i < walls; i++)
             {
                 RimeWall w = new RimeWall();

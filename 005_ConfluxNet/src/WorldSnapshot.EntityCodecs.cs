@@ -498,7 +498,7 @@ namespace Conflux.Net
             var size = 1;
             for (var i = 0; i < world.Orbits.Count; i++)
                 size += 4 + 4 + 4 + 4 + 4 + 4 + 4 + 8 + 8 + 8 + 1 + 4
-                    + world.Orbits[i].Marks.Count * OrbitMarkBytes + 4 + world.Orbits[i].LabelledPartners.Count * 4;
+                    + world.Orbits[i].Marks.Count * OrbitMarkBytes + 4 + world.Orbits[i].LabelledPartners.Count * Int32Size;
             return size;
         }
 
@@ -598,11 +598,11 @@ namespace Conflux.Net
         private static int WardenBytesFor(WardenState w)
         {
             return 4 + 4 + 16 + 4 + 4 + 4 + 4 + 4 + 4 + 4 + 4 + 16 + 16 + 8 + 4 + 1 + 1 + 4 + 4 + 4 + 4 + 8 + 4 + 16 + 1 + 16 + 24
-                + 4 + w.Marks.Count * 16
-                + 4 + w.RingHit.Count * 4
-                + 4 + w.HoldDomes.Count * 16
-                + 4 + w.CollapseHit.Count * 4
-                + 4 + w.CollapseOrigins.Count * 16
+                + 4 + w.Marks.Count * Vec2Size
+                + 4 + w.RingHit.Count * Int32Size
+                + 4 + w.HoldDomes.Count * Vec2Size
+                + 4 + w.CollapseHit.Count * Int32Size
+                + 4 + w.CollapseOrigins.Count * Vec2Size
                 + 10;
         }
 

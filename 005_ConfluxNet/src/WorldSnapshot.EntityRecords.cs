@@ -95,7 +95,7 @@ namespace Conflux.Net
             // Each hit enemy and labelled partner adds a 4-byte id, so 3 hits and 2 partners add
             // 20 bytes. The checked context turns an oversized list into an overflow exception
             // instead of a wrapped size.
-            return checked(EffectBytes + (record.HitEnemies.Count + record.LabelledPartners.Count) * 4);
+            return checked(EffectBytes + (record.HitEnemies.Count + record.LabelledPartners.Count) * Int32Size);
         }
 
         internal static int WriteGameRecord(EffectState record, byte[] buffer, int offset)
@@ -365,7 +365,7 @@ namespace Conflux.Net
 
             // An orbit record has a fixed 61-byte part, plus a block per mark and a 4-byte entry
             // per labelled partner. Overflow throws because the sum is checked.
-            return checked(61 + record.Marks.Count * OrbitMarkBytes + record.LabelledPartners.Count * 4);
+            return checked(61 + record.Marks.Count * OrbitMarkBytes + record.LabelledPartners.Count * Int32Size);
         }
 
         internal static int WriteGameRecord(OrbitState record, byte[] buffer, int offset)
@@ -737,10 +737,10 @@ namespace Conflux.Net
             return checked(68
                 + record.Offer.Count * SpecBytes
                 + (record.HasExplicitGeometry ? checked(13
-                    + (record.Geometry.Bound.HasValue ? ChainBytes : 0)
-                    + (record.Geometry.Walls.Count + record.Geometry.Openings.Count) * 16 * 2) : 0)
+                    + (record.Geometry.Bound.HasValue ? Vec2Size + SimScalarCodec.Bytes : 0)
+                    + (record.Geometry.Walls.Count + record.Geometry.Openings.Count) * Vec2Size * 2) : 0)
                 + ((record.HasRun && !record.Generated)
-                    ? checked(56 + record.Arena.EnemySpawns.Count * 16 + record.Arena.Doors.Count * 38)
+                    ? checked(56 + record.Arena.EnemySpawns.Count * Vec2Size + record.Arena.Doors.Count * 38)
                     : 0));
         }
 
@@ -852,7 +852,7 @@ namespace Conflux.Net
             CopyGameArena(record.Arena, null);
             if (record.HasExplicitGeometry)
             {
-                offers = at.Count(PickupBytes);
+                offers = at.Count(2 * Vec2Size);
                 for (int i = 0; i < offers; i += 1)
                 {
                     record.Geometry.Walls.Add(new Box(at.Vec(), at.Vec()));
@@ -864,7 +864,7 @@ namespace Conflux.Net
                     record.Geometry.Bound = new Circle(at.Vec(), at.Scalar());
                 }
 
-                offers = at.Count(PickupBytes);
+                offers = at.Count(2 * Vec2Size);
                 for (int i = 0; i < offers; i += 1)
                 {
                     record.Geometry.Openings.Add(new Box(at.Vec(), at.Vec()));
@@ -876,7 +876,7 @@ namespace Conflux.Net
                 record.Arena.PlayerSpawn = at.Vec();
                 record.Arena.ServicePoint = at.Vec();
                 record.Arena.RewardPoint = at.Vec();
-                offers = at.Count(16);
+                offers = at.Count(Vec2Size);
                 for (int i = 0; i < offers; i += 1)
                 {
                     record.Arena.EnemySpawns.Add(at.Vec());

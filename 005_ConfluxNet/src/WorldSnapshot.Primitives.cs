@@ -14,7 +14,7 @@ namespace Conflux.Net
         {
             // Each kill count is a 4-byte Int32, so the count check against remaining bytes uses 4
             // per element.
-            var kinds = at.Count(4);
+            var kinds = at.Count(Int32Size);
             if (kinds != stats.Kills.Length)
                 throw new ArgumentException($"this build counts kills for {stats.Kills.Length} enemy kinds, not {kinds}");
             for (var i = 0; i < kinds; i++) stats.Kills[i] = at.Int32();
@@ -22,7 +22,7 @@ namespace Conflux.Net
             stats.DamageDealt = at.Scalar();
             // Reactions are checked the same way; a mismatch leaves earlier fields already
             // overwritten, since reading stops at the throw.
-            var reactions = at.Count(4);
+            var reactions = at.Count(Int32Size);
             if (reactions != stats.Reactions.Length)
                 throw new ArgumentException($"this build counts {stats.Reactions.Length} reactions, not {reactions}");
             for (var i = 0; i < reactions; i++) stats.Reactions[i] = at.Int32();
@@ -72,14 +72,14 @@ namespace Conflux.Net
             director.Cleared = at.Bool();
             director.NextPoint = at.Int32();
             // A Vec2 is two scalars and Scalar requires 8 bytes each, so 16 bytes per spawn point.
-            director.SpawnPoints = new Vec2[at.Count(16)];
+            director.SpawnPoints = new Vec2[at.Count(Vec2Size)];
             for (var i = 0; i < director.SpawnPoints.Length; i++) director.SpawnPoints[i] = at.Vec();
-            director.Budgets = new int[at.Count(4)];
+            director.Budgets = new int[at.Count(Int32Size)];
             for (var i = 0; i < director.Budgets.Length; i++) director.Budgets[i] = at.Int32();
             // A WaveOrder is Kind and Wave as Int32 plus a one-byte bool: 4 + 4 + 1 = 9 bytes.
-            director.Elites = new WaveOrder[at.Count(9)];
+            director.Elites = new WaveOrder[at.Count(OrderBytes)];
             for (var i = 0; i < director.Elites.Length; i++) director.Elites[i] = ReadOrder(ref at);
-            director.ToWarn = new WaveOrder[at.Count(9)];
+            director.ToWarn = new WaveOrder[at.Count(OrderBytes)];
             for (var i = 0; i < director.ToWarn.Length; i++) director.ToWarn[i] = ReadOrder(ref at);
             director.Pending = new WavePending[at.Count(PendingBytes)];
             for (var i = 0; i < director.Pending.Length; i++)

@@ -24,7 +24,7 @@ public static partial class WorldSnapshot {
     int magic = at.Int32();
     // The version is read only when the magic matches, because || stops at the first failed test.
     // Any other version is refused.
-    if (magic != 0x51584643 || at.Int32() != 24) {
+    if (magic != SimulationFormat.Magic || at.Int32() != SimulationFormat.Revision) {
       throw new ArgumentOutOfRangeException(nameof(buffer), "Incompatible simulation format.");
     }
     int tick = at.Int32();
@@ -34,7 +34,7 @@ public static partial class WorldSnapshot {
     int flowSeed = at.Int32();
     // The argument to Count is the byte size of one record in the section (4 per cell index, 16
     // per grate vector).
-    int cellCount = at.Count(4);
+    int cellCount = at.Count(Int32Size);
     var cells = new List<int>();
     for (int i = 0; i < cellCount; i++) cells.Add(at.Int32());
 
@@ -104,7 +104,7 @@ public static partial class WorldSnapshot {
 
     int nextLava = at.Int32();
     int nextStrike = at.Int32();
-    int grateCount = at.Count(16);
+    int grateCount = at.Count(Vec2Size);
     var grates = new List<Vec2>(grateCount);
     for (int i = 0; i < grateCount; i++) grates.Add(at.Vec());
     int splitCount = at.Count(PendingSplitBytes);

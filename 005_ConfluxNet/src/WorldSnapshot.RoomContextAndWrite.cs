@@ -254,13 +254,13 @@ namespace Conflux.Net
             // Vec2. The single 1s are presence bytes for the warden and boss. Changing a field in
             // Write without changing this sum makes the buffer check reject valid buffers or lets
             // Write overrun.
-            int bytes = 36 + seeds.Count * 4 + 4 + world.Players.Count * PlayerBytes + 4 +
+            int bytes = RootBytes + seeds.Count * Int32Size + 4 + world.Players.Count * PlayerBytes + 4 +
                         world.Enemies.Count * EnemyBytes + 4 +
                         world.Hostiles.Count * HostileBytes + 4 +
                         world.EnemyDeliveries.Count * EnemyDeliveryBytes + 4 +
                         world.Pickups.Count * PickupBytes + 4 +
                         world.Hazards.Count * HazardBytes + 8 + 4 +
-                        world.Grates.Count * 16 + 4 + world.PendingSplits.Count * PendingSplitBytes + 4 +
+                        world.Grates.Count * Vec2Size + 4 + world.PendingSplits.Count * PendingSplitBytes + 4 +
                         world.Effigies.Count * EffigyBytes +
                         (world.BarrelSpots.Count > 0 ? BarrelBytesFor(world.BarrelSpots) : 0) +
                         OrbitsBytesFor(world) +
@@ -275,7 +275,7 @@ namespace Conflux.Net
                 var e = world.Effects[i];
                 // Effect size varies with the lengths of its hit-enemy and labelled-partner lists,
                 // at 4 bytes per entry.
-                bytes += EffectBytes + e.HitEnemies.Count * 4 + e.LabelledPartners.Count * 4;
+                bytes += EffectBytes + e.HitEnemies.Count * Int32Size + e.LabelledPartners.Count * Int32Size;
             }
             // Each optional trailing section costs one presence byte even when it is absent. With
             // no run, director or hub, that adds exactly 3 bytes.
@@ -293,12 +293,12 @@ namespace Conflux.Net
             for (int i = 0; i < run.Players.Count; i++)
             {
                 RunPlayer p = run.Players[i];
-                bytes += RunPlayerBytes + p.Spellbook.Count * 4 + p.Learned.Count * 4 +
-                         p.RelicOffers.Count * 4 + p.OfferedRelics.Count * 4 +
-                         p.OverflowLevels.Count * 4;
+                bytes += RunPlayerBytes + p.Spellbook.Count * Int32Size + p.Learned.Count * Int32Size +
+                         p.RelicOffers.Count * Int32Size + p.OfferedRelics.Count * Int32Size +
+                         p.OverflowLevels.Count * Int32Size;
             }
-            bytes += 4 + run.Stats.Kills.Length * 4 + 4 + 8 + 4 +
-                     run.Stats.Reactions.Length * 4 + 4;
+            bytes += 4 + run.Stats.Kills.Length * Int32Size + 4 + 8 + 4 +
+                     run.Stats.Reactions.Length * Int32Size + 4;
             bytes += 1 + (run.Practice != null ? PracticeBytes(run.Practice) : 0);
             return bytes;
         }
@@ -312,9 +312,9 @@ namespace Conflux.Net
         private static int BytesForDirector(WaveDirectorState director)
         {
             // Elites and ToWarn take 9 bytes each, and each spawn point takes 16.
-            return 4 + 36 + 1 + director.SpawnPoints.Length * 16 +
-                   director.Budgets.Length * 4 + director.Elites.Length * 9 +
-                   director.ToWarn.Length * 9 +
+            return 4 + 36 + 1 + director.SpawnPoints.Length * Vec2Size +
+                   director.Budgets.Length * Int32Size + director.Elites.Length * OrderBytes +
+                   director.ToWarn.Length * OrderBytes +
                    director.Pending.Length * PendingBytes;
         }
 
@@ -332,8 +332,8 @@ namespace Conflux.Net
                     nameof(buffer));
 
             int start = offset;
-            WriteInt32(buffer, ref offset, 0x51584643);
-            WriteInt32(buffer, ref offset, ChainBytes);
+            WriteInt32(buffer, ref offset, SimulationFormat.Magic);
+            WriteInt32(buffer, ref offset, SimulationFormat.Revision);
             WriteInt32(buffer, ref offset, world.Tick);
             WriteInt32(buffer, ref offset, world.NextIdPeek);
             WriteUInt32(buffer, ref offset, world.RandomState);

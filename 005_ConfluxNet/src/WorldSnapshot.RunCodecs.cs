@@ -162,7 +162,7 @@ public static partial class WorldSnapshot
     {
         // Count is given 4 as the per-entry byte size, presumably so that a claimed count can be
         // checked against the bytes still left before anything is allocated.
-        int n = at.Count(4);
+        int n = at.Count(Int32Size);
         into.Clear();
         // The non-short-circuit & means every id is read even when duplicates are allowed. The
         // cursor therefore always moves past all n entries, and a duplicate throws only when
@@ -178,7 +178,7 @@ public static partial class WorldSnapshot
 
     static void ReadIdList(ref Cursor at, List<int> into)
     {
-        int n = at.Count(4);
+        int n = at.Count(Int32Size);
         into.Clear();
         for (int i = 0; i < n; i++) into.Add(at.Int32());
     }
@@ -492,7 +492,7 @@ public static partial class WorldSnapshot
         m.MightStacks = stacks;
         m.UltimateRewards = at.Int32();
         m.PracticeUltimateFacetTier = at.Int32();
-        int overflow = at.Count(4);
+        int overflow = at.Count(Int32Size);
         // A hero of level L has at most L / 2 even levels from 2 up. That count is checked before
         // the list is cleared or filled, so a count that is too large fails without touching the
         // list.
@@ -624,13 +624,13 @@ public static partial class WorldSnapshot
         m.HeldHealth = at.Scalar();
         for (int i = 0; i < 4; i++) m.HeldSlots[i] = (AbilityId)at.Int32();
 
-        int spells = at.Count(4);
+        int spells = at.Count(Int32Size);
         for (int i = 0; i < spells; i++) m.Spellbook.Add((AbilityId)at.Int32());
-        int picks = at.Count(4);
+        int picks = at.Count(Int32Size);
         for (int i = 0; i < picks; i++) m.Learned.Add(at.Int32());
-        int relicOffers = at.Count(4);
+        int relicOffers = at.Count(Int32Size);
         for (int i = 0; i < relicOffers; i++) m.RelicOffers.Add((RelicId)at.Int32());
-        int offered = at.Count(4);
+        int offered = at.Count(Int32Size);
         for (int i = 0; i < offered; i++) m.OfferedRelics.Add((RelicId)at.Int32());
         for (int i = 0; i < m.Equipped.Length; i++) m.Equipped[i] = (RelicId)at.Int32();
         for (int i = 0; i < m.Tiers.Length; i++) m.Tiers[i] = at.Int32();
