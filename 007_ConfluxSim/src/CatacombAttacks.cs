@@ -373,7 +373,7 @@ namespace Conflux.Sim
                     var tell = new SimEvent(SimEventType.TelegraphStarted, body.Id, body.Position, 0, BossLadder.Scaled(Tuning.LichStandTell, state.Floor),
                         Element.None, ReactedState.None, AbilityId.None, StatusKind.None, Element.None, false, DamageGroup.Direct, 0, default, false, default, AiAttack.None);
                     world.Emit(in tell, null, null);
-                    var moment = new SimEvent(SimEventType.LichMoment, body.Id, body.Position, 9, default,
+                    var moment = new SimEvent(SimEventType.LichMoment, body.Id, body.Position, (int)LichMoment.StandFailed, default,
                         Element.None, ReactedState.None, AbilityId.None, StatusKind.None, Element.None, false, DamageGroup.Direct, 0, default, false, default, AiAttack.None);
                     world.Emit(in moment, null, null);
                 }
@@ -427,7 +427,7 @@ namespace Conflux.Sim
             for (var i = 0; i < world.Effigies.Count; i++)
                 if (InBlast(patches, Capsule.Circle(world.Effigies[i].Position, Tuning.EffigyRadius)))
                     HitEffigy(world, body, world.Effigies[i], damage, AttackShape.Burst);
-            var shattered = new SimEvent(SimEventType.LichMoment, body.Id, body.Position, 7, damage,
+            var shattered = new SimEvent(SimEventType.LichMoment, body.Id, body.Position, (int)LichMoment.Shattered, damage,
                 Element.None, ReactedState.None, AbilityId.None, StatusKind.None, Element.None, false, DamageGroup.Direct, 0, default, false, default, AiAttack.None);
             world.Emit(in shattered, null, null);
             // Frost is cleared only after every blast has been declared and dealt, because the hit
@@ -436,7 +436,7 @@ namespace Conflux.Sim
             BossAi.Enter(world, state, new StateId(AiAttack.RimeStand, AiStage.Stand), -1);
             // Stagger is zeroed after entering the stand.
             state.Stagger = SimScalar.Zero;
-            var offered = new SimEvent(SimEventType.LichMoment, body.Id, body.Position, 8, default,
+            var offered = new SimEvent(SimEventType.LichMoment, body.Id, body.Position, (int)LichMoment.StandStarted, default,
                 Element.None, ReactedState.None, AbilityId.None, StatusKind.None, Element.None, false, DamageGroup.Direct, 0, default, false, default, AiAttack.None);
             world.Emit(in offered, null, null);
             return state.Ai.StateEndTick;

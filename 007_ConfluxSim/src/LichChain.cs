@@ -17,7 +17,7 @@ namespace Conflux.Sim
             lich.ChainId = world.NextId();
             lich.ChainAt = body.Position;
             lich.ChainTargetId = first.Id;
-            world.Emit(new SimEvent(SimEventType.LichMoment, body.Id, body.Position, (byte)10));
+            world.Emit(new SimEvent(SimEventType.LichMoment, body.Id, body.Position, (int)LichMoment.ChainLaunched));
         }
 
         public static void Step(SimWorld world, BossState s, EnemyState body)
@@ -38,7 +38,7 @@ namespace Conflux.Sim
                 lich.ChainLastId = lich.ChainTargetId;
                 lich.ChainTargetId = next.Id;
                 lich.ChainPauseEndTick = 0;
-                world.Emit(new SimEvent(SimEventType.LichMoment, body.Id, lich.ChainAt, (byte)11));
+                world.Emit(new SimEvent(SimEventType.LichMoment, body.Id, lich.ChainAt, (int)LichMoment.ChainJumped));
             }
 
             var target = world.FindPlayer(lich.ChainTargetId);
@@ -77,7 +77,7 @@ namespace Conflux.Sim
 
             CatacombAttacks.Hit(world, body, target, Tuning.LichChainDamage * RunState.BossFloorMultiplier(s.Floor),
                                 AttackShape.Burst, AiAttack.RimeStand);
-            world.Emit(new SimEvent(SimEventType.LichMoment, body.Id, target.Position, (byte)13));
+            world.Emit(new SimEvent(SimEventType.LichMoment, body.Id, target.Position, (int)LichMoment.ChainHit));
             // A hit starts the pause that leads to the next hop; the same target cannot be struck
             // twice without a hop between.
             lich.ChainPauseEndTick = world.Tick + Tuning.Ticks(Tuning.LichChainPauseSeconds);
@@ -98,7 +98,7 @@ namespace Conflux.Sim
             var lich = s.Lich;
             // Ending an already ended chain emits nothing.
             if (!lich.ChainAlive) return;
-            world.Emit(new SimEvent(SimEventType.LichMoment, s.EnemyId, lich.ChainAt, (byte)12));
+            world.Emit(new SimEvent(SimEventType.LichMoment, s.EnemyId, lich.ChainAt, (int)LichMoment.ChainEnded));
             lich.ClearChain();
         }
 
@@ -470,7 +470,7 @@ namespace Conflux.Sim
             shot.Range = Tuning.BossArenaRadius * 2;
             shot.BossShot = BossShot.SpiralLine;
             s.Facing = direction;   // the boss faces the line
-            if (k == 0) world.Emit(new SimEvent(SimEventType.LichMoment, body.Id, body.Position, 0));
+            if (k == 0) world.Emit(new SimEvent(SimEventType.LichMoment, body.Id, body.Position, (int)LichMoment.SpiralStarted));
         }
 
         internal static void LineFlew(SimWorld world, HostileState shot, SimScalar before)

@@ -11,7 +11,7 @@ namespace Conflux.Sim
             lich.TornadoNextHitTick = world.Tick;   // the first hit lands at once
             lich.TornadoEndTick = world.Tick + Tuning.Ticks(Tuning.LichTornadoSeconds);
             lich.TornadoLastHit = Vec2.Zero;
-            world.Emit(new SimEvent(SimEventType.LichMoment, body.Id, body.Position, (byte)1));
+            world.Emit(new SimEvent(SimEventType.LichMoment, body.Id, body.Position, (int)LichMoment.TornadoSpawned));
         }
 
         // Chases the nearest player, pulls players in, and hits inside its radius on a timer.
@@ -156,7 +156,7 @@ namespace Conflux.Sim
             var lich = s.Lich;
             // Ending an already ended tornado emits nothing.
             if (!lich.TornadoAlive) return;
-            world.Emit(new SimEvent(SimEventType.LichMoment, body != null ? body.Id : s.EnemyId, lich.TornadoAt, (byte)2));
+            world.Emit(new SimEvent(SimEventType.LichMoment, body != null ? body.Id : s.EnemyId, lich.TornadoAt, (int)LichMoment.TornadoEnded));
             lich.ClearTornado();
         }
 

@@ -192,7 +192,7 @@ namespace Conflux.Sim
             }
             // One extra tick so the longest wave can reach its end before the stage times out.
             BossAi.Enter(world, s, new StateId(AiAttack.RimeTrace, AiStage.Active), Tuning.Ticks(longest / Tuning.LichTraceSpeed) + 1);
-            world.Emit(new SimEvent(SimEventType.LichMoment, body.Id, body.Position, 3));
+            world.Emit(new SimEvent(SimEventType.LichMoment, body.Id, body.Position, (int)LichMoment.TraceStarted));
         }
 
         /// <summary>

@@ -108,9 +108,9 @@ namespace Conflux.Sim
             SimScalar value = Tuning.LichWebDamage *
                 RunState.BossFloorMultiplier(s.Floor);
             SimScalar width = Tuning.LichWebWidth *
-                SimScalar.FromRaw(1L << 31);
+                SimScalar.Half;
             world.Emit(new SimEvent(SimEventType.LichMoment, body.Id,
-                body.Position, 4, SimScalar.Zero, Element.None,
+                body.Position, (int)LichMoment.WebStruck, SimScalar.Zero, Element.None,
                 ReactedState.None, AbilityId.None, StatusKind.None, Element.None, false,
                 DamageGroup.Direct, 0, SimScalar.Zero));
             // Marks hold the lines as pairs of endpoints, as Start laid them.

@@ -9,9 +9,9 @@ namespace Conflux.Sim;
 /// </summary>
 public static class RimeWalls
 {
-    private const int WallRaisedMoment = 5;
+    private const int WallRaisedMoment = (int)LichMoment.WallsRaised;
 
-    private const int WallBlastMoment = 6;
+    private const int WallBlastMoment = (int)LichMoment.WallsBurst;
 
     /// <summary>
     /// One cache per thread, so worlds stepped on different threads do not share a buffer.
