@@ -242,9 +242,9 @@ namespace Conflux.Presentation
             if (introSince >= 0f)
             {
                 float entrance = introSince - LichLook.IntroPoseSince;
-                // The intro rise eases in after the wall rise time, holds, then eases out from 0.9
+                // The intro rise eases in after 0.1 seconds, holds, then eases out from 0.9
                 // seconds into the entrance, and is zero before the intro pose begins.
-                float rise = entrance < 0f ? 0f : Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((entrance - LichView.WallRiseSeconds) / (0.65f + 0.15f)))
+                float rise = entrance < 0f ? 0f : Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((entrance - 0.1f) / (0.65f + 0.15f)))
                     * (1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((entrance - 0.9f) / 0.3f)));
                 float burst = LichLook.IntroBurst(introSince);
                 spin *= 1f + 5f * rise + 3f * burst;
@@ -333,7 +333,7 @@ namespace Conflux.Presentation
                 {
                     float reach = LichLook.SpiralLauncher(_launchStart, _launchTier, reached, _crystals.Length, i, out dim);
                     Vector3 from = SimSpace.ToWorld(Rotate(_launchFrom, _launchSign * reach), 0f).normalized;
-                    Vector3 outward = centre + from * (float)(body.Radius + SimScalar.FromSingle(0.45f)) + Vector3.up * 1f;
+                    Vector3 outward = centre + from * (float)(body.Radius + SimScalar.FromSingle(LaunchOut)) + Vector3.up * 1f;
                     pos = Vector3.Lerp(pos, outward, _launch);
                     rot = Quaternion.Slerp(rot, Quaternion.FromToRotation(Vector3.up, from), _launch);
                     dim = Mathf.Lerp(1f, dim, _launch);
@@ -488,13 +488,13 @@ namespace Conflux.Presentation
                 }
                 return false;
             }
-            // The wall rise time is also used as the coarse step length; a first step past the
+            // The coarse steps are 0.1 long; a first step past the
             // limit returns the limit untested.
-            for (float r = LichView.WallRiseSeconds; r < limit; r += LichView.WallRiseSeconds)
+            for (float r = 0.1f; r < limit; r += 0.1f)
             {
                 if (Blocked(r))
                 {
-                    float a = r - LichView.WallRiseSeconds;
+                    float a = r - 0.1f;
                     float b = r;
                     // Four halvings shrink the hit step to a sixteenth; the last free point is
                     // returned, so the reach never ends inside a block.
@@ -532,7 +532,7 @@ namespace Conflux.Presentation
                 AddSpike(at + dir * SimScalar.FromSingle(radius) * SimScalar.FromSingle(UnityEngine.Random.Range(0.7f, 1.0f)),
                     height * UnityEngine.Random.Range(0.8f, 1.2f), leaning, life);
             }
-            AddSpike(at, height * StrikeSpikeWidth, Vector3.up, life);
+            AddSpike(at, height * 1.3f, Vector3.up, life);
         }
 
         private void AddSpike(Vec2 at, float height, Vector3 lean, float life, bool shadows = true,
@@ -626,7 +626,7 @@ namespace Conflux.Presentation
                     spike.T.rotation = spike.Turn;
                     spike.T.localScale = new Vector3(Mathf.Max(0.001f, girth), Mathf.Max(0.001f, rising), Mathf.Max(0.001f, girth));
                     Vector3 seated = spike.T.position;
-                    seated.y = WallRiseSeconds * rising;
+                    seated.y = 0.1f * rising;
                     spike.T.position = seated;
                     spike.Renderer.GetPropertyBlock(_block);
                     _block.SetColor(IceMidId, LichLook.TraceSpikeMid);
@@ -657,7 +657,7 @@ namespace Conflux.Presentation
             float since = Time.time - _deadAt;
             if (!_shattered)
             {
-                float drift = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(since / 0.9f));
+                float drift = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(since / RearSeconds));
                 Vector3 sway = new Vector3(Mathf.Sin(since * 53f), 0f, Mathf.Cos(since * 47f)) * (0.05f * drift);
                 transform.position = new Vector3(_deadFloor.x, _deadY + 0.7f * drift, _deadFloor.z) + sway;
                 LichLook.Pose fallen = new LichLook.Pose
@@ -680,7 +680,7 @@ namespace Conflux.Presentation
                 }
                 // She shatters 1.7 seconds after death; the pieces keep being moved on every frame
                 // after, whether or not this one shattered her.
-                if (since >= 1.7f)
+                if (since >= ShatterSeconds)
                 {
                     Shatter();
                 }

@@ -105,7 +105,7 @@ namespace Conflux.Presentation
             // patch, so short patches get proportionally few. The 0.9 floor stops a long total
             // from packing spikes closer than that; for example a total of 12 with 20 spikes gives
             // 0.6, raised to 0.9.
-            float spikeStep = Mathf.Max(0.9f, total / EruptSpikes);
+            float spikeStep = Mathf.Max(EruptSpacing, total / EruptSpikes);
             float burstStep = Mathf.Max(EruptBurstEvery, total / EruptBursts);
             OneShotEffect impact = _fx != null ? _fx.ImpactOf(Element.Frost, EffectLook.ElementView.Heavy) : null;
             // Both carries start at half a step so the first spike and burst land half a step in
@@ -142,7 +142,7 @@ namespace Conflux.Presentation
                     // Spikes lean outward toward the side they were placed on, added to straight
                     // up so they stay mostly upright.
                     Vector3 lean = SimSpace.ToWorld(across * SimScalar.FromSingle(side), 0f) * 0.6f + Vector3.up;
-                    AddSpike(spikeAt, Random.Range(1.4f, 2.1f), lean, Random.Range(0.55f, 0.7f), false, true, StrikeRiseSeconds, StrikeSpikeWidth, 0.55f);
+                    AddSpike(spikeAt, Random.Range(1.4f, 2.1f), lean, Random.Range(0.55f, 0.7f), false, true, StrikeRiseSeconds, StrikeSpikeWidth, StrikeSpikeFlash);
                     spikeCarry += spikeStep;
                 }
                 spikeCarry -= length;
@@ -564,15 +564,15 @@ namespace Conflux.Presentation
             }
             _lastCentre = centre;
             _hadCentre = true;
-            _glide = Mathf.MoveTowards(_glide, target, dt * 6f);
+            _glide = Mathf.MoveTowards(_glide, target, dt * GlideEase);
         }
 
         private void Wake(BossState state, Vec2 centre, float shown, bool inRift)
         {
             // Nine puffs per unit of glide distance; only whole puffs are spent and the fraction
             // carries over, and at most 12 are emitted per frame.
-            int puffs = Mathf.FloorToInt(_wakeCarry * 9f);
-            _wakeCarry -= puffs / 9f;
+            int puffs = Mathf.FloorToInt(_wakeCarry * WakePerMetre);
+            _wakeCarry -= puffs / WakePerMetre;
             if (puffs <= 0 || _glide < 0.15f || shown < 0.5f || inRift || _burst == null) return;
 
             Vector3 back = -SimSpace.ToWorld(state.Facing, 0f).normalized;
@@ -604,7 +604,7 @@ namespace Conflux.Presentation
             _stateStartSeen = ai.StateStartTick;
             // The first state seen and entries more than 0.25 seconds old only update tracking and
             // play no effects, so a late joiner or a long frame does not replay them.
-            if (first || since > 0.25f) return;
+            if (first || since > EnterLate) return;
 
             Vec2 at = body.Position;
             if (LichLook.ReleasesVolley(previous, current))

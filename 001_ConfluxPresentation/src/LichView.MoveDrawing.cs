@@ -20,15 +20,15 @@ namespace Conflux.Presentation
             {
                 var shard = _funnel[i];
                 if (shard == null) continue;
-                int arm = i % 3;
+                int arm = i % FunnelStrands;
                 // Shards are dealt round-robin into three arms; frac is the shard's place up its
                 // arm, centred in its slot, in the range 0 to 1.
-                float frac = (i / 3 + 0.5f) / Mathf.Ceil(_funnel.Count / 3f);
+                float frac = (i / FunnelStrands + 0.5f) / Mathf.Ceil(_funnel.Count / (float)FunnelStrands);
                 float height = FunnelHeight * (0.06f + 0.9f * frac) + 0.18f * Mathf.Sin(time * 2.3f + i * 1.7f);
-                float radius = Mathf.Lerp(0.4f, 1.7f, Mathf.Clamp01(height / FunnelHeight));
+                float radius = Mathf.Lerp(FunnelWaist, FunnelMouth, Mathf.Clamp01(height / FunnelHeight));
                 // Arms are 120 degrees apart, each winds 1.5 turns bottom to top, and lower shards
                 // spin faster (560 down to 340 degrees a second).
-                float angle = (arm * 360f / 3f + frac * 540f + time * Mathf.Lerp(560f, 340f, frac)) * Mathf.Deg2Rad;
+                float angle = (arm * 360f / FunnelStrands + frac * 540f + time * Mathf.Lerp(560f, 340f, frac)) * Mathf.Deg2Rad;
                 var outward = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
                 var tangent = new Vector3(-Mathf.Sin(angle), 0f, Mathf.Cos(angle));
                 shard.position = root + outward * radius + Vector3.up * height;
@@ -45,7 +45,7 @@ namespace Conflux.Presentation
             while (_mistCarry >= 1f)
             {
                 float height = Random.Range(0.1f, 2.76f);
-                float radius = Mathf.Lerp(0.4f, 1.7f, height / FunnelHeight) * Random.Range(0.45f, 0.8f);
+                float radius = Mathf.Lerp(FunnelWaist, FunnelMouth, height / FunnelHeight) * Random.Range(0.45f, 0.8f);
                 float angle = Random.value * Mathf.PI * 2f;
                 var outward = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
                 var tangent = new Vector3(-Mathf.Sin(angle), 0f, Mathf.Cos(angle));
@@ -142,14 +142,14 @@ namespace Conflux.Presentation
                     var across = new Vec2(-along.Y, along.X);
                     while (next <= walked + length && steps < 64)
                     {
-                        var step = from + along * SimScalar.FromSingle(next - walked) + across * SimScalar.FromSingle(0.25f * side);
+                        var step = from + along * SimScalar.FromSingle(next - walked) + across * SimScalar.FromSingle(FootStride * side);
                         var colour = LichLook.Footprint;
                         // Prints fade in along the path, from 35% opacity at the start to full at
                         // the end.
                         colour.a *= Mathf.Lerp(0.35f, 1f, total > 0f ? next / total : 1f);
                         var print = BossTelegraphs.Lane(step - along * SimScalar.FromSingle(0.12f), step + along * SimScalar.FromSingle(0.12f), 0.13f);
                         _guide.Paint(in print, colour, 0f, reveal, false);
-                        next += 0.8f;
+                        next += FootEvery;
                         steps++;
                         side = -side;
                     }
@@ -215,9 +215,9 @@ namespace Conflux.Presentation
                     // At most 14 clusters per path per frame, so a large jump in the front cannot
                     // flood the scene with spikes.
                     int budget = 14;
-                    while (front.Spiked + 0.55f <= lead && budget-- > 0)
+                    while (front.Spiked + WaveSpikeEvery <= lead && budget-- > 0)
                     {
-                        front.Spiked += 0.55f;
+                        front.Spiked += WaveSpikeEvery;
                         var at = LichTrace.PointAt(path, SimScalar.FromSingle(front.Spiked));
                         var ahead = LichTrace.PointAt(path, SimScalar.FromSingle(Mathf.Min(length, front.Spiked + 0.2f)));
                         // Directions from a near-zero step would normalise badly, so a fixed
@@ -229,7 +229,7 @@ namespace Conflux.Presentation
                     }
                     // If the budget ran out, the unspiked stretch is skipped rather than owed, so
                     // later frames do not keep catching up.
-                    if (front.Spiked + 0.55f <= lead) front.Spiked = lead - 0.55f;
+                    if (front.Spiked + WaveSpikeEvery <= lead) front.Spiked = lead - WaveSpikeEvery;
 
                     if (shown < length - 0.05f)
                     {
@@ -255,7 +255,7 @@ namespace Conflux.Presentation
             var across = new Vec2(-dir.Y, dir.X);
             var forward = SimSpace.ToWorld(dir, 0f);
             float life = Random.Range(0.5f, 0.65f);
-            AddSpike(p + across * SimScalar.FromSingle(Random.Range(-0.06f, 0.06f)), Random.Range(1.3f, 1.7f), forward * 0.28f + Vector3.up, life, false, true, 0.3f * Random.Range(0.92f, 1.08f), 1.5f, 0.15f);
+            AddSpike(p + across * SimScalar.FromSingle(Random.Range(-0.06f, 0.06f)), Random.Range(1.3f, 1.7f), forward * 0.28f + Vector3.up, life, false, true, TraceRiseSeconds * Random.Range(0.92f, 1.08f), 1.5f, 0.15f);
 
             // Smaller flanking spikes, alternating sides from one station to the next.
             int side = station % 2 == 0 ? 1 : -1;
@@ -265,7 +265,7 @@ namespace Conflux.Presentation
             for (int i = 0; i < flankers; i++, side = -side)
             {
                 var at = p + across * SimScalar.FromSingle(side * Random.Range(0.19f, 0.27f)) + dir * SimScalar.FromSingle(Random.Range(-0.18f, 0.12f));
-                AddSpike(at, Random.Range(0.6f, 0.95f), forward * 0.5f + Vector3.up, life + Random.Range(-0.08f, 0.05f), false, true, 0.3f * Random.Range(0.8f, 1f), 0.7f, 0.1f);
+                AddSpike(at, Random.Range(0.6f, 0.95f), forward * 0.5f + Vector3.up, life + Random.Range(-0.08f, 0.05f), false, true, TraceRiseSeconds * Random.Range(0.8f, 1f), 0.7f, 0.1f);
             }
 
             var world = SimSpace.ToWorld(p, 0.12f);
@@ -377,7 +377,7 @@ namespace Conflux.Presentation
                 total += (float)Vec2.Distance(_webFrom[i], _webTo[i]);
             // Spacing is at least 0.8, so short webs get fewer spikes than WebSpikes, and the cap
             // counts across all lines.
-            float spacing = Mathf.Max(0.8f, total / WebSpikes);
+            float spacing = Mathf.Max(WebSpikeEvery, total / WebSpikes);
 
             int spikes = 0;
             for (int line = 0; line < _webLines; line++)
@@ -440,7 +440,7 @@ namespace Conflux.Presentation
                     continue;
                 }
                 if (spike.Rooted)
-                    AddSpike(spike.At, spike.Height, spike.Lean, spike.Life, false, true, StrikeRiseSeconds, StrikeSpikeWidth, 0.55f);
+                    AddSpike(spike.At, spike.Height, spike.Lean, spike.Life, false, true, StrikeRiseSeconds, StrikeSpikeWidth, StrikeSpikeFlash);
                 else
                     AddSpike(spike.At, spike.Height, spike.Lean, spike.Life, false, false, WallRiseSeconds, 0.55f, 0f);
                 _spikeQueue.RemoveAt(i);
@@ -452,7 +452,7 @@ namespace Conflux.Presentation
         {
             // Negative infinity marks no flash in progress.
             if (float.IsNegativeInfinity(_webStruckAt)) return;
-            float t = (Time.time - _webStruckAt) / 0.5f;
+            float t = (Time.time - _webStruckAt) / WebFlashSeconds;
             if (t >= 1f)
             {
                 _webStruckAt = float.NegativeInfinity;

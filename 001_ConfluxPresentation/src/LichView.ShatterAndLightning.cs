@@ -22,7 +22,7 @@ namespace Conflux.Presentation
             _shatteredAt = Time.time;
             // The burst point sits 2.4 units above her root. Piece headings are measured from it.
             var at = transform.position + Vector3.up * 2.4f;
-            Mist(at, 80, WallShoulder, EruptBurstEvery);
+            Mist(at, 80, 1.8f, 3.5f);
             Glints(at, 160, 1.6f, 8f);
             // Flashes only play when _fx is set and has a heavy void impact.
             if (_fx != null)
@@ -341,10 +341,10 @@ namespace Conflux.Presentation
             if (inward.sqrMagnitude > 1e-6f)
             {
                 var outward = inward.normalized;
-                var into1 = Vector3.Dot(away, outward);
+                var inwardness = Vector3.Dot(away, outward);
                 // If the fork points against inward, it is mirrored across the plane normal to it,
                 // so its inward component is never negative.
-                if (into1 < 0f) away -= 2f * into1 * outward;
+                if (inwardness < 0f) away -= 2f * inwardness * outward;
             }
 
             Jag(into, count, root, root + away.normalized * length, amplitude);

@@ -44,7 +44,7 @@ public sealed partial class LichView : MonoBehaviour, IBossPresence
         var sign = UnityEngine.Random.value < 0.5f ? -1f : 1f;
         var spot = SimSpace.ToWorld(wall.Centre + wall.Axis * SimScalar.FromSingle(via),
                                     UnityEngine.Random.Range(0.3f, 1.6f)) + side * (sign * 0.2f);
-        var drift = side * (sign * UnityEngine.Random.Range(EruptBurstEvery, 7.5f))
+        var drift = side * (sign * UnityEngine.Random.Range(3.5f, 7.5f))
                   + lift * UnityEngine.Random.Range(-1.5f, 1.5f)
                   + Vector3.up * UnityEngine.Random.Range(3f, 6.5f);
         AddFragment(spot, drift, UnityEngine.Random.Range(0.35f, 0.75f), UnityEngine.Random.Range(0.8f, 1.15f));
@@ -63,8 +63,8 @@ public sealed partial class LichView : MonoBehaviour, IBossPresence
           {
             At = wall.Centre + wall.Axis * SimScalar.FromSingle(along2 + UnityEngine.Random.Range(-0.2f, 0.2f))
                  + along * SimScalar.FromSingle(sign * t),
-            Height = UnityEngine.Random.Range(0.8f, StrikeSpikeWidth), Lean = lean, Life = UnityEngine.Random.Range(0.45f, 0.6f),
-            Due = Time.time + SpiralLaneFaint * t / wid,
+            Height = UnityEngine.Random.Range(0.8f, 1.3f), Lean = lean, Life = UnityEngine.Random.Range(0.45f, 0.6f),
+            Due = Time.time + 0.12f * t / wid,
           });
         }
       // One extra spike lands just past each end of the wall, leaning outward along the axis.
@@ -85,8 +85,8 @@ public sealed partial class LichView : MonoBehaviour, IBossPresence
         _attackVfx.Own(g.gameObject);
         WardenStrikes.ScaleParticles(g.gameObject, 1.15f);
       }
-      Glints(SimSpace.ToWorld(wall.Centre, 1f), FunnelShards, WallShoulder, 6f);
-      Mist(SimSpace.ToWorld(wall.Centre, 0.3f), EruptBursts, 1.6f, 2.4f);
+      Glints(SimSpace.ToWorld(wall.Centre, 1f), 36, 1.8f, 6f);
+      Mist(SimSpace.ToWorld(wall.Centre, 0.3f), 16, 1.6f, 2.4f);
     }
     // Clear the record so the next burst fetches the walls again.
     _wallsSeen.Clear();
@@ -101,7 +101,7 @@ public sealed partial class LichView : MonoBehaviour, IBossPresence
       slot.Standing = false;
       slot.Sinking = true;
       slot.SinkAt = Time.time;
-      Mist(SimSpace.ToWorld(slot.Centre, 0.25f), WallShards, 1.2f, 0.7f);
+      Mist(SimSpace.ToWorld(slot.Centre, 0.25f), 10, 1.2f, 0.7f);
       Glints(SimSpace.ToWorld(slot.Centre, 0.8f), 6, 1.2f, 1.2f);
     }
     _wallsSeen.Clear();
@@ -209,8 +209,8 @@ public sealed partial class LichView : MonoBehaviour, IBossPresence
     // Wall shadows use telegraph slots 2 + index. SinkWalls clears the same slots, so the two
     // offsets must match.
     _tele.Shadow(2 + index, BossTelegraphs.Lane(
-      slot.Centre - slot.Axis * SimScalar.FromSingle(half - WallRiseSeconds),
-      slot.Centre + slot.Axis * SimScalar.FromSingle(half - WallRiseSeconds),
+      slot.Centre - slot.Axis * SimScalar.FromSingle(half - 0.1f),
+      slot.Centre + slot.Axis * SimScalar.FromSingle(half - 0.1f),
       (float)(Tuning.LichWallThickness * SimScalar.Half + SimScalar.FromRaw(944892800L))),
       0.32f * Mathf.Min(1f, grow));
     // Scaling the chance by dt keeps the rate per second independent of the frame rate.
@@ -235,7 +235,7 @@ public sealed partial class LichView : MonoBehaviour, IBossPresence
       if (!slot.Sinking)
         continue;
       // Squaring done gives an ease-in, so the sink starts slow and speeds up over the 0.4 s.
-      var done = (Time.time - slot.SinkAt) / 0.4f;
+      var done = (Time.time - slot.SinkAt) / WallSinkSeconds;
       if (done >= 1f || slot.Body == null)
       { Hide(slot); continue; }
       var shift = done * done;
@@ -321,13 +321,13 @@ public sealed partial class LichView : MonoBehaviour, IBossPresence
       var end = k == 0 || k == stations;
       // The tall stations shift with the variant. Crest selection further down uses the same rule.
       var tall = (k + variant) % 3 == 1;
-      riserH[k] = end ? R(StrikeSpikeWidth, 1.5f) : tall ? R(2.25f, WallPeak) : R(1.65f, 1.9f);
+      riserH[k] = end ? R(1.3f, 1.5f) : tall ? R(2.25f, WallPeak) : R(1.65f, 1.9f);
       outR[k] = half - R(0.02f, 0.06f);
       inR[k] = half - R(0.02f, 0.06f);
       // Face insets scale with the wall's thickness relative to 0.3.
-      outS[k] = R(WallRiseSeconds, 0.17f) * (half / 0.3f);
-      inS[k] = R(WallRiseSeconds, 0.17f) * (half / 0.3f);
-      crestD[k] = riserH[k] + (tall ? R(0.18f, 0.3f) : R(0.06f, WebEruptSeconds));
+      outS[k] = R(0.1f, 0.17f) * (half / 0.3f);
+      inS[k] = R(0.1f, 0.17f) * (half / 0.3f);
+      crestD[k] = riserH[k] + (tall ? R(0.18f, 0.3f) : R(0.06f, 0.14f));
       crestX[k] = R(-0.05f, 0.05f);
     }
     vertices = new List<Vector3>();
@@ -575,8 +575,8 @@ public sealed partial class LichView : MonoBehaviour, IBossPresence
         Mist(SimSpace.ToWorld(at, 0.4f), 12, 0.8f, 0.6f);
         break;
       case 2:
-        Mist(SimSpace.ToWorld(at, 1.2f), 34, StrikeSpikeWidth, 2f);
-        Glints(SimSpace.ToWorld(at, 2f), 50, 1.4f, EruptBurstEvery);
+        Mist(SimSpace.ToWorld(at, 1.2f), 34, 1.3f, 2f);
+        Glints(SimSpace.ToWorld(at, 2f), 50, 1.4f, 3.5f);
         break;
     }
   }

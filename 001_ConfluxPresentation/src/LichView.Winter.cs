@@ -101,8 +101,8 @@ namespace Conflux.Presentation
 
             _one.Clear();
             if (windUp)
-                _one.Add(BossTelegraphs.ArenaShadows((Vec2)s.Seat, (float)Tuning.BossArenaRadius,
-                    pillars, (Vec2)light, (float)Tuning.WinterShadowLength, half));
+                _one.Add(BossTelegraphs.ArenaShadows(s.Seat, (float)Tuning.BossArenaRadius,
+                    pillars, light, (float)Tuning.WinterShadowLength, half));
             // The telegraph is flagged as cancelled only when a cancel was seen and the attack is
             // no longer in its window.
             _winter.Telegraph(_one, EnemyLook.TelegraphColour, show, left, _cancelSeen && !window);
@@ -126,23 +126,23 @@ namespace Conflux.Presentation
             float elapsed = Mathf.Max(0f, elapsedTicks * (float)Tuning.TickSeconds);
             float span = (float)Tuning.UltimateWindowSeconds, max = (float)Tuning.BossArenaRadius;
             // The blast front finishes expanding 0.45 s into the storm.
-            float through = Mathf.Clamp01(elapsed / 0.45f);
+            float through = Mathf.Clamp01(elapsed / WinterBlastSeconds);
             // This is a cubic ease-out with a floor of 0.3. For example, through 0.5 gives 1 −
             // 0.125 = 0.875 of the arena radius.
             float reach = Mathf.Max(0.3f, max * (1f - (1f - through) * (1f - through) * (1f - through)));
             // Fades to zero over the last 0.45 s of the window. Past the window's end, the
             // argument is negative and fade stays 0.
-            float fade = Mathf.SmoothStep(0f, 1f, (span - elapsed) / 0.45f);
+            float fade = Mathf.SmoothStep(0f, 1f, (span - elapsed) / WinterFadeSeconds);
             float fierce = LichLook.WinterPulse(elapsedTicks) * Mathf.Lerp(0.35f, 1f, Preferences.FlashScale);
-            var strike = BossTelegraphs.ArenaShadows((Vec2)s.Seat, max, pillars, (Vec2)light,
+            var strike = BossTelegraphs.ArenaShadows(s.Seat, max, pillars, light,
                 (float)Tuning.WinterShadowLength, half);
-            var frost = new Color(0.38f, 0.67f, 1f, WebEruptSeconds * fade + 0.17f * fierce);
+            var frost = new Color(0.38f, 0.67f, 1f, 0.14f * fade + 0.17f * fierce);
             _winter.Paint(in strike, frost, 0f, 1f, true);
 
             // dt is capped so one long frame cannot release a flood of particles from the
             // accumulators below.
-            float dt = Mathf.Min(Time.deltaTime, WallRiseSeconds);
-            var seat = (Vector3)SimSpace.ToWorld(s.Seat, 0f);
+            float dt = Mathf.Min(Time.deltaTime, 0.1f);
+            var seat = SimSpace.ToWorld(s.Seat, 0f);
 
             /* The blast: mist thrown outward near the growing wavefront. */
             if (through < 1f && _burst != null)
@@ -233,8 +233,8 @@ namespace Conflux.Presentation
                 return Vector3.zero;
             tangent.Normalize();
             // (−z, x) is the ground-plane perpendicular, so every mote circles the same way. The
-            // outward part is the tangent scaled by WallRiseSeconds.
-            return (new Vector3(-tangent.z, 0f, tangent.x) + tangent * WallRiseSeconds) * speed;
+            // outward part is the tangent scaled by 0.1.
+            return (new Vector3(-tangent.z, 0f, tangent.x) + tangent * 0.1f) * speed;
         }
 
         /// <summary>One mote of the storm's ground mist, off the shared burst system.</summary>
@@ -286,7 +286,7 @@ namespace Conflux.Presentation
             float radius = (float)Tuning.LichStandDomeRadius;
             float emerge = Mathf.SmoothStep(0f, 1f, _domeRise);
 
-            var ring = BossTelegraphs.Ring(centre, radius, SpiralLaneFaint);
+            var ring = BossTelegraphs.Ring(centre, radius, 0.12f);
             _guide.Paint(in ring, LichLook.DomeRing, 0f, emerge, false);
 
             if (_dome == null)
@@ -304,7 +304,7 @@ namespace Conflux.Presentation
             _domeRenderer.GetPropertyBlock(_domeBlock);
             _domeBlock.SetColor(DomeColorId, new Color(cool.r * glow, cool.g * glow, cool.b * glow, cool.a * emerge));
             _domeBlock.SetFloat(DomeFlashId, 0f);
-            _domeBlock.SetFloat(DomeBaseId, WebEruptSeconds + 0.45f * flash);
+            _domeBlock.SetFloat(DomeBaseId, 0.14f + 0.45f * flash);
             _domeBlock.SetFloat(DomeFresnelId, 2.4f);
             _domeBlock.SetFloat(DomeSpecId, 0.9f * (1f + flash));
             _domeBlock.SetFloat(DomeCapId, 0.25f + 0.3f * flash);
@@ -392,19 +392,19 @@ namespace Conflux.Presentation
             float grow = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((Time.time - _chainBorn) / 0.18f));
             float breath = paused ? 0.5f + 0.5f * Mathf.Sin(time * 24f) : 0f;
 
-            var circle = BossTelegraphs.Circle(at, (float)Tuning.LichChainRadius + WallRiseSeconds);
+            var circle = BossTelegraphs.Circle(at, (float)Tuning.LichChainRadius + 0.1f);
             _guide.Paint(in circle, EnemyLook.TelegraphColour, 0.5f * breath, 0.4f * grow, true);
             var jump = BossTelegraphs.Ring(at, (float)Tuning.LichChainJumpRange, 0.35f);
             _guide.Paint(in jump, EnemyLook.TelegraphColour, 0f, (0.6f + 0.4f * breath) * grow, true);
 
-            var centre = (Vector3)SimSpace.ToWorld(at, 1.2f);
+            var centre = SimSpace.ToWorld(at, 1.2f);
             if (_orbCore == null)
                 return;
             if (_orbCamera == null)
                 _orbCamera = Camera.main;
             // Without a camera, the discs face straight down onto the floor.
             var facing = _orbCamera != null ? _orbCamera.transform.rotation : Quaternion.Euler(90f, 0, 0);
-            float scale = grow * (1f + SpiralLaneFaint * Mathf.Sin(time * 11f) + 0.25f * breath);
+            float scale = grow * (1f + 0.12f * Mathf.Sin(time * 11f) + 0.25f * breath);
             _orbCore.SetPositionAndRotation(centre, facing);
             _orbCore.localScale = Vector3.one * (2f * scale);
             _orbHalo.SetPositionAndRotation(centre, facing);
@@ -417,7 +417,7 @@ namespace Conflux.Presentation
         }
 
         /// <summary>
-        /// The path the orb really travelled: one mote per <see cref="WebEruptSeconds"/> of
+        /// The path the orb really travelled: one mote per 0.14 of
         /// distance from the last mark, so the trail reads the same at any frame rate. A step
         /// longer than 3 units draws nothing and its far end becomes the next mark.
         /// </summary>
@@ -432,16 +432,16 @@ namespace Conflux.Presentation
                 _orbTrailAt = heart;
                 return;
             }
-            if (length < WebEruptSeconds || _orbTrail == null)
+            if (length < 0.14f || _orbTrail == null)
                 return;
             var spark = new ParticleSystem.EmitParams { startColor = LichLook.ChainTrail };
             // With spacing w, a step of length L lays floor(L / w) motes. If w were 0.3, a step of
             // 1.0 lays 3.
-            int segments = Mathf.FloorToInt(length / WebEruptSeconds);
+            int segments = Mathf.FloorToInt(length / 0.14f);
             var step = travel / length;
             for (int i = 1; i <= segments; i++)
             {
-                spark.position = _orbTrailAt + step * (i * WebEruptSeconds)
+                spark.position = _orbTrailAt + step * (i * 0.14f)
                     + UnityEngine.Random.insideUnitSphere * 0.08f;
                 spark.startLifetime = 0.85f;
                 spark.startSize = 2.1f * UnityEngine.Random.Range(0.92f, 1.08f);
@@ -449,7 +449,7 @@ namespace Conflux.Presentation
             }
             // The mark advances only by whole spacings. The leftover distance counts toward the
             // next frame's motes.
-            _orbTrailAt += step * (segments * WebEruptSeconds);
+            _orbTrailAt += step * (segments * 0.14f);
 
             if (UnityEngine.Random.value < 0.6f)
                 Glints(heart, 1, 0.6f, 1.6f);
@@ -472,9 +472,9 @@ namespace Conflux.Presentation
                 ? _glints.GetComponent<ParticleSystemRenderer>().sharedMaterial : null;
             if (glow == null || _shapes == null)
                 return;
-            var maill = Resources.GetBuiltinResource<Mesh>("Quad.fbx");
-            _orbHalo = OrbDisc("ChainOrbHalo", maill, glow, LichLook.OrbHalo);
-            _orbCore = OrbDisc("ChainOrbCore", maill, glow, LichLook.OrbCore);
+            var quad = Resources.GetBuiltinResource<Mesh>("Quad.fbx");
+            _orbHalo = OrbDisc("ChainOrbHalo", quad, glow, LichLook.OrbHalo);
+            _orbCore = OrbDisc("ChainOrbCore", quad, glow, LichLook.OrbCore);
 
             var trail = new GameObject("ChainOrbTrail");
             trail.transform.SetParent(_shapes, false);
@@ -491,7 +491,7 @@ namespace Conflux.Presentation
             var size = _orbTrail.sizeOverLifetime;
             size.enabled = true;
             size.size = new ParticleSystem.MinMaxCurve(1f,
-                AnimationCurve.Linear(0f, 1f, 1f, SpiralLaneFaint));
+                AnimationCurve.Linear(0f, 1f, 1f, 0.12f));
             var fade = new Gradient();
             fade.SetKeys(
                 new[]
@@ -552,7 +552,7 @@ namespace Conflux.Presentation
         /// <summary>The victim: a burst of glints and one large pop at the orb.</summary>
         private void ChainHit(Vec2 at)
         {
-            var world = (Vector3)SimSpace.ToWorld(at, 1.2f);
+            var world = SimSpace.ToWorld(at, 1.2f);
             Glints(world, 90, 0.5f, 8f);
             if (_orbTrail != null)
             {
@@ -572,8 +572,8 @@ namespace Conflux.Presentation
         /// </summary>
         private void ChainEnded(Vec2 at)
         {
-            var off = (Vector3)SimSpace.ToWorld(at, 1.2f);
-            Glints(off, SpikesPerFrame, 0.6f, 5.5f);
+            var off = SimSpace.ToWorld(at, 1.2f);
+            Glints(off, 40, 0.6f, 5.5f);
             Mist(off, 8, 0.6f, 1.6f);
             if (_orbTrail != null)
             {
@@ -630,7 +630,7 @@ namespace Conflux.Presentation
                 return;
             // at runs from 0 to 1 over 0.5 s after the hit. At 1 the flash ends and the struck
             // walls are forgotten.
-            float at = (Time.time - _wallsBurstAt) / 0.5f;
+            float at = (Time.time - _wallsBurstAt) / WallFlashSeconds;
             if (at >= 1f)
             {
                 _wallsBurstAt = float.NegativeInfinity;
@@ -641,7 +641,7 @@ namespace Conflux.Presentation
             for (int i = 0, slot = 0; i < _wallsFlash.Count; i += 2, slot++)
             {
                 var ribbon = VBand(_wallsFlash, i, _vFlashes, slot);
-                _guide.Paint(in ribbon, colour, 0.6f * (1f - at), Mathf.Pow(1f - at, StrikeSpikeWidth), true);
+                _guide.Paint(in ribbon, colour, 0.6f * (1f - at), Mathf.Pow(1f - at, 1.3f), true);
             }
         }
 
@@ -723,8 +723,8 @@ namespace Conflux.Presentation
                             UnityEngine.Random.Range(0.25f, 0.35f), false, false, WallRiseSeconds, 0.55f, 0f);
                     }
                 }
-                Mist(SimSpace.ToWorld(wall.Centre, 0.2f), 14, 1.4f, StrikeSpikeWidth);
-                Glints(SimSpace.ToWorld(wall.Centre, 1f), 22, 1.6f, EruptBurstEvery);
+                Mist(SimSpace.ToWorld(wall.Centre, 0.2f), 14, 1.4f, 1.3f);
+                Glints(SimSpace.ToWorld(wall.Centre, 1f), 22, 1.6f, 3.5f);
             }
         }
     }
