@@ -789,7 +789,7 @@ namespace Conflux.Presentation
         {
             // The sim stores half the spine. Multiplying by the scalar that FootprintSize names
             // two gives the full spine length.
-            float length = (float)(_state.LineHalf.Length * SimScalar.FromRaw(1L << 33));
+            float length = (float)(_state.LineHalf.Length * SimScalar.Two);
             // The mesh is rebuilt only when the radius or length actually changed. Rebuilding
             // allocates a new mesh.
             if (_groundMesh != null && Mathf.Approximately(_groundRadius, (float)_state.Radius)
@@ -923,7 +923,7 @@ namespace Conflux.Presentation
         private void DrawAreaMark()
         {
             if (!_areaMarkOn || _areaMark == null) return;
-            _areaMark.Size((float)_state.Radius, (float)(_state.LineHalf.Length * SimScalar.FromRaw(1L << 33)));
+            _areaMark.Size((float)_state.Radius, (float)(_state.LineHalf.Length * SimScalar.Two));
             float opacity = GroundOpacity();
             // The area mark fades in along with the footprint when a fade-in time is set.
             if (_fadeInSeconds > 0f) opacity *= Mathf.Clamp01((Time.time - _shownAt) / _fadeInSeconds);
@@ -1225,7 +1225,7 @@ namespace Conflux.Presentation
         {
             // The sim stores half extents. This scalar doubles them, so the footprint covers the
             // full width.
-            var two = SimScalar.FromRaw(1L << 33);
+            var two = SimScalar.Two;
             if (effect.IsOverlapRegion)
                 return new Vec2(effect.LineHalf.X * two, effect.LineHalf.Y * two);
             // The capsule's length is its spine plus both caps, 2·|lineHalf| + 2·radius. Its width
@@ -2380,7 +2380,7 @@ namespace Conflux.Presentation
             if (_explosion != null)
             {
                 // The scalar named half turns the width into a radius.
-                var half = SimScalar.FromRaw(1L << 31);
+                var half = SimScalar.Half;
                 bool fill = line && EffectLook.FillsBlast(_state);
                 float countScale = fill ? BlastFillMultiplier(size)
                     : line ? Mathf.Clamp((float)size.X / Mathf.Max(0.1f, (float)size.Y), 1f, 4f) : 1f;
@@ -2452,7 +2452,7 @@ namespace Conflux.Presentation
             if (_beam != null)
             {
                 // The beam width is the full diameter, with a floor of 0.2.
-                _beam.widthMultiplier = Mathf.Max(0.2f, (float)(_state.Radius * SimScalar.FromRaw(1L << 33)));
+                _beam.widthMultiplier = Mathf.Max(0.2f, (float)(_state.Radius * SimScalar.Two));
                 _beam.GetPropertyBlock(_block);
                 _block.SetFloat(LengthId, (float)_state.Length);
                 _beam.SetPropertyBlock(_block);

@@ -49,7 +49,7 @@ namespace Conflux.Presentation
         {
             // Raw 1L << 32 is read as one whole unit, so any breaking damage of at least one makes
             // a shatter, whatever the end reason.
-            if (ended.Amount >= SimScalar.FromRaw(1L << 32)) return Ending.Shatter;
+            if (ended.Amount >= SimScalar.One) return Ending.Shatter;
             return ended.Other switch
             {
                 (byte)EndReason.Expired or (byte)EndReason.OwnerGone

@@ -222,7 +222,7 @@ namespace Conflux.Presentation
             // Squaring makes the shrink start slowly and speed up onto the band.
             float t = since * since;
             radius = Mathf.Lerp(ShudderMarkFrom,
-                (float)(Tuning.ForgeBodyRadius + Tuning.ExhaustPulseBand * SimScalar.FromRaw(0x80000000L)), t);
+                (float)(Tuning.ForgeBodyRadius + Tuning.ExhaustPulseBand * SimScalar.Half), t);
             // Alpha ramps in over the first fifth of the life, then climbs from 0.35 to 1.0 by the
             // mark's death.
             alpha = Mathf.Clamp01(since / alphaBirth) * (IntroSlamHold + 0.65f * since);
@@ -658,7 +658,7 @@ namespace Conflux.Presentation
         {
             // The sweep's half-angle comes from the tier table. Tiers outside 1 to 3 are clamped
             // onto it.
-            float sweep = (float)(SimScalar.FromRaw(0x80000000L) * Tuning.Tier(Tuning.ForgeSweepDegreesTier, Mathf.Clamp(i.Tier, 1, 3)));
+            float sweep = (float)(SimScalar.Half * Tuning.Tier(Tuning.ForgeSweepDegreesTier, Mathf.Clamp(i.Tier, 1, 3)));
             if (!Winding(i.State))
             {
                 // After the strike the pose holds on the far side (-sweep), where the swing ended.

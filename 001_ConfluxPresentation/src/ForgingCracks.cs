@@ -103,7 +103,7 @@ namespace Conflux.Presentation
             int born = int.MaxValue;
             // The scalar from raw 1<<31 is taken to be one half, so this turns burn width into a
             // half-width.
-            var burnHalf = (float)(Tuning.GreatForgingBurnWidth * SimScalar.FromRaw(1L << 31));
+            var burnHalf = (float)(Tuning.GreatForgingBurnWidth * SimScalar.Half);
             var hazards = world.Hazards;
             for (int i = 0; i < hazards.Count; i++)
             {

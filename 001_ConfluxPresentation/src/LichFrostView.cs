@@ -1139,7 +1139,7 @@ namespace Conflux.Presentation
             int turn = (int)((uint)((bi * 73856093) ^ (bj * 19349663)) >> 3) & 3;
 
             // The sheet's uvs are measured in room cells from half a cell past the block's corner.
-            var c00 = Point(bi * Block, bj * Block) + new Vec2(RoomGrid.CellSize * SimScalar.FromRaw(1L << 31), RoomGrid.CellSize * SimScalar.FromRaw(1L << 31));
+            var c00 = Point(bi * Block, bj * Block) + new Vec2(RoomGrid.CellSize * SimScalar.Half, RoomGrid.CellSize * SimScalar.Half);
             var rimY = 0.05f;
 
             for (int k = 0; k <= Block; k++)

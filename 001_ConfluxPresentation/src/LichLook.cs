@@ -184,7 +184,7 @@ namespace Conflux.Presentation
         {
             // Rectangle coordinates, root at (0,0), direction (0,1): feathered
             // flanks and tip, fainter at the foot, full past the grave.
-            float half = (float)(Tuning.WinterShadowWidth * SimScalar.FromRaw(1L << 31));
+            float half = (float)(Tuning.WinterShadowWidth * SimScalar.Half);
             float reach = (float)Tuning.WinterShadowLength;
             // Anything outside the rectangle is fully clear.
             if (along < 0f || along > reach || Mathf.Abs(across) > half)
@@ -206,10 +206,10 @@ namespace Conflux.Presentation
         // across the grave (-half .. +half) and along it (0 .. length).
         public static readonly float[] ShadowAcrossStations = new float[]
         {
-            (float)(-Tuning.WinterShadowWidth * SimScalar.FromRaw(1L << 31)),
-            (float)(-Tuning.WinterShadowWidth * SimScalar.FromRaw(1L << 31) + SimScalar.FromRaw(858993472L)),
-            (float)(Tuning.WinterShadowWidth * SimScalar.FromRaw(1L << 31) - SimScalar.FromRaw(858993472L)),
-            (float)(Tuning.WinterShadowWidth * SimScalar.FromRaw(1L << 31))
+            (float)(-Tuning.WinterShadowWidth * SimScalar.Half),
+            (float)(-Tuning.WinterShadowWidth * SimScalar.Half + SimScalar.FromRaw(858993472L)),
+            (float)(Tuning.WinterShadowWidth * SimScalar.Half - SimScalar.FromRaw(858993472L)),
+            (float)(Tuning.WinterShadowWidth * SimScalar.Half)
         };
 
         /// <summary>
@@ -233,7 +233,7 @@ namespace Conflux.Presentation
             Vec2 dir = (pillar - light).Normalized();
             from = pillar;
             to = pillar + dir * Tuning.WinterShadowLength;
-            halfWidth = (float)(Tuning.WinterShadowWidth * SimScalar.FromRaw(1L << 31));
+            halfWidth = (float)(Tuning.WinterShadowWidth * SimScalar.Half);
         }
 
         // Seconds past the intro's start at which the intro pose begins:

@@ -682,7 +682,7 @@ namespace Conflux.Presentation {
         private void LightBand(Vec2 at, Vec2 facing, Vector2 band)
         {
             // Half the line's own angular span, brought in by the inset.
-            float halfSpan = (float)(Tuning.FlameSweepDegrees * SimScalar.FromRaw(1L << 31));
+            float halfSpan = (float)(Tuning.FlameSweepDegrees * SimScalar.Half);
             float inner = WardenLook.FlareRadius(band);
             // The asin term is the angle an inset of FlareInset takes at this radius; it is
             // clamped so a small radius cannot make asin undefined.
@@ -1044,7 +1044,7 @@ namespace Conflux.Presentation {
                         {
                             // The raw value 1 shl 31 adds half a unit, so embers stop just outside
                             // each safe radius.
-                            if (Vec2.Distance(point, mark) < Tuning.NovaSafeRadius + SimScalar.FromRaw(1L << 31))
+                            if (Vec2.Distance(point, mark) < Tuning.NovaSafeRadius + SimScalar.Half)
                             {
                                 marked = true;
                                 break;
@@ -1194,7 +1194,7 @@ namespace Conflux.Presentation {
             var coverage = WardenRules.SlamDegrees(encounter);
             // The raw value 1 shl 31 halves the slam's angle, so columns run from minus half to
             // plus half.
-            float half = (float)(coverage * SimScalar.FromRaw(1L << 31));
+            float half = (float)(coverage * SimScalar.Half);
             int fired = 0;
             WardenEffect.Run(holder, age =>
             {

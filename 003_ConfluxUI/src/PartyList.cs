@@ -339,7 +339,7 @@ namespace Conflux.UI
         public const int ChargeBuckets = 20;
 
         public static float Charge(PlayerState player) =>
-            Math.Clamp((float)(SimScalar.FromRaw(1L << 32) - UltimateRules.CooldownFraction(player)), 0f, 1f);
+            Math.Clamp((float)(SimScalar.One - UltimateRules.CooldownFraction(player)), 0f, 1f);
 
         /// <summary>Ready is laid out beside a full bar, never as a state label; set precedence lives in
         /// <see cref="UltimateRules.Ready"/>.</summary>

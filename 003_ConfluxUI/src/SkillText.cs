@@ -361,7 +361,7 @@ namespace Conflux.UI
             sheet ??= StatSheet.Neutral;
             // Status power is read with a base of 1 as a multiplier, under the status's own
             // context.
-            var sheetPower = (float)sheet.Value(StatId.StatusEffect, SimScalar.FromRaw(1L << 32), StatContext.ForStatus(status));
+            var sheetPower = (float)sheet.Value(StatId.StatusEffect, SimScalar.One, StatContext.ForStatus(status));
             switch (status)
             {
                 case StatusKind.Burn:
@@ -664,7 +664,7 @@ namespace Conflux.UI
             // A non-positive TickInterval, or no def, gives a factor of 1 and not a division by
             // zero.
             return token.Fold == Fold.HitPerSecond && def != null && def.TickInterval > SimScalar.Zero
-                ? (float)(SimScalar.FromRaw(1L << 32) / def.TickInterval)
+                ? (float)(SimScalar.One / def.TickInterval)
                 : 1f;
         }
 

@@ -848,7 +848,7 @@ namespace Conflux.Sim
             if (CatacombAttacks.NoStaggerEdge(state)) return;
             state.Stagger += fraction;
             state.LastFillTick = now;
-            if (state.Stagger >= SimScalar.FromRaw(1L << 32)) Stagger(world, state, body);
+            if (state.Stagger >= SimScalar.One) Stagger(world, state, body);
         }
 
         /// <summary>

@@ -135,7 +135,7 @@ internal static class Collision
                 : (from - bodies[i].Position).Normalized();
             if (direction.LengthSquared <= SimScalar.Zero)
             {
-                direction = new Vec2(SimScalar.FromRaw(0x100000000), SimScalar.Zero);
+                direction = new Vec2(SimScalar.One, SimScalar.Zero);
             }
 
             // The circle is placed exactly at the required distance along the direction, not
@@ -276,7 +276,7 @@ internal static class Collision
     internal static bool SweepHitsWall(RoomShape room, Vec2 from, Vec2 to, SimScalar radius, out Vec2 stop, bool leaveWallsItStartsIn = false, IReadOnlyList<Obb>? solids = null)
     {
         // Earliest solid hit as a fraction of the sweep; above one means none.
-        SimScalar first = SimScalar.FromRaw(0x200000000);
+        SimScalar first = SimScalar.Two;
         if (solids is not null)
         {
             for (int i = 0; i < solids.Count; i++)
@@ -462,7 +462,7 @@ internal static class Collision
                 // A box is skipped when the entry lies past the end of the move, when the slabs do
                 // not overlap, when the entry lies too far behind the start, or when the contact
                 // is a zero-width touch near the start.
-                if (enter > SimScalar.FromRaw(0x100000000) || enter > exit
+                if (enter > SimScalar.One || enter > exit
                     || -enter * length > WallSlack || (enter == exit && enter * length <= WallSlack))
                 {
                     continue;
@@ -487,7 +487,7 @@ internal static class Collision
             }
         }
 
-        return t <= SimScalar.FromRaw(0x100000000);
+        return t <= SimScalar.One;
     }
 
     /// <summary>

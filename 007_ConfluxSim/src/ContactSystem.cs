@@ -307,7 +307,7 @@ internal static class ContactSystem
             var shape = area.Shape;
             if (!Partners.Touches(world, p, shape, out var fromPartner)) continue;
             world.Emit(new SimEvent(SimEventType.ReactionLabelled, orbit.Id,
-                (contact + fromOrbit + fromPartner) * (SimScalar.FromRaw(1L << 32) / SimScalar.FromRaw(3L << 32)),
+                (contact + fromOrbit + fromPartner) * (SimScalar.One / SimScalar.FromRaw(3L << 32)),
                 p.Id, element: Element.Fire, reaction: ReactedState.Conflux, otherElement: p.Element));
             return true;
         }
@@ -418,7 +418,7 @@ internal static class ContactSystem
             // For a strike, an area that already holds the partner means the trio was labelled
             // before, so nothing new is emitted.
             if (strike && area.LabelledPartners.BinarySearch(p.Id) >= 0) return TrioCovered;
-            EmitConflux(world, effect, p, (contact + fromA + fromPartner) * (SimScalar.FromRaw(1L << 32) / SimScalar.FromRaw(3L << 32)));
+            EmitConflux(world, effect, p, (contact + fromA + fromPartner) * (SimScalar.One / SimScalar.FromRaw(3L << 32)));
             return TrioLabelled;
         }
         for (var j = 0; j < world.Hazards.Count; j++)
@@ -433,7 +433,7 @@ internal static class ContactSystem
                 !HoldsOrbit(Partner.Of(patch), p.Orbit))) continue;
             // FromRaw(1L << 31) is one half in the same fixed-point scale, so the label point is
             // the midpoint of two contacts, e.g. x = 2 and x = 6 give x = 4.
-            EmitConflux(world, effect, p, (contact + fromPatch) * SimScalar.FromRaw(1L << 31));
+            EmitConflux(world, effect, p, (contact + fromPatch) * SimScalar.Half);
             return TrioLabelled;
         }
         for (var j = 0; j < Partners.GroundCount(world); j++)
@@ -442,7 +442,7 @@ internal static class ContactSystem
                 Partners.Touches(world, ground, effect.Shape, out var fromA) &&
                 Partners.Touches(world, p, Partners.ShapeOf(ground, world.Tick), out _))
             {
-                EmitConflux(world, effect, p, (contact + fromA) * SimScalar.FromRaw(1L << 31));
+                EmitConflux(world, effect, p, (contact + fromA) * SimScalar.Half);
                 return TrioLabelled;
             }
         if (third == Element.Frost && (strike ? Partners.Touches(world, Partner.Frost, Partners.ShapeOf(p, world.Tick), out _) :
@@ -452,7 +452,7 @@ internal static class ContactSystem
                 (Partners.Touches(world, Partner.Frost, p.OrbShape, out _) &&
                 HoldsOrbit(Partner.Frost, p.Orbit))))
         {
-            EmitConflux(world, effect, p, (contact + frostContact) * SimScalar.FromRaw(1L << 31));
+            EmitConflux(world, effect, p, (contact + frostContact) * SimScalar.Half);
             return TrioLabelled;
         }
         // Only fire can be supplied by orbs.
@@ -469,7 +469,7 @@ internal static class ContactSystem
                 var stored = Partners.OrbOf(world, orbit, orb, player);
                 if (!Partners.Touches(world, stored, effect.Shape, out var fromA) ||
                     !Partners.Touches(world, p, stored.OrbShape, out _)) continue;
-                EmitConflux(world, effect, p, (contact + fromA) * SimScalar.FromRaw(1L << 31));
+                EmitConflux(world, effect, p, (contact + fromA) * SimScalar.Half);
                 return TrioLabelled;
             }
         }
@@ -511,7 +511,7 @@ internal static class ContactSystem
             if (!a.Shape.Overlaps(c.Shape, out var fromA) ||
                 !b.Shape.Overlaps(c.Shape, out var fromB)) continue;
             world.Emit(new SimEvent(SimEventType.ReactionLabelled, a.Id,
-                (contact + fromA + fromB) * (SimScalar.FromRaw(1L << 32) / SimScalar.FromRaw(3L << 32)),
+                (contact + fromA + fromB) * (SimScalar.One / SimScalar.FromRaw(3L << 32)),
                 b.Id, element: a.Element, reaction: ReactedState.Conflux,
                 otherElement: b.Element));
             return;
@@ -541,7 +541,7 @@ internal static class ContactSystem
                 if (!a.Shape.Overlaps(stored, out var fromA) ||
                     !b.Shape.Overlaps(stored, out var fromB)) continue;
                 world.Emit(new SimEvent(SimEventType.ReactionLabelled, a.Id,
-                    (contact + fromA + fromB) * (SimScalar.FromRaw(1L << 32) / SimScalar.FromRaw(3L << 32)),
+                    (contact + fromA + fromB) * (SimScalar.One / SimScalar.FromRaw(3L << 32)),
                     b.Id, element: a.Element, reaction: ReactedState.Conflux,
                     otherElement: b.Element));
                 return;
@@ -556,7 +556,7 @@ internal static class ContactSystem
             !Partners.Touches(world, third, a.Shape, out var fromA) ||
             !Partners.Touches(world, third, b.Shape, out var fromB)) return false;
         world.Emit(new SimEvent(SimEventType.ReactionLabelled, a.Id,
-            (contact + fromA + fromB) * (SimScalar.FromRaw(1L << 32) / SimScalar.FromRaw(3L << 32)),
+            (contact + fromA + fromB) * (SimScalar.One / SimScalar.FromRaw(3L << 32)),
             b.Id, element: a.Element, reaction: ReactedState.Conflux,
             otherElement: b.Element));
         return true;

@@ -51,7 +51,7 @@ public readonly struct DoorSlot
         Position - Along * Tuning.DoorRecessHalfWidth - Facing * Tuning.DoorRecessDepth);
 
     /// <summary>The thickness of the masonry around the recess.</summary>
-    private static readonly SimScalar RecessWall = SimScalar.FromRaw(1L << 32);
+    private static readonly SimScalar RecessWall = SimScalar.One;
 
     /// <summary>The recess with its surrounding masonry; a single point for a flush exit.</summary>
     public Box RecessFootprint => Flush
@@ -83,7 +83,7 @@ public readonly struct DoorSlot
         SimScalar halfWidth = Tuning.DoorRecessHalfWidth, depth = Tuning.DoorRecessDepth;
         // Mirrors the jamb across the opening: -1 builds the left jamb, +1 the right, each from
         // the recess edge out by RecessWall and back through the masonry.
-        foreach (SimScalar side in new[] { -SimScalar.FromRaw(1L << 32), SimScalar.FromRaw(1L << 32) })
+        foreach (SimScalar side in new[] { -SimScalar.One, SimScalar.One })
         {
             into.Add(Span(Position + Along * (halfWidth * side),
                 Position + Along * ((halfWidth + RecessWall) * side) - Facing * (depth + RecessWall)));
@@ -95,9 +95,9 @@ public readonly struct DoorSlot
     }
 
     /// <summary>A brazier either side of the threshold.</summary>
-    public Box BrazierLeft => Brazier(-SimScalar.FromRaw(1L << 32));
+    public Box BrazierLeft => Brazier(-SimScalar.One);
 
-    public Box BrazierRight => Brazier(SimScalar.FromRaw(1L << 32));
+    public Box BrazierRight => Brazier(SimScalar.One);
 
     /// <summary>
     /// Centred DoorBrazierSide to one side of the mouth and half its own size out along the facing,
@@ -106,7 +106,7 @@ public readonly struct DoorSlot
     private Box Brazier(SimScalar side)
     {
         return Box.FromCentre(
-            Position + Along * (side * Tuning.DoorBrazierSide) + Facing * (Tuning.DoorBrazierSize * SimScalar.FromRaw(1L << 31)),
+            Position + Along * (side * Tuning.DoorBrazierSide) + Facing * (Tuning.DoorBrazierSize * SimScalar.Half),
             new Vec2(Tuning.DoorBrazierSize, Tuning.DoorBrazierSize));
     }
 

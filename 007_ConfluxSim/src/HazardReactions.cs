@@ -254,7 +254,7 @@ namespace Conflux.Sim
             // The sum of the two contacts is scaled by the same factor used for the other
             // midpoints here, so the label sits between the pair's contact and the third field's
             // contact.
-            var at = (contact + also) * SimScalar.FromRaw(0x80000000L);
+            var at = (contact + also) * SimScalar.Half;
             if (WardenRules.InAnyNovaCircle(world, at)) return false;
             // Deduplication keyed by partner ids in ascending order.
             var lo = Math.Min(x.Id, Math.Min(y.Id, want));
@@ -337,7 +337,7 @@ namespace Conflux.Sim
             var wanted = ReactionRules.Missing(pair);
             if (wanted == null) return false;
             var seat = Partners.ShapeOf(standing, world.Tick);
-            if (WardenRules.InAnyNovaCircle(world, (seat.A + seat.B) * SimScalar.FromRaw(0x80000000L))) return false;
+            if (WardenRules.InAnyNovaCircle(world, (seat.A + seat.B) * SimScalar.Half)) return false;
             for (int i = 0; i < world.EnemyAttackDecls.Count; i++)
             {
                 var decl = world.EnemyAttackDecls[i];
@@ -348,7 +348,7 @@ namespace Conflux.Sim
                 if (elementMissing != besideElement) continue;
                 if (EnemyReactionSystem.ThirdTouchingBoth(world, Partner.Of(decl), standing, elementMissing.Value,
                         false, true, decl.SourceKey, out var contact, out _, out _) && !WardenRules.InAnyNovaCircle(world,
-                    ((seat.A + seat.B) * SimScalar.FromRaw(0x80000000L) + contact) * SimScalar.FromRaw(0x80000000L)))
+                    ((seat.A + seat.B) * SimScalar.Half + contact) * SimScalar.Half))
                     return true;
             }
             return false;
@@ -388,7 +388,7 @@ namespace Conflux.Sim
             // tick.
             bool fresh = (other.LiveTick == tick && other.Kind != HazardKind.StormPatch) || !decl.CoversPrior(shape);
             return decl.Covers(shape, out _) && fresh
-                && !WardenRules.InAnyNovaCircle(world, (shape.A + shape.B) * SimScalar.FromRaw(0x80000000L));
+                && !WardenRules.InAnyNovaCircle(world, (shape.A + shape.B) * SimScalar.Half);
         }
         /// <summary>The index of the enemy attack of the hazard's element whose shape sits where the
         /// hazard sits, or -1.</summary>

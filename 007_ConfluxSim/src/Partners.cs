@@ -66,7 +66,7 @@ namespace Conflux.Sim
             // The half-scale raw factor turns the forging width into the segment's half-width.
             EnemyAttackDecl arm = EnemyAttackDecl.Segment(h.Id, Element.Fire,
                 h.Position, h.SegmentEnd, Tuning.GreatForgingWidth *
-                    SimScalar.FromRaw(1L << 31), damage, false,
+                    SimScalar.Half, damage, false,
                 damage / Tuning.UltimateWindowSeconds);
             partner = Partner.Of(in arm);
             return true;

@@ -42,7 +42,7 @@ public static class RoomModifiers
     /// <summary>The chance a brood splits: the brood tier's split chance, divided by one plus
     /// the horde tier's count percentage.</summary>
     public static SimScalar BroodChance(int broodTier, int hordeTier) => Tuning.Tier(Tuning.BroodSplitChance, broodTier)
-                                                                / (SimScalar.FromRaw(1L << 32) + (SimScalar)Tuning.Tier(
+                                                                / (SimScalar.One + (SimScalar)Tuning.Tier(
                                                                        Tuning.HordeCountPercent, hordeTier) / 100);
 
     /// <summary>The enrage tier in force on an enemy: the room's <see cref="RoomModifier.Enrage"/>

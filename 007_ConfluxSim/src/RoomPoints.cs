@@ -22,7 +22,7 @@ public sealed class RoomPoints(
     /// </summary>
     public RoomPoints(Vec2 playerSpawn, IReadOnlyList<Vec2>? enemySpawns, Vec2 exit)
         : this(playerSpawn, enemySpawns,
-            [new DoorSlot(exit, new Vec2(SimScalar.Zero, -SimScalar.FromRaw(1L << 32)), WallSide.North)],
+            [new DoorSlot(exit, new Vec2(SimScalar.Zero, -SimScalar.One), WallSide.North)],
             playerSpawn, playerSpawn) { }
 
     public Vec2 PlayerSpawn { get; } = playerSpawn;

@@ -131,7 +131,7 @@ namespace Conflux.Sim
             if (ServiceBounds is Box b) return Geometry.DistanceToBox(b, p) <= Tuning.InteractRange;
             // Raw 1 << 31 is half a unit in SimScalar's fixed point (range is measured from a
             // point, not an edge), so the point gets half a unit of slack.
-            return Vec2.Distance(p, ServicePoint) - SimScalar.FromRaw(1L << 31) <= Tuning.InteractRange;
+            return Vec2.Distance(p, ServicePoint) - SimScalar.Half <= Tuning.InteractRange;
         }
 
         /// <summary>The current room's XP and gold.</summary>

@@ -279,7 +279,7 @@ namespace Conflux.Sim
             // Placement runs before aim is set, because the aim is taken from the placed position.
             PlaceArrival(player);
             // An arriving player faces arena north.
-            player.AimPoint = player.Position + new Vec2(SimScalar.Zero, SimScalar.FromRaw(1L << 32));
+            player.AimPoint = player.Position + new Vec2(SimScalar.Zero, SimScalar.One);
             // Refresh happens before health is set, so MaxHealth already includes the squad-wide
             // layers.
             Builds.Refresh(World, seat);               // the cached layers see the whole squad, the newcomer included

@@ -73,7 +73,7 @@ namespace Conflux.Sim
             Fold(stat, context, out SimScalar flat, out SimScalar increased, out SimScalar more);
             // FromRaw(1L << 32) is one in this fixed-point format. Example: base 10, flat 2,
             // increased 0.5 and more 2 give (10 + 2) * 1.5 * 2 = 36.
-            return (baseValue + flat) * (SimScalar.FromRaw(1L << 32) + increased) * more;
+            return (baseValue + flat) * (SimScalar.One + increased) * more;
         }
 
         /// <summary>Value with no tags: only the entity-wide modifiers apply.</summary>
@@ -99,7 +99,7 @@ namespace Conflux.Sim
             Fold(stat, context, out SimScalar flat, out SimScalar increased, out SimScalar more);
             // Example: base 4 s, flat 0, increased 1 and more 2 give 4 / 2 / 2 = 1 s. A net
             // increased of minus one makes the divisor zero.
-            return (baseSeconds + flat) / (SimScalar.FromRaw(1L << 32) + increased) / more;
+            return (baseSeconds + flat) / (SimScalar.One + increased) / more;
         }
 
         public SimScalar Time(StatId stat, SimScalar baseSeconds) => Time(stat, baseSeconds, StatContext.None);
@@ -109,7 +109,7 @@ namespace Conflux.Sim
         {
             flat = SimScalar.Zero;
             increased = SimScalar.Zero;
-            more = SimScalar.FromRaw(1L << 32);
+            more = SimScalar.One;
             int s = (int)stat;
             // The unsigned compare turns a negative id into a huge one, so one test rejects both
             // out-of-range sides. Stats with no modifiers return flat 0, increased 0 and more 1.

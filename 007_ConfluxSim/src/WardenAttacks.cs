@@ -80,7 +80,7 @@ internal static class WardenAttacks
         s.WindUpStartTick = start;
         // The default aim is the +X unit vector. It stays that way for single-target casts whose
         // target was never set.
-        s.Aim = new Vec2(SimScalar.FromRaw(1L << 32), SimScalar.Zero);
+        s.Aim = new Vec2(SimScalar.One, SimScalar.Zero);
         if (SingleTarget(attack))
         {
             var aim = world.FindPlayer(s.TargetId);
@@ -98,7 +98,7 @@ internal static class WardenAttacks
             MarkEmberRain(world, s);
         else if (attack == WardenAttack.ArcLines)
             // Random first so the server draw order matches the predecessor for as long as nobody acts.
-            s.Aim = Rotate(new Vec2(SimScalar.FromRaw(1L << 32), SimScalar.Zero), world.Random.NextFloat() * SimScalar.FromRaw(360L << 32));
+            s.Aim = Rotate(new Vec2(SimScalar.One, SimScalar.Zero), world.Random.NextFloat() * SimScalar.FromRaw(360L << 32));
         else if (attack == WardenAttack.ConfluxNova)
         {
             // The dome is picked before the wind angle is drawn, so the order of random draws
@@ -134,7 +134,7 @@ internal static class WardenAttacks
     internal static void StepNovaWind(SimWorld world, WardenState s)
     {
         // One tick of wind push along the drawn angle, at NovaWindSpeed.
-        var step = Rotate(new Vec2(SimScalar.FromRaw(1L << 32), SimScalar.Zero), s.NovaWindAngle) * (Tuning.NovaWindSpeed * Tuning.TickSeconds);
+        var step = Rotate(new Vec2(SimScalar.One, SimScalar.Zero), s.NovaWindAngle) * (Tuning.NovaWindSpeed * Tuning.TickSeconds);
         var bodies = PlayerSystem.EnemyBodies(world, out var count);
         foreach (var p in world.Players)
             if (p.Alive && world.Tick >= p.DashEndTick && !ReviveRules.Immune(world, p))
@@ -194,7 +194,7 @@ internal static class WardenAttacks
         // Folds the pitch into the signed range of one line spacing. Example: 4 lines give a step
         // of 90; a pitch of 100 gives floor(100/90 + 0.5) = 1, leaving 10. The evenly spaced lines
         // look alike, so they turn 10 degrees instead of 100.
-        pitch -= step * SimMath.Floor(pitch / step + SimScalar.FromRaw(1L << 31));
+        pitch -= step * SimMath.Floor(pitch / step + SimScalar.Half);
         var limit = Tuning.ArcLineTrackDegreesPerSecond * Tuning.TickSeconds;
         // Clamped to the per-tick track rate, then renormalised so repeated fixed-point rotations
         // do not let the aim's length drift.
@@ -305,7 +305,7 @@ internal static class WardenAttacks
         var span = RingSpanTicks(s);
         // Progress is clamped to 0..1. A front before its start stays at GlacialRingFrom, and one
         // past its span stays at the far wall.
-        var progress = SimMath.Clamp((SimScalar)(tick - RingFrontStartTick(s, front)) / (SimScalar)span, SimScalar.Zero, SimScalar.FromRaw(1L << 32));
+        var progress = SimMath.Clamp((SimScalar)(tick - RingFrontStartTick(s, front)) / (SimScalar)span, SimScalar.Zero, SimScalar.One);
         return Tuning.GlacialRingFrom + (RingTo(s) - Tuning.GlacialRingFrom) * progress;
     }
 
@@ -313,7 +313,7 @@ internal static class WardenAttacks
 
     /// <summary>Half the collision width — half the ring's thickness plus the player's own
     /// body, so no stepped position separates them from the band.</summary>
-    public static SimScalar RingBandHalfWidth(int encounter) => WardenRules.RingThickness(encounter) * SimScalar.FromRaw(1L << 31) + Tuning.PlayerRadius;
+    public static SimScalar RingBandHalfWidth(int encounter) => WardenRules.RingThickness(encounter) * SimScalar.Half + Tuning.PlayerRadius;
 
     internal static void StepRing(SimWorld world, WardenState s)
     {
@@ -430,7 +430,7 @@ internal static class WardenAttacks
                 {
                     // The spawn-only fixture the specs build by hand: neighbours at fixed offsets,
                     // there to exercise the hit test and the patch.
-                    s.Marks.Add(centre + Rotate(new Vec2(SimScalar.FromRaw(1L << 32), SimScalar.Zero), SimScalar.FromRaw(72L << 32) * (SimScalar)(k + 1)) * SimScalar.FromRaw(19327352832L));
+                    s.Marks.Add(centre + Rotate(new Vec2(SimScalar.One, SimScalar.Zero), SimScalar.FromRaw(72L << 32) * (SimScalar)(k + 1)) * SimScalar.FromRaw(19327352832L));
                 }
                 else
                 {
@@ -534,7 +534,7 @@ internal static class WardenAttacks
         {
             var angle = (SimScalar)k * (SimScalar.FromRaw(360L << 32) / (SimScalar)count);
             var ray = Rotate(s.Aim, angle);
-            EnemyReactionSystem.Declare(world, EnemyAttackDecl.Segment(body.Id, Element.Storm, body.Position + ray * body.Radius, body.Position + ray * Tuning.ArcLineLength, Tuning.ArcLineWidth * SimScalar.FromRaw(1L << 31), damage));
+            EnemyReactionSystem.Declare(world, EnemyAttackDecl.Segment(body.Id, Element.Storm, body.Position + ray * body.Radius, body.Position + ray * Tuning.ArcLineLength, Tuning.ArcLineWidth * SimScalar.Half, damage));
         }
         foreach (var p in world.Players)
         {
@@ -543,7 +543,7 @@ internal static class WardenAttacks
             for (var k = 0; k < count; k++)
             {
                 var ray = Rotate(s.Aim, (SimScalar)k * (SimScalar.FromRaw(360L << 32) / (SimScalar)count));
-                var shaft = new Capsule(body.Position + ray * body.Radius, body.Position + ray * Tuning.ArcLineLength, Tuning.ArcLineWidth * SimScalar.FromRaw(1L << 31));
+                var shaft = new Capsule(body.Position + ray * body.Radius, body.Position + ray * Tuning.ArcLineLength, Tuning.ArcLineWidth * SimScalar.Half);
                 // A player crossed by several lines is hit once.
                 if (Geometry.Overlaps(in shaft, in hull, out _))
                 {
@@ -558,7 +558,7 @@ internal static class WardenAttacks
             for (var arm = 0; arm < count; arm++)
             {
                 var ray = Rotate(s.Aim, (SimScalar)arm * (SimScalar.FromRaw(360L << 32) / (SimScalar)count));
-                var shaft = new Capsule(body.Position + ray * body.Radius, body.Position + ray * Tuning.ArcLineLength, Tuning.ArcLineWidth * SimScalar.FromRaw(1L << 31));
+                var shaft = new Capsule(body.Position + ray * body.Radius, body.Position + ray * Tuning.ArcLineLength, Tuning.ArcLineWidth * SimScalar.Half);
                 if (!Geometry.Overlaps(in shaft, in hull, out _)) continue;
                 EnemyReactionSystem.HitEffigy(world, world.Effigies[k], damage, Element.Storm, AttackShape.Burst, body.Id);
                 break;
@@ -631,7 +631,7 @@ internal static class WardenAttacks
         if (dist <= radius) return true;                      // covering the boss — the whole disc counts
         // Half the sector's angle, in radians. Multiplying by FromRaw(1L << 31) halves the
         // degrees.
-        var half = degrees * SimScalar.FromRaw(1L << 31) * SimMath.Pi / SimScalar.FromRaw(180L << 32);
+        var half = degrees * SimScalar.Half * SimMath.Pi / SimScalar.FromRaw(180L << 32);
         var cos = SimMath.Cos(half);
         var sin = SimMath.Sin(half);
         // The centre lies inside the wedge when its angle from the direction is within the half

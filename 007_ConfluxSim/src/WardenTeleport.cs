@@ -105,7 +105,7 @@ internal static class WardenTeleport
         }
         // The half cell (raw 1 << 31) is taken off as well, so a chosen cell's centre stays far
         // enough inside the arena.
-        var safeRadius = Tuning.BossArenaRadius - Tuning.NovaSafeRadius - SimScalar.FromRaw(1L << 31);
+        var safeRadius = Tuning.BossArenaRadius - Tuning.NovaSafeRadius - SimScalar.Half;
         var ordered = new List<Vec2>();
         var fallback = s.Rift;
         var farthest = SimScalar.FromRaw(-(1L << 32));
