@@ -128,7 +128,7 @@ namespace Conflux.Presentation
             // / crystals from dividing by zero.
             if (lines <= 0 || crystals <= 0)
                 return 0f;
-            float seconds = (float)Tuning.Ticks(Tuning.LichSpiralSeconds);
+            float seconds = Tuning.Ticks(Tuning.LichSpiralSeconds);
             float perOrb = 360f / crystals;
             float per = seconds / lines;
             // Before the active start the turn keeps running linearly, and negatively, at the

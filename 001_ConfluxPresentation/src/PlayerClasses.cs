@@ -18,7 +18,7 @@ namespace Conflux.Presentation
         private static readonly Dictionary<int, (ClassId Id, object Owner)> Dressed = new(4);
 
         /// <summary>The class <paramref name="playerId"/> is wearing, or 0 when no body claims one.</summary>
-        public static ClassId Of(int playerId) => Dressed.TryGetValue(playerId, out var d) ? d.Id : (ClassId)0;
+        public static ClassId Of(int playerId) => Dressed.TryGetValue(playerId, out var d) ? d.Id : 0;
 
         /// <summary>From now until cleared, <paramref name="id"/> is on <paramref name="playerId"/>;
         /// <paramref name="owner"/> is whoever may clear it.</summary>

@@ -235,7 +235,7 @@ namespace Conflux.Presentation
                 _recoveryCamera.enabled = _recoveryCameraWasEnabled;
             // Never leave the runner holding a closure into a destroyed scene's view, which
             // would otherwise keep the whole presentation alive between scene loads.
-            if (_runner != null && _runner.RunEndPresentationReady == (Func<bool>)RunEndReady)
+            if (_runner != null && _runner.RunEndPresentationReady == RunEndReady)
                 _runner.RunEndPresentationReady = null;
         }
         /// <summary>

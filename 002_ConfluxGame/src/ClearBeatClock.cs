@@ -135,7 +135,7 @@ namespace Conflux.Game
                     // With no confirmed clear yet, the current world tick stands in as the clear
                     // tick.
                     int clear = confirmedCleared != Final ? confirmedCleared : world.Tick;
-                    BeginClear(clear, world.Run, confirmedCleared != Final ? confirmedLocked : (bool?)null);
+                    BeginClear(clear, world.Run, confirmedCleared != Final ? confirmedLocked : null);
                 }
                 else if (_clearTick != Final && confirmedCleared != Final && confirmedCleared < _clearTick)
                     _clearTick = confirmedCleared;

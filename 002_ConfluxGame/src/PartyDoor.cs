@@ -204,9 +204,9 @@ namespace Conflux.Game
 
         /// <summary>The relay attempts behind hosting and joining.</summary>
         public static System.Func<int, Task<PartyConnectResult>> Host = players =>
-            RelayTransport.HostAsync(players, (IPartyBackend)null, GameVersion.AuthorityConnectionVersion);
+            RelayTransport.HostAsync(players, null, GameVersion.AuthorityConnectionVersion);
         public static System.Func<string, Task<PartyConnectResult>> Join = code =>
-            RelayTransport.JoinAsync(code, (IPartyBackend)null, GameVersion.AuthorityConnectionVersion);
+            RelayTransport.JoinAsync(code, null, GameVersion.AuthorityConnectionVersion);
 
         private static void Landed(
             PartyConnectResult result, string joinCode, bool arriveAtWaystone,

@@ -1253,7 +1253,7 @@ namespace Conflux.Game
             string account = RelayTransport.SignedInPlayerId;
             JoinEnvelope.Identity? identity = !string.IsNullOrEmpty(account)
                 ? new JoinEnvelope.Identity(account, cls)
-                : (JoinEnvelope.Identity?)null;
+                : null;
             _join = new JoinClient(transport, hostTransportId, _hub.ToShape(), _hub.PlayerSpawn,
                 InputDelayTicks, GameVersion.Current, identity, !RunLaunch.WaitingForHub);
         }

@@ -38,7 +38,7 @@ namespace Conflux.UI
             // Without a supplied namer, seats take the default bot name with no list of names
             // already taken.
             _botName = botName
-                ?? ((seat) => PlayerNames.BotName(1, seat, (IReadOnlyList<string>)null));
+                ?? ((seat) => PlayerNames.BotName(1, seat, null));
             name = "bot-party";
             AddToClassList("bot-config");
             var header = new VisualElement();

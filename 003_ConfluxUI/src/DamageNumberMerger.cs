@@ -420,7 +420,7 @@ namespace Conflux.UI
             bool exclaim = number.Crit && !number.Status;
             // The unsigned compare also sends negative values, which cannot index the cache, down
             // the allocating path.
-            if ((uint)displayed >= (uint)CachedTexts)
+            if ((uint)displayed >= CachedTexts)
             {
                 // Past the cache this is the only allocation the helper makes.
                 return displayed.ToString(CultureInfo.InvariantCulture) + (exclaim ? "!" : string.Empty);

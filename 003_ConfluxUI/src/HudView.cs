@@ -639,7 +639,7 @@ namespace Conflux.UI
             var prompts = screen != RunScreen.None || _runner != null && _runner.Overlays.Any;
             var roomOnScreen = RoomOnScreen();
             _fade.Show(RoomFade.Target(world, roomOnScreen, RoomStartedThisFrame(loop),
-                loop?.OwnsSimulation == false ? loop.WarningTick : (float?)null), Time.unscaledDeltaTime);
+                loop?.OwnsSimulation == false ? loop.WarningTick : null), Time.unscaledDeltaTime);
             var floorIntro = FloorIntroRules.Active(world, world?.Tick ?? 0);
             UiLayers.FadeWorldForIntro(_container.parent, floorIntro);
             // The whole HUD hides while the floor intro plays. The intro title itself lives on its
@@ -684,7 +684,7 @@ namespace Conflux.UI
             _vitals.SetRunProgress(progress);
             _bossCard.Show(world, _boss.Title, topClusterVisible);
             _boss.Show(world, topClusterVisible, Time.deltaTime, _bossCard.Intro,
-                loop?.OwnsSimulation == false ? loop.WarningTick : (float?)null);
+                loop?.OwnsSimulation == false ? loop.WarningTick : null);
             var topRunVisible = screen == RunScreen.Cards ? DisplayStyle.None : DisplayStyle.Flex;
             _abilities.style.display = touch ? DisplayStyle.Flex : topRunVisible;
             _ultimate.style.display = touch ? DisplayStyle.Flex : topRunVisible;

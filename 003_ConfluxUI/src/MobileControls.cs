@@ -658,7 +658,7 @@ namespace Conflux.UI
         private void RefreshSlots(SimWorld world, PlayerState player)
         {
             // The warning tick is passed only when this client does not own the simulation.
-            float? warningTick = _boundLoop?.OwnsSimulation == false ? (float?)_boundLoop.WarningTick : null;
+            float? warningTick = _boundLoop?.OwnsSimulation == false ? _boundLoop.WarningTick : null;
             RunPlayer ownRun = world.Run?.For(player.Id);
             for (int i = 0; i < 4; i++)
             {
@@ -787,7 +787,7 @@ namespace Conflux.UI
                 gesture.UntargetedRecast && !gesture.Steers,
                 gesture.RecastId != 0 ? () => ReferenceEquals(_world, recastWorld)
                     && ReferenceEquals(_player, recastPlayer)
-                    && EffectLook.RecastId(_world, _player, index, Math.Max(_world.Tick, _runner != null ? _runner.NextLocalCommandTick : 0)) == gesture.RecastId : (Func<bool>)null,
+                    && EffectLook.RecastId(_world, _player, index, Math.Max(_world.Tick, _runner != null ? _runner.NextLocalCommandTick : 0)) == gesture.RecastId : null,
                 gesture.RecastId);
             UpdateAim(gesture);
         }

@@ -69,7 +69,7 @@ namespace Conflux.UI
                     var member = run?.For(player.Id);
                     // A player with no run entry gets no ultimate art and no gold chip, and their
                     // class comes from PlayerClasses.
-                    var ultimate = (AbilityId)(member != null ? member.Ultimate : 0);
+                    var ultimate = member != null ? member.Ultimate : 0;
 
                     var row = _rows[shown];
                     var shownName = PlayerNames.For(player.Id);

@@ -1201,7 +1201,7 @@ namespace Conflux.UI
                 // Eruption and Erosion use fixed visuals. Every other kind goes through the
                 // applied-status mapping.
                 var visual = kind == StatusKind.Volatile ? StatusVisual.Erupting
-                    : kind == StatusKind.Brittle ? StatusVisual.Vulnerable : (StatusVisual)EnemyStatusLook.FromApplied(kind);
+                    : kind == StatusKind.Brittle ? StatusVisual.Vulnerable : EnemyStatusLook.FromApplied(kind);
                 if (_statuses != null) Icon(item, "report-status-icon", _statuses.For(visual));
                 var words = Child(item, "report-status-words");
                 Text(words, "report-status-name", kind.ToString());

@@ -231,7 +231,7 @@ public static class AuthorityCodec
         // with the destination frame itself.
         if (bytesPerEvent != 24 || recovery < 0 || press < 0 ||
             epoch < 1 || tick < 0 || ack < 0 || floor < 1 || latest < 0 ||
-            (long)floor > (long)latest + 1 || total < 0 || total > 512 ||
+            floor > (long)latest + 1 || total < 0 || total > 512 ||
             eventCount < 0 || eventCount > 128 ||
             reset < 0 || reset > 1 || removals < 0 || removals > 1024 || baselineTick < -1 ||
             (baselineTick >= 0 && (baseline == null || ReferenceEquals(baseline, f) || baseline.Epoch != epoch ||

@@ -30,7 +30,7 @@ namespace Conflux.Net
             packet=null; length=0;
             // The loop uses long arithmetic so the 16-batch window cannot overflow when it is
             // close to int.MaxValue.
-            for (long sequence = Acknowledged+1L; sequence <= Math.Min((long)journal.Last,Acknowledged+16L); sequence++) {
+            for (long sequence = Acknowledged+1L; sequence <= Math.Min(journal.Last,Acknowledged+16L); sequence++) {
                 int value=(int)sequence; int slot=value%_part.Length;
                 if (_received[slot]==value) continue; AuthorityGamePresentationJournal.Entry entry=journal.Find(value); if (entry==null) return false;
                 // A slot reused for a new sequence drops all fragment progress and backoff from

@@ -465,7 +465,7 @@ namespace Conflux.Net
         public AuthorityGamePlaybackClock(bool buffered = true) { _buffered = buffered; }
         public int LatestTick { get; private set; } = -1;
         public double DelayTicks => !_buffered ? 0 : Math.Min(7,
-            MinimumDelayTicks + (double)NormalPublicationTicks * _jitter);
+            MinimumDelayTicks + NormalPublicationTicks * _jitter);
         public void Observe(int tick, double now, bool reset)
         {
             if (tick < 0 || double.IsNaN(now) || double.IsInfinity(now)) throw new ArgumentOutOfRangeException(nameof(now));

@@ -172,7 +172,7 @@ namespace Conflux.Net
 			{
 				// A fresh RunState starts with no room points. BindWorld fills its layout and
 				// progress from the display world afterwards.
-				RunState value = existing as RunState ?? new RunState((RoomPoints)null, tree);
+				RunState value = existing as RunState ?? new RunState(null, tree);
 				WorldSnapshot.ReadGameRecordInto(value, bytes, 0, count);
 				result = value;
 				break;

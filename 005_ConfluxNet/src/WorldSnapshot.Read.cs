@@ -179,7 +179,7 @@ public static partial class WorldSnapshot {
       var hubPocketSize = at.Vec();
       // A pocket position is kept only when the live flag is set. The pocket size is kept either
       // way.
-      hub = new HubState(hubCenter, hubLive ? hubPocket : (Vec2?)null, hubPocketSize, hubAim) {
+      hub = new HubState(hubCenter, hubLive ? hubPocket : null, hubPocketSize, hubAim) {
         CountdownEndTick = at.Int32(),
         VotedZone = at.Int32(),
       };

@@ -335,8 +335,8 @@ namespace Conflux.Net
             RequireGameHub(record); HubState hub = world.Hub;
             // The existing hub object is kept when its fixed geometry matches, and only the
             // countdown and vote are updated. Any geometry difference builds a new HubState.
-            if (hub == null || hub.Portal != record.Portal || hub.RunGateRadius != record.RunGateRadius || hub.PracticePortal != (record.HasPractice ? (Vec2?)record.PracticePortal : null) || hub.PracticeFacing != record.PracticeFacing)
-                hub = new HubState(record.Portal, record.HasPractice ? (Vec2?)record.PracticePortal : null, record.PracticeFacing, record.RunGateRadius);
+            if (hub == null || hub.Portal != record.Portal || hub.RunGateRadius != record.RunGateRadius || hub.PracticePortal != (record.HasPractice ? record.PracticePortal : null) || hub.PracticeFacing != record.PracticeFacing)
+                hub = new HubState(record.Portal, record.HasPractice ? record.PracticePortal : null, record.PracticeFacing, record.RunGateRadius);
             hub.CountdownEndTick = record.CountdownEndTick; hub.VotedZone = record.VotedZone; world.RestoreHub(hub);
         }
 

@@ -239,7 +239,7 @@ namespace Conflux.Sim
         /// </summary>
         private BotChoice Resolve(int seat, int generation, int cls, BotTheme theme, int excludedSeats = 0)
         {
-            var loadout = BotLoadout.Resolve(_seed, seat, generation, cls < 0 ? (ClassId?)null : (ClassId)cls, theme);
+            var loadout = BotLoadout.Resolve(_seed, seat, generation, cls < 0 ? null : (ClassId)cls, theme);
             if (cls < 0)
             {
                 // Steer an unpinned seat onto one of the least-used classes.
@@ -289,7 +289,7 @@ namespace Conflux.Sim
         public bool Select(int seat, int cls, BotTheme theme, int excludedSeats = 0)
         {
             if (seat < FirstBotSeat || seat > LastSeat || cls < -1 ||
-                (int)cls >= ClassCatalog.All.Count || theme < BotTheme.None || theme > BotTheme.Support)
+                cls >= ClassCatalog.All.Count || theme < BotTheme.None || theme > BotTheme.Support)
             {
                 return false;
             }

@@ -450,7 +450,7 @@ namespace Conflux.Sim
         {
             // SeedCells and RestoreSeeds let the flood be rebuilt exactly from saved seed cells
             // instead of from player positions.
-            if ((object)into == null) throw new System.ArgumentNullException(nameof(into));
+            if (into == null) throw new System.ArgumentNullException(nameof(into));
             for (int i = 0; i < _distance.Length; i++)
             {
                 if (_distance[i] == 0) into.Add(i);
@@ -461,7 +461,7 @@ namespace Conflux.Sim
         /// and claims the given tick.</summary>
         internal void RestoreSeeds(int builtTick, System.Collections.Generic.IReadOnlyList<int> seedCells)
         {
-            if ((object)seedCells == null) throw new System.ArgumentNullException(nameof(seedCells));
+            if (seedCells == null) throw new System.ArgumentNullException(nameof(seedCells));
             // Every index is checked before any state changes, so a bad list leaves the field
             // untouched.
             for (int i = 0; i < seedCells.Count; i++)

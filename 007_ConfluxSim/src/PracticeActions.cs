@@ -30,7 +30,7 @@ namespace Conflux.Sim
             // The packed value carries the facet in value / 4 and the slot in value % 4; for
             // example 9 names facet 2, slot 1. Negative values are refused first because C#
             // division and remainder would keep the sign.
-            FacetId facet = (FacetId)((int)action.Value / 4);
+            FacetId facet = (FacetId)(action.Value / 4);
             int slot = action.Value % 4;
             AbilityId ability = action.Ability;
             if (facet == FacetId.None)

@@ -119,7 +119,7 @@ namespace Conflux.Sim
         /// at three; after eight failed attempts the plain arena is built instead.
         /// </summary>
         public static RoomLayout Build(int runSeed, int floor, int room, RoomSpec current) =>
-            Build(runSeed, floor, room, current, (RoomArchetype?)null);
+            Build(runSeed, floor, room, current, null);
 
         /// <summary>The standard room with its archetype given rather than rolled.</summary>
         public static RoomLayout Build(int runSeed, int floor, int room, RoomSpec current, RoomArchetype archetype) =>

@@ -1213,7 +1213,7 @@ namespace Conflux.Sim
                 // The axis components are in sixteenths, so the products carry a factor of 256,
                 // removed at the end. The along part is divided by (Stretch/100)². Example:
                 // Stretch 200 quarters it, letting the blob reach twice as far along the axis.
-                return (along * along * 10000L / ((long)Stretch * (long)Stretch) + across * across) / 256L;
+                return (along * along * 10000L / ((long)Stretch * Stretch) + across * across) / 256L;
             }
 
             /// <summary>The shape's radius towards an offset, 256 being a plain circle,

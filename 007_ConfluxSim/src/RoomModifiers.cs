@@ -58,7 +58,7 @@ public static class RoomModifiers
         int tier = TierOf(world, RoomModifier.Enrage);
         // The room tier applies only below the health threshold; at or above it the enemy is not
         // buffed by the room.
-        if (tier > 0 && enemy.Health < (SimScalar)enemy.MaxHealth * Tuning.EnrageThreshold) buff = tier;
+        if (tier > 0 && enemy.Health < enemy.MaxHealth * Tuning.EnrageThreshold) buff = tier;
         // The Enraged modifier gives the top tier, the count of cut entries, and never lowers a
         // room tier already in force.
         if (enemy.Modifier == EnemyModifier.Enraged) buff = Math.Max(buff, Tuning.EnrageCutPercent.Count);

@@ -42,7 +42,7 @@ namespace Conflux.Sim
             uint bits = unchecked((uint)BitConverter.SingleToInt32Bits(value));
             int exp = (int)((bits >> 23) & 0xff);
             if (exp == 0xff) throw new ArithmeticException("Nonfinite simulation input");
-            long mantissa = exp == 0 ? (long)(bits & 0x7fffff) : (long)((bits & 0x7fffff) | 0x800000);
+            long mantissa = exp == 0 ? (bits & 0x7fffff) : ((bits & 0x7fffff) | 0x800000);
             int shift = exp == 0 ? -117 : exp - 150 + 32; // value = mantissa * 2^(shift-32)
             // Subnormals always land here, since their shift of -117 is below -63.
             if (mantissa == 0 || shift < -63) return Zero;
@@ -73,7 +73,7 @@ namespace Conflux.Sim
         {
             checked
             {
-                return new SimScalar((long)value * Scale);
+                return new SimScalar(value * Scale);
             }
         }
 
