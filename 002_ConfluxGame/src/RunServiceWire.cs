@@ -102,19 +102,7 @@ namespace Conflux.Game
         {
             return string.IsNullOrEmpty(title)
                 ? "{\"actorId\":" + actorId + "}"
-                : "{\"actorId\":" + actorId + ",\"title\":\"" + JsonEscape(title) + "\"}";
-        }
-
-        private static string JsonEscape(string s)
-        {
-            var sb = new System.Text.StringBuilder(s.Length);
-            foreach (char c in s)
-            {
-                if (c == '"' || c == '\\') sb.Append('\\').Append(c);
-                else if (c < ' ') sb.Append("\\u").Append(((int)c).ToString("x4"));
-                else sb.Append(c);
-            }
-            return sb.ToString();
+                : "{\"actorId\":" + actorId + ",\"title\":" + DiscordActivity.Quote(title) + "}";
         }
 
         public static string StatusText(string status, string reason, int rank)
