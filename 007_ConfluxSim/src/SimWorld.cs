@@ -377,7 +377,7 @@ public sealed class SimWorld
         Enemies.Add(enemy);
         // Spawn is emitted after the enemy is in the list, so an observer that looks up the id
         // finds it.
-        Emit(new SimEvent(SimEventType.EnemySpawned, enemy.Id, position, 0, default, Element.Storm, ReactedState.None, AbilityId.None, StatusKind.None, Element.Storm));
+        Emit(new SimEvent(SimEventType.EnemySpawned, enemy.Id, position, 0, default, enemy.ElementalAffinity, ReactedState.None, AbilityId.None, StatusKind.None, enemy.ElementalAffinity));
         return enemy;
     }
 
