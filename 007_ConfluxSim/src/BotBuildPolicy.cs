@@ -305,10 +305,10 @@ internal static class BotBuildPolicy {
             // high-tier item can outscore a better-ranked offer.
             int gain = Quality(offered, 1, theme) - Quality(member.Equipped[slot], member.Tiers[slot], theme);
             // An empty slot gives nothing back; otherwise the sell-back value for the current tier
-            // counts toward the reserve check.
+            // counts toward the reserve check, which pays the relic's price first.
             long giveBack = member.Equipped[slot] == RelicId.None ? 0 : ItemShop.SellBack(member.Tiers[slot]);
             // Only a positive gain qualifies. On equal gains the earlier offer index wins.
-            if (gain > bestGain && member.Gold + giveBack >= reserve) { best = i; bestGain = gain; }
+            if (gain > bestGain && member.Gold + giveBack >= ItemShop.Invested(1) + reserve) { best = i; bestGain = gain; }
         }
         if (best >= 0) return PlayerAction.BuyRelic(best);
         int upgrade = -1;

@@ -182,6 +182,24 @@ namespace Conflux.Tests.Sim
         }
 
         [Fact]
+        public void ABotInTheShopKeepsItsGoldReserve()
+        {
+            var sim = new Simulation(RoomShape.Empty, 1);
+            var bots = new BotParty();
+            var loadout = BotLoadout.Resolve(5, 1);
+            bots.Add(1, loadout);
+            var run = sim.StartRun(5, loadout.Class);
+            var member = run.Players[0];
+            run.SetBotActor(member.PlayerId);
+            sim.StageRoom(1, 3, new RoomSpec(RoomReward.Shop), cleared: true);
+            member.Gold = 450;
+            var events = new List<SimEvent>();
+            for (int t = 0; t < 900; t++) events.AddRange(sim.Step(bots.Commands(sim.World, null)));
+            Assert.True(member.ShopVisited);
+            Assert.DoesNotContain(events, e => e.Type == SimEventType.RelicBought);
+        }
+
+        [Fact]
         public void PracticeSpawnsEnemiesAfterTheirWarningAndClearsThem()
         {
             var sim = new Simulation(RoomShape.Empty, 1);
@@ -194,8 +212,12 @@ namespace Conflux.Tests.Sim
             var warned = sim.Step(new[] { Act(id, PlayerAction.SpawnEnemies(EnemyKind.Bruiser, EnemyModifier.None, 3)) });
             Assert.Equal(3, warned.Count(e => e.Type == SimEventType.SpawnWarning));
             Assert.Equal(dummies, sim.World.Enemies.Count);
-            for (int t = 0; t < Tuning.Ticks(Tuning.SpawnWarningSeconds); t++) sim.Step(new[] { Act(id) });
+            var spawned = new List<SimEvent>();
+            for (int t = 0; t < Tuning.Ticks(Tuning.SpawnWarningSeconds); t++)
+                spawned.AddRange(sim.Step(new[] { Act(id) }).Where(e => e.Type == SimEventType.EnemySpawned));
             Assert.Equal(3, sim.World.Enemies.Count(e => e.Kind == EnemyKind.Bruiser && e.Alive));
+            // A practice enemy has no element, and its spawn says so.
+            Assert.Equal(3, spawned.Count(e => e.Element == Element.None && e.OtherElement == Element.None));
 
             sim.Step(new[] { Act(id, PlayerAction.ClearEnemies()) });
             Assert.All(sim.World.Enemies, e => Assert.Equal(EnemyKind.Dummy, e.Kind));
