@@ -171,11 +171,11 @@ namespace Conflux.UI
                 if (hasTitle) SetText(panel.Name, title);
                 ShowMods(panel, spec);
                 // The reward icon is seeded once per panel and never changes afterwards, even when
-                // the door's title does.
+                // the door's title does: only a Boss door has a title.
                 if (hasTitle && !panel.IconSeeded)
                 {
                     panel.IconSeeded = true;
-                    SetIcon(panel.Icon, _icons != null ? _icons.For(RoomReward.None) : null);
+                    SetIcon(panel.Icon, _icons != null ? _icons.For(spec.Reward) : null);
                 }
 
                 string card = DoorVoteLook.Card(world, localPlayerId, door);
