@@ -486,6 +486,9 @@ namespace Conflux.Presentation
               UnityEngine.Random.Range(.7f, 1f) * s,
               UnityEngine.Random.Range(.8f, 1.1f), Alpha(
                 Color.Lerp(_colour, white, .7f), .45f));
+          // Only the Storm signature strikes the material bolts, and it re-strikes them on every
+          // burst.
+          StrikeBolts(s);
           break;
         case Element.Fire:
           Shape(_flash, head, Vector3.zero, FlashSize * s, FlashLife,
@@ -497,9 +500,6 @@ namespace Conflux.Presentation
               UnityEngine.Random.onUnitSphere * UnityEngine.Random.Range(7f, 10f) * s,
               UnityEngine.Random.Range(.13f, .19f) * s,
               UnityEngine.Random.Range(.14f, .22f), Color.Lerp(_colour, white, .6f));
-          // Only the Fire signature strikes the material bolts, and it re-strikes them on every
-          // burst.
-          StrikeBolts(s);
           break;
         default:
           Shape(_flash, head, Vector3.zero, FlashSize * s, FlashLife,
