@@ -43,7 +43,7 @@ namespace Conflux.Presentation
             if (hostile.HasProperty("_SoftFade"))
                 hostile.SetFloat("_SoftFade", 0f);
             if (hostile.HasProperty("_DstBlend"))
-                hostile.SetFloat("_DstBlend", ShapePolyline);
+                hostile.SetFloat("_DstBlend", (float)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);
             HostileLines[arc] = hostile;
             return hostile;
         }
