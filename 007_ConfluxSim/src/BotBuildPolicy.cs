@@ -305,7 +305,7 @@ internal static class BotBuildPolicy {
             // high-tier item can outscore a better-ranked offer.
             int gain = Quality(offered, 1, theme) - Quality(member.Equipped[slot], member.Tiers[slot], theme);
             // An empty slot gives nothing back; otherwise the sell-back value for the current tier
-            // counts toward the reserve check, which pays the relic's price first.
+            // counts toward the price, and the reserve must be left over after it.
             long giveBack = member.Equipped[slot] == RelicId.None ? 0 : ItemShop.SellBack(member.Tiers[slot]);
             // Only a positive gain qualifies. On equal gains the earlier offer index wins.
             if (gain > bestGain && member.Gold + giveBack >= ItemShop.Invested(1) + reserve) { best = i; bestGain = gain; }
